@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PriveLio.Infrastructure.Persistence.Migrations
+{
+    /// <inheritdoc />
+    public partial class PaymentGateways : Migration
+    {
+    }
+}

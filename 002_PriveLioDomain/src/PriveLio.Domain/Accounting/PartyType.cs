@@ -1,0 +1,7 @@
+namespace PriveLio.Domain.Accounting;
+
+public enum PartyType
+{
+    Customer = 1,
+    Supplier = 2,
+}

@@ -1,0 +1,10 @@
+namespace PriveLio.Domain.Catalog;
+
+public enum BarcodeKind
+{
+    Ean13 = 2,
+    Upc = 3,
+    Internal = 4,
+    Vendor = 5,
+    Ean8 = 6,
+}

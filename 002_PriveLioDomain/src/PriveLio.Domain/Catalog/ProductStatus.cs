@@ -1,0 +1,7 @@
+namespace PriveLio.Domain.Catalog;
+
+public enum ProductStatus
+{
+    Active = 1,
+    Discontinued = 2,
+}

@@ -1,0 +1,6 @@
+namespace PriveLio.Domain.Catalog;
+
+public static class TaxCategories
+{
+    public const string Unclassified = "unclassified";
+}

@@ -1,0 +1,7 @@
+namespace PriveLio.Domain.Sales;
+
+public enum DocumentStatus
+{
+    Posted = 1,
+    Voided = 2,
+}

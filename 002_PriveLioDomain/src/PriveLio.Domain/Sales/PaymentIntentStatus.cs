@@ -1,0 +1,12 @@
+namespace PriveLio.Domain.Sales;
+
+public enum PaymentIntentStatus
+{
+    Created = 1,
+    AwaitingCustomer = 2,
+    Paid = 3,
+    Failed = 4,
+    Expired = 5,
+    Cancelled = 6,
+    Refunded = 7,
+}

@@ -1,0 +1,8 @@
+namespace PriveLio.Domain.Sales;
+
+public enum PaymentStatus
+{
+    Recorded = 1,
+
+    PendingVerification = 2,
+}

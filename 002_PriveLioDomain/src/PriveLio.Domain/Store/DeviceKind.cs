@@ -1,0 +1,7 @@
+namespace PriveLio.Domain.Store;
+
+public enum DeviceKind
+{
+    StoreHost = 1,
+    Terminal = 2,
+}

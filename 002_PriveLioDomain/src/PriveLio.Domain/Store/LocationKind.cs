@@ -1,0 +1,7 @@
+namespace PriveLio.Domain.Store;
+
+public enum LocationKind
+{
+    ShopFloor = 1,
+    Warehouse = 2,
+}

@@ -1,0 +1,6 @@
+namespace PriveLio.Domain.Store;
+
+public enum NegativeStockPolicy
+{
+    Disallow = 1,
+}

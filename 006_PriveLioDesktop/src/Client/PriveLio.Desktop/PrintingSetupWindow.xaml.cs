@@ -1,0 +1,4 @@
+namespace PriveLio.Desktop.Services;
+
+/// <summary>How the printing test ended.</summary>
+public sealed record PrintOutcome(bool Printed, int CopyNumber, string Message);

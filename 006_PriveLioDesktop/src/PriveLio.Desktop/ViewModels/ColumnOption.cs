@@ -1,0 +1,3 @@
+namespace PriveLio.Desktop.ViewModels;
+
+public sealed record ColumnOption(int Index, string Label);

@@ -1,0 +1,10 @@
+namespace PriveLio.Desktop.ViewModels;
+
+public enum ImportStep
+{
+    File,
+    Map,
+    Preview,
+    Running,
+    Done,
+}

@@ -1,0 +1,8 @@
+namespace PriveLio.Desktop.ViewModels;
+
+public enum QuickAddOffer
+{
+    None,
+    Add,
+    AskManager,
+}

@@ -1,0 +1,9 @@
+namespace PriveLio.Desktop.ViewModels;
+
+public enum ToastKind
+{
+    Info,
+    Success,
+    Warning,
+    Error,
+}

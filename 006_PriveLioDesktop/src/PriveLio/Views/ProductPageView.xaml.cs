@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PriveLio.Desktop.Views
+{
+    public partial class ProductPageView : UserControl
+    {
+        public ProductPageView() => InitializeComponent();
+    }
+}

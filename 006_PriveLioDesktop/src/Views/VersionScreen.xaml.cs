@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace PriveLio.Desktop.Views;
+
+public partial class VersionScreen : UserControl { public VersionScreen() => InitializeComponent(); }

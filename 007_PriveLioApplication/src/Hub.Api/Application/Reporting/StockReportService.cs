@@ -1,0 +1,41 @@
+using PriveLio.Contracts.V1;
+using Microsoft.EntityFrameworkCore;
+
+namespace PriveLio.Application.Reporting;
+
+/// <summary>
+/// Stock management reports.
+/// </summary>
+public sealed partial class StockReportService
+{
+    /// <summary>Tracked items at/below their reorder level, plus the last-30-day sales velocity per
+    /// item to prioritise action. STOCK_VIEW.</summary>
+    public async Task<LowStockDto> LowStockAsync(Actor actor, CancellationToken ct)
+    {
+        actor.Require("stock.view");
+        var today = clock.BusinessDate(clock.UtcNow);
+        var sold = await SoldAsync(actor.TenantId, today.AddDays(-29), today, ct);
+        var soldIds = sold.Where(kv => kv.Value > 0).Select(kv => kv.Key).ToList();
+
+        var prods = await db.Products.AsNoTracking()
+            .Where(p => p.TenantId == actor.TenantId && (int)p.Status == 1 && (int)p.Kind != 2
+                     && (p.ReorderLevelQty != null && p.ReorderLevelQty > 0m || soldIds.Contains(p.Id)))
+            .Select(p => new { p.Id, p.Sku, p.Title, p.Variant, p.BrandId, p.ReorderLevelQty,
+                               p.RestockQty, p.AllowFractionalBase, Base = p.Units.Where(u => u.IsBase).Select(u => u.Code).First() })
+            .ToListAsync(ct);
+        var onHand = await Catalog.ProductFilters.SellableAsync(db, actor.TenantId, null, prods.Select(p => p.Id).ToList(), ct);
+        var brands = await BrandsAsync(actor.TenantId, ct);
+        var rows = prods.Select(x => (p: x, oh: onHand.GetValueOrDefault(x.Id), s30: sold.GetValueOrDefault(x.Id)))
+                        .Where(x => x.p.ReorderLevelQty is { } rl && x.oh <= rl).ToList();
+        var last = await Catalog.ProductPageService.LastPurchasesAsync(db, actor.TenantId, rows.Select(x => x.p.Id).ToList(), ct);
+
+        var items = rows.Select(x => new LowStockRowDto(
+            x.p.Id, x.p.Sku, DisplayName.Of(x.p.Title, x.p.Variant), x.p.Base,
+            brands.GetValueOrDefault(x.p.BrandId!.Value), x.oh, x.p.ReorderLevelQty!.Value, x.p.RestockQty,
+            x.oh < 0, last.GetValueOrDefault(x.p.Id).At, last.GetValueOrDefault(x.p.Id).By,
+            x.s30, Math.Round(x.s30 / 30m, 2), x.p.AllowFractionalBase))
+            .OrderBy(r => r.OnHand).ThenBy(r => r.Brand).ThenBy(r => r.Name).ToList();
+        return new LowStockDto(today, items, items.Count(r => r.Negative),
+            items.Count(r => !r.Negative && r.Suggested is > 0), items.Where(r => r.Suggested is > 0).Sum(r => r.Suggested!.Value));
+    }
+}

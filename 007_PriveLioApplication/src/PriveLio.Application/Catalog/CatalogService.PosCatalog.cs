@@ -1,0 +1,71 @@
+using PriveLio.Application.Trade;
+using PriveLio.Contracts.V1;
+using PriveLio.Domain.Catalog;
+using PriveLio.Domain.Inventory;
+using PriveLio.Domain.Store;
+using Microsoft.EntityFrameworkCore;
+
+namespace PriveLio.Application.Catalog;
+
+/// <summary>
+/// The POS-facing shape of the catalog: sellable products carrying their resolved prices and on-hand stock.
+///
+/// Two things are computed per product rather than taken from the entity:
+///   • the price — the effective price for the business date and the actor's brand.
+///   • the on-hand quantity — from the store's default location.
+/// </summary>
+public sealed partial class CatalogService
+{
+    public async Task<IReadOnlyList<ProductSummaryDto>> GetForPosCatalogAsync(Actor actor, IReadOnlyList<Guid> ids, CancellationToken ct = default)
+    {
+        if (ids.Count == 0)
+            return Array.Empty<ProductSummaryDto>();
+
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
+
+        var products = await _db.Products
+            .AsNoTracking()
+            .Include(p => p.Units)
+            .Include(p => p.Barcodes)
+            .Include(p => p.Prices)
+            .Where(p => p.TenantId == actor.TenantId && ids.Contains(p.Id))
+            .ToListAsync(ct);
+
+        var balances = await ShopFloor.SellableAsync(_db, settings.DefaultLocationId, ids, ct);
+
+        var everywhere = await ProductFilters.SellableAsync(_db, actor.TenantId, null, ids, ct);
+
+        var brandIds = products.Where(p => p.BrandId is not null).Select(p => p.BrandId!.Value).Distinct().ToList();
+        var brands = await _db.Brands
+            .AsNoTracking()
+            .Where(x => brandIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
+
+        var today = _clock.BusinessDate(_clock.UtcNow);
+        var order = ids.Select((id, i) => (id, i)).ToDictionary(x => x.id, x => x.i);
+
+        return products
+            .OrderBy(p => order.GetValueOrDefault(p.Id))
+            .Select(p => new ProductSummaryDto(
+                p.Id,
+                p.Sku,
+                p.Name,
+                p.TaxCategory,
+                p.TrackingMode,
+                ShopFloor.EffectivePrice(p.Prices, today, actor.BrandId),
+                p.Barcodes.Select(b => b.Barcode).ToArray(),
+                balances.GetValueOrDefault(p.Id, StockBalance.Empty).OnHand,
+                p.Units.OrderBy(u => u.ConversionToBase).Select(u => new ProductUnitDto(
+                        u.Id,
+                        u.UnitOfMeasure,
+                        u.ConversionToBase,
+                        u.Price))
+                    .ToArray(),
+                ProductAvailabilityOf.For(p.ProductStatus, everywhere.GetValueOrDefault(p.Id)),
+                p.BrandId,
+                p.BrandId is null ? null : brands.GetValueOrDefault(p.BrandId.Value),
+                p.DueDate
+            ))
+            .ToList();
+    }
+}

@@ -1,0 +1,9 @@
+namespace PriveLio.Application.Licensing;
+
+/// <summary>Where a cloud add-on subscription stands.</summary>
+public enum CloudAddonState
+{
+    Active,
+    Grace,
+    Ended
+}

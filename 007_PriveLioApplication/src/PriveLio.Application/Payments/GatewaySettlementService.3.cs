@@ -1,0 +1,91 @@
+using PriveLio.Application.Accounting;
+using PriveLio.Application.Sales;
+using PriveLio.Application.Settings;
+using PriveLio.Contracts.V1;
+using PriveLio.Domain.Accounting;
+using PriveLio.Domain.Common;
+using PriveLio.Domain.Sales;
+using PriveLio.Domain.Settings;
+using PriveLio.Hardware;
+using Microsoft.EntityFrameworkCore;
+
+namespace PriveLio.Application.Payments;
+
+/// <summary>Everything the back-office Gateway page can do.</summary>
+public sealed partial class GatewaySettlementService
+{
+    /// <summary>Every payment that has not been paid out, oldest first, capped.</summary>
+    public async Task<List<UnsettledPaymentDto>> ListUnsettledAsync(
+        Guid tenantId, string? provider, DateOnly today, CancellationToken ct)
+    {
+        var paid = db.PaymentIntents.AsNoTracking()
+            .Where(i => i.TenantId == tenantId && i.PaidAtUtc != null && i.SettlementId == null
+                        && (i.Status == PaymentStatus.PartiallyRefunded || i.Status == PaymentStatus.Refunded));
+        if (provider is not null) paid = paid.Where(i => i.Provider == provider);
+        var rows = await paid.OrderBy(i => i.PaidAtUtc).Take(500).ToListAsync(ct);
+
+        var sales = await SaleNumbersAsync(rows, ct);
+        return rows.Select(i => new UnsettledPaymentDto(
+            i.Id, i.Provider, i.PaymentMethod?.ToStorage(), i.ProviderReference, i.Amount,
+            i.RefundedAmount - i.SettledRefundAmount,
+            BillBase(i, sales.GetValueOrDefault(InvoiceOf(i) ?? default)),
+            sales.GetValueOrDefault(InvoiceOf(i) ?? default),
+            i.PaidAtUtc!.Value, today.DayNumber - clock.BusinessDate(i.PaidAtUtc.Value).DayNumber)).ToList();
+    }
+
+    // ------------------------------------------------------------------ the testbench's gateway
+
+    /// <summary>
+    /// Writes one gateway-settlement file for the test gateway: a payment line with its fee and the
+    /// fee's tax for every payment not yet settled, and a refund line for every refund not yet settled.
+    /// </summary>
+    public async Task<GatewaySettlementFileDto> WriteSimulatorSettlementAsync(
+        Actor actor, DateOnly? through, CancellationToken ct)
+    {
+        actor.Require("gateway.reconcile");
+        var tenantId = actor.TenantId;
+        var now = clock.UtcNow;
+        var day = through ?? clock.BusinessDate(now);
+
+        var pending = await db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == tenantId
+                && i.Provider == "simulator" && i.PaidAtUtc != null
+                && (i.Status == PaymentStatus.PartiallyRefunded || i.Status == PaymentStatus.Refunded)
+                && (i.SettlementId == null || i.RefundedAmount > i.SettledRefundAmount))
+            .OrderBy(i => i.PaidAtUtc).ToListAsync(ct);
+        var due = pending.Where(i => clock.BusinessDate(i.PaidAtUtc!.Value) <= day).ToList();
+        if (due.Count == 0)
+            throw new DomainException("gateway_settlement.nothing_to_settle",
+                $"The test gateway has nothing to pay out up to {day:dd-MM-yyyy}: every payment it took is settled.");
+
+        var batch = $"SIM-STL-{day:yyyyMMdd}-{now:HHmmss}";
+        var lines = new List<GatewaySettlementLineInput>();
+        foreach (var intent in due)
+        {
+            var reference = intent.ProviderReference ?? SimulatorGateway.Reference(intent.Id);
+
+            if (intent.SettlementId is null)
+            {
+                var fee = Money.Round(intent.Amount * 0.015m);
+                lines.Add(new GatewaySettlementLineInput("payment", reference, intent.Amount, fee,
+                    Money.Round(fee * 0.16m),
+                    ForDate: clock.BusinessDate(intent.PaidAtUtc!.Value)));
+            }
+
+            var newlyRefunded = intent.RefundedAmount - intent.SettledRefundAmount;
+            if (newlyRefunded > 0)
+            {
+                lines.Add(new GatewaySettlementLineInput("refund", reference, newlyRefunded, 0m, 0m,
+                    intent.RefundedAtUtc is { } at ? clock.BusinessDate(at) : null));
+            }
+        }
+        var csv = GatewaySettlementCsv.Write("simulator", day, batch, lines);
+
+        var charged = lines.Where(l => l.Kind == "payment").Sum(l => l.Amount);
+        var refunded = lines.Where(l => l.Kind == "refund").Sum(l => l.Amount);
+        var fees = lines.Sum(l => l.Fee ?? 0m);
+        var fundsTax = lines.Sum(l => l.FeeTax ?? 0m);
+
+        return new GatewaySettlementFileDto($"test-gateway-settlement-{day:yyyy-MM-dd}.csv", csv, lines.Count, charged - refunded, fees, fundsTax,
+            charged - refunded - fees - fundsTax);
+    }
+}

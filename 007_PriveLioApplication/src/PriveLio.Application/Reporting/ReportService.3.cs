@@ -1,0 +1,44 @@
+using PriveLio.Application.Selling;
+using PriveLio.Application.Security;
+using PriveLio.Contracts.V1;
+using PriveLio.Domain.Catalog;
+using PriveLio.Domain.Common;
+using PriveLio.Domain.Identity;
+using PriveLio.Domain.Inventory;
+using PriveLio.Domain.Selling;
+using PriveLio.Domain.Store;
+using PriveLio.Persistence;
+using Microsoft.EntityFrameworkCore;
+
+namespace PriveLio.Application.Reporting;
+
+public sealed partial class ReportService
+{
+    public async Task<Paged<StockMovementRowDto>> StockMovementReportAsync(Actor actor, DateOnly? from, DateOnly? to, Guid? productId, Guid? locationId, Guid? staffId, string? type, int page, int pageSize, CancellationToken ct)
+    {
+        actor.Require("stock.view");
+        var query = _db.InventoryMovements.AsNoTracking().Where(m => m.TenantId == actor.TenantId);
+        if (from.HasValue) query = query.Where(m => m.BusinessDate >= from.Value);
+        if (to.HasValue) query = query.Where(m => m.BusinessDate <= to.Value);
+        if (!string.IsNullOrWhiteSpace(type))
+        {
+            var wanted = Enum.GetValues<MovementType>().Where(v => string.Equals(v.ToString(), type, StringComparison.OrdinalIgnoreCase) || string.Equals(v.ToString().ToLowerInvariant(), type, StringComparison.OrdinalIgnoreCase)).Select(v => (MovementType?)v).FirstOrDefault();
+            if (wanted is null) throw new DomainException("validation.failed", "Please correct the highlighted fields.", new Dictionary<string, object?> { ["type"] = "Choose a movement type such as sale, purchase_receipt or adjustment." });
+            query = query.Where(m => m.Type == wanted);
+        }
+        if (productId.HasValue) query = query.Where(m => m.ProductId == productId);
+        if (locationId.HasValue) query = query.Where(m => m.LocationId == locationId);
+        if (staffId.HasValue) query = query.Where(m => m.StaffId == staffId);
+        page = Math.Max(1, page); pageSize = Math.Clamp(pageSize, 1, 500);
+        var total = await query.CountAsync(ct);
+        var rows = await query.OrderByDescending(m => m.OccurredAtUtc).ThenByDescending(m => m.Id).Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(ct);
+        var productIds = rows.Select(m => m.ProductId).Distinct().ToList();
+        var products = await _db.Products.AsNoTracking().Where(x => productIds.Contains(x.Id)).Select(x => new { x.Id, x.Sku, x.Title, x.Variant, Base = x.Units.Where(u => u.IsBase).Select(u => u.Code).FirstOrDefault() }).ToDictionaryAsync(x => x.Id, ct);
+        var places = await _db.Locations.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name, ct);
+        var staffIds = rows.Where(m => m.StaffId is not null).Select(m => m.StaffId!.Value).Distinct().ToList();
+        var staff = await _db.Staff.AsNoTracking().Where(x => staffIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
+        var numbers = await SourceNumbersAsync(rows.Select(m => m.SourceId).Distinct().ToList(), ct);
+        return new Paged<StockMovementRowDto>(rows.Select(m => new StockMovementRowDto(
+            m.Id, m.OccurredAtUtc, m.BusinessDate, m.ProductId, products.GetValueOrDefault(m.ProductId)?.Sku, products.GetValueOrDefault(m.ProductId)?.Title, products.GetValueOrDefault(m.ProductId)?.Variant, products.GetValueOrDefault(m.ProductId)?.Base, m.LocationId, places.GetValueOrDefault(m.LocationId), m.StaffId, m.StaffId is null ? null : staff.GetValueOrDefault(m.StaffId.Value), m.Type, m.QuantityDelta, m.UnitCostSnapshot, m.SourceType, m.SourceId, numbers.GetValueOrDefault(m.SourceId), m.ReferenceNote)).ToList(), page, pageSize, total);
+    }
+}

@@ -1,0 +1,5 @@
+namespace PriveLio.Application.Reporting;
+
+public sealed partial class StockReportService
+{
+}

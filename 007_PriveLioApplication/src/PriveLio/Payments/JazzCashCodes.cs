@@ -1,0 +1,126 @@
+namespace PriveLio.Application.Payments;
+
+/// <summary>
+/// The response codes JazzCash documents, with what each one means here.
+/// </summary>
+public static class JazzCashCodes
+{
+    /// <summary>What to do about <paramref name="code"/>. A code JazzCash did not list comes back <see cref="JazzCashKind.Unknown"/>.</summary>
+    public static Entry Find(string code)
+    {
+        return code is not null && All.TryGetValue(code.Trim(), out var entry)
+            ? entry
+            : new Entry(code?.Trim() ?? string.Empty, "A code not in JazzCash's documentation", JazzCashKind.Unknown);
+    }
+
+    public static IReadOnlyDictionary<string, Entry> All { get; } = new Dictionary<string, Entry>
+    {
+        ["000"] = new Entry("000", "Thank you for Using JazzCash, your transaction was successful.", JazzCashKind.Paid),
+        ["001"] = new Entry("001", "Limit exceeded", JazzCashKind.Declined),
+        ["002"] = new Entry("002", "Account not found", JazzCashKind.Declined),
+        ["003"] = new Entry("003", "Account inactive", JazzCashKind.Declined),
+        ["004"] = new Entry("004", "Low balance", JazzCashKind.Declined),
+        ["014"] = new Entry("014", "Warm card", JazzCashKind.Declined),
+        ["015"] = new Entry("015", "Hot card", JazzCashKind.Declined),
+        ["016"] = new Entry("016", "Invalid card status", JazzCashKind.Declined),
+        ["024"] = new Entry("024", "Bad PIN", JazzCashKind.Declined),
+        ["055"] = new Entry("055", "Host link down", JazzCashKind.NotProcessed),
+        ["058"] = new Entry("058", "Transaction timed out", JazzCashKind.TimedOut),
+        ["059"] = new Entry("059", "Transaction rejected by host", JazzCashKind.Declined),
+        ["060"] = new Entry("060", "PIN retries exhausted", JazzCashKind.Declined),
+        ["062"] = new Entry("062", "Host offline", JazzCashKind.NotProcessed),
+        ["063"] = new Entry("063", "Destination not found", JazzCashKind.Declined),
+        ["066"] = new Entry("066", "No transactions allowed", JazzCashKind.Declined),
+        ["067"] = new Entry("067", "Invalid account status", JazzCashKind.Declined),
+        ["095"] = new Entry("095", "Transaction rejected", JazzCashKind.Declined),
+        ["101"] = new Entry("101", "Invalid merchant credentials.", JazzCashKind.MerchantSetup),
+        ["102"] = new Entry("102", "Card blocked", JazzCashKind.Declined),
+        ["103"] = new Entry("103", "Customer blocked", JazzCashKind.Declined),
+        ["104"] = new Entry("104", "BIN not allowed for use on merchant", JazzCashKind.MerchantSetup),
+        ["105"] = new Entry("105", "Transaction exceeds merchant per transaction limit.", JazzCashKind.MerchantSetup),
+        ["106"] = new Entry("106", "Transaction exceeds per transaction limit for card", JazzCashKind.Declined),
+        ["107"] = new Entry("107", "Transaction exceeds cycle limit for card", JazzCashKind.Declined),
+        ["108"] = new Entry("108", "Authorization of customer registration required", JazzCashKind.Declined),
+        ["109"] = new Entry("109", "Transaction does not exist", JazzCashKind.Unknown),
+        ["110"] = new Entry("110", "Invalid value for <field name>", JazzCashKind.MerchantSetup),
+        ["111"] = new Entry("111", "Transaction not allowed on Merchant/Bank.", JazzCashKind.MerchantSetup),
+        ["112"] = new Entry("112", "Transaction Cancelled by User.", JazzCashKind.CustomerCancelled),
+        ["113"] = new Entry("113", "Transaction settlement period lapsed", JazzCashKind.Unknown),
+        ["115"] = new Entry("115", "Invalid hash received.", JazzCashKind.MerchantSetup),
+        ["116"] = new Entry("116", "Transaction Expired", JazzCashKind.TimedOut),
+        ["117"] = new Entry("117", "Transaction not allowed on Sub Merchant", JazzCashKind.MerchantSetup),
+        ["118"] = new Entry("118", "Transaction not allowed due to maintenance.", JazzCashKind.NotProcessed),
+        ["119"] = new Entry("119", "Transaction is awaiting Reversal", JazzCashKind.Unknown),
+        ["120"] = new Entry("120", "Delivery status cannot be updated", JazzCashKind.Unknown),
+        ["121"] = new Entry("121", "Transaction has been marked confirmed by Merchant.", JazzCashKind.Unknown),
+        ["122"] = new Entry("122", "Reversed", JazzCashKind.NotProcessed),
+        ["124"] = new Entry("124", "Order is placed and waiting for financials to be received over the counter.", JazzCashKind.Pending),
+        ["125"] = new Entry("125", "Order has been delivered", JazzCashKind.Unknown),
+        ["126"] = new Entry("126", "Transaction is disputed", JazzCashKind.Unknown),
+        ["127"] = new Entry("127", "Sorry! Transaction is not allowed due to maintenance", JazzCashKind.NotProcessed),
+        ["128"] = new Entry("128", "Awaiting action by scheme on Dispute", JazzCashKind.Unknown),
+        ["129"] = new Entry("129", "Transaction is dropped.", JazzCashKind.NotProcessed),
+        ["131"] = new Entry("131", "Transaction is Refunded", JazzCashKind.Unknown),
+        ["132"] = new Entry("132", "Sorry! The selected transaction cannot be refunded", JazzCashKind.Unknown),
+        ["134"] = new Entry("134", "Transaction has timed out", JazzCashKind.TimedOut),
+        ["135"] = new Entry("135", "Invalid BIN was entered for discount", JazzCashKind.Declined),
+        ["157"] = new Entry("157", "Transaction is pending.(for Mwallet and MIgs)", JazzCashKind.Pending),
+        ["199"] = new Entry("199", "System error", JazzCashKind.NotProcessed),
+        ["200"] = new Entry("200", "Transaction approved – Post authorization", JazzCashKind.Unknown),
+        ["210"] = new Entry("210", "Authorization pending", JazzCashKind.Pending),
+        ["401"] = new Entry("401", "Sorry! Your transaction could not be processed at this time, please try again after few minutes.", JazzCashKind.NotProcessed),
+        ["402"] = new Entry("402", "Your transaction was declined by your bank, please contact your bank", JazzCashKind.Declined),
+        ["403"] = new Entry("403", "Your transaction has timed out, please try again", JazzCashKind.TimedOut),
+        ["404"] = new Entry("404", "Your transaction was declined because your card is expired, please use a valid card", JazzCashKind.Declined),
+        ["405"] = new Entry("405", "Your transaction was declined because of insufficient balance in your card", JazzCashKind.Declined),
+        ["406"] = new Entry("406", "Sorry! Your transaction could not be processed at this time due to system error, please try again after few minutes", JazzCashKind.NotProcessed),
+        ["407"] = new Entry("407", "Sorry! Your transaction could not be processed at this time due to internal system error, please try again after few minutes", JazzCashKind.NotProcessed),
+        ["408"] = new Entry("408", "Your bank does not support internet transactions, please contact your bank", JazzCashKind.Declined),
+        ["409"] = new Entry("409", "Transaction declined - do not contact issuer", JazzCashKind.Declined),
+        ["410"] = new Entry("410", "You have aborted the transaction, Our team will contact you shortly to assist you or you can share your feedback with us via emailing us at :", JazzCashKind.CustomerCancelled),
+        ["411"] = new Entry("411", "Sorry! Your transaction is blocked due to risk, please use any other card and try again", JazzCashKind.Declined),
+        ["412"] = new Entry("412", "You have aborted the transaction, Our team will contact you shortly to assist you or you can share your feedback with us via emailing us at :", JazzCashKind.CustomerCancelled),
+        ["414"] = new Entry("414", "Sorry! Your transaction was declined, please contact your bank", JazzCashKind.Declined),
+        ["415"] = new Entry("415", "Your 3D Secure ID verification was failed, please use correct ID and try again.", JazzCashKind.Declined),
+        ["416"] = new Entry("416", "Your CVV verification was failed, please use correct CVV and try again, click the help button \"?\" In CVV tab to find out the details of CVV.", JazzCashKind.Declined),
+        ["417"] = new Entry("417", "Order locked - another transaction is in progress for this order", JazzCashKind.Pending),
+        ["419"] = new Entry("419", "Your Card is not enrolled in 3D secure, please contact your bank and active your 3D secure ID", JazzCashKind.Declined),
+        ["421"] = new Entry("421", "Your retry limit is exhausted, please contact your bank", JazzCashKind.Declined),
+        ["422"] = new Entry("422", "Your transaction was declined due to duplication, please try again", JazzCashKind.Declined),
+        ["423"] = new Entry("423", "Your transaction was declined due to address verification failed, please try again", JazzCashKind.Declined),
+        ["424"] = new Entry("424", "Your transaction was declined due to wrong CVV, please try again with correct CVV, click the help button \"?\" In CVV tab to find out the details of CVV", JazzCashKind.Declined),
+        ["425"] = new Entry("425", "Transaction declined due to address verification and card security code", JazzCashKind.Declined),
+        ["426"] = new Entry("426", "Transaction declined due to payment plan, please contact your issuer bank", JazzCashKind.Declined),
+        ["429"] = new Entry("429", "Your transaction has not been processed this time, please try again or contact your issuer bank.", JazzCashKind.Declined),
+        ["430"] = new Entry("430", "Request_rejected", JazzCashKind.Declined),
+        ["431"] = new Entry("431", "Server_failed", JazzCashKind.NotProcessed),
+        ["432"] = new Entry("432", "Server_busy", JazzCashKind.NotProcessed),
+        ["433"] = new Entry("433", "Not_enrolled_no_error_details", JazzCashKind.Declined),
+        ["434"] = new Entry("434", "Not_enrolled_error_details_provided", JazzCashKind.Declined),
+        ["435"] = new Entry("435", "Card_enrolled", JazzCashKind.Unknown),
+        ["436"] = new Entry("436", "Enrollment_status_undetermined_no_error_details", JazzCashKind.Unknown),
+        ["437"] = new Entry("437", "Enrollment_status_undetermined_error_details_provided", JazzCashKind.Unknown),
+        ["438"] = new Entry("438", "Invalid_directory_server_credentials", JazzCashKind.MerchantSetup),
+        ["439"] = new Entry("439", "Error_parsing_check_enrollment_response", JazzCashKind.NotProcessed),
+        ["440"] = new Entry("440", "Error_communicating_with_directory_server", JazzCashKind.NotProcessed),
+        ["441"] = new Entry("441", "Mpi_processing_error", JazzCashKind.NotProcessed),
+        ["442"] = new Entry("442", "Error_parsing_authentication_response", JazzCashKind.NotProcessed),
+        ["443"] = new Entry("443", "Invalid_signature_on_authentication_response", JazzCashKind.NotProcessed),
+        ["444"] = new Entry("444", "Acs_session_timeout", JazzCashKind.TimedOut),
+        ["446"] = new Entry("446", "Authentication_failed", JazzCashKind.Declined),
+        ["448"] = new Entry("448", "Card_does_not_support_3ds", JazzCashKind.Declined),
+        ["449"] = new Entry("449", "Authentication_not_available_no_error_details", JazzCashKind.NotProcessed),
+        ["450"] = new Entry("450", "Authentication_not_available_error_details_provided", JazzCashKind.NotProcessed),
+        ["451"] = new Entry("451", "Multiple partial refunds are not allowed.", JazzCashKind.Unknown),
+        ["452"] = new Entry("452", "Transaction is not eligible for refund.", JazzCashKind.Unknown),
+        ["453"] = new Entry("453", "Sorry! Your transaction was declined because of insufficient account balance", JazzCashKind.Declined),
+        ["454"] = new Entry("454", "Partial refund is not allowed.", JazzCashKind.Unknown),
+        ["455"] = new Entry("455", "Refund cannot be processed as original transaction is not settled yet", JazzCashKind.Unknown),
+        ["999"] = new Entry("999", "Transaction failed. This response code will be sent when the transaction fails due to some technical issue at PG or Bank's end.", JazzCashKind.NotProcessed),
+    }.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+
+    /// <summary>
+    /// A documented response code: its code, its description and what to do about it.
+    /// </summary>
+    public sealed record Entry(string Code, string Description, JazzCashKind Kind);
+}

@@ -1,0 +1,3 @@
+namespace PriveLio.Contracts.V1;
+
+public sealed record SetBackupPasswordRequest(string Password);

@@ -1,0 +1,1 @@
+namespace PriveLio.Contracts.V1;

@@ -1,0 +1,15 @@
+#nullable disable
+
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace PriveLio.Contracts.V1;
+
+public sealed record SalesSummaryDto(int Bills, decimal NetTotal, decimal OnAccount, decimal Returned, decimal? Profit);
+
+public sealed record SaleListDto(IReadOnlyList<SaleSummaryDto> Items, int Page, int PageSize, int Total, SalesSummaryDto Summary, IReadOnlyList<StaffOptionDto> Cashiers);
+
+public sealed record ReturnSummaryDto(Guid Id, string Number, Guid? SaleId, string SaleNumber, DateOnly BusinessDate, DateTime PostedAtUtc, string CustomerName, TenderDto RefundTender, decimal Total, int LineCount, string StaffName, string Reason, string Restocked);
+
+public sealed record ReturnsSummaryDto(int Returns, decimal Total, decimal Net, decimal Tax, decimal Cash, decimal ToAccount);
