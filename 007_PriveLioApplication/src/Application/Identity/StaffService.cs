@@ -5,7 +5,6 @@ using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Identity;
-using PriveLio.Domain.Shared;
 using PriveLio.Contracts.V1;
 
 namespace PriveLio.Application.Identity;

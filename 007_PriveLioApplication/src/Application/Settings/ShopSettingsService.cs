@@ -1,6 +1,4 @@
 using System.Text.Json;
-using PriveLio.Application.Abstractions;
-using PriveLio.Application.Accounting;
 using PriveLio.Application.Payments;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;

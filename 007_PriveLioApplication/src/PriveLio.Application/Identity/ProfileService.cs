@@ -4,7 +4,6 @@ using PriveLio.Domain.Identity;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;
-using PriveLio.Domain.Pos;
 
 namespace PriveLio.Application.Identity;
 

@@ -5,5 +5,8 @@ public enum CloudAddonState
 {
     Active,
     Grace,
-    Ended
+    Ended,
+    Lapsed = Grace,
+    Stale = Ended,
+    Expired = Ended
 }

@@ -9,7 +9,7 @@ public interface IUpdateInstaller
     string? CannotInstallReason { get; }
 
     /// <summary>A backup of the database taken before the update.</summary>
-    Task<string> BackupAsync(string label, CancellationToken ct);
+    Task<string?> BackupAsync(string label, CancellationToken ct);
 
     /// <summary>Start the installer.</summary>
     void Launch(string installerPath, string arguments);

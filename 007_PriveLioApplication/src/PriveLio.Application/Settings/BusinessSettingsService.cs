@@ -4,7 +4,6 @@ using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Store;
-using PriveLio.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Settings;

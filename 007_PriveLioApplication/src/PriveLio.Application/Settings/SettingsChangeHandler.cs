@@ -47,7 +47,7 @@ public abstract class SettingsChangeHandler : IInboundChangeHandler
         if (version != baseVersion)
         {
             var local = Describe(changes.Keys.ToDictionary(k => k, k => current.GetValueOrDefault(k)));
-            change.Status = InboundChangeStatus.Conflicted;
+            change.Status = InboundChangeStatus.Conflict;
             change.Detail =
                 $"Changed on this PC after the cloud saw them: the cloud's change was made on version {baseVersion}, this PC has version {version}. " +
                 $"This PC has {local}. Nothing was applied. Choose which to keep.";

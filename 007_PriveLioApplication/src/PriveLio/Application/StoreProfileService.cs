@@ -3,11 +3,9 @@ using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.People;
 using PriveLio.Domain.Pricing;
 using PriveLio.Domain.Store;
 using PriveLio.Application.Posting;
-using PriveLio.Domain.Warranty;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Settings;

@@ -235,7 +235,7 @@ public sealed class LicenceService : ILicenceGate, ILicenceTerms
         }
     }
 
-    private List<EntitlementKey> Trusted(Domain.Store.StoreSettings settings)
+    internal List<EntitlementKey> Trusted(Domain.Store.StoreSettings settings)
     {
         if (options.PinnedKeys.Count > 0)
         {

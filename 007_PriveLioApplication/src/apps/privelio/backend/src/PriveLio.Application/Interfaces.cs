@@ -21,20 +21,20 @@ public interface ILedgerQueries
     /// <summary>
     /// Each account's debit and credit totals as of <paramref name="asOf"/>.
     /// </summary>
-    Task<IReadOnlyList<(string AccountCode, decimal Debit, decimal Credit)>> AccountTotalsAsync(
+    Task<IReadOnlyList<(string Code, decimal Debit, decimal Credit)>> AccountTotalsAsync(
         Guid tenantId, DateOnly asOf, CancellationToken ct);
 
     /// <summary>
     /// One account's ledger total and balance, optionally bounded by
     /// <paramref name="from"/>/<paramref name="to"/> and <paramref name="take"/>.
     /// </summary>
-    Task<(decimal Total, decimal Balance)> LedgerSumAsync(Guid tenantId, string accountCode,
+    Task<(decimal Debit, decimal Credit)> LedgerSumAsync(Guid tenantId, string accountCode,
         DateOnly? from, DateOnly? to, int? take, CancellationToken ct);
 
     /// <summary>
     /// The cash balance per counter as of <paramref name="asOf"/>.
     /// </summary>
-    Task<IReadOnlyList<(Guid? RegId, decimal Balance)>> CashByCounterAsync(Guid tenantId,
+    Task<IReadOnlyList<(Guid? CounterId, decimal Balance)>> CashByCounterAsync(Guid tenantId,
         DateOnly asOf, CancellationToken ct);
 }
 

@@ -1,7 +1,4 @@
 using System.Text.Json;
-using PriveLio.Application.Store;
-using PriveLio.Contracts.Settings;
-using PriveLio.Contracts.Software;
 
 namespace PriveLio.Application.Licensing;
 
