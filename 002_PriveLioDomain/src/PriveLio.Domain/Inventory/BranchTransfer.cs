@@ -2,17 +2,6 @@ using PriveLio.Domain.Common;
 
 namespace PriveLio.Domain.Inventory;
 
-/// <summary>Status of an inter-branch send (the SENDER's side).</summary>
-public enum BranchTransferStatus
-{
-    /// <summary>Stock left here; the receiver hasn't taken it up.</summary>
-    Dispatched,
-    /// <summary>Every line's full quantity was received. Terminal.</summary>
-    Received,
-    /// <summary>Received, but at least one line fell short. Terminal.</summary>
-    ReceivedWithDiscrepancy
-}
-
 /// <summary>One movement of stock between two branches of a tenant - this instance is the source.</summary>
 public sealed class BranchTransfer
 {
@@ -62,9 +51,6 @@ public sealed class BranchTransferLine
     /// <summary>The lot split that left the sender; null = undated stock.</summary>
     public string? LotsJson { get; set; }
 }
-
-/// <summary>Status of an incoming transfer (the RECEIVER's side).</summary>
-public enum IncomingTransferStatus { Pending, Received, ReceivedWithDiscrepancy }
 
 /// <summary>An incoming transfer filed from the cloud's transfer notice. Lines carry the sender's quantities and, once received, what landed.</summary>
 public sealed class IncomingTransfer

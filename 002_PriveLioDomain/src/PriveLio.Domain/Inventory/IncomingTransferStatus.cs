@@ -2,7 +2,7 @@ namespace PriveLio.Domain.Inventory;
 
 public enum IncomingTransferStatus
 {
-    Awaiting = 1,
+    Arrived = 1,
     Received = 2,
     ReceivedShort = 3,
 }

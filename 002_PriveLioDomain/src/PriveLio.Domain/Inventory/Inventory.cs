@@ -3,8 +3,6 @@ using PriveLio.Domain.Sales;
 
 namespace PriveLio.Domain.Inventory;
 
-public enum AdjustmentKind { StockTake, Wastage, Manual, OpeningBalance }
-
 /// <summary>A stock adjustment document; posting writes signed inventory movements.</summary>
 public sealed class StockAdjustment
 {

@@ -35,8 +35,6 @@ public static class Valuation
         qtyOnHand <= 0 ? 0m : valueOnHand / qtyOnHand;
 }
 
-public enum StockCountStatus { Counting, Posted, Voided }
-
 /// <summary>A stock count: a list of products counted in one go, posted as variances.</summary>
 public sealed class StockCount
 {
