@@ -1,7 +1,7 @@
 namespace PriveLio.Domain.Common;
 
 /// <summary>A rule of the business was broken; <see cref="Code"/> says which.</summary>
-public class DomainException(string code, string message, IReadOnlyDictionary<string, object?>? details = null)
+public class DomainException(string code, string message, Dictionary<string, object?>? details = null)
     : Exception(message)
 {
     public string Code { get; } = code;
@@ -12,10 +12,10 @@ public sealed class NotFoundException(string what, object id)
     : DomainException("not_found", $"{what} {id} was not found.",
         new Dictionary<string, object?> { ["entity"] = what, ["id"] = id?.ToString() });
 
-public sealed class ConflictException(string code, string message, IReadOnlyDictionary<string, object?>? details = null)
+public sealed class ConflictException(string code, string message, Dictionary<string, object?>? details = null)
     : DomainException(code, message, details);
 
 public sealed class PermissionDeniedException(string permission, string? message = null,
-    IReadOnlyDictionary<string, object?>? details = null)
+    Dictionary<string, object?>? details = null)
     : DomainException("permission.denied", message ?? $"You do not have the {permission} permission.",
         details ?? new Dictionary<string, object?> { ["permission"] = permission });
