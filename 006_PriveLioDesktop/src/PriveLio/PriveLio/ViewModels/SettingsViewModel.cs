@@ -19,27 +19,27 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private int _lateChargesVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LateChargeNote")]
+	[NotifyPropertyChangedFor(nameof(LateChargeNote))]
 	private bool _lateChargesOn;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LateChargeNote")]
+	[NotifyPropertyChangedFor(nameof(LateChargeNote))]
 	private string _lateChargeAfterDays;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LateChargeFixed", "LateChargePercent", "LateChargeValueLabel", "LateChargeNote")]
+	[NotifyPropertyChangedFor(nameof(LateChargeFixed), nameof(LateChargePercent), nameof(LateChargeValueLabel), nameof(LateChargeNote))]
 	private string _lateChargeKind;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LateChargeNote")]
+	[NotifyPropertyChangedFor(nameof(LateChargeNote))]
 	private string _lateChargeValue;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LateChargeNote")]
+	[NotifyPropertyChangedFor(nameof(LateChargeNote))]
 	private string _lateChargeEveryDays;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LateChargeNote")]
+	[NotifyPropertyChangedFor(nameof(LateChargeNote))]
 	private string _lateChargeCap;
 
 	[ObservableProperty]
@@ -54,7 +54,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _smsKeySaved;
 
 	[ObservableProperty]
-	private string _smsKeyHint;
+	private string? _smsKeyHint;
 
 	[ObservableProperty]
 	private string _smsSender;
@@ -84,7 +84,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private ErrorBag _smsErrors;
 
 	[ObservableProperty]
-	private string _smsCheckResult;
+	private string? _smsCheckResult;
 
 	[ObservableProperty]
 	private bool _smsCheckOk;
@@ -96,26 +96,26 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private string _smsStateTone;
 
 	[ObservableProperty]
-	private StaffSummaryDto _staffForPcRule;
+	private StaffSummaryDto? _staffForPcRule;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("CloudCopyLabel", "CloudCopyTone")]
+	[NotifyPropertyChangedFor(nameof(CloudCopyLabel), nameof(CloudCopyTone))]
 	private bool _cloudCopyOn;
 
 	[ObservableProperty]
-	private string _cloudKeepCount;
+	private string _cloudKeepCount = "";
 
 	[ObservableProperty]
 	private bool _cloudKeepDaysOn;
 
 	[ObservableProperty]
-	private string _cloudKeepDays;
+	private string _cloudKeepDays = "";
 
 	[ObservableProperty]
-	private ErrorBag _cloudCopyErrors;
+	private ErrorBag _cloudCopyErrors = new();
 
 	[ObservableProperty]
-	private string _cloudCopiesProblem;
+	private string? _cloudCopiesProblem;
 
 	[ObservableProperty]
 	private bool _cloudCopiesLoaded;
@@ -129,65 +129,65 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private int _fbrVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("IsBusiness", "IsReceipts", "IsPrinter", "IsFbr", "IsSystem", "IsSecurity", "IsBackups", "IsScales", "IsPreset", "IsPayments", "IsSalesRules", "IsCash", "IsAlerts", "IsAppearance", "IsMoneyAccounts", "ShowsGatewaySection", "IsLabels", "IsProducts", "IsBuying", "IsPcAccess", "IsHistory", "InheritanceRows", "HasInheritance")]
-	private SettingsSection _section;
+	[NotifyPropertyChangedFor(nameof(IsBusiness), nameof(IsReceipts), nameof(IsPrinter), nameof(IsFbr), nameof(IsSystem), nameof(IsSecurity), nameof(IsBackups), nameof(IsScales), nameof(IsPreset), nameof(IsPayments), nameof(IsSalesRules), nameof(IsCash), nameof(IsAlerts), nameof(IsAppearance), nameof(IsMoneyAccounts), nameof(ShowsGatewaySection), nameof(IsLabels), nameof(IsProducts), nameof(IsBuying), nameof(IsPcAccess), nameof(IsHistory), nameof(InheritanceRows), nameof(HasInheritance))]
+	private SettingsSection _section = SettingsSection.Business;
 
 	[ObservableProperty]
-	private string _businessName;
+	private string _businessName = "";
 
 	[ObservableProperty]
-	private string _shopName;
+	private string _shopName = "";
 
 	[ObservableProperty]
-	private string _legalName;
+	private string _legalName = "";
 
 	[ObservableProperty]
-	private string _phone;
+	private string _phone = "";
 
 	[ObservableProperty]
-	private string _email;
+	private string _email = "";
 
 	[ObservableProperty]
-	private string _address;
+	private string _address = "";
 
 	[ObservableProperty]
-	private string _city;
+	private string _city = "";
 
 	[ObservableProperty]
-	private string _ntn;
+	private string _ntn = "";
 
 	[ObservableProperty]
-	private ErrorBag _businessErrors;
+	private ErrorBag _businessErrors = new();
 
 	[ObservableProperty]
-	private ChoiceOption _rounding;
+	private ChoiceOption _rounding = RoundingOptions[0];
 
 	[ObservableProperty]
-	private NumberChoice _paperWidth;
+	private NumberChoice _paperWidth = WidthOptions[1];
 
 	[ObservableProperty]
-	private NumberChoice _charsPerLine;
+	private NumberChoice _charsPerLine = CharsOptions[1];
 
 	[ObservableProperty]
-	private int _copies;
+	private int _copies = 1;
 
 	[ObservableProperty]
-	private int _feedLines;
+	private int _feedLines = 3;
 
 	[ObservableProperty]
 	private bool _autoPrint;
 
 	[ObservableProperty]
-	private bool _autoCut;
+	private bool _autoCut = true;
 
 	[ObservableProperty]
-	private bool _openDrawer;
+	private bool _openDrawer = true;
 
 	[ObservableProperty]
-	private string _headerNote;
+	private string _headerNote = "";
 
 	[ObservableProperty]
-	private string _footer;
+	private string _footer = "";
 
 	[ObservableProperty]
 	private bool _showCashier;
@@ -211,11 +211,11 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _showCustomerBalance;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("UsesUrdu")]
+	[NotifyPropertyChangedFor(nameof(UsesUrdu))]
 	private ChoiceOption _language;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("UsesUrdu")]
+	[NotifyPropertyChangedFor(nameof(UsesUrdu))]
 	private ChoiceOption _itemNames;
 
 	[ObservableProperty]
@@ -225,8 +225,8 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _showLogo;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HasLogo", "LogoCaption")]
-	private ImageSource _logoPicture;
+	[NotifyPropertyChangedFor(nameof(HasLogo), nameof(LogoCaption))]
+	private ImageSource? _logoPicture;
 
 	private RgbImage _logoImage;
 	private string _logoToSave;
@@ -241,10 +241,10 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private string _previewCaption;
 
 	[ObservableProperty]
-	private CounterDto _counter;
+	private CounterDto? _counter;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("FbrIsOnline")]
+	[NotifyPropertyChangedFor(nameof(FbrIsOnline))]
 	private ChoiceOption _fbrConnection;
 
 	[ObservableProperty]
@@ -299,116 +299,131 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private string _storeServerVersion;
 
 	[ObservableProperty]
-	private UpdateStatusDto _updates;
+	private UpdateStatusDto? _updates;
 
 	private int _businessDayVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BusinessDayNote")]
-	private ChoiceOption _cutoff;
+	[NotifyPropertyChangedFor(nameof(BusinessDayNote))]
+	private ChoiceOption _cutoff = new("Settings.Section.Buying.Cutoff", "Cutoff")
+	{
+	    Options = [("off", "Settings.Section.Buying.Cutoff.Option.Off"), ("warn", "Settings.Section.Buying.Cutoff.Option.Warn"), ("block", "Settings.Section.Buying.Cutoff.Option.Block")],
+	};
 
 	[ObservableProperty]
-	private ErrorBag _businessDayErrors;
+	private ErrorBag _businessDayErrors = new();
 
 	private int _documentsVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("DocumentSample")]
-	private ChoiceOption _documentLanguage;
+	[NotifyPropertyChangedFor(nameof(DocumentSample))]
+	private ChoiceOption _documentLanguage = new("Settings.Section.Appearance.Document.Language", "Document language (PO wording)")
+	{
+	    Options = [("en", "Settings.Section.Appearance.Document.Language.Option.English"), ("ur", "Settings.Section.Appearance.Document.Language.Option.Urdu")],
+	};
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("DocumentSample")]
-	private ChoiceOption _documentDate;
+	[NotifyPropertyChangedFor(nameof(DocumentSample))]
+	private ChoiceOption _documentDate = new("Settings.Section.Appearance.Document.Date", "Document date format")
+	{
+	    Options = [("02/09/2026", "Settings.Section.Appearance.Document.Date.Option.Slash"), ("02-09-2026", "Settings.Section.Appearance.Document.Date.Option.Dash"), ("2026-09-02", "Settings.Section.Appearance.Document.Date.Option.Iso"), ("02-Sep-2026", "Settings.Section.Appearance.Document.Date.Option.Month")],
+	};
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("DocumentSample")]
-	private ChoiceOption _documentGrouping;
+	[NotifyPropertyChangedFor(nameof(DocumentSample))]
+	private ChoiceOption _documentGrouping = new("Settings.Section.Appearance.Document.Grouping", "Digit grouping")
+	{
+	    Options = [("lac", "Settings.Section.Appearance.Document.Grouping.Option.Lac"), ("thousand", "Settings.Section.Appearance.Document.Grouping.Option.Thousand")],
+	};
 
 	[ObservableProperty]
-	private ErrorBag _documentErrors;
+	private ErrorBag _documentErrors = new();
 
 	private int _openingHoursVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("OpeningHoursNote")]
+	[NotifyPropertyChangedFor(nameof(OpeningHoursNote))]
 	private bool _hoursSet;
 
 	[ObservableProperty]
-	private ErrorBag _openingHoursErrors;
+	private ErrorBag _openingHoursErrors = new();
 
 	private int _buyingVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BuyingNote")]
-	private string _supplierCreditDays;
+	[NotifyPropertyChangedFor(nameof(BuyingNote))]
+	private string _supplierCreditDays = "30";
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BuyingNote")]
-	private ChoiceOption _supplierTender;
+	[NotifyPropertyChangedFor(nameof(BuyingNote))]
+	private ChoiceOption _supplierTender = new("Settings.Section.Buying.SupplierTender", "Owed is paid by")
+	{
+	    Options = [("cash", "Settings.Section.Buying.SupplierTender.Option.Cash"), ("either", "Settings.Section.Buying.SupplierTender.Option.Either"), ("bank", "Settings.Section.Buying.SupplierTender.Option.Bank")],
+	};
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("LandedByValue", "BuyingNote")]
+	[NotifyPropertyChangedFor(nameof(LandedByValue), nameof(BuyingNote))]
 	private bool _landedByQuantity;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BuyingNote")]
+	[NotifyPropertyChangedFor(nameof(BuyingNote))]
 	private bool _returnApproval;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ReturnLimitOff", "ReturnLimitWarn", "ReturnLimitBlock", "ReturnLimitOn", "BuyingNote")]
+	[NotifyPropertyChangedFor(nameof(ReturnLimitOff), nameof(ReturnLimitWarn), nameof(ReturnLimitBlock), nameof(ReturnLimitOn), nameof(BuyingNote))]
 	private string _returnLimit;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BuyingNote")]
+	[NotifyPropertyChangedFor(nameof(BuyingNote))]
 	private string _returnLimitDays;
 
 	[ObservableProperty]
-	private ErrorBag _buyingErrors;
+	private ErrorBag _buyingErrors = new();
 
 	private int _purchaseNumbersVersion;
 	private bool _fillingPurchaseNumbers;
 	private CancellationTokenSource _purchasePreviewWait;
 
 	[ObservableProperty]
-	private string _purchasePattern;
+	private string _purchasePattern = "PO{YYYY-MM}-{NNNNN}";
 
 	[ObservableProperty]
-	private string _supplierReturnPattern;
+	private string _supplierReturnPattern = "SR{YYYY-MM}-{NNNNN}";
 
 	[ObservableProperty]
-	private string _supplierPaymentPattern;
+	private string _supplierPaymentPattern = "BV{YYYY-MM}-{NNNNN}";
 
 	[ObservableProperty]
-	private NumberChoice _purchaseDigits;
+	private NumberChoice? _purchaseDigits;
 
 	[ObservableProperty]
-	private ChoiceOption _purchaseRestart;
+	private ChoiceOption? _purchaseRestart;
 
 	[ObservableProperty]
-	private ErrorBag _purchaseNumberErrors;
+	private ErrorBag _purchaseNumberErrors = new();
 
 	[ObservableProperty]
-	private NextPurchaseNumbersDto _nextPurchaseNumbers;
+	private NextPurchaseNumbersDto? _nextPurchaseNumbers;
 
 	[ObservableProperty]
-	private string _purchasePreviewNote;
+	private string _purchasePreviewNote = "";
 
 	private int _transfersVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("TransfersNote")]
+	[NotifyPropertyChangedFor(nameof(TransfersNote))]
 	private bool _transferSendApproval;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("TransferReceiveExact", "TransfersNote")]
+	[NotifyPropertyChangedFor(nameof(TransferReceiveExact), nameof(TransfersNote))]
 	private bool _transferReceiveShort;
 
 	[ObservableProperty]
-	private ErrorBag _transferErrors;
+	private ErrorBag _transferErrors = new();
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("CrashSendingText", "CrashSendingTone", "CrashExplanation", "CrashLastSent", "HasCrashReports", "NoCrashReports")]
-	private CrashReportsDto _crashReports;
+	[NotifyPropertyChangedFor(nameof(CrashSendingText), nameof(CrashSendingTone), nameof(CrashExplanation), nameof(CrashLastSent), nameof(HasCrashReports), nameof(NoCrashReports))]
+	private CrashReportsDto? _crashReports;
 
 	[ObservableProperty]
 	private bool _crashSendEnabled;
@@ -425,49 +440,49 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private ErrorBag _securityErrors;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupSummary", "BackupTone", "BackupLabel")]
-	private BackupStatusDto _backups;
+	[NotifyPropertyChangedFor(nameof(BackupSummary), nameof(BackupTone), nameof(BackupLabel))]
+	private BackupStatusDto? _backups;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ShowLastRestore", "LastRestoreText", "LastRestoreTone")]
-	private RestoreStatusDto _lastRestore;
+	[NotifyPropertyChangedFor(nameof(ShowLastRestore), nameof(LastRestoreText), nameof(LastRestoreTone))]
+	private RestoreStatusDto? _lastRestore;
 
 	private int _gatewaysVersion;
 	private IReadOnlyList<GatewayProviderDto> _gatewayProviders;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ShowsGatewaySection")]
+	[NotifyPropertyChangedFor(nameof(ShowsGatewaySection))]
 	private bool _hasGatewaySettings;
 
 	[ObservableProperty]
-	private ChoiceItem _simulatorBehaviour;
+	private ChoiceItem? _simulatorBehaviour;
 
 	[ObservableProperty]
-	private string _simulatorDelay;
+	private string _simulatorDelay = "0";
 
 	[ObservableProperty]
-	private string _simulatorMerchantId;
+	private string _simulatorMerchantId = "";
 
 	[ObservableProperty]
-	private string _simulatorSecretKey;
+	private string _simulatorSecretKey = "";
 
 	[ObservableProperty]
 	private bool _clearSimulatorCredentials;
 
 	[ObservableProperty]
-	private string _simulatorMerchantHint;
+	private string _simulatorMerchantHint = "";
 
 	[ObservableProperty]
-	private string _simulatorKeyHint;
+	private string _simulatorKeyHint = "";
 
 	[ObservableProperty]
-	private string _gatewayLifetimeText;
+	private string? _gatewayLifetimeText = "";
 
 	[ObservableProperty]
 	private ErrorBag _gatewayErrors;
 
 	[ObservableProperty]
-	private string _gatewayTestResult;
+	private string? _gatewayTestResult = "";
 
 	[ObservableProperty]
 	private bool _gatewayTestOk;
@@ -476,100 +491,100 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _relayOn;
 
 	[ObservableProperty]
-	private string _relayUrl;
+	private string _relayUrl = "";
 
 	[ObservableProperty]
-	private string _relaySecret;
+	private string _relaySecret = "";
 
 	[ObservableProperty]
 	private bool _clearRelaySecret;
 
 	[ObservableProperty]
-	private string _relaySecretHint;
+	private string _relaySecretHint = "";
 
 	[ObservableProperty]
-	private string _realMoneyConfirmation;
+	private string _realMoneyConfirmation = "";
 
 	private string _savedBehaviour;
 	private int _savedDelay;
 	private int _heldBillsVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HeldThisCounter", "HeldAnyCounter", "HeldBillsNote")]
+	[NotifyPropertyChangedFor(nameof(HeldThisCounter), nameof(HeldAnyCounter), nameof(HeldBillsNote))]
 	private string _heldSeenBy;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HeldNoLimit", "HeldBillsNote")]
+	[NotifyPropertyChangedFor(nameof(HeldNoLimit), nameof(HeldBillsNote))]
 	private bool _heldLimited;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HeldBillsNote")]
+	[NotifyPropertyChangedFor(nameof(HeldBillsNote))]
 	private string _heldMax;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HeldNoteOptional", "HeldNoteRequired", "HeldBillsNote")]
-	private string _heldNoteRule;
+	[NotifyPropertyChangedFor(nameof(HeldNoteOptional), nameof(HeldNoteRequired), nameof(HeldBillsNote))]
+	private string _heldNoteRule = "KEEP";
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HeldKeep", "HeldSettle", "HeldDiscard", "HeldBillsNote")]
-	private string _heldPolicy;
+	[NotifyPropertyChangedFor(nameof(HeldKeep), nameof(HeldSettle), nameof(HeldDiscard), nameof(HeldBillsNote))]
+	private string _heldPolicy = "REVERSE";
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HeldBillsNote")]
-	private string _heldHours;
+	[NotifyPropertyChangedFor(nameof(HeldBillsNote))]
+	private string _heldHours = "24";
 
 	[ObservableProperty]
-	private ErrorBag _heldBillErrors;
+	private ErrorBag _heldBillErrors = new();
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("InheritanceRows", "HasInheritance")]
+	[NotifyPropertyChangedFor(nameof(InheritanceRows), nameof(HasInheritance))]
 	private SettingsInheritanceDto _inheritance;
 
 	private int _khataVersion;
 	private int _statementsVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("KhataBlock", "KhataWarn", "KhataApproval", "KhataNote")]
-	private string _khataOverLimit;
+	[NotifyPropertyChangedFor(nameof(KhataBlock), nameof(KhataWarn), nameof(KhataApproval), nameof(KhataNote))]
+	private string _khataOverLimit = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("OverdueOff", "OverdueBlock", "OverdueWarn", "OverdueApproval", "OverdueOn", "KhataNote")]
-	private string _khataOverdue;
+	[NotifyPropertyChangedFor(nameof(OverdueOff), nameof(OverdueBlock), nameof(OverdueWarn), nameof(OverdueApproval), nameof(OverdueOn), nameof(KhataNote))]
+	private string _khataOverdue = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("KhataNote")]
-	private string _khataOverdueDays;
+	[NotifyPropertyChangedFor(nameof(KhataNote))]
+	private string _khataOverdueDays = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("AllocationOldest", "AllocationChoose", "KhataNote")]
-	private string _khataAllocation;
+	[NotifyPropertyChangedFor(nameof(AllocationOldest), nameof(AllocationChoose), nameof(KhataNote))]
+	private string _khataAllocation = string.Empty;
 
 	[ObservableProperty]
-	private ErrorBag _khataErrors;
+	private ErrorBag _khataErrors = new();
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("StatementLines", "StatementPerBill", "StatementNote")]
-	private string _statementDetail;
+	[NotifyPropertyChangedFor(nameof(StatementLines), nameof(StatementPerBill), nameof(StatementNote))]
+	private string _statementDetail = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("StatementAll", "StatementUnpaid", "StatementNote")]
-	private string _statementShow;
+	[NotifyPropertyChangedFor(nameof(StatementAll), nameof(StatementUnpaid), nameof(StatementNote))]
+	private string _statementShow = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("StatementNote")]
+	[NotifyPropertyChangedFor(nameof(StatementNote))]
 	private bool _statementItems;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("StatementFooterError")]
-	private string _statementFooter;
+	[NotifyPropertyChangedFor(nameof(StatementFooterError))]
+	private string _statementFooter = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("StatementA4", "StatementReceipt", "StatementNote")]
-	private string _statementPaper;
+	[NotifyPropertyChangedFor(nameof(StatementA4), nameof(StatementReceipt), nameof(StatementNote))]
+	private string _statementPaper = string.Empty;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("StatementFooterError")]
-	private ErrorBag _statementErrors;
+	[NotifyPropertyChangedFor(nameof(StatementFooterError))]
+	private ErrorBag _statementErrors = new();
 
 	[ObservableProperty]
 	private bool _canChangeExpenseCategories;
@@ -589,204 +604,204 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private int _presetVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("PresetShownText", "PresetHiddenText", "PresetDefaultsText", "PresetChanged")]
-	private PresetChoice _chosenPreset;
+	[NotifyPropertyChangedFor(nameof(PresetShownText), nameof(PresetHiddenText), nameof(PresetDefaultsText), nameof(PresetChanged))]
+	private PresetChoice _chosenPreset = PresetChoice.Defaults;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("PresetShownText", "PresetHiddenText", "PresetChanged")]
+	[NotifyPropertyChangedFor(nameof(PresetShownText), nameof(PresetHiddenText), nameof(PresetChanged))]
 	private bool _showAllFeatures;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("PresetCurrentText", "PresetChanged", "PresetCategoriesText")]
-	private StorePresetDto _presetSaved;
+	[NotifyPropertyChangedFor(nameof(PresetCurrentText), nameof(PresetChanged), nameof(PresetCategoriesText))]
+	private StorePresetDto? _presetSaved;
 
 	[ObservableProperty]
-	private ErrorBag _presetErrors;
+	private ErrorBag _presetErrors = new();
 
 	private int _barcodeRulesVersion;
 	private long _skuCount;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("NextSkuPreview", "BarcodeNote")]
+	[NotifyPropertyChangedFor(nameof(NextSkuPreview), nameof(BarcodeNote))]
 	private string _skuPrefix;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("NextSkuPreview", "BarcodeNote")]
+	[NotifyPropertyChangedFor(nameof(NextSkuPreview), nameof(BarcodeNote))]
 	private NumberChoice _skuDigits;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("OwnSku", "NextEanPreview", "BarcodeNote")]
+	[NotifyPropertyChangedFor(nameof(OwnSku), nameof(NextEanPreview), nameof(BarcodeNote))]
 	private bool _ownEan;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("NextEanPreview", "BarcodeNote")]
+	[NotifyPropertyChangedFor(nameof(NextEanPreview), nameof(BarcodeNote))]
 	private string _eanPrefix;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("AllowDuplicates", "BarcodeNote")]
+	[NotifyPropertyChangedFor(nameof(AllowDuplicates), nameof(BarcodeNote))]
 	private bool _refuseDuplicates;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("NextSkuPreview", "NextEanPreview")]
+	[NotifyPropertyChangedFor(nameof(NextSkuPreview), nameof(NextEanPreview))]
 	private string _skuNextNumber;
 
 	[ObservableProperty]
-	private ErrorBag _barcodeErrors;
+	private ErrorBag _barcodeErrors = new();
 
 	private int _itemDefaultsVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ItemDefaultsNote")]
+	[NotifyPropertyChangedFor(nameof(ItemDefaultsNote))]
 	private string _defaultTaxRate;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ItemDefaultsNote")]
+	[NotifyPropertyChangedFor(nameof(ItemDefaultsNote))]
 	private string _defaultReorder;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ItemDefaultsNote")]
+	[NotifyPropertyChangedFor(nameof(ItemDefaultsNote))]
 	private string _defaultReorderLoose;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ItemDefaultsNote")]
+	[NotifyPropertyChangedFor(nameof(ItemDefaultsNote))]
 	private string _defaultReorderQuantity;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ItemDefaultsNote")]
+	[NotifyPropertyChangedFor(nameof(ItemDefaultsNote))]
 	private string _defaultReorderQuantityLoose;
 
 	[ObservableProperty]
-	private ErrorBag _itemDefaultErrors;
+	private ErrorBag _itemDefaultErrors = new();
 
 	private int _expiryVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("ExpiryAllow", "ExpiryWarn", "ExpiryApproval", "ExpiryBlock", "ExpiryNote")]
+	[NotifyPropertyChangedFor(nameof(ExpiryAllow), nameof(ExpiryWarn), nameof(ExpiryApproval), nameof(ExpiryBlock), nameof(ExpiryNote))]
 	private string _expiredSale;
 
 	[ObservableProperty]
-	private int _nearExpiryDaysShown;
+	private int _nearExpiryDaysShown = 30;
 
 	[ObservableProperty]
-	private ErrorBag _expiryErrors;
+	private ErrorBag _expiryErrors = new();
 
 	private int _quickAddVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("QuickAddOff", "QuickAddManagers", "QuickAddCashiers", "QuickAddNote")]
+	[NotifyPropertyChangedFor(nameof(QuickAddOff), nameof(QuickAddManagers), nameof(QuickAddCashiers), nameof(QuickAddNote))]
 	private string _quickAddMode;
 
 	[ObservableProperty]
-	private ErrorBag _quickAddErrors;
+	private ErrorBag _quickAddErrors = new();
 
 	private int _taxPricesVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("PricesBeforeTax", "TaxPricesNote", "ItemDefaultsNote")]
+	[NotifyPropertyChangedFor(nameof(PricesBeforeTax), nameof(TaxPricesNote), nameof(ItemDefaultsNote))]
 	private bool _pricesIncludeTax;
 
 	[ObservableProperty]
-	private ErrorBag _taxPricesErrors;
+	private ErrorBag _taxPricesErrors = null!;
 
 	private int _signInVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _passwordMinLength;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private bool _passwordLettersAndDigits;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _passwordExpiry;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _pinMinLength;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private bool _refuseObviousPins;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _lockoutTries;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _lockoutMinutes;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _passwordHistory;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("SignInNote")]
+	[NotifyPropertyChangedFor(nameof(SignInNote))]
 	private NumberChoice _pinHistory;
 
 	[ObservableProperty]
-	private ErrorBag _signInErrors;
+	private ErrorBag _signInErrors = null!;
 
 	private int _pcAccessVersion;
 
 	[ObservableProperty]
-	private ErrorBag _pcAccessErrors;
+	private ErrorBag _pcAccessErrors = null!;
 
 	private int _backupSettingsVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
 	private bool _backupDaily;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
-	private string _backupTime;
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
+	private string _backupTime = null!;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
-	private string _backupTime2;
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
+	private string _backupTime2 = null!;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
-	private string _backupTime3;
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
+	private string _backupTime3 = null!;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
-	private string _backupTime4;
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
+	private string _backupTime4 = null!;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
 	private bool _backupOnShiftClose;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
-	private string _backupKeepCount;
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
+	private string _backupKeepCount = null!;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
 	private bool _backupKeepDaysOn;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BackupScheduleNote")]
-	private string _backupKeepDays;
+	[NotifyPropertyChangedFor(nameof(BackupScheduleNote))]
+	private string _backupKeepDays = null!;
 
 	[ObservableProperty]
-	private string _backupCopyTo;
+	private string _backupCopyTo = null!;
 
 	[ObservableProperty]
 	private NumberChoice _backupWarnAfter;
 
 	[ObservableProperty]
-	private ErrorBag _backupScheduleErrors;
+	private ErrorBag _backupScheduleErrors = null!;
 
 	private double _backupEveryHours;
 	private int _displayVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("UrduTill", "UrduEverywhere", "UrduOff")]
-	private string _urduNames;
+	[NotifyPropertyChangedFor(nameof(UrduTill), nameof(UrduEverywhere), nameof(UrduOff))]
+	private string _urduNames = null!;
 
 	private int _historyPage;
 
@@ -797,16 +812,16 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _hasMoreHistory;
 
 	[ObservableProperty]
-	private string _historyCount;
+	private string _historyCount = "";
 
 	private bool _historyLoading;
 
 	[ObservableProperty]
-	private string _focusCard;
+	private string _focusCard = "Payment Methods";
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("HasSearch", "NoSearchResults")]
-	private string _searchText;
+	[NotifyPropertyChangedFor(nameof(HasSearch), nameof(NoSearchResults))]
+	private string _searchText = "";
 
 	private int _paymentsVersion;
 	private int _salesVersion;
@@ -814,47 +829,47 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private int _alertsVersion;
 
 	[ObservableProperty]
-	private ErrorBag _paymentErrors;
+	private ErrorBag _paymentErrors = null!;
 
 	[ObservableProperty]
-	private string _maxDiscount;
+	private string _maxDiscount = "";
 
 	[ObservableProperty]
-	private ErrorBag _salesErrors;
+	private ErrorBag _salesErrors = null!;
 
 	private int _priceModeVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("PriceRetail", "PriceBoth", "PriceWholesale", "CounterChoicesEnabled", "PriceModeNote")]
-	private string _priceMode;
+	[NotifyPropertyChangedFor(nameof(PriceRetail), nameof(PriceBoth), nameof(PriceWholesale), nameof(CounterChoicesEnabled), nameof(PriceModeNote))]
+	private string _priceMode = "";
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("PriceModeNote")]
+	[NotifyPropertyChangedFor(nameof(PriceModeNote))]
 	private bool _wholesaleNeedsCustomer;
 
 	[ObservableProperty]
-	private ErrorBag _priceModeErrors;
+	private ErrorBag _priceModeErrors = null!;
 
 	private int _walkInVersion;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("WalkInNote")]
-	private string _walkInName;
+	[NotifyPropertyChangedFor(nameof(WalkInNote))]
+	private string _walkInName = "";
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("BuyerOff", "BuyerOptional", "BuyerRequired", "WalkInNote")]
-	private string _buyerDetails;
+	[NotifyPropertyChangedFor(nameof(BuyerOff), nameof(BuyerOptional), nameof(BuyerRequired), nameof(WalkInNote))]
+	private string _buyerDetails = BuyerOptions.Off;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("WalkInNote")]
-	private string _buyerRequiredFrom;
+	[NotifyPropertyChangedFor(nameof(WalkInNote))]
+	private string _buyerRequiredFrom = BuyerOptions.Retail;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("WalkInNote", "BuyerChoicesEnabled")]
+	[NotifyPropertyChangedFor(nameof(WalkInNote), nameof(BuyerChoicesEnabled))]
 	private bool _customerRequired;
 
 	[ObservableProperty]
-	private ErrorBag _walkInErrors;
+	private ErrorBag _walkInErrors = null!;
 
 	private int _billNumbersVersion;
 	private BillNumberSettingsDto _savedBillNumbers;
@@ -862,23 +877,23 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _fillingBillNumbers;
 
 	[ObservableProperty]
-	private string _billPattern;
+	private string _billPattern = "";
 
 	[ObservableProperty]
-	private string _returnPattern;
+	private string _returnPattern = "";
 
 	[ObservableProperty]
-	private NumberChoice _billDigits;
+	private NumberChoice _billDigits = NumberDigits.Four;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("NumberPerCounter")]
+	[NotifyPropertyChangedFor(nameof(NumberPerCounter))]
 	private bool _numberAcrossShop;
 
 	[ObservableProperty]
-	private ChoiceOption _billRestart;
+	private ChoiceOption _billRestart = NumberingRestart.Daily;
 
 	[ObservableProperty]
-	private ErrorBag _billNumberErrors;
+	private ErrorBag _billNumberErrors = null!;
 
 	[ObservableProperty]
 	private string _billPreviewNote;
@@ -887,7 +902,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private string _billRestartNote;
 
 	[ObservableProperty]
-	private string _openingFloatDefault;
+	private string _openingFloatDefault = "";
 
 	[ObservableProperty]
 	private bool _blindClose;
@@ -896,11 +911,11 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private bool _countByNotes;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("TransferApprovalNote")]
+	[NotifyPropertyChangedFor(nameof(TransferApprovalNote))]
 	private bool _transferApproval;
 
 	[ObservableProperty]
-	[NotifyPropertyChangedFor("TransferApprovalNote")]
+	[NotifyPropertyChangedFor(nameof(TransferApprovalNote))]
 	private string _transferApprovalFrom;
 
 	[ObservableProperty]

@@ -13,40 +13,6 @@ namespace PriveLio.Desktop.ViewModels;
 /// </summary>
 public sealed partial class SettingsViewModel : PageViewModel
 {
-    [ObservableProperty] private bool _canChangeCustomerGroups;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LateChargeNote))] private bool _lateChargesOn;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LateChargeNote))] private string _lateChargeAfterDays;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(LateChargeFixed))]
-    [NotifyPropertyChangedFor(nameof(LateChargePercent))]
-    [NotifyPropertyChangedFor(nameof(LateChargeValueLabel))]
-    [NotifyPropertyChangedFor(nameof(LateChargeNote))]
-    private string _lateChargeKind;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LateChargeNote))] private string _lateChargeValue;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LateChargeNote))] private string _lateChargeEveryDays;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LateChargeNote))] private string _lateChargeCap;
-    [ObservableProperty] private ErrorBag _lateChargeErrors;
-
-    [ObservableProperty] private string _smsApiKey;
-    [ObservableProperty] private bool _smsKeySaved;
-    [ObservableProperty] private string? _smsKeyHint;
-    [ObservableProperty] private string _smsSender;
-    [ObservableProperty] private string _smsTemplate;
-    [ObservableProperty] private string _smsNameVariable;
-    [ObservableProperty] private string _smsAmountVariable;
-    [ObservableProperty] private string _smsShopVariable;
-    [ObservableProperty] private string _smsDaysVariable;
-    [ObservableProperty] private string _smsMinDays;
-    [ObservableProperty] private string _smsTestNumber;
-    [ObservableProperty] private ErrorBag _smsErrors;
-    [ObservableProperty] private string? _smsCheckResult;
-    [ObservableProperty] private bool _smsCheckOk;
-    [ObservableProperty] private string _smsStateText;
-    [ObservableProperty] private string _smsStateTone;
-
-    [ObservableProperty] private StaffSummaryDto? _staffForPcRule;
-
     /// <summary>Load the fast read, then refresh from the server (falls back to this sign-in's info).</summary>
     private async Task LoadShopAsync(string section)
     {
