@@ -9,6 +9,7 @@ using PriveLio.Infrastructure.Backups;
 using PriveLio.Infrastructure.Cloud;
 using PriveLio.Infrastructure.Fiscal;
 using PriveLio.Infrastructure.Persistence;
+using PriveLio.SecretProtection;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -47,11 +48,14 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped<CloudBackupService>();
         services.AddScoped<RestoreService>();
         services.AddScoped<DiagnosticsService>();
-        services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
+        if (OperatingSystem.IsWindows()) services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
+        else services.AddSingleton<ISecretProtector>(new DataProtectionSecretProtector(
+            Path.Combine(Path.GetDirectoryName(Path.GetFullPath(options.DatabasePath))!, "keys")));
         services.AddHttpClient<ICloudClient, HttpCloudClient>(c => c.Timeout = TimeSpan.FromSeconds(30));
         services.AddHttpClient<IEntitlementClient, HttpCloudClient>(c => c.Timeout = TimeSpan.FromSeconds(30));
         services.AddHttpClient<IGatewayNoticeSender, HttpCloudClient>(c => c.Timeout = TimeSpan.FromSeconds(15));
         services.AddHttpClient<IUpdateClient, HttpCloudClient>(c => c.Timeout = TimeSpan.FromSeconds(60));
+        services.TryAddSingleton(new SendPkOptions());
         services.AddHttpClient<SendPkClient>(c => c.Timeout = TimeSpan.FromSeconds(30)).RemoveAllLoggers();
         services.TryAddSingleton(new PralOptions());
         services.AddHttpClient<IPralTransport, PralHttpTransport>(c => c.Timeout = Timeout.InfiniteTimeSpan)
@@ -68,7 +72,7 @@ public static class InfrastructureServiceCollectionExtensions
         SqliteConnection.ClearPool(conn);
     }
 
-    internal static void Configure(DbContextOptionsBuilder o, string path)
+    internal static void Configure(this DbContextOptionsBuilder o, string path)
     {
         o.UseSqlite(ConnectionString(path), sqlite => sqlite.UseQuerySplittingBehavior(QuerySplittingBehavior.SingleQuery))
             .AddInterceptors(new SqlitePragmaInterceptor());
@@ -78,4 +82,8 @@ public static class InfrastructureServiceCollectionExtensions
 public sealed class NewerStoreDatabaseException : InvalidOperationException
 {
     public IReadOnlyList<string> UnknownMigrations { get; }
+
+    public NewerStoreDatabaseException(string path, IReadOnlyList<string> unknown)
+        : base($"The store database at {path} was upgraded by a newer PriveLio ({unknown[^1]}). Update PriveLio on this PC first.")
+        => UnknownMigrations = unknown;
 }
