@@ -82,7 +82,7 @@ public sealed class PrintJobService
             if (job.CopyNumber > 0)
             {
                 _audit.Record(actor, actor.TenantId, "print.reprint", r.DocumentType, r.DocumentId,
-                    newValues: new { job.Id, job.CopyNumber, job.PrinterName });
+                    after: new { job.Id, job.CopyNumber, job.PrinterName });
             }
             approval?.Complete("print_job", job.Id);
             return job;

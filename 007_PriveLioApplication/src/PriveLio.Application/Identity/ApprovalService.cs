@@ -189,7 +189,7 @@ public sealed class ApprovalService
         {
             db.ManagerApprovals.Add(approval);
             audit.Record(actor, actor.TenantId, "approval.granted", "manager_approval", approval.Id,
-                newValue: new { approval.Action, asked, approver = approver.DisplayName, approverId = approver.Id, requestedBy = actor.StaffName, summary = approval.Summary });
+                after: new { approval.Action, asked, approver = approver.DisplayName, approverId = approver.Id, requestedBy = actor.StaffName, summary = approval.Summary });
             return true;
         }, ct);
 

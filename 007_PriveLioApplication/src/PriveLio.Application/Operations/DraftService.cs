@@ -53,7 +53,7 @@ public sealed class DraftService
     /// the branch hold. An owner or the branch manager does; anyone else sees only their
     /// own.</summary>
     public static bool SeesAll(Actor actor)
-        => actor.Role is StaffRole.Owner or StaffRole.BranchManager;
+        => actor.Role is StaffRole.Owner or StaffRole.Manager;
 
     public async Task<IReadOnlyList<DraftSummaryDto>> ListAsync(Actor actor, string? kind, Guid? supplierId, CancellationToken ct)
     {

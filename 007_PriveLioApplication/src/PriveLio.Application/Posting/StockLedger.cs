@@ -269,13 +269,13 @@ public sealed class Audit(IStoreDb db, IClock clock)
     /// actor has no staff id, the reason is the actor's staff name.
     /// </summary>
     public void Record(Actor? actor, Guid tenantId, string action, string entityType, Guid entityId,
-        object? oldValues, object? newValues, string? reason = null)
+        object? before = null, object? after = null, string? reason = null)
         => db.AuditEntries.Add(new PriveLio.Domain.Operations.AuditEntry
         {
             Id = Ids.New(), TenantId = tenantId, StaffId = actor?.StaffId,
             Action = action, EntityType = entityType, EntityId = entityId,
-            OldValuesJson = oldValues == null ? null : System.Text.Json.JsonSerializer.Serialize(oldValues, Contracts.ApiJson.Options),
-            NewValuesJson = newValues == null ? null : System.Text.Json.JsonSerializer.Serialize(newValues, Contracts.ApiJson.Options),
+            OldValuesJson = before == null ? null : System.Text.Json.JsonSerializer.Serialize(before, Contracts.ApiJson.Options),
+            NewValuesJson = after == null ? null : System.Text.Json.JsonSerializer.Serialize(after, Contracts.ApiJson.Options),
             Reason = reason ?? (actor != null && actor.StaffId == Guid.Empty ? actor.StaffName : null), AtUtc = clock.UtcNow
         });
 }

@@ -1,3 +1,4 @@
+using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Store;
