@@ -15,6 +15,14 @@ public enum ColumnKind
     Money,
 
     Percent,
+
+    Qty,
+
+    Count,
+
+    Date,
+
+    Quantity = Qty,
 }
 
 /// <summary>
@@ -26,5 +34,5 @@ public sealed record ReportColumn(string Header, ColumnKind Kind = ColumnKind.Te
     /// <summary>
     /// True for any column that holds one of the numeric kinds.
     /// </summary>
-    public bool IsNumber => Kind is ColumnKind.Number or ColumnKind.Integer or ColumnKind.Money or ColumnKind.Percent;
+    public bool IsNumber => Kind is ColumnKind.Number or ColumnKind.Integer or ColumnKind.Money or ColumnKind.Percent or ColumnKind.Qty or ColumnKind.Count;
 }

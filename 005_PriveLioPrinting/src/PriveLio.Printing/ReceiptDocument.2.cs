@@ -1,8 +1,7 @@
 namespace PriveLio.Printing;
 
-public enum ColumnKind { Text, Money, Qty, Count, Date, Percent }
-public enum Emphasis { None, Bold, Large }
-public enum LineAlign { Start, Center, End, Pair, Rule }
+public enum Emphasis { None, Bold, Large, Strong = Bold }
+public enum LineAlign { Start, Center, End, Pair, Rule, Right = End }
 public enum GraphicKind { Barcode, Qr, Logo }
 public enum RowKind { Center, Pair, Text, Rule, Item, Feed, Barcode, Qr, Logo }
 
