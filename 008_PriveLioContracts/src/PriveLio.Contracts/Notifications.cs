@@ -38,3 +38,7 @@ public sealed record AccountDto(LicenceDto Licence, AccountUsageDto Usage, Porta
 public sealed record SetPinRequest(
     string CurrentPassword,
     string? Pin);
+
+/// <summary>One row of the bell: an alert the server sees now, or a live announcement. Id changes when the state it shows does.</summary>
+public sealed record NotificationDto(string Id, string Key, string Kind, string Icon, string Tone, string Title,
+    string? Text, int Count, string? Link, DateTime? AtUtc, bool Unread);

@@ -50,3 +50,6 @@ public sealed record TillUpdateDto(
     string MinimumClient,
     TillInstallerDto? Installer,
     string? Unavailable);
+
+/// <summary>The till installer the store PC holds, with the signed manifest the till verifies it against.</summary>
+public sealed record TillInstallerDto(string Version, string FileName, long Size, PriveLio.Contracts.Releases.SignedGrant Manifest);

@@ -1,4 +1,3 @@
-using PriveLio.Contracts.V1.Shared;
 
 namespace PriveLio.Contracts.V1;
 

@@ -17,3 +17,12 @@ public sealed record ReturnPriceDto(
     Guid ProductId, Guid UnitId, string Sku, string Description, string UnitCode, string UnitName,
     decimal? UnitPrice, decimal TaxRate,
     string? Problem);
+
+/// <summary>One line of a sale being returned: how much of which bill line, and where it goes back into stock.</summary>
+public sealed record ReturnLineInput(Guid SaleLineId, Guid? UnitId, decimal Qty, StockStateDto RestockState);
+
+/// <summary>Return items from a posted bill and refund them (<c>POST /api/v1/returns</c>).</summary>
+public sealed record PostReturnRequest(
+    Guid CommandId, Guid SaleId, Guid CounterId, IReadOnlyList<ReturnLineInput> Lines,
+    TenderDto RefundTender, string Reason, Guid? ApprovalId = null, Guid? RefundMoneyAccountId = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? RefundReference = null);

@@ -28,3 +28,6 @@ public sealed record ExpenseCategoryDto(
     /// <summary>The longest display name a category may carry.</summary>
     public const int NameMax = 60;
 }
+
+/// <summary>Rename, deactivate or reactivate an expense category.</summary>
+public sealed record UpdateExpenseCategoryRequest(string Name, bool IsActive, int ExpectedVersion);

@@ -13,3 +13,9 @@ public sealed record SaleListDto(IReadOnlyList<SaleSummaryDto> Items, int Page, 
 public sealed record ReturnSummaryDto(Guid Id, string Number, Guid? SaleId, string SaleNumber, DateOnly BusinessDate, DateTime PostedAtUtc, string CustomerName, TenderDto RefundTender, decimal Total, int LineCount, string StaffName, string Reason, string Restocked);
 
 public sealed record ReturnsSummaryDto(int Returns, decimal Total, decimal Net, decimal Tax, decimal Cash, decimal ToAccount);
+
+/// <summary>One bill as a row of the sales register.</summary>
+public sealed record SaleSummaryDto(Guid Id, string Number, DateOnly BusinessDate, DateTime PostedAtUtc, string CustomerName,
+    decimal Total, decimal ReturnedTotal, int LineCount, string StaffName, string FiscalStatus, Guid? FbrDocumentId,
+    decimal OnAccountAmount, string CounterCode, Guid? CustomerId, string Status, string BuyerName, string BuyerPhone,
+    PriceTierDto PriceTier);

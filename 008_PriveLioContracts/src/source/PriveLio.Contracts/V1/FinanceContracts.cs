@@ -1,4 +1,3 @@
-using PriveLio.Contracts.Common;
 
 namespace PriveLio.Contracts.V1;
 
@@ -41,3 +40,29 @@ public sealed record SaveTaxProfileRequest(
     bool OutageQueueAllowed,
     string? MockBehaviour,
     int? ExpectedVersion);
+
+/// <summary>Pay an expense from a counter's drawer (cash) or a money account.</summary>
+public sealed record PostExpenseRequest(
+    Guid CommandId,
+    string Category,
+    decimal Amount,
+    TenderDto Tender,
+    Guid? CounterId,
+    string? Payee,
+    string? Reference,
+    string? Notes,
+    Guid? DraftId = null,
+    int? DraftVersion = null,
+    Guid? MoneyAccountId = null);
+
+/// <summary>A bank deposit, a withdrawal, or a transfer between the shop's money accounts.</summary>
+public sealed record PostCashTransferRequest(
+    Guid CommandId,
+    string Kind,
+    decimal Amount,
+    Guid? CounterId,
+    string? Reference,
+    string? Notes,
+    Guid? MoneyAccountId,
+    Guid? ToMoneyAccountId,
+    Guid? ApprovalId = null);
