@@ -128,6 +128,11 @@ namespace QuestPDF.Drawing
             }
         }
 
+        internal static IReadOnlyList<SKTypeface> Registered
+        {
+            get { lock (Families) return Families.Values.SelectMany(f => f).ToList(); }
+        }
+
         /// <summary>The face any text falls back to when none of its families is to be had.</summary>
         internal static SKTypeface Fallback
         {

@@ -189,7 +189,7 @@ internal sealed partial class TextBlock : Element
         return word;
     }
 
-    /// <summary>The first of the style's families that has the character, at the style's weight.</summary>
+    /// <summary>The first of the style's families that has the character, at the style's weight; else any registered face that has it.</summary>
     private static SKTypeface Face(TextStyle style, int codepoint)
     {
         SKTypeface? first = null;
@@ -199,7 +199,7 @@ internal sealed partial class TextBlock : Element
             first ??= face;
             if (Has(face, codepoint)) return face;
         }
-        return first ?? FontManager.Fallback;
+        return FontManager.Registered.FirstOrDefault(face => Has(face, codepoint)) ?? first ?? FontManager.Fallback;
     }
 
     /// <summary>The line's words in the order they are drawn, left to right.</summary>

@@ -60,7 +60,7 @@ public static class ReceiptText
         PriveLio.Contracts.V1.TenderDto.EasyPaisa => EasyPaisa,
         PriveLio.Contracts.V1.TenderDto.JazzCash => JazzCash,
         PriveLio.Contracts.V1.TenderDto.OnAccount => OnAccount,
-        PriveLio.Contracts.V1.TenderDto.FromAdvance => FromAdvance,
+        PriveLio.Contracts.V1.TenderDto.Advance => FromAdvance,
         _ => new ReceiptWord(tender.ToString(), tender.ToString())
     };
 

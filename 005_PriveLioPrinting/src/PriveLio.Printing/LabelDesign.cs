@@ -21,6 +21,9 @@ public static class LabelDesign
     /// <summary>The code a test print carries</summary>
     public const string TestCode = "PRIVELIO-TEST";
 
+    /// <summary>The alignments an element takes besides the start, as <see cref="LabelElementDto"/> spells them.</summary>
+    public const string Center = LabelElementDto.Center, Right = LabelElementDto.Right;
+
     /// <summary>Height of one line, in millimetres</summary>
     public static double LineMm(decimal pt, bool urdu = false) =>
         (double)pt * MmPerPoint * (urdu ? NastaliqLine : InterLine);
@@ -169,20 +172,20 @@ public static class LabelDesign
         return new LabelDto(
             Title: @"Sample item (test)",
             Detail: "1 kg pack · Test label",
+            UnitName: null,
             Price: 250m,
             Caption: number,
-            Barcode: "code128",
-            BarcodeData: number,
+            Symbology: "code128",
+            Code: number,
             Copies: 1,
             UrduName: @"نمونہ لیبل",
             Sku: "IT-TEST-000001",
             WholesalePrice: 230m,
             UnitLabel: @"Pack",
             ExpiryDate: packed.AddDays(180),
-            GondolaCode: "B12",
             PackedOn: packed,
             // One code per symbology the designer can choose.
-            Symbologies: new Dictionary<string, LabelCodeDto>
+            Codes: new Dictionary<string, LabelCodeDto>
             {
                 ["auto"]    = new(number, "code128"),
                 ["ean13"]   = new(ean13, "ean13"),

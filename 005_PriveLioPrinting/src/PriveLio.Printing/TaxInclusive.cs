@@ -10,7 +10,7 @@ public static class TaxInclusive
 {
     /// <summary>One line: the amount the customer was charged, and what
     /// remains of it beyond the line's net and tax.</summary>
-    public static (decimal Total, decimal Ra) Line(SaleLineDto l)
+    public static (decimal Total, decimal Discount) Line(SaleLineDto l)
     {
         // quantity times unit price, rounded to the paisa, half away from zero
         var total = decimal.Round(l.Qty * l.UnitPrice, 2, MidpointRounding.AwayFromZero);
@@ -19,5 +19,5 @@ public static class TaxInclusive
 
     public static (decimal Charged, decimal Ra) Totals(SaleDto sale) =>
         sale.Lines.Select(Line).Aggregate((Charged: decimal.Zero, Ra: decimal.Zero),
-            (sum, l) => (sum.Charged + l.Total, sum.Ra + l.Ra));
+            (sum, l) => (sum.Charged + l.Total, sum.Ra + l.Discount));
 }
