@@ -2,8 +2,8 @@ namespace PriveLio.Domain.Sales;
 
 public enum PaymentIntentStatus
 {
-    Created = 1,
-    AwaitingCustomer = 2,
+    Pending = 1,
+    Processing = 2,
     Paid = 3,
     Failed = 4,
     Expired = 5,

@@ -18,7 +18,7 @@ public static class PriceResolver
     {
         if (r.ManualPrice is { } manual)
         {
-            return new ResolvedPrice(Money.NonNegative(manual, "price"), PriceSource.ManualEntry);
+            return new ResolvedPrice(Money.NonNegative(manual, "price"), PriceSource.ManualOverride);
         }
 
         var contract = r.ContractPrices
@@ -28,7 +28,7 @@ public static class PriceResolver
 
         if (contract is not null)
         {
-            return new ResolvedPrice(contract.Price, PriceSource.Contract);
+            return new ResolvedPrice(contract.Price, PriceSource.CustomerContract);
         }
 
         var basePrice = BasePrice(r);

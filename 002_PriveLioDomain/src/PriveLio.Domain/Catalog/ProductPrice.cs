@@ -1,0 +1,14 @@
+namespace PriveLio.Domain.Catalog;
+
+public sealed class ProductPrice
+{
+    public Guid Id { get; set; }
+    public Guid TenantId { get; set; }
+    public DateTime CreatedAtUtc { get; set; }
+    public DateOnly EffectiveFrom { get; set; }
+    public DateOnly? EffectiveTo { get; set; }
+    public decimal Price { get; set; }
+    public Guid ProductId { get; set; }
+    public Guid ProductUnitId { get; set; }
+    public PriceTier Tier { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace PriveLio.Domain.Identity;
+
+public sealed class RoleSetting
+{
+    public Guid TenantId { get; set; }
+    public bool OwnerCash { get; set; }
+    public StaffRole Role { get; set; }
+    public int Version { get; set; } = 1;
+    public bool WholesaleSwitch { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace PriveLio.Domain.Pricing;
+
+public sealed class PromotionProduct
+{
+    public Guid ProductId { get; set; }
+    public Guid PromotionId { get; set; }
+}
