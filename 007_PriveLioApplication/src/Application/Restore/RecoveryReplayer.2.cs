@@ -71,7 +71,7 @@ public sealed partial class RecoveryReplayer
                 FromReceiptId = Payload.GuidOrNull(l, "fromReceiptId"),
                 FromReceiptNumber = Payload.StrOrNull(l, "fromReceiptNumber")
             };
-            await _stockLedger.IssueValueAsync(staff, locationId, product.Id, line.State, product.DisplayName,
+            await _stock.IssueValueAsync(staff, locationId, product.Id, line.State, product.DisplayName,
                 line.BaseQty, line.Cost, MovementType.SupplierReturn,
                 new MovementSource("supplier_return", id, line.Id, date),
                 new UnitSnapshot(selected.Code, line.Qty, selected.FactorToBase), ct,
@@ -87,7 +87,7 @@ public sealed partial class RecoveryReplayer
         var variance = psr.ClaimTotal - psr.CostTotal;
         if (variance > 0) journal.Credit("5200", variance);
         else if (variance < 0) journal.Debit("5200", -variance);
-        await _posting.PostAsync(staff, date, "supplier_return", id, psr.Number,
+        await _journal.PostAsync(staff, date, "supplier_return", id, psr.Number,
             $"Returned to {supplier.Name}: {psr.Reason}", journal, ct);
     }
 }

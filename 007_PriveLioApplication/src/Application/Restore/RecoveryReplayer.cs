@@ -12,9 +12,9 @@ public sealed partial class RecoveryReplayer
     // With keepShifts, shift-bound cash lines (1000) move to the given drawer
     // and shift and tender are kept; otherwise both are dropped.
     // Returns null when the source has no posted entry with lines.
-    private async Task<JournalEntry?> PostVoidReversalAsync(Actor actor, string sourceType, Guid sourceId,
-        string voidSource, DateOnly date, string number, string reason, Guid? supplier, bool keepShifts,
-        Guid? drawer, CancellationToken ct)
+    private async Task<JournalEntry?> ReverseAsync(Actor actor, string sourceType, Guid sourceId,
+        string voidSource, string number, string reason, Guid? drawer = null, DateOnly reversalDate = default,
+        CancellationToken ct = default, bool tillReversal = false, Guid? supplierToLedger = null)
     {
         JournalEntry? orig = await _db.JournalEntries.AsNoTracking().Include(e => e.Lines)
             .SingleOrDefaultAsync(e => e.SourceType == sourceType && e.SourceId == sourceId
@@ -27,9 +27,9 @@ public sealed partial class RecoveryReplayer
         JournalDraft draft = new();
         foreach (JournalLine l in orig.Lines.OrderBy(l => l.LineNo))
         {
-            Guid? partyId = supplier is { } supplierId && l.PartyType == PartyType.Supplier && l.AccountCode == "2000"
+            Guid? partyId = supplierToLedger is { } supplierId && l.PartyType == PartyType.Supplier && l.AccountCode == "2000"
                 ? supplierId : l.PartyId;
-            if (keepShifts)
+            if (tillReversal)
             {
                 Guid? shiftId = l.AccountCode == "1000" && l.ShiftId.HasValue ? drawer : l.ShiftId;
                 draft.Debit(l.AccountCode, l.Credit, l.PartyType, partyId, shiftId, l.Tender)
@@ -41,7 +41,7 @@ public sealed partial class RecoveryReplayer
                     .Credit(l.AccountCode, l.Debit, l.PartyType, partyId, null, null);
             }
         }
-        JournalEntry reversal = await _journalPoster.PostAsync(actor, date, voidSource, sourceId,
+        JournalEntry reversal = await _journal.PostAsync(actor, reversalDate, voidSource, sourceId,
             $"{number}-V", $"Void {number}: {reason}", draft, ct);
         reversal.ReversalOfId = orig.Id;
         return reversal;

@@ -25,7 +25,7 @@ public sealed partial class RecoveryReplayer
         SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var charge = await db.PurchaseLaterCharges.Include(c => c.Lines).SingleOrDefaultAsync(c => c.Id == id, ct)
+        var charge = await _db.PurchaseLaterCharges.Include(c => c.Lines).SingleOrDefaultAsync(c => c.Id == id, ct)
             ?? throw new NotRecoveredException("The charge it voids is not on this PC.");
         if (charge.Status == DocumentStatus.Void)
         {
@@ -36,14 +36,14 @@ public sealed partial class RecoveryReplayer
         var reason = Payload.StrOrNull(p, "reason") ?? "Voided on the old store PC";
         var date = charge.BusinessDate;
 
-        var moves = await db.InventoryMovements.AsNoTracking()
+        var moves = await _db.InventoryMovements.AsNoTracking()
             .Where(m => m.SourceType == "purchase_later_charge" && m.SourceId == id)
             .ToListAsync(ct);
         var names = charge.Lines.GroupBy(l => l.ProductId)
             .ToDictionary(g => g.Key, g => g.First().Description);
         foreach (var m in moves.OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
         {
-            await stock.RevalueAsync(actor, m.LocationId, m.ProductId, m.State,
+            await _stock.RevalueAsync(actor, m.LocationId, m.ProductId, m.State,
                 names.GetValueOrDefault(m.ProductId, "?"), delta: -m.Value, MovementType.Adjustment,
                 new MovementSource("purchase_later_charge_void", id, m.SourceLineId, date),
                 new UnitSnapshot(m.UnitCode, 0m, m.Factor), ct);
@@ -70,11 +70,11 @@ public sealed partial class RecoveryReplayer
     private async Task<string> AccountOfAsync(Guid tenantId, Tender tender, Guid? moneyAccountId, CancellationToken ct) =>
         MoneyAccountKinds.ForTender(tender) is null
             ? SystemAccounts.ForTender(tender)
-            : (await money.OfIntentAsync(tenantId, tender, moneyAccountId, ct)).AccountCode;
+            : (await _moneyAccounts.OfIntentAsync(tenantId, tender, moneyAccountId, ct)).AccountCode;
 
     private async Task<Product> ProductOfAsync(Guid productId, string what, CancellationToken ct) =>
-        db.Products.Local.FirstOrDefault(x => x.Id == productId && x.Units.Count > 0)
-        ?? await db.Products.AsNoTracking().Include(x => x.Units).SingleOrDefaultAsync(x => x.Id == productId, ct)
+        _db.Products.Local.FirstOrDefault(x => x.Id == productId && x.Units.Count > 0)
+        ?? await _db.Products.AsNoTracking().Include(x => x.Units).SingleOrDefaultAsync(x => x.Id == productId, ct)
         ?? throw new NotRecoveredException("An item on this " + what
                + " is not on this PC (it was made on the old store PC after the backup and "
                + "PriveLio Cloud has no record of it).");

@@ -14,10 +14,6 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    private IStoreDb haj;
-
-    private StockLedger ham;
-
     /// <summary>
     /// A voided adjustment. Each movement written at post is reversed on its own lots, the
     /// journal is reversed, and the adjustment is voided at the event's own clock. An adjustment
@@ -26,7 +22,7 @@ public sealed partial class RecoveryReplayer
     private async Task AdjustmentVoidedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var adj = await haj.StockAdjustments.Include(a => a.Lines).SingleOrDefaultAsync(a => a.Id == id, ct)
+        var adj = await _db.StockAdjustments.Include(a => a.Lines).SingleOrDefaultAsync(a => a.Id == id, ct)
             ?? throw new NotRecoveredException("The adjustment it voids is not on this PC.");
         if (adj.Status == DocumentStatus.Void)
             return;
@@ -35,7 +31,7 @@ public sealed partial class RecoveryReplayer
         var date = adj.BusinessDate;
 
         var source = new MovementSource("stock_adjustment_void", id, null, date);
-        var moves = await haj.InventoryMovements.AsNoTracking()
+        var moves = await _db.InventoryMovements.AsNoTracking()
             .Where(m => m.SourceType == "stock_adjustment" && m.SourceId == id)
             .ToListAsync(ct);
         var names = adj.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.First().Description);
@@ -43,13 +39,13 @@ public sealed partial class RecoveryReplayer
             .ThenBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
         {
             var unit = new UnitSnapshot(m.UnitCode, m.UnitQty, m.Factor);
-            var lots = await StockLots.OfMovementAsync(haj, m.Id, ct);
+            var lots = await StockLots.OfMovementAsync(_db, m.Id, ct);
             if (m.QtyBase > 0)
-                await ham.IssueValueAsync(actor, m.LocationId, m.ProductId, m.State,
+                await _stock.IssueValueAsync(actor, m.LocationId, m.ProductId, m.State,
                     names.GetValueOrDefault(m.ProductId, "?"), m.QtyBase, m.Value,
                     MovementType.Void, source with { LineId = m.SourceLineId }, unit, ct, lots: lots);
             else
-                await ham.ReceiveAsync(actor, m.LocationId, m.ProductId, m.State, -m.QtyBase, -m.Value,
+                await _stock.ReceiveAsync(actor, m.LocationId, m.ProductId, m.State, -m.QtyBase, -m.Value,
                     MovementType.Void, source with { LineId = m.SourceLineId }, unit, ct,
                     lots: LotPlan.Into(lots, LotRest.NoDate));
         }
@@ -64,11 +60,11 @@ public sealed partial class RecoveryReplayer
     private async Task CustomerOrderAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var order = await haj.CustomerOrders.Include(o => o.Lines).SingleOrDefaultAsync(o => o.Id == id, ct);
+        var order = await _db.CustomerOrders.Include(o => o.Lines).SingleOrDefaultAsync(o => o.Id == id, ct);
         if (order is not null && order.Version >= e.AggregateVersion)
             return;
         var customerId = Payload.Get<Guid>(p, "customerId");
-        if (!await haj.Customers.AnyAsync(c => c.Id == customerId, ct))
+        if (!await _db.Customers.AnyAsync(c => c.Id == customerId, ct))
             throw new NotRecoveredException("Its customer is not on this PC.");
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
         if (order is null)
@@ -82,7 +78,7 @@ public sealed partial class RecoveryReplayer
                 CommandId = Payload.GuidOrNull(p, "commandId") ?? e.EventId, StaffId = actor.StaffId,
                 PricesIncludeTax = Payload.Bool(p, "pricesIncludeTax", false),
             };
-            haj.CustomerOrders.Add(order);
+            _db.CustomerOrders.Add(order);
         }
         order.Status = Payload.Opt<OrderStatus?>(p, "status") ?? order.Status;
         order.ReserveUntil = Payload.DateOrNull(p, "reserveUntil");

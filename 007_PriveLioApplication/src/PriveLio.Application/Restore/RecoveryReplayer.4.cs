@@ -10,7 +10,7 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    private async Task ApplyStockAdjustedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task AdjustmentAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
 
@@ -127,7 +127,7 @@ public sealed partial class RecoveryReplayer
         };
 
         if (accounts.Lines.Count > 0)
-            await _journals.PostAsync(staff, adj.BusinessDate, "stock_adjustment", id, adj.Number,
+            await _journal.PostAsync(staff, adj.BusinessDate, "stock_adjustment", id, adj.Number,
                 kind == AdjustmentKind.Correction ? $"Opening stock correction of {adj.CorrectsNumber}: {adj.Reason}" : $"{kind}: {adj.Reason}", accounts, ct);
     }
 }

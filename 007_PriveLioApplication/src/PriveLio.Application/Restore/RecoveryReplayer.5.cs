@@ -10,14 +10,14 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    private async Task MoneyOpeningAsync(JsonElement p, Actor owner, SyncEventDto e, CancellationToken ct)
+    private async Task MoneyOpeningAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await haj.MoneyAccountOpenings.AnyAsync(x => x.Id == id, ct))
+        if (await _db.MoneyAccountOpenings.AnyAsync(x => x.Id == id, ct))
             return;
 
         var accountId = Payload.Get<Guid>(p, "moneyAccountId");
-        var account = await haj.MoneyAccounts.AsNoTracking().SingleOrDefaultAsync(a => a.Id == accountId, ct)
+        var account = await _db.MoneyAccounts.AsNoTracking().SingleOrDefaultAsync(a => a.Id == accountId, ct)
             ?? throw new NotRecoveredException("Its bank or wallet account was added on the old store PC after the backup. " +
                                                "Add the account again, then enter its opening balance.");
 
@@ -43,24 +43,24 @@ public sealed partial class RecoveryReplayer
             : new JournalDraft().Debit("3100", -amount)
                 .Credit(account.AccountCode, -amount, tender: tender);
 
-        haj.MoneyAccountOpenings.Add(row);
-        await han.PostAsync(staff, asOfDate, "money_opening", row.Id, row.Number,
+        _db.MoneyAccountOpenings.Add(row);
+        await _journal.PostAsync(staff, asOfDate, "money_opening", row.Id, row.Number,
             adjustment ? $"Opening balance adjustment of {label}: {row.Notes}" : $"Opening balance of {label} as of {asOfDate:dd-MM-yyyy}",
             journal, ct);
     }
 
-    private async Task PartyBalanceAsync(JsonElement p, Actor owner, SyncEventDto e, CancellationToken ct)
+    private async Task PartyOpeningAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await haj.PartyOpeningBalances.AnyAsync(x => x.Id == id, ct))
+        if (await _db.PartyOpeningBalances.AnyAsync(x => x.Id == id, ct))
             return;
 
         var type = Payload.Get<PartyType>(p, "partyType");
         var partyId = Payload.Get<Guid>(p, "partyId");
         var customer = type == PartyType.Customer;
         var partyName = customer
-            ? await haj.Customers.AsNoTracking().Where(c => c.Id == partyId).Select(c => c.Name).SingleOrDefaultAsync(ct)
-            : await haj.Suppliers.AsNoTracking().Where(c => c.Id == partyId).Select(c => c.Name).SingleOrDefaultAsync(ct);
+            ? await _db.Customers.AsNoTracking().Where(c => c.Id == partyId).Select(c => c.Name).SingleOrDefaultAsync(ct)
+            : await _db.Suppliers.AsNoTracking().Where(c => c.Id == partyId).Select(c => c.Name).SingleOrDefaultAsync(ct);
         if (partyName == null)
             throw new NotRecoveredException($"Its {(customer ? "customer" : "supplier")} is not on this PC.");
 
@@ -86,8 +86,8 @@ public sealed partial class RecoveryReplayer
             ? new JournalDraft().Debit(controlCode, absolute, type, partyId).Credit("3100", absolute)
             : new JournalDraft().Debit("3100", absolute).Credit(controlCode, absolute, type, partyId);
 
-        haj.PartyOpeningBalances.Add(row);
-        await han.PostAsync(staff, asOfDate, "party_opening", row.Id, row.Number,
+        _db.PartyOpeningBalances.Add(row);
+        await _journal.PostAsync(staff, asOfDate, "party_opening", row.Id, row.Number,
             positive ? $"Opening balance for {partyName} as of {asOfDate:dd-MM-yyyy}" : $"Opening balance correction for {partyName}: {row.Notes}",
             journal, ct);
     }

@@ -23,7 +23,7 @@ public sealed partial class RecoveryReplayer
     private async Task PartyPaymentAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await haj.PartyPayments.AnyAsync(x => x.Id == id, ct))
+        if (await _db.PartyPayments.AnyAsync(x => x.Id == id, ct))
             return;
 
         var staff = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
@@ -33,9 +33,9 @@ public sealed partial class RecoveryReplayer
         var toMe = party == PartyType.Customer;
 
         string? partyName = toMe
-            ? await haj.Customers.AsNoTracking()
+            ? await _db.Customers.AsNoTracking()
                 .Where(c => c.Id == partyId).Select(c => c.Name).SingleOrDefaultAsync(ct)
-            : await haj.Suppliers.AsNoTracking()
+            : await _db.Suppliers.AsNoTracking()
                 .Where(c => c.Id == partyId).Select(c => c.Name).SingleOrDefaultAsync(ct);
         if (partyName is null)
             throw new NotRecoveredException($"Its {(toMe ? "customer" : "supplier")} is not on this PC.");
@@ -72,31 +72,31 @@ public sealed partial class RecoveryReplayer
         var draft = purpose switch
         {
             PaymentPurpose.Advance when toMe =>
-                new JournalDraft().Debit(account, amount, cashierShiftId: drawer, tender: tender)
+                new JournalDraft().Debit(account, amount, shiftId: drawer, tender: tender)
                     .Credit("2100", amount, party, partyId),
             PaymentPurpose.Refund when toMe =>
                 new JournalDraft().Debit("2100", amount, party, partyId)
-                    .Credit(account, amount, cashierShiftId: drawer, tender: tender),
+                    .Credit(account, amount, shiftId: drawer, tender: tender),
             PaymentPurpose.Advance =>
                 new JournalDraft().Debit("1160", amount, party, partyId)
-                    .Credit(account, amount, cashierShiftId: drawer, tender: tender),
+                    .Credit(account, amount, shiftId: drawer, tender: tender),
             PaymentPurpose.Refund =>
                 new JournalDraft()
-                    .Debit(account, amount, cashierShiftId: drawer, tender: tender)
+                    .Debit(account, amount, shiftId: drawer, tender: tender)
                     .Credit("1160", amount, party, partyId),
             _ when toMe =>
-                new JournalDraft().Debit(account, amount, cashierShiftId: drawer, tender: tender)
+                new JournalDraft().Debit(account, amount, shiftId: drawer, tender: tender)
                     .Credit("1100", amount, party, partyId),
             _ =>
                 new JournalDraft().Debit("2000", amount, party, partyId)
-                    .Credit(account, amount, cashierShiftId: drawer, tender: tender),
+                    .Credit(account, amount, shiftId: drawer, tender: tender),
         };
-        haj.PartyPayments.Add(doc);
+        _db.PartyPayments.Add(doc);
 
         int line = 0;
         foreach (var a in Payload.Each(p, "allocations"))
         {
-            haj.PaymentAllocations.Add(new PaymentAllocation
+            _db.PaymentAllocations.Add(new PaymentAllocation
             {
                 Id = Ids.New(), TenantId = owner.TenantId, PaymentId = id,
                 PartyType = party, PartyId = partyId,
@@ -115,7 +115,7 @@ public sealed partial class RecoveryReplayer
             _ => toMe ? "Received from" : "Paid to",
         };
 
-        await han.PostAsync(staff, date, module, id, doc.Number,
+        await _journal.PostAsync(staff, date, module, id, doc.Number,
             $"{what} {partyName}", draft, ct);
     }
     #endregion Methods

@@ -18,16 +18,16 @@ namespace PriveLio.Application.Restore;
 public sealed partial class RecoveryReplayer
 {
     /// <summary>Applies a backed-up sale return: the goods back into stock, the refund into the books.</summary>
-    async Task ApplySaleReturnAsync(SalePayload e, JsonElement p, Actor owner, CancellationToken ct)
+    async Task SaleReturnAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await db.SaleReturns.AnyAsync(x => x.Id == id, ct)) return;   // already recovered
+        if (await _db.SaleReturns.AnyAsync(x => x.Id == id, ct)) return;   // already recovered
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
-        var store = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var store = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
         var sid = Payload.GuidOrNull(p, "saleId");
         var original = sid == null
             ? null
-            : await db.Sales.Include(s => s.Lines).SingleOrDefaultAsync(s => s.Id == sid, ct)
+            : await _db.Sales.Include(s => s.Lines).SingleOrDefaultAsync(s => s.Id == sid, ct)
                 ?? throw new NotRecoveredException("The bill it returns against is not on this PC.");
         var lines = Payload.Each(p, "lines").ToList();
         var locationId = lines.Select(l => Payload.GuidOrNull(l, "locationId")).FirstOrDefault(l => l.HasValue)
@@ -36,10 +36,10 @@ public sealed partial class RecoveryReplayer
         var counterId = Payload.GuidOrNull(p, "counterId")
             ?? (original ?? throw new NotRecoveredException("It does not say which counter took it (a store PC before 5 Oct 2026 did not send that for a return without a bill).")).CounterId;
         var shiftId = Payload.GuidOrNull(p, "shiftId")
-            ?? await db.Shifts.AsNoTracking().Where(s => s.CounterId == counterId && s.Status == ShiftStatus.Open)
+            ?? await _db.Shifts.AsNoTracking().Where(s => s.CounterId == counterId && s.Status == ShiftStatus.Open)
                 .Select(s => (Guid?)s.Id).FirstOrDefaultAsync(ct)
             ?? throw new NotRecoveredException("It does not say which shift took it, and its counter has no shift open here.");
-        if (!await db.Shifts.AnyAsync(s => s.Id == shiftId, ct) || !await db.Counters.AnyAsync(c => c.Id == counterId, ct))
+        if (!await _db.Shifts.AnyAsync(s => s.Id == shiftId, ct) || !await _db.Counters.AnyAsync(c => c.Id == counterId, ct))
             throw new NotRecoveredException("Its counter or shift is not on this PC.");
         var refundTender = Payload.Get<Tender>(p, "refundTender");
         var businessDate = Payload.Date(p, "businessDate");
@@ -72,7 +72,7 @@ public sealed partial class RecoveryReplayer
             Total = Payload.Dec(p, "total", decimal.Zero),
             CostTotal = Payload.Dec(p, "costTotal", decimal.Zero),
         };
-        if (ret.CustomerId is { } customerId && !await db.Customers.AnyAsync(c => c.Id == customerId, ct))
+        if (ret.CustomerId is { } customerId && !await _db.Customers.AnyAsync(c => c.Id == customerId, ct))
             throw new NotRecoveredException("Its customer is not on this PC.");
         foreach (var l in lines)
         {
@@ -115,8 +115,8 @@ public sealed partial class RecoveryReplayer
                 creditLines.Add(new PralInvoice.CreditLine(prod.Sku, prod.DisplayName, un.Name, line.UnitQty, prod.PctCode, prod.TaxRate, prod.ThirdSchedule, line.Net, line.Tax));
             }
             if (prod.Kind == ProductKind.Service) continue;     // nothing was sold to take back
-            var lots = original != null && orig != null ? await StockLots.ReturnableAsync(db, original.Id, orig.Id, ct) : null;
-            await stock.ReceiveAsync(actor, locationId, prod.Id, line.RestockState, line.BaseQty, line.Cost,
+            var lots = original != null && orig != null ? await StockLots.ReturnableAsync(_db, original.Id, orig.Id, ct) : null;
+            await _stock.ReceiveAsync(actor, locationId, prod.Id, line.RestockState, line.BaseQty, line.Cost,
                 MovementType.SaleReturn, new MovementSource("sale_return", id, line.Id, businessDate, ret.Number),
                 new UnitSnapshot(un.Code, line.UnitQty, un.FactorToBase), ct,
                 lots == null ? null : LotPlan.Into(lots, LotRest.NoDate));
@@ -136,16 +136,16 @@ public sealed partial class RecoveryReplayer
             .Debit(refundAccount, Math.Max(0, -ret.Total), refundOwner, refundPartyId, refundShiftId, refundTender)
             .Debit("1200", ret.CostTotal).Credit("5000", ret.CostTotal)
             .Debit("5300", Math.Max(0, ret.Rounding)).Credit("5300", Math.Max(0, -ret.Rounding));
-        db.SaleReturns.Add(ret);
-        if (original != null) await fiscal.EnqueueReturnAsync(ret, original, ct);
+        _db.SaleReturns.Add(ret);
+        if (original != null) await _fiscal.EnqueueReturnAsync(ret, original, ct);
         else
         {
             var customerName = ret.CustomerId is { } c
-                ? await db.Customers.AsNoTracking().Where(x => x.Id == c).Select(x => x.Name).SingleAsync(ct)
+                ? await _db.Customers.AsNoTracking().Where(x => x.Id == c).Select(x => x.Name).SingleAsync(ct)
                 : string.Empty;
-            await fiscal.EnqueueReturnWithoutBillAsync(ret, creditLines, customerName, ct);
+            await _fiscal.EnqueueReturnWithoutBillAsync(ret, creditLines, customerName, ct);
         }
-        await posting.PostAsync(actor, businessDate, "sale_return", ret.Id, ret.Number,
+        await _journal.PostAsync(actor, businessDate, "sale_return", ret.Id, ret.Number,
             original == null ? $"Return without a bill: {ret.Reason}" : $"Return against {original.Number}: {ret.Reason}", refundJournal, ct);
     }
 }

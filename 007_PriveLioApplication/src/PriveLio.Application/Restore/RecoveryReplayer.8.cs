@@ -19,11 +19,11 @@ namespace PriveLio.Application.Restore;
 public sealed partial class RecoveryReplayer
 {
     /// <exception cref="NotRecoveredException">The PC has not received this transfer yet.</exception>
-    public async Task ApplyAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task TransferReceivedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Get<Guid>(p, "transferId");
 
-        var incoming = await db.IncomingTransfers.Include(t => t.Lines)
+        var incoming = await _db.IncomingTransfers.Include(t => t.Lines)
                                .SingleOrDefaultAsync(t => t.Id == id, ct)
                        ?? throw new NotRecoveredException(
                               "This PC does not have the transfer yet. Once it appears under " +
@@ -37,9 +37,9 @@ public sealed partial class RecoveryReplayer
 
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
 
-        var store = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var store = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
         var locationId = p.GuidOrNull("locationId") ?? store.DefaultLocationId;
-        var businessDate = p.DateOrNull("businessDate") ?? dates.BusinessDate(e.OccurredAtUtc);
+        var businessDate = p.DateOrNull("businessDate") ?? _clock.BusinessDate(e.OccurredAtUtc);
 
         incoming.ReceiptNumber = Payload.Str(p, "receiptNumber");
 
@@ -67,14 +67,14 @@ public sealed partial class RecoveryReplayer
                 : null;
             var productId = chosen ?? line.LocalProductId ?? line.ProductId;
 
-            if (!await db.Products.AnyAsync(x => x.Id == productId, ct))
+            if (!await _db.Products.AnyAsync(x => x.Id == productId, ct))
                 throw new NotRecoveredException($"The item '{line.Title}' was counted into is not on this PC.");
 
             // LocalProductId stays, so every later event - stocktake, supplier invoice,
             // transfer out from here - finds the same product again.
             line.LocalProductId = productId;
 
-            await ledger.ReceiveAsync(actor, locationId, productId,
+            await _stock.ReceiveAsync(actor, locationId, productId,
                 StockState.Available, qty, line.ReceivedValue ?? 0m,
                 MovementType.BranchTransferIn,
                 new MovementSource("branch_receipt", incoming.Id, line.Id, businessDate,
@@ -97,7 +97,7 @@ public sealed partial class RecoveryReplayer
         incoming.ReceivedBy = actor.StaffId;
 
         if (incoming.ValueTotal > 0)
-            await posts.PostAsync(actor, businessDate, "branch_receipt",
+            await _journal.PostAsync(actor, businessDate, "branch_receipt",
                 incoming.Id, incoming.ReceiptNumber,
                 $"Received from {incoming.FromBranchCode}: {incoming.Number}", new JournalDraft()
                     .Debit("1200", incoming.ReceivedValue!.Value)
@@ -105,12 +105,12 @@ public sealed partial class RecoveryReplayer
                     .Credit("1300", incoming.ValueTotal),
                 ct);
 
-        var change = await db.InboundChanges.SingleOrDefaultAsync(c => c.Id == incoming.ChangeId, ct);
+        var change = await _db.InboundChanges.SingleOrDefaultAsync(c => c.Id == incoming.ChangeId, ct);
         if (change is not null)
         {
             change.Status = InboundChangeStatus.Settled;
             change.Detail = $"Counted in as {incoming.ReceiptNumber} (recovered from PriveLio Cloud after a restore).";
-            change.SettledAtUtc = dates.UtcNow;
+            change.SettledAtUtc = _clock.UtcNow;
             change.ReportedAtUtc = null;
         }
     }

@@ -14,16 +14,14 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Restore;
 
-public sealed partial class RecoveryReplayer(AppDbContext db, OwnerSession owner, IMoneyAccountService accounts,
-    IJournalService journal, IInventoryMovementService stock, ICounterService counters,
-    ISupplierBalanceService ledger)
+public sealed partial class RecoveryReplayer
 {
-    public async Task LateChargeAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task LaterChargeAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await db.PurchaseLaterCharges.AnyAsync(x => x.Id == id, ct)) return;
+        if (await _db.PurchaseLaterCharges.AnyAsync(x => x.Id == id, ct)) return;
         var receiptId = Payload.Get<Guid>(p, "receiptId");
-        var receipt = await db.PurchaseReceipts.AsNoTracking().Include(r => r.Lines)
+        var receipt = await _db.PurchaseReceipts.AsNoTracking().Include(r => r.Lines)
             .SingleOrDefaultAsync(r => r.Id == receiptId, ct)
             ?? throw new NotRecoveredException("The purchase it was added to is not on this PC.");
         var actor = await ActorAsync(owner, e, p, ct);
@@ -104,7 +102,7 @@ public sealed partial class RecoveryReplayer(AppDbContext db, OwnerSession owner
             foreach (var mv in Payload.Each(l, "moves"))
             {
                 var state = Enum.Parse<StockState>(Payload.StrOrNull(mv, "state") ?? "sellable", true);
-                await stock.RevalueAsync(actor, Payload.Get<Guid>(mv, "locationId"), shared.ProductId, state,
+                await _stock.RevalueAsync(actor, Payload.Get<Guid>(mv, "locationId"), shared.ProductId, state,
                     shared.Description, Payload.Dec(mv, "value"), MovementType.StockCorrection,
                     new MovementSource("purchase_later_charge", id, shared.Id, date), new UnitSnapshot(shared.BaseUnitCode), ct);
             }
@@ -116,9 +114,9 @@ public sealed partial class RecoveryReplayer(AppDbContext db, OwnerSession owner
             .Credit("2000", charge.OnSupplierBill, PartyType.Supplier, charge.SupplierId);
         foreach (var i in charge.Items.Where(i => !i.OnSupplierBill))
             draw.Credit(i.AccountCode!, i.Amount, null, null, i.Tender == Tender.Cash ? i.ShiftId : null, i.Tender);
-        db.PurchaseLaterCharges.Add(charge);
+        _db.PurchaseLaterCharges.Add(charge);
         var how = string.Join(", ", charge.Items.Select(i => PurchaseCharges.Label(i.Kind).ToLowerInvariant()).Distinct());
-        await journal.PostAsync(actor, date, "purchase_later_charge", id, charge.Number,
+        await _journal.PostAsync(actor, date, "purchase_later_charge", id, charge.Number,
             $"Later charge on {receipt.Number} ({receipt.SupplierName}): {how}" +
             (charge.Reference is null ? "" : $", their bill {charge.Reference}"), draw, ct);
     }

@@ -11,7 +11,6 @@ using PriveLio.Domain.Pricing;
 using PriveLio.Domain.Sales;
 using PriveLio.Domain.Store;
 using PriveLio.Contracts.V1;
-using static PriveLio.Application.Restore.Payload;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Restore;
@@ -21,90 +20,90 @@ public sealed partial class RecoveryReplayer
     /// <summary>A sale made on the old store PC after the backup, replayed here with its stock, payments and journal.</summary>
     private async Task SaleAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
-        var id = Id(p, "id");
-        if (await haj.Sales.AnyAsync(s => s.Id == id, ct)) return;   // Came again — nothing to do.
+        var id = Payload.Id(p, "id");
+        if (await _db.Sales.AnyAsync(s => s.Id == id, ct)) return;   // Came again — nothing to do.
 
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
-        var settings = await haj.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
 
-        var counterId = Get<Guid>(p, "counterId");
-        var shiftId = Get<Guid>(p, "shiftId");
-        var customerId = GuidOrNull(p, "customerId");
+        var counterId = Payload.Get<Guid>(p, "counterId");
+        var shiftId = Payload.Get<Guid>(p, "shiftId");
+        var customerId = Payload.GuidOrNull(p, "customerId");
 
-        var counter = await haj.Counters.AsNoTracking().SingleOrDefaultAsync(c => c.Id == counterId, ct)
+        var counter = await _db.Counters.AsNoTracking().SingleOrDefaultAsync(c => c.Id == counterId, ct)
                       ?? throw new NotRecoveredException("Its counter was added on the old store PC after the backup and is not on this PC.");
-        if (!await haj.Shifts.AnyAsync(s => s.Id == shiftId, ct))
+        if (!await _db.Shifts.AnyAsync(s => s.Id == shiftId, ct))
             throw new NotRecoveredException($"Its shift on {counter.Name} is not on this PC.");
 
         Customer? customer = null;
         if (customerId is { } cid)
-            customer = await haj.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid, ct)
+            customer = await _db.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid, ct)
                        ?? throw new NotRecoveredException("Its customer is not on this PC (made on the old store PC after the backup, before PriveLio Cloud kept customers).");
 
-        var lines = Each(p, "lines").ToList();
-        var locationId = lines.Select(l => GuidOrNull(l, "locationId")).FirstOrDefault(l => l is not null)
+        var lines = Payload.Each(p, "lines").ToList();
+        var locationId = lines.Select(l => Payload.GuidOrNull(l, "locationId")).FirstOrDefault(l => l is not null)
                          ?? settings.DefaultLocationId;
-        if (!await haj.Locations.AnyAsync(l => l.Id == locationId, ct))
+        if (!await _db.Locations.AnyAsync(l => l.Id == locationId, ct))
             throw new NotRecoveredException("The place its goods left from is not on this PC.");
 
-        var date = Date(p, "businessDate");
+        var date = Payload.Date(p, "businessDate");
         var extra = p.TryGetProperty("recovery", out var r) && r.ValueKind == JsonValueKind.Object ? r : default;
         var lineExtras = extra.ValueKind == JsonValueKind.Object
-            ? Each(extra, "lines").ToDictionary(x => Id(x, "id"), x => x)
+            ? Payload.Each(extra, "lines").ToDictionary(x => Payload.Id(x, "id"), x => x)
             : new Dictionary<Guid, JsonElement>();
 
         var sale = new Sale
         {
             Id = id, TenantId = owner.TenantId, BranchId = owner.BranchId, LocationId = locationId,
             CounterId = counterId, ShiftId = shiftId, CustomerId = customerId,
-            CustomerName = StrOrNull(p, "customerName") ?? customer?.Name
+            CustomerName = Payload.StrOrNull(p, "customerName") ?? customer?.Name
                            ?? Settings.ShopSettingsService.WalkInOf(settings).Name,
-            BuyerName = StrOrNull(p, "buyerName"),
-            PriceTier = StrOrNull(p, "priceTier") == "wholesale" ? PriceTier.Wholesale : PriceTier.Retail,
-            PricesIncludeTax = Bool(p, "pricesIncludeTax"), BusinessDate = date,
-            PostedAtUtc = Time(p, "postedAtUtc"), Number = Str(p, "number"),
-            CommandId = GuidOrNull(p, "commandId") ?? e.EventId,
-            StaffId = actor.StaffId, StaffName = actor.StaffName, OrderId = GuidOrNull(p, "orderId"),
-            GrossTotal = Dec(p, "grossTotal"), DiscountTotal = Dec(p, "discountTotal"),
-            TaxTotal = Dec(p, "taxTotal"), Rounding = Dec(p, "rounding"), PosFee = Dec(p, "posFee"),
-            Total = Dec(p, "total"), OnAccountAmount = Dec(p, "onAccountAmount"),
-            CustomerBalanceAfter = DecOrNull(p, "customerBalanceAfter")
+            BuyerName = Payload.StrOrNull(p, "buyerName"),
+            PriceTier = Payload.StrOrNull(p, "priceTier") == "wholesale" ? PriceTier.Wholesale : PriceTier.Retail,
+            PricesIncludeTax = Payload.Bool(p, "pricesIncludeTax"), BusinessDate = date,
+            PostedAtUtc = Payload.Time(p, "postedAtUtc"), Number = Payload.Str(p, "number"),
+            CommandId = Payload.GuidOrNull(p, "commandId") ?? e.EventId,
+            StaffId = actor.StaffId, StaffName = actor.StaffName, OrderId = Payload.GuidOrNull(p, "orderId"),
+            GrossTotal = Payload.Dec(p, "grossTotal"), DiscountTotal = Payload.Dec(p, "discountTotal"),
+            TaxTotal = Payload.Dec(p, "taxTotal"), Rounding = Payload.Dec(p, "rounding"), PosFee = Payload.Dec(p, "posFee"),
+            Total = Payload.Dec(p, "total"), OnAccountAmount = Payload.Dec(p, "onAccountAmount"),
+            CustomerBalanceAfter = Payload.DecOrNull(p, "customerBalanceAfter")
         };
 
         var lineNo = 0;
         foreach (var l in lines)
         {
-            var product = await ProductOfAsync(Get<Guid>(l, "productId"), "bill", ct);
+            var product = await ProductOfAsync(Payload.Get<Guid>(l, "productId"), "bill", ct);
 
-            var unitId = Get<Guid>(l, "productUnitId");
+            var unitId = Payload.Get<Guid>(l, "productUnitId");
             var unit = product.Units.FirstOrDefault(u => u.Id == unitId)
                        ?? throw new NotRecoveredException($"A unit of '{product.DisplayName}' on this bill is not on this PC.");
-            lineExtras.TryGetValue(Id(l, "id"), out var x);
+            lineExtras.TryGetValue(Payload.Id(l, "id"), out var x);
 
             var line = new SaleLine
             {
-                Id = Id(l, "id"), SaleId = id, LineNo = ++lineNo,
-                OrderLineId = x.ValueKind == JsonValueKind.Object ? GuidOrNull(x, "orderLineId") : null,
+                Id = Payload.Id(l, "id"), SaleId = id, LineNo = ++lineNo,
+                OrderLineId = x.ValueKind == JsonValueKind.Object ? Payload.GuidOrNull(x, "orderLineId") : null,
                 ProductId = product.Id, ProductUnitId = unit.Id,
-                Sku = (x.ValueKind == JsonValueKind.Object ? StrOrNull(x, "sku") : null) ?? product.Sku,
-                Description = StrOrNull(l, "description") ?? product.DisplayName,
+                Sku = (x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "sku") : null) ?? product.Sku,
+                Description = Payload.StrOrNull(l, "description") ?? product.DisplayName,
                 UrduName = string.IsNullOrWhiteSpace(product.UrduName) ? null : product.UrduName.Trim(),
-                UnitCode = StrOrNull(l, "unitCode") ?? unit.Code,
-                UnitName = (x.ValueKind == JsonValueKind.Object ? StrOrNull(x, "unitName") : null) ?? unit.Name,
-                Factor = Dec(l, "factor", unit.FactorToBase),
-                Qty = Dec(l, "qty"), BaseQty = Dec(l, "baseQty"),
-                UnitPrice = Dec(l, "unitPrice"), PriceSource = Opt<PriceSource?>(l, "priceSource") ?? PriceSource.ShopDefault,
-                PriceNote = x.ValueKind == JsonValueKind.Object ? StrOrNull(x, "priceNote") : null,
-                Gross = Dec(l, "gross"), Discount = Dec(l, "discount"),
-                DiscountReason = x.ValueKind == JsonValueKind.Object ? StrOrNull(x, "discountReason") : null,
-                TaxCategory = StrOrNull(l, "taxCategory") ?? product.TaxCategory,
-                TaxRate = Dec(l, "taxRate"), Tax = Dec(l, "tax"),
+                UnitCode = Payload.StrOrNull(l, "unitCode") ?? unit.Code,
+                UnitName = (x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "unitName") : null) ?? unit.Name,
+                Factor = Payload.Dec(l, "factor", unit.FactorToBase),
+                Qty = Payload.Dec(l, "qty"), BaseQty = Payload.Dec(l, "baseQty"),
+                UnitPrice = Payload.Dec(l, "unitPrice"), PriceSource = Payload.Opt<PriceSource?>(l, "priceSource") ?? PriceSource.ShopDefault,
+                PriceNote = x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "priceNote") : null,
+                Gross = Payload.Dec(l, "gross"), Discount = Payload.Dec(l, "discount"),
+                DiscountReason = x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "discountReason") : null,
+                TaxCategory = Payload.StrOrNull(l, "taxCategory") ?? product.TaxCategory,
+                TaxRate = Payload.Dec(l, "taxRate"), Tax = Payload.Dec(l, "tax"),
                 PctCode = product.PctCode, ThirdSchedule = product.ThirdSchedule,
-                Net = Dec(l, "net"), Total = Dec(l, "total"), Cost = Dec(l, "cost")
+                Net = Payload.Dec(l, "net"), Total = Payload.Dec(l, "total"), Cost = Payload.Dec(l, "cost")
             };
 
             if (product.Kind != ProductKind.Service)
-                await ham.IssueValueAsync(actor, locationId, product.Id, StockState.OnHand,
+                await _stock.IssueValueAsync(actor, locationId, product.Id, StockState.OnHand,
                     product.DisplayName, line.BaseQty, line.Cost, MovementType.Sale,
                     new MovementSource("sale", id, line.Id, date), new UnitSnapshot(unit.Code, line.Qty, unit.FactorToBase), ct);
 
@@ -113,21 +112,21 @@ public sealed partial class RecoveryReplayer
 
         // The payments.
         var references = extra.ValueKind == JsonValueKind.Object
-            ? Each(extra, "payments").Select(x => StrOrNull(x, "reference")).ToList()
+            ? Payload.Each(extra, "payments").Select(x => Payload.StrOrNull(x, "reference")).ToList()
             : [];
         var draft = new JournalDraft();
         var index = 0;
-        foreach (var h in Each(p, "payments"))
+        foreach (var h in Payload.Each(p, "payments"))
         {
-            var tender = Get<Tender>(h, "tender");
+            var tender = Payload.Get<Tender>(h, "tender");
             var payment = new SalePayment
             {
-                Id = Ids.New(), SaleId = id, Tender = tender, Amount = Dec(h, "amount"),
-                Status = Opt<PaymentStatus?>(h, "status") ?? PaymentStatus.Captured,
-                MoneyAccountId = GuidOrNull(h, "moneyAccountId"),
-                MoneyAccountName = StrOrNull(h, "moneyAccountName"),
-                GatewayProvider = StrOrNull(h, "gatewayProvider"),
-                Reference = StrOrNull(h, "gatewayReference") ?? references.ElementAtOrDefault(index)
+                Id = Ids.New(), SaleId = id, Tender = tender, Amount = Payload.Dec(h, "amount"),
+                Status = Payload.Opt<PaymentStatus?>(h, "status") ?? PaymentStatus.Captured,
+                MoneyAccountId = Payload.GuidOrNull(h, "moneyAccountId"),
+                MoneyAccountName = Payload.StrOrNull(h, "moneyAccountName"),
+                GatewayProvider = Payload.StrOrNull(h, "gatewayProvider"),
+                Reference = Payload.StrOrNull(h, "gatewayReference") ?? references.ElementAtOrDefault(index)
             };
             index++;
             sale.Payments.Add(payment);
@@ -142,8 +141,8 @@ public sealed partial class RecoveryReplayer
                 tender == Tender.Cash ? shiftId : null, tender);
         }
 
-        sale.CashTendered = Dec(p, "cashTendered", sale.Payments.Where(x => x.Tender == Tender.Cash).Sum(x => x.Amount));
-        sale.ChangeGiven = Dec(p, "changeGiven", sale.CashTendered - sale.Payments.Where(x => x.Tender == Tender.Cash).Sum(x => x.Amount));
+        sale.CashTendered = Payload.Dec(p, "cashTendered", sale.Payments.Where(x => x.Tender == Tender.Cash).Sum(x => x.Amount));
+        sale.ChangeGiven = Payload.Dec(p, "changeGiven", sale.CashTendered - sale.Payments.Where(x => x.Tender == Tender.Cash).Sum(x => x.Amount));
 
         draft.Credit("4000", sale.Lines.Sum(x => x.Net));
         draft.Credit("2200", sale.TaxTotal + sale.PosFee);
@@ -152,17 +151,17 @@ public sealed partial class RecoveryReplayer
         draft.Credit("5300", Math.Max(0m, sale.Rounding));
         draft.Debit("5300", Math.Max(0m, -sale.Rounding));
 
-        haj.Sales.Add(sale);
+        _db.Sales.Add(sale);
 
         // The held bill it came from, closed the same as at the counter.
-        await Trade.HeldBillService.CloseAsync(haj, GuidOrNull(p, "heldBillId"), owner.BranchId, "sold", sale.Id, sale.Number, sale.PostedAtUtc, ct);
+        await Trade.HeldBillService.CloseAsync(_db, Payload.GuidOrNull(p, "heldBillId"), owner.BranchId, "sold", sale.Id, sale.Number, sale.PostedAtUtc, ct);
 
-        await hap.EnqueueAsync(sale, ct);
-        await han.PostAsync(actor, date, "sale", sale.Id, sale.Number,
+        await _fiscal.EnqueueAsync(sale, ct);
+        await _journal.PostAsync(actor, date, "sale", sale.Id, sale.Number,
             "Sale to " + sale.CustomerName, draft, ct);
 
-        if (GuidOrNull(p, "commandId") is { } command && StrOrNull(p, "requestHash") is { } hash && !await haj.CommandRecords.AnyAsync(c => c.CommandId == command, ct))
-            haj.CommandRecords.Add(new CommandRecord { CommandId = command, TenantId = owner.TenantId,
+        if (Payload.GuidOrNull(p, "commandId") is { } command && Payload.StrOrNull(p, "requestHash") is { } hash && !await _db.CommandRecords.AnyAsync(c => c.CommandId == command, ct))
+            _db.CommandRecords.Add(new CommandRecord { CommandId = command, TenantId = owner.TenantId,
                 CommandType = "sale.post", RequestHash = hash, ResultType = "sale",
                 ResultId = sale.Id, StaffId = actor.StaffId, CreatedAtUtc = sale.PostedAtUtc });
     }

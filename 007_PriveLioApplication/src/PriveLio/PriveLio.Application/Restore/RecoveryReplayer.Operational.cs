@@ -20,13 +20,13 @@ public sealed partial class RecoveryReplayer
     /// A movement already present is left alone. An account that is not on this PC
     /// throws <see cref="NotRecoveredException"/>, so the movement is recorded by hand.
     /// </summary>
-    public async Task ReplayAsync(JsonElement p, Actor owner, SyncEventDto e,
+    private async Task CashMovementAsync(Actor owner, SyncEventDto e, JsonElement p,
         CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
 
-        if (await db.CashMovements.AnyAsync(x => x.Id == id, ct)) return;
-        var actor = await ActorAsync(owner, e, p, ct, staffIdKey: "staffId", staffNameKey: "staffName");
+        if (await _db.CashMovements.AnyAsync(x => x.Id == id, ct)) return;
+        var actor = await ActorAsync(owner, e, p, ct, staffIdField: "staffId", staffNameField: "staffName");
 
         var kind = Payload.Get<CashMovementKind>(p, "kind");
         var amount = Payload.Dec(p, "amount");
@@ -39,7 +39,7 @@ public sealed partial class RecoveryReplayer
             || kind is CashMovementKind.BankDepositOut or CashMovementKind.BankWithdrawal
             ? await DrawerAsync(p, counterId, ct, "shiftId") : null;
 
-        if (!await db.Accounts.AnyAsync(a => a.Code == account, ct)) throw new NotRecoveredException(
+        if (!await _db.Accounts.AnyAsync(a => a.Code == account, ct)) throw new NotRecoveredException(
             kind == CashMovementKind.ExpenseOut
                 ? "Its expense category (" + (Payload.StrOrNull(p, "categoryName") ?? Payload.StrOrNull(p, "category"))
                     + ") was added on the old store PC after the backup. Add it again, then record the expense by hand."
@@ -48,7 +48,7 @@ public sealed partial class RecoveryReplayer
         var moneyAccountId = Payload.GuidOrNull(p, "moneyAccountId");
         var toMoneyAccountId = Payload.GuidOrNull(p, "toMoneyAccountId");
         var money = moneyAccountId is { } mid
-            ? await db.MoneyAccounts.AsNoTracking().SingleOrDefaultAsync(a => a.Id == mid, ct) : null;
+            ? await _db.MoneyAccounts.AsNoTracking().SingleOrDefaultAsync(a => a.Id == mid, ct) : null;
 
         // A movement on a bank or wallet account that is not here has no book to be
         // posted to; only an expense falls back to its own account lookup.
@@ -85,7 +85,7 @@ public sealed partial class RecoveryReplayer
                 var tenderAccount = await AccountOfAsync(owner.TenantId, tender, moneyAccountId, ct);
                 journal = new JournalDraft()
                     .Debit(account, amount)
-                    .Credit(tenderAccount, amount, counterId: shiftId, tender: tender);
+                    .Credit(tenderAccount, amount, shiftId: shiftId, tender: tender);
                 narration = "Expense: " + (Payload.StrOrNull(p, "categoryName") ?? m.Category)
                           + (m.Payee is { Length: > 0 } pay ? ", " + pay : string.Empty);
                 jt = "expense";
@@ -93,13 +93,13 @@ public sealed partial class RecoveryReplayer
             case CashMovementKind.BankDepositOut:
                 journal = new JournalDraft()
                     .Debit(settleAccount, amount, tender: settleTender)
-                    .Credit("1000", amount, counterId: shiftId, tender: Tender.Cash);
+                    .Credit("1000", amount, shiftId: shiftId, tender: Tender.Cash);
                 narration = "Cash deposited to " + (m.MoneyAccountName ?? "the bank");
                 jt = "bank_deposit";
                 break;
             case CashMovementKind.BankWithdrawal:
                 journal = new JournalDraft()
-                    .Debit("1000", amount, counterId: shiftId, tender: Tender.Cash)
+                    .Debit("1000", amount, shiftId: shiftId, tender: Tender.Cash)
                     .Credit(settleAccount, amount, tender: settleTender);
                 narration = "Cash drawn from " + (m.MoneyAccountName ?? "the bank");
                 jt = "bank_withdrawal";
@@ -107,20 +107,20 @@ public sealed partial class RecoveryReplayer
             case CashMovementKind.OwnerDrawing:
                 journal = money is not null
                     ? new JournalDraft().Debit("3200", amount).Credit(settleAccount, amount, tender: settleTender)
-                    : new JournalDraft().Debit("3200", amount).Credit("1000", amount, counterId: shiftId, tender: Tender.Cash);
+                    : new JournalDraft().Debit("3200", amount).Credit("1000", amount, shiftId: shiftId, tender: Tender.Cash);
                 narration = "Owner took cash from " + (m.MoneyAccountName ?? "the drawer");
                 jt = "owner_drawing";
                 break;
             case CashMovementKind.OwnerCapital:
                 journal = money is not null
                     ? new JournalDraft().Debit(settleAccount, amount, tender: settleTender).Credit("3000", amount)
-                    : new JournalDraft().Debit("1000", amount, counterId: shiftId, tender: Tender.Cash).Credit("3000", amount);
+                    : new JournalDraft().Debit("1000", amount, shiftId: shiftId, tender: Tender.Cash).Credit("3000", amount);
                 narration = "Owner put in cash to " + (m.MoneyAccountName ?? "the drawer");
                 jt = "owner_capital";
                 break;
             default:
                 var to = toMoneyAccountId is { } tid
-                    ? await db.MoneyAccounts.AsNoTracking().SingleOrDefaultAsync(a => a.Id == tid, ct) : null;
+                    ? await _db.MoneyAccounts.AsNoTracking().SingleOrDefaultAsync(a => a.Id == tid, ct) : null;
                 if (to is null || money is null)
                     throw new NotRecoveredException("One of the two accounts it moved money between is not on this PC. Add the account again, then record this by hand.");
                 journal = new JournalDraft()
@@ -130,7 +130,7 @@ public sealed partial class RecoveryReplayer
                 jt = "money_transfer";
                 break;
         }
-        db.CashMovements.Add(m);
-        await posting.PostAsync(actor, on, jt, id, m.Number, narration, journal, ct);
+        _db.CashMovements.Add(m);
+        await _journal.PostAsync(actor, on, jt, id, m.Number, narration, journal, ct);
     }
 }

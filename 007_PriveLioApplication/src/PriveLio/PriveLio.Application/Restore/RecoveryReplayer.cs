@@ -22,17 +22,17 @@ namespace PriveLio.Application.Restore;
 /// </summary>
 public sealed partial class RecoveryReplayer
 {
-    async Task PostPurchaseReceiptAsync(SyncEvent e, JsonElement p, Owner owner, CancellationToken ct)
+    async Task PurchaseAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await db.PurchaseReceipts.AnyAsync(x => x.Id == id, ct)) return;
+        if (await _db.PurchaseReceipts.AnyAsync(x => x.Id == id, ct)) return;
 
         var supplierId = Payload.Get<Guid>(p, "supplierId");
         await RequireSupplierAsync(supplierId, ct);
-        var supplier = await db.Suppliers.AsNoTracking().SingleAsync(s => s.Id == supplierId, ct);
+        var supplier = await _db.Suppliers.AsNoTracking().SingleAsync(s => s.Id == supplierId, ct);
 
         var actor = await ActorAsync(owner, e, p, ct);
-        var settings = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
 
         var lines = Payload.Each(p, "lines").ToList();
         var location = lines.Select(l => Payload.GuidOrNull(l, "locationId"))
@@ -61,7 +61,7 @@ public sealed partial class RecoveryReplayer
             ShiftId = Payload.GuidOrNull(p, "shiftId"),
         };
         if (receipt.ShiftId is { } shift
-            && !await db.Shifts.AnyAsync(s => s.Id == shift, ct))
+            && !await _db.Shifts.AnyAsync(s => s.Id == shift, ct))
             throw new NotRecoveredException("The shift whose drawer paid for it is not on this PC.");
 
         // The order it was received against, when there was one.
@@ -71,7 +71,7 @@ public sealed partial class RecoveryReplayer
         if (orderJson is { } ojson)
         {
             Guid orderId = Payload.Id(ojson, "id");
-            order = await db.PurchaseOrders.Include(o => o.Lines)
+            order = await _db.PurchaseOrders.Include(o => o.Lines)
                 .SingleOrDefaultAsync(o => o.Id == orderId, ct)
                 ?? throw new NotRecoveredException("The purchase order it was received against is not on this PC.");
             receipt.PurchaseOrderId = order.Id;
@@ -125,7 +125,7 @@ public sealed partial class RecoveryReplayer
                 : (line.ExpiryDate is not null || line.BatchNo is not null
                     ? LotPlan.Into([new LotSpec(line.ExpiryDate, line.BatchNo, line.BaseQty)], LotRest.NoDate)
                     : LotPlan.NoDate);
-            await stock.ReceiveAsync(actor, location, product.Id, StockState.Available,
+            await _stock.ReceiveAsync(actor, location, product.Id, StockState.Available,
                 line.BaseQty, line.Net + line.LandedCost, MovementType.PurchaseReceipt,
                 new MovementSource("purchase", receipt.Id, line.Id, date, receipt.Number),
                 new UnitSnapshot(unit.Code, line.Qty + line.FreeQty, unit.FactorToBase), ct, plan);
@@ -180,11 +180,11 @@ public sealed partial class RecoveryReplayer
             receipt.Charges.Add(charge);
         }
 
-        db.PurchaseReceipts.Add(receipt);
+        _db.PurchaseReceipts.Add(receipt);
         // Posts the journal built above: stock into inventory, the bill to
         // accounts payable, and whatever was paid at once out of its account
         // or drawer.
-        await ledger.PostAsync(actor, receipt.BusinessDate, "purchase", receipt.Id,
+        await _journal.PostAsync(actor, receipt.BusinessDate, "purchase", receipt.Id,
             receipt.Number, $"Purchase from {supplier.Name}", postingDraft, ct);
     }
 }

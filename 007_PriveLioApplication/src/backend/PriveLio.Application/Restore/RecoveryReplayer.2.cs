@@ -1,7 +1,6 @@
 using System.Text.Json;
 using PriveLio.Application.Posting;
-using PriveLio.Application.Recovery;
-using PriveLio.Contracts;
+using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Operations;
@@ -12,10 +11,10 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    public async Task VoidAsync(Actor owner, V1.SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task SaleVoidedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var sale = await db.Sales.Include(s => s.Lines).Include(s => s.Payments)
+        var sale = await _db.Sales.Include(s => s.Lines).Include(s => s.Payments)
                        .SingleOrDefaultAsync(s => s.Id == id, ct)
                    ?? throw new NotRecoveredException("The bill it voids is not on this PC.");
         if (sale.Status == DocumentStatus.Voided) return;
@@ -26,22 +25,22 @@ public sealed partial class RecoveryReplayer
         var voidShiftId = Payload.GuidOrNull(p, "voidShiftId");
         // Cash handed back needs a drawer: fall back to the bill's own shift while it is still open.
         if (voidShiftId is null && sale.Payments.Any(x => x.Tender == Tender.Cash))
-            voidShiftId = await db.Shifts.AsNoTracking()
+            voidShiftId = await _db.Shifts.AsNoTracking()
                 .Where(s => s.Id == sale.ShiftId && s.Status == ShiftStatus.Open)
                 .Select(s => (Guid?)s.Id)
                 .SingleOrDefaultAsync(ct);
 
         var source = new MovementSource("sale_void", sale.Id, null, businessDate, null);
-        var movements = await db.InventoryMovements.AsNoTracking()
+        var movements = await _db.InventoryMovements.AsNoTracking()
             .Where(m => m.SourceType == "sale" && m.SourceId == sale.Id)
             .ToListAsync(ct);
         foreach (var m in movements.Where(m => m.QtyBase < 0m).OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
-            await ledger.ReceiveAsync(actor, m.LocationId, m.ProductId, m.State, -m.QtyBase, -m.Value,
+            await _stock.ReceiveAsync(actor, m.LocationId, m.ProductId, m.State, -m.QtyBase, -m.Value,
                 MovementType.SaleVoid, source with { LineId = m.SourceLineId },
                 new UnitSnapshot(m.UnitCode, m.UnitQty, m.Factor), ct,
-                LotPlan.Into(await StockLots.OfMovementAsync(db, m.Id, ct), LotRest.NoDate));
+                LotPlan.Into(await StockLots.OfMovementAsync(_db, m.Id, ct), LotRest.NoDate));
 
-        var entry = await db.JournalEntries.AsNoTracking().Include(x => x.Lines)
+        var entry = await _db.JournalEntries.AsNoTracking().Include(x => x.Lines)
                         .SingleOrDefaultAsync(x => x.SourceType == "sale" && x.SourceId == sale.Id && x.ReversalOfId == null, ct)
                     ?? throw new NotRecoveredException($"The journal entry of {sale.Number} is not on this PC.");
 
@@ -54,7 +53,7 @@ public sealed partial class RecoveryReplayer
         }
 
         var reason = Payload.StrOrNull(p, "reason") ?? "Voided on the old store PC";
-        var reversal = await poster.PostAsync(actor, businessDate, "sale_void", sale.Id, $"{sale.Number}-V",
+        var reversal = await _journal.PostAsync(actor, businessDate, "sale_void", sale.Id, $"{sale.Number}-V",
             $"Void {sale.Number}: {reason}", draft, ct);
         reversal.ReversalOfId = entry.Id;
 
@@ -64,6 +63,6 @@ public sealed partial class RecoveryReplayer
         sale.VoidedByName = actor.StaffName;
         sale.VoidReason = reason;
         sale.VoidShiftId = voidShiftId;
-        await replication.EnqueueVoidAsync(sale, voidedAt, ct);
+        await _fiscal.EnqueueVoidAsync(sale, voidedAt, ct);
     }
 }

@@ -9,7 +9,7 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    private async Task ApplyProductUpsertedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task ProductAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
         var version = Payload.Int(p, "version", e.AggregateVersion);
@@ -76,7 +76,7 @@ public sealed partial class RecoveryReplayer
             product.BrandId = null;
         }
 
-        var date = _businessDays.BusinessDate(e.OccurredAtUtc);
+        var date = _clock.BusinessDate(e.OccurredAtUtc);
         var order = 0;
         foreach (var unit in Payload.Each(p, "units"))
         {
@@ -146,7 +146,7 @@ public sealed partial class RecoveryReplayer
             _db.Products.Add(product);
         }
 
-        await _indexer.IndexAsync(product, brandName, ct);
+        await _search.IndexAsync(product, brandName, ct);
 
         void UpsertPrice(ProductUnit unit, PriceTier tier, decimal? price)
         {

@@ -14,7 +14,7 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    private async Task Moving(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task PlaceTransferAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
         if (await _db.StockTransfers.AnyAsync(x => x.Id == id, ct)) return;

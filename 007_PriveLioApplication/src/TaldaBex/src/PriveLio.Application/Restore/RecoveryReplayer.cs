@@ -9,13 +9,13 @@ namespace PriveLio.Application.Restore;
 public sealed partial class RecoveryReplayer
 {
     // Charges are add-only: re-applying one is a no-op. The id IS the dedupe key.
-    private async Task ReplayLatePaymentChargeAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task LateChargeAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await db.LatePaymentCharges.AnyAsync(x => x.Id == id, ct)) return;
+        if (await _db.LatePaymentCharges.AnyAsync(x => x.Id == id, ct)) return;
 
         var customerId = Payload.Get<Guid>(p, "partyId");
-        if (!await db.Customers.AnyAsync(c => c.Id == customerId, ct))
+        if (!await _db.Customers.AnyAsync(c => c.Id == customerId, ct))
             throw new NotRecoveredException("Its customer is not on this PC.");
 
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
@@ -45,12 +45,12 @@ public sealed partial class RecoveryReplayer
             StaffName = Payload.StrOrNull(p, "staffName") ?? actor.StaffName
         };
 
-        db.LatePaymentCharges.Add(charge);
+        _db.LatePaymentCharges.Add(charge);
 
         var posting = new JournalDraft()
             .Debit("1100", charge.Amount, PartyType.Customer, charge.CustomerId)
             .Credit("4900", charge.Amount);
-        await poster.PostAsync(actor, charge.BusinessDate, "late_payment_charge", charge.Id,
+        await _journal.PostAsync(actor, charge.BusinessDate, "late_payment_charge", charge.Id,
             charge.Number,
             $"Late payment charge on {charge.BillNumber} "
             + $"({charge.OverdueDays} {(charge.OverdueDays == 1 ? "day" : "days")} overdue)",

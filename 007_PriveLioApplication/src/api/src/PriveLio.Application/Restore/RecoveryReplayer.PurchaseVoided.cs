@@ -20,7 +20,7 @@ public sealed partial class RecoveryReplayer
         JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var receipt = await haj.PurchaseReceipts.Include(x => x.Lines)
+        var receipt = await _db.PurchaseReceipts.Include(x => x.Lines)
                           .SingleOrDefaultAsync(x => x.Id == id, ct)
                       ?? throw new NotRecoveredException(
                           "The bill it voids is not on this PC.");
@@ -31,7 +31,7 @@ public sealed partial class RecoveryReplayer
         var date = Payload.DateOrNull(p, "voidedOn") ?? receipt.BusinessDate;
         var source = new MovementSource("purchase_void", id, null, date);
 
-        var moves = await haj.InventoryMovements.AsNoTracking()
+        var moves = await _db.InventoryMovements.AsNoTracking()
             .Where(m => m.SourceType == "purchase" && m.SourceId == id)
             .ToListAsync(ct);
 
@@ -41,18 +41,18 @@ public sealed partial class RecoveryReplayer
         foreach (var move in moves
                      .Where(m => m.QtyBase < 0 && m.State != StockState.Allocated)
                      .OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
-            await ham.IssueValueAsync(actor, move.LocationId, move.ProductId,
+            await _stock.IssueValueAsync(actor, move.LocationId, move.ProductId,
                 move.State, names.GetValueOrDefault(move.ProductId, "?"),
                 move.QtyBase, move.Value,
                 MovementType.PurchaseVoid,
                 source with { LineId = move.SourceLineId },
                 new UnitSnapshot(move.UnitCode, move.UnitQty, move.Factor),
-                ct, await StockLots.OfMovementAsync(haj, move.Id, ct));
+                ct, await StockLots.OfMovementAsync(_db, move.Id, ct));
 
         // What the bill received comes back off the order it filled.
         if (receipt.PurchaseOrderId is { } orderId)
         {
-            var order = await haj.PurchaseOrders.Include(o => o.Lines)
+            var order = await _db.PurchaseOrders.Include(o => o.Lines)
                 .SingleOrDefaultAsync(o => o.Id == orderId, ct);
             if (order is not null)
             {
@@ -87,7 +87,7 @@ public sealed partial class RecoveryReplayer
             : null;
 
         Guid? currentSupplier =
-            await haj.PurchaseSupplierChanges.AnyAsync(c => c.ReceiptId == id, ct)
+            await _db.PurchaseSupplierChanges.AnyAsync(c => c.ReceiptId == id, ct)
                 ? receipt.SupplierId : null;
 
         await ReverseAsync(actor, "purchase", id, "purchase_void",
@@ -110,10 +110,10 @@ public sealed partial class RecoveryReplayer
         System.Text.Json.JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await haj.SupplierCreditNotes.AnyAsync(x => x.Id == id, ct)) return;
+        if (await _db.SupplierCreditNotes.AnyAsync(x => x.Id == id, ct)) return;
 
         var returnId = Payload.Get<Guid>(p, "returnId");
-        var ret = await haj.SupplierReturns.AsNoTracking()
+        var ret = await _db.SupplierReturns.AsNoTracking()
                       .SingleOrDefaultAsync(x => x.Id == returnId, ct)
                   ?? throw new NotRecoveredException(
                       "The return to the supplier it credits is not on this PC.");
@@ -133,7 +133,7 @@ public sealed partial class RecoveryReplayer
             BusinessDate = Payload.Date(p, "businessDate"),
             PostedAtUtc = e.OccurredAtUtc, StaffId = actor.StaffId,
         };
-        haj.SupplierCreditNotes.Add(note);
+        _db.SupplierCreditNotes.Add(note);
 
         var d = new JournalDraft();
         if (note.Amount > 0)
@@ -146,7 +146,7 @@ public sealed partial class RecoveryReplayer
             d.Debit("5200", note.WrittenOff);
             d.Credit("1150", note.WrittenOff, PartyType.Supplier, ret.SupplierId);
         }
-        await han.PostAsync(actor, note.BusinessDate, "supplier_credit", id,
+        await _journal.PostAsync(actor, note.BusinessDate, "supplier_credit", id,
             note.Number, "Credit from " + ret.SupplierName + " for " + ret.Number
                          + (note.SupplierReference is null ? "" : " (" + note.SupplierReference + ")"),
             d, ct);
@@ -156,11 +156,11 @@ public sealed partial class RecoveryReplayer
         System.Text.Json.JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        if (await haj.PurchaseOrders.AnyAsync(x => x.Id == id, ct)) return;
+        if (await _db.PurchaseOrders.AnyAsync(x => x.Id == id, ct)) return;
 
         var supplierId = Payload.Get<Guid>(p, "supplierId");
         await RequireSupplierAsync(supplierId, ct);
-        var supplier = await haj.Suppliers.AsNoTracking()
+        var supplier = await _db.Suppliers.AsNoTracking()
             .SingleAsync(s => s.Id == supplierId, ct);
         var actor = await ActorAsync(owner, e, p, ct);
 
@@ -198,14 +198,14 @@ public sealed partial class RecoveryReplayer
                 UnitCost = Payload.Dec(l, "unitCost"),
             });
         }
-        haj.PurchaseOrders.Add(order);
+        _db.PurchaseOrders.Add(order);
     }
 
     private async Task PurchaseOrderClosedAsync(Actor owner, SyncEventDto e,
         System.Text.Json.JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var order = await haj.PurchaseOrders.Include(o => o.Lines)
+        var order = await _db.PurchaseOrders.Include(o => o.Lines)
                         .SingleOrDefaultAsync(o => o.Id == id, ct)
                     ?? throw new NotRecoveredException(
                         "The purchase order it closes is not on this PC.");

@@ -23,8 +23,6 @@ namespace PriveLio.Application.Restore;
 /// </summary>
 public sealed partial class RecoveryReplayer
 {
-    IStoreDb db = null!;
-
     /// <summary>Puts one recorded event back on this PC.</summary>
     Task ReplayAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct) => e.EventType switch
     {
@@ -89,11 +87,11 @@ public sealed partial class RecoveryReplayer
         if (Payload.GuidOrNull(p, field) is { } s)
         {
             var shift = s;
-            return (await db.Shifts.AnyAsync(x => x.Id == shift, ct))
+            return (await _db.Shifts.AnyAsync(x => x.Id == shift, ct))
                 ? s : throw new NotRecoveredException("The shift whose drawer it went through is not on this PC.");
         }
         return counterId is { } counter
-            ? await db.Shifts.AsNoTracking().Where(x => x.CounterId == counter && x.Status == ShiftStatus.Open)
+            ? await _db.Shifts.AsNoTracking().Where(x => x.CounterId == counter && x.Status == ShiftStatus.Open)
                 .Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct)
             : null;
     }
@@ -103,7 +101,7 @@ public sealed partial class RecoveryReplayer
     async Task ExpenseVoidedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var m = await db.CashMovements.SingleOrDefaultAsync(x => x.Id == id, ct)
+        var m = await _db.CashMovements.SingleOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotRecoveredException("The expense it voids is not on this PC.");
         if (m.Status == DocumentStatus.Voided) return;
         var actor = await ActorAsync(owner, e, p, ct, "voidedById", "voidedBy");
@@ -123,7 +121,7 @@ public sealed partial class RecoveryReplayer
     async Task OwnerCashVoidedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var m = await db.CashMovements.SingleOrDefaultAsync(x => x.Id == id, ct)
+        var m = await _db.CashMovements.SingleOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotRecoveredException("The owner's cash it voids is not on this PC.");
         if (m.Status == DocumentStatus.Voided) return;
         var actor = await ActorAsync(owner, e, p, ct, "voidedById", "voidedBy");
@@ -145,7 +143,7 @@ public sealed partial class RecoveryReplayer
     async Task LateChargeVoidedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
-        var charge = await db.LatePaymentCharges.SingleOrDefaultAsync(x => x.Id == id, ct)
+        var charge = await _db.LatePaymentCharges.SingleOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotRecoveredException("The charge it voids is not on this PC.");
         if (charge.Status == DocumentStatus.Voided) return;
         var actor = await ActorAsync(owner, e, p, ct, "voidedById", "voidedByName");
@@ -168,7 +166,7 @@ public sealed partial class RecoveryReplayer
     /// <summary>Refuses a record whose supplier is not on this PC.</summary>
     async Task RequireSupplierAsync(Guid supplierId, CancellationToken ct)
     {
-        if (!await db.Suppliers.AnyAsync(s => s.Id == supplierId, ct))
+        if (!await _db.Suppliers.AnyAsync(s => s.Id == supplierId, ct))
             throw new NotRecoveredException("Its supplier is not on this PC.");
     }
 }

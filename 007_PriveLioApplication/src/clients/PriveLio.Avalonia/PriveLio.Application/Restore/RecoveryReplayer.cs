@@ -17,19 +17,19 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    async Task RIn(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    async Task TransferDispatchedAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = p.Id("id");
-        if (await db.BranchTransfers.AnyAsync(x => x.Id == id, ct))
+        if (await _db.BranchTransfers.AnyAsync(x => x.Id == id, ct))
             return;
         var toStore = p.Get<Guid>("toStoreBranchId");
-        var to = await db.PeerBranches.AsNoTracking()
+        var to = await _db.PeerBranches.AsNoTracking()
                      .SingleOrDefaultAsync(b => b.StoreBranchId == toStore, ct)
                  ?? throw new NotRecoveredException(
                      "The branch it was sent to is not known on this PC yet: "
                      + "sync with PriveLio Cloud, then record it by hand.");
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
-        var store = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var store = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
         var giver = p.GuidOrNull("fromLocationId") ?? store.DefaultLocationId;
         var on    = p.Date("businessDate");
         var t = new BranchTransfer
@@ -78,7 +78,7 @@ public sealed partial class RecoveryReplayer
                         lots.Select(x => new LotDto(x.ExpiryDate, x.BatchNo, x.Qty)).ToList(),
                         ApiJson.Options),
             };
-            await inv.IssueValueAsync(
+            await _stock.IssueValueAsync(
                 actor, giver, m.Id, StockState.Sellable, m.DisplayName,
                 line.BaseQty, line.Value, MovementType.BranchTransferOut,
                 new MovementSource("branch_transfer", t.Id, line.Id, on),
@@ -89,9 +89,9 @@ public sealed partial class RecoveryReplayer
         t.ValueTotal = p.Dec("valueTotal", t.Lines.Sum(x => x.Value));
 
         // dispatch -> Dr 1300 Branch transfer in transit, Cr 1200 FG.
-        db.BranchTransfers.Add(t);
+        _db.BranchTransfers.Add(t);
         if (t.ValueTotal > 0)
-            await journal.PostAsync(
+            await _journal.PostAsync(
                 actor, on, "branch_transfer", t.Id, t.Number,
                 $"Sent to {to.Code}",
                 new JournalDraft()

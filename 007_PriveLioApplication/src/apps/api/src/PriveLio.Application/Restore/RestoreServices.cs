@@ -17,11 +17,11 @@ namespace PriveLio.Application.Restore
         /// </summary>
         /// <param name="p">Event payload (a stock count with its lines).</param>
         /// <param name="ct">Cancellation.</param>
-        public async Task ReplayStockCountAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+        private async Task CountAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
         {
             var id = Payload.Id(p, "id");
 
-            StockCount? count = await db.StockCounts.Include(c => c.Lines).ThenInclude(l => l.Lots)
+            StockCount? count = await _db.StockCounts.Include(c => c.Lines).ThenInclude(l => l.Lots)
                 .SingleOrDefaultAsync(c => c.Id == id, ct);
             // The row already holds the document's final shape. Nothing new applies, and the
             // accounting the first run of this event wrote is still the entry on the books.
@@ -29,7 +29,7 @@ namespace PriveLio.Application.Restore
                 return;
 
             var counter = await ActorAsync(owner, e, p, ct, "postedBy", "staffName");
-            var st = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+            var st = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
 
             var lines = Payload.Each(p, "lines").ToList();
 
@@ -54,7 +54,7 @@ namespace PriveLio.Application.Restore
                     CreatedAtUtc = Payload.TimeOrNull(p, "createdAtUtc") ?? e.OccurredAtUtc,
                     CreatedBy = counter.StaffId
                 };
-                db.StockCounts.Add(count);
+                _db.StockCounts.Add(count);
             }
 
             foreach (var ln in Payload.Each(p, "counted"))
@@ -87,7 +87,7 @@ namespace PriveLio.Application.Restore
                             Math.Abs(qty));
                         if (qty < decimal.Zero)
                         {
-                            loss += -await stock.IssueFromAsync(
+                            loss += -await _stock.IssueFromAsync(
                                 counter, location, product.Id, StockState.Sellable,
                                 paper.Description, -qty,
                                 MovementType.CountCorrection, source,
@@ -96,12 +96,12 @@ namespace PriveLio.Application.Restore
                         }
                         else if (qty > decimal.Zero)
                         {
-                            StockBalance balance = await stock.BalanceAsync(
+                            StockBalance balance = await _stock.BalanceAsync(
                                 owner.TenantId, location, product.Id, StockState.Sellable, ct);
                             decimal value = balance.QtyBase > decimal.Zero
                                 ? Money.Round(Valuation.AverageUnitCost(balance.QtyBase, balance.Value) * qty)
                                 : decimal.Zero;
-                            await stock.ReceiveAsync(
+                            await _stock.ReceiveAsync(
                                 counter, location, product.Id, StockState.Sellable,
                                 qty, value, MovementType.CountCorrection, source,
                                 new UnitSnapshot(paper.BaseUnitCode, qty, decimal.One), ct,
@@ -115,7 +115,7 @@ namespace PriveLio.Application.Restore
                 var variance = paper.VarianceQty ?? decimal.Zero;
                 if (variance < decimal.Zero)
                 {
-                    await stock.IssueValueAsync(
+                    await _stock.IssueValueAsync(
                         counter, location, product.Id, StockState.Sellable,
                         paper.Description, -variance, -paper.Value,
                         MovementType.CountCorrection, source,
@@ -125,7 +125,7 @@ namespace PriveLio.Application.Restore
                 }
                 else if (variance > decimal.Zero)
                 {
-                    await stock.ReceiveAsync(
+                    await _stock.ReceiveAsync(
                         counter, location, product.Id, StockState.Sellable,
                         variance, paper.Value, MovementType.CountCorrection, source,
                         new UnitSnapshot(
@@ -160,10 +160,34 @@ namespace PriveLio.Application.Restore
                         .Credit("1200", rity);
                 }
                 if (draft.Lines.Count > 0)
-                    await posting.PostAsync(counter, date, "stock_count",
+                    await _journal.PostAsync(counter, date, "stock_count",
                         id, count.Number,
                         $"Stock count {count.Name}: {count.Reason}", draft, ct);
             }
+        }
+
+        /// <summary>The count's line for a counted product (the one the payload names, else a new one), with the counted figures.</summary>
+        private static StockCountLine CountLineFor(StockCount count, JsonElement l, Product product)
+        {
+            var lineId = Payload.GuidOrNull(l, "id");
+            var line = count.Lines.FirstOrDefault(x => lineId is { } i ? x.Id == i : x.ProductId == product.Id);
+            if (line is null)
+            {
+                line = new StockCountLine
+                {
+                    Id = lineId ?? Ids.New(), CountId = count.Id, LineNo = count.Lines.Count + 1, ProductId = product.Id,
+                    Sku = Payload.StrOrNull(l, "sku") ?? product.Sku,
+                    Description = Payload.StrOrNull(l, "description") ?? product.DisplayName,
+                    BaseUnitCode = Payload.StrOrNull(l, "baseUnitCode") ?? product.BaseUnit.Code,
+                };
+                count.Lines.Add(line);
+            }
+            line.CountedQty = Payload.DecOrNull(l, "countedQty");
+            line.BookQtyAtCount = Payload.DecOrNull(l, "bookQtyAtCount");
+            line.VarianceQty = Payload.DecOrNull(l, "varianceQty");
+            line.Value = Payload.Dec(l, "value", 0m);
+            line.CountedAtUtc = Payload.TimeOrNull(l, "countedAtUtc") ?? line.CountedAtUtc;
+            return line;
         }
     }
 }
