@@ -9,20 +9,20 @@ public sealed partial class ReportService
 
     /// <summary>Advance balances per customer as of a date, from the postings to the customer advance account (2100):
     /// deposits, advance used on sales net of returns and voids, refunds, and the net balance owed to the customer.</summary>
-    public async Task<AdvancesReportDto> AdvancesReportAsync(Actor actor, DateOnly? asOf, CancellationToken ct = default)
+    public async Task<AdvancesReportDto> AdvancesAsync(Actor actor, DateOnly? asOf, CancellationToken ct = default)
     {
         actor.Require("reports.view");
-        var d = asOf ?? clock.BusinessDate(clock.UtcNow);
+        var d = asOf ?? _clock.BusinessDate(_clock.UtcNow);
 
-        var lines = await db.JournalLines.AsNoTracking()
+        var lines = await _db.JournalLines.AsNoTracking()
             .Where(l => l.AccountCode == "2100" && l.PartyId != null)
-            .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId && e.BusinessDate <= d),
+            .Join(_db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId && e.BusinessDate <= d),
                   l => l.EntryId, e => e.Id,
                   (l, e) => new { PartyId = l.PartyId!.Value, e.SourceType, l.Debit, l.Credit })
             .ToListAsync(ct);
 
         var ids = lines.Select(l => l.PartyId).Distinct().ToList();
-        var customers = await db.Customers.AsNoTracking().Where(c => ids.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
+        var customers = await _db.Customers.AsNoTracking().Where(c => ids.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
 
         var rows = lines.GroupBy(l => l.PartyId).Select(g =>
         {

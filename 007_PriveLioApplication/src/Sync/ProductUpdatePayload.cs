@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PriveLio.Application.Catalog.Products;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Store;

@@ -1,4 +1,3 @@
-using PriveLio.Application.Abstractions;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;

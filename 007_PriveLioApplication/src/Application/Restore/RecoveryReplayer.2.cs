@@ -1,13 +1,9 @@
 using System.Text.Json;
-using PriveLio.Application.Accounting;
-using PriveLio.Application.Ledger;
 using PriveLio.Application.Posting;
-using PriveLio.Application.Sales;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Catalog;
-using PriveLio.Domain.Finance;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Purchasing;
 using PriveLio.Domain.Sales;

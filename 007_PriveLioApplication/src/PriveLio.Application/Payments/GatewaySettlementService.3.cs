@@ -1,11 +1,8 @@
-using PriveLio.Application.Accounting;
-using PriveLio.Application.Sales;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Sales;
-using PriveLio.Domain.Settings;
 using PriveLio.Hardware;
 using Microsoft.EntityFrameworkCore;
 
@@ -18,7 +15,7 @@ public sealed partial class GatewaySettlementService
     public async Task<List<UnsettledPaymentDto>> ListUnsettledAsync(
         Guid tenantId, string? provider, DateOnly today, CancellationToken ct)
     {
-        var paid = db.PaymentIntents.AsNoTracking()
+        var paid = _db.PaymentIntents.AsNoTracking()
             .Where(i => i.TenantId == tenantId && i.PaidAtUtc != null && i.SettlementId == null
                         && (i.Status == PaymentStatus.PartiallyRefunded || i.Status == PaymentStatus.Refunded));
         if (provider is not null) paid = paid.Where(i => i.Provider == provider);
@@ -30,7 +27,7 @@ public sealed partial class GatewaySettlementService
             i.RefundedAmount - i.SettledRefundAmount,
             BillBase(i, sales.GetValueOrDefault(InvoiceOf(i) ?? default)),
             sales.GetValueOrDefault(InvoiceOf(i) ?? default),
-            i.PaidAtUtc!.Value, today.DayNumber - clock.BusinessDate(i.PaidAtUtc.Value).DayNumber)).ToList();
+            i.PaidAtUtc!.Value, today.DayNumber - _clock.BusinessDate(i.PaidAtUtc.Value).DayNumber)).ToList();
     }
 
     // ------------------------------------------------------------------ the testbench's gateway
@@ -39,20 +36,20 @@ public sealed partial class GatewaySettlementService
     /// Writes one gateway-settlement file for the test gateway: a payment line with its fee and the
     /// fee's tax for every payment not yet settled, and a refund line for every refund not yet settled.
     /// </summary>
-    public async Task<GatewaySettlementFileDto> WriteSimulatorSettlementAsync(
+    public async Task<GatewaySettlementFileDto> SimulatorReportAsync(
         Actor actor, DateOnly? through, CancellationToken ct)
     {
         actor.Require("gateway.reconcile");
         var tenantId = actor.TenantId;
-        var now = clock.UtcNow;
-        var day = through ?? clock.BusinessDate(now);
+        var now = _clock.UtcNow;
+        var day = through ?? _clock.BusinessDate(now);
 
-        var pending = await db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == tenantId
+        var pending = await _db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == tenantId
                 && i.Provider == "simulator" && i.PaidAtUtc != null
                 && (i.Status == PaymentStatus.PartiallyRefunded || i.Status == PaymentStatus.Refunded)
                 && (i.SettlementId == null || i.RefundedAmount > i.SettledRefundAmount))
             .OrderBy(i => i.PaidAtUtc).ToListAsync(ct);
-        var due = pending.Where(i => clock.BusinessDate(i.PaidAtUtc!.Value) <= day).ToList();
+        var due = pending.Where(i => _clock.BusinessDate(i.PaidAtUtc!.Value) <= day).ToList();
         if (due.Count == 0)
             throw new DomainException("gateway_settlement.nothing_to_settle",
                 $"The test gateway has nothing to pay out up to {day:dd-MM-yyyy}: every payment it took is settled.");
@@ -68,14 +65,14 @@ public sealed partial class GatewaySettlementService
                 var fee = Money.Round(intent.Amount * 0.015m);
                 lines.Add(new GatewaySettlementLineInput("payment", reference, intent.Amount, fee,
                     Money.Round(fee * 0.16m),
-                    ForDate: clock.BusinessDate(intent.PaidAtUtc!.Value)));
+                    ForDate: _clock.BusinessDate(intent.PaidAtUtc!.Value)));
             }
 
             var newlyRefunded = intent.RefundedAmount - intent.SettledRefundAmount;
             if (newlyRefunded > 0)
             {
                 lines.Add(new GatewaySettlementLineInput("refund", reference, newlyRefunded, 0m, 0m,
-                    intent.RefundedAtUtc is { } at ? clock.BusinessDate(at) : null));
+                    intent.RefundedAtUtc is { } at ? _clock.BusinessDate(at) : null));
             }
         }
         var csv = GatewaySettlementCsv.Write("simulator", day, batch, lines);

@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
-using PriveLio.Application.Options;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Expenses;
 using PriveLio.Domain.Sales;
 
 namespace PriveLio.Application.Payments;
@@ -24,28 +22,28 @@ public sealed partial class GatewaySettlementService
     {
         actor.RequireAny("gateway.reconcile", "accounting.view");
         var t = actor.TenantId;
-        var today = clock.BusinessDate(clock.UtcNow);
-        var (totals, orphanSettlements) = await TotalsAsync(t, ct);
-        var unsettled = await OpenAsync(t, null, today, ct);
-        var recent = await db.GatewaySettlements.AsNoTracking()
+        var today = _clock.BusinessDate(_clock.UtcNow);
+        var (totals, orphanSettlements) = await TotalsAsync(actor, ct);
+        var unsettled = await ListUnsettledAsync(t, null, today, ct);
+        var recent = await _db.GatewaySettlements.AsNoTracking()
             .Include(s => s.Lines)
             .Where(s => s.TenantId == t)
             .OrderByDescending(s => s.PostedAtUtc)
             .Take(50)
             .ToListAsync(ct);
-        var notices = await db.GatewayNotices.AsNoTracking()
+        var notices = await _db.GatewayNotices.AsNoTracking()
             .Where(n => n.TenantId == t)
             .OrderByDescending(n => n.Sequence)
             .Take(50)
             .ToListAsync(ct);
-        var unmatchedNotices = await db.GatewayNotices.AsNoTracking()
+        var unmatchedNotices = await _db.GatewayNotices.AsNoTracking()
             .CountAsync(n => n.TenantId == t
                 && (n.Status == "unknown_intent"
                     || n.Status == "conflict"), ct);
-        var abandonedCharges = await db.PaymentIntents.AsNoTracking()
+        var abandonedCharges = await _db.PaymentIntents.AsNoTracking()
             .CountAsync(i => i.TenantId == t
                 && i.Status == PaymentIntentStatus.Authorized && i.SaleId == null, ct);
-        var balances = await ledger.AccountTotalsAsync(t, today, ct);
+        var balances = await _ledger.AccountTotalsAsync(t, today, ct);
         var clearing = balances.Where(x => x.Code == "1040")
             .Sum(x => x.Debit - x.Credit);
         return new GatewayReconciliationDto(today, totals, unsettled,
@@ -97,7 +95,7 @@ public sealed partial class GatewaySettlementService
         IEnumerable<Guid> ids, CancellationToken ct)
     {
         var list = ids.Distinct().ToList();
-        return await db.PaymentIntents
+        return await _db.PaymentIntents
             .Where(i => list.Contains(i.Id))
             .ToDictionaryAsync(i => i.Id, ct);
     }
@@ -108,7 +106,7 @@ public sealed partial class GatewaySettlementService
         var list = ids.Distinct().ToList();
         return list.Count == 0
             ? new Dictionary<Guid, string>()
-            : await db.GatewaySettlements.AsNoTracking()
+            : await _db.GatewaySettlements.AsNoTracking()
                 .Where(s => list.Contains(s.Id))
                 .ToDictionaryAsync(s => s.Id, s => s.Number, ct);
     }
@@ -120,9 +118,20 @@ public sealed partial class GatewaySettlementService
             .Select(i => i.SaleId!.Value).Distinct().ToList();
         return list.Count == 0
             ? new Dictionary<Guid, string>()
-            : await db.Sales.AsNoTracking()
+            : await _db.Sales.AsNoTracking()
                 .Where(s => list.Contains(s.Id))
                 .ToDictionaryAsync(s => s.Id, s => s.Number, ct);
+    }
+
+    /// <summary>Each provider's totals (<see cref="GetTotalsAsync"/>), and how many settlements differ.</summary>
+    private async Task<(IReadOnlyList<GatewayProviderTotalsDto>, int)> TotalsAsync(Actor actor, CancellationToken ct)
+    {
+        var providers = (await _db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == actor.TenantId).Select(i => i.Provider).Distinct().ToListAsync(ct))
+            .Union(await _db.GatewaySettlements.AsNoTracking().Where(s => s.TenantId == actor.TenantId).Select(s => s.Provider).Distinct().ToListAsync(ct))
+            .Order(StringComparer.Ordinal).ToList();
+        var totals = new List<GatewayProviderTotalsDto>();
+        foreach (var provider in providers) totals.Add(await GetTotalsAsync(actor, provider, ct));
+        return (totals, totals.Sum(x => x.WithDifferences));
     }
 
     private static string? Clean(string? s)

@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using PriveLio.Application.Licensing;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
-using PriveLio.Contracts.Auth;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Operations;

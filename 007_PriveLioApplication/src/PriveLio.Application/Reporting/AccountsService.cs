@@ -1,10 +1,8 @@
-using PriveLio.Application.Abstractions;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Parties;
 using PriveLio.Domain.Purchasing;
-using PriveLio.Domain.Security;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,4 @@
-using PriveLio.Application.Common;
 using PriveLio.Contracts.V1;
-using PriveLio.Domain.Customers;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Purchasing;

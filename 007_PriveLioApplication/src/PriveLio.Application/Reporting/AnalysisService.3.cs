@@ -1,8 +1,6 @@
-using PriveLio.Application.Security;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Items;
 using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,4 @@
 using PriveLio.Application.Catalog;
-using PriveLio.Application.Inventory;
-using PriveLio.Application.Ledger;
 using PriveLio.Application.Operations;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;

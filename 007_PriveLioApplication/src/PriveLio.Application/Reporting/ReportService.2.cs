@@ -2,7 +2,6 @@ using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
-using PriveLio.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
@@ -10,29 +9,29 @@ namespace PriveLio.Application.Reporting;
 /// <summary>
 /// Read-only views over journal activity and stock movements, laid out for display.
 /// </summary>
-public sealed partial class ReportService(PriveLioDb db)
+public sealed partial class ReportService
 {
     /// <summary>Journal entries, newest first.</summary>
-    public async Task<Paged<JournalEntryDto>> PostedAsync(Actor actor, DateOnly? from, DateOnly? to, int page, int pageSize, CancellationToken ct)
+    public async Task<Paged<JournalEntryDto>> JournalAsync(Actor actor, DateOnly? from, DateOnly? to, int page, int pageSize, CancellationToken ct)
     {
         actor.Require("accounting.view");
         pageSize = Math.Clamp(pageSize, 1, 200);
         page = Math.Max(1, page);
 
-        var q = db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId);
+        var q = _db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId);
         if (from is { } f) q = q.Where(e => e.BusinessDate >= f);
         if (to is { } t) q = q.Where(e => e.BusinessDate <= t);
 
         var total = await q.CountAsync(ct);
         var rows = await q.OrderByDescending(e => e.PostedAtUtc).Skip((page - 1) * pageSize).Take(pageSize).Include(e => e.Lines).ToListAsync(ct);
 
-        var accounts = await db.Accounts.AsNoTracking()
+        var accounts = await _db.Accounts.AsNoTracking()
             .Where(a => a.TenantId == actor.TenantId)
             .ToDictionaryAsync(a => a.Code, a => a.Name, ct);
 
         // …and each main money account that has been set up gets its name and
         // number beside the label of the account it posts through.
-        foreach (var acct in await db.MoneyAccounts.AsNoTracking()
+        foreach (var acct in await _db.MoneyAccounts.AsNoTracking()
             .Where(m => m.TenantId == actor.TenantId && m.IsMain).ToListAsync(ct))
         {
             if (MoneyAccountService.IsUntouched(acct)) continue;
@@ -47,37 +46,16 @@ public sealed partial class ReportService(PriveLioDb db)
             .Select(l => l.PartyId!.Value)
             .Distinct()
             .ToList();
-        var customers = await db.Customers.AsNoTracking()
+        var customers = await _db.Customers.AsNoTracking()
             .Where(c => partyIds.Contains(c.Id))
             .Select(c => new { c.Id, c.Name })
             .ToListAsync(ct);
-        var suppliers = await db.Suppliers.AsNoTracking()
+        var suppliers = await _db.Suppliers.AsNoTracking()
             .Where(s => partyIds.Contains(s.Id))
             .Select(s => new { s.Id, s.Name })
             .ToListAsync(ct);
         var parties = customers.Concat(suppliers).ToDictionary(x => x.Id, x => x.Name);
 
         return new Paged<JournalEntryDto>(rows.Select(e => e.ToDto(accounts, parties)).ToList(), page, pageSize, total);
-    }
-
-    /// <summary>Stock movements, newest first — every sale, delivery, count, adjustment.</summary>
-    public async Task<IReadOnlyList<MovementDto>> MovementsAsync(Actor actor, DateTime? since, Guid productId, int take, CancellationToken ct)
-    {
-        actor.Require(Perms.ReportsView);
-        take = Math.Clamp(take, 1, 2000);
-
-        var q = db.Movements.AsNoTracking().Where(m => m.TenantId == actor.TenantId && m.ProductId == productId);
-        if (since is { } s) q = q.Where(m => m.CreatedAtUtc > s);
-        var rows = await q.OrderByDescending(m => m.CreatedAtUtc).ThenByDescending(m => m.Id).Take(take).ToListAsync(ct);
-
-        // Product names for the activity feed — one lookup over the page, not a join in the DTO.
-        var productIds = rows.Select(r => r.ProductId).Distinct().ToList();
-        var names = await db.Products.AsNoTracking()
-            .Where(p => productIds.Contains(p.Id))
-            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
-
-        return rows.Select(m => new MovementDto(m.Id, m.ProductId, names.GetValueOrDefault(m.ProductId), m.LocationId,
-            m.QtyDelta, m.Reason.ToString(), m.SourceTxId, m.AdjustmentReason, m.CountSessionId,
-            m.CreatedAtUtc, m.CreatedByEmployeeId)).ToList();
     }
 }

@@ -1,20 +1,16 @@
-using PriveLio.Application.Selling;
-using PriveLio.Application.Security;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Identity;
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Selling;
 using PriveLio.Domain.Store;
-using PriveLio.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
 
 public sealed partial class ReportService
 {
-    public async Task<Paged<StockMovementRowDto>> StockMovementReportAsync(Actor actor, DateOnly? from, DateOnly? to, Guid? productId, Guid? locationId, Guid? staffId, string? type, int page, int pageSize, CancellationToken ct)
+    private async Task<Paged<StockMovementRowDto>> StockMovementsCoreAsync(Actor actor, DateOnly? from, DateOnly? to, string? type, Guid? productId, Guid? locationId, Guid? staffId, int page, int pageSize, CancellationToken ct)
     {
         actor.Require("stock.view");
         var query = _db.InventoryMovements.AsNoTracking().Where(m => m.TenantId == actor.TenantId);

@@ -1,6 +1,5 @@
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Customers;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;

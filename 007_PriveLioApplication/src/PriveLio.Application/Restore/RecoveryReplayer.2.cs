@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text.Json;
 
-using PriveLio.Application.Inventory;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;

@@ -1,11 +1,9 @@
 using System.Text.Json;
-using PriveLio.Application.Pricing;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Outbox;
 using PriveLio.Domain.Parties;
 using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;

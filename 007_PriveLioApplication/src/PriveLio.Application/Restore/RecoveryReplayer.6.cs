@@ -1,6 +1,5 @@
 using System.Text.Json;
 
-using PriveLio.Application.Accounting;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;

@@ -1,16 +1,8 @@
 using System.Text.Json;
-using PriveLio.Application.Common;
-using PriveLio.Application.Common.Hardware;
-using PriveLio.Application.Ingestion;
-using PriveLio.Application.Pairing;
 using PriveLio.Application.Posting;
-using PriveLio.Application.Running;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Store;
-using PriveLio.Application.Configuration;
-using PriveLio.Application.Cloud;
 using PriveLio.Application.Payments;
-using PriveLio.Application.Purchasing;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Hardware;

@@ -1,5 +1,4 @@
 using PriveLio.Contracts.V1;
-using PriveLio.Data;
 using PriveLio.Domain.Inventory;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,5 @@
 using System.Text.Json;
-using PriveLio.Application.Inventory;
 using PriveLio.Application.Posting;
-using PriveLio.Application.Security;
 using PriveLio.Application.Sync;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;

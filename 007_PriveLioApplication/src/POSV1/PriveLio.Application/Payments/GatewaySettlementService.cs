@@ -1,4 +1,3 @@
-using PriveLio.Application.Common;
 using PriveLio.Application.Catalog;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Sales;

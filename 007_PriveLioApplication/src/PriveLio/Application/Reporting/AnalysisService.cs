@@ -1,10 +1,8 @@
-using PriveLio.Application.Common;
 using PriveLio.Application.Identity;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Ordering;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 

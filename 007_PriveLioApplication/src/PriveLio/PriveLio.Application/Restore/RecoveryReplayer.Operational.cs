@@ -1,14 +1,10 @@
 using System.Text.Json;
-using PriveLio.Application.Abstractions;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Catalog;
-using PriveLio.Domain.Pos;
 using PriveLio.Domain.Sales;
-using PriveLio.Domain.Shared;
 using PriveLio.Domain.Store;
-using PriveLio.Domain.Temporal;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Restore;

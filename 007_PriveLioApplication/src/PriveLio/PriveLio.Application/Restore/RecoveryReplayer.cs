@@ -1,11 +1,9 @@
 using PriveLio.Application.Catalog;
-using PriveLio.Application.Ledger;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Trade;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Contracts;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Operations;
 using PriveLio.Domain.Purchasing;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Restore;

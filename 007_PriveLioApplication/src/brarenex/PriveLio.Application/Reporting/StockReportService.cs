@@ -5,7 +5,6 @@ using PriveLio.Domain.Common;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Pricing;
 using PriveLio.Domain.Sales;
-using PriveLio.Domain.Suppliers;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;

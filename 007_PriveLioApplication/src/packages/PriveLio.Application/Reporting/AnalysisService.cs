@@ -1,7 +1,5 @@
 using System.Data;
-using PriveLio.Application.Abstractions;
 using PriveLio.Contracts.V1;
-using PriveLio.Domain.Audit;
 using PriveLio.Domain.Common;
 using Microsoft.EntityFrameworkCore;
 

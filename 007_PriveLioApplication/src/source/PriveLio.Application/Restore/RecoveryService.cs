@@ -1,6 +1,5 @@
 using PriveLio.Application.Posting;
 using PriveLio.Application.Sync;
-using PriveLio.Application.Time;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Operations;

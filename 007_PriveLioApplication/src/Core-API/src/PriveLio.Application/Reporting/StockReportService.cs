@@ -1,14 +1,10 @@
-using PriveLio.Application.Common;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
-using PriveLio.Domain.Iam;
 using PriveLio.Domain.Identity;
 using PriveLio.Domain.Pricing;
 using PriveLio.Domain.Purchasing;
 using PriveLio.Domain.Sales;
-using PriveLio.Domain.Stock;
 using PriveLio.Domain.Store;
-using PriveLio.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;

@@ -1,21 +1,13 @@
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Sales;
 using PriveLio.Domain.Store;
-using PriveLio.Domain.Subscription;
-using PriveLio.Domain.Core;
 using PriveLio.Domain.Catalog;
-using PriveLio.Domain.Printing;
-using PriveLio.Domain.Suppliers;
 using PriveLio.Domain.Purchasing;
-using PriveLio.Domain.Expenses;
 using PriveLio.Domain.Identity;
-using PriveLio.Domain.Audit;
-using PriveLio.Domain.Sync;
 namespace PriveLio.Application.Reporting;
 
 using Microsoft.EntityFrameworkCore;
 using PriveLio.Application.Catalog;
-using PriveLio.Application.Common;
 using PriveLio.Contracts.V1;
 
 /// <summary>
@@ -28,8 +20,8 @@ public sealed partial class ReportService
 {
     /// <param name="page">1-based; values below 1 read as the first page.</param>
     /// <param name="pageSize">Clamped to 1…500 so a caller can neither ask for zero rows nor pull the whole table in one response.</param>
-    public async Task<Paged<StockBalanceDto>> StockAsync(Actor actor, Guid tenantId, ProductFilter filter,
-        int page, int pageSize, CancellationToken ct, string? q = null)
+    private async Task<Paged<StockBalanceDto>> StockCoreAsync(Actor actor, string? q,
+        int page, int pageSize, CancellationToken ct, ProductFilter? filter)
     {
         actor.Require("stock.view");
 
@@ -191,14 +183,4 @@ public sealed partial class ReportService
 
         return new Paged<StockBalanceDto>(dtos, page, pageSize, pairs.Count);
     }
-
-    /// <summary>Balances joined to their product — enough for a bucket row.</summary>
-    private sealed record StockRow(
-        Guid ProductId,
-        Guid LocationId,
-        StockState State,
-        decimal QtyBase,
-        decimal Value,
-        string Title,
-        string Sku);
 }

@@ -1,7 +1,5 @@
 namespace PriveLio.Application.Reporting;
 
-using PriveLio.Application.Audit;
-using PriveLio.Application.Authorization;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;

@@ -3,10 +3,8 @@ using PriveLio.Application.Parties;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Documents;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Pricing;
-using PriveLio.Domain.Reporting;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,3 @@
-using PriveLio.Application.Accounting;
-using PriveLio.Application.ApplicationFeatures.Labels;
-using PriveLio.Application.ApplicationFeatures.Sales;
-using PriveLio.Application.Common.Interfaces;
 using PriveLio.Application.Sync;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
@@ -9,7 +5,6 @@ using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Operations;
 using PriveLio.Domain.Parties;
-using PriveLio.Domain.Printing;
 using PriveLio.Domain.Purchasing;
 using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,3 @@
-using PriveLio.Application.Abstractions.Persistence;
-using PriveLio.Application.Finance;
-using PriveLio.Application.Inventory;
-using PriveLio.Application.Sales;
 using PriveLio.Contracts.V1;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 
 using PriveLio.Application.Posting;
-using PriveLio.Application.Store;
 using PriveLio.Application.Sync;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;

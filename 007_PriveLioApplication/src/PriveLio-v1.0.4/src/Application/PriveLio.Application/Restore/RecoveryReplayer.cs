@@ -1,8 +1,4 @@
-using PriveLio.Application.Inventory;
-using PriveLio.Application.Peers;
 using PriveLio.Application.Posting;
-using PriveLio.Application.Purchasing;
-using PriveLio.Application.Replication;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Catalog;

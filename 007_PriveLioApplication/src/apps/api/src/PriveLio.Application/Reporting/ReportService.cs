@@ -11,13 +11,13 @@ namespace PriveLio.Application.Reporting;
 /// </summary>
 public sealed partial class ReportService
 {
-    public async Task<IReadOnlyList<MovementDto>> MovementsAsync(
-        Guid productId, Actor actor, int take, CancellationToken ct = default)
+    private async Task<IReadOnlyList<MovementDto>> MovementsCoreAsync(
+        Actor actor, Guid productId, int take, CancellationToken ct = default)
     {
         actor.Require("stock.view");
         // Load the product's history in chronological order so the running balance is complete,
         // then flip to newest-first and keep only the newest `take` rows.
-        var newest = await hby.InventoryMovements.AsNoTracking()
+        var newest = await _db.InventoryMovements.AsNoTracking()
             .Where(m => m.ProductId == productId && m.TenantId == actor.TenantId)
             .OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id)
             .ToListAsync(ct);
