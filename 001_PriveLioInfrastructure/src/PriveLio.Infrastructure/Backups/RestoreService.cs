@@ -21,7 +21,7 @@ namespace PriveLio.Infrastructure.Backups;
 /// other file is uploaded to a folder of its own, sniffed before it is believed, and removed a while after; the name on
 /// the screen is never a place on this PC.
 /// </summary>
-public sealed class RestoreService
+public sealed partial class RestoreService
 {
     /// <summary>
     /// The largest upload accepted, for otherwise a client that never sends its last byte can fill the disk.
