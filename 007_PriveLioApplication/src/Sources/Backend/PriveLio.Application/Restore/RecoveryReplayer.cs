@@ -3,10 +3,8 @@ using PriveLio.Application.Parties;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Documents;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Pricing;
-using PriveLio.Domain.Reporting;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 
@@ -14,7 +12,7 @@ namespace PriveLio.Application.Restore;
 
 public sealed partial class RecoveryReplayer
 {
-    private async Task Moving(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
+    private async Task PlaceTransferAsync(Actor owner, SyncEventDto e, JsonElement p, CancellationToken ct)
     {
         var id = Payload.Id(p, "id");
         if (await _db.StockTransfers.AnyAsync(x => x.Id == id, ct)) return;
