@@ -132,7 +132,11 @@ internal sealed partial class TextBlock : Element
             lines.RemoveRange(MaxLines, lines.Count - MaxLines);
             var last = lines[^1].Words;
             var ellipsis = Make("…", last.Count > 0 ? last[^1].Style : Style.Over(page));
-            while (last.Count > 0 && last.Sum(w => w.Width) + ellipsis.Width > width) last.RemoveAt(last.Count - 1);
+            while (last.Count > 0 && last.Sum(w => w.Width) + ellipsis.Width > width)
+            {
+                if (last[^1].Text.Length > 1 && !last[^1].Space) last[^1] = Make(last[^1].Text[..^1], last[^1].Style);
+                else last.RemoveAt(last.Count - 1);
+            }
             last.Add(ellipsis);
             lines[^1] = Measured(last, last.Sum(w => w.Width), ellipsis.Style);
         }
@@ -172,6 +176,7 @@ internal sealed partial class TextBlock : Element
             if (runs.Count > 0 && runs[^1].Face == face) runs[^1] = (face, runs[^1].Text + chars);
             else runs.Add((face, chars));
         }
+        if (Shaped.Count > 50_000) Shaped.Clear();
         foreach (var (face, run) in runs)
         {
             var piece = Shaped.GetOrAdd((face, size, run, spacing), key =>

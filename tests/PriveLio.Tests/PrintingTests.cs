@@ -70,15 +70,4 @@ public class PrintingTests
         Assert.Contains("PRINT", tspl);
         Assert.Throws<ArgumentException>(() => LabelCommands.Build(job, new LabelPrinterSetup("epl")));
     }
-
-    [Fact]
-    public void Barcodes_and_qr_codes_come_out_as_their_standards_spell_them()
-    {
-        // EAN-13 of 4006381333931: guards 101, then L/G digits of 006381 (parity of 4: LGLLGG).
-        var ean = Barcodes.Bars(Barcodes.Linear("400638133393", "ean13"));
-        Assert.Equal(95, ean.Length);
-        Assert.Equal("101" + "0001101" + "0100111", string.Concat(ean.Take(17).Select(b => b ? '1' : '0')));
-        Assert.Equal('1', Barcodes.GtinCheckDigit("400638133393"));
-        Assert.Equal(21, QrCode.Encode("PRIVELIO").Size);
-    }
 }

@@ -6,7 +6,8 @@ using System.Text.RegularExpressions;
 /// offer it as a receipt printer is concerned.
 ///
 /// Driver and port are matched as well as the name.</summary>
-public sealed record PrinterInfo(string Name, string Driver, string Port, bool IsDefault, bool IsReceipt = false, int WidthMm = 0)
+public sealed record PrinterInfo(string Name, string Driver, string Port, bool IsDefault, bool IsReceipt = false, int WidthMm = 0,
+    bool Inferred = false, int JobsWaiting = 0)
 {
     /// <summary>One line for the settings list: the name and what was read off it.</summary>
     public string Describe()
