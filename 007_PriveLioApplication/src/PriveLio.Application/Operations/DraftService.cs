@@ -291,7 +291,7 @@ public sealed class DraftService
                 var c = r.Expense ?? throw Invalid("expense", "Send the expense's content.");
                 var category = await ExpenseCategoryService.ForNewExpenseAsync(_db, actor.TenantId, c.Category, ct)
                                ?? throw Invalid("category", "Choose what the expense was for.");
-                if (c.Tender is TenderDto.None or TenderDto.Tokens)
+                if (c.Tender is TenderDto.OnAccount or TenderDto.Advance)
                     throw new DomainException("payment.bad_tender", "Choose how it will be paid: cash, bank, card or wallet.");
                 if (c.Amount is { } amount) { Money.NonNegative(amount, "amount"); Money.Exact(amount, "amount"); }
                 var content = c with { Payee = Blank(c.Payee), Reference = Blank(c.Reference), Notes = Blank(c.Notes) };

@@ -23,7 +23,7 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
 
     /// <summary>The kinds in the order the dropdowns read them.</summary>
     static readonly MoneyAccountKind[] Order =
-        [MoneyAccountKind.Cash, MoneyAccountKind.Bank, MoneyAccountKind.CardSettlement,
+        [MoneyAccountKind.Bank, MoneyAccountKind.CardSettlement,
          MoneyAccountKind.EasyPaisa, MoneyAccountKind.JazzCash];
 
     /// <summary>The shop's active accounts an operator may be offered: the tender tiles and the dropdown boxes.</summary>
@@ -43,7 +43,7 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
         accounts.OrderBy(a => Array.IndexOf(Order, a.Kind)).ThenByDescending(a => a.IsMain).ThenBy(a => a.AccountCode, StringComparer.Ordinal);
 
     public static MoneyAccountDto ToDto(MoneyAccount a, bool fullNumber) => new(
-        a.Id, a.Kind, MoneyAccountKinds.TenderOf(a.Kind), a.Name,
+        a.Id, (MoneyAccountKindDto)a.Kind, (TenderDto)MoneyAccountKinds.TenderOf(a.Kind), a.Name,
         fullNumber ? a.Number : null, NumberShown(a), a.AccountCode, a.IsMain, a.IsActive, a.Version,
         Label: MoneyAccountKinds.Label(a.Name, a.Number));
 
@@ -98,7 +98,7 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
         }
 
         var defaultId = Tenders.Parse(await db.StoreSettings.AsNoTracking().Select(s => s.TendersJson).SingleAsync(ct))
-            .FirstOrDefault(t => t.Tender == tender)?.DefaultMoneyAccountId;
+            .FirstOrDefault(t => (Tender)t.Tender == tender)?.DefaultMoneyAccountId;
         var chosen = accounts.FirstOrDefault(a => a.Id == preferred && a.IsActive)
             ?? accounts.FirstOrDefault(a => a.Id == defaultId && a.IsActive)
             ?? accounts.FirstOrDefault(a => a.IsMain);
@@ -142,7 +142,7 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
     {
         actor.Require("store.configure");
         if (r.Opening is not null) actor.Require("opening.post");
-        var kind = r.Kind;
+        var kind = (MoneyAccountKind)r.Kind;
         var errors = new Dictionary<string, object?>();
         if (!Enum.IsDefined(kind)) errors["kind"] = "Choose bank, card_settlement, easy_paisa or jazz_cash.";
         var (name, number) = Check(r.Name, r.Number, errors);
@@ -314,7 +314,7 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
                     new Dictionary<string, object?> { ["isActive"] = "The main account cannot be switched off." });
                 var tender = MoneyAccountKinds.TenderOf(account.Kind);
                 var def = Tenders.Parse(await db.StoreSettings.AsNoTracking().Select(s => s.TendersJson).SingleAsync(ct))
-                    .FirstOrDefault(t => t.Tender == tender)?.DefaultMoneyAccountId;
+                    .FirstOrDefault(t => (Tender)t.Tender == tender)?.DefaultMoneyAccountId;
                 if (def == account.Id) throw new DomainException("money_account.is_default",
                     $"{account.Name} is where {Tenders.Label(tender)} goes by default (Settings › Payments). Choose another default first.",
                     new Dictionary<string, object?> { ["isActive"] = $"The default account for {Tenders.Label(tender)} stays on." });
@@ -390,8 +390,8 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
         var mains = await db.MoneyAccounts.AsNoTracking().Where(a => a.IsMain).Select(a => new { a.TenantId, a.Kind }).ToListAsync(ct);
         var settings = await db.StoreSettings.AsNoTracking().FirstOrDefaultAsync(ct);
         var configured = (settings is null ? new List<TenderSettingDto>() : Tenders.Parse(settings.TendersJson))
-            .Where(t => MoneyAccountKinds.ForTender(t.Tender) is not null)
-            .ToDictionary(t => MoneyAccountKinds.ForTender(t.Tender)!.Value, t => t.AccountLabel);
+            .Where(t => MoneyAccountKinds.ForTender((Tender)t.Tender) is not null)
+            .ToDictionary(t => MoneyAccountKinds.ForTender((Tender)t.Tender)!.Value, t => t.AccountLabel);
         foreach (var tenant in tenants)
         {
             var have = mains.Where(m => m.TenantId == tenant).Select(m => m.Kind).ToHashSet();

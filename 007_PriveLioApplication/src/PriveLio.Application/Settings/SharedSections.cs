@@ -162,8 +162,8 @@ public static class SharedSections
                     ["bankTransfer"] = t[Contracts.V1.TenderDto.BankTransfer].Enabled,
                     ["easyPaisa"] = t[Contracts.V1.TenderDto.EasyPaisa].Enabled,
                     ["jazzCash"] = t[Contracts.V1.TenderDto.JazzCash].Enabled,
-                    ["onAccount"] = t[Contracts.V1.TenderDto.OnCredit].Enabled,
-                    ["advance"] = t[Contracts.V1.TenderDto.CustomerAdvance].Enabled,
+                    ["onAccount"] = t[Contracts.V1.TenderDto.OnAccount].Enabled,
+                    ["advance"] = t[Contracts.V1.TenderDto.Advance].Enabled,
                     ["cardReference"] = t[Contracts.V1.TenderDto.Card].ReferenceRequired,
                     ["bankTransferReference"] = t[Contracts.V1.TenderDto.BankTransfer].ReferenceRequired,
                     ["easyPaisaReference"] = t[Contracts.V1.TenderDto.EasyPaisa].ReferenceRequired,
@@ -514,7 +514,7 @@ public static class SharedSections
                     ["pinHistory"] = p.PinHistory,
                 };
             },
-            nullable: new[] { "passwordHistory", "pinHistory" }),
+            AddedLater: new[] { "passwordHistory", "pinHistory" }),
 
         new(SignOut, "Sign-out after inactivity", "security", "settings.security", null,
             [

@@ -380,7 +380,7 @@ public sealed class ShiftService
             .Skip((page - 1) * pageSize).Take(pageSize)
             .ToListAsync(ct);
 
-        var ids = shifts.Select(s => s.Id).ToList();
+        var ids = shifts.Select(s => (Guid?)s.Id).ToList();
         var counters = await hls.Counters.AsNoTracking()
             .Where(x => x.BranchId == actor.BranchId)
             .ToDictionaryAsync(x => x.Id, x => x.Code, ct);
@@ -452,7 +452,7 @@ public sealed class ShiftService
         var returns = await hls.SaleReturns.AsNoTracking()
             .Where(x => x.ShiftId == s.Id).ToListAsync(ct);
         var voided = await hls.Sales.AsNoTracking()
-            .Where(x => x.Status == SaleStatus.Void && (x.VoidShiftId ?? x.ShiftId) == s.Id)
+            .Where(x => x.Status == DocumentStatus.Voided && (x.VoidShiftId ?? x.ShiftId) == s.Id)
             .Include(x => x.Payments).ToListAsync(ct);
 
         var closed = s.Status == ShiftStatus.Closed;

@@ -114,7 +114,7 @@ public sealed class SetupService
             };
             _db.Staff.Add(owner);
 
-            _audit.Record(tenantId: tenant.Id, action: "store.setup", entityType: "tenant", entityId: tenant.Id,
+            _audit.Record(actor: null, tenantId: tenant.Id, action: "store.setup", entityType: "tenant", entityId: tenant.Id,
                 after: new { storeName = tenant.Name, branchCode = branch.Code, owner = owner.Username });
 
             await _db.SaveChangesAsync(ct);

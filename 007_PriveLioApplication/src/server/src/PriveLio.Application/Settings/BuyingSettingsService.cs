@@ -1,6 +1,7 @@
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Identity;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 

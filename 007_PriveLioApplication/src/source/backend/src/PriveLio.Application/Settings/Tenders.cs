@@ -75,9 +75,11 @@ public static class Tenders
         TenderDto.EasyPaisa => "EasyPaisa",
         TenderDto.JazzCash => "JazzCash",
         TenderDto.OnAccount => "On account (khata)",
-        TenderDto.FromAdvance => "From advance",
+        TenderDto.Advance => "From advance",
         _ => tender.ToString(),
     };
+
+    public static string Label(PriveLio.Domain.Sales.Tender tender) => Label((TenderDto)tender);
 
     private sealed record Stored(
         TenderDto Tender,
