@@ -138,7 +138,7 @@ public sealed partial class StoreDbContext
                     p.SetValueConverter(ScaledDecimal.Converter(ScaledDecimal.ScaleFor(p.Name)));
             }
             foreach (var i in entity.GetIndexes())
-                if (i.FindAnnotation(RelationalAnnotationNames.Name) is null)
+                if (i.Name is null && i.FindAnnotation(RelationalAnnotationNames.Name) is null)
                     i.SetDatabaseName($"ix_{entity.GetTableName()}_{string.Join('_', i.Properties.Select(p => Snake(p.Name)))}");
         }
     }

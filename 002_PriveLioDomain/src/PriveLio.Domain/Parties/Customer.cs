@@ -11,6 +11,7 @@ public sealed class Customer
     public string? Code { get; set; }
     public int ContractPricesVersion { get; set; }
     public DateTime CreatedAtUtc { get; set; }
+    public DateTime? DeletedAt { get; set; }
     public int? CreditDays { get; set; }
     public decimal? CreditLimit { get; set; }
     public Guid? GroupId { get; set; }
