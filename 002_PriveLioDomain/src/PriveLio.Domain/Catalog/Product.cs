@@ -40,6 +40,7 @@ public sealed class Product
     public string? UrduName { get; set; }
     public string? Variant { get; set; }
     public int Version { get; set; } = 1;
+    public DateTime? TillBarcodeAtUtc { get; set; }
 
     public ProductUnit BaseUnit => Units.Single(u => u.IsBase);
     public string DisplayName => string.IsNullOrWhiteSpace(Variant) ? Title : $"{Title} ({Variant})";

@@ -19,5 +19,7 @@ public sealed class TaxProfile
     public FiscalRoute Route { get; set; }
     public string? Strn { get; set; }
     public string? TokenProtected { get; set; }
+    public DateTime UpdatedAtUtc { get; set; }
+    public Guid? UpdatedBy { get; set; }
     public int Version { get; set; } = 1;
 }

@@ -6,5 +6,7 @@ public sealed class RoleSetting
     public bool OwnerCash { get; set; }
     public StaffRole Role { get; set; }
     public int Version { get; set; } = 1;
+    public decimal? MaxDiscountPercent { get; set; }
+    public DateTime UpdatedAtUtc { get; set; }
     public bool WholesaleSwitch { get; set; }
 }

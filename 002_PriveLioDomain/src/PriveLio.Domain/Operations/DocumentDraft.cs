@@ -4,7 +4,7 @@ public sealed class DocumentDraft
 {
     public Guid Id { get; set; }
     public Guid TenantId { get; set; }
-    public decimal Amount { get; set; }
+    public decimal? Amount { get; set; }
     public Guid BranchId { get; set; }
     public string ContentJson { get; set; } = string.Empty;
     public DateTime CreatedAtUtc { get; set; }
@@ -17,5 +17,7 @@ public sealed class DocumentDraft
     public string Title { get; set; } = string.Empty;
     public DateTime UpdatedAtUtc { get; set; }
     public string UpdatedByName { get; set; } = string.Empty;
+    public string ContentHash { get; set; } = string.Empty;
+    public Guid UpdatedBy { get; set; }
     public int Version { get; set; } = 1;
 }

@@ -16,5 +16,11 @@ public sealed class ImportBatch
     public string OptionsJson { get; set; } = string.Empty;
     public int Rows { get; set; }
     public Guid StaffId { get; set; }
+    public DateTime? CompletedAtUtc { get; set; }
+    public int Created { get; set; }
+    public int Skipped { get; set; }
+    public int Failed { get; set; }
+    public string? Error { get; set; }
+    public int Processed { get; set; }
     public ImportStatus Status { get; set; }
 }

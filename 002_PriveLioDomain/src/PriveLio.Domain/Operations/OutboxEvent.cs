@@ -19,5 +19,7 @@ public sealed class OutboxEvent
     public DateTime? RecoveredAtUtc { get; set; }
     public int SchemaVersion { get; set; }
     public long Sequence { get; set; }
+    public int Attempts { get; set; }
+    public string? LastError { get; set; }
     public OutboxStatus Status { get; set; }
 }

@@ -12,5 +12,6 @@ public sealed class RecoveryItem
     public DateTime OccurredAtUtc { get; set; }
     public string Reason { get; set; } = string.Empty;
     public long Sequence { get; set; }
+    public DateTime? HandledAtUtc { get; set; }
     public string Summary { get; set; } = string.Empty;
 }

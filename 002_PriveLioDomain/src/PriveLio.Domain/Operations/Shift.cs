@@ -17,5 +17,6 @@ public sealed class Shift
     public decimal OpeningFloat { get; set; }
     public Guid StaffId { get; set; }
     public ShiftStatus Status { get; set; }
+    public string? DenominationsJson { get; set; }
     public decimal? Variance { get; set; }
 }

@@ -10,15 +10,16 @@ public sealed class Promotion
     public DateTime CreatedAtUtc { get; set; }
     public Guid CreatedBy { get; set; }
     public decimal DiscountPercent { get; set; }
-    public DateOnly? EndsOn { get; set; }
+    public DateOnly EndsOn { get; set; }
     public bool IsActive { get; set; }
     public string Name { get; set; } = string.Empty;
     public List<PromotionProduct> Products { get; set; } = [];
     public PromotionScope Scope { get; set; }
     public DateOnly StartsOn { get; set; }
     public int Version { get; set; } = 1;
+    public string? EndReason { get; set; }
 
-    public bool RunsOn(DateOnly day) => IsActive && StartsOn <= day && (EndsOn is null || day <= EndsOn);
+    public bool RunsOn(DateOnly day) => IsActive && StartsOn <= day && day <= EndsOn;
 
     public bool Covers(Guid productId, Guid? brandId, string? category) => Scope switch
     {

@@ -17,6 +17,7 @@ public sealed class PurchaseOrderLine
     public string Sku { get; set; } = string.Empty;
     public string UnitCode { get; set; } = string.Empty;
     public decimal UnitCost { get; set; }
+    public decimal CancelledBaseQty { get; set; }
 
-    public decimal OutstandingBaseQty => Math.Max(0m, OrderedBaseQty - ReceivedBaseQty);
+    public decimal OutstandingBaseQty => Math.Max(0m, OrderedBaseQty - ReceivedBaseQty - CancelledBaseQty);
 }

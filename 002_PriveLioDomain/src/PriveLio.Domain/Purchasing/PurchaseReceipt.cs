@@ -29,12 +29,14 @@ public sealed class PurchaseReceipt
     public Guid? ShiftId { get; set; }
     public Guid StaffId { get; set; }
     public DocumentStatus Status { get; set; }
-    public Guid? SupplierId { get; set; }
+    public Guid SupplierId { get; set; }
     public DateOnly? SupplierInvoiceDate { get; set; }
     public string? SupplierInvoiceNo { get; set; }
     public string SupplierName { get; set; } = string.Empty;
     public decimal Total { get; set; }
     public string? VoidReason { get; set; }
     public DateTime? VoidedAtUtc { get; set; }
+    public Guid? VoidShiftId { get; set; }
+    public Guid? VoidedBy { get; set; }
     public string? VoidedByName { get; set; }
 }

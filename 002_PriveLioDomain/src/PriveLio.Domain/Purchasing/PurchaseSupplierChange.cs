@@ -8,7 +8,7 @@ public sealed class PurchaseSupplierChange
     public DateOnly BusinessDate { get; set; }
     public DateTime ChangedAtUtc { get; set; }
     public Guid CommandId { get; set; }
-    public Guid FromSupplierId { get; set; }
+    public Guid? FromSupplierId { get; set; }
     public string FromSupplierName { get; set; } = string.Empty;
     public string Reason { get; set; } = string.Empty;
     public Guid ReceiptId { get; set; }

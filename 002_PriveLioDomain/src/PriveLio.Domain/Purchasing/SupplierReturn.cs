@@ -1,3 +1,5 @@
+using PriveLio.Domain.Sales;
+
 namespace PriveLio.Domain.Purchasing;
 
 public sealed class SupplierReturn
@@ -23,5 +25,8 @@ public sealed class SupplierReturn
     public string SupplierName { get; set; } = string.Empty;
     public string? VoidReason { get; set; }
     public string? VoidedByName { get; set; }
+    public DocumentStatus Status { get; set; }
+    public DateTime? VoidedAtUtc { get; set; }
+    public Guid? VoidedBy { get; set; }
     public string? WindowOverrideReason { get; set; }
 }

@@ -7,7 +7,7 @@ public sealed class CustomerOrder
     public Guid BranchId { get; set; }
     public Guid CommandId { get; set; }
     public DateTime CreatedAtUtc { get; set; }
-    public Guid? CustomerId { get; set; }
+    public Guid CustomerId { get; set; }
     public string CustomerName { get; set; } = string.Empty;
     public List<CustomerOrderLine> Lines { get; set; } = [];
     public string? Notes { get; set; }

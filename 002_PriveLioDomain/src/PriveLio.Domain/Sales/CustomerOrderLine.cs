@@ -24,8 +24,9 @@ public sealed class CustomerOrderLine
     public string UnitCode { get; set; } = string.Empty;
     public decimal UnitPrice { get; set; }
     public string? UrduName { get; set; }
+    public decimal CancelledBaseQty { get; set; }
 
-    public decimal OpenBaseQty => Math.Max(0m, OrderedBaseQty - DeliveredBaseQty);
+    public decimal OpenBaseQty => Math.Max(0m, OrderedBaseQty - DeliveredBaseQty - CancelledBaseQty);
     /// <summary>Still to deliver and not yet reserved from stock.</summary>
     public decimal AwaitingBaseQty => Math.Max(0m, OpenBaseQty - ReservedBaseQty);
 }

@@ -48,6 +48,8 @@ public sealed class PaymentIntent
     public Tender Tender { get; set; }
     public DateTime UpdatedAtUtc { get; set; }
     public int Version { get; set; } = 1;
+    public DateTime? SettledAtUtc { get; set; }
+    public decimal SettledRefundAmount { get; set; }
 
     public const int ProviderReferenceMaxLength = 120;
     public bool IsOpen => Status is PaymentIntentStatus.Pending or PaymentIntentStatus.Processing;

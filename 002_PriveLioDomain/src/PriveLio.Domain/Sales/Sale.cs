@@ -11,7 +11,7 @@ public sealed class Sale
     public DateOnly BusinessDate { get; set; }
     public string? BuyerName { get; set; }
     public string? BuyerPhone { get; set; }
-    public decimal? CashTendered { get; set; }
+    public decimal CashTendered { get; set; }
     public decimal ChangeGiven { get; set; }
     public Guid CommandId { get; set; }
     public Guid? CounterId { get; set; }
@@ -48,5 +48,6 @@ public sealed class Sale
     public string? VoidReason { get; set; }
     public Guid? VoidShiftId { get; set; }
     public DateTime? VoidedAtUtc { get; set; }
+    public Guid? VoidedBy { get; set; }
     public string? VoidedByName { get; set; }
 }

@@ -36,5 +36,9 @@ public sealed class SaleLine
     public string UnitCode { get; set; } = string.Empty;
     public string UnitName { get; set; } = string.Empty;
     public decimal UnitPrice { get; set; }
+    public decimal ReturnedBaseQty { get; set; }
+    public decimal ReturnedCost { get; set; }
+    public decimal ReturnedNet { get; set; }
+    public decimal ReturnedTax { get; set; }
     public string? UrduName { get; set; }
 }

@@ -7,13 +7,13 @@ public sealed class BillingScale
     public int AmountDecimals { get; set; }
     public Guid? AutoShiftId { get; set; }
     public string BarcodeFlag { get; set; } = string.Empty;
-    public int? BaudRate { get; set; }
+    public int BaudRate { get; set; }
     public Guid BranchId { get; set; }
     public bool ClearAfterSave { get; set; }
     public int CollectEveryMinutes { get; set; }
     public string? ComPort { get; set; }
     public string? Connection { get; set; }
-    public Guid? CounterId { get; set; }
+    public Guid CounterId { get; set; }
     public DateTime CreatedAtUtc { get; set; }
     public Guid CreatedBy { get; set; }
     public string? Host { get; set; }
@@ -40,10 +40,10 @@ public sealed class BillingScale
     public int NameLines { get; set; }
     public int PluMax { get; set; }
     public int PluMin { get; set; }
-    public int? Port { get; set; }
+    public int Port { get; set; }
     public int PriceDecimals { get; set; }
     public string Protocol { get; set; } = string.Empty;
-    public string RecordEpoch { get; set; } = string.Empty;
+    public int RecordEpoch { get; set; }
     public string RecordsMode { get; set; } = string.Empty;
     public int ScaleNo { get; set; }
     public bool SetClockDaily { get; set; }

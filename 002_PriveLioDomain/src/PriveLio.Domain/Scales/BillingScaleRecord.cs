@@ -40,7 +40,9 @@ public sealed class BillingScaleRecord
     public DateTime SoldAtUtc { get; set; }
     public string Status { get; set; } = string.Empty;
     public string UnitCode { get; set; } = string.Empty;
-    public decimal? UnitPrice { get; set; }
+    public decimal UnitPrice { get; set; }
     public int WeighMode { get; set; }
+    public DateTime? MappedAtUtc { get; set; }
+    public DateTime? PostedAtUtc { get; set; }
     public long WeightRaw { get; set; }
 }

@@ -8,5 +8,6 @@ public sealed class CloudAnnouncement
     public DateTime? EndsAtUtc { get; set; }
     public string Severity { get; set; } = string.Empty;
     public DateTime StartsAtUtc { get; set; }
+    public DateTime FetchedAtUtc { get; set; }
     public string Title { get; set; } = string.Empty;
 }

@@ -15,5 +15,6 @@ public sealed class CloudBackupUpload
     public string Sha256 { get; set; } = string.Empty;
     public string State { get; set; } = string.Empty;
     public DateTime UpdatedAtUtc { get; set; }
+    public int Attempts { get; set; }
     public long UploadedBytes { get; set; }
 }

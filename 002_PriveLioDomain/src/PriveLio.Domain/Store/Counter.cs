@@ -1,3 +1,5 @@
+using PriveLio.Domain.Catalog;
+
 namespace PriveLio.Domain.Store;
 
 public sealed class Counter
@@ -7,5 +9,6 @@ public sealed class Counter
     public Guid BranchId { get; set; }
     public string Code { get; set; } = string.Empty;
     public bool IsActive { get; set; }
+    public PriceTier StartingTier { get; set; }
     public string Name { get; set; } = string.Empty;
 }

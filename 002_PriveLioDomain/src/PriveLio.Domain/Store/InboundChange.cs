@@ -15,5 +15,7 @@ public sealed class InboundChange
     public DateTime? SettledAtUtc { get; set; }
     public InboundChangeStatus Status { get; set; }
     public string? Subject { get; set; }
+    public bool HandledByUser { get; set; }
+    public Guid? SettledBy { get; set; }
     public string Summary { get; set; } = string.Empty;
 }

@@ -19,5 +19,6 @@ public sealed class StoredCrashReport
     public int SentCount { get; set; }
     public string Source { get; set; } = string.Empty;
     public string StackTrace { get; set; } = string.Empty;
+    public DateTime? SentAtUtc { get; set; }
     public string Where { get; set; } = string.Empty;
 }
