@@ -171,7 +171,12 @@ internal sealed partial class TextBlock : Element
         for (var i = 0; i < text.Length; i += char.IsSurrogatePair(text, i) ? 2 : 1)
         {
             var cp = char.ConvertToUtf32(text, i);
-            var face = runs.Count > 0 && !char.IsLetterOrDigit(text, i) && Has(runs[^1].Face, cp) ? runs[^1].Face : Face(style, cp);
+            // A mark or a bracket goes with the letters beside it, so that it is shaped (and mirrored) with them.
+            var letter = text.AsSpan(i).IndexOfAnyExcept(Marks);
+            var face = char.IsLetterOrDigit(text, i) ? Face(style, cp)
+                : runs.Count > 0 && Has(runs[^1].Face, cp) ? runs[^1].Face
+                : letter > 0 && Face(style, text[i + letter]) is var next && Has(next, cp) ? next
+                : Face(style, cp);
             var chars = char.ConvertFromUtf32(cp);
             if (runs.Count > 0 && runs[^1].Face == face) runs[^1] = (face, runs[^1].Text + chars);
             else runs.Add((face, chars));
@@ -231,6 +236,8 @@ internal sealed partial class TextBlock : Element
         }
         return order.Select(i => words[i]).ToList();
     }
+
+    private static readonly System.Buffers.SearchValues<char> Marks = System.Buffers.SearchValues.Create("()[]{}<>«»\"'.,:;!?-–—·/\\*#%&+=");
 
     private static readonly ConcurrentDictionary<SKTypeface, SKFont> Probes = new();
 
