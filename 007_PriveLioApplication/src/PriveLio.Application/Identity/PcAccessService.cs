@@ -58,7 +58,7 @@ public sealed class PcAccessService(IStoreDb db, UnitOfWork uow, Audit audit)
     private static async Task<List<Device>> PcsAsync(IStoreDb db, StoreSettings s, CancellationToken ct)
         => (await db.Devices.AsNoTracking()
                 .Where(d => d.BranchId == s.BranchId && d.Status == DeviceStatus.Active
-                            && (d.Id == s.StoreHostDeviceId || d.Kind == DeviceKind.PosTerminal))
+                            && (d.Id == s.StoreHostDeviceId || d.Kind == DeviceKind.Terminal))
                 .ToListAsync(ct))
             .OrderBy(d => d.Id == s.StoreHostDeviceId ? 0 : 1)
             .ThenBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToList();
@@ -214,7 +214,7 @@ public sealed class PcAccessService(IStoreDb db, UnitOfWork uow, Audit audit)
             var devices = await db.Devices.Where(d => ids.Contains(d.Id) && d.BranchId == s.BranchId).ToDictionaryAsync(d => d.Id, ct);
             for (var i = 0; i < clean.Count; i++)
                 if (!devices.TryGetValue(clean[i].IdGuid, out var d) || d.Status != DeviceStatus.Active
-                    || (d.Id != s.StoreHostDeviceId && d.Kind != DeviceKind.PosTerminal))
+                    || (d.Id != s.StoreHostDeviceId && d.Kind != DeviceKind.Terminal))
                     errors[$"pcs[{i}].deviceId"] = "This PC is not a PC of this branch any more (a till whose pairing was withdrawn). Reload the page.";
                 else if (d.Id == s.StoreHostDeviceId && !clean[i].Roles.Contains("owner"))
                     errors[$"pcs[{i}].roles"] = "Owners always sign in on the store PC, so nobody can be locked out of the shop's settings.";

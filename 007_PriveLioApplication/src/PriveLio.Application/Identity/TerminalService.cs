@@ -84,7 +84,7 @@ public sealed class TerminalService(
             TenantId = settings.TenantId,
             BranchId = settings.BranchId,
             Name = name,
-            Kind = DeviceKind.BackOffice,
+            Kind = DeviceKind.Terminal,
             Status = DeviceStatus.Active,
             EnrolledAtUtc = clock.UtcNow,
             TokenHash = RequestHash.OfText(token),
@@ -124,7 +124,7 @@ public sealed class TerminalService(
         // Everything on the shop network — a waiter's serving board is a logon, not
         // a second PC
         var devices = await db.Devices.AsNoTracking()
-            .Where(d => d.Kind == DeviceKind.BackOffice && d.BranchId == actor.BranchId)
+            .Where(d => d.Kind == DeviceKind.Terminal && d.BranchId == actor.BranchId)
             .ToListAsync(ct);
 
         // The store PC itself has a row of its own; it is reported apart from the tills,
@@ -201,7 +201,7 @@ public sealed class TerminalService(
         await uow.WriteAsync(async () =>
         {
             var device = await db.Devices.SingleOrDefaultAsync(
-                             d => d.Id == deviceId && d.Kind == DeviceKind.BackOffice &&
+                             d => d.Id == deviceId && d.Kind == DeviceKind.Terminal &&
                                   d.Status == DeviceStatus.Active, ct)
                          ?? throw new NotFoundException("device", deviceId);
             if (device.CertificateFingerprint != fingerprint)
@@ -248,12 +248,12 @@ public sealed class TerminalService(
             // Restricted to tills of this tenant: the store PC's own row is never a BackOffice
             // Device, so it cannot be revoked here.
             var device = await db.Devices.SingleOrDefaultAsync(
-                             d => d.Id == id && d.Kind == DeviceKind.BackOffice && d.TenantId == actor.TenantId, ct)
+                             d => d.Id == id && d.Kind == DeviceKind.Terminal && d.TenantId == actor.TenantId, ct)
                          ?? throw new NotFoundException("device", id);
-            if (device.Status == DeviceStatus.Revoked) return true;
+            if (device.Status == DeviceStatus.Deactivated) return true;
 
             var now = clock.UtcNow;
-            device.Status = DeviceStatus.Revoked;
+            device.Status = DeviceStatus.Deactivated;
             device.RevokedAtUtc = now;
             device.TokenHash = null;
 
@@ -280,7 +280,7 @@ public sealed class TerminalService(
         if (string.IsNullOrWhiteSpace(token)) return null;
         var hash = RequestHash.OfText(token);
         var device = await db.Devices.AsNoTracking().SingleOrDefaultAsync(
-            d => d.TokenHash == hash && d.Kind == DeviceKind.BackOffice && d.Status == DeviceStatus.Active, ct);
+            d => d.TokenHash == hash && d.Kind == DeviceKind.Terminal && d.Status == DeviceStatus.Active, ct);
 
         // Only what parses as a version is recorded: a till's build string is its own story to
         // tell, and a stamp like "dev" or a path would poison the owner's list

@@ -92,8 +92,8 @@ public sealed class SettingsSnapshots
 
         var fiscal = new
         {
-            Enabled = row?.Mode == FiscalMode.Live,
-            Connection = row?.PralConnection == PralConnection.Offline ? "fiscal_component" : "online",
+            Enabled = row?.Mode == FiscalMode.Pral,
+            Connection = row?.PralConnection == PralConnection.FiscalComponent ? "fiscal_component" : "online",
             Environment = row?.PralEnvironment == PralEnvironment.Production ? "production" : "sandbox",
             PosId = row?.PosId,
             HasToken = row?.TokenProtected != null,
@@ -127,7 +127,7 @@ public sealed class SettingsSnapshots
         var payloadHash = RequestHash.OfText(JsonSerializer.Serialize(hashed, ApiJson.Options));
 
         var fiscalRows = await _db.FiscalDocuments.AsNoTracking()
-            .Where(d => d.TenantId == s.TenantId && d.Mode == FiscalMode.Live
+            .Where(d => d.TenantId == s.TenantId && d.Mode == FiscalMode.Pral
                         && d.Status != FiscalStatus.PostFailed && d.Status != FiscalStatus.PreFailed)
             .GroupBy(d => d.Status)
             .Select(g => new { Status = g.Key, Count = g.Count() })

@@ -314,17 +314,17 @@ public sealed class ShiftService
             ];
             decimal By(string source) => lines.Where(l => l.Source == source).Sum(l => l.Debit - l.Credit);
             summary = new ShiftCashSummaryDto(
-                Sales: By("sale"), Receipts: By("customer_receipt"),
-                Returns: -(By("sale_return") + By("sale_void")),
-                Purchases: -(By("purchase") + By("purchase_void") + By("purchase_later_charge")
+                CashSales: By("sale"), CashRecoveries: By("customer_receipt"),
+                CashRefunds: -(By("sale_return") + By("sale_void")),
+                CashPurchases: -(By("purchase") + By("purchase_void") + By("purchase_later_charge")
                     + By("purchase_later_charge_void")),
-                SupplierPayments: -(By("supplier_payment") + By("supplier_advance") + By("supplier_advance_refund")),
-                Other: lines.Where(l => !known.Contains(l.Source)).Sum(l => l.Debit - l.Credit),
-                Deposits: By("customer_deposit") + By("advance_refund"),
-                Expenses: -(By("expense") + By("expense_void")),
-                BankTransfers: -(By("bank_deposit") + By("bank_withdrawal")),
-                OwnerDrawings: -(By("owner_drawing") + By("owner_drawing_void")),
-                OwnerCapital: By("owner_capital") + By("owner_capital_void"));
+                CashSupplierPayments: -(By("supplier_payment") + By("supplier_advance") + By("supplier_advance_refund")),
+                OtherCash: lines.Where(l => !known.Contains(l.Source)).Sum(l => l.Debit - l.Credit),
+                CashAdvances: By("customer_deposit") + By("advance_refund"),
+                CashExpenses: -(By("expense") + By("expense_void")),
+                CashToBank: -(By("bank_deposit") + By("bank_withdrawal")),
+                OwnerTook: -(By("owner_drawing") + By("owner_drawing_void")),
+                OwnerPutIn: By("owner_capital") + By("owner_capital_void"));
         }
 
         return new ShiftDto(
@@ -458,12 +458,12 @@ public sealed class ShiftService
         var closed = s.Status == ShiftStatus.Closed;
 
         var tenders = sales.SelectMany(x => x.Payments)
-            .Where(p => closed || p.Tender != Tender.Later)   // claim is not cash in an open till
+            .Where(p => closed || p.Tender != Tender.OnAccount)   // claim is not cash in an open till
             .GroupBy(p => p.Tender).OrderBy(g => g.Key)
             .Select(g => new TenderTotalDto(g.Key, g.Sum(p => p.Amount))).ToList();
         var refunds = returns.Select(r => (r.RefundTender, r.Total))
             .Concat(voided.SelectMany(v => v.Payments).Select(p => (p.Tender, p.Amount)))
-            .Where(x => closed || x.Item1 != Tender.Later)
+            .Where(x => closed || x.Item1 != Tender.OnAccount)
             .GroupBy(x => x.Item1).OrderBy(g => g.Key)
             .Select(g => new TenderTotalDto(g.Key, g.Sum(x => x.Item2))).ToList();
 
@@ -490,19 +490,19 @@ public sealed class ShiftService
 
         return new ShiftReportDto(
             dto, counter,
-            Returns: returns.Count,
+            ReturnsCount: returns.Count,
             SalesTotal: sales.Sum(x => x.Total),
             DiscountTotal: sales.Sum(x => x.DiscountTotal),
             TaxTotal: sales.Sum(x => x.TaxTotal),
-            RefundTotal: returns.Sum(r => r.Total),
-            Tenders: tenders,
-            Refunds: refunds,
+            ReturnsTotal: returns.Sum(r => r.Total),
+            Collected: tenders,
+            Refunded: refunds,
             CashLines: cashLines,
             Notes: s.Notes,
             ClosedBy: by,
             Denominations: denoms,
-            Voids: voided.Count,
-            VoidTotal: voided.Sum(x => x.Total));
+            VoidsCount: voided.Count,
+            VoidsTotal: voided.Sum(x => x.Total));
     }
 
     private async Task<List<(string Source, decimal Debit, decimal Credit)>> CashLinesAsync(

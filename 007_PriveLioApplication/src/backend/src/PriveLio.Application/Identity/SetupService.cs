@@ -79,11 +79,11 @@ public sealed class SetupService
                 Address = r.Address?.Trim(), Phone = r.Phone?.Trim(), CreatedAtUtc = now,
             };
             var location = new Location
-                { Id = Ids.New(), TenantId = tenant.Id, BranchId = branch.Id, Code = "SHOP", Name = "Shop floor", Kind = LocationKind.Fixed };
+                { Id = Ids.New(), TenantId = tenant.Id, BranchId = branch.Id, Code = "SHOP", Name = "Shop floor", Kind = LocationKind.ShopFloor };
             var counter = new Counter
                 { Id = Ids.New(), TenantId = tenant.Id, BranchId = branch.Id, Code = "C1", Name = r.CounterName.Trim() };
             var device = new Device
-                { Id = Ids.New(), TenantId = tenant.Id, BranchId = branch.Id, Name = Environment.MachineName, Kind = DeviceKind.ShopPc, EnrolledAtUtc = now };
+                { Id = Ids.New(), TenantId = tenant.Id, BranchId = branch.Id, Name = Environment.MachineName, Kind = DeviceKind.StoreHost, EnrolledAtUtc = now };
 
             _db.Tenants.Add(tenant);
             _db.Branches.Add(branch);

@@ -236,6 +236,5 @@ public sealed class BuyingSettingsService
 
     /// <summary>The transfer choices a row holds.</summary>
     public static TransferSettingsDto TransfersOf(StoreSettings s) => new(
-        s.TransferSendApproval, s.TransferReceiveShort, s.TransfersVersion,
-        SendingApprovalAvailable: false);
+        s.TransferSendApproval, s.TransferReceiveShort, s.TransfersVersion);
 }
