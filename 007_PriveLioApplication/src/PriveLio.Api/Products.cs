@@ -14,7 +14,7 @@ public sealed partial class CatalogService
     public async Task<IReadOnlyList<BrandDto>> BrandsAsync(Actor actor, CancellationToken ct = default)
     {
         actor.Require("stock.view");
-        return await db.Brands.AsNoTracking()
+        return await _db.Brands.AsNoTracking()
             .Where(p => p.TenantId == actor.TenantId)
             .OrderBy(p => p.Name)
             .Select(p => new BrandDto(p.Id, p.Name))
@@ -24,10 +24,10 @@ public sealed partial class CatalogService
     async Task ApplyUnitsAsync(Actor actor, Product p, IReadOnlyList<UnitInput> inputs,
         string? ownEan, BarcodeRulesDto rules, bool lenientBarcodes, CancellationToken ct)
     {
-        var today = clock.BusinessDate(clock.UtcNow);
-        var now = clock.UtcNow;
+        var today = _clock.BusinessDate(_clock.UtcNow);
+        var now = _clock.UtcNow;
         var seen = new HashSet<Guid>();
-        var profiles = await scaleProfiles.ActiveAsync(ct);
+        var profiles = await _scaleLabels.ActiveAsync(ct);
         var order = 0;
         foreach (var input in inputs)
         {
@@ -38,7 +38,7 @@ public sealed partial class CatalogService
                     ?? throw new DomainException("uom.unknown", $"Unit {input.Code} does not belong to this product.");
                 // Renaming a unit is cosmetic; resizing it rewrites history, so stock documents lock it.
                 if (u.FactorToBase != input.Factor &&
-                    await db.InventoryMovements.AnyAsync(m => m.ProductId == p.Id, ct))
+                    await _db.InventoryMovements.AnyAsync(m => m.ProductId == p.Id, ct))
                     throw new DomainException("uom.factor_locked",
                         $"{u.Name} has already been used in stock documents; add a new unit instead of changing its size.");
             }
@@ -46,7 +46,7 @@ public sealed partial class CatalogService
             {
                 u = new ProductUnit { Id = Ids.New(), ProductId = p.Id };
                 p.Units.Add(u);
-                db.ProductUnits.Add(u);
+                _db.ProductUnits.Add(u);
             }
             seen.Add(u.Id);
             u.Code = input.Code.Trim().ToUpperInvariant();
@@ -63,8 +63,8 @@ public sealed partial class CatalogService
             {
                 var code = raw.Trim();
                 if (code.Length == 0 || p.Barcodes.Any(b => b.Code == code)) continue;
-                if (!await AcceptBarcodeAsync(actor, p, code, rules, profiles, lenientBarcodes, ct)) continue;
-                db.ProductBarcodes.Add(new ProductBarcode
+                if (!await CheckBarcodeAsync(actor, p, code, profiles, rules, lenientBarcodes, ct)) continue;
+                _db.ProductBarcodes.Add(new ProductBarcode
                 {
                     Id = Ids.New(), TenantId = actor.TenantId, ProductId = p.Id, ProductUnitId = u.Id,
                     Code = code, Kind = Classify(code)
@@ -85,13 +85,13 @@ public sealed partial class CatalogService
         if (ownEan is not null &&
             !p.Barcodes.Any(b => b.Code == ownEan) &&
             ScaleLabels.Find(profiles, ownEan) is null)
-            db.ProductBarcodes.Add(new ProductBarcode
+            _db.ProductBarcodes.Add(new ProductBarcode
             {
                 Id = Ids.New(), TenantId = actor.TenantId, ProductId = p.Id, ProductUnitId = baseUnit.Id,
                 Code = ownEan, Kind = Classify(ownEan)
             });
         if (!p.Barcodes.Any(b => b.Code == p.Sku))
-            db.ProductBarcodes.Add(new ProductBarcode
+            _db.ProductBarcodes.Add(new ProductBarcode
             {
                 Id = Ids.New(), TenantId = actor.TenantId, ProductId = p.Id, ProductUnitId = baseUnit.Id,
                 Code = p.Sku, Kind = BarcodeKind.Manual
@@ -103,11 +103,11 @@ public sealed partial class CatalogService
     async Task<IReadOnlyList<object>> ClearExpiryAsync(Product product, DateOnly today,
         StoreSettings settings, Actor actor, ProductUpsertRequest r, CancellationToken ct)
     {
-        var lots = await db.StockLots.AsNoTracking()
+        var lots = await _db.StockLots.AsNoTracking()
             .Where(l => l.ProductId == product.Id && l.QtyBase != 0).ToListAsync(ct);
         if (lots.Count == 0)
             return [];
-        var places = await db.Locations.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name, ct);
+        var places = await _db.Locations.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name, ct);
 
         var unit = product.BaseUnit.Code;
         var expired = lots.Where(l => l.IsExpired(today)).ToList();

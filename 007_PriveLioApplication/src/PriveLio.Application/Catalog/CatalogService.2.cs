@@ -87,7 +87,7 @@ public sealed partial class CatalogService
             _audit.Record(actor, actor.TenantId, "product.create", "product", p.Id, null, Snapshot(p));
             await _outbox.AddAsync(actor, "product.upserted", "product", p.Id,
                 _snapshots.Build(p, brandName, await _snapshots.PricingAsync(actor.TenantId, [p.Id], ct)), ct,
-                expectedVersion: p.Version);
+                aggregateVersion: p.Version);
             return p.Id;
         }, ct);
         return await GetAsync(actor, id, ct);
@@ -111,7 +111,7 @@ public sealed partial class CatalogService
         foreach (var product in products.OrderBy(p => p.CreatedAtUtc))
             await _outbox.AddAsync(actor, "product.upserted", "product", product.Id,
                 _snapshots.Build(product, product.BrandId is { } brand ? brands.GetValueOrDefault(brand) : null, pricing),
-                ct, expectedVersion: product.Version);
+                ct, aggregateVersion: product.Version);
         return products.Count;
     }
 
@@ -162,7 +162,7 @@ public sealed partial class CatalogService
                 }
                 else
                 {
-                    var removed = await ExpiryOffAsync(actor, p, r, settings, today, ct);
+                    var removed = await ClearExpiryAsync(p, today, settings, actor, r, ct);
                     await StockLots.ClearAsync(_db, actor.TenantId, p.Id, today, _clock.UtcNow, ct);
                     _audit.Record(actor, actor.TenantId, "product.track_expiry", "product", p.Id,
                         new { TrackExpiry = true }, new { TrackExpiry = false, p.Sku, p.Title, LotsRemoved = removed },
@@ -173,7 +173,7 @@ public sealed partial class CatalogService
                 new { NeedsReview = true }, new { NeedsReview = false, p.Sku, p.Title, p.AddedAtTillBy });
             await _outbox.AddAsync(actor, "product.upserted", "product", p.Id,
                 _snapshots.Build(p, brandName, await _snapshots.PricingAsync(actor.TenantId, [p.Id], ct)), ct,
-                expectedVersion: p.Version);
+                aggregateVersion: p.Version);
             return p.Id;
         }, ct);
         return await GetAsync(actor, id, ct);

@@ -16,7 +16,7 @@ public sealed partial class CatalogService
 {
     internal async Task<string> AddBarcodeAtTillAsync(Actor actor, Guid productId, Guid unitId, string code, int? expectedVersion, string addedBy, CancellationToken ct)
     {
-        var product = await hvt.Products.Include(p => p.Units).Include(p => p.Barcodes).Include(p => p.Prices).SingleOrDefaultAsync(p => p.Id == productId && p.TenantId == actor.TenantId, ct)
+        var product = await _db.Products.Include(p => p.Units).Include(p => p.Barcodes).Include(p => p.Prices).SingleOrDefaultAsync(p => p.Id == productId && p.TenantId == actor.TenantId, ct)
             ?? throw new NotFoundException("Product", productId);
         if (expectedVersion is { } seen && seen != product.Version)
             throw new ConflictException("concurrency.version_mismatch", "Someone else changed this item after the till found it. Search for it again and add the code.", new Dictionary<string, object?> { ["currentVersion"] = product.Version, ["expectedVersion"] = seen });
@@ -30,14 +30,14 @@ public sealed partial class CatalogService
         object before = Snapshot(product);
         if (!product.Barcodes.Any(b => b.ProductUnitId == unit.Id && b.Code == code))
         {
-            var settings = ProductSettingsService.BarcodesOf(await hvt.StoreSettings.AsNoTracking().SingleAsync(ct));
-            await AcceptBarcodeAsync(actor, product, code, settings, await hwb.ActiveAsync(ct), false, ct);
+            var settings = ProductSettingsService.BarcodesOf(await _db.StoreSettings.AsNoTracking().SingleAsync(ct));
+            await CheckBarcodeAsync(actor, product, code, await _scaleLabels.ActiveAsync(ct), settings, false, ct);
             var label = new ProductBarcode { Id = Ids.New(), TenantId = actor.TenantId, ProductId = product.Id, ProductUnitId = unit.Id, Code = code, Kind = Classify(code) };
             product.Barcodes.Add(label);
-            hvt.ProductBarcodes.Add(label);
+            _db.ProductBarcodes.Add(label);
         }
 
-        var now = hvz.UtcNow;
+        var now = _clock.UtcNow;
         product.TillBarcode = code;
         product.TillBarcodeUnit = unit.Code;
         product.TillBarcodeAtUtc = now;
@@ -47,11 +47,11 @@ public sealed partial class CatalogService
         product.UpdatedAtUtc = now;
 
         var brandName = product.BrandId is { } brandId
-            ? await hvt.Brands.AsNoTracking().Where(b => b.Id == brandId).Select(b => b.Name).SingleOrDefaultAsync(ct)
+            ? await _db.Brands.AsNoTracking().Where(b => b.Id == brandId).Select(b => b.Name).SingleOrDefaultAsync(ct)
             : null;
-        await hvw.IndexAsync(product, brandName, ct);
-        hvy.Record(actor, actor.TenantId, "product.update", "product", product.Id, before, Snapshot(product), null);
-        await hvx.AddAsync(actor, "product.upserted", "product", product.Id, hwa.Build(product, brandName, await hwa.PricingAsync(actor.TenantId, [product.Id], ct)), ct, product.Version);
+        await _search.IndexAsync(product, brandName, ct);
+        _audit.Record(actor, actor.TenantId, "product.update", "product", product.Id, before, Snapshot(product), null);
+        await _outbox.AddAsync(actor, "product.upserted", "product", product.Id, _snapshots.Build(product, brandName, await _snapshots.PricingAsync(actor.TenantId, [product.Id], ct)), ct, product.Version);
         return unit.Code;
     }
 
@@ -70,9 +70,9 @@ public sealed partial class CatalogService
                 ? new Dictionary<string, object?> { ["barcode"] = "Say which code to remove." }
                 : new Dictionary<string, object?> { ["reason"] = "Keep the reason to 200 characters." });
 
-        await hvu.WriteAsync(async () =>
+        await _uow.WriteAsync(async () =>
         {
-            var product = await hvt.Products.Include(p => p.Units).Include(p => p.Barcodes)
+            var product = await _db.Products.Include(p => p.Units).Include(p => p.Barcodes)
                 .SingleOrDefaultAsync(p => p.Id == id && p.TenantId == actor.TenantId, ct)
                 ?? throw new NotFoundException("Product", id);
             var line = product.Barcodes.SingleOrDefault(b => b.Code == code)
@@ -81,7 +81,7 @@ public sealed partial class CatalogService
                 throw new DomainException("barcode.last", "An item has to keep at least one barcode.");
 
             var before = Snapshot(product);
-            hvt.ProductBarcodes.Remove(line);
+            _db.ProductBarcodes.Remove(line);
             product.Barcodes.Remove(line);
             // A code that was entered at the till and is taken off again should not stay as the till's last
             // entry: it is how the review screen tells which codes were just read off a box, and a code the
@@ -89,15 +89,15 @@ public sealed partial class CatalogService
             if (product.TillBarcode == code) { product.TillBarcode = null; product.TillBarcodeUnit = null; product.TillBarcodeAtUtc = null; product.TillBarcodeBy = null; }
             product.NeedsReview = true;
             product.Version++;
-            product.UpdatedAtUtc = hvz.UtcNow;
+            product.UpdatedAtUtc = _clock.UtcNow;
 
             var brandName = product.BrandId is { } brandId
-                ? await hvt.Brands.AsNoTracking().Where(b => b.Id == brandId).Select(b => b.Name).SingleOrDefaultAsync(ct)
+                ? await _db.Brands.AsNoTracking().Where(b => b.Id == brandId).Select(b => b.Name).SingleOrDefaultAsync(ct)
                 : null;
-            await hvw.IndexAsync(product, brandName, ct);
-            hvy.Record(actor, actor.TenantId, AuditActions.ProductBarcodeRemoved, "product", product.Id, before, Snapshot(product), reason);
-            await hvx.AddAsync(actor, "product.upserted", "product", product.Id,
-                hwa.Build(product, brandName, await hwa.PricingAsync(actor.TenantId, [product.Id], ct)), ct, product.Version);
+            await _search.IndexAsync(product, brandName, ct);
+            _audit.Record(actor, actor.TenantId, AuditActions.ProductBarcodeRemoved, "product", product.Id, before, Snapshot(product), reason);
+            await _outbox.AddAsync(actor, "product.upserted", "product", product.Id,
+                _snapshots.Build(product, brandName, await _snapshots.PricingAsync(actor.TenantId, [product.Id], ct)), ct, product.Version);
             return true;
         }, ct);
         return await GetAsync(actor, id, ct);
@@ -141,20 +141,20 @@ public sealed partial class CatalogService
         {
             if (string.IsNullOrWhiteSpace(q))
             {
-                var query = hvt.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId);
+                var query = _db.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId);
                 total = await query.CountAsync(ct);
                 ids = await query.OrderBy(p => p.Title).ThenBy(p => p.Sku).Skip((page - 1) * pageSize).Take(pageSize).Select(p => p.Id).ToListAsync(ct);
             }
             else
             {
-                var hits = await hvw.SearchAsync(actor.TenantId, q, 500, ct);
+                var hits = await _search.SearchAsync(actor.TenantId, q, 500, ct);
                 total = hits.Count;
                 ids = hits.Skip((page - 1) * pageSize).Take(pageSize).ToList();
             }
         }
         else
         {
-            var matched = await FilteredAsync(actor, q, f, ct);
+            var matched = await MatchIdsAsync(actor, f, q, ct);
             total = matched.Count;
             ids = matched.Skip((page - 1) * pageSize).Take(pageSize).ToList();
         }
@@ -166,8 +166,8 @@ public sealed partial class CatalogService
         actor.Require("stock.view");
         var brands = await BrandsAsync(actor, ct);
         var categories = await CategoriesAsync(actor, ct);
-        var settings = await hvt.StoreSettings.AsNoTracking().SingleAsync(ct);
-        var locations = (await hvt.Locations.AsNoTracking().Where(l => l.BranchId == actor.BranchId).OrderBy(l => l.Code).ToListAsync(ct))
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var locations = (await _db.Locations.AsNoTracking().Where(l => l.BranchId == actor.BranchId).OrderBy(l => l.Code).ToListAsync(ct))
             .Select(l => new LocationDto(l.Id, l.Code, l.Name, l.Kind == LocationKind.ShopFloor ? "shop_floor" : "warehouse", l.Id == settings.DefaultLocationId, 0))
             .OrderByDescending(l => l.IsDefault).ThenBy(l => l.Name).ToList();
         return new ProductFilterChoicesDto(brands, categories, locations);
@@ -179,12 +179,12 @@ public sealed partial class CatalogService
     public async Task<IReadOnlyList<string>> CategoriesAsync(Actor actor, CancellationToken ct, bool suggestions = false)
     {
         actor.Require("stock.view");
-        var own = (await hvt.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId && p.Category != null)
+        var own = (await _db.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId && p.Category != null)
             .Select(p => p.Category!).Distinct().ToListAsync(ct))
             .OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList();
         if (!suggestions)
             return own;
-        var kind = DomainStore.StorePresets.For(await hvt.StoreSettings.AsNoTracking().Select(s => s.Preset).SingleAsync(ct));
+        var kind = DomainStore.StorePresets.For(await _db.StoreSettings.AsNoTracking().Select(s => s.Preset).SingleAsync(ct));
         return own.Concat(kind.Categories.Where(c => !own.Contains(c, StringComparer.OrdinalIgnoreCase))).ToList();
     }
 

@@ -3,12 +3,11 @@ using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Scales;
-using PriveLio.Domain.Webshop;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Catalog;
 
-public sealed partial class CatalogService(AppDbContext db, PluginEventHub events, IClock clock, IAuditLog audit)
+public sealed partial class CatalogService
 {
     /// <summary>Enforces the barcode rules against one of the product's barcodes. The check digit
     /// is verified for 8-, 12- and 13-digit codes, the code may not start with a scale-label
@@ -39,9 +38,9 @@ public sealed partial class CatalogService(AppDbContext db, PluginEventHub event
                     .Where(b => b.Code == code && b.ProductId != p.Id)
                     .Select(b => new { p.Sku, p.Title })
                     .FirstOrDefault()
-                ?? await db.ProductBarcodes.AsNoTracking()
+                ?? await _db.ProductBarcodes.AsNoTracking()
                     .Where(b => b.TenantId == actor.TenantId && b.Code == code && b.ProductId != p.Id)
-                    .Join(db.Products.AsNoTracking(), b => b.ProductId, x => x.Id,
+                    .Join(_db.Products.AsNoTracking(), b => b.ProductId, x => x.Id,
                         (b, x) => new { x.Sku, x.Title })
                     .FirstOrDefaultAsync(ct);
             if (taken is not null)

@@ -11,19 +11,19 @@ namespace PriveLio.Application.Catalog;
 public sealed partial class CatalogService
 {
     /// Read one product with its units, barcodes, prices and sellable stock at the default location.
-    public async Task<ProductDetailDto> GetAsync(Guid id, Actor actor, CancellationToken ct)
+    private async Task<ProductDetailDto> GetCoreAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var p = await c.Products.AsNoTracking()
+        var p = await _db.Products.AsNoTracking()
             .Include(x => x.Units).Include(x => x.Barcodes).Include(x => x.Prices)
             .SingleOrDefaultAsync(x => x.Id == id && x.TenantId == actor.TenantId, ct)
             ?? throw new NotFoundException(nameof(Product), id);
-        var settings = await c.StoreSettings.AsNoTracking().SingleAsync(ct);
-        var balances = await ShopFloor.SellableAsync(c, settings.DefaultLocationId, [id], ct);
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var balances = await ShopFloor.SellableAsync(_db, settings.DefaultLocationId, [id], ct);
         var bal = balances.GetValueOrDefault(id);
         var brandName = p.BrandId is { } bid
-            ? (await c.Brands.AsNoTracking().SingleAsync(x => x.Id == bid, ct)).Name
+            ? (await _db.Brands.AsNoTracking().SingleAsync(x => x.Id == bid, ct)).Name
             : null;
-        var today = time.BusinessDate(time.UtcNow);
+        var today = _clock.BusinessDate(_clock.UtcNow);
         return new ProductDetailDto(
             p.Id, p.Sku, p.Kind, p.Status.ToString().ToLowerInvariant(), p.Title, p.Subtitle, p.UrduName,
             p.SearchNames, p.BrandId, brandName, p.Variant,
@@ -31,7 +31,7 @@ public sealed partial class CatalogService
             p.TaxCategory, p.AllowFractionalBase, p.Notes, p.Version,
             QtyBase: bal?.QtyBase ?? 0m, Value: bal?.Value ?? 0m,
             AverageUnitCost: Math.Round(Valuation.AverageUnitCost(bal?.QtyBase ?? 0m, bal?.Value ?? 0m), 4),
-            Units: p.Units.OrderBy(u => u.UnitRank).Select(u => MapUnit(u, p, today)).ToList(),
+            Units: p.Units.OrderBy(u => u.SortOrder).Select(u => ToUnitDto(p, u, today)).ToList(),
             TaxRate: p.TaxRate, PctCode: p.PctCode, ThirdSchedule: p.ThirdSchedule,
             ReorderLevelQty: p.ReorderLevelQty, ScaleItemCode: p.ScaleItemCode, TrackExpiry: p.TrackExpiry,
             TillAddedAt: TillAddedOf(p), TillAddedByDeviceId: TillBarcodeOf(p), RestockQty: p.RestockQty);

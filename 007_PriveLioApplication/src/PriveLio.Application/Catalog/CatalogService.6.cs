@@ -21,7 +21,7 @@ public sealed partial class CatalogService
         var candidates = new List<string> { term };
 
         // UF-TRD-02 termination on barcode first: resolve via ProductBarcode, not Product.Barcode.
-        var direct = await db.ProductBarcodes.AsNoTracking()
+        var direct = await _db.ProductBarcodes.AsNoTracking()
             .Where(b => b.TenantId == actor.TenantId && candidates.Contains(b.Code))
             .Select(b => new { b.ProductId, b.ProductUnitId })
             .Distinct()
@@ -33,7 +33,7 @@ public sealed partial class CatalogService
             var gtinForms = Domain.Catalog.Barcodes.GtinForms(term);
             if (gtinForms is not null && gtinForms.Count > 0)
             {
-                direct = await db.ProductBarcodes.AsNoTracking()
+                direct = await _db.ProductBarcodes.AsNoTracking()
                     .Where(b => b.TenantId == actor.TenantId && gtinForms.Contains(b.Code))
                     .Select(b => new { b.ProductId, b.ProductUnitId })
                     .Distinct()
@@ -41,12 +41,12 @@ public sealed partial class CatalogService
             }
         }
 
-        var settings = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
 
         // scale barcodes (REQ-SCL-01): ScaleLabelService -> weight-aware scan result.
         if (direct.Count == 0)
         {
-            var scaleHit = await scaleLabels.ReadAsync(actor, term, ct);
+            var scaleHit = await _scaleLabels.ReadAsync(actor, term, ct);
             if (scaleHit is not (var scaleParsed, var scaleProduct))
             {
                 return new ScanResultDto(term, Array.Empty<ScanMatchDto>(), scaleLabel: null);
@@ -57,7 +57,7 @@ public sealed partial class CatalogService
                 return new ScanResultDto(term, Array.Empty<ScanMatchDto>(), scaleLabel);
             }
             var scaleBalances = await Trade.ShopFloor.SellableAsync(
-                db, settings.DefaultLocationId, new[] { scaleProduct.Id }, ct);
+                _db, settings.DefaultLocationId, new[] { scaleProduct.Id }, ct);
             var scaleAvail = scaleBalances.GetValueOrDefault(scaleProduct.Id)?.QtyBase ?? 0m;
             var scaleMatch = new ScanMatchDto(scaleProduct.Id, scaleProduct.BaseUnit.Id,
                 scaleProduct.Sku, scaleProduct.Title, scaleProduct.Variant,
@@ -67,14 +67,14 @@ public sealed partial class CatalogService
         }
 
         var productIds = direct.Select(h => h.ProductId).Distinct().ToList();
-        var productsById = await db.Products.AsNoTracking()
+        var productsById = await _db.Products.AsNoTracking()
             .Include(p => p.Units)
             .Where(p => productIds.Contains(p.Id) && p.TenantId == actor.TenantId)
             .ToDictionaryAsync(p => p.Id, ct);
 
         // availability = QtyBase across sellable locations via the shared query
         var balances = await Trade.ShopFloor.SellableAsync(
-            db, settings.DefaultLocationId, productIds, ct);
+            _db, settings.DefaultLocationId, productIds, ct);
         var availById = balances.ToDictionary(b => b.Key, b => b.Value.QtyBase);
 
         // stable ordering for UF-TRD-02 (title asc, variant asc)

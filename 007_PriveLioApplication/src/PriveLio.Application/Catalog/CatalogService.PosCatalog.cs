@@ -16,7 +16,7 @@ namespace PriveLio.Application.Catalog;
 /// </summary>
 public sealed partial class CatalogService
 {
-    public async Task<IReadOnlyList<ProductSummaryDto>> GetForPosCatalogAsync(Actor actor, IReadOnlyList<Guid> ids, CancellationToken ct = default)
+    public async Task<IReadOnlyList<ProductSummaryDto>> SummariesAsync(Actor actor, IReadOnlyList<Guid> ids, CancellationToken ct = default)
     {
         if (ids.Count == 0)
             return Array.Empty<ProductSummaryDto>();
@@ -49,22 +49,23 @@ public sealed partial class CatalogService
             .Select(p => new ProductSummaryDto(
                 p.Id,
                 p.Sku,
-                p.Name,
-                p.TaxCategory,
-                p.TrackingMode,
-                ShopFloor.EffectivePrice(p.Prices, today, actor.BrandId),
-                p.Barcodes.Select(b => b.Barcode).ToArray(),
-                balances.GetValueOrDefault(p.Id, StockBalance.Empty).OnHand,
-                p.Units.OrderBy(u => u.ConversionToBase).Select(u => new ProductUnitDto(
-                        u.Id,
-                        u.UnitOfMeasure,
-                        u.ConversionToBase,
-                        u.Price))
-                    .ToArray(),
-                ProductAvailabilityOf.For(p.ProductStatus, everywhere.GetValueOrDefault(p.Id)),
-                p.BrandId,
+                (ProductKindDto)(int)p.Kind,
+                p.Title,
+                p.Variant,
+                p.UrduName,
                 p.BrandId is null ? null : brands.GetValueOrDefault(p.BrandId.Value),
-                p.DueDate
+                p.Category,
+                p.Status.ToString().ToLowerInvariant(),
+                p.BaseUnit.Code,
+                balances.GetValueOrDefault(p.Id)?.QtyBase ?? 0m,
+                Current(p, p.BaseUnit.Id, PriceTier.Retail, today),
+                p.Units.OrderBy(u => u.SortOrder).Select(u => ToUnitDto(p, u, today)).ToList(),
+                p.ReorderLevelQty,
+                everywhere.GetValueOrDefault(p.Id),
+                p.AllowFractionalBase,
+                p.TrackExpiry,
+                p.NeedsReview,
+                p.RestockQty
             ))
             .ToList();
     }

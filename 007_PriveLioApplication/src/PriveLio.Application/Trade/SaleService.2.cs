@@ -50,7 +50,7 @@ public sealed partial class SaleService
             });
 
           intent = await PaymentIntentService.ClaimAsync(
-              dataset, actor.TenantId, intentId, pay.Tender, pay.Amount,
+              db, actor.TenantId, intentId, pay.Tender, pay.Amount,
               r.CommandId, $"payments[{index}].paymentIntentId", ct);
           if (pay.MoneyAccountId is { } chosen && chosen != intent.MoneyAccountId)
             throw new DomainException("payment_intent.account_mismatch",
@@ -90,9 +90,9 @@ public sealed partial class SaleService
     foreach (var (pay, accountId, index, intent) in online)
     {
       var account = intent is null
-        ? await banks.ChooseAsync(actor.TenantId, pay.Tender, accountId, ct, null,
+        ? await moneyAccounts.ChooseAsync(actor.TenantId, pay.Tender, accountId, ct, null,
             $"payments[{index}].moneyAccountId")
-        : await banks.OfIntentAsync(actor.TenantId, pay.Tender, intent.MoneyAccountId, ct);
+        : await moneyAccounts.OfIntentAsync(actor.TenantId, pay.Tender, intent.MoneyAccountId, ct);
       pay.MoneyAccountId = account.MoneyAccountId;
       pay.MoneyAccountName = account.Name;
       accountCodes[pay.Id] = account.AccountCode;
@@ -139,13 +139,13 @@ public sealed partial class SaleService
       actor.Require("sale.on_account");
       if (customer is null)
         throw new DomainException("credit.customer_required", "Choose the customer whose account (khata) this goes on.");
-      var credit = await CustomerGroupService.CreditAsync(dataset, customer, ct);
+      var credit = await CustomerGroupService.CreditAsync(db, customer, ct);
       decimal limit = credit.Limit ?? 0m;
       if (credit.Limit is null)
         throw new DomainException("credit.not_allowed",
           $"{customer.Name} has no credit limit, so on-account sales are not allowed.");
       var balance = await ledger.PartyBalanceAsync("1100", customer.Id, ct);
-      var khata = await KhataRules.CheckAsync(dataset, actor.TenantId, customer, sale.OnAccountAmount,
+      var khata = await KhataRules.CheckAsync(db, actor.TenantId, customer, sale.OnAccountAmount,
         ShopSettingsService.KhataOf(settings), today, ct,
         balance, credit);
 

@@ -1,4 +1,3 @@
-using PriveLio.Application.Common;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
@@ -10,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Trade;
 
-public sealed partial class SaleService(IStoreDb db)
+public sealed partial class SaleService
 {
     public async Task<SaleListDto> ListAsync(Actor actor, SaleListQuery f, CancellationToken ct)
     {

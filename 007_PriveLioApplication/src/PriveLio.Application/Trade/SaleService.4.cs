@@ -15,20 +15,20 @@ namespace PriveLio.Application.Trade;
 public sealed partial class SaleService
 {
     /// <summary>Get one tenant sale with lines, payments, and any void.</summary>
-    public async Task<SaleDto> GetAsync(Guid id, Actor actor, CancellationToken ct, Guid? onlyStaffId = null)
+    private async Task<SaleDto> LoadAsync(Actor actor, Guid id, Guid? onlyStaffId, CancellationToken ct)
     {
-        var s = await gmd.Sales.AsNoTracking().Include(x => x.Lines).Include(x => x.Payments)
+        var s = await db.Sales.AsNoTracking().Include(x => x.Lines).Include(x => x.Payments)
             .SingleOrDefaultAsync(x => x.Id == id && x.TenantId == actor.TenantId, ct)
             ?? throw new NotFoundException("Sale", id);
         if (onlyStaffId is { } only && s.StaffId != only)
             throw new PermissionDeniedException("reports.view");           // own sales only — do not reveal others
 
-        var counter = await gmd.Counters.AsNoTracking().SingleAsync(c => c.Id == s.CounterId, ct);
-        var fiscal = await gmm.ForSaleAsync(s.Id, ct);
-        var returns = await gmd.SaleReturns.AsNoTracking().Include(r => r.Lines)
+        var counter = await db.Counters.AsNoTracking().SingleAsync(c => c.Id == s.CounterId, ct);
+        var fiscalDoc = await fiscal.ForSaleAsync(s.Id, ct);
+        var returns = await db.SaleReturns.AsNoTracking().Include(r => r.Lines)
             .Where(r => r.SaleId == s.Id && r.TenantId == actor.TenantId)
             .OrderBy(r => r.PostedAtUtc).ToListAsync(ct);
-        var reprints = await gmd.PrintJobs.AsNoTracking()
+        var reprints = await db.PrintJobs.AsNoTracking()
             .CountAsync(j => j.DocumentType == "sale" && j.DocumentId == s.Id && j.CopyNumber > 0, ct);
 
         var dto = ToDto(s, counter.Code);
@@ -36,7 +36,7 @@ public sealed partial class SaleService
         // Ledger-awareness: a credit sale shows what the khata actually carries
         // (a part-paid one: this bill's open value and its settlements).
         var now = s.OnAccountAmount > decimal.Zero && s.CustomerId is not null && s.Status == DocumentStatus.Posted
-            ? (await PriveLio.Application.Parties.OpenItems.ChargesAsync(gmd, actor.TenantId, PartyType.Customer, s.CustomerId.Value, ct))
+            ? (await PriveLio.Application.Parties.OpenItems.ChargesAsync(db, actor.TenantId, PartyType.Customer, s.CustomerId.Value, ct))
                 .FirstOrDefault(c => c.Charge.Kind == ChargeKind.SaleBill && c.Charge.DocumentId == s.Id)
             : null;
 
@@ -46,13 +46,13 @@ public sealed partial class SaleService
             Settlements = now?.Settlements,
             BuyerPhone = actor.Can("parties.edit") ? s.BuyerPhone
                          : PriveLio.Contracts.V1.WalkInBuyer.MaskPhone(s.BuyerPhone),
-            Void = dto.Void is null ? null : dto.Void with { Fbr = FiscalService.ReceiptOf(await gmm.ForVoidAsync(s.Id, ct)) },
-            FiscalMode = fiscal is null ? null : FiscalService.ModeName(fiscal.Mode),
-            FiscalReference = fiscal?.ProviderReference,
-            Fbr = FiscalService.ReceiptOf(fiscal),
+            Void = dto.Void is null ? null : dto.Void with { Fbr = FiscalService.ReceiptOf(await fiscal.ForVoidAsync(s.Id, ct)) },
+            FiscalMode = fiscalDoc is null ? null : FiscalService.ModeName(fiscalDoc.Mode),
+            FiscalReference = fiscalDoc?.ProviderReference,
+            Fbr = FiscalService.ReceiptOf(fiscalDoc),
             ReprintCount = reprints,
-            Returns = await ReturnService.SummariesAsync(gmd, returns, ct),
-            Approval = await PriveLio.Application.Identity.ApprovalService.NoteAsync(gmd, "sale", s.Id, ct),
+            Returns = await ReturnService.SummariesAsync(db, returns, ct),
+            Approval = await PriveLio.Application.Identity.ApprovalService.NoteAsync(db, "sale", s.Id, ct),
         };
         return dto;
     }

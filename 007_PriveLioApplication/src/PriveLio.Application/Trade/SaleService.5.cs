@@ -35,7 +35,7 @@ public sealed partial class SaleService
         {
             case "label":
                 var scannedBarcode = measure.Raw?.Trim() ?? string.Empty;
-                if (await gmp.ReadAsync(actor, scannedBarcode, ct) is not { } scanned)
+                if (await scaleLabels.ReadAsync(actor, scannedBarcode, ct) is not { } scanned)
                     throw new DomainException("measure.not_a_label", $"{scannedBarcode} is not a label of the shop's scale layouts (Settings › Scales).", new Dictionary<string, object?> { ["barcode"] = scannedBarcode });
                 var (label, labelProduct) = scanned;
                 if (labelProduct?.Id != product.Id)
@@ -66,12 +66,12 @@ public sealed partial class SaleService
         actor.Require("sale.post");
 
         // A manager's approval for THIS line set, when one is given, prices the quote as the approver.
-        var approval = await gmo.PreviewUseAsync(actor, r.ApprovalId, "sale",
+        var approval = await approvals.PreviewUseAsync(actor, r.ApprovalId, "sale",
             ApprovalSubjects.Sale(r.CustomerId, r.PriceTier, r.Lines), ct);
 
         // A counter, when the cashier is logged in to one. A counter on another branch, or an inactive one, is ignored.
         Counter? counter = r.CounterId is { } cid
-            ? await gmd.Counters.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid
+            ? await db.Counters.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid
                 && c.BranchId == actor.BranchId && c.IsActive, ct)
             : null;
 
@@ -83,8 +83,8 @@ public sealed partial class SaleService
             l.Amounts.DiscountIncludingTax ?? l.Amounts.Discount, l.Amounts.Net, l.Amounts.Tax, l.Amounts.Total,
             l.AvailableBase, l.Warnings, l.Price.Note, l.Amounts.TaxRate)).ToList();
 
-        var cashRounding = await gmd.StoreSettings.AsNoTracking().Select(s => s.CashRounding).SingleAsync(ct);
-        var bill = BillCalculator.Calculate(lines.Select(l => l.Amounts), await gmm.PosFeeAsync(actor.TenantId, gmn.BusinessDate(gmn.UtcNow), ct), cashRounding);
+        var cashRounding = await db.StoreSettings.AsNoTracking().Select(s => s.CashRounding).SingleAsync(ct);
+        var bill = BillCalculator.Calculate(lines.Select(l => l.Amounts), await fiscal.PosFeeAsync(actor.TenantId, clock.BusinessDate(clock.UtcNow), ct), cashRounding);
 
         return new QuoteResponse(responseLines,
             nonBindingOverride ? lines.Sum(l => l.Amounts.GrossIncludingTax ?? l.Amounts.Gross) : bill.Gross,

@@ -1,33 +1,14 @@
 using System.Text.Json;
-using PriveLio.Application.Access;
-using PriveLio.Application.Contacts;
-using PriveLio.Application.Engagement;
 using PriveLio.Application.Identity;
-using PriveLio.Application.Identity.Security;
-using PriveLio.Application.Idempotency;
-using PriveLio.Application.Insight;
-using PriveLio.Application.Inventory;
-using PriveLio.Application.Money;
-using PriveLio.Application.Mutations;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;
-using PriveLio.Domain.Access;
-using PriveLio.Domain.Access.Crypto;
 using PriveLio.Domain.Accounting;
-using PriveLio.Domain.Caching;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Conversion;
-using PriveLio.Domain.Engagement;
-using PriveLio.Domain.Governance;
 using PriveLio.Domain.Identity;
-using PriveLio.Domain.Insight;
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Keys;
-using PriveLio.Domain.Money;
 using PriveLio.Domain.Parties;
 using PriveLio.Domain.Pricing;
-using PriveLio.Domain.Records;
 using PriveLio.Domain.Sales;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
@@ -44,7 +25,7 @@ public sealed partial class SaleService
         string rule = ProductSettingsService.ExpiryOf(settings).ExpiredSale;
         if (rule == "allow") return ([], null, null, null);
 
-        var expired = await ExpiryRules.ExpiredAsync(gmd, products, today, ct, settings.DefaultLocationId);
+        var expired = await ExpiryRules.ExpiredAsync(db, products, today, ct, settings.DefaultLocationId);
         if (expired.Count == 0) return ([], null, null, null);
 
         string words = ExpiryRules.Words(expired);
@@ -55,7 +36,7 @@ public sealed partial class SaleService
                 details);
         if (rule == "approval" && !actor.Can("sale.expired_override"))
         {
-            var use = await gmo.UseAsync(actor, r.ExpiryApprovalId, "sale_expired",
+            var use = await approvals.UseAsync(actor, r.ExpiryApprovalId, "sale_expired",
                 ApprovalSubjects.SaleExpired(r.CommandId, expired.Select(i => i.ProductId)), ct);
             if (use is null || !use.Actor.Can("sale.expired_override"))
                 throw new PermissionDeniedException("sale.expired_override",
@@ -118,7 +99,7 @@ public sealed partial class SaleService
 
     public async Task<SaleDto> GetByNumberAsync(Actor actor, string number, CancellationToken ct)
     {
-        var id = await gmd.Sales.AsNoTracking()
+        var id = await db.Sales.AsNoTracking()
             .Where(x => x.Number == number.Trim().ToUpperInvariant() && x.TenantId == actor.TenantId)
             .Select(x => (Guid?)x.Id).SingleOrDefaultAsync(ct)
             ?? throw new NotFoundException(nameof(Sale), number);

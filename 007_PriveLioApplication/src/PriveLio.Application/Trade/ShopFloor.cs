@@ -1,5 +1,4 @@
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Trade;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Trade;

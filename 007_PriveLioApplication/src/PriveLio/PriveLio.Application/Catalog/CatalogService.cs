@@ -1,9 +1,7 @@
-using PriveLio.Application.Common;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Pos;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Catalog;
@@ -14,8 +12,8 @@ public sealed partial class CatalogService
 {
     // A product with stock movements is locked to its kind; brand resolution and unit edits ride
     // along. Returns the name of the item's brand, if it has one.
-    private async Task<string?> ApplyUpsertCoreAsync(Actor actor, Product p, ProductUpsertRequest r, bool isNew, CancellationToken ct,
-        BarcodeRulesDto rules, string? ownEan, bool lenientBarcodes)
+    private async Task<string?> ApplyAsync(Actor actor, Product p, ProductUpsertRequest r, bool isNew, CancellationToken ct,
+        BarcodeRulesDto rules, string? ownEan = null, bool lenientBarcodes = false)
     {
         var errors = new Dictionary<string, object?>();
         if (string.IsNullOrWhiteSpace(r.Title))
@@ -46,7 +44,7 @@ public sealed partial class CatalogService
         if (r.ThirdSchedule is { } ts) p.ThirdSchedule = ts;
 
         if (p.Kind != (ProductKind)(int)r.Kind && !isNew &&
-            await Db.InventoryMovements.AnyAsync(m => m.ProductId == p.Id, ct))
+            await _db.InventoryMovements.AnyAsync(m => m.ProductId == p.Id, ct))
             throw new DomainException("product.kind_locked",
                 "This item already has stock movements, so it cannot become a service or charge (or the other way round). Add a new item instead.");
 
@@ -70,19 +68,19 @@ public sealed partial class CatalogService
         string? brandName = null;
         if (Clean(r.Brand) is { } name)
         {
-            var brand = Db.Brands.Local.FirstOrDefault(x => x.Name.ToLower() == name.ToLower())
-                        ?? await Db.Brands.FirstOrDefaultAsync(x => x.TenantId == actor.TenantId && x.Name.ToLower() == name.ToLower(), ct);
+            var brand = _db.Brands.Local.FirstOrDefault(x => x.Name.ToLower() == name.ToLower())
+                        ?? await _db.Brands.FirstOrDefaultAsync(x => x.TenantId == actor.TenantId && x.Name.ToLower() == name.ToLower(), ct);
             if (brand == null)
             {
                 brand = new Brand { Id = Ids.New(), TenantId = actor.TenantId, Name = name };
-                Db.Brands.Add(brand);
+                _db.Brands.Add(brand);
             }
             p.BrandId = brand.Id;
             brandName = brand.Name;
         }
         else p.BrandId = null;
 
-        await ApplyUnitsAsync(actor, p, r.Units!, ct, rules, ownEan, lenientBarcodes);
+        await ApplyUnitsAsync(actor, p, r.Units!, ownEan, rules, lenientBarcodes, ct);
 
         // Scale item code: the item's PLU number on the scale. Only an item sold loose by the KG or G
         // can carry one, unless the shop has a billing scale.
@@ -93,12 +91,12 @@ public sealed partial class CatalogService
         {
             if ((!p.AllowFractionalBase || p.BaseUnit.Code.ToUpperInvariant() is not ("KG" or "G")) &&
                 (p.Kind != ProductKind.Product ||
-                 !await Db.BillingScales.AsNoTracking().AnyAsync(s => s.TenantId == actor.TenantId, ct)))
+                 !await _db.BillingScales.AsNoTracking().AnyAsync(s => s.TenantId == actor.TenantId, ct)))
                 throw new DomainException("product.scale_code_not_weighed",
                     "Only an item sold loose by the KG or G can have a scale item code (scale labels carry a weight), unless the shop has a billing scale (Settings › Scales).",
                     new Dictionary<string, object?> { ["scaleItemCode"] = "Only an item sold loose by the KG or G can have a scale item code (scale labels carry a weight), unless the shop has a billing scale (Settings › Scales)." });
             // a scale only knows one of its codes — not the same one twice
-            var taken = await Db.Products.AsNoTracking()
+            var taken = await _db.Products.AsNoTracking()
                 .Where(x => x.TenantId == actor.TenantId && x.ScaleItemCode == plu && x.Id != p.Id)
                 .Select(x => new { x.Sku, x.Title }).FirstOrDefaultAsync(ct);
             if (taken != null)

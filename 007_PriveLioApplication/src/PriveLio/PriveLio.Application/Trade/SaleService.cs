@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PriveLio.Application.Accounting;
-using PriveLio.Application.Audit;
 using PriveLio.Application.Fiscal;
 using PriveLio.Application.Identity;
 using PriveLio.Application.Licensing;
@@ -23,7 +21,6 @@ using PriveLio.Domain.Operations;
 using PriveLio.Domain.Parties;
 using PriveLio.Domain.Pricing;
 using PriveLio.Domain.Sales;
-using PriveLio.Domain.Tax;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Trade;
@@ -449,7 +446,7 @@ public sealed partial class SaleService(
             sale.PosFee = totals.PosFee;
             sale.Total = totals.Total;
 
-            var (payIds, creditApproval) = await ApplyPaymentsAsync(actor, sale, customer, r, settings, today, ct);
+            var (payIds, creditApproval) = await MarkAsync(r, sale, actor, settings, customer, today, ct);
 
             // ---- The journal, in the same transaction -------------------------------------
             var draft = new JournalDraft();

@@ -1,10 +1,7 @@
-using PriveLio.Application.Inventory;
-using PriveLio.Application.Store;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Store;
-using PriveLio.Hardware.Barcode;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Catalog;
@@ -13,7 +10,7 @@ public sealed partial class CatalogService
 {
     public async Task<IReadOnlyList<object>> UnitsAsync(Actor actor, CancellationToken ct)
     {
-        var units = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync(db.UnitsOfMeasure
+        var units = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync(_db.UnitsOfMeasure
             .Where(u => u.TenantId == actor.TenantId).OrderBy(u => u.Name), ct);
         return units.Select(u => (object)new { u.Id, u.Code, u.Name }).ToList();
     }
@@ -22,13 +19,13 @@ public sealed partial class CatalogService
     // (invariant 6); the authoritative rows still load here under RLS (invariant 2 unchanged).
     private async Task<List<Guid>> MatchIdsAsync(Actor actor, PriveLio.Contracts.V1.ProductFilter f, string? q, CancellationToken ct)
     {
-        var baseQuery = db.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId);
+        var baseQuery = _db.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId);
         var filtered = ProductFilters.Apply(baseQuery, f);
         List<(Guid Id, decimal? ReorderLevelQty)> cands;
 
         if (!string.IsNullOrWhiteSpace(q))
         {
-            var ranked = (await search.SearchAsync(actor.TenantId, q, 500, ct)).ToList();
+            var ranked = (await _search.SearchAsync(actor.TenantId, q, 500, ct)).ToList();
             var allowed = await filtered.Where(p => ranked.Contains(p.Id))
                 .Select(p => new { p.Id, p.ReorderLevelQty }).ToListAsync(ct);
             var allowedMap = allowed.ToDictionary(p => p.Id, p => p.ReorderLevelQty);
@@ -46,9 +43,9 @@ public sealed partial class CatalogService
         var stock = ProductFilters.StockChoice(f);
         if (stock is null) return cands.Select(c => c.Id).ToList();
 
-        var sellable = await ProductFilters.SellableAsync(db, actor.TenantId, f.LocationId,
+        var sellable = await ProductFilters.SellableAsync(_db, actor.TenantId, f.LocationId,
             stock == "in" ? null : cands.Select(c => c.Id).ToList(), ct);
-        return Stock.Filter(cands, sellable, stock)
+        return cands.Where(c => ProductFilters.Matches(stock, sellable.GetValueOrDefault(c.Id), c.ReorderLevelQty))
             .Select(c => c.Id).ToList();
     }
 }
