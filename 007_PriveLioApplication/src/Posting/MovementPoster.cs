@@ -1,8 +1,6 @@
-using PriveLio.Domain.Audit;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Operations;
-using PriveLio.Domain.Products;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Posting;

@@ -96,6 +96,17 @@ public sealed partial class CatalogService
                 Id = Ids.New(), TenantId = actor.TenantId, ProductId = p.Id, ProductUnitId = baseUnit.Id,
                 Code = p.Sku, Kind = BarcodeKind.Manual
             });
+
+        // A price typed for a unit that differs from today's becomes the unit's price from today.
+        void PriceTag(ProductUnit unit, PriceTier tier, decimal? price)
+        {
+            if (price is not { } value || Current(p, unit.Id, tier, today) == value) return;
+            p.Prices.Add(new ProductPrice
+            {
+                Id = Ids.New(), ProductId = p.Id, ProductUnitId = unit.Id, Tier = tier, Price = value,
+                EffectiveFrom = today, CreatedAtUtc = now
+            });
+        }
     }
 
     // Turning expiry dates off clears every dated lot of the product, so it needs the right permission,
@@ -119,7 +130,7 @@ public sealed partial class CatalogService
         };
         if (!actor.Can("store.configure") && !actor.Can("sale.expired_override"))
             throw new PermissionDeniedException("store.configure",
-                $"{product.Title} has {Qty.Format(lots.Sum(l => l.QtyBase))} {unit} in {DatedLots(lots.Count)} " +
+                $"{product.Title} has {Qty.Format(lots.Sum(l => l.QtyBase))} {unit} in {Lots(lots.Count)} " +
                 $"with expiry dates. Turning expiry dates off clears them, so only an owner or a manager may.",
                 detail);
 
@@ -130,8 +141,8 @@ public sealed partial class CatalogService
                 $"Write it off or mark it damaged first; only someone who may sell expired stock can turn expiry dates off now, with a reason.",
                 detail);
 
-        var text = $"{product.Title} has {Qty.Format(lots.Sum(l => l.QtyBase))} {unit} in {DatedLots(lots.Count)} with expiry dates" +
-                   (expired.Count > 0 ? $", {Qty.Format(expired.Sum(l => l.QtyBase))} {unit} of it past its date ({DatedLots(expired.Count)})" : "") +
+        var text = $"{product.Title} has {Qty.Format(lots.Sum(l => l.QtyBase))} {unit} in {Lots(lots.Count)} with expiry dates" +
+                   (expired.Count > 0 ? $", {Qty.Format(expired.Sum(l => l.QtyBase))} {unit} of it past its date ({Lots(expired.Count)})" : "") +
                    $". Turning expiry dates off clears the lots: the stock stays, without dates, and the till no longer checks it for expiry" +
                    (reasonRequired ? ", although this shop does not sell expired stock. Give the reason; it is kept in the audit log." : ".");
         detail["reasonRequired"] = reasonRequired;

@@ -12,7 +12,7 @@ internal static class Reservations
 {
     /// <summary>Unidades base reservadas y aún vigentes por producto; omite una orden (al guardar/facturar esa orden).</summary>
     public static async Task<Dictionary<Guid, decimal>> HeldAsync(
-        PriveLio.Domain.Persistence.IStoreDb db, Guid tenantId, IReadOnlyCollection<Guid> productIds,
+        IStoreDb db, Guid tenantId, IReadOnlyCollection<Guid> productIds,
         Guid? exceptOrderId, DateOnly today, CancellationToken ct)
     {
         var rows = await (from l in db.CustomerOrderLines.AsNoTracking().Where(l => productIds.Contains(l.ProductId))

@@ -1,4 +1,3 @@
-using PriveLio.Application.Common;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;

@@ -1,8 +1,5 @@
 using System.Linq;
-using PriveLio.Application.Inventory;
-using PriveLio.Application.Ordering;
 using PriveLio.Application.Posting;
-using PriveLio.Application.Sales;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;

@@ -1,5 +1,4 @@
 using PriveLio.Application.Catalog;
-using PriveLio.Application.Inventory;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;

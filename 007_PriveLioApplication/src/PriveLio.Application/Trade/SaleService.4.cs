@@ -37,7 +37,7 @@ public sealed partial class SaleService
         // (a part-paid one: this bill's open value and its settlements).
         var now = s.OnAccountAmount > decimal.Zero && s.CustomerId is not null && s.Status == DocumentStatus.Posted
             ? (await PriveLio.Application.Parties.OpenItems.ChargesAsync(db, actor.TenantId, PartyType.Customer, s.CustomerId.Value, ct))
-                .FirstOrDefault(c => c.Charge.Kind == ChargeKind.SaleBill && c.Charge.DocumentId == s.Id)
+                .FirstOrDefault(c => c.SourceType == "sale" && c.SourceId == s.Id)
             : null;
 
         dto = dto with

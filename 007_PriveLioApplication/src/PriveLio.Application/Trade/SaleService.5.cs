@@ -46,9 +46,9 @@ public sealed partial class SaleService
                 if (measure.Amount is not { } bought || bought <= 0 || Money.Round(bought) != bought)
                     throw new DomainException("measure.bad_amount", "Enter the amount in rupees, above 0 and with at most 2 decimals.",
                         new Dictionary<string, object?> { ["productId"] = product.Id });
-                var qtyInUnit = gmt(bought, resolve(1m).UnitPrice);
+                var qtyInUnit = QuantityFor(bought, resolve(1m).UnitPrice);
                 var unitPrice = resolve(qtyInUnit).UnitPrice;   // may jump a tier break
-                qtyInUnit = gmt(bought, unitPrice);
+                qtyInUnit = QuantityFor(bought, unitPrice);
                 if (qtyInUnit <= 0) throw new DomainException("measure.amount_too_small", $"Rs {Money.Format(bought)} buys less than {Qty.Format(0.001m)} {unit.Code} of '{product.DisplayName}'.", new Dictionary<string, object?> { ["productId"] = product.Id });
                 return input with { Qty = qtyInUnit };
             case "scale":    // the same product can sit on two scales; the weight says which one it came from

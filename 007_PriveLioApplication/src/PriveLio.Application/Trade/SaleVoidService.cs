@@ -1,4 +1,3 @@
-using PriveLio.Application.Inventory;
 using PriveLio.Application.Payments;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;

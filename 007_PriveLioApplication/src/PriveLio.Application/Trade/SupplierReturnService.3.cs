@@ -1,6 +1,5 @@
 using PriveLio.Application.Catalog;
 using PriveLio.Application.Identity;
-using PriveLio.Application.Inventory;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;

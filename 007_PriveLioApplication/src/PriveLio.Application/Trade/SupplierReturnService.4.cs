@@ -1,7 +1,3 @@
-using PriveLio.Application.Audit;
-using PriveLio.Application.Common;
-using PriveLio.Application.Events;
-using PriveLio.Application.Inventory;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;

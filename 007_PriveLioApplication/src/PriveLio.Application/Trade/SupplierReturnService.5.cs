@@ -1,6 +1,5 @@
 using PriveLio.Application.Posting;
 using PriveLio.Contracts;
-using PriveLio.Contracts.Trade;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Identity;

@@ -4,10 +4,8 @@ using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Inventory;
-using PriveLio.Domain.Posting;
 using PriveLio.Domain.Purchasing;
 using PriveLio.Domain.Store;
-using PriveLio.Hardware.Abstractions;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Trade;

@@ -3,7 +3,6 @@ using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Purchasing;
 using PriveLio.Domain.Sales;
-using PriveLio.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Parties;

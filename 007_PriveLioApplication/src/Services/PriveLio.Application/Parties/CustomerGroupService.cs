@@ -1,4 +1,3 @@
-using PriveLio.Application.Authorization;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;

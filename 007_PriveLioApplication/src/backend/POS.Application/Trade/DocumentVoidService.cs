@@ -5,7 +5,6 @@ using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
-using PriveLio.Domain.Entities;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Operations;
 using PriveLio.Domain.Purchasing;

@@ -1,4 +1,3 @@
-using PriveLio.Application.Accounting;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Settings;
 using PriveLio.Contracts.V1;

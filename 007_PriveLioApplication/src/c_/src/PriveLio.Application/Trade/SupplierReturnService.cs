@@ -4,7 +4,6 @@ using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Identity;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Purchasing;
-using PriveLio.Hardware.Numbering;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Trade;
