@@ -107,7 +107,7 @@ public sealed partial class CatalogService
         var brands = await _db.Brands.AsNoTracking()
             .Where(b => b.TenantId == actor.TenantId)
             .ToDictionaryAsync(b => b.Id, b => b.Name, ct);
-        var pricing = await _snapshots.PricingAsync(actor.TenantId, ct: ct);
+        var pricing = await _snapshots.PricingAsync(actor.TenantId, null, ct);
         foreach (var product in products.OrderBy(p => p.CreatedAtUtc))
             await _outbox.AddAsync(actor, "product.upserted", "product", product.Id,
                 _snapshots.Build(product, product.BrandId is { } brand ? brands.GetValueOrDefault(brand) : null, pricing),

@@ -29,11 +29,11 @@ public sealed partial class CatalogService
             p.SearchNames, p.BrandId, brandName, p.Variant,
             p.Category, p.ShelfLocation,
             p.TaxCategory, p.AllowFractionalBase, p.Notes, p.Version,
-            QtyBase: bal?.QtyBase ?? 0m, Value: bal?.Value ?? 0m,
-            AverageUnitCost: Math.Round(Valuation.AverageUnitCost(bal?.QtyBase ?? 0m, bal?.Value ?? 0m), 4),
+            OnHandBase: bal?.QtyBase ?? 0m, StockValue: bal?.Value ?? 0m,
+            AverageCost: Math.Round(Valuation.AverageUnitCost(bal?.QtyBase ?? 0m, bal?.Value ?? 0m), 4),
             Units: p.Units.OrderBy(u => u.SortOrder).Select(u => ToUnitDto(p, u, today)).ToList(),
             TaxRate: p.TaxRate, PctCode: p.PctCode, ThirdSchedule: p.ThirdSchedule,
-            ReorderLevelQty: p.ReorderLevelQty, ScaleItemCode: p.ScaleItemCode, TrackExpiry: p.TrackExpiry,
-            TillAddedAt: TillAddedOf(p), TillAddedByDeviceId: TillBarcodeOf(p), RestockQty: p.RestockQty);
+            ReorderLevel: p.ReorderLevelQty, ScaleItemCode: p.ScaleItemCode, TrackExpiry: p.TrackExpiry,
+            AddedAtTill: TillAddedOf(p), BarcodeAddedAtTill: TillBarcodeOf(p), ReorderQuantity: p.RestockQty);
     }
 }

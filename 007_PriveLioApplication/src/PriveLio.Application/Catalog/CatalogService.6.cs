@@ -49,7 +49,7 @@ public sealed partial class CatalogService
             var scaleHit = await _scaleLabels.ReadAsync(actor, term, ct);
             if (scaleHit is not (var scaleParsed, var scaleProduct))
             {
-                return new ScanResultDto(term, Array.Empty<ScanMatchDto>(), scaleLabel: null);
+                return new ScanResultDto(term, Array.Empty<ScanMatchDto>(), Label: null);
             }
             var scaleLabel = ScaleLabelService.ToDto(scaleParsed, scaleProduct);
             if (scaleProduct is null)
@@ -89,6 +89,6 @@ public sealed partial class CatalogService
             })
             .OrderBy(m => m.Title).ThenBy(m => m.Variant)
             .ToList();
-        return new ScanResultDto(term, matches, scaleLabel: null);
+        return new ScanResultDto(term, matches, Label: null);
     }
 }
