@@ -45,7 +45,7 @@ public sealed class StockLedger(IStoreDb db, IClock clock)
     /// </summary>
     public Task<decimal> IssueAsync(Actor actor, Guid locationId, Guid productId, string label, decimal qtyBase,
         MovementType type, MovementSource source, UnitSnapshot unit, CancellationToken ct, List<LotTake>? taken = null)
-        => IssueFromAsync(actor, locationId, productId, StockState.Good, label, qtyBase, type, source, unit, ct,
+        => IssueFromAsync(actor, locationId, productId, StockState.Sellable, label, qtyBase, type, source, unit, ct,
             taken: taken);
 
     /// <summary>
@@ -224,12 +224,12 @@ public sealed class StockLedger(IStoreDb db, IClock clock)
     public async Task<bool> TracksLotsAsync(Guid productId, CancellationToken ct)
     {
         var inBatch = db.Products.Local.FirstOrDefault(p => p.Id == productId);
-        if (inBatch != null) return inBatch.TrackExpiry && inBatch.Kind == ProductKind.Live;
+        if (inBatch != null) return inBatch.TrackExpiry && inBatch.Kind == ProductKind.Goods;
         if (!_tracked.TryGetValue(productId, out var yes))
         {
             yes = await db.Products.AsNoTracking()
                 .Where(p => p.Id == productId)
-                .Select(p => p.TrackExpiry && p.Kind == ProductKind.Live)
+                .Select(p => p.TrackExpiry && p.Kind == ProductKind.Goods)
                 .SingleOrDefaultAsync(ct);
             _tracked[productId] = yes;
         }

@@ -60,7 +60,7 @@ public static partial class StockLots
     public static async Task<IReadOnlyList<(Guid ProductId, Guid LocationId, StockState State, decimal Ledger, decimal InLots)>> DifferencesAsync(
         IStoreDb db, CancellationToken ct)
     {
-        var tracked = await db.Products.AsNoTracking().Where(p => p.TrackExpiry && p.Kind == ProductKind.Stock)
+        var tracked = await db.Products.AsNoTracking().Where(p => p.TrackExpiry && p.Kind == ProductKind.Goods)
             .Select(p => p.Id).ToListAsync(ct);
         var balances = await db.StockBalances.AsNoTracking().Where(b => tracked.Contains(b.ProductId)).ToListAsync(ct);
         var lots = await db.StockLots.AsNoTracking().Where(l => tracked.Contains(l.ProductId)).ToListAsync(ct);

@@ -82,7 +82,7 @@ public static partial class StockLots
         CancellationToken ct)
     {
         var products = await db.Products.AsNoTracking()
-            .Where(p => p.TenantId == tenantId && p.TrackExpiry && p.Kind == ProductKind.Stock)
+            .Where(p => p.TenantId == tenantId && p.TrackExpiry && p.Kind == ProductKind.Goods)
             .Where(p => only == null || p.Id == only).Select(p => p.Id).ToListAsync(ct);
         if (products.Count == 0) return 0;
         var withLots = (await db.StockLots.AsNoTracking().Where(l => products.Contains(l.ProductId) && l.QtyBase != 0)
@@ -95,7 +95,7 @@ public static partial class StockLots
         var received = await (
             from l in db.PurchaseReceiptLines.AsNoTracking()
             join r in db.PurchaseReceipts.AsNoTracking() on l.ReceiptId equals r.Id
-            where products.Contains(l.ProductId) && l.ExpiryDate != null && r.Status != ReceiptStatus.Void
+            where products.Contains(l.ProductId) && l.ExpiryDate != null && r.Status != DocumentStatus.Voided
             select new { l.ProductId, l.BaseQty, Expiry = l.ExpiryDate!.Value, l.BatchNo, l.LineNo,
                          Number = r.Number, r.BusinessDate, r.PostedAtUtc }).ToListAsync(ct);
 
@@ -105,7 +105,7 @@ public static partial class StockLots
             var prep = balances.Where(b => b.ProductId == productId).ToList();
             if (prep.Count == 0) continue;
             // Saleable stock, the default location's last, the rest by location code.
-            var source = prep.Where(s => s.State == StockState.Saleable)
+            var source = prep.Where(s => s.State == StockState.Sellable)
                              .OrderBy(b => b.LocationId == defaultLocationId ? 1 : 0)
                              .ThenBy(b => places.GetValueOrDefault(b.LocationId), StringComparer.Ordinal)
                              .ToList();
@@ -150,7 +150,7 @@ public static partial class StockLots
                 }
             }
             // Stock in any other state keeps a single undated lot.
-            foreach (var b in prep.Where(s => s.State != StockState.Saleable))
+            foreach (var b in prep.Where(s => s.State != StockState.Sellable))
             {
                 var lots = await AtAsync(db, b.LocationId, b.ProductId, b.State, ct);
                 built += AddToLot(db, tenantId, branchId, b, null, null, b.QtyBase, today, null,
