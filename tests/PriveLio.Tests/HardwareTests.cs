@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using PriveLio.Hardware.Scales;
 using PriveLio.Hardware.Scales.Dahua;
 using Xunit;
 
@@ -78,5 +79,44 @@ public class HardwareTests
         var failed = await Assert.ThrowsAsync<DahuaTmLinkException>(() => link.SendAsync(DahuaTm.RecordRequest(1), default));
 
         Assert.Equal(DahuaTmLinkFailure.Connect, failed.Failure);
+    }
+
+    [Fact]
+    public async Task A_till_scale_on_a_serial_line_records_its_frames_and_counts_the_broken_ones()
+    {
+        var line = new Line(Encoding.ASCII.GetBytes("ST,GS,+001.250kg\r\nUS,GS,+001.1\u000140kg\r\nST,GS,+001.245kg\r\n"));
+        await using var scale = new SerialScaleAdapter("COM3/raw", line, ScaleFraming.Named("crlf"), new RawCaptureParser());
+
+        await scale.StartAsync();
+        await line.Drained.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(ScaleAdapterState.Connected, scale.State);
+        Assert.Equal(["ST,GS,+001.250kg", "ST,GS,+001.245kg"], scale.RecentFrames);
+        Assert.Equal(1, scale.Malformed);
+        Assert.Null(scale.Latest);    // recorded, not read as weights
+    }
+
+    private sealed class Line(byte[] bytes) : IScaleByteSource
+    {
+        private readonly CancellationTokenSource _closed = new();
+        private bool _sent;
+        public TaskCompletionSource Drained { get; } = new();
+
+        public void Open() { }
+
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct)
+        {
+            if (!_sent)
+            {
+                _sent = true;
+                bytes.CopyTo(buffer);
+                return bytes.Length;
+            }
+            Drained.TrySetResult();
+            await Task.Delay(Timeout.Infinite, CancellationTokenSource.CreateLinkedTokenSource(ct, _closed.Token).Token);
+            return 0;
+        }
+
+        public void Close() => _closed.Cancel();
     }
 }
