@@ -9,15 +9,15 @@ public sealed partial class AnalysisService
 {
     /// <summary>Profit &amp; loss over a date range, straight out of the ledger: sales (4000) and promotions (4100)
     /// give gross sales, less direct costs (5000 + 5050) gross profit; other income and expenses then give net profit.</summary>
-    public async Task<ProfitLossDto> ProfitLoss(Actor actor, DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<ProfitLossDto> ProfitLossAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         actor.Require("reports.view");
         if (to < from) throw new DomainException("validation.failed", "Please correct the highlighted fields.", new Dictionary<string, object?> { ["to"] = "The end date is before the start date." });
-        var lines = await hbm.JournalLines.AsNoTracking()
-            .Join(hbm.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId && e.BusinessDate >= from && e.BusinessDate <= to),
+        var lines = await db.JournalLines.AsNoTracking()
+            .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId && e.BusinessDate >= from && e.BusinessDate <= to),
                 l => l.EntryId, e => e.Id, (l, e) => new { l.AccountCode, l.Debit, l.Credit })
             .ToListAsync(ct);
-        var accounts = await hbm.Accounts.AsNoTracking().Where(a => a.TenantId == actor.TenantId).ToListAsync(ct);
+        var accounts = await db.Accounts.AsNoTracking().Where(a => a.TenantId == actor.TenantId).ToListAsync(ct);
 
         decimal credit(string code) => lines.Where(l => l.AccountCode == code).Sum(l => l.Credit);
 
@@ -27,7 +27,7 @@ public sealed partial class AnalysisService
         decimal directCosts    = credit("5000") + credit("5050");
         decimal grossProfit    = gross - directCosts;
 
-        List<AmountLineDto> otherIncome = accounts.Where(a => a.Type == AccountType.Revenue && a.Code != "4000" && a.Code != "4100")
+        List<AmountLineDto> otherIncome = accounts.Where(a => a.Type == AccountType.Income && a.Code != "4000" && a.Code != "4100")
             .OrderBy(a => a.Code).Select(creditSide).Where(x => x.Amount != 0).ToList();
         decimal otherIncomeTotal = otherIncome.Sum(e => e.Amount);
 
@@ -45,7 +45,7 @@ public sealed partial class AnalysisService
     }
 
     /// <summary>Cost of goods sold (account 5050, debit less credit) per business date, straight out of the ledger.</summary>
-    public static async Task<Dictionary<DateOnly, decimal>> CogsByDay(IStoreDb db, Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
+    public static async Task<Dictionary<DateOnly, decimal>> LaterChargesToCostOfSalesAsync(IStoreDb db, Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var rows = await db.JournalLines.AsNoTracking()
             .Where(l => l.AccountCode == "5050")

@@ -25,8 +25,8 @@ public sealed partial class AnalysisService
         Period(from, to);
 
         // Posted bill headers in the window.
-        var bills = await hbm.PurchaseReceipts.AsNoTracking()
-            .Where(p => p.TenantId == actor.TenantId && p.Status == PurchaseReceiptStatus.Posted && p.BusinessDate >= from && p.BusinessDate <= to)
+        var bills = await db.PurchaseReceipts.AsNoTracking()
+            .Where(p => p.TenantId == actor.TenantId && p.Status == DocumentStatus.Posted && p.BusinessDate >= from && p.BusinessDate <= to)
             .Select(p => new
             {
                 p.SupplierId, p.SupplierName,
@@ -36,22 +36,22 @@ public sealed partial class AnalysisService
 
         // Sent-back per supplier (supplier returns). Carries the supplier-name snapshot so an
         // otherwise-empty supplier still shows.
-        var returns = await hbm.SupplierReturns.AsNoTracking()
+        var returns = await db.SupplierReturns.AsNoTracking()
             .Where(r => r.TenantId == actor.TenantId && r.BusinessDate >= from && r.BusinessDate <= to)
             .Select(r => new { r.SupplierId, r.SupplierName, r.ClaimTotal })
             .ToListAsync(ct);
 
         // Payables settlements per party. We pull each line's debit/credit alongside the
         // party, so payments and credits can be told apart.
-        var settlements = await hbm.JournalLines.AsNoTracking()
+        var settlements = await db.JournalLines.AsNoTracking()
             .Where(l => l.AccountCode == "2000" && l.PartyId != null)
-            .Join(hbm.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId),
+            .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId),
                   l => l.EntryId, e => e.Id,
                   (l, e) => new { PartyId = l.PartyId!.Value, l.Debit, l.Credit })
             .ToListAsync(ct);
 
         // One row per supplier seen on a bill or a return, named by the first snapshot found.
-        var dtos = bills.Select(b => (b.SupplierId, b.SupplierName))
+        var dtos = bills.Where(b => b.SupplierId != null).Select(b => (SupplierId: b.SupplierId!.Value, b.SupplierName))
             .Concat(returns.Select(r => (r.SupplierId, r.SupplierName)))
             .GroupBy(x => x.SupplierId)
             .ToDictionary(g => g.Key, g => g.First().SupplierName)
@@ -61,7 +61,7 @@ public sealed partial class AnalysisService
                 var supplierSettlements = settlements.Where(s => s.PartyId == kv.Key).ToList();
                 var paid = supplierSettlements.Sum(s => s.Debit);
                 return new SupplierPurchasesRowDto(
-                    kv.Value,
+                    kv.Key, kv.Value,
                     supplierBills.Count,
                     supplierBills.Sum(b => b.GrossTotal),
                     supplierBills.Sum(b => b.DiscountTotal),

@@ -1,6 +1,7 @@
 using PriveLio.Contracts.V1;
 using PriveLio.Domain;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Identity;
 using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 
@@ -18,21 +19,21 @@ public sealed partial class AnalysisService
     /// The object also carries the period totals.</summary>
     public async Task<SalesByDayDto> SalesByDayAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct)
     {
-        actor.Require(Permission.ReportsView);
+        actor.Require(Permissions.ReportsView);
         Period(from, to);
         if (to.DayNumber - from.DayNumber > 366)
-            throw new DomainException(ErrorCodes.ValidationFailed, "Please correct the highlighted fields.",
+            throw new DomainException("validation.failed", "Please correct the highlighted fields.",
                 new Dictionary<string, object> { ["to"] = "Choose at most a year of days." });
 
-        IQueryable<Sale> billed = hbm.Sales.AsNoTracking()
-            .Where(s => s.Status == SaleStatus.Completed && s.TenantId == actor.TenantId
+        IQueryable<Sale> billed = db.Sales.AsNoTracking()
+            .Where(s => s.Status == DocumentStatus.Posted && s.TenantId == actor.TenantId
                         && s.BusinessDate >= from && s.BusinessDate <= to);
         List<DateOnly> noteDays = await billed.Select(s => s.BusinessDate).ToListAsync(ct);
         // Net, tax and cost of each line on the period's completed sales.
-        var billedLines = await hbm.SaleLines.AsNoTracking()
+        var billedLines = await db.SaleLines.AsNoTracking()
             .Join(billed, l => l.SaleId, s => s.Id, (l, s) => new { s.BusinessDate, l.Net, l.Tax, l.Cost })
             .ToListAsync(ct);
-        var returnedParts = await hbm.SaleReturns.AsNoTracking()
+        var returnedParts = await db.SaleReturns.AsNoTracking()
             .Where(r => r.TenantId == actor.TenantId && r.BusinessDate >= from && r.BusinessDate <= to)
             .Select(r => new { r.BusinessDate, r.NetTotal, r.TaxTotal, r.CostTotal })
             .ToListAsync(ct);
@@ -54,28 +55,4 @@ public sealed partial class AnalysisService
             rows.Sum(x => x.GrossProfit));
     }
 
-    /// <summary>The sales by tender report over the date range. It has one row per tender with any activity.
-    /// A tender's total is its payments on the completed bills, less the bill's change, less the amounts that
-    /// the period's returns paid back in that tender. The largest total comes first.</summary>
-    public async Task<SalesByTenderDto> SalesByTenderAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct)
-    {
-        actor.Require(Permission.ReportsView);
-        Period(from, to);
-        var paymentRows = await hbm.Payments.AsNoTracking()
-            .Join(hbm.Sales.AsNoTracking()
-                    .Where(s => s.Status == SaleStatus.Completed && s.TenantId == actor.TenantId
-                                && s.BusinessDate >= from && s.BusinessDate <= to),
-                p => p.SaleId, s => s.Id, (p, s) => new { p.SaleId, p.Tender, Amount = p.Amount - s.Change })
-            .ToListAsync(ct);
-        var returned = await hbm.ReturnPayments.AsNoTracking()
-            .Join(hbm.SaleReturns.AsNoTracking()
-                    .Where(r => r.TenantId == actor.TenantId && r.BusinessDate >= from && r.BusinessDate <= to),
-                p => p.SaleReturnId, r => r.Id, (p, r) => new { p.Tender, p.Amount })
-            .ToListAsync(ct);
-        List<TenderTotalDto> rows = paymentRows.GroupBy(p => p.Tender).Select(g => (g.Key, g.Sum(p => p.Amount)))
-            .Concat(returned.GroupBy(r => r.Tender).Select(g => (g.Key, -g.Sum(r => r.Amount))))
-            .GroupBy(x => x.Item1).Select(g => new TenderTotalDto((int)g.Key, g.Sum(x => x.Item2)))
-            .OrderByDescending(x => x.Total).ToList();
-        return new SalesByTenderDto(from, to, rows);
-    }
 }

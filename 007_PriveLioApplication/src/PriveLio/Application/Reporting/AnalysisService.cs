@@ -2,6 +2,7 @@ using PriveLio.Application.Identity;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Identity;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
@@ -14,14 +15,14 @@ public sealed partial class AnalysisService
     {
         actor.Require(Permissions.StockView);
         actor.Require(Permissions.CostView);
-        _ = await hbm.StoreSettings.AsNoTracking().SingleAsync(ct);
+        _ = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
 
-        List<StockBalance> positive = await hbm.StockBalances.AsNoTracking()
+        List<StockBalance> positive = await db.StockBalances.AsNoTracking()
             .Where(b => b.QtyBase != 0m)
             .ToListAsync(ct);
 
         List<Guid> ids = positive.Select(b => b.ProductId).Distinct().ToList();
-        var products = await hbm.Products.AsNoTracking()
+        var products = await db.Products.AsNoTracking()
             .Where(p => ids.Contains(p.Id))
             .Select(p => new
             {
@@ -30,10 +31,11 @@ public sealed partial class AnalysisService
             })
             .ToDictionaryAsync(p => p.Id, ct);
 
-        List<StockBalance> normal = positive.Where(b => b.State == StockState.Normal).ToList();
+        List<StockBalance> normal = positive.Where(b => b.State == StockState.Sellable).ToList();
         List<StockGroupDto> byCategory = normal
             .GroupBy(b => products.GetValueOrDefault(b.ProductId)?.Category ?? "")
-            .Select(g => new StockGroupDto(g.Key, g.Sum(b => b.Value)))
+            .Select(g => new StockGroupDto(g.Key, g.Select(b => b.ProductId).Distinct().Count(),
+                UnitQtyDto.Totals(g, b => products.GetValueOrDefault(b.ProductId)?.Base ?? "", b => b.QtyBase), g.Sum(b => b.Value)))
             .OrderByDescending(g => g.Value)
             .ToList();
 
@@ -43,20 +45,18 @@ public sealed partial class AnalysisService
             {
                 var p = products.GetValueOrDefault(g.Key);
                 return new StockItemValueDto(
-                    g.Key, p?.Sku ?? "",
-                    AnalysisView.Label(p?.Title ?? "(product)", p?.Variant),
-                    p?.Category,
-                    g.Sum(b => b.QtyBase), p?.Base ?? "", g.Sum(b => b.Value));
+                    g.Key, p?.Sku ?? "", p?.Title ?? "(product)", p?.Variant ?? "",
+                    g.Sum(b => b.QtyBase), g.Sum(b => b.Value), p?.Base ?? "");
             })
             .OrderByDescending(g => g.Value).ThenBy(g => g.Sku, StringComparer.Ordinal)
             .Take(15)
             .ToList();
 
         decimal availableValue = normal.Sum(b => b.Value);
-        decimal shrinkageValue = positive.Where(b => b.State != StockState.Normal).Sum(b => b.Value);
+        decimal shrinkageValue = positive.Where(b => b.State != StockState.Sellable).Sum(b => b.Value);
 
         return new StockValuationDto(
-            hbn.UtcNow, byCategory, availableValue, shrinkageValue,
+            clock.UtcNow, byCategory, availableValue, shrinkageValue,
             availableValue + shrinkageValue, topItems);
     }
 }

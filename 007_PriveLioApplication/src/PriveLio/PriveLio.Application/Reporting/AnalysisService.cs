@@ -17,24 +17,24 @@ public sealed partial class AnalysisService
         actor.Require("reports.view");
         Period(from, to);
 
-        var sold = await hbm.SaleLines.AsNoTracking()
-            .Join(hbm.Sales.AsNoTracking().Where(s => s.Status == SaleStatus.Closed && s.TenantId == actor.TenantId && s.BusinessDate >= from && s.BusinessDate <= to),
+        var sold = await db.SaleLines.AsNoTracking()
+            .Join(db.Sales.AsNoTracking().Where(s => s.Status == DocumentStatus.Posted && s.TenantId == actor.TenantId && s.BusinessDate >= from && s.BusinessDate <= to),
                 l => l.SaleId, s => s.Id, (l, s) => new { l.ProductId, l.SaleId, l.BaseQty, l.Net, l.Cost })
             .ToListAsync(ct);
-        var returned = await hbm.SaleReturnLines.AsNoTracking()
-            .Join(hbm.SaleReturns.AsNoTracking().Where(r => r.TenantId == actor.TenantId && r.BusinessDate >= from && r.BusinessDate <= to),
+        var returned = await db.SaleReturnLines.AsNoTracking()
+            .Join(db.SaleReturns.AsNoTracking().Where(r => r.TenantId == actor.TenantId && r.BusinessDate >= from && r.BusinessDate <= to),
                 l => l.ReturnId, r => r.Id, (l, r) => new { l.ProductId, l.BaseQty, l.Net, l.Cost })
             .ToListAsync(ct);
-        var laterCharges = await hbm.PurchaseLaterChargeLines.AsNoTracking()
-            .Join(hbm.PurchaseLaterCharges.AsNoTracking()
-                .Where(c => c.TenantId == actor.TenantId && c.Status == PurchaseLaterChargeStatus.Posted && c.BusinessDate >= from && c.BusinessDate <= to),
+        var laterCharges = await db.PurchaseLaterChargeLines.AsNoTracking()
+            .Join(db.PurchaseLaterCharges.AsNoTracking()
+                .Where(c => c.TenantId == actor.TenantId && c.Status == DocumentStatus.Posted && c.BusinessDate >= from && c.BusinessDate <= to),
                 l => l.ChargeId, c => c.Id, (l, c) => new { l.ProductId, l.ToCostOfSales })
             .ToListAsync(ct);
         laterCharges = laterCharges.Where(x => x.ToCostOfSales != 0m).ToList();        // never a 0-value row, as the books note nothing zero
 
         var ids = sold.Select(x => x.ProductId).Concat(returned.Select(x => x.ProductId)).Concat(laterCharges.Select(x => x.ProductId)).Distinct().ToList();
-        var products = await hbm.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
-        var brands = await hbm.Brands.AsNoTracking().Where(p => p.TenantId == actor.TenantId).ToDictionaryAsync(p => p.Id, p => p.Name, ct);
+        var products = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var brands = await db.Brands.AsNoTracking().Where(p => p.TenantId == actor.TenantId).ToDictionaryAsync(p => p.Id, p => p.Name, ct);
         var units = await BaseUnitsAsync(ids, ct);
 
         var rows = ids.Select(id =>
@@ -48,12 +48,11 @@ public sealed partial class AnalysisService
             decimal charge = laterCharges.Where(x => x.ProductId == id).Sum(x => x.ToCostOfSales);
             var p = products.TryGetValue(id, out Product? prod) ? prod : null;
             return new TitleSalesRowDto(
-                id, p?.Name ?? id.ToString(),
-                p is not null && brands.TryGetValue(p.BrandId, out string? br) ? br : null,
-                units.TryGetValue(id, out string? u) ? u : null,
-                qty, net, qty - retQty, net - retNet, cost - retCost,
-                net - retNet == 0m ? null : ((net - retNet) - (cost - retCost)) / (net - retNet),
-                charge, (net - retNet) - (cost - retCost) - charge);
+                id, p?.Sku ?? "", p?.Title ?? id.ToString(), p?.Variant ?? "",
+                p is { BrandId: { } brandId } && brands.TryGetValue(brandId, out string? br) ? br : "",
+                qty - retQty, net - retNet, cost - retCost + charge, (net - retNet) - (cost - retCost) - charge,
+                sold.Where(x => x.ProductId == id).Select(x => x.SaleId).Distinct().Count(),
+                units.TryGetValue(id, out string? u) ? u : "", p?.UrduName);
         })
         .OrderByDescending(x => x.QtySold).ThenByDescending(x => x.NetSales).ThenBy(x => x.Title).ToList();
 

@@ -1,13 +1,14 @@
 using System.Data;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
 
 // Insight / analytics reports. Pure query projections over the
 // movement streams — read-only (no audit, no idempotency).
-public sealed partial class AnalysisService(IPriveLioDbContext db)
+public sealed partial class AnalysisService
 {
     public async Task<BrandPerformanceDto> BrandPerformanceAsync(
         Actor actor, DateOnly from, DateOnly to, CancellationToken ct)
@@ -29,14 +30,14 @@ public sealed partial class AnalysisService(IPriveLioDbContext db)
         // received (posted purchase receipts in range): BaseQty, Net per line
         var received = await (from l in db.PurchaseReceiptLines.AsNoTracking()
                               join r in db.PurchaseReceipts.AsNoTracking() on l.ReceiptId equals r.Id
-                              where r.TenantId == actor.TenantId && (int)r.Status == (int)DocStatus.Posted
+                              where r.TenantId == actor.TenantId && (int)r.Status == (int)DocumentStatus.Posted
                                     && r.BusinessDate >= @from && r.BusinessDate <= to
                               select new { l.ProductId, l.BaseQty, l.Net }).ToListAsync(ct);
 
         // sold (posted sales in range): BaseQty, Net, Cost per line
         var sold = await (from l in db.SaleLines.AsNoTracking()
                           join s in db.Sales.AsNoTracking() on l.SaleId equals s.Id
-                          where (int)s.Status == (int)DocStatus.Posted && s.TenantId == actor.TenantId
+                          where (int)s.Status == (int)DocumentStatus.Posted && s.TenantId == actor.TenantId
                                 && s.BusinessDate >= @from && s.BusinessDate <= to
                           select new { l.ProductId, l.BaseQty, l.Net, l.Cost }).ToListAsync(ct);
 
@@ -96,10 +97,13 @@ public sealed partial class AnalysisService(IPriveLioDbContext db)
             decimal cogb = soldCost - returnedCost;
             decimal margin = netSales - cogb;
             decimal gpPct = netSales == 0 ? 0 : decimal.Round(margin / netSales * 100m, 2);
-            return new BrandPerformanceRowDto(brand, unitBase,
-                receivedQty, receivedValue, soldQty, soldValue,
-                returnedQty, returnedValue, sentBackQty, sentBackClaim,
-                onHandQty, netQty, netSales, cogb, margin, gpPct);
+            string unitOf(Guid productId) => units.GetValueOrDefault(productId, "Unit");
+            return new BrandPerformanceRowDto(brand,
+                UnitQtyDto.Totals(rcv, r => unitOf(r.ProductId), r => r.BaseQty), receivedValue,
+                UnitQtyDto.Totals(sld.Select(r => (r.ProductId, r.BaseQty)).Concat(ret.Select(r => (r.ProductId, BaseQty: -r.BaseQty))), r => unitOf(r.ProductId), r => r.BaseQty),
+                netSales, cogb, margin, receivedQty == 0 ? null : decimal.Round(netQty / receivedQty * 100m, 2),
+                UnitQtyDto.Totals(sbk, r => unitOf(r.ProductId), r => r.BaseQty), sentBackClaim,
+                UnitQtyDto.Totals(oh, b => unitOf(b.ProductId), b => b.QtyBase));
         }).OrderByDescending(r => r.NetSales).ToList();
 
         return new BrandPerformanceDto(from, to, rows);

@@ -14,53 +14,6 @@ namespace PriveLio.Application.Reporting;
 /// </summary>
 public sealed partial class AnalysisService
 {
-    /// <summary>Settlement-by-tender over a window: payment count, gross, refunds and
-    /// net per tender. Latest-pay-per-charge — a reclassified charge must not count
-    /// twice.</summary>
-    public async Task<List<TenderPeriodRowDto>> SettlementByTenderAsync(
-        Actor actor, DateOnly from, DateOnly to, CancellationToken ct = default)
-    {
-        actor.Require("reports.view");
-
-        var paid = await (
-            from l in Db.PaymentAllocations.AsNoTracking()
-            join c in Db.Charges.AsNoTracking() on l.ChargeId equals c.Id
-            join p in Db.Payments.AsNoTracking() on l.PaymentId equals p.Id
-            where c.TenantId == actor.TenantId
-               && l.Date >= @from && l.Date <= to
-               && l.Date == c.Date            // credit-memos never settle customers
-               && l.PaymentId == (from x in Db.PaymentAllocations.AsNoTracking()
-                                  where x.ChargeId == l.ChargeId
-                                     && x.PartyType == l.PartyType
-                                  orderby x.Date descending
-                                  select x.PaymentId).First()
-            select new { l.PaymentId, p.Tender, l.Amount })
-            .ToListAsync(ct);
-
-        var refunds = await (
-            from l in Db.PaymentAllocations.AsNoTracking()
-            join p in Db.Payments.AsNoTracking() on l.PaymentId equals p.Id
-            where p.TenantId == actor.TenantId
-               && l.Date >= @from && l.Date <= to && l.Amount < 0
-               && p.Direction == PaymentDirection.In
-            select new { p.RefundTender, l.Amount })
-            .ToListAsync(ct);
-
-        return Enum.GetValues<Tender>()
-            .Select(t =>
-            {
-                var gross = paid.Where(p => p.Tender == t).Sum(p => p.Amount);
-                var refund = refunds.Where(r => r.RefundTender == t).Sum(r => r.Amount);
-                return new TenderPeriodRowDto(
-                    t,
-                    paid.Where(p => p.Tender == t).Select(p => p.PaymentId).Distinct().Count(),
-                    gross,
-                    refund,
-                    gross - refund);
-            })
-            .ToList();
-    }
-
     /// <summary>AR/AP aging by days since the charge date as at a date (the
     /// business date of today by default), in 0–30, 31–60, 61–90 and over-90
     /// day bands per party.</summary>
@@ -68,18 +21,18 @@ public sealed partial class AnalysisService
                                            DateOnly? asOf, CancellationToken ct = default)
     {
         actor.Require("reports.view");
-        var date = asOf ?? Clock.BusinessDate(Clock.UtcNow);
+        var date = asOf ?? clock.BusinessDate(clock.UtcNow);
 
         var names = type == PartyTypeDto.Customer
-            ? await Db.Customers.AsNoTracking()
+            ? await db.Customers.AsNoTracking()
                 .Where(c => c.TenantId == actor.TenantId)
                 .ToDictionaryAsync(c => c.Id, c => c.Name, ct)
-            : await Db.Suppliers.AsNoTracking()
+            : await db.Suppliers.AsNoTracking()
                 .Where(s => s.TenantId == actor.TenantId)
                 .ToDictionaryAsync(s => s.Id, s => s.Name, ct);
 
-        var charges = await OpenItems.AllChargesAsync(Db,
-            actor.TenantId, type == PartyTypeDto.Customer ? PartyType.Customer : PartyType.Supplier,
+        var charges = await OpenItems.AllChargesAsync(db,
+            actor.TenantId, type == PartyTypeDto.Customer ? PartyType.Customer : PartyType.Supplier, null,
             asOf: date, ct: ct);
 
         var rows = new List<AgingRowDto>();
@@ -107,10 +60,10 @@ public sealed partial class AnalysisService
     /// Base-unit code per product, for the given products or, with null, for all.
     /// One query either way.
     /// </summary>
-    public async Task<Dictionary<Guid, string>> ProductUnitIndexAsync(
-        Actor actor, IReadOnlyCollection<Guid>? ids, CancellationToken ct = default)
+    public async Task<Dictionary<Guid, string>> BaseUnitsAsync(
+        IReadOnlyCollection<Guid>? ids, CancellationToken ct = default)
     {
-        var q = Db.ProductUnits.AsNoTracking().Where(u => u.IsBase);
+        var q = db.ProductUnits.AsNoTracking().Where(u => u.IsBase);
         if (ids is not null) q = q.Where(u => ids.Contains(u.ProductId));
         var rows = await q
             .Select(u => new { u.ProductId, u.Code })
