@@ -51,7 +51,7 @@ public sealed partial class AnalysisService
             .ToListAsync(ct);
 
         // One row per supplier seen on a bill or a return, named by the first snapshot found.
-        var dtos = bills.Where(b => b.SupplierId != null).Select(b => (SupplierId: b.SupplierId!.Value, b.SupplierName))
+        var dtos = bills.Select(b => (b.SupplierId, b.SupplierName))
             .Concat(returns.Select(r => (r.SupplierId, r.SupplierName)))
             .GroupBy(x => x.SupplierId)
             .ToDictionary(g => g.Key, g => g.First().SupplierName)
