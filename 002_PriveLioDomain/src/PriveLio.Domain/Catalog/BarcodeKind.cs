@@ -7,4 +7,6 @@ public enum BarcodeKind
     Internal = 4,
     Vendor = 5,
     Ean8 = 6,
+    /// <summary>Looks like an EAN/UPC, but its check digit is wrong.</summary>
+    BadCheckDigit = 7,
 }

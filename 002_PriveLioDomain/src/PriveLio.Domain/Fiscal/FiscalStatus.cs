@@ -12,4 +12,7 @@ public enum FiscalStatus
     UnknownOutcome = 7,
     CorrectionRequired = 8,
     Cancelled = 9,
+    Pending = 10,
+    Retrying = 11,
+    Failed = 12,
 }
