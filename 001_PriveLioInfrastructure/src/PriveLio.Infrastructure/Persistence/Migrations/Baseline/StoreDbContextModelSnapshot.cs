@@ -1076,6 +1076,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("till_barcode");
 
+                    b.Property<DateTime?>("TillBarcodeAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("till_barcode_at_utc");
+
                     b.Property<string>("TillBarcodeBy")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT")
@@ -1516,6 +1520,14 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("token_protected");
 
+                    b.Property<DateTime>("UpdatedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("updated_at_utc");
+
+                    b.Property<Guid?>("UpdatedBy")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("updated_by");
+
                     b.Property<int>("Version")
                         .IsConcurrencyToken()
                         .HasColumnType("INTEGER")
@@ -1647,9 +1659,17 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("role");
 
+                    b.Property<long?>("MaxDiscountPercent")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("max_discount_percent");
+
                     b.Property<bool>("OwnerCash")
                         .HasColumnType("INTEGER")
                         .HasColumnName("owner_cash");
+
+                    b.Property<DateTime>("UpdatedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("updated_at_utc");
 
                     b.Property<int>("Version")
                         .HasColumnType("INTEGER")
@@ -3267,13 +3287,18 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("id");
 
-                    b.Property<long>("Amount")
+                    b.Property<long?>("Amount")
                         .HasColumnType("INTEGER")
                         .HasColumnName("amount");
 
                     b.Property<Guid>("BranchId")
                         .HasColumnType("TEXT")
                         .HasColumnName("branch_id");
+
+                    b.Property<string>("ContentHash")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("content_hash");
 
                     b.Property<string>("ContentJson")
                         .IsRequired()
@@ -3324,6 +3349,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("updated_at_utc");
 
+                    b.Property<Guid>("UpdatedBy")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("updated_by");
+
                     b.Property<string>("UpdatedByName")
                         .IsRequired()
                         .HasColumnType("TEXT")
@@ -3360,14 +3389,30 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("command_id");
 
+                    b.Property<DateTime?>("CompletedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("completed_at_utc");
+
                     b.Property<string>("Content")
                         .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("content");
 
+                    b.Property<int>("Created")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("created");
+
                     b.Property<DateTime>("CreatedAtUtc")
                         .HasColumnType("TEXT")
                         .HasColumnName("created_at_utc");
+
+                    b.Property<string>("Error")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("error");
+
+                    b.Property<int>("Failed")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("failed");
 
                     b.Property<string>("FileHash")
                         .IsRequired()
@@ -3397,9 +3442,17 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("options_json");
 
+                    b.Property<int>("Processed")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("processed");
+
                     b.Property<int>("Rows")
                         .HasColumnType("INTEGER")
                         .HasColumnName("rows");
+
+                    b.Property<int>("Skipped")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("skipped");
 
                     b.Property<Guid>("StaffId")
                         .HasColumnType("TEXT")
@@ -3496,6 +3549,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("aggregate_version");
 
+                    b.Property<int>("Attempts")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("attempts");
+
                     b.Property<int>("AuthorityEpoch")
                         .HasColumnType("INTEGER")
                         .HasColumnName("authority_epoch");
@@ -3516,6 +3573,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("event_type");
+
+                    b.Property<string>("LastError")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("last_error");
 
                     b.Property<DateTime>("OccurredAtUtc")
                         .HasColumnType("TEXT")
@@ -3650,6 +3711,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("event_type");
 
+                    b.Property<DateTime?>("HandledAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("handled_at_utc");
+
                     b.Property<string>("HandledBy")
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
@@ -3727,6 +3792,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.Property<Guid>("CounterId")
                         .HasColumnType("TEXT")
                         .HasColumnName("counter_id");
+
+                    b.Property<string>("DenominationsJson")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("denominations_json");
 
                     b.Property<long?>("ExpectedCash")
                         .HasColumnType("INTEGER")
@@ -4343,7 +4412,11 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("discount_percent");
 
-                    b.Property<DateOnly?>("EndsOn")
+                    b.Property<string>("EndReason")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("end_reason");
+
+                    b.Property<DateOnly>("EndsOn")
                         .HasColumnType("TEXT")
                         .HasColumnName("ends_on");
 
@@ -4410,7 +4483,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("created_at_utc");
 
-                    b.Property<DateOnly?>("EffectiveFrom")
+                    b.Property<DateOnly>("EffectiveFrom")
                         .HasColumnType("TEXT")
                         .HasColumnName("effective_from");
 
@@ -4881,6 +4954,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("billed_value");
 
+                    b.Property<long>("CancelledBaseQty")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cancelled_base_qty");
+
                     b.Property<string>("Description")
                         .IsRequired()
                         .HasColumnType("TEXT")
@@ -5043,7 +5120,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("status");
 
-                    b.Property<Guid?>("SupplierId")
+                    b.Property<Guid>("SupplierId")
                         .HasColumnType("TEXT")
                         .HasColumnName("supplier_id");
 
@@ -5072,9 +5149,17 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("void_reason");
 
+                    b.Property<Guid?>("VoidShiftId")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("void_shift_id");
+
                     b.Property<DateTime?>("VoidedAtUtc")
                         .HasColumnType("TEXT")
                         .HasColumnName("voided_at_utc");
+
+                    b.Property<Guid?>("VoidedBy")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("voided_by");
 
                     b.Property<string>("VoidedByName")
                         .HasColumnType("TEXT")
@@ -5228,7 +5313,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("command_id");
 
-                    b.Property<Guid>("FromSupplierId")
+                    b.Property<Guid?>("FromSupplierId")
                         .HasColumnType("TEXT")
                         .HasColumnName("from_supplier_id");
 
@@ -5506,6 +5591,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("staff_id");
 
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("status");
+
                     b.Property<Guid>("SupplierId")
                         .HasColumnType("TEXT")
                         .HasColumnName("supplier_id");
@@ -5523,6 +5612,14 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasMaxLength(500)
                         .HasColumnType("TEXT")
                         .HasColumnName("void_reason");
+
+                    b.Property<DateTime?>("VoidedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("voided_at_utc");
+
+                    b.Property<Guid?>("VoidedBy")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("voided_by");
 
                     b.Property<string>("VoidedByName")
                         .HasMaxLength(120)
@@ -5665,7 +5762,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("created_at_utc");
 
-                    b.Property<Guid?>("CustomerId")
+                    b.Property<Guid>("CustomerId")
                         .HasColumnType("TEXT")
                         .HasColumnName("customer_id");
 
@@ -5730,6 +5827,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT")
                         .HasColumnName("id");
+
+                    b.Property<long>("CancelledBaseQty")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cancelled_base_qty");
 
                     b.Property<long>("DeliveredBaseQty")
                         .HasColumnType("INTEGER")
@@ -6564,6 +6665,14 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("sale_payment_id");
 
+                    b.Property<DateTime?>("SettledAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("settled_at_utc");
+
+                    b.Property<long>("SettledRefundAmount")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("settled_refund_amount");
+
                     b.Property<Guid?>("SettlementId")
                         .HasColumnType("TEXT")
                         .HasColumnName("settlement_id");
@@ -6644,7 +6753,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("buyer_phone");
 
-                    b.Property<long?>("CashTendered")
+                    b.Property<long>("CashTendered")
                         .HasColumnType("INTEGER")
                         .HasColumnName("cash_tendered");
 
@@ -6793,6 +6902,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("voided_at_utc");
 
+                    b.Property<Guid?>("VoidedBy")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("voided_by");
+
                     b.Property<string>("VoidedByName")
                         .HasColumnType("TEXT")
                         .HasColumnName("voided_by_name");
@@ -6916,6 +7029,22 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.Property<long>("Qty")
                         .HasColumnType("INTEGER")
                         .HasColumnName("qty");
+
+                    b.Property<long>("ReturnedBaseQty")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("returned_base_qty");
+
+                    b.Property<long>("ReturnedCost")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("returned_cost");
+
+                    b.Property<long>("ReturnedNet")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("returned_net");
+
+                    b.Property<long>("ReturnedTax")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("returned_tax");
 
                     b.Property<Guid>("SaleId")
                         .HasColumnType("TEXT")
@@ -7263,7 +7392,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("barcode_flag");
 
-                    b.Property<int?>("BaudRate")
+                    b.Property<int>("BaudRate")
                         .HasColumnType("INTEGER")
                         .HasColumnName("baud_rate");
 
@@ -7289,7 +7418,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("connection");
 
-                    b.Property<Guid?>("CounterId")
+                    b.Property<Guid>("CounterId")
                         .HasColumnType("TEXT")
                         .HasColumnName("counter_id");
 
@@ -7404,7 +7533,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("plu_min");
 
-                    b.Property<int?>("Port")
+                    b.Property<int>("Port")
                         .HasColumnType("INTEGER")
                         .HasColumnName("port");
 
@@ -7418,9 +7547,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("protocol");
 
-                    b.Property<string>("RecordEpoch")
-                        .IsRequired()
-                        .HasColumnType("TEXT")
+                    b.Property<int>("RecordEpoch")
+                        .HasColumnType("INTEGER")
                         .HasColumnName("record_epoch");
 
                     b.Property<string>("RecordsMode")
@@ -7648,6 +7776,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("last_attempt_at_utc");
 
+                    b.Property<DateTime?>("MappedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("mapped_at_utc");
+
                     b.Property<string>("MappedBy")
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
@@ -7656,6 +7788,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.Property<int>("Plu")
                         .HasColumnType("INTEGER")
                         .HasColumnName("plu");
+
+                    b.Property<DateTime?>("PostedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("posted_at_utc");
 
                     b.Property<long?>("PriceDifference")
                         .HasColumnType("INTEGER")
@@ -7726,7 +7862,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("unit_code");
 
-                    b.Property<long?>("UnitPrice")
+                    b.Property<long>("UnitPrice")
                         .HasColumnType("INTEGER")
                         .HasColumnName("unit_price");
 
@@ -7826,6 +7962,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("ends_at_utc");
 
+                    b.Property<DateTime>("FetchedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fetched_at_utc");
+
                     b.Property<string>("Severity")
                         .IsRequired()
                         .HasColumnType("TEXT")
@@ -7855,6 +7995,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT")
                         .HasColumnName("id");
+
+                    b.Property<int>("Attempts")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("attempts");
 
                     b.Property<DateTime>("BackupCreatedAtUtc")
                         .HasColumnType("TEXT")
@@ -7951,6 +8095,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("name");
+
+                    b.Property<int>("StartingTier")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("starting_tier");
 
                     b.Property<Guid>("TenantId")
                         .HasColumnType("TEXT")
@@ -8056,6 +8204,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("detail");
 
+                    b.Property<bool>("HandledByUser")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("handled_by_user");
+
                     b.Property<string>("Kind")
                         .IsRequired()
                         .HasColumnType("TEXT")
@@ -8091,6 +8243,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.Property<DateTime?>("SettledAtUtc")
                         .HasColumnType("TEXT")
                         .HasColumnName("settled_at_utc");
+
+                    b.Property<Guid?>("SettledBy")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("settled_by");
 
                     b.Property<int>("Status")
                         .HasColumnType("INTEGER")
@@ -8213,9 +8369,18 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("code");
 
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("name");
+
                     b.Property<Guid>("StoreBranchId")
                         .HasColumnType("TEXT")
                         .HasColumnName("store_branch_id");
+
+                    b.Property<DateTime>("UpdatedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("updated_at_utc");
 
                     b.HasKey("CloudBranchId");
 
@@ -9566,6 +9731,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("runtime");
 
+                    b.Property<DateTime?>("SentAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("sent_at_utc");
+
                     b.Property<int>("SentCount")
                         .HasColumnType("INTEGER")
                         .HasColumnName("sent_count");
@@ -10113,7 +10282,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.HasOne("PriveLio.Domain.Purchasing.Supplier", null)
                         .WithMany()
                         .HasForeignKey("SupplierId")
-                        .OnDelete(DeleteBehavior.Restrict);
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
                 });
 
             modelBuilder.Entity("PriveLio.Domain.Purchasing.PurchaseReceiptLine", b =>
@@ -10142,8 +10312,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.HasOne("PriveLio.Domain.Purchasing.Supplier", null)
                         .WithMany()
                         .HasForeignKey("FromSupplierId")
-                        .OnDelete(DeleteBehavior.Restrict)
-                        .IsRequired();
+                        .OnDelete(DeleteBehavior.Restrict);
 
                     b.HasOne("PriveLio.Domain.Purchasing.PurchaseReceipt", null)
                         .WithMany()
@@ -10312,7 +10481,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.HasOne("PriveLio.Domain.Store.Counter", null)
                         .WithMany()
                         .HasForeignKey("CounterId")
-                        .OnDelete(DeleteBehavior.Restrict);
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
                 });
 
             modelBuilder.Entity("PriveLio.Domain.Scales.BillingScaleItem", b =>

@@ -10,7 +10,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
     /// <summary>The whole schema at once, generated from the model (dotnet ef, the design-time factory): the first
     /// commit's migrations could not build it. No target model is kept: SQLite creates these tables without one.</summary>
     [DbContext(typeof(StoreDbContext))]
-    [Migration("20261210191336_Baseline")]
+    [Migration("20261010000000_Baseline")]
     public partial class Baseline : Migration
     {
         /// <inheritdoc />
@@ -165,6 +165,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     ends_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     severity = table.Column<string>(type: "TEXT", nullable: false),
                     starts_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    fetched_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     title = table.Column<string>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
@@ -189,6 +190,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     sha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                     state = table.Column<string>(type: "TEXT", maxLength: 12, nullable: false),
                     updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    attempts = table.Column<int>(type: "INTEGER", nullable: false),
                     uploaded_bytes = table.Column<long>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -223,6 +225,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     branch_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     code = table.Column<string>(type: "TEXT", nullable: false),
                     is_active = table.Column<bool>(type: "INTEGER", nullable: false),
+                    starting_tier = table.Column<int>(type: "INTEGER", nullable: false),
                     name = table.Column<string>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
@@ -251,6 +254,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     sent_count = table.Column<int>(type: "INTEGER", nullable: false),
                     source = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
                     stack_trace = table.Column<string>(type: "TEXT", maxLength: 16000, nullable: false),
+                    sent_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     where = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false)
                 },
                 constraints: table =>
@@ -286,7 +290,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     branch_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     command_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    customer_id = table.Column<Guid>(type: "TEXT", nullable: true),
+                    customer_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     customer_name = table.Column<string>(type: "TEXT", nullable: false),
                     notes = table.Column<string>(type: "TEXT", nullable: true),
                     number = table.Column<string>(type: "TEXT", nullable: false),
@@ -434,6 +438,12 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     options_json = table.Column<string>(type: "TEXT", nullable: false),
                     rows = table.Column<int>(type: "INTEGER", nullable: false),
                     staff_id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    completed_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    created = table.Column<int>(type: "INTEGER", nullable: false),
+                    skipped = table.Column<int>(type: "INTEGER", nullable: false),
+                    failed = table.Column<int>(type: "INTEGER", nullable: false),
+                    error = table.Column<string>(type: "TEXT", nullable: true),
+                    processed = table.Column<int>(type: "INTEGER", nullable: false),
                     status = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -475,6 +485,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     settled_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     status = table.Column<int>(type: "INTEGER", nullable: false),
                     subject = table.Column<string>(type: "TEXT", nullable: true),
+                    handled_by_user = table.Column<bool>(type: "INTEGER", nullable: false),
+                    settled_by = table.Column<Guid>(type: "TEXT", nullable: true),
                     summary = table.Column<string>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
@@ -634,6 +646,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     recovered_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     schema_version = table.Column<int>(type: "INTEGER", nullable: false),
                     sequence = table.Column<long>(type: "INTEGER", nullable: false),
+                    attempts = table.Column<int>(type: "INTEGER", nullable: false),
+                    last_error = table.Column<string>(type: "TEXT", nullable: true),
                     status = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -700,6 +714,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                 {
                     cloud_branch_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     code = table.Column<string>(type: "TEXT", nullable: false),
+                    name = table.Column<string>(type: "TEXT", nullable: false),
+                    updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     store_branch_id = table.Column<Guid>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
@@ -762,12 +778,13 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     created_by = table.Column<Guid>(type: "TEXT", nullable: false),
                     discount_percent = table.Column<long>(type: "INTEGER", nullable: false),
-                    ends_on = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    ends_on = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     is_active = table.Column<bool>(type: "INTEGER", nullable: false),
                     name = table.Column<string>(type: "TEXT", nullable: false),
                     scope = table.Column<int>(type: "INTEGER", nullable: false),
                     starts_on = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    version = table.Column<int>(type: "INTEGER", nullable: false)
+                    version = table.Column<int>(type: "INTEGER", nullable: false),
+                    end_reason = table.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -804,6 +821,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     occurred_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     reason = table.Column<string>(type: "TEXT", maxLength: 600, nullable: false),
                     sequence = table.Column<long>(type: "INTEGER", nullable: false),
+                    handled_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     summary = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false)
                 },
                 constraints: table =>
@@ -819,6 +837,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     role = table.Column<int>(type: "INTEGER", nullable: false),
                     owner_cash = table.Column<bool>(type: "INTEGER", nullable: false),
                     version = table.Column<int>(type: "INTEGER", nullable: false),
+                    max_discount_percent = table.Column<long>(type: "INTEGER", nullable: true),
+                    updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     wholesale_switch = table.Column<bool>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -1323,6 +1343,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     route = table.Column<int>(type: "INTEGER", nullable: false),
                     strn = table.Column<string>(type: "TEXT", nullable: true),
                     token_protected = table.Column<string>(type: "TEXT", nullable: true),
+                    updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    updated_by = table.Column<Guid>(type: "TEXT", nullable: true),
                     version = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -1384,7 +1406,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     urdu_name = table.Column<string>(type: "TEXT", nullable: true),
                     variant = table.Column<string>(type: "TEXT", nullable: true),
-                    version = table.Column<int>(type: "INTEGER", nullable: false)
+                    version = table.Column<int>(type: "INTEGER", nullable: false),
+                    till_barcode_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1406,13 +1429,13 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     amount_decimals = table.Column<int>(type: "INTEGER", nullable: false),
                     auto_shift_id = table.Column<Guid>(type: "TEXT", nullable: true),
                     barcode_flag = table.Column<string>(type: "TEXT", maxLength: 2, nullable: false),
-                    baud_rate = table.Column<int>(type: "INTEGER", nullable: true),
+                    baud_rate = table.Column<int>(type: "INTEGER", nullable: false),
                     branch_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     clear_after_save = table.Column<bool>(type: "INTEGER", nullable: false),
                     collect_every_minutes = table.Column<int>(type: "INTEGER", nullable: false),
                     com_port = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
                     connection = table.Column<string>(type: "TEXT", maxLength: 10, nullable: true),
-                    counter_id = table.Column<Guid>(type: "TEXT", nullable: true),
+                    counter_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     created_by = table.Column<Guid>(type: "TEXT", nullable: false),
                     host = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
@@ -1439,10 +1462,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     name_lines = table.Column<int>(type: "INTEGER", nullable: false),
                     plu_max = table.Column<int>(type: "INTEGER", nullable: false),
                     plu_min = table.Column<int>(type: "INTEGER", nullable: false),
-                    port = table.Column<int>(type: "INTEGER", nullable: true),
+                    port = table.Column<int>(type: "INTEGER", nullable: false),
                     price_decimals = table.Column<int>(type: "INTEGER", nullable: false),
                     protocol = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    record_epoch = table.Column<string>(type: "TEXT", nullable: false),
+                    record_epoch = table.Column<int>(type: "INTEGER", nullable: false),
                     records_mode = table.Column<string>(type: "TEXT", maxLength: 5, nullable: false),
                     scale_no = table.Column<int>(type: "INTEGER", nullable: false),
                     set_clock_daily = table.Column<bool>(type: "INTEGER", nullable: false),
@@ -1534,6 +1557,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     opening_float = table.Column<long>(type: "INTEGER", nullable: false),
                     staff_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     status = table.Column<int>(type: "INTEGER", nullable: false),
+                    denominations_json = table.Column<string>(type: "TEXT", nullable: true),
                     variance = table.Column<long>(type: "INTEGER", nullable: true)
                 },
                 constraints: table =>
@@ -1569,7 +1593,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     sku = table.Column<string>(type: "TEXT", nullable: false),
                     unit_code = table.Column<string>(type: "TEXT", nullable: false),
                     unit_price = table.Column<long>(type: "INTEGER", nullable: false),
-                    urdu_name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true)
+                    urdu_name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    cancelled_base_qty = table.Column<long>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -1787,7 +1812,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                 {
                     id = table.Column<Guid>(type: "TEXT", nullable: false),
                     tenant_id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    amount = table.Column<long>(type: "INTEGER", nullable: false),
+                    amount = table.Column<long>(type: "INTEGER", nullable: true),
                     branch_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     content_json = table.Column<string>(type: "TEXT", nullable: false),
                     created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -1800,6 +1825,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     title = table.Column<string>(type: "TEXT", nullable: false),
                     updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     updated_by_name = table.Column<string>(type: "TEXT", nullable: false),
+                    content_hash = table.Column<string>(type: "TEXT", nullable: false),
+                    updated_by = table.Column<Guid>(type: "TEXT", nullable: false),
                     version = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -2006,13 +2033,15 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     shift_id = table.Column<Guid>(type: "TEXT", nullable: true),
                     staff_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     status = table.Column<int>(type: "INTEGER", nullable: false),
-                    supplier_id = table.Column<Guid>(type: "TEXT", nullable: true),
+                    supplier_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     supplier_invoice_date = table.Column<DateOnly>(type: "TEXT", nullable: true),
                     supplier_invoice_no = table.Column<string>(type: "TEXT", nullable: true),
                     supplier_name = table.Column<string>(type: "TEXT", nullable: false),
                     total = table.Column<long>(type: "INTEGER", nullable: false),
                     void_reason = table.Column<string>(type: "TEXT", nullable: true),
                     voided_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    void_shift_id = table.Column<Guid>(type: "TEXT", nullable: true),
+                    voided_by = table.Column<Guid>(type: "TEXT", nullable: true),
                     voided_by_name = table.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
@@ -2050,6 +2079,9 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     supplier_name = table.Column<string>(type: "TEXT", nullable: false),
                     void_reason = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
                     voided_by_name = table.Column<string>(type: "TEXT", maxLength: 120, nullable: true),
+                    status = table.Column<int>(type: "INTEGER", nullable: false),
+                    voided_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    voided_by = table.Column<Guid>(type: "TEXT", nullable: true),
                     window_override_reason = table.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
@@ -2405,8 +2437,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     sold_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     status = table.Column<string>(type: "TEXT", maxLength: 10, nullable: false),
                     unit_code = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
-                    unit_price = table.Column<long>(type: "INTEGER", nullable: true),
+                    unit_price = table.Column<long>(type: "INTEGER", nullable: false),
                     weigh_mode = table.Column<int>(type: "INTEGER", nullable: false),
+                    mapped_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    posted_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     weight_raw = table.Column<long>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -2472,7 +2506,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     business_date = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     buyer_name = table.Column<string>(type: "TEXT", nullable: true),
                     buyer_phone = table.Column<string>(type: "TEXT", nullable: true),
-                    cash_tendered = table.Column<long>(type: "INTEGER", nullable: true),
+                    cash_tendered = table.Column<long>(type: "INTEGER", nullable: false),
                     change_given = table.Column<long>(type: "INTEGER", nullable: false),
                     command_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     counter_id = table.Column<Guid>(type: "TEXT", nullable: true),
@@ -2507,6 +2541,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     void_reason = table.Column<string>(type: "TEXT", nullable: true),
                     void_shift_id = table.Column<Guid>(type: "TEXT", nullable: true),
                     voided_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    voided_by = table.Column<Guid>(type: "TEXT", nullable: true),
                     voided_by_name = table.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
@@ -2650,7 +2685,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     business_date = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     changed_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     command_id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    from_supplier_id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    from_supplier_id = table.Column<Guid>(type: "TEXT", nullable: true),
                     from_supplier_name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                     reason = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
                     receipt_id = table.Column<Guid>(type: "TEXT", nullable: false),
@@ -2850,7 +2885,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     received_base_qty = table.Column<long>(type: "INTEGER", nullable: false),
                     sku = table.Column<string>(type: "TEXT", nullable: false),
                     unit_code = table.Column<string>(type: "TEXT", nullable: false),
-                    unit_cost = table.Column<long>(type: "INTEGER", nullable: false)
+                    unit_cost = table.Column<long>(type: "INTEGER", nullable: false),
+                    cancelled_base_qty = table.Column<long>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -2931,7 +2967,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     id = table.Column<Guid>(type: "TEXT", nullable: false),
                     tenant_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    effective_from = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    effective_from = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     effective_to = table.Column<DateOnly>(type: "TEXT", nullable: true),
                     min_qty = table.Column<long>(type: "INTEGER", nullable: false),
                     price = table.Column<long>(type: "INTEGER", nullable: false),
@@ -3120,7 +3156,9 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     status = table.Column<int>(type: "INTEGER", nullable: false),
                     tender = table.Column<int>(type: "INTEGER", nullable: false),
                     updated_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    version = table.Column<int>(type: "INTEGER", nullable: false)
+                    version = table.Column<int>(type: "INTEGER", nullable: false),
+                    settled_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    settled_refund_amount = table.Column<long>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -3169,6 +3207,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     unit_code = table.Column<string>(type: "TEXT", nullable: false),
                     unit_name = table.Column<string>(type: "TEXT", nullable: false),
                     unit_price = table.Column<long>(type: "INTEGER", nullable: false),
+                    returned_base_qty = table.Column<long>(type: "INTEGER", nullable: false),
+                    returned_cost = table.Column<long>(type: "INTEGER", nullable: false),
+                    returned_net = table.Column<long>(type: "INTEGER", nullable: false),
+                    returned_tax = table.Column<long>(type: "INTEGER", nullable: false),
                     urdu_name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true)
                 },
                 constraints: table =>
