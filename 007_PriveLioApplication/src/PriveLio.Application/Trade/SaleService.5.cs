@@ -35,7 +35,7 @@ public sealed partial class SaleService
         {
             case "label":
                 var scannedBarcode = measure.Raw?.Trim() ?? string.Empty;
-                if (await gmp.ReadAsync(actor, scannedBarcode, ct) is not { } scanned)
+                if (await scaleLabels.ReadAsync(actor, scannedBarcode, ct) is not { } scanned)
                     throw new DomainException("measure.not_a_label", $"{scannedBarcode} is not a label of the shop's scale layouts (Settings › Scales).", new Dictionary<string, object?> { ["barcode"] = scannedBarcode });
                 var (label, labelProduct) = scanned;
                 if (labelProduct?.Id != product.Id)
@@ -46,9 +46,9 @@ public sealed partial class SaleService
                 if (measure.Amount is not { } bought || bought <= 0 || Money.Round(bought) != bought)
                     throw new DomainException("measure.bad_amount", "Enter the amount in rupees, above 0 and with at most 2 decimals.",
                         new Dictionary<string, object?> { ["productId"] = product.Id });
-                var qtyInUnit = gmt(bought, resolve(1m).UnitPrice);
+                var qtyInUnit = QuantityFor(bought, resolve(1m).UnitPrice);
                 var unitPrice = resolve(qtyInUnit).UnitPrice;   // may jump a tier break
-                qtyInUnit = gmt(bought, unitPrice);
+                qtyInUnit = QuantityFor(bought, unitPrice);
                 if (qtyInUnit <= 0) throw new DomainException("measure.amount_too_small", $"Rs {Money.Format(bought)} buys less than {Qty.Format(0.001m)} {unit.Code} of '{product.DisplayName}'.", new Dictionary<string, object?> { ["productId"] = product.Id });
                 return input with { Qty = qtyInUnit };
             case "scale":    // the same product can sit on two scales; the weight says which one it came from
@@ -66,12 +66,12 @@ public sealed partial class SaleService
         actor.Require("sale.post");
 
         // A manager's approval for THIS line set, when one is given, prices the quote as the approver.
-        var approval = await gmo.PreviewUseAsync(actor, r.ApprovalId, "sale",
+        var approval = await approvals.PreviewUseAsync(actor, r.ApprovalId, "sale",
             ApprovalSubjects.Sale(r.CustomerId, r.PriceTier, r.Lines), ct);
 
         // A counter, when the cashier is logged in to one. A counter on another branch, or an inactive one, is ignored.
         Counter? counter = r.CounterId is { } cid
-            ? await gmd.Counters.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid
+            ? await db.Counters.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid
                 && c.BranchId == actor.BranchId && c.IsActive, ct)
             : null;
 
@@ -83,8 +83,8 @@ public sealed partial class SaleService
             l.Amounts.DiscountIncludingTax ?? l.Amounts.Discount, l.Amounts.Net, l.Amounts.Tax, l.Amounts.Total,
             l.AvailableBase, l.Warnings, l.Price.Note, l.Amounts.TaxRate)).ToList();
 
-        var cashRounding = await gmd.StoreSettings.AsNoTracking().Select(s => s.CashRounding).SingleAsync(ct);
-        var bill = BillCalculator.Calculate(lines.Select(l => l.Amounts), await gmm.PosFeeAsync(actor.TenantId, gmn.BusinessDate(gmn.UtcNow), ct), cashRounding);
+        var cashRounding = await db.StoreSettings.AsNoTracking().Select(s => s.CashRounding).SingleAsync(ct);
+        var bill = BillCalculator.Calculate(lines.Select(l => l.Amounts), await fiscal.PosFeeAsync(actor.TenantId, clock.BusinessDate(clock.UtcNow), ct), cashRounding);
 
         return new QuoteResponse(responseLines,
             nonBindingOverride ? lines.Sum(l => l.Amounts.GrossIncludingTax ?? l.Amounts.Gross) : bill.Gross,
