@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop;
-using PriveLio.Desktop.Navigation;
 using PriveLio.Desktop.Services;
 using PriveLio.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;

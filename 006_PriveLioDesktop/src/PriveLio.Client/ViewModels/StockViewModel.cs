@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
-using PriveLio.Desktop.Views;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;

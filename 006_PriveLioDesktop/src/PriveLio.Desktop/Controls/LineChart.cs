@@ -262,3 +262,6 @@ public sealed class LineChart : FrameworkElement
         return pen;
     }
 }
+
+/// <summary>One line on the chart: its name, a value per label, its colour tone, and whether the area under it is filled.</summary>
+public sealed record ChartSeries(string Name, IReadOnlyList<double> Values, string Tone, bool Fill = false);

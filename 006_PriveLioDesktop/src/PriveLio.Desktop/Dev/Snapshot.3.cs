@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
 using PriveLio.Desktop.ViewModels;
-using PriveLio.Desktop.Views;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.Dev;

@@ -3,8 +3,6 @@ using System.Windows.Automation;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
 using PriveLio.Desktop.ViewModels;
-using PriveLio.Desktop.Views;
-using PriveLio.Desktop.Views.Dialogs;
 
 namespace PriveLio.Desktop.Dev;
 

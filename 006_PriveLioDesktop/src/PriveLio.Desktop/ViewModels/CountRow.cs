@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
-using PriveLio.Desktop.Models;
 
 namespace PriveLio.Desktop.ViewModels;
 

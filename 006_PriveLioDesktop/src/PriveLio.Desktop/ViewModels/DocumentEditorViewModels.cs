@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
-using PriveLio.Desktop.Dialogs;
 using PriveLio.Desktop.Services;
 
 namespace PriveLio.Desktop.ViewModels;

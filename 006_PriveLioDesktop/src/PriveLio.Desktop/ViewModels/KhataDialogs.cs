@@ -15,7 +15,7 @@ public sealed record KhataFact(string Label, string Value);
 /// The till tried to put this bill on the customer's credit and the
 /// shop's rules say to make sure they want to.
 /// </summary>
-public sealed class KhataWarningDialogViewModel(
+public sealed partial class KhataWarningDialogViewModel(
     string message,
     IReadOnlyList<KhataFact> facts) : DialogViewModel
 {

@@ -10,7 +10,7 @@ using PriveLio.Printing;
 namespace PriveLio.Desktop.ViewModels;
 
 /// <summary>One product on the label sheet, at one of its units.</summary>
-public sealed class LabelRow : ObservableObject
+public sealed partial class LabelRow : ObservableObject
 {
     public LabelRow(ProductSummaryDto product, int copies = 1)
     {

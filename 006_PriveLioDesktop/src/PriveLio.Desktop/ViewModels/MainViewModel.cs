@@ -36,6 +36,33 @@ public sealed partial class MainViewModel : ObservableObject
 
     public VersionCheck Versions { get; private set; }
 
+    /// <summary>Starts (or finds) the store server, then shows the screen this PC needs first:
+    /// its role, pairing, a version that must be updated, first setup, or sign-in.</summary>
+    [RelayCommand]
+    public async Task StartAsync()
+    {
+        Screen = null;
+        ConnectFailed = false;
+        SetConnectMessage("Connecting to the store server…");
+        if (Installation.NeedsRole) { ShowPcRole(); return; }
+        if (Installation.IsExtraTill && !Settings.IsLanTill) { ShowJoin(); return; }
+        try
+        {
+            if (!await Launcher.EnsureRunningAsync(SetConnectMessage, CancellationToken.None))
+            {
+                ShowConnectFailed($"The store server at {Api.BaseAddress} is not answering. Check that the store PC is on, then try again.");
+                return;
+            }
+            Versions = VersionCheck.Of(Installation.AppVersion, await Api.HealthAsync());
+            if (Versions.Blocks) { ShowVersionScreen(Versions); return; }
+            var setup = await Api.SetupStatusAsync();
+            if (!setup.IsConfigured) Screen = new SetupViewModel(this, Api, setup.Presets);
+            else ShowLogin(setup.BusinessName);
+        }
+        catch (CertificateChangedException) { ShowJoin(CertificateChangedNotice); }
+        catch (Exception ex) when (ex is StoreUnreachableException or ApiException) { ShowConnectFailed(ex.Message); }
+    }
+
     private void ShowConnectFailed(string message)
     {
         ConnectFailed       = true;
@@ -74,10 +101,10 @@ public sealed partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     public void ShowRestore()
-        => Screen = new RestoreScreenViewModel(this, new RestoreWizardViewModel(Api, isFirstRun: false,
+        => Screen = new RestoreScreenViewModel(this, new RestoreWizardViewModel(Api, ownerSignedIn: false,
             () => Launcher.EnsureRunningAsync(null, CancellationToken.None), StartAsync) { InDialog = false });
 
-    public RestoreWizardViewModel RestoreWizard() => new(Api, isFirstRun: true,
+    public RestoreWizardViewModel RestoreWizard() => new(Api, ownerSignedIn: false,
         () => Launcher.EnsureRunningAsync(null, CancellationToken.None),
         async () =>
         {

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
-using PriveLio.Desktop.Views;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;

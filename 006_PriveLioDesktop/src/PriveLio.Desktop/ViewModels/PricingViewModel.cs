@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PriveLio.Contracts.Misc;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
 using PriveLio.Desktop.Services;

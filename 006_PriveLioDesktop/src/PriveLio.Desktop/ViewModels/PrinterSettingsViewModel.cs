@@ -12,7 +12,6 @@ using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
 using PriveLio.Desktop.Services;
-using PriveLio.Desktop.Views;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;

@@ -205,6 +205,8 @@ public sealed partial class SalesViewModel : PageViewModel
 
     public string KhataText => Rs(Summary?.OnAccount ?? 0m);
 
+    public bool ShowProfit => Summary?.Profit is not null;
+
     /// <summary>The fourth figure is gross profit where it is shown, otherwise what was returned.</summary>
     public string FourthLabel => ShowProfit ? "Gross profit" : "Returned";
     public string FourthText => Rs(ShowProfit ? Summary!.Profit!.Value : Summary?.Returned ?? 0m);

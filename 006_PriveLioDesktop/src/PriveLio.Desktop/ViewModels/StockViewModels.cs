@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
-using PriveLio.Desktop.Features.Labels;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;

@@ -123,6 +123,7 @@ public sealed partial class SuppliersViewModel : ExportPageViewModel
                     StatementReport.Receipt(full, Session.PrintStore, options, DateTime.UtcNow));
         });
     }
+    public bool HasOpeningLine => Statement?.OpeningBalance is not null and not 0;
     public string ClosingText => Statement is { } s ? SupplierStatementReport.BalanceText(s.ClosingBalance) : string.Empty;
 
     /// <summary>From/to range above the party statement and the purchases tab.</summary>

@@ -99,3 +99,44 @@ public sealed partial class PurchaseChargesDialogViewModel : DialogViewModel
         Complete();
     }
 }
+
+/// <summary>One charge as typed: its kind, rupees, and whether it is on the supplier's bill or paid now.</summary>
+public sealed partial class PurchaseChargeRow : ObservableObject
+{
+    private readonly Action _changed;
+
+    public PurchaseChargeRow(Action changed, PurchaseChargeInput? charge = null)
+    {
+        _changed = changed;
+        _kind = Kinds.FirstOrDefault(k => k.Value == charge?.Kind) ?? Kinds[0];
+        _amount = charge is null ? string.Empty : Parse.Money(charge.Amount);
+        _onSupplierBill = charge?.OnSupplierBill ?? true;
+        _tender = charge?.Tender ?? TenderDto.Cash;
+        _description = charge?.Description ?? string.Empty;
+    }
+
+    public static IReadOnlyList<ChoiceOption> Kinds { get; } =
+        PurchaseCharges.Kinds.Select(k => new ChoiceOption(k, PurchaseCharges.Label(k))).ToList();
+
+    public static IReadOnlyList<TenderDto> Tenders => PurchaseCharges.Tenders;
+
+    [ObservableProperty] private ChoiceOption _kind;
+    [ObservableProperty] private string _amount;
+    [ObservableProperty] private bool _onSupplierBill;
+    [ObservableProperty] private TenderDto _tender;
+    [ObservableProperty] private string _description;
+
+    partial void OnKindChanged(ChoiceOption value) => _changed();
+    partial void OnAmountChanged(string value) => _changed();
+    partial void OnOnSupplierBillChanged(bool value) => _changed();
+
+    /// <summary>The charge to send; null while the amount is blank or not rupees above 0 with at most 2 decimals.</summary>
+    public PurchaseChargeInput? ToInput() =>
+        Parse.Decimal(Amount) is { } amount && amount > 0m && decimal.Round(amount, 2) == amount
+            ? new PurchaseChargeInput(Kind.Value, amount, OnSupplierBill,
+                string.IsNullOrWhiteSpace(Description) ? null : Description.Trim(), OnSupplierBill ? null : Tender)
+            : null;
+}
+
+/// <summary>A received line's share of the charges, for the dialog's list.</summary>
+public sealed record ChargeShareRow(string Product, string Share);

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
-using PriveLio.Desktop.Infrastructure;
 using PriveLio.Desktop.Services;
 using System.Windows;
 

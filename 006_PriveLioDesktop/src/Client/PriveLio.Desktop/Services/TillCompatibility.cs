@@ -26,7 +26,7 @@ public sealed record VersionCheck(
             : store < server ? Compatibility.StoreTooOld
             : till < store ? Compatibility.TillBehind
             : till > store ? Compatibility.TillAhead
-            : Compatibility.SameVersion;
+            : Compatibility.Same;
 
         return new VersionCheck(state, till.ToString(), store.ToString(), client.ToString());
     }

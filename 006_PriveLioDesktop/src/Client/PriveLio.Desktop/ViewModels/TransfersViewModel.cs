@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
 using PriveLio.Printing;
-using PriveLio.Printing.Reports;
 
 namespace PriveLio.Desktop.ViewModels;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
-using PriveLio.Desktop.Services.CartStore;
+using static PriveLio.Desktop.Services.CartStore;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;

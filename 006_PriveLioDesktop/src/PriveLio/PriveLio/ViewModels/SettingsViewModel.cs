@@ -305,10 +305,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(BusinessDayNote))]
-	private ChoiceOption _cutoff = new("Settings.Section.Buying.Cutoff", "Cutoff")
-	{
-	    Options = [("off", "Settings.Section.Buying.Cutoff.Option.Off"), ("warn", "Settings.Section.Buying.Cutoff.Option.Warn"), ("block", "Settings.Section.Buying.Cutoff.Option.Block")],
-	};
+	private ChoiceOption? _cutoff;
 
 	[ObservableProperty]
 	private ErrorBag _businessDayErrors = new();
@@ -317,24 +314,15 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DocumentSample))]
-	private ChoiceOption _documentLanguage = new("Settings.Section.Appearance.Document.Language", "Document language (PO wording)")
-	{
-	    Options = [("en", "Settings.Section.Appearance.Document.Language.Option.English"), ("ur", "Settings.Section.Appearance.Document.Language.Option.Urdu")],
-	};
+	private ChoiceOption? _documentLanguage;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DocumentSample))]
-	private ChoiceOption _documentDate = new("Settings.Section.Appearance.Document.Date", "Document date format")
-	{
-	    Options = [("02/09/2026", "Settings.Section.Appearance.Document.Date.Option.Slash"), ("02-09-2026", "Settings.Section.Appearance.Document.Date.Option.Dash"), ("2026-09-02", "Settings.Section.Appearance.Document.Date.Option.Iso"), ("02-Sep-2026", "Settings.Section.Appearance.Document.Date.Option.Month")],
-	};
+	private ChoiceOption? _documentDate;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DocumentSample))]
-	private ChoiceOption _documentGrouping = new("Settings.Section.Appearance.Document.Grouping", "Digit grouping")
-	{
-	    Options = [("lac", "Settings.Section.Appearance.Document.Grouping.Option.Lac"), ("thousand", "Settings.Section.Appearance.Document.Grouping.Option.Thousand")],
-	};
+	private ChoiceOption? _documentGrouping;
 
 	[ObservableProperty]
 	private ErrorBag _documentErrors = new();
@@ -356,10 +344,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(BuyingNote))]
-	private ChoiceOption _supplierTender = new("Settings.Section.Buying.SupplierTender", "Owed is paid by")
-	{
-	    Options = [("cash", "Settings.Section.Buying.SupplierTender.Option.Cash"), ("either", "Settings.Section.Buying.SupplierTender.Option.Either"), ("bank", "Settings.Section.Buying.SupplierTender.Option.Bank")],
-	};
+	private ChoiceOption? _supplierTender;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(LandedByValue), nameof(BuyingNote))]

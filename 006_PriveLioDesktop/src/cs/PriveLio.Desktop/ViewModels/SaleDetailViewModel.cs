@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
-using PriveLio.Desktop.Printing;
 using PriveLio.Desktop.Services;
 using PriveLio.Printing;
 
@@ -144,6 +143,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
         && (s.Returns?.Count ?? 0) == 0;
 
     /// <summary>The bill's customer, when the cashier chose one to put it against.</summary>
+    public bool HasCustomer => Sale?.CustomerId is not null;
     public string CustomerText => Sale is { } s ? BidiText.Safe(s.CustomerName) : string.Empty;
 
     /// <summary>The buyer recorded on the bill, when the cashier entered a name.</summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Printing;
 using System.Reflection;
 using Microsoft.Win32;
@@ -52,6 +53,36 @@ public static partial class Installation
     public const string ServiceName = "PriveLioStoreHost";
 
     private const string Key = @"Software\Fenrelia\PriveLio";
+
+    // The installer's record; without one (a build run from its folder) this PC is the store PC.
+    private static (string InstallType, string InstallDir) Read()
+    {
+        try
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(Key);
+            return (key?.GetValue("InstallType") as string ?? "store", key?.GetValue("InstallDir") as string ?? AppContext.BaseDirectory);
+        }
+        catch (Exception caught) when (caught is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            return ("store", AppContext.BaseDirectory);
+        }
+    }
+
+    /// <summary>Starts the store service; false when Windows refuses or it is not there.</summary>
+    public static bool StartService()
+    {
+        try
+        {
+            using var service = new System.ServiceProcess.ServiceController(ServiceName);
+            if (service.Status is not (System.ServiceProcess.ServiceControllerStatus.Running or System.ServiceProcess.ServiceControllerStatus.StartPending))
+                service.Start();
+            return true;
+        }
+        catch (Exception caught) when (caught is InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            return false;
+        }
+    }
 }
 
 public static class InstalledPrinters

@@ -100,6 +100,18 @@ public sealed partial class StockCountPageViewModel : ExportPageViewModel
     public int Unsaved => Rows.Count(r => r.Changed);
     public IEnumerable<CountRow> Visible => Rows.Where(MatchesFilter);
 
+    private bool MatchesFilter(CountRow row) =>
+        (Filter.Trim() is not { Length: > 0 } text
+            || row.Line.Description.Contains(text, StringComparison.OrdinalIgnoreCase)
+            || row.Line.Sku.Contains(text, StringComparison.OrdinalIgnoreCase))
+        && Show.Value switch
+        {
+            "left" => row.Line.Counted is null,
+            "counted" => row.Line.Counted is not null,
+            "differ" => row.Line.Variance is not null and not 0,
+            _ => true,
+        };
+
     public override async Task LoadAsync() => await RunAsync(async () => Present(await _api.StockCountAsync(_countId)));
 
     /// <summary>Coming back with nothing typed reloads; with unsaved counts in hand it keeps them.</summary>

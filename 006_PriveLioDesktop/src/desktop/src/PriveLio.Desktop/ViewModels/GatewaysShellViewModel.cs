@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
-using PriveLio.Desktop.Workspaces;
 using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;
