@@ -53,6 +53,11 @@ public sealed partial class ReturnWithoutBillDialogViewModel : DialogViewModel
     public MoneyAccountChoice Account { get; }
 
     public bool HasCustomer => Customer is not null;
+
+    /// <summary>How the refund can go: onto the khata or as advance only when there is a customer.</summary>
+    public IReadOnlyList<TenderDto> RefundTenders => Customer is null
+        ? [TenderDto.Cash, TenderDto.BankTransfer, TenderDto.EasyPaisa, TenderDto.JazzCash]
+        : [TenderDto.Cash, TenderDto.BankTransfer, TenderDto.EasyPaisa, TenderDto.JazzCash, TenderDto.OnAccount, TenderDto.Advance];
     public string CustomerText => Customer?.Name ?? "Walk-in (no customer)";
 
     /// <summary>The take-back that needs somebody to give it.</summary>
@@ -129,7 +134,7 @@ public sealed partial class ReturnWithoutBillDialogViewModel : DialogViewModel
 
     partial void OnCustomerChanged(CustomerDto? value)
     {
-        if (value is null && RefundTender is TenderDto.Credit or TenderDto.CashTransfer)
+        if (value is null && RefundTender is TenderDto.OnAccount or TenderDto.Advance)
             RefundTender = TenderDto.Cash;
     }
 

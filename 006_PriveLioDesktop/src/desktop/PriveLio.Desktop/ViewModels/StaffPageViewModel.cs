@@ -26,6 +26,7 @@ public sealed partial class StaffPageViewModel : PageViewModel
 
     /// <summary>Whether staff may sign in with a PIN on the store PC.</summary>
     public bool StorePcPinSignIn => Tills?.StorePcPinSignIn ?? false;
+    public bool HasStorePc => Tills?.StorePcId is not null;
 
     /// <summary>Switches PIN sign-in on the store PC on or off.</summary>
     [RelayCommand]
