@@ -13,7 +13,7 @@ namespace PriveLio.Desktop.Dev;
 /// <summary>Puts the app into a named demo state before a screenshot is taken.</summary>
 internal static partial class Snapshot
 {
-    public static async Task<bool> RunAsync(string key, ShellViewModel shell, PriveLioApi api)
+    public static async Task<bool> RunAsync(string key, ShellViewModel shell, StoreApi api)
     {
         switch (key)
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -131,7 +132,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
     /// </summary>
     public Task<StatementDto> StatementAsync(PartyTypeDto type, Guid id, DateOnly? from, DateOnly? to, bool items = false)
         => GetAsync<StatementDto>(Url(
-            $"api/v1/{(type == PartyTypeDto.customer ? "customers" : "suppliers")}/{id}/statement",
+            $"api/v1/{(type == PartyTypeDto.Customer ? "customers" : "suppliers")}/{id}/statement",
             ("from", from), ("to", to), ("items", items ? "true" : null)));
 
     /// <summary>The purchases list, filtered and paged.</summary>
@@ -354,7 +355,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
         if (!Uri.TryCreate(target, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host.Length == 0)
             throw new ApiException(0, new("validation.failed",
                 "Type the store PC's address, for example 192.168.1.10.",
-                new Dictionary<string, object?> { ["address"] = "Type the store PC's address, for example 192.168.1.10." }));
+                new Dictionary<string, object?> { ["address"] = "Type the store PC's address, for example 192.168.1.10." }, string.Empty));
 
         // An address typed without a port gets the store's own port.
         uri = new UriBuilder(Uri.UriSchemeHttps, uri.Host, uri.IsDefaultPort ? DefaultLanPort : uri.Port).Uri;
@@ -402,7 +403,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
                 var error = await response.Content.ReadFromJsonAsync<ErrorEnvelope>(ApiJson.Options, ct);
                 throw new ApiException((int)response.StatusCode,
                     error?.Error ?? new ApiError("http." + (int)response.StatusCode,
-                        "The store server refused the request.", new Dictionary<string, object?>()));
+                        "The store server refused the request.", new Dictionary<string, object?>(), string.Empty));
             }
 
             var result = (await response.Content.ReadFromJsonAsync<EnrollTerminalResponse>(ApiJson.Options, ct))!;
@@ -412,7 +413,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
                     TerminalPairingProof.Server(code, seen, nonce, result.DeviceId), result.ServerProof))
                 throw new ApiException(0, new ApiError("terminals.server_unproven",
                     "The PC at this address could not prove it is your store server. Nothing was saved. Check the address with the owner.",
-                    new Dictionary<string, object?>()));
+                    new Dictionary<string, object?>(), string.Empty));
 
             settings.PairWith(uri, seen, result.DeviceId, result.DeviceToken);
             return result;
@@ -451,7 +452,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
         try { envelope = await response.Content.ReadFromJsonAsync<ErrorEnvelope>(ApiJson.Options); } catch { /* not ours */ }
         throw new ApiException((int)response.StatusCode,
             envelope?.Error ?? new ApiError("http." + (int)response.StatusCode,
-                $"The store server answered {(int)response.StatusCode} {response.ReasonPhrase}.", new Dictionary<string, object?>()));
+                $"The store server answered {(int)response.StatusCode} {response.ReasonPhrase}.", new Dictionary<string, object?>(), string.Empty));
     }
 
     private async Task<T> GetAsync<T>(string url)
@@ -967,7 +968,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
     /// <summary>What was owed when this program was installed, typed once with its date.</summary>
     public Task<OpeningBalanceDto> PostOpeningBalanceAsync(PostOpeningBalanceRequest r) => PostAsync<OpeningBalanceDto>("api/v1/opening-balances", r);
 
-    public Task<StatementDto> StatementAsync(PartyTypeDto type, Guid id) => GetAsync<StatementDto>($"api/v1/{(type == PartyTypeDto.customer ? "customers" : "suppliers")}/{id}/statement");
+    public Task<StatementDto> StatementAsync(PartyTypeDto type, Guid id) => GetAsync<StatementDto>($"api/v1/{(type == PartyTypeDto.Customer ? "customers" : "suppliers")}/{id}/statement");
 
     // Send to printer.
     public Task<PrintJobDto> CreatePrintJobAsync(CreatePrintJobRequest r) => PostAsync<PrintJobDto>("api/v1/print-jobs", r);

@@ -172,7 +172,7 @@ public sealed partial class ReturnWithoutBillDialogViewModel : DialogViewModel
                 line.Product.Id, line.Unit.Id, q,
                 line.PriceChanged ? p : (decimal?)null,
                 line.PriceChanged ? line.PriceReason.Trim() : null,
-                line.Damaged ? StockStateDto.Damaged : StockStateDto.Good));
+                line.Damaged ? StockStateDto.Damaged : StockStateDto.Sellable));
         }
 
         if (lines.Count == 0) { Error = "Add the items coming back."; return; }

@@ -18,8 +18,8 @@ internal static partial class Snapshot
     /// <summary>
     /// Fills the window for the requested screen; returns false for an unknown key.
     /// </summary>
-    public static async Task<bool> ApplyAsync(MainWindow window, string key,
-        PriveLioApiClient api, MainShellViewModel shell)
+    public static async Task<bool> ApplyAsync(Window window, string key,
+        StoreApi api, ShellViewModel shell)
     {
         switch (key)
         {

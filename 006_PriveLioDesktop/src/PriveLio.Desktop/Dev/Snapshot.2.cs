@@ -214,7 +214,7 @@ internal static partial class Snapshot
             case "inv-opening-stock":
                 await shell.NavigateAsync("stock");
                 await SettleAsync(shell);
-                var dialog = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.OpeningStock);
+                var dialog = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.Opening);
                 foreach (var (title, qty, cost) in new[] { ("Aam sindhri", "25", "240"), ("Podina gaddi", "30", "10") })
                 {
                     if (await Item(api, title) is { } product)

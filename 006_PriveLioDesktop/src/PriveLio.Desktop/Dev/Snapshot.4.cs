@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
@@ -406,7 +407,7 @@ internal static partial class Snapshot
                        ?? shell.Session.Store.MoneyAccounts?.FirstOrDefault(a => a.Kind == MoneyAccountKindDto.Cash && a.IsActive);
             await api.PostPaymentAsync(new PostPartyPaymentRequest(
                 Guid.NewGuid(), PartyTypeDto.Customer, hostel.Id, 20000m, TenderDto.Cash,
-                "Hostel fund, October (demo)", null, "Advance for October's groceries", PaymentPurposeDto.OnAccount, till?.Id));
+                "Hostel fund, October (demo)", null, "Advance for October's groceries", PaymentPurposeDto.Settlement, till?.Id));
         }
 
         // Each product as the catalogue titles it, in the unit given or else its base unit.

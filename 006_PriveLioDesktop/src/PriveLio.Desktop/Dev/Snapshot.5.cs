@@ -31,7 +31,7 @@ internal static partial class Snapshot
                     api,
                     shell,
                     QuickAddSampleCode,
-                    key == "r8-quick-add-manager" ? QuickAddOffer.Manager : QuickAddOffer.SellNow,
+                    key == "r8-quick-add-manager" ? QuickAddOffer.AskManager : QuickAddOffer.Add,
                     0m,
                     false,
                     true);

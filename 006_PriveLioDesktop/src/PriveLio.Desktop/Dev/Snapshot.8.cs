@@ -190,7 +190,7 @@ internal static partial class Snapshot
                     // Collecting against the account's bills: the last one ticked and 500 more than
                     // its due typed in.
                     var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Customer, khataBuyer.Id,
-                        khataBuyer.Name, khataBuyer.Balance, shell.Session.Counter.Id, PaymentPurposeDto.UdhaarCollected, 0m, shell.Store);
+                        khataBuyer.Name, khataBuyer.Balance, shell.Session.Counter.Id, PaymentPurposeDto.Settlement, 0m, shell.Store);
                     await dialog.LoadAsync();
                     if (dialog.Bills.Count > 0)
                     {

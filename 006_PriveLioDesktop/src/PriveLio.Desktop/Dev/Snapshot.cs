@@ -130,7 +130,7 @@ internal static partial class Snapshot
                     TenderDto.DigitalWallet, 1250m, null, null, null));
 
                 var deadline = DateTime.UtcNow.AddSeconds(30);
-                while (DateTime.UtcNow < deadline && intent.Status != PaymentIntentStatusDto.Completed)
+                while (DateTime.UtcNow < deadline && intent.Status != PaymentIntentStatusDto.Paid)
                 {
                     await Task.Delay(700);
                     intent = await api.PaymentIntentAsync(intent.Id);

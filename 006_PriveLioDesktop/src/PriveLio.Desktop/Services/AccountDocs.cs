@@ -82,7 +82,7 @@ public static class AccountDocs
 
         return new ReportDocument(w[ReportText.CashBook],
             ledger is null ? w.Phrase(ReportText.On, Date(chart.AsOf)) : $"{ledger.Code} {ledger.Name} · {w.Range(ledger.From, ledger.To)}",
-            facts, tables, Note(partial, w.Sentence(ReportText.CashBookNote), w), Keep: ReportDocs.Keep(w));
+            facts, tables, Note(partial, w.Sentence(ReportText.CashBookNote), w), Words: ReportDocs.Keep(w));
     }
 
     public static ReportDocument Ledger(AccountLedgerDto ledger, IReadOnlyList<LedgerLineDto> lines, bool partial,
@@ -100,7 +100,7 @@ public static class AccountDocs
             },
             new[] { LedgerTable(ledger, lines, w) },
             Note(partial, w.Phrase(ReportText.AccountSideNote, TypeWord(ledger.Type, w)), w),
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
 
     /// <summary>The account's own page: its book with a running balance, the opening balance as the
@@ -146,7 +146,7 @@ public static class AccountDocs
                         Money(w[ReportText.Debit]), Money(w[ReportText.Credit]) },
                     rows, new object?[] { w[DocumentText.TotalRow], null, null, null, debit, credit })
             }, total > entries.Count ? w.Phrase(ReportText.FirstEntriesNote, entries.Count.ToString("#,0", CultureInfo.InvariantCulture), total.ToString("#,0", CultureInfo.InvariantCulture)) : null,
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
 
     /// <summary>Debit balances in the debit column and credit balances, as positive figures, in the
@@ -169,7 +169,7 @@ public static class AccountDocs
                         r.Code, Named(r.Name, r.ParentCode), TypeWord(r.Type, w), r.Balance > 0 ? r.Balance : null, r.Balance < 0 ? -r.Balance : null
                     }).ToList(),
                     new object?[] { w[DocumentText.TotalRow], null, null, debits, credits })
-            }, Keep: ReportDocs.Keep(w));
+            }, Words: ReportDocs.Keep(w));
     }
 
     /// <summary>What the shop owns, what it owes to others and the owner's share, each a table of its
@@ -195,7 +195,7 @@ public static class AccountDocs
                 new ReportTable(w[ReportText.OwnersShare], columns,
                     b.Equity.Select(Cue).Concat(new IReadOnlyList<object?>[] { new object?[] { null, w[ReportText.ProfitToDate], b.ProfitToDate } }).ToList(), new object?[] { w[DocumentText.TotalRow], null,    b.TotalEquity })
             },
-            b.IsBalanced ? w.Phrase(ReportText.SidesAgree, Rs(b.TotalLiabilitiesAndEquity)) : w.Phrase(ReportText.SidesDiffer, Rs(b.TotalAssets - b.TotalLiabilitiesAndEquity)), Keep: ReportDocs.Keep(w));
+            b.IsBalanced ? w.Phrase(ReportText.SidesAgree, Rs(b.TotalLiabilitiesAndEquity)) : w.Phrase(ReportText.SidesDiffer, Rs(b.TotalAssets - b.TotalLiabilitiesAndEquity)), Words: ReportDocs.Keep(w));
     }
 
     /// <summary>Every bank deposit, bank withdrawal and transfer between accounts in a period, one row
@@ -225,7 +225,7 @@ public static class AccountDocs
                         m.BusinessDate, m.Number, Direction(m, w), m.Reference, m.Notes, m.StaffName, m.Amount
                     }).ToList(), new object?[] { w[DocumentText.TotalRow], null, null, null, null, null, moves.Sum(m => m.Amount) })
             },
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
     /// <summary>Which direction a money movement went, in the administrator's words, never the kind
     /// code. This overload carries no account names, so it falls back to the kind's words.</summary>
@@ -269,7 +269,7 @@ public static class AccountDocs
                     {
                         a.Code, Named(a.Name, a.ParentCode), TypeWord(a.Type, w), a.Debit, a.Credit, a.Balance
                     }).ToList())
-            }, w.Sentence(ReportText.ChartNote), Keep: ReportDocs.Keep(w));
+            }, w.Sentence(ReportText.ChartNote), Words: ReportDocs.Keep(w));
     }
 
     /// <summary>The note under a partial list: the page says it holds only the first lines.</summary>

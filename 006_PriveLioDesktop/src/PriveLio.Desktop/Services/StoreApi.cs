@@ -8,6 +8,13 @@ public sealed class ApiException : Exception
     public string Code { get; }
     public ApiError Error { get; }
 
+    public ApiException(int status, ApiError error) : base(error.Message)
+    {
+        Status = status;
+        Code = error.Code;
+        Error = error;
+    }
+
     public string? Field(string name) =>
         Error.Details.TryGetValue(name, out var v) ? v?.ToString() :
         null;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using PriveLio.Domain.Scales;
 using PriveLio.Hardware.Scales;

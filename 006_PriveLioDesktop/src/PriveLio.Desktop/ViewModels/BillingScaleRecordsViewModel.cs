@@ -53,7 +53,7 @@ public sealed partial class BillingScaleRecordsViewModel : DialogViewModel
     {
         var page = await bsq.ProductsAsync(ItemSearch.Trim(), 1, 50);
         Items.Clear();
-        foreach (var p in page.Items.Where(p => p.Kind == ProductKindDto.Sellable)) Items.Add(p);
+        foreach (var p in page.Items.Where(p => p.Kind == ProductKindDto.Goods)) Items.Add(p);
         Item = Items.FirstOrDefault();
     });
 

@@ -160,7 +160,7 @@ public abstract partial class ExportPageViewModel : PageViewModel
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Shell.Notify("The file could not be written: " + ex.Message, ToastKind.Warning, fix: "Close it if it is open in another program, or choose another folder.");
+            Shell.Notify("The file could not be written: " + ex.Message, ToastKind.Warning, detail: "Close it if it is open in another program, or choose another folder.");
         }
     }
 
@@ -185,7 +185,7 @@ public abstract partial class ExportPageViewModel : PageViewModel
         {
             // A program that fails to start while the report is sent on reaches here too:
             // the keeper sees the same note, whichever way the report could not be sent.
-            Shell.Notify("The file could not be written: " + ex.Message, ToastKind.Warning, fix: "Close it if it is open in another program, or choose another folder.");
+            Shell.Notify("The file could not be written: " + ex.Message, ToastKind.Warning, detail: "Close it if it is open in another program, or choose another folder.");
         }
     }
 }

@@ -73,25 +73,25 @@ public sealed partial class ImportDialogViewModel : DialogViewModel
         ImportKindDto.Products => "Import products",
         ImportKindDto.Customers => "Import customers",
         ImportKindDto.Suppliers => "Import suppliers",
-        ImportKindDto.Stock => "Import opening stock",
+        ImportKindDto.OpeningStock => "Import opening stock",
         _ => "Import products",
     };
 
     public override double Width => 900;
 
     /// <summary>Whether the rows carry stock: products or opening stock.</summary>
-    public bool IsStock => _kind is ImportKindDto.Products or ImportKindDto.Stock;
+    public bool IsStock => _kind is ImportKindDto.Products or ImportKindDto.OpeningStock;
 
     /// <summary>Whether the rows are customers or suppliers.</summary>
     public bool IsParties => _kind is ImportKindDto.Customers or ImportKindDto.Suppliers;
 
     /// <summary>Whether what is being filled in is existing items' opening stock.</summary>
-    private bool IsOpeningStock => _kind == ImportKindDto.Stock;
+    private bool IsOpeningStock => _kind == ImportKindDto.OpeningStock;
 
     /// <summary>What goes in the file, said before the columns are laid out.</summary>
     public string Intro => _kind switch
     {
-        ImportKindDto.Stock => "Opening stock for items already in PriveLio (imported without stock, or added by hand): one item per row, found by its scale item code (PLU), barcode or SKU, or its name. Each needs its unit cost. An item that has opening stock already is skipped, so nothing is added twice.",
+        ImportKindDto.OpeningStock => "Opening stock for items already in PriveLio (imported without stock, or added by hand): one item per row, found by its scale item code (PLU), barcode or SKU, or its name. Each needs its unit cost. An item that has opening stock already is skipped, so nothing is added twice.",
         ImportKindDto.Customers => "One customer per row, with their phone, type, credit limit and what they owed before PriveLio.",
         ImportKindDto.Suppliers => "One supplier or distributor per row, with what the shop owed them before PriveLio.",
         _ => "One item per row. Each size or variant is its own row. Opening stock needs a unit cost so stock and profit are valued correctly.",

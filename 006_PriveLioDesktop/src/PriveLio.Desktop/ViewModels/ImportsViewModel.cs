@@ -48,7 +48,7 @@ public sealed partial class ImportsViewModel : PageViewModel
     [RelayCommand]
     private Task ImportAsync(string kind) => OpenAsync(kind switch
     {
-        "openingstock" => ImportKindDto.ProductOpeningStock,
+        "openingstock" => ImportKindDto.OpeningStock,
         "customers" => ImportKindDto.Customers,
         "suppliers" => ImportKindDto.Suppliers,
         _ => ImportKindDto.Products,

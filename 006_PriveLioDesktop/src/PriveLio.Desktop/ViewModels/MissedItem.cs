@@ -17,7 +17,7 @@ public sealed record MissedItem(Guid ProductId, string Name, string? Sku, string
         p.Id,
         BidiText.Safe(p.Variant is null ? p.Title : $"{p.Title} ({p.Variant})"),
         p.Sku,
-        p.Kind == ProductKindDto.Service ? null : $"{Fmt.Qty(p.OnHandBase)} {p.BaseUnitCode} on the shop floor");
+        p.Kind == ProductKindDto.NonStock ? null : $"{Fmt.Qty(p.OnHandBase)} {p.BaseUnitCode} on the shop floor");
 
     /// <remarks><c>OnHand</c> is null for a service and read straight off the
     /// product tile, where that means not tracked; here it is the same truth

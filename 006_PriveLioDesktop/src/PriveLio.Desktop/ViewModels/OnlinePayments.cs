@@ -27,14 +27,14 @@ public sealed class OnlinePaymentRow
     public string StatusTone => this.Intent.Status switch
     {
         PaymentIntentStatusDto.Paid => this.Intent.SaleId.HasValue ? "success" : "danger",
-        PaymentIntentStatusDto.RefundedOutside => "info",
+        PaymentIntentStatusDto.Refunded => "info",
         PaymentIntentStatusDto.AwaitingCustomer or PaymentIntentStatusDto.RequestPending => "warning",
         _ => "muted",
     };
 
     public string DetailText => this.Intent is not { } intent ? this.Intent.Message
         : intent.SaleNumber is { } bill ? $"Bill {bill} · ref {this.Intent.ProviderReference}"
-        : intent.Status == PaymentIntentStatusDto.RefundedOutside
+        : intent.Status == PaymentIntentStatusDto.Refunded
             ? $"Refunded outside PriveLio · ref {this.Intent.RefundReference} · by {this.Intent.RefundedBy}"
         : intent.ProviderReference is { } reference ? $"Gateway ref {reference} · no bill"
         : this.Intent.Message;

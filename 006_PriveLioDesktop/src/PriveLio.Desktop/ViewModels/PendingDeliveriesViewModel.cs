@@ -106,7 +106,7 @@ public sealed partial class PendingDeliveriesViewModel : PageViewModel
                 continue;
             }
 
-            var onAccount = request.Payments.Where(p => p.Tender == TenderDto.Khata).Sum(p => p.Amount);
+            var onAccount = request.Payments.Where(p => p.Tender == TenderDto.OnAccount).Sum(p => p.Amount);
             if (KhataAsk.IsWarning(ask) && await KhataAsk.ConfirmAsync(Shell, ask))
             {
                 request = request with { AcceptCreditWarning = true };

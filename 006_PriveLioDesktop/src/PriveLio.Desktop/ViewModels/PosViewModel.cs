@@ -969,7 +969,7 @@ public sealed partial class PosViewModel : PageViewModel
         try
         {
             var cancelled = await _api.CancelPaymentIntentAsync(intent.Id);
-            if (cancelled.Status == PaymentIntentStatusDto.Attempted)
+            if (cancelled.Status == PaymentIntentStatusDto.Paid)
             {
                 OnIntentChanged(cancelled);
                 Shell.Notify(
@@ -993,6 +993,146 @@ public sealed partial class PosViewModel : PageViewModel
                 "The online payment could not be cancelled now; the store PC cancels it when its time is up.",
                 ToastKind.Warning);
         }
+    }
+
+    // ---- paying ----
+
+    /// <summary>True while an online payment is attached to this bill: its amount and prices stay as they are.</summary>
+    public bool HasOnlinePayment => _intentId is not null;
+
+    /// <summary>
+    /// Pay (F9): the payment dialog, then the bill goes to the store PC. A bill the store has not
+    /// answered for is sent again as it was, with the same id.
+    /// </summary>
+    [RelayCommand]
+    private async Task PayAsync()
+    {
+        var request = Pending;
+        if (request is null)
+        {
+            if (Lines.Count == 0 || (NeedsManager && !await AskManagerAsync()))
+            {
+                return;
+            }
+
+            _billCommandId ??= Guid.NewGuid();
+            SaveCart();
+            var dialog = new PaymentDialogViewModel(Total, Customer, _session.Store.Payments, _session.Store.MoneyAccounts,
+                _api, WalkIn, _session.Store.Khata)
+            {
+                BillCommandId = _billCommandId.Value,
+                CounterId = _session.Counter.Id,
+                IntentChanged = OnIntentChanged,
+            };
+            if (_intentId is { } open && !await RunAsync(async () => dialog.Resume(await _api.PaymentIntentAsync(open))))
+            {
+                return;
+            }
+
+            bool paid = await Shell.ShowDialogAsync(dialog);
+            dialog.Stop();
+            if (!paid)
+            {
+                await LeaveOpenPaymentAsync(dialog);
+                return;
+            }
+
+            request = new PostSaleRequest(_billCommandId.Value, _session.Counter.Id, Customer?.Id, RequestedTier,
+                Lines.Select(l => l.ToInput()).ToList(), dialog.Payments(), dialog.CashTendered, _heldNote, ApprovalId,
+                dialog.BuyerNameValue ?? _buyerName, dialog.BuyerPhoneValue ?? _buyerPhone, _heldBillId);
+            Pending = request;
+            SaveCart();
+        }
+
+        while (true)
+        {
+            try
+            {
+                Saved(await _api.PostSaleAsync(request), request);
+                break;
+            }
+            catch (ApiException ex)
+            {
+                // A warning the seller accepts, or an approval, sends the same bill again.
+                var next = await AnswerAsync(request, ex);
+                if (next is null)
+                {
+                    Pending = null;
+                    SaveCart();
+                    if (!NoteManagerNeeded(ex))
+                    {
+                        Shell.Notify(ex.Message, ToastKind.Warning, ex.Code);
+                    }
+                    return;
+                }
+
+                Pending = request = next;
+                SaveCart();
+            }
+            catch (StoreUnreachableException)
+            {
+                Shell.StoreReachable = false;
+                Shell.Notify("The store server is not answering. The bill is kept: press Pay (F9) again to send it.",
+                    ToastKind.Error, "Check the store PC and the network cable.");
+                return;
+            }
+        }
+
+        if (_session.Receipt.AutoPrint && LastSale is { } sale)
+        {
+            var outcome = await _printer.PrintSaleAsync(sale);
+            if (!outcome.Printed)
+            {
+                Shell.Notify(outcome.Message, ToastKind.Info);
+            }
+        }
+    }
+
+    /// <summary>The store's answer taken in: the bill is on screen as printed, and the till starts a new one.</summary>
+    private void Saved(SaleDto sale, PostSaleRequest request)
+    {
+        Pending = null;
+        _intentId = null;
+        OnPropertyChanged(nameof(HasOnlinePayment));
+        ResetCart();
+        ResetApproval();
+        LastSale = sale;
+        LastReceipt = TextReceiptRenderer.Render(
+            _session.WithLogo(ReceiptBuilder.ForSale(sale, _session.PrintStore, 1)), _session.ReceiptColumns);
+        var cash = request.Payments.Where(p => p.Tender == TenderDto.Cash).Sum(p => p.Amount);
+        Shell.Notify($"{sale.Number} saved: Rs {sale.Total:#,##0.00}.", ToastKind.Success,
+            request.CashTendered > cash ? $"Change Rs {request.CashTendered - cash:#,##0.00}." : null);
+    }
+
+    /// <summary>The bill again with the seller's answer to a warning or a manager's approval; null when there is none.</summary>
+    private async Task<PostSaleRequest?> AnswerAsync(PostSaleRequest request, ApiException ex)
+    {
+        if (KhataAsk.IsWarning(ex))
+        {
+            return await KhataAsk.ConfirmAsync(Shell, ex) ? request with { AcceptCreditWarning = true } : null;
+        }
+
+        if (KhataAsk.NeedsManager(ex) && request.CustomerId is { } customer)
+        {
+            var onAccount = request.Payments.Where(p => p.Tender == TenderDto.OnAccount).Sum(p => p.Amount);
+            return await KhataAsk.ManagerAsync(Shell, _api, ex, request.CommandId, customer, onAccount) is { } credit
+                ? request with { CreditApprovalId = credit }
+                : null;
+        }
+
+        if (ExpiryAsk.IsWarning(ex))
+        {
+            return await ExpiryAsk.ConfirmAsync(Shell, ex) ? request with { AcceptExpiryWarning = true } : null;
+        }
+
+        if (ExpiryAsk.NeedsManager(ex))
+        {
+            return await ExpiryAsk.ManagerAsync(Shell, _api, ex, request.CommandId) is { } expiry
+                ? request with { ExpiryApprovalId = expiry }
+                : null;
+        }
+
+        return BelowCostProduct(ex) is { } product ? await AskBelowCostReasonAsync(request, product, ex.Message) : null;
     }
 
     // ---- below-cost reason ----
@@ -2105,8 +2245,8 @@ public sealed partial class PosViewModel : PageViewModel
 
         bool may = holdsPermission || role is "owner" or "manager";
         return may || (settings.Mode == "cashiers" && role == "cashier")
-            ? QuickAddOffer.Direct
-            : QuickAddOffer.WithApproval;
+            ? QuickAddOffer.Add
+            : QuickAddOffer.AskManager;
     }
 
     public QuickAddOffer QuickAddOfferNow => QuickAddFor(

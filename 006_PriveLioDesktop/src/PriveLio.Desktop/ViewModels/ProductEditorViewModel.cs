@@ -205,7 +205,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
         }
         else
         {
-            _isService = existing.Kind == ProductKindDto.Service;
+            _isService = existing.Kind == ProductKindDto.NonStock;
             _trackExpiry = existing.TrackExpiry;
             _markReviewed = existing.AddedAtTill?.NeedsReview ?? false;
 
@@ -498,7 +498,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
 
         bool loose = Loose && !IsService;
         return new ProductUpsertRequest(
-            IsService ? ProductKindDto.Service : ProductKindDto.Goods,
+            IsService ? ProductKindDto.NonStock : ProductKindDto.Goods,
             Title_,
             _existing?.Subtitle,
             NullIfBlank(UrduName),

@@ -471,7 +471,7 @@ public sealed partial class PurchasesViewModel : ExportPageViewModel
         {
             return;
         }
-        var dialog = new PartyPaymentDialogViewModel(_api, PartyTypeDto.Supplier, supplier.Id, supplier.Name, supplier.Balance, Session.Counter.Id, PaymentPurposeDto.ReducesOwed, 0, Session.Store);
+        var dialog = new PartyPaymentDialogViewModel(_api, PartyTypeDto.Supplier, supplier.Id, supplier.Name, supplier.Balance, Session.Counter.Id, PaymentPurposeDto.Settlement, 0, Session.Store);
         await dialog.LoadAsync();
         if (await Shell.ShowDialogAsync(dialog))
         {

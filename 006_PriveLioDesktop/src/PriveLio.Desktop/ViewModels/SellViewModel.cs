@@ -20,7 +20,7 @@ public sealed record CatalogRow(ProductSummaryDto P)
     public Guid Id => P.Id;
     public IReadOnlyList<UnitDto> Units => P.Units;
     public decimal OnHand => P.OnHandAllPlaces ?? P.OnHandBase;
-    public bool IsService => P.Kind == ProductKindDto.Service;
+    public bool IsService => P.Kind == ProductKindDto.NonStock;
     public string StockText => IsService ? "Not stocked" : $"{Fmt.Qty(OnHand)} {P.BaseUnitCode}";
 
     public string? ShopFloorText =>

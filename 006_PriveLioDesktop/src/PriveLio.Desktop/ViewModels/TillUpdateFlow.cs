@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PriveLio.Contracts.Releases;
 using PriveLio.Desktop.Services;

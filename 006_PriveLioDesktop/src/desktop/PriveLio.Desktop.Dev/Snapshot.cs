@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
@@ -582,7 +583,7 @@ internal static partial class Snapshot
                 {
                     shell.Dialog = new PartyPaymentDialogViewModel(
                         api, PartyTypeDto.Customer, selected.Id, selected.Name, selected.Balance,
-                        shell.Session.Counter.Id, PaymentPurposeDto.OnAccount, 0, null);
+                        shell.Session.Counter.Id, PaymentPurposeDto.Settlement, 0, null);
                     await ShootAsync(window, sizes, outDir, $"{number++:D2}-receive-payment");
                     shell.Dialog = null;
                 }

@@ -76,7 +76,7 @@ public sealed partial class DateRange : ObservableObject
 /// <summary>
 /// Paging for a screen’s rows.
 /// </summary>
-public sealed partial class Pager(int pageSize) : ObservableObject
+public sealed partial class Pager(int pageSize = 50) : ObservableObject
 {
     /// <summary>How many rows one page holds.</summary>
     public int PageSize { get; } = pageSize;

@@ -1,5 +1,6 @@
 namespace PriveLio.Desktop.Services;
 
+using System.IO;
 using System.Text.Json;
 using PriveLio.Contracts.Releases;
 

@@ -143,12 +143,12 @@ public sealed partial class TenderSettingRow : ObservableObject
 
     public string Label => Tender switch
     {
-        TenderDto.cash => "Cash",
-        TenderDto.card => "Card",
-        TenderDto.bank_transfer => "Bank transfer",
-        TenderDto.easypaisa => "EasyPaisa",
-        TenderDto.jazzcash => "JazzCash",
-        TenderDto.khata => "On account (khata)",
+        TenderDto.Cash => "Cash",
+        TenderDto.Card => "Card",
+        TenderDto.BankTransfer => "Bank transfer",
+        TenderDto.EasyPaisa => "EasyPaisa",
+        TenderDto.JazzCash => "JazzCash",
+        TenderDto.OnAccount => "On account (khata)",
         _ => "From advance"
     };
 
@@ -158,14 +158,14 @@ public sealed partial class TenderSettingRow : ObservableObject
     /// </summary>
     public string Help => Tender switch
     {
-        TenderDto.cash => "Always taken.",
-        TenderDto.khata => "A bill, or part of it, on a customer's khata, within their credit limit.",
-        TenderDto.advance => "Paid from money the customer gave in advance.",
+        TenderDto.Cash => "Always taken.",
+        TenderDto.OnAccount => "A bill, or part of it, on a customer's khata, within their credit limit.",
+        TenderDto.Advance => "Paid from money the customer gave in advance.",
         _ => "Goes to the default account below unless the cashier picks another of the shop's"
              + " accounts at the till."
     };
 
-    public bool IsCash => Tender == TenderDto.cash;
+    public bool IsCash => Tender == TenderDto.Cash;
 
     public bool CanSwitch => !IsCash;
 

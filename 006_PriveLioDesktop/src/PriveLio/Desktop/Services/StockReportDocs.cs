@@ -81,7 +81,7 @@ public static class StockReportDocs
                     ]).ToList()),
             ],
             partial ? w.Sentence(ReportText.FirstRowsNote) : null,
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
 
     /// <summary>Sellable, damaged or returned: the one part of a stock line that does not read the same in Urdu.</summary>
@@ -205,7 +205,7 @@ public static class StockReportDocs
                     ]).ToList()),
             ],
             note,
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ slow moving
@@ -232,7 +232,7 @@ public static class StockReportDocs
                     ]).ToList(), [(string?)w[DocumentText.TotalRow], null, ReportDocs.QtyTotal(r.Rows, x => x.BaseUnitCode, x => x.OnHand), r.TotalValue, null, null, null]),
             ],
             w.Sentence(ReportText.SlowMovingNote),
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ stock in and out
@@ -258,7 +258,7 @@ public static class StockReportDocs
                     ]).ToList(), [(string?)w[DocumentText.TotalRow], null, Total(r.Rows, x => x.Opening), Total(r.Rows, x => x.In), Total(r.Rows, x => x.Out), Total(r.Rows, x => x.Sold),
                     Total(r.Rows, x => x.Closing)]),
             ],
-            w.Sentence(ReportText.StockInOutNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.StockInOutNote), Words: ReportDocs.Keep(w));
     }
 
     private static object? Total(IReadOnlyList<StockInOutRowDto> rows, Func<StockInOutRowDto, decimal> qty) => ReportDocs.QtyTotal(rows, x => x.BaseUnitCode, qty);
@@ -284,7 +284,7 @@ public static class StockReportDocs
                         x.LastSupplier
                     ]).ToList(), [(string?)w[DocumentText.TotalRow], null, r.Bills, ReportDocs.QtyTotal(r.Rows, x => x.BaseUnitCode, x => x.PaidQty), ReportDocs.QtyTotal(r.Rows, x => x.BaseUnitCode, x => x.FreeQty), r.Net, null, null]),
             ],
-            w.Sentence(ReportText.PurchasesByItemNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.PurchasesByItemNote), Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ sales by cashier
@@ -308,7 +308,7 @@ public static class StockReportDocs
                         x.Name, x.Bills, x.Sales, x.Discounts, x.Returns, x.ReturnsTotal, x.Net, x.AverageBill
                     ]).ToList(), [(string?)w[DocumentText.TotalRow], r.Bills, r.Rows.Sum(x => x.Sales), r.Rows.Sum(x => x.Discounts), r.Rows.Sum(x => x.Returns), r.Rows.Sum(x => x.ReturnsTotal), r.Net, null]),
             ],
-            w.Sentence(ReportText.SalesByCashierNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.SalesByCashierNote), Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ where prices moved
@@ -370,7 +370,7 @@ public static class StockReportDocs
                         x.DiscountReason ?? x.PriceNote, x.Given
                     ]).ToList()),
             ],
-            note, Keep: ReportDocs.Keep(w));
+            note, Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ near expiry
@@ -406,7 +406,7 @@ public static class StockReportDocs
                         x.BaseUnitCode, x.ReceiptNumber
                     ]).ToList()),
             ],
-            w.Sentence(ReportText.NearExpiryNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.NearExpiryNote), Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ missed sales
@@ -426,7 +426,7 @@ public static class StockReportDocs
                     Number(w[ReportText.Price], 0.5f), When(w[ReportText.LastAsked])
                 ], r.Rows.Select(x => (IReadOnlyList<object?>)[x.Text, x.Sku, x.Times, x.Qty == 0 ? null : x.Qty, x.OutOfStock, x.NotStocked, x.Price, x.LastAskedOn]).ToList()),
             ],
-            w.Sentence(ReportText.MissedSalesNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.MissedSalesNote), Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ discarded held bills
@@ -447,7 +447,7 @@ public static class StockReportDocs
                 ], r.Items.Select(i => (IReadOnlyList<object?>)[i.ClosedAtUtc is { } closedAt ? Fmt.LocalTime(closedAt) : (string?)null, i.CounterCode, i.CustomerName + (i.Note is { } note ? " (" + note + ")" : string.Empty),
                     string.Join(", ", i.Lines.Select(l => l.Title + " x " + Fmt.Qty(l.Qty))), i.Value, i.HeldBy, (i.DiscardedBy ?? string.Empty) + (i.ApprovedBy is { } who ? " (" + w.Phrase(ReportText.ApprovedByName, who) + ")" : string.Empty), (i.DiscardReason ?? string.Empty) + (i.SaleNumber is { } sold ? " " + w.Phrase(ReportText.LaterSoldAs, sold) : string.Empty)]).ToList()),
             ],
-            w.Sentence(ReportText.DiscardedHeldBillsNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.DiscardedHeldBillsNote), Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ stock counts
@@ -482,7 +482,7 @@ public static class StockReportDocs
                         c.Number, c.Name, c.Location, CountStatus(c.Status, w), Fmt.LocalTime(c.CreatedAtUtc), c.Lines, c.Counted,
                         c.WithVariance, c.GainValue, c.LossValue
                     ]).ToList()),
-            ], Keep: ReportDocs.Keep(w));
+            ], Words: ReportDocs.Keep(w));
     }
 
     public static ReportDocument StockCount(StockCountDto c, IReadOnlyList<StockCountLineDto> lines, DocumentWords? words = null, DateTime? printedAtUtc = null)
@@ -526,7 +526,7 @@ public static class StockReportDocs
             .Where(x => x is not null));
         // An open sheet carries the counting note; a closed one its reason.
         var note = open ? w.Sentence(ReportText.CountSheetNote) : c.Reason;
-        return new ReportDocument(subject, bag, facts, [table], note, Keep: ReportDocs.Keep(w));
+        return new ReportDocument(subject, bag, facts, [table], note, Words: ReportDocs.Keep(w));
     }
 
     // ------------------------------------------------------------------ transfers
@@ -558,7 +558,7 @@ public static class StockReportDocs
                 ],
                 rows.Select(r => (IReadOnlyList<object?>)[r.When, r.Number, r.Kind, r.From, r.To, r.Status, r.Lines, r.Value]).ToList()),
             ],
-            w.Sentence(ReportText.TransfersNote), Keep: ReportDocs.Keep(w));
+            w.Sentence(ReportText.TransfersNote), Words: ReportDocs.Keep(w));
     }
 
     public static ReportDocument Transfer(string number, string kindAndStatus, IReadOnlyList<ReportFact> facts, IReadOnlyList<TransferLine> lines, DocumentWords? words = null)
@@ -582,6 +582,6 @@ public static class StockReportDocs
                         : lines.Count == 1 ? lines[0].BaseQty : null,
                     lines.Sum(l => l.Value), null]),
             ],
-            Keep: ReportDocs.Keep(w));
+            Words: ReportDocs.Keep(w));
     }
 }

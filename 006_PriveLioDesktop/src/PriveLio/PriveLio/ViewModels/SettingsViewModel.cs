@@ -130,7 +130,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(IsBusiness), nameof(IsReceipts), nameof(IsPrinter), nameof(IsFbr), nameof(IsSystem), nameof(IsSecurity), nameof(IsBackups), nameof(IsScales), nameof(IsPreset), nameof(IsPayments), nameof(IsSalesRules), nameof(IsCash), nameof(IsAlerts), nameof(IsAppearance), nameof(IsMoneyAccounts), nameof(ShowsGatewaySection), nameof(IsLabels), nameof(IsProducts), nameof(IsBuying), nameof(IsPcAccess), nameof(IsHistory), nameof(InheritanceRows), nameof(HasInheritance))]
-	private SettingsSection _section = SettingsSection.Business;
+	private SettingsSection _section;
 
 	[ObservableProperty]
 	private string _businessName = "";
@@ -160,13 +160,13 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private ErrorBag _businessErrors = new();
 
 	[ObservableProperty]
-	private ChoiceOption _rounding = RoundingOptions[0];
+	private ChoiceOption _rounding;
 
 	[ObservableProperty]
-	private NumberChoice _paperWidth = WidthOptions[1];
+	private NumberChoice _paperWidth;
 
 	[ObservableProperty]
-	private NumberChoice _charsPerLine = CharsOptions[1];
+	private NumberChoice _charsPerLine;
 
 	[ObservableProperty]
 	private int _copies = 1;
@@ -590,7 +590,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(PresetShownText), nameof(PresetHiddenText), nameof(PresetDefaultsText), nameof(PresetChanged))]
-	private PresetChoice _chosenPreset = PresetChoice.Defaults;
+	private PresetChoice _chosenPreset;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(PresetShownText), nameof(PresetHiddenText), nameof(PresetChanged))]
@@ -843,11 +843,11 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(BuyerOff), nameof(BuyerOptional), nameof(BuyerRequired), nameof(WalkInNote))]
-	private string _buyerDetails = BuyerOptions.Off;
+	private string _buyerDetails;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(WalkInNote))]
-	private string _buyerRequiredFrom = BuyerOptions.Retail;
+	private string _buyerRequiredFrom;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(WalkInNote), nameof(BuyerChoicesEnabled))]
@@ -868,14 +868,14 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private string _returnPattern = "";
 
 	[ObservableProperty]
-	private NumberChoice _billDigits = NumberDigits.Four;
+	private NumberChoice _billDigits;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(NumberPerCounter))]
 	private bool _numberAcrossShop;
 
 	[ObservableProperty]
-	private ChoiceOption _billRestart = NumberingRestart.Daily;
+	private ChoiceOption _billRestart;
 
 	[ObservableProperty]
 	private ErrorBag _billNumberErrors = null!;

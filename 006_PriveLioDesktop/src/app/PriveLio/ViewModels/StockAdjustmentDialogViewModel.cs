@@ -19,10 +19,10 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
     public IReadOnlyList<KindOption> Kinds { get; } =
     [
         new(AdjustmentKindDto.Opening, "Opening stock", "Stock already on the shelf when PriveLio started, at its cost. Credits opening-balance equity."),
-        new(AdjustmentKindDto.Found, "Found stock (increase)", "Count higher than the stock on record. Valued at the average cost unless you enter a cost."),
-        new(AdjustmentKindDto.Lost, "Lost or written off (decrease)",
+        new(AdjustmentKindDto.Increase, "Found stock (increase)", "Count higher than the stock on record. Valued at the average cost unless you enter a cost."),
+        new(AdjustmentKindDto.Decrease, "Lost or written off (decrease)",
             "Count lower, stolen or thrown away. Taken out at the average cost and booked as an expense (5100 Stock adjustments) in profit and loss."),
-        new(AdjustmentKindDto.Damage, "Mark as damaged", "Moves sellable stock to damaged at the same cost. It can no longer be sold.")
+        new(AdjustmentKindDto.MarkDamaged, "Mark as damaged", "Moves sellable stock to damaged at the same cost. It can no longer be sold.")
     ];
 
     public StockAdjustmentDialogViewModel(StoreApi api, AdjustmentKindDto kind)
@@ -78,7 +78,7 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
         OnPropertyChanged(nameof(ShowsExpiry));
         OnPropertyChanged(nameof(ShowsLot));
         foreach (var l in Lines)
-            l.RefreshLots(value.Kind == AdjustmentKindDto.Lost && l.FromDamaged);
+            l.RefreshLots(value.Kind == AdjustmentKindDto.Decrease && l.FromDamaged);
     }
     private readonly Guid _commandId = Guid.NewGuid();
 
@@ -113,13 +113,13 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
     public override string Title => "Stock adjustment";
     public override double Width => 860;
 
-    public bool ShowsCost => SelectedKind.Kind is AdjustmentKindDto.Opening or AdjustmentKindDto.Found;
+    public bool ShowsCost => SelectedKind.Kind is AdjustmentKindDto.Opening or AdjustmentKindDto.Increase;
 
-    public bool ShowsDamaged => SelectedKind.Kind == AdjustmentKindDto.Lost;
+    public bool ShowsDamaged => SelectedKind.Kind == AdjustmentKindDto.Decrease;
 
     public bool ShowsExpiry => ShowsCost && Lines.Any(l => l.TracksExpiry);
 
-    public bool ShowsLot => SelectedKind.Kind is AdjustmentKindDto.Lost or AdjustmentKindDto.Damage
+    public bool ShowsLot => SelectedKind.Kind is AdjustmentKindDto.Decrease or AdjustmentKindDto.MarkDamaged
         && Lines.Any(l => l.TracksExpiry);
 
     private StockAdjustmentLineInput Input(AdjustmentLineRow l, decimal qty, decimal? cost) => new(
@@ -171,7 +171,7 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
         if (!row.TracksExpiry) return;
         try
         {
-            row.UseStock(await _api.ProductStockAsync(row.Product.Id), SelectedKind.Kind == AdjustmentKindDto.Lost && row.FromDamaged);
+            row.UseStock(await _api.ProductStockAsync(row.Product.Id), SelectedKind.Kind == AdjustmentKindDto.Decrease && row.FromDamaged);
         }
         catch (Exception ex) when (ex is ApiException or StoreUnreachableException) { }
     }

@@ -18,7 +18,7 @@ internal static partial class Snapshot
         var service = existing is not null
             ? await api.ProductAsync(existing.Id)
             : await api.CreateProductAsync(new ProductUpsertRequest(
-                Kind: ProductKindDto.Service, Title: "Gift wrapping (demo)", Category: "Services",
+                Kind: ProductKindDto.NonStock, Title: "Gift wrapping (demo)", Category: "Services",
                 Units: [new UnitInput(null, "PCS", "Piece", 1m, true, true, true, 250m)]));
 
         // Several sales on the merchant-gateway path. Creating a PaymentIntent returns immediately;
@@ -31,7 +31,7 @@ internal static partial class Snapshot
             var upiIntent = await api.CreatePaymentIntentAsync(new CreatePaymentIntentRequest(
                 Guid.NewGuid(), sk, shell.Session.Counter.Id, TenderDto.Upi, qty * 250m));
             var upiDeadline = DateTime.UtcNow.AddSeconds(30);
-            while (upiIntent.Status != PaymentIntentStatusDto.Captured && DateTime.UtcNow < upiDeadline)
+            while (upiIntent.Status != PaymentIntentStatusDto.Paid && DateTime.UtcNow < upiDeadline)
             {
                 await System.Threading.Tasks.Task.Delay(700);                 // simulator captures ~immediately
                 upiIntent = await api.PaymentIntentAsync(upiIntent.Id);

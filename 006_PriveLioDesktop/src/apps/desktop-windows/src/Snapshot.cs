@@ -84,7 +84,7 @@ internal static partial class Snapshot
         try
         {
             await api.PostSaleAsync(new PostSaleRequest(Guid.NewGuid(), counter, customer.Id, null, lines,
-                new[] { new PaymentInput(TenderDto.Khata, quote.Total) }));
+                new[] { new PaymentInput(TenderDto.OnAccount, quote.Total) }));
             return null;
         }
         catch (ApiException error)
@@ -270,7 +270,7 @@ internal static partial class Snapshot
                 if (matchbox is not null)
                 {
                     var posted = await api.PostAdjustmentAsync(new PostStockAdjustmentRequest(
-                        Guid.NewGuid(), AdjustmentKindDto.Found,
+                        Guid.NewGuid(), AdjustmentKindDto.Increase,
                         new[]
                         {
                             new StockAdjustmentLineInput(

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -487,7 +488,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
         await RunAsync(async () =>
         {
             var (printed, message) = await ReportFiles.PrintInvoiceAsync(sale, _session.PrintStore, _session.Logo?.Png, _session.Printing);
-            Shell.Notify(message, printed ? ToastKind.Success : ToastKind.Danger);
+            Shell.Notify(message, printed ? ToastKind.Success : ToastKind.Error);
         });
     }
 
@@ -506,7 +507,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
             Shell.Notify(sent!.Status == "accepted"
                     ? Sale!.Number + " is with FBR: " + sent.ProviderReference + "."
                     : Sale!.Number + ": " + sent.LastMessage,
-                sent.Status == "accepted" ? ToastKind.Success : ToastKind.Danger);
+                sent.Status == "accepted" ? ToastKind.Success : ToastKind.Error);
             await Shell.RefreshStatusAsync();
             await LoadAsync();
         }

@@ -18,13 +18,13 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
     private static readonly IReadOnlyDictionary<TenderDto, (string Label, string Glyph)> Looks =
         new Dictionary<TenderDto, (string Label, string Glyph)>
         {
-            [TenderDto.CASH] = ("Cash", "bi-cash-stack"),
-            [TenderDto.CARD] = ("Card", "bi-credit-card"),
-            [TenderDto.BANK_TRANSFER] = ("Bank transfer", "bi-bank"),
-            [TenderDto.EASYPAISA] = ("EasyPaisa", "bi-phone"),
-            [TenderDto.JAZZCASH] = ("JazzCash", "bi-phone-vibrate"),
-            [TenderDto.ON_ACCOUNT] = ("On account (khata)", "bi-journal-plus"),
-            [TenderDto.ADVANCE] = ("From advance", "bi-piggy-bank"),
+            [TenderDto.Cash] = ("Cash", "bi-cash-stack"),
+            [TenderDto.Card] = ("Card", "bi-credit-card"),
+            [TenderDto.BankTransfer] = ("Bank transfer", "bi-bank"),
+            [TenderDto.EasyPaisa] = ("EasyPaisa", "bi-phone"),
+            [TenderDto.JazzCash] = ("JazzCash", "bi-phone-vibrate"),
+            [TenderDto.OnAccount] = ("On account (khata)", "bi-journal-plus"),
+            [TenderDto.Advance] = ("From advance", "bi-piggy-bank"),
         };
 
     public const string TestBannerText = "TEST — no real money";
@@ -89,6 +89,34 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
     [ObservableProperty]
     private string? _askCustomerError;
 
+    public PaymentDialogViewModel(decimal total, CustomerDto? customer, PaymentSettingsDto? payments = null,
+        IReadOnlyList<MoneyAccountDto>? moneyAccounts = null, ITillGateway? gateway = null,
+        WalkInSettingsDto? walkIn = null, KhataSettingsDto? khata = null)
+    {
+        Total = total;
+        Customer = customer;
+        Gateway = gateway;
+        WalkIn = walkIn ?? WalkInSettingsDto.Default;
+        Khata = khata ?? KhataSettingsDto.Default;
+        payments ??= PaymentSettingsDto.Default;
+        // Cash first, then every method the shop takes; khata and advance need a customer.
+        Tenders = PaymentSettingsDto.Order.Where(payments.Takes).Select(t =>
+        {
+            var setting = payments.For(t);
+            var row = new TenderRow(t, Looks[t].Label, Looks[t].Glyph, Recalculate)
+            {
+                AccountLabel = setting.AccountLabel,
+                ReferenceRequired = setting.ReferenceRequired,
+                Gateway = setting.Gateway is null or TenderSettingDto.GatewayOff ? null : setting.Gateway,
+                Account = new MoneyAccountChoice(moneyAccounts, payments),
+                IsEnabled = t is not (TenderDto.OnAccount or TenderDto.Advance) || customer is not null,
+            };
+            row.Account.For(t, setting.DefaultMoneyAccountId);
+            return row;
+        }).ToList();
+        Cash.Amount = Parse.Money(total);
+    }
+
     public override string Title => "Take payment";
 
     public override double Width => 620;
@@ -117,8 +145,8 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
     {
         get
         {
-            var account = Offers(TenderDto.ON_ACCOUNT);
-            var advance = Offers(TenderDto.ADVANCE);
+            var account = Offers(TenderDto.OnAccount);
+            var advance = Offers(TenderDto.Advance);
             if (!account && !advance)
             {
                 return null;
@@ -146,10 +174,10 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
     public KhataSettingsDto Khata { get; }
 
     /// <summary>The khata notice for the part put on account (CR-0010).</summary>
-    public string? CreditNotice => KhataAsk.Notice(Customer, Tenders.FirstOrDefault(t => t.Tender == TenderDto.ON_ACCOUNT)?.Value ?? 0m, Khata);
+    public string? CreditNotice => KhataAsk.Notice(Customer, Tenders.FirstOrDefault(t => t.Tender == TenderDto.OnAccount)?.Value ?? 0m, Khata);
 
     /// <summary>The part the advance would take, when the customer is registered and has a deposit.</summary>
-    private decimal AdvancePart => Tenders.FirstOrDefault(t => t.Tender == TenderDto.ADVANCE)?.Value ?? 0m;
+    private decimal AdvancePart => Tenders.FirstOrDefault(t => t.Tender == TenderDto.Advance)?.Value ?? 0m;
 
     /// <summary>The row a moved-out method still needs its reference for, or null when all is in order.</summary>
     private TenderRow? WithoutReference => Tenders.FirstOrDefault(t => t.MissingReference);
@@ -260,12 +288,12 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
             value = Cash.Value;
             Cash.Amount = string.Empty;
         }
-        if (row.Tender == TenderDto.ADVANCE)
+        if (row.Tender == TenderDto.Advance)
         {
             value = Math.Min(value, Customer?.Advance ?? 0m);
         }
         row.Amount = Parse.Money(Math.Max(0m, value));
-        if (row.Tender == TenderDto.CASH && (Parse.Decimal(CashReceived) ?? 0m) < row.Value)
+        if (row.Tender == TenderDto.Cash && (Parse.Decimal(CashReceived) ?? 0m) < row.Value)
         {
             // Handing over the bill's cash part exactly is the common case and leaves no change: the
             // typed amount only stands where it is larger.
@@ -347,7 +375,7 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
     /// <summary>Whether the waiting panel offers sending the request to the customer's phone instead:
     /// only while a QR is shown for an EasyPaisa or JazzCash payment (CR-0019).</summary>
     public bool ShowsPhoneOption =>
-        ShowsQr && GatewayRow?.Tender is TenderDto.EASYPAISA or TenderDto.JAZZCASH;
+        ShowsQr && GatewayRow?.Tender is TenderDto.EasyPaisa or TenderDto.JazzCash;
 
     public bool CanRetryGateway => Stage is GatewayStage.NotConfirmed or GatewayStage.Unreachable;
 
@@ -537,7 +565,7 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
         {
             var answer = await Gateway.CancelPaymentIntentAsync(intent.Id);
             Show(answer);
-            if (answer.Status == PaymentIntentStatusDto.CANCELLED)
+            if (answer.Status == PaymentIntentStatusDto.Cancelled)
             {
                 GatewayTitle = "Cancelled";
                 GatewayText = "No money moved. Try again, record the payment the manual way, or pay another way.";
@@ -580,7 +608,7 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
             try
             {
                 var answer = await Gateway.CancelPaymentIntentAsync(open.Id);
-                if (!PaymentIntents.IsFinal(answer.Status) || answer.Status == PaymentIntentStatusDto.SUCCEEDED)
+                if (!PaymentIntents.IsFinal(answer.Status) || answer.Status == PaymentIntentStatusDto.Paid)
                 {
                     // Still open, or paid before the cancel got there: show it as it stands.
                     Show(answer);
@@ -736,7 +764,7 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
                 : "Time is up: waiting for the gateway's last word";
         switch (intent.Status)
         {
-            case PaymentIntentStatusDto.PENDING or PaymentIntentStatusDto.AWAITING_CUSTOMER:
+            case PaymentIntentStatusDto.Created or PaymentIntentStatusDto.AwaitingCustomer:
                 QrImage = intent.QrPayload is { } payload ? QrOf(payload) : null;
                 if (intent.FailureCode == "unknown")
                 {
@@ -760,10 +788,10 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
                     GatewayText = !intent.GatewayReachable
                         ? "The store PC is not getting an answer from the gateway; still asking."
                         : (intent.Deeplink ?? "Waiting for the payment. It completes the bill by itself.");
-                    Stage = intent.Status == PaymentIntentStatusDto.PENDING ? GatewayStage.Starting : GatewayStage.Waiting;
+                    Stage = intent.Status == PaymentIntentStatusDto.Created ? GatewayStage.Starting : GatewayStage.Waiting;
                 }
                 break;
-            case PaymentIntentStatusDto.SUCCEEDED:
+            case PaymentIntentStatusDto.Paid:
                 QrImage = null;
                 if (row is not null)
                 {
@@ -786,11 +814,11 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
                 QrImage = null;
                 var title = intent.Status switch
                 {
-                    PaymentIntentStatusDto.DECLINED when intent.FailureCode is "gateway_unreachable" => "The online gateway cannot be reached",
-                    PaymentIntentStatusDto.DECLINED => "Declined",
-                    PaymentIntentStatusDto.EXPIRED => "Not paid in time",
-                    PaymentIntentStatusDto.CANCELLED when intent.FailureCode == "customer_cancelled" => "The customer cancelled",
-                    PaymentIntentStatusDto.CANCELLED => "Cancelled",
+                    PaymentIntentStatusDto.Failed when intent.FailureCode is "gateway_unreachable" => "The online gateway cannot be reached",
+                    PaymentIntentStatusDto.Failed => "Declined",
+                    PaymentIntentStatusDto.Expired => "Not paid in time",
+                    PaymentIntentStatusDto.Cancelled when intent.FailureCode == "customer_cancelled" => "The customer cancelled",
+                    PaymentIntentStatusDto.Cancelled => "Cancelled",
                     _ => PaymentIntents.Label(intent.Status),
                 };
                 GatewayTitle = title;

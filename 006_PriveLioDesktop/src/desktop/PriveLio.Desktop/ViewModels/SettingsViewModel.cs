@@ -717,4 +717,50 @@ public sealed partial class SettingsViewModel : PageViewModel
     public bool IsLabels => Section.Key == "labels";
 
     public override string Title => "Settings";
+
+    public void FillCash(CashSettingsDto cash)
+    {
+        OpeningFloatDefault = cash.OpeningFloatDefault is { } usual ? Parse.Money(usual) : string.Empty;
+        BlindClose = cash.BlindClose;
+        CountByNotes = cash.CountByDenomination;
+        TransferApproval = cash.TransferApprovalFrom is not null;
+        TransferApprovalFrom = cash.TransferApprovalFrom is { } from ? Parse.Money(from) : string.Empty;
+        _cashVersion = cash.Version;
+        CashErrors = ErrorBag.Empty;
+    }
+
+    public void FillHeldBills(HeldBillSettingsDto held)
+    {
+        HeldSeenBy = held.SeenBy;
+        HeldLimited = held.MaxPerCounter is not null;
+        HeldMax = held.MaxPerCounter?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
+        HeldNoteRule = held.Note;
+        HeldPolicy = held.Policy;
+        HeldHours = held.DiscardAfterHours?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "24";
+        _heldBillsVersion = held.Version;
+        HeldBillErrors = ErrorBag.Empty;
+    }
+
+    public void FillBackupSchedule(BackupSettingsDto schedule)
+    {
+        var times = schedule.AllTimes;
+        BackupDaily = times.Count > 0;
+        BackupTime = times.ElementAtOrDefault(0) ?? "02:00";
+        BackupTime2 = times.ElementAtOrDefault(1) ?? string.Empty;
+        BackupTime3 = times.ElementAtOrDefault(2) ?? string.Empty;
+        BackupTime4 = times.ElementAtOrDefault(3) ?? string.Empty;
+        BackupOnShiftClose = schedule.OnShiftClose;
+        BackupKeepCount = schedule.KeepCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        BackupKeepDaysOn = schedule.KeepDays is not null;
+        BackupKeepDays = schedule.KeepDays?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "30";
+        BackupCopyTo = schedule.CopyTo ?? string.Empty;
+        BackupWarnAfter = BackupWarnChoices.FirstOrDefault(c => c.Value == schedule.WarnAfterDays) ?? BackupWarnChoices[0];
+        _backupEveryHours = schedule.EveryHours;
+        CloudCopyOn = schedule.CloudCopy;
+        CloudKeepCount = schedule.CloudKeepCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        CloudKeepDaysOn = schedule.CloudKeepDays is not null;
+        CloudKeepDays = schedule.CloudKeepDays?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "30";
+        _backupSettingsVersion = schedule.Version;
+        BackupScheduleErrors = ErrorBag.Empty;
+    }
 }

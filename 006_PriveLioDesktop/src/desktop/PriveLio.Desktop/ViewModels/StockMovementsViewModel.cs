@@ -13,7 +13,7 @@ public sealed record MovementRow(StockMovementRowDto M)
     public string Item => M.Variant is null ? M.Title : $"{M.Title} ({M.Variant})";
 
     public string Kind => StockMovementsViewModel.TypeLabel(M.Type)
-        + (M.State == StockStateDto.Good ? "" : " · " + M.State.ToString().ToLowerInvariant());
+        + (M.State == StockStateDto.Sellable ? "" : " · " + M.State.ToString().ToLowerInvariant());
 
     public string QtyText => (M.QtyBase > 0 ? "+" : M.QtyBase < 0 ? "−" : "")
         + Fmt.Qty(Math.Abs(M.QtyBase)) + " " + M.BaseUnitCode;

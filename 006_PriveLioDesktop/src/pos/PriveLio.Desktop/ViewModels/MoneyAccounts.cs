@@ -51,10 +51,10 @@ public sealed partial class MoneyAccountChoice : ObservableObject
     {
         var kind = tender switch
         {
-            TenderDto.Cash => MoneyAccountKindDto.Cash,
-            TenderDto.Bank => MoneyAccountKindDto.Bank,
-            TenderDto.Card => MoneyAccountKindDto.Card,
-            TenderDto.Ewallet => MoneyAccountKindDto.Ewallet,
+            TenderDto.BankTransfer => MoneyAccountKindDto.Bank,
+            TenderDto.Card => MoneyAccountKindDto.CardSettlement,
+            TenderDto.EasyPaisa => MoneyAccountKindDto.EasyPaisa,
+            TenderDto.JazzCash => MoneyAccountKindDto.JazzCash,
             _ => (MoneyAccountKindDto?)null,
         };
         Options = kind is not { } k ? [] : _accounts.Where(a => a.Kind == k).Select(a => new MoneyAccountOption(a)).ToList();
@@ -70,7 +70,7 @@ public sealed partial class MoneyAccountChoice : ObservableObject
     public void Of(params MoneyAccountKindDto[] kinds)
     {
         Options = _accounts.Where(a => kinds.Contains(a.Kind)).Select(a => new MoneyAccountOption(a)).ToList();
-        Selected = Options.FirstOrDefault(o => o.Account is { Kind: MoneyAccountKindDto.Cash, IsMain: true })
+        Selected = Options.FirstOrDefault(o => o.Account is { IsMain: true })
                    ?? Options.FirstOrDefault();
     }
 

@@ -123,8 +123,8 @@ internal static partial class Snapshot
             // A correcting opening on a posted opening-stock entry (cooking oil, or tea when there is none).
             case "r13b-correct-opening":
                 var item = (await api.ProductsAsync("cooking oil", 1, 5))
-                               .Items.FirstOrDefault(p => p.Kind == ProductKindDto.Stock)
-                           ?? (await api.ProductsAsync("tea", 1, 5)).Items.First(p => p.Kind == ProductKindDto.Stock);
+                               .Items.FirstOrDefault(p => p.Kind == ProductKindDto.Goods)
+                           ?? (await api.ProductsAsync("tea", 1, 5)).Items.First(p => p.Kind == ProductKindDto.Goods);
 
                 // The target is a posted opening entered a second time by mistake; when there is none,
                 // the same shelf is posted as an opening twice, the second time by mistake.
@@ -187,7 +187,7 @@ internal static partial class Snapshot
                     foreach (var term in new[] { "tea", "biscuit", "soap", "oil", "rice" })
                     {
                         var searched = await api.ProductsAsync(term, 1, 6);
-                        foreach (var product in searched.Items.Where(p => p.Kind == ProductKindDto.Stock))
+                        foreach (var product in searched.Items.Where(p => p.Kind == ProductKindDto.Goods))
                         {
                             var unit = product.Units.First(u => u.IsBase);
                             var candidate = await api.ReturnCandidateAsync(supplier.Id, product.Id, unit.Id, null);

@@ -90,7 +90,7 @@ public sealed partial class ReturnDialogViewModel(
                 row.Line.Id,
                 row.Unit.Id,
                 qty.Value,
-                row.Damaged ? StockStateDto.Damaged : StockStateDto.Good));
+                row.Damaged ? StockStateDto.Damaged : StockStateDto.Sellable));
         }
         if (lines.Count == 0) { Error = "Enter a quantity for at least one item."; return; }
 

@@ -84,7 +84,7 @@ public sealed partial class MapItemDialogViewModel(StoreApi api, IncomingLineDto
     public static string? Check(IncomingLineDto line, ProductSummaryDto p)
     {
         var name = p.Variant is { Length: > 0 } v ? $"{p.Title} ({v})" : p.Title;
-        if (p.Kind == ProductKindDto.Service) return $"{name} is a service or charge, which keeps no stock.";
+        if (p.Kind == ProductKindDto.NonStock) return $"{name} is a service or charge, which keeps no stock.";
         if (!string.Equals(p.BaseUnitCode, line.BaseUnitCode, StringComparison.OrdinalIgnoreCase))
             return $"{name} is counted in {p.BaseUnitCode}; these goods arrive in {line.BaseUnitCode}.";
         if (p.SoldLoose != line.SoldLoose)

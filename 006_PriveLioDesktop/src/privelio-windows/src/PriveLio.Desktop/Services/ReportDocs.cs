@@ -70,7 +70,7 @@ public static class ReportDocs
                     },
                     list.Items.Select(s => (IReadOnlyList<object?>)new object?[]
                         { s.Name, s.ContactPerson, s.Phone, s.Balance, s.Advance, s.OpenClaims }).ToList()),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     public static ReportDocument Customers(CustomerListDto list, string filter, DocumentWords? words = null)
@@ -95,7 +95,7 @@ public static class ReportDocs
                     {
                         c.Name, c.Code, c.Phone, w.HasUrdu ? ReportText.Kind(c.Kind, w) : Words(c.Kind), c.LimitInForce, c.Balance, c.Advance,
                     }).ToList()),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     public static ReportDocument Purchases(PurchaseListDto list, string filter, DocumentWords? words = null)
@@ -121,7 +121,7 @@ public static class ReportDocs
                     list.Items.Select(p => (IReadOnlyList<object?>)new object?[]
                         { p.BusinessDate, p.Number, p.SupplierName, p.SupplierInvoiceNo, p.LineCount, p.Total, p.PaidAtReceipt, p.Due }).ToList(),
                     new object?[] { w[ReportText.ThisPage], null, null, null, list.Items.Sum(p => p.LineCount), list.Items.Sum(p => p.Total), list.Items.Sum(p => p.PaidAtReceipt), list.Items.Sum(p => p.Due) }),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     public static ReportDocument Purchase(PurchaseDto p, DocumentWords? words = null)
@@ -167,7 +167,7 @@ public static class ReportDocs
             + (p.StaffName is not null ? " · " + w.Phrase(ReportText.EnteredBy, p.StaffName) : string.Empty)
             + (p.PurchaseOrderNumber is not null ? " · " + w.Phrase(ReportText.Against, p.PurchaseOrderNumber) : string.Empty);
 
-        return new ReportDocument(w.Phrase(ReportText.PurchaseNumber, p.Number), subtitle, facts, tables, p.Notes, words: Keep(w));
+        return new ReportDocument(w.Phrase(ReportText.PurchaseNumber, p.Number), subtitle, facts, tables, p.Notes, Words: Keep(w));
     }
 
     public static string SettlementText(string sourceType) => SettlementText(sourceType, DocumentWords.English);
@@ -204,7 +204,7 @@ public static class ReportDocs
                         s.Number, s.StaffName, s.CounterCode, Fmt.LocalTime(s.OpenedAtUtc),
                         s.ClosedAtUtc is { } c ? Fmt.LocalTime(c) : w[ReportText.Open], s.OpeningFloat, s.ExpectedCash, s.CountedCash, s.Variance,
                     }).ToList()),
-            }, w.Sentence(ReportText.ShiftsNote), words: Keep(w));
+            }, w.Sentence(ReportText.ShiftsNote), Words: Keep(w));
     }
 
     /// <summary>The printed X and Z: figures the staff see filled in at the till.</summary>
@@ -266,7 +266,7 @@ public static class ReportDocs
             + (s.ClosedAtUtc is { } at ? " · " + w.Phrase(ReportText.ClosedAt, Fmt.LocalTime(at)) : " · " + w[ReportText.StillOpen]);
         string? note = closed ? r.Notes : w.Sentence(ReportText.ShiftOpenNote);
         return new ReportDocument(w.Phrase(closed ? ReportText.ZReport : ReportText.ShiftReport, s.Number), subtitle, facts, tables, note,
-            words: Keep(w));
+            Words: Keep(w));
     }
 
     /// <summary>The drawer's working: opening float, every movement, expected.</summary>
@@ -329,7 +329,7 @@ public static class ReportDocs
                         r.StaffName + (r.ApprovedBy is { } approver ? " (" + w.Phrase(ReportText.ApprovedByName, approver) + ")" : string.Empty),
                         r.Amount,
                     }).ToList()),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     private static IEnumerable<ReportFact> OwnerFacts(IReadOnlyList<CashMovementDto> rows, DocumentWords w)
@@ -395,7 +395,7 @@ public static class ReportDocs
                         {
                             Fmt.LocalTime(m.OccurredAtUtc), ItemText(m.Title, m.Variant, m.Sku), MovementType(m.Type, m.State, w), m.SourceNumber, m.LocationName, m.QtyBase, m.StaffName,
                         }).ToList()),
-            }, partial ? w.Sentence(ReportText.FirstRowsDatesNote) : null, words: Keep(w));
+            }, partial ? w.Sentence(ReportText.FirstRowsDatesNote) : null, Words: Keep(w));
     }
 
     /// <summary>Title, the variant that tells two kinds of one title apart,
@@ -459,7 +459,7 @@ public static class ReportDocs
                     {
                         a.BusinessDate, a.Number, AdjustmentKind(a.Kind, w), a.Reason, a.Lines.Count, a.StaffName, a.ValueTotal,
                     }).ToList()),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     public static string AdjustmentKind(AdjustmentKindDto kind) => AdjustmentKind(kind, DocumentWords.English);
@@ -469,7 +469,7 @@ public static class ReportDocs
         AdjustmentKindDto.Opening => w[ReportText.OpeningStock],
         AdjustmentKindDto.Increase => w[ReportText.FoundIncrease],
         AdjustmentKindDto.Decrease => w[ReportText.LostDecrease],
-        AdjustmentKindDto.Opening_correction => w[ReportText.MoveOpeningCorrection],
+        AdjustmentKindDto.OpeningCorrection => w[ReportText.MoveOpeningCorrection],
         _ => w[ReportText.MarkedDamaged],
     };
 
@@ -492,7 +492,7 @@ public static class ReportDocs
                     a.Lines.Select(l => (IReadOnlyList<object?>)new object?[]
                         { l.Description + " (" + l.Sku + ")", l.UnitCode, l.Qty, l.BaseQty, Nonzero(l.UnitCost), l.Value }).ToList(),
                     new object?[] { w[DocumentText.TotalRow], null, QtyTotal(a.Lines, l => l.UnitCode, l => l.Qty), null, null, a.ValueTotal }),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     /// <summary>
@@ -528,7 +528,7 @@ public static class ReportDocs
                 new ReportFact(w[ReportText.Returns], Rs(r.Returns)),
                 new ReportFact(w[ReportText.Discounts], Rs(r.Discounts)),
             },
-            tables, words: Keep(w));
+            tables, Words: Keep(w));
     }
 
     // ---- Profit and loss --------------------------------------------------
@@ -561,7 +561,7 @@ public static class ReportDocs
         var table = new ReportTable(null, columns, rows,
             new object?[] { w[ReportText.NetProfit], null, p.NetProfit });
 
-        return new ReportDocument(subtitle, range, facts, new[] { table }, w.Sentence(ReportText.ProfitLossNote), words: Keep(w));
+        return new ReportDocument(subtitle, range, facts, new[] { table }, w.Sentence(ReportText.ProfitLossNote), Words: Keep(w));
     }
 
     /// <summary>Quantities in every unit a group carries, so a value built
@@ -611,7 +611,7 @@ public static class ReportDocs
                 new ReportFact(w[ReportText.Damaged], Rs(v.DamagedValue)),
                 new ReportFact(w[DocumentText.TotalRow], Rs(v.TotalValue)),
             },
-            tables, words: Keep(w));
+            tables, Words: Keep(w));
     }
 
     // ---- Aged positions ---------------------------------------------------
@@ -635,7 +635,7 @@ public static class ReportDocs
                         { r.Name, r.OldestOpen, r.Current, r.Days31To60, r.Days61To90, r.Over90, r.Total }).ToList(),
                     new object?[] { w[DocumentText.TotalRow], null, a.Current, a.Days31To60, a.Days61To90, a.Over90, a.Total }),
             },
-            w.Sentence(ReportText.AgingNote), words: Keep(w));
+            w.Sentence(ReportText.AgingNote), Words: Keep(w));
     }
 
     // ---- Brands and titles ------------------------------------------------
@@ -652,7 +652,7 @@ public static class ReportDocs
                     new[] { Text(w[ReportText.Brand], 1.8f), new(w[ReportText.Received], ColumnKind.Quantity, .7f), new(w[ReportText.Sold], ColumnKind.Quantity, .6f), new(w[ReportText.SellThrough], ColumnKind.Percent, .8f), Money(w[ReportText.NetSales]), Money(w[ReportText.GrossProfit]), new(w[ReportText.SentBack], ColumnKind.Quantity, .7f), new(w[ReportText.OnHand], ColumnKind.Quantity, .7f) },
                     p.Rows.Select(r => (IReadOnlyList<object?>)new object?[]
                         { r.Brand, UnitQuantities(r.Received), UnitQuantities(r.Sold), r.SellThroughPercent, r.NetSales, r.GrossProfit, UnitQuantities(r.Returned), UnitQuantities(r.OnHand) }).ToList()),
-            }, w.Sentence(ReportText.BrandsNote), words: Keep(w));
+            }, w.Sentence(ReportText.BrandsNote), Words: Keep(w));
     }
 
     public static ReportDocument SalesByTitle(SalesByTitleDto r, DocumentWords? words = null, bool spreadsheet = false)
@@ -682,7 +682,7 @@ public static class ReportDocs
                     r.Rows.Select((x, i) => (IReadOnlyList<object?>)(!withUrdu
                         ? new object?[] { i + 1, ItemText(x.Title, x.Variant, x.Sku), x.Brand, x.QtySold, x.BaseUnitCode, x.Bills, x.NetSales, x.CostOfSales, x.GrossProfit }
                         : new object?[] { i + 1, ItemText(x.Title, x.Variant, x.Sku), UrduOf(x.UrduName), x.Brand, x.QtySold, x.BaseUnitCode, x.Bills, x.NetSales, x.CostOfSales, x.GrossProfit })).ToList()),
-            }, w.Sentence(ReportText.BestSellersNote), words: Keep(w));
+            }, w.Sentence(ReportText.BestSellersNote), Words: Keep(w));
     }
 
     // The name the row carries, trimmed; null when there is none so the
@@ -708,7 +708,7 @@ public static class ReportDocs
                     new[] { Text(w[ReportText.Tender], 1.6f), new(w[ReportText.Bills], ColumnKind.Count, .6f), Money(w[ReportText.Received]), Money(w[ReportText.Refunded]), Money(w[ReportText.Net]) },
                     r.Rows.Select(t => (IReadOnlyList<object?>)new object?[] { Tender(t.Tender, w), t.Bills, t.Received, t.Refunded, t.Net }).ToList(),
                     new object?[] { w[DocumentText.TotalRow], null, r.Received, r.Refunded, r.Net }),
-            }, w.Sentence(ReportText.SalesByTenderNote), words: Keep(w));
+            }, w.Sentence(ReportText.SalesByTenderNote), Words: Keep(w));
     }
 
     public static ReportDocument SalesByDay(SalesByDayDto r, DocumentWords? words = null)
@@ -733,7 +733,7 @@ public static class ReportDocs
                     r.Rows.Select(d => (IReadOnlyList<object?>)new object?[]
                         { d.Date, d.Bills, d.Returns, d.NetSales, d.ReturnsTotal, d.NetAfterReturns, d.Tax, d.GrossProfit }).ToList(),
                     new object?[] { w[DocumentText.TotalRow], r.Bills, r.Rows.Sum(d => d.Returns), r.Rows.Sum(d => d.NetSales), r.Rows.Sum(d => d.ReturnsTotal), r.NetAfterReturns, r.Rows.Sum(d => d.Tax), r.GrossProfit }),
-            }, words: Keep(w));
+            }, Words: Keep(w));
     }
 
     public static ReportDocument PurchasesBySupplier(PurchasesBySupplierDto r, DocumentWords? words = null)
@@ -754,6 +754,6 @@ public static class ReportDocs
                     r.Rows.Select(x => (IReadOnlyList<object?>)new object?[]
                         { x.Supplier, x.Bills, x.Gross, x.Discount, x.Net, x.PaidAtReceipt, x.ReturnClaims, x.OwedNow }).ToList(),
                     new object?[] { w[DocumentText.TotalRow], r.Bills, r.Rows.Sum(x => x.Gross), r.Rows.Sum(x => x.Discount), r.Net, r.PaidAtReceipt, r.Rows.Sum(x => x.ReturnClaims), r.Rows.Sum(x => x.OwedNow) }),
-            }, w.Sentence(ReportText.PurchasesBySupplierNote), words: Keep(w));
+            }, w.Sentence(ReportText.PurchasesBySupplierNote), Words: Keep(w));
     }
 }

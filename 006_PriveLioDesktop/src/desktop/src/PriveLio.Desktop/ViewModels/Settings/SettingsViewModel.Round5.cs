@@ -490,6 +490,8 @@ public sealed partial class SettingsViewModel
         }
     }
 
+    partial void OnSectionChanged(SettingsSection value) => _ = LoadExtrasAsync(value.Key);
+
     // The sections re-read when they open. 'Automatic lock' shows the
     // saved values at once, then the store server's own.
     private async Task LoadExtrasAsync(string section)
@@ -537,6 +539,6 @@ public sealed partial class SettingsViewModel
             }
         }
         // The round-4 sections load last.
-        await LoadRound4Async(section);
+        await PrefetchSectionAsync(section);
     }
 }
