@@ -123,6 +123,7 @@ public sealed partial class SuppliersViewModel : ExportPageViewModel
                     StatementReport.Receipt(full, Session.PrintStore, options, DateTime.UtcNow));
         });
     }
+    public bool HasOpeningLine => Statement?.OpeningBalance is not null and not 0;
     public string ClosingText => Statement is { } s ? SupplierStatementReport.BalanceText(s.ClosingBalance) : string.Empty;
 
     /// <summary>From/to range above the party statement and the purchases tab.</summary>
@@ -279,7 +280,7 @@ public sealed partial class SuppliersViewModel : ExportPageViewModel
     private async Task AdvanceAsync()
     {
         if (Supplier is not { } s) return;
-        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.AdvanceOut, s.Advance, Session.Store);
+        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.AdvanceRefund, s.Advance, Session.Store);
         if (!await Shell.ShowDialogAsync(dialog)) return;
 
         var posted = dialog.Posted!;
@@ -291,7 +292,7 @@ public sealed partial class SuppliersViewModel : ExportPageViewModel
     private async Task RefundAdvanceAsync()
     {
         if (Supplier is not { } s) return;
-        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.AdvanceIn, s.Advance, Session.Store);
+        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.Advance, s.Advance, Session.Store);
         if (!await Shell.ShowDialogAsync(dialog)) return;
 
         var posted = dialog.Posted!;
