@@ -128,12 +128,12 @@ public sealed class SettingsSnapshots
 
         var fiscalRows = await _db.FiscalDocuments.AsNoTracking()
             .Where(d => d.TenantId == s.TenantId && d.Mode == FiscalMode.Pral
-                        && d.Status != FiscalStatus.PostFailed && d.Status != FiscalStatus.PreFailed)
+                        && d.Status != FiscalStatus.Failed && d.Status != FiscalStatus.Rejected)
             .GroupBy(d => d.Status)
             .Select(g => new { Status = g.Key, Count = g.Count() })
             .ToListAsync(ct);
-        var queuedLive = fiscalRows.Where(c => c.Status == FiscalStatus.Queued).Sum(c => c.Count);
-        var heldLive = fiscalRows.Where(c => c.Status is FiscalStatus.Held or FiscalStatus.Expired).Sum(c => c.Count);
+        var queuedLive = fiscalRows.Where(c => c.Status is FiscalStatus.Pending or FiscalStatus.Retrying).Sum(c => c.Count);
+        var heldLive = fiscalRows.Where(c => c.Status is FiscalStatus.UnknownOutcome).Sum(c => c.Count);
         var portableDocs = fiscalRows.Sum(c => c.Count) - queuedLive - heldLive;
         var documents = new { Portable = portableDocs, Queued = queuedLive, Held = heldLive };
 

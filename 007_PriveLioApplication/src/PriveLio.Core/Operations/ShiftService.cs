@@ -460,12 +460,12 @@ public sealed class ShiftService
         var tenders = sales.SelectMany(x => x.Payments)
             .Where(p => closed || p.Tender != Tender.OnAccount)   // claim is not cash in an open till
             .GroupBy(p => p.Tender).OrderBy(g => g.Key)
-            .Select(g => new TenderTotalDto(g.Key, g.Sum(p => p.Amount))).ToList();
+            .Select(g => new TenderTotalDto((TenderDto)g.Key, g.Sum(p => p.Amount))).ToList();
         var refunds = returns.Select(r => (r.RefundTender, r.Total))
             .Concat(voided.SelectMany(v => v.Payments).Select(p => (p.Tender, p.Amount)))
             .Where(x => closed || x.Item1 != Tender.OnAccount)
             .GroupBy(x => x.Item1).OrderBy(g => g.Key)
-            .Select(g => new TenderTotalDto(g.Key, g.Sum(x => x.Item2))).ToList();
+            .Select(g => new TenderTotalDto((TenderDto)g.Key, g.Sum(x => x.Item2))).ToList();
 
         // Every cash move against this shift other than sales, returns and
         // voids, grouped per entry so multi-line entries read as one event.
