@@ -1,6 +1,7 @@
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Pricing;
+using PriveLio.Domain.Scales;
 using Xunit;
 
 namespace PriveLio.Tests;
@@ -64,5 +65,18 @@ public class DomainTests
 
         var e = Assert.Throws<DomainException>(() => PriceResolver.Resolve(Request(Piece, 1)));
         Assert.Equal("price.missing", e.Code);
+    }
+
+    [Fact]
+    public void A_weighed_scale_label_is_read_to_kilograms_and_a_code_with_a_wrong_check_digit_is_not_taken()
+    {
+        var layout = new ScaleLabelProfile("Weighed", "21", 5, 5, ScaleLabelKind.Weight, 3, ScaleWeightUnit.Kilograms, false);
+        ScaleLabels.ValidateSet([layout]);
+        var label = ScaleLabels.Parse(ScaleLabels.Find([layout], "2100123012503")!, "2100123012503");
+        Assert.Equal(("00123", 1.25m, 1250m), (label.ItemCode, label.WeightKg, label.QuantityIn("g")));
+
+        Assert.Equal(BarcodeKind.Ean13, Barcodes.Classify("5901234123457"));
+        Assert.Equal(BarcodeKind.BadCheckDigit, Barcodes.Classify("5901234123458"));
+        Assert.Throws<DomainException>(() => ScaleLabels.Parse(layout, "2100123012504"));
     }
 }
