@@ -2,9 +2,6 @@ using System.Net.Http;
 using System.Windows;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
-using PriveLio.Desktop.Api;
-using PriveLio.Desktop.Auth;
-using PriveLio.Desktop.Update;
 using PriveLio.Desktop.Services;
 using PriveLio.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,8 +18,8 @@ internal static partial class Snapshot
     /// <summary>
     /// Fills the window for the requested screen; returns false for an unknown key.
     /// </summary>
-    public static async Task<bool> ApplyAsync(MainWindow window, string key,
-        PriveLioApiClient api, MainShellViewModel shell)
+    public static async Task<bool> ApplyAsync(Window window, string key,
+        StoreApi api, ShellViewModel shell)
     {
         switch (key)
         {
