@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace PriveLio.Contracts.V1;
 
 public sealed record OrderLineInput(Guid ProductId, Guid UnitId, decimal Qty,
-    decimal? ManualPrice, decimal? DiscountPercent, string? Note);
+    decimal? ManualPrice = null, decimal? DiscountPercent = null, string? Note = null);
 
 public sealed record CreateOrderRequest(Guid CommandId, Guid CustomerId, IReadOnlyList<OrderLineInput> Lines,
     DateOnly? ReserveUntil, string? Notes,

@@ -52,4 +52,4 @@ public sealed record TillUpdateDto(
     string? Unavailable);
 
 /// <summary>The till installer the store PC holds, with the signed manifest the till verifies it against.</summary>
-public sealed record TillInstallerDto(string Version, string FileName, long Size, PriveLio.Contracts.Releases.SignedGrant Manifest);
+public sealed record TillInstallerDto(string Version, string FileName, long Size, string Sha256, PriveLio.Contracts.Releases.SignedGrant Manifest);

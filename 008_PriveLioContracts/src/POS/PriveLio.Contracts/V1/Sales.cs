@@ -5,7 +5,7 @@ namespace PriveLio.Contracts.V1;
 
 public sealed record SaleLineInput(
     Guid ProductId, Guid UnitId, decimal Qty,
-    decimal? ManualPrice, decimal? DiscountPercent, decimal? DiscountAmount, string? DiscountReason,
+    decimal? ManualPrice = null, decimal? DiscountPercent = null, decimal? DiscountAmount = null, string? DiscountReason = null,
     LineMeasureInput? Measure = null);
 
 public sealed record QuoteRequest(Guid? CustomerId, PriceTierDto? PriceTier, IReadOnlyList<SaleLineInput> Lines, Guid? ApprovalId = null, [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] Guid? CounterId = null);

@@ -58,6 +58,10 @@ public sealed partial record PcAccessDto(
     // The pills are the identity; the word is not — that one is set on the computer itself.
     public override int GetHashCode() => HashCode.Combine(DeviceId, Use, Roles.Count);
 
+    /// <summary>What the computer is for and which roles may use it, e.g. "Till only, for Managers and Cashiers".</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Summary => $"{PcUses.Label(Use)}, for {(Roles.Count == 0 ? "no role" : string.Join(", ", Roles.Select(StaffRoles.Label)))}";
+
     /// <summary>Whether this computer may be used by a staff member holding <paramref name="role"/>.</summary>
     public bool Allows(string role) => (IsStorePc && role == "owner")
         || Roles.Contains(role, StringComparer.OrdinalIgnoreCase);
