@@ -18,7 +18,7 @@ public sealed record StockAdjustmentLineInput(
     Guid UnitId,
     decimal Qty,
     decimal? UnitCost,
-    StockStateDto? State,
+    StockStateDto? State = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] DateOnly? ExpiryDate = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? BatchNo = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<LotInput>? FromLots = null,

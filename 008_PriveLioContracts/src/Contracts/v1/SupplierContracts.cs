@@ -6,7 +6,7 @@ public sealed record SupplierUpsertRequest(
     string? Phone,
     string? Address,
     string? Notes,
-    int? ExpectedVersion,
+    int? ExpectedVersion = null,
     int? ReturnWindowDays = null,
     string? ContactPerson = null,
     string? Email = null,

@@ -15,7 +15,7 @@ public sealed record CustomerUpsertRequest(
     string Kind,
     PriceTierDto PriceTier,
     decimal? CreditLimit,
-    int? ExpectedVersion,
+    int? ExpectedVersion = null,
     // Price list assigned to this customer; null when the customer takes no list.
     System.Guid? PriceListId = null,
     // Customer code — operator-settable.

@@ -39,7 +39,7 @@ public sealed record QuantityBreakInput(
     Guid UnitId,
     decimal MinQty,
     decimal Price,
-    DateOnly? EffectiveFrom,
-    DateOnly? EffectiveTo);
+    DateOnly? EffectiveFrom = null,
+    DateOnly? EffectiveTo = null);
 
 public sealed record SaveQuantityBreaksRequest(IReadOnlyList<QuantityBreakInput> Breaks);

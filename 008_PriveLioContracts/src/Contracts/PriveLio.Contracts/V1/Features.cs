@@ -38,4 +38,4 @@ public sealed record PrintJobDto(
     string Status,
     string? Error);
 
-public sealed record UpdatePrintJobRequest(string Status, string? Error);
+public sealed record UpdatePrintJobRequest(string Status, string? Error = null);
