@@ -13,6 +13,15 @@ public static class ApiJson
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower), new DecimalAsString() },
     };
 
+    /// <summary>Gives options made elsewhere (ASP.NET Core's) the same wire form.</summary>
+    public static void CopyTo(JsonSerializerOptions target)
+    {
+        target.PropertyNamingPolicy = Options.PropertyNamingPolicy;
+        target.PropertyNameCaseInsensitive = Options.PropertyNameCaseInsensitive;
+        target.NumberHandling = Options.NumberHandling;
+        foreach (var converter in Options.Converters) target.Converters.Add(converter);
+    }
+
     // Only decimals travel as strings; other numbers stay numbers.
     private sealed class DecimalAsString : JsonConverter<decimal>
     {
