@@ -53,7 +53,7 @@ public static class SystemAccounts
         _ => throw new ArgumentOutOfRangeException(nameof(tender)),
     };
 
-    public static bool IsCustomerAccount(Tender tender)
+    public static bool IsCustomerAccount(this Tender tender)
         => tender is Tender.OnAccount or Tender.Advance;
 
     /// <summary>The seeded standard chart: code, name, type.</summary>

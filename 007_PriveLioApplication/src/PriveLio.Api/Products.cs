@@ -94,7 +94,7 @@ public sealed partial class CatalogService
             _db.ProductBarcodes.Add(new ProductBarcode
             {
                 Id = Ids.New(), TenantId = actor.TenantId, ProductId = p.Id, ProductUnitId = baseUnit.Id,
-                Code = p.Sku, Kind = BarcodeKind.Manual
+                Code = p.Sku, Kind = BarcodeKind.Internal
             });
 
         // A price typed for a unit that differs from today's becomes the unit's price from today.

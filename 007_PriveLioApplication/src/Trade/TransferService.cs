@@ -219,9 +219,9 @@ public sealed class TransferService
                 };
 
                 MovementSource source = new(
-                    Source: "stock_transfer",
-                    SourceId: transfer.Id,
-                    SourceLine: line.Id,
+                    Type: "stock_transfer",
+                    Id: transfer.Id,
+                    LineId: line.Id,
                     BusinessDate: today);
                 UnitSnapshot snapshot = new(unit.Code, input.Qty, unit.FactorToBase);
 

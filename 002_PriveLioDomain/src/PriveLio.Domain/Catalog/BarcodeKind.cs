@@ -7,4 +7,5 @@ public enum BarcodeKind
     Internal = 4,
     Vendor = 5,
     Ean8 = 6,
+    BadCheckDigit = 7,
 }

@@ -19,7 +19,7 @@ internal static class Reservations
                           join o in db.CustomerOrders.AsNoTracking()
                               on l.OrderId equals o.Id
                           where o.TenantId == tenantId
-                             && o.Status == CustomerOrderStatus.Active
+                             && o.Status == OrderStatus.Open
                              && (o.ReserveUntil == null || o.ReserveUntil >= today)
                           select new { l.OrderId, l.ProductId, l.ReservedBaseQty })
                          .ToListAsync(ct);

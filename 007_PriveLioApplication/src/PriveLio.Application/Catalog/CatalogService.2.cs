@@ -65,7 +65,7 @@ public sealed partial class CatalogService
             var barcodeRules = ProductSettingsService.BarcodesOf(settings);
             var itemDefaults = ProductSettingsService.ItemDefaultsOf(settings);
             string? ownEan = null;
-            if (r.Kind == ProductKindDto.NonSellable)
+            if (r.Kind == ProductKindDto.NonStock)
             {
                 p.Sku = await _numbering.NextAsync(actor.TenantId, actor.BranchId, null, "sku.NS", $"NS-{branch.Code}-", ct);
             }
@@ -78,8 +78,8 @@ public sealed partial class CatalogService
             }
             p.TaxRate = itemDefaults.TaxRate;
             // A reorder level or quantity the request didn't carry takes the store's default.
-            if (!r.ReorderLevel.HasValue) p.ReorderLevelQty = itemDefaults.ReorderFor(r.Kind == ProductKindDto.NonSellable, r.AllowFractionalBase);
-            if (!r.ReorderQuantity.HasValue) p.RestockQty = itemDefaults.ReorderQuantityFor(r.Kind == ProductKindDto.NonSellable, r.AllowFractionalBase);
+            if (!r.ReorderLevel.HasValue) p.ReorderLevelQty = itemDefaults.ReorderFor(r.Kind == ProductKindDto.NonStock, r.AllowFractionalBase);
+            if (!r.ReorderQuantity.HasValue) p.RestockQty = itemDefaults.ReorderQuantityFor(r.Kind == ProductKindDto.NonStock, r.AllowFractionalBase);
             var brandName = await ApplyAsync(actor, p, r, isNew: true, ct, barcodeRules, ownEan, lenientBarcodes);
 
             _db.Products.Add(p);
@@ -131,7 +131,7 @@ public sealed partial class CatalogService
             var before = Snapshot(p);
             // Whether the product was on the lot model before this edit; compared below once the edit
             // itself has been applied.
-            var lotsBefore = p.TrackExpiry && p.Kind == ProductKind.Sellable;
+            var lotsBefore = p.TrackExpiry && p.Kind == ProductKind.Goods;
 
             var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
             var brandName = await ApplyAsync(actor, p, r, isNew: false, ct, ProductSettingsService.BarcodesOf(settings));
@@ -147,7 +147,7 @@ public sealed partial class CatalogService
 
             // An edit that crosses onto the lot model builds lots from the product's stock; one that
             // crosses off it clears them.
-            var lotsAfter = p.TrackExpiry && p.Kind == ProductKind.Sellable;
+            var lotsAfter = p.TrackExpiry && p.Kind == ProductKind.Goods;
             if (lotsAfter != lotsBefore)
             {
                 settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);

@@ -76,7 +76,7 @@ public sealed class CatalogSnapshots(IStoreDb db, Outbox outbox, IClock clock)
                 u.Id, u.Code, u.Name, u.FactorToBase, u.IsBase, u.IsSellable, u.IsPurchasable,
                 retailPrice = Tier(u.Id, PriveLio.Domain.Catalog.PriceTier.Retail),
                 wholesalePrice = Tier(u.Id, PriveLio.Domain.Catalog.PriceTier.Wholesale),
-                barcodes = p.Barcodes.Where(b => b.ProductUnitId == u.Id && b.Kind != PriveLio.Domain.Catalog.BarcodeKind.InHouseEan13)
+                barcodes = p.Barcodes.Where(b => b.ProductUnitId == u.Id && b.Kind != PriveLio.Domain.Catalog.BarcodeKind.Internal)
                     .Select(b => b.Code).OrderBy(c => c, StringComparer.Ordinal).ToList()
             }),
             pricing = new

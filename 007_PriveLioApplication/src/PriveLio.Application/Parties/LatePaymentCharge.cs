@@ -315,7 +315,7 @@ public sealed class LatePaymentChargeService(IStoreDb db, UnitOfWork uow, Comman
                     new Dictionary<string, object> { ["reason"] = "Keep the reason to 300 characters." });
             var charge = await db.LatePaymentCharges.SingleOrDefaultAsync(c => c.Id == id && c.TenantId == actor.TenantId, ct)
                 ?? throw new NotFoundException("Late payment charge", id);
-            if (charge.Status == DocumentStatus.Void)
+            if (charge.Status == DocumentStatus.Voided)
                 throw new DomainException("late_charge.already_voided", $"{charge.Number} is already voided.");
             var now = clock.UtcNow;
             var today = clock.BusinessDate(now);
@@ -337,7 +337,7 @@ public sealed class LatePaymentChargeService(IStoreDb db, UnitOfWork uow, Comman
             var entry = await journal.PostAsync(actor, today, VoidSource, charge.Id,
                 $"{charge.Number}-V", $"Void {charge.Number}: {reason}", reversal, ct);
             entry.ReversalOfId = je.Id;
-            charge.Status = DocumentStatus.Void;
+            charge.Status = DocumentStatus.Voided;
             charge.VoidedAtUtc = now;
             charge.VoidedBy = actor.StaffId == Guid.Empty ? null : actor.StaffId;
             charge.VoidedByName = actor.StaffName;
@@ -347,7 +347,7 @@ public sealed class LatePaymentChargeService(IStoreDb db, UnitOfWork uow, Comman
                 after: new { status = "voided", number = charge.Number, customer = charge.CustomerName,
                     amount = charge.Amount, journal = entry.Number },
                 reason: reason);
-            await outbox.AddAsync(actor, "late_charge.voided", Source, charge.Id, Payload(charge), ct, version: 2);
+            await outbox.AddAsync(actor, "late_charge.voided", Source, charge.Id, Payload(charge), ct, aggregateVersion: 2);
             guard.Record(actor, r.CommandId, VoidCommandType, hash, Source, charge.Id);
             return charge.Id;
         }, ct);
@@ -387,8 +387,8 @@ public sealed class LatePaymentChargeService(IStoreDb db, UnitOfWork uow, Comman
         return charges.Select(c => new LateChargeDto(
             c.Id, c.Number, c.CustomerId, c.CustomerName, c.SourceType, c.SourceId, c.BillNumber,
             c.BillDate, c.DueDate, c.OverdueDays, c.OverdueAmount, c.Kind, c.Rate, c.Amount, c.BusinessDate,
-            c.PostedAtUtc, c.StaffName, c.Status == DocumentStatus.Void ? "voided" : "posted",
-            c.Status == DocumentStatus.Void && c.VoidedAtUtc is { } va
+            c.PostedAtUtc, c.StaffName, c.Status == DocumentStatus.Voided ? "voided" : "posted",
+            c.Status == DocumentStatus.Voided && c.VoidedAtUtc is { } va
                 ? new DocumentVoidDto(va, c.VoidedByName ?? string.Empty, c.VoidReason ?? string.Empty, 0,
                     entries.FirstOrDefault(e => e.SourceId == c.Id && e.SourceType == VoidSource)?.Number)
                 : null,

@@ -51,7 +51,7 @@ public sealed class OpeningBalanceService(IStoreDb db, UnitOfWork uow, CommandGu
             ? await _ledger.PartyBalanceAsync("1100", saved.PartyId, ct)
             : -await _ledger.PartyBalanceAsync("2000", saved.PartyId, ct);
 
-        return new OpeningBalanceDto(saved.Id, saved.Number, saved.PartyType, saved.PartyId, saved.PartyName,
+        return new OpeningBalanceDto(saved.Id, saved.Number, (PartyTypeDto)saved.PartyType, saved.PartyId, saved.PartyName,
             saved.Amount, saved.AsOfDate, openingTotal, account);
     }
 

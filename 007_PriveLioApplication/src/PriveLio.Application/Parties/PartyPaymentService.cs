@@ -51,16 +51,16 @@ public sealed class PartyPaymentService(
     {
         // A customer takes a receipt; a supplier takes a payment. One code path, both ways.
         var isCustomer = r.PartyType == PartyTypeDto.Customer;
-        var purpose = r.Purpose;
+        var purpose = (PaymentPurpose)r.Purpose;
 
         actor.Require(purpose == PaymentPurpose.AdvanceRefund
             ? (isCustomer ? "advance.refund" : "payment.receive")
             : (isCustomer ? "payment.receive" : "payment.make"));
         var hash = RequestHash.Of(r);
-        var tender = r.Tender;
+        var tender = (Tender)r.Tender;
 
         // Credit and advance move no money to or from the party: such a tender is refused.
-        if (tender is Tender.Credit or Tender.Advance)
+        if (tender is Tender.OnAccount or Tender.Advance)
         {
             throw new DomainException("payment.bad_tender", "Choose how the money was paid: cash, bank, card or wallet.");
         }
@@ -110,7 +110,7 @@ public sealed class PartyPaymentService(
             {
                 // A payment may take no more than what is still owed; a refund of an advance
                 // no more than the advance still held.
-                if (purpose == PaymentPurpose.Payment)
+                if (purpose == PaymentPurpose.Settlement)
                 {
                     var balance = isCustomer
                         ? await ledger.PartyBalanceAsync("1100", r.PartyId, ct)
@@ -149,7 +149,7 @@ public sealed class PartyPaymentService(
             // Only a payment or a receipt can settle a named bill. An advance does no
             // such thing — it is kept aside against what comes later — and a refund has
             // no bill to settle either. A list on one of those is refused, not ignored.
-            if (purpose != PaymentPurpose.Payment && r.Allocations is { Count: > 0 })
+            if (purpose != PaymentPurpose.Settlement && r.Allocations is { Count: > 0 })
             {
                 throw new DomainException("validation.failed", "Please correct the highlighted fields.", new Dictionary<string, object?>
                 {
@@ -179,7 +179,7 @@ public sealed class PartyPaymentService(
             // Whose money this is — the cashbox or the bank account it went through.
             // The account rides with the payment.
             var choice = await moneyAccounts.ChooseAsync(
-                actor.TenantId, tender, r.MoneyAccountId, ct, accountField: "moneyAccountId");
+                actor.TenantId, tender, r.MoneyAccountId, ct, field: "moneyAccountId");
 
             var branch = await db.Branches.AsNoTracking().SingleAsync(b => b.Id == actor.BranchId, ct);
             var now = clock.UtcNow;
@@ -437,16 +437,16 @@ public sealed class PartyPaymentService(
         // The bills this payment settled. An advance or a refund names no bill
         // of its own, so those slips carry nothing.
         IReadOnlyList<SettlementDto>? settlements = null;
-        if (p.Purpose == PaymentPurpose.Payment)
+        if (p.Purpose == PaymentPurpose.Settlement)
         {
             var charges = await OpenItems.ChargesAsync(db, actor.TenantId, p.PartyType, p.PartyId, ct);
             settlements = OpenItems.SettledBy(charges).GetValueOrDefault((DocumentType(p), p.Id)) ?? [];
         }
 
         return new PartyPaymentDto(
-            p.Id, p.Number, p.PartyType, p.PartyId, p.PartyName, p.Amount, p.Tender,
+            p.Id, p.Number, (PartyTypeDto)p.PartyType, p.PartyId, p.PartyName, p.Amount, (TenderDto)p.Tender,
             p.Reference, p.BusinessDate, p.PostedAtUtc,
-            balance, p.Purpose,
+            balance, (PaymentPurposeDto)p.Purpose,
             advance,
             p.MoneyAccountId, p.MoneyAccountName,
             settlements);

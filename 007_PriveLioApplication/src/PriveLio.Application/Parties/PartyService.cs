@@ -57,7 +57,7 @@ public sealed class PartyService(IStoreDb db, UnitOfWork uow, ILedgerQueries led
         if (cnic != null) { var normalized = NormalizeCnic(cnic); if (normalized != null) cnic = normalized; else bad["cnic"] = "A CNIC has 13 digits, e.g. 35202-1234567-1."; }
         if (r.CreditDays is { } days && (days is < 0 or > 365)) bad["creditDays"] = "Enter the days given to pay (0 to 365), or leave it empty.";
         if (bad.Count > 0) throw new DomainException("validation.failed", "Please correct the highlighted fields.", bad);
-        var kind = Enum.TryParse<CustomerKind>(r.Kind, true, out var parsedKind) ? parsedKind : CustomerKind.Regular;
+        var kind = Enum.TryParse<CustomerKind>(r.Kind, true, out var parsedKind) ? parsedKind : CustomerKind.Retail;
         var savedId = await uow.WriteAsync(async () =>
         {
             if (r.PriceListId is { } listId && !await db.PriceLists.AnyAsync(l => l.Id == listId && l.TenantId == actor.TenantId, ct))

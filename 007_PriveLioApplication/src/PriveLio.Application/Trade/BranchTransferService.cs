@@ -135,7 +135,7 @@ public sealed class BranchTransferService(
                 // Out of this branch's stock at the sending location; what comes back is the value
                 // of what was taken, and the lots it was taken from are collected.
                 var lots = new List<LotTake>();
-                l.Value = await stock.IssueFromAsync(actor, from.Id, stocked.Id, StockState.Available,
+                l.Value = await stock.IssueFromAsync(actor, from.Id, stocked.Id, StockState.Sellable,
                     $"{stocked.DisplayName} at {from.Name}", baseQty, MovementType.TransferOut,
                     new MovementSource("branch_transfer", transfer.Id, l.Id, businessDate, null),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct,
@@ -248,7 +248,7 @@ public sealed class BranchTransferService(
             .Distinct().ToList();
         var locals = await db.Products.AsNoTracking()
             .Where(p => p.TenantId == actor.TenantId && localIds.Contains(p.Id))
-            .Select(p => new { p.Id, p.Title, p.Variant, p.Sku, Tracks = p.TrackExpiry && p.Kind == ProductKind.Stocked })
+            .Select(p => new { p.Id, p.Title, p.Variant, p.Sku, Tracks = p.TrackExpiry && p.Kind == ProductKind.Goods })
             .ToDictionaryAsync(p => p.Id, ct);
         string? Local(Guid? id) => id is { } g && locals.TryGetValue(g, out var p)
             ? p.Title + (p.Variant is { Length: > 0 } v ? $" ({v})" : "") + " · " + p.Sku
@@ -329,7 +329,7 @@ public sealed class BranchTransferService(
                 line.LocalProductId = productId;
                 line.MatchedBy = matchedBy;
 
-                await stock.ReceiveAsync(actor, settings.DefaultLocationId, productId, StockState.Available,
+                await stock.ReceiveAsync(actor, settings.DefaultLocationId, productId, StockState.Sellable,
                     now_, line.ReceivedValue!.Value, MovementType.TransferIn,
                     new MovementSource("branch_receipt", t.Id, line.Id, businessDate, t.ReceiptNumber),
                     new UnitSnapshot(line.BaseUnitCode, now_, 1m), ct,
@@ -369,7 +369,7 @@ public sealed class BranchTransferService(
             var change = await db.InboundChanges.SingleOrDefaultAsync(c => c.Id == t.ChangeId, ct);
             if (change is not null)
             {
-                change.Status = InboundChangeStatus.Settled;
+                change.Status = InboundChangeStatus.Applied;
                 change.Detail = $"Counted in as {t.ReceiptNumber}" + (short_ ? $", short by Rs {t.ShortValue:#,##0.00}." : ".");
                 change.SettledAtUtc = now;
                 change.SettledBy = actor.StaffId;
@@ -633,7 +633,7 @@ public sealed class BranchTransferService(
     /// <summary>Add a new item from what the sender sent, and return its product id.</summary>
     private async Task<Guid> AddNewAsync(Actor actor, IncomingTransferLine line, CancellationToken ct)
     {
-        var kind = line.Kind == "non_stock" ? ProductKindDto.NonStock : ProductKindDto.Stocked;
+        var kind = line.Kind == "non_stock" ? ProductKindDto.NonStock : ProductKindDto.Goods;
         var product = await catalog.CreateAsync(actor, new ProductUpsertRequest(
             kind, line.Title, null, line.UrduName, null, line.Brand, line.Variant, line.Category, null, line.SoldLoose,
             "Added when " + line.Sku + " arrived from another branch.", null, null,
@@ -651,7 +651,7 @@ public sealed class BranchTransferService(
     /// </summary>
     private static string? Gs1Barcode(Product p) =>
         p.Barcodes.Where(b => b.ProductUnitId == p.BaseUnit.Id
-            && b.Kind is BarcodeKind.Gs1 or BarcodeKind.ProductDefined or BarcodeKind.Supplier)
+            && b.Kind is BarcodeKind.Ean13 or BarcodeKind.Upc or BarcodeKind.Ean8 or BarcodeKind.Vendor)
             .Select(b => b.Code).OrderBy(c => Barcodes.IsInStore(c) ? 1 : 0).ThenBy(c => c,
                 StringComparer.Ordinal).FirstOrDefault();
 

@@ -19,13 +19,13 @@ public static class ExpiryRules
         IStoreDb db, IEnumerable<Product> products, DateOnly today, CancellationToken ct, Guid? locationId = null)
     {
         var tracked = products
-            .Where(p => p.TrackExpiry && p.Kind != ProductKind.Service)
+            .Where(p => p.TrackExpiry && p.Kind != ProductKind.NonStock)
             .GroupBy(p => p.Id).Select(g => g.First()).ToList();
         if (tracked.Count == 0) return [];
 
         var ids = tracked.Select(p => p.Id).ToList();
         var lots = await db.StockLots.AsNoTracking()
-            .Where(l => ids.Contains(l.ProductId) && l.State == LotState.Open && l.QtyBase > 0
+            .Where(l => ids.Contains(l.ProductId) && l.State == StockState.Sellable && l.QtyBase > 0
                 && l.ExpiryDate != null && l.ExpiryDate < today && (locationId == null || l.LocationId == locationId))
             .ToListAsync(ct);
 

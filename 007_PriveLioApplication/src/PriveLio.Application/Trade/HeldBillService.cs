@@ -577,8 +577,8 @@ public sealed class HeldBillService(
     {
         var quoter = actor with
         {
-            Role = Domain.Identity.StaffRole.Employee,
-            Permissions = Domain.Identity.Permissions.For(Domain.Identity.StaffRole.Employee),
+            Role = Domain.Identity.StaffRole.Cashier,
+            Permissions = Domain.Identity.Permissions.For(Domain.Identity.StaffRole.Cashier),
         };
         try
         {

@@ -32,7 +32,7 @@ public sealed class IncomingTransferHandler : IInboundChangeHandler
         // (this inbox is per-branch), but if it ever did, don't materialise it.
         if (p.ToStoreBranchId != cloud.BranchId)
         {
-            change.Status = InboundChangeStatus.Ignored;
+            change.Status = InboundChangeStatus.Rejected;
             change.Detail = "These goods are addressed to another branch.";
             return;
         }
@@ -72,7 +72,7 @@ public sealed class IncomingTransferHandler : IInboundChangeHandler
             });
         }
 
-        change.Status = InboundChangeStatus.AwaitingAction;
+        change.Status = InboundChangeStatus.Waiting;
         change.Detail = "Waiting to be counted in (Stock, From branches).";
     }
 }

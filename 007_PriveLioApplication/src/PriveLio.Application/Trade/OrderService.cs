@@ -85,7 +85,7 @@ public sealed class OrderService
 
         var lineIds = r.Lines.Select(l => l.ProductId).Distinct().ToList();
         var serviceTitle = await db.Products.AsNoTracking()
-            .Where(p => lineIds.Contains(p.Id) && p.Kind == ProductKind.Service)
+            .Where(p => lineIds.Contains(p.Id) && p.Kind == ProductKind.NonStock)
             .Select(p => p.Title).FirstOrDefaultAsync(ct);
         if (serviceTitle is not null)
             throw new DomainException("order.non_stock",

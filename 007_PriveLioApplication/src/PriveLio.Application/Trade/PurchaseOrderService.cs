@@ -1,3 +1,4 @@
+using PriveLio.Domain.Sales;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
@@ -77,7 +78,7 @@ public sealed class PurchaseOrderService(IStoreDb db, UnitOfWork uow, CommandGua
                 }),
                 Status = s.Status, OrderedValue = order.Lines.Sum(l => Money.Round(l.Qty * l.UnitCost)), s.OutstandingValue,
                 order.Notes, StaffId = order.StaffId, actor.StaffName, order.CommandId,
-            }, ct, version: 1);
+            }, ct, aggregateVersion: 1);
 
             guard.Record(actor, r.CommandId, "purchase_order.create", hash, "purchase_order", order.Id);
             return order.Id;
@@ -110,7 +111,7 @@ public sealed class PurchaseOrderService(IStoreDb db, UnitOfWork uow, CommandGua
             await outbox.AddAsync(actor, "purchase_order.closed", "purchase_order", order.Id, new
             {
                 order.Id, order.Number, order.Status, order.CloseReason, OutstandingValue = o.OutstandingValue, Lines = o.Lines,
-            }, ct, version: order.Version);
+            }, ct, aggregateVersion: order.Version);
             return true;
         }, ct);
 
@@ -124,7 +125,7 @@ public sealed class PurchaseOrderService(IStoreDb db, UnitOfWork uow, CommandGua
         var order = await db.PurchaseOrders.AsNoTracking().Include(o => o.Lines)
             .SingleOrDefaultAsync(o => o.Id == id && o.TenantId == actor.TenantId, ct) ?? throw new NotFoundException("Purchase order", id);
         var receipts = await db.PurchaseReceipts.AsNoTracking()
-            .Where(p => p.PurchaseOrderId == id && p.Status == PurchaseStatus.Posted)
+            .Where(p => p.PurchaseOrderId == id && p.Status == DocumentStatus.Posted)
             .OrderBy(p => p.PostedAtUtc).Select(p => p.Number).ToListAsync(ct);
         return ToDto(order, receipts);
     }
@@ -134,7 +135,7 @@ public sealed class PurchaseOrderService(IStoreDb db, UnitOfWork uow, CommandGua
         actor.Require("stock.view");
         actor.Require("cost.view");
         var q = db.PurchaseOrders.AsNoTracking().Include(o => o.Lines).Where(o => o.TenantId == actor.TenantId);
-        if (status != "all") q = q.Where(o => o.Status == PurchaseOrderStatus.Ordered || o.Status == PurchaseOrderStatus.PartlyReceived);
+        if (status != "all") q = q.Where(o => o.Status == PurchaseOrderStatus.Open || o.Status == PurchaseOrderStatus.PartlyReceived);
         if (supplierId is { } sid) q = q.Where(o => o.SupplierId == sid);
         return (await q.OrderByDescending(o => o.CreatedAtUtc).Take(200).ToListAsync(ct)).Select(o => ToDto(o)).ToList();
     }

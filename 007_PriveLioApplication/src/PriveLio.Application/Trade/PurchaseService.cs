@@ -104,7 +104,7 @@ public sealed class PurchaseService
                     if (order.SupplierId != supplier.Id)
                         throw new DomainException("purchase_order.other_supplier",
                             $"{order.Number} was placed with {order.SupplierName}, not {supplier.Name}.");
-                    if (order.Status is not (PurchaseOrderStatus.Placed or PurchaseOrderStatus.Partial))
+                    if (order.Status is not (PurchaseOrderStatus.Open or PurchaseOrderStatus.PartlyReceived))
                         throw new DomainException("purchase_order.closed",
                             $"{order.Number} is {order.Status.ToString().ToLowerInvariant()}: nothing more is received against it.");
                     receipt.PurchaseOrderId = order.Id;
@@ -190,8 +190,8 @@ public sealed class PurchaseService
                 {
                     // Every movement records the unit it was bought in, with its factor, next to the base quantity;
                     // the lots the line came in become stock rows of their own.
-                    await _stock.ReceiveAsync(actor, receipt.LocationId, product.Id, StockState.Available,
-                        line.BaseQty, line.Net + line.LandedCost, MovementType.Receipt,
+                    await _stock.ReceiveAsync(actor, receipt.LocationId, product.Id, StockState.Sellable,
+                        line.BaseQty, line.Net + line.LandedCost, MovementType.PurchaseReceipt,
                         new MovementSource("purchase", receipt.Id, line.Id, receipt.BusinessDate, receipt.Number),
                         new UnitSnapshot(unit.Code, input.Qty + input.FreeQty, unit.FactorToBase), ct,
                         LotPlan.Into(lineLots[line], LotRest.NoDate));
@@ -214,7 +214,7 @@ public sealed class PurchaseService
                     var paid = (Tender?)r.PaidWith ?? throw new DomainException("payment.tender_required", "Choose how the supplier was paid.");
                     if (paid == Tender.OnAccount)
                         throw new DomainException("payment.bad_tender", "An on-account purchase is simply an unpaid one; leave the payment at zero.");
-                    if (paid == Tender.SupplierAdvance)
+                    if (paid == Tender.Advance)
                     {
                         var advance = await _ledger.PartyBalanceAsync("1160", supplier.Id, ct);
                         if (r.PaidAmount > advance)
@@ -240,7 +240,7 @@ public sealed class PurchaseService
                     receipt.PaidMoneyAccountName = from.Name;
                     receipt.ShiftId = payShift ?? receipt.ShiftId;
                     draft.Debit("2000", r.PaidAmount, PartyType.Supplier, supplier.Id);
-                    if (paid == Tender.SupplierAdvance)
+                    if (paid == Tender.Advance)
                         draft.Credit("1160", r.PaidAmount, PartyType.Supplier, supplier.Id);
                     else
                         draft.Credit(from.AccountCode, r.PaidAmount, null, null,

@@ -63,7 +63,7 @@ public sealed class ReturnService
                 .SingleOrDefaultAsync(s => s.Id == r.SaleId && s.TenantId == actor.TenantId, ct)
                 ?? throw new NotFoundException("Sale", r.SaleId);
             // A voided bill already had everything on it reversed, so there is nothing left to return.
-            if (sale.Status == DocumentStatus.Reversed)
+            if (sale.Status == DocumentStatus.Voided)
                 throw new DomainException("return.sale_voided", $"{sale.Number} was voided: everything on it was already reversed.");
             if (sale.Status != DocumentStatus.Posted)
                 throw new DomainException("return.sale_not_posted", "Only posted sales can be returned against.");
@@ -78,7 +78,7 @@ public sealed class ReturnService
                 s => s.CounterId == counter.Id && s.Status == ShiftStatus.Open, ct)
                 ?? throw new DomainException("shift.not_open", $"Open a shift on {counter.Name} before taking a return.");
 
-            var tender = r.RefundTender;
+            var tender = (Tender)r.RefundTender;
             if (tender.IsCustomerAccount() && sale.CustomerId is null)
                 throw new DomainException("return.no_account", "A walk-in sale cannot be refunded to a customer account or advance.");
             // The money account the bill was paid into with this tender guides which account the refund leaves from.
@@ -152,17 +152,17 @@ public sealed class ReturnService
                     Description = line.Description, UrduName = line.UrduName,
                     UnitCode = unit.Code, UnitQty = input.Qty, Factor = unit.FactorToBase, BaseQty = baseQty,
                     Net = share.Net, Tax = share.Tax, Cost = share.Cost,
-                    RestockState = input.RestockState
+                    RestockState = (StockState)input.RestockState
                 };
                 ret.Lines.Add(retLine);
 
                 // Serialised items are not received back into stock here.
-                if (product.Kind == ProductKind.Serialized) { continue; }
+                if (product.Kind == ProductKind.NonStock) { continue; }
 
                 // The quantity goes back into the lots this bill issued, in the state the cashier chose.
                 var returnable = await StockLots.ReturnableAsync(db, sale.Id, line.Id, ct);
                 await stock.ReceiveAsync(actor, sale.LocationId, line.ProductId, input.RestockState, baseQty,
-                    share.Cost, MovementType.ReturnIn,
+                    share.Cost, MovementType.CustomerReturn,
                     new MovementSource("sale_return", ret.Id, retLine.Id, localDay, ret.Number),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct,
                     plan: LotPlan.Into(returnable, LotRest.NoDate));
@@ -270,9 +270,9 @@ public sealed class ReturnService
             j.DocumentType == "sale_return" && j.DocumentId == data.Id && j.CopyNumber > 0, ct);
 
         var ret = new ReturnDto(data.Id, data.Number, data.SaleId, data.SaleNumber, data.BusinessDate, data.PostedAtUtc,
-            data.NetTotal, data.TaxTotal, data.Total, data.RefundTender, data.Reason,
+            data.NetTotal, data.TaxTotal, data.Total, (TenderDto)data.RefundTender, data.Reason,
             data.Lines.Select(l => new ReturnLineDto(l.SaleLineId, l.Description, l.UnitCode, l.UnitQty,
-                l.BaseQty, l.Net, l.Tax, l.Cost, l.RestockState, l.PriceReason, l.UrduName)).ToList(),
+                l.BaseQty, l.Net, l.Tax, l.Cost, (StockStateDto)l.RestockState, l.PriceReason, l.UrduName)).ToList(),
             FiscalService.ReceiptOf(await fiscal.ForReturnAsync(data.Id, ct)),
             data.CustomerId, customerName, staff, counter, place, printed, data.Rounding,
             await ApprovalService.NoteAsync(db, "sale_return", data.Id, ct),
@@ -327,8 +327,8 @@ public sealed class ReturnService
     /// What came back in a fit state: every line sellable, every line damaged, or a mix.
     /// </summary>
     private static string Restocked(IReadOnlyCollection<SaleReturnLine> lines)
-        => lines.All(l => l.RestockState == StockState.Available) ? "sellable"
-            : lines.All(l => l.RestockState != StockState.Available) ? "damaged"
+        => lines.All(l => l.RestockState == StockState.Sellable) ? "sellable"
+            : lines.All(l => l.RestockState != StockState.Sellable) ? "damaged"
             : "mixed";
 
     /// <summary>
@@ -351,7 +351,7 @@ public sealed class ReturnService
             r.BusinessDate, r.PostedAtUtc,
             r.SaleId is not null ? customers.GetValueOrDefault(r.SaleId.Value, string.Empty)
                 : r.CustomerId is not null ? parties.GetValueOrDefault(r.CustomerId.Value, string.Empty) : string.Empty,
-            r.RefundTender, r.Total, r.Lines.Count, staff.GetValueOrDefault(r.StaffId, string.Empty), r.Reason, Restocked(r.Lines)))
+            (TenderDto)r.RefundTender, r.Total, r.Lines.Count, staff.GetValueOrDefault(r.StaffId, string.Empty), r.Reason, Restocked(r.Lines)))
             .ToList();
     }
 }

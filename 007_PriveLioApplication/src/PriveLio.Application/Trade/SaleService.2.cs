@@ -35,10 +35,10 @@ public sealed partial class SaleService
         {
           Id = Ids.New(),
           SaleId = sale.Id,
-          Tender = pay.Tender,
+          Tender = (Tender)pay.Tender,
           Amount = pay.Amount,
           Reference = string.IsNullOrWhiteSpace(pay.Reference) ? null : pay.Reference.Trim(),
-          Status = PaymentStatus.Captured,
+          Status = PaymentStatus.Recorded,
         };
         PaymentIntent? intent = null;
         if (pay.PaymentIntentId is { } intentId)
@@ -74,11 +74,11 @@ public sealed partial class SaleService
     {
       var tender = pay.Tender;
       var key = Snake(pay.Tender);
-      if (!payments.Takes(tender))
+      if (!payments.Takes((TenderDto)tender))
         throw new DomainException("payment.tender_disabled",
           $"{Tenders.Label(tender)} is switched off for this shop (Settings › Payments). Choose another way to pay.",
           new Dictionary<string, object?> { ["tender"] = key });
-      if (payments.For(tender).ReferenceRequired && pay.Reference is null)
+      if (payments.For((TenderDto)tender).ReferenceRequired && pay.Reference is null)
         throw new DomainException("payment.reference_required",
           $"Enter the {Tenders.Label(tender)} reference (the transaction ID or slip number) for this payment.",
           new Dictionary<string, object?> { ["tender"] = key });
@@ -119,7 +119,7 @@ public sealed partial class SaleService
 
     // The advance the customer put on account buys this bill; its balance is checked
     // again here, inside the sale's transaction.
-    var advance = sale.Payments.Where(p => p.Tender == Tender.CustomerCredit).Sum(p => p.Amount);
+    var advance = sale.Payments.Where(p => p.Tender == Tender.Advance).Sum(p => p.Amount);
     if (advance > 0)
     {
       if (customer is null)

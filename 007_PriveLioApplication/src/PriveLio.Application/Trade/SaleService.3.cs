@@ -54,14 +54,14 @@ public sealed partial class SaleService
         }
 
         var fbrDocs = db.FiscalDocuments.AsNoTracking()
-            .Where(d => d.Mode == FiscalMode.Production && d.Kind == FiscalDocumentKind.Invoice);
+            .Where(d => d.Mode == FiscalMode.Pral && d.Kind == FiscalDocumentKind.Sale);
         q = f.Status switch
         {
             "on_account" => q.Where(s => s.OnAccountAmount > 0 && s.Status == DocumentStatus.Posted),
             "returned" => q.Where(s => s.ReturnedTotal > 0),
-            "voided" => q.Where(s => s.Status == DocumentStatus.VoidSale),
-            "fbr_pending" => q.Where(s => fbrDocs.Any(d => d.SaleId == s.Id && d.Status != FiscalStatus.Deleted &&
-                                               d.Status != FiscalStatus.Transmitted)),
+            "voided" => q.Where(s => s.Status == DocumentStatus.Voided),
+            "fbr_pending" => q.Where(s => fbrDocs.Any(d => d.SaleId == s.Id && d.Status != FiscalStatus.Cancelled &&
+                                               d.Status != FiscalStatus.Accepted)),
             _ => q
         };
 

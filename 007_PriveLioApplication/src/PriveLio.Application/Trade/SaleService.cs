@@ -123,7 +123,7 @@ public sealed partial class SaleService
                 // A bill that has been voided holds nothing back.
                 s.Status == DocumentStatus.Voided ? 0m : l.BaseQty - l.ReturnedBaseQty,
                 l.PriceNote, l.DiscountReason, l.UrduName)).ToList(),
-            [.. s.Payments.Select(p => new SalePaymentDto(p.Tender.ToString().ToLowerInvariant(),
+            [.. s.Payments.Select(p => new SalePaymentDto((TenderDto)p.Tender,
                 p.Amount, p.Reference, Snake(p.Status)))],
             null, null, s.PosFee, null, 0, null, s.Rounding,
             s.VoidedAtUtc is { } at ? new SaleVoidDto(at, s.VoidedByName ?? "", s.VoidReason ?? "", s.VoidShiftId is null ? 0m : s.Payments.Where(p => p.Tender == Tender.Cash).Sum(p => p.Amount), null) : null,

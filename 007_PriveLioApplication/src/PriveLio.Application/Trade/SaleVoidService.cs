@@ -57,15 +57,15 @@ public sealed class SaleVoidService(
     /// <summary>Voids the bill <paramref name="saleId"/>; returns it as <see cref="DocumentStatus.Voided"/>.</summary>
     public async Task<SaleDto> VoidAsync(Actor actor, Guid saleId, VoidSaleRequest r, CancellationToken ct)
     {
-        actor.Require(PermissionCodes.SaleVoid);
+        actor.Require("sale.void");
         var hash = RequestHash.Of(new { saleId, r });
         var id = await uow.WriteAsync(async () =>
         {
-            var existing = await guard.ExistingResultAsync(r.CommandId, PermissionCodes.SaleVoid, hash, ct);
+            var existing = await guard.ExistingResultAsync(r.CommandId, "sale.void", hash, ct);
             if (existing is { } done) return done;
 
             if (string.IsNullOrWhiteSpace(r.Reason))
-                throw new DomainException(ErrorCodes.SaleVoidReasonRequired,
+                throw new DomainException("sale.void_reason_required",
                     "Enter the reason for voiding the bill.", new Dictionary<string, object>(StringComparer.Ordinal)
                     {
                         ["reason"] = "Say why (wrong items, customer changed their mind…).",
@@ -77,12 +77,12 @@ public sealed class SaleVoidService(
                 .SingleOrDefaultAsync(s => s.Id == saleId && s.TenantId == actor.TenantId, ct)
                 ?? throw new NotFoundException(nameof(Sale), saleId);
             if (sale.Status is DocumentStatus.Voided)
-                throw new DomainException(ErrorCodes.SaleAlreadyVoided, $"{sale.Number} is already voided.");
+                throw new DomainException("sale.already_voided", $"{sale.Number} is already voided.");
 
             var now = clock.UtcNow;
             var today = clock.BusinessDate(now);
             if (sale.BusinessDate != today)
-                throw new DomainException(ErrorCodes.SaleVoidTooLate,
+                throw new DomainException("sale.void_too_late",
                     $"Only today's bills can be voided; {sale.Number} is of {sale.BusinessDate:dd-MM-yyyy}. Take a return instead.",
                     new Dictionary<string, object>(StringComparer.Ordinal)
                     {
@@ -91,7 +91,7 @@ public sealed class SaleVoidService(
                     });
             if (sale.ReturnedTotal != 0 || sale.Lines.Any(l => l.ReturnedBaseQty > 0)
                 || await db.SaleReturns.AnyAsync(x => x.SaleId == sale.Id, ct))
-                throw new DomainException(ErrorCodes.SaleVoidAfterReturn,
+                throw new DomainException("sale.void_after_return",
                     $"Items from {sale.Number} were already returned. Return the remaining items instead of voiding the bill.");
 
             // Decide refund routing before touching the journal.
@@ -109,7 +109,7 @@ public sealed class SaleVoidService(
                         .Select(s => (Guid?)s.Id)
                         .SingleOrDefaultAsync(ct);
                 refundShiftId = sourceShift
-                    ?? throw new DomainException(ErrorCodes.ShiftNotOpen,
+                    ?? throw new DomainException("shift.not_open",
                         $"Rs {Money.Format(cash)} in cash goes back to the customer, but {sale.Number}'s shift is closed. Open a shift on this counter to pay it from its drawer.");
             }
 
@@ -117,7 +117,7 @@ public sealed class SaleVoidService(
             var card = sale.Payments.Where(p => p.Tender == Tender.Card).ToList();
             var gatewayRefundRef = string.IsNullOrWhiteSpace(r.GatewayRefundReference) ? null : r.GatewayRefundReference.Trim();
             if (card.Count > 0 && (gatewayRefundRef is null || gatewayRefundRef.Length > PaymentIntent.ProviderReferenceMaxLength))
-                throw new DomainException(ErrorCodes.SaleVoidGatewayRefundReference,
+                throw new DomainException("sale.void_gateway_refund_reference",
                     $"Rs {Money.Format(card.Sum(p => p.Amount))} of {sale.Number} was paid through {GatewayProviders.Name(card[0].GatewayProvider!)}. "
                     + "Refund it in the gateway's merchant portal (PriveLio does not send refunds), then enter that refund's reference.",
                     new Dictionary<string, object>(StringComparer.Ordinal)
@@ -126,30 +126,30 @@ public sealed class SaleVoidService(
                     });
 
             // Stock goes back into the same lots the sale took it from.
-            var source = new MovementSource(SourceType, sale.Id, BusinessDate: today);
+            var source = new MovementSource(SourceType, sale.Id, null, today);
             var movements = await db.InventoryMovements.AsNoTracking()
-                .Where(m => m.SourceType == SaleService.SourceType && m.SourceId == sale.Id)
+                .Where(m => m.SourceType == "sale" && m.SourceId == sale.Id)
                 .ToListAsync(ct);
             foreach (var t in movements.Where(m => m.QtyBase < 0).OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
             {
                 var lots = await StockLots.OfMovementAsync(db, t.Id, ct);
                 await stock.ReceiveAsync(actor, t.LocationId, t.ProductId, state: t.State,
-                    qtyBase: -t.QtyBase, unitCost: -t.Value,
-                    type: MovementType.GoodsReturn, source with { LineId = t.SourceLineId },
+                    qtyBase: -t.QtyBase, value: -t.Value,
+                    type: MovementType.SaleVoid, source with { LineId = t.SourceLineId },
                     unit: new UnitSnapshot(t.UnitCode, t.UnitQty, t.Factor), ct: ct,
-                    into: LotPlan.Into(lots, LotRest.NoDate));
+                    lots: LotPlan.Into(lots, LotRest.NoDate));
             }
 
             // The reversal is the original entry mirrored line for line; cash lines move to
             // the shift the cash is refunded from.
             var original = await db.JournalEntries.AsNoTracking()
                 .Include(e => e.Lines)
-                .SingleOrDefaultAsync(e => e.SourceType == SaleService.SourceType && e.SourceId == sale.Id && e.ReversalOfId == null, ct)
-                ?? throw new DomainException(ErrorCodes.SaleVoidNoEntry, $"The journal entry of {sale.Number} is missing, so it cannot be reversed.");
+                .SingleOrDefaultAsync(e => e.SourceType == "sale" && e.SourceId == sale.Id && e.ReversalOfId == null, ct)
+                ?? throw new DomainException("sale.void_no_entry", $"The journal entry of {sale.Number} is missing, so it cannot be reversed.");
             var reversal = new JournalDraft();
             foreach (var line in original.Lines.OrderBy(l => l.LineNo))
             {
-                var shift = line.AccountCode == AccountCodes.Cash && line.ShiftId is not null ? refundShiftId : line.ShiftId;
+                var shift = line.AccountCode == SystemAccounts.Cash && line.ShiftId is not null ? refundShiftId : line.ShiftId;
                 reversal.Debit(line.AccountCode, line.Credit, line.PartyType, line.PartyId, shift, line.Tender)
                         .Credit(line.AccountCode, line.Debit, line.PartyType, line.PartyId, shift, line.Tender);
             }
@@ -166,7 +166,7 @@ public sealed class SaleVoidService(
                     .SingleOrDefaultAsync(o => o.Id == orderId, ct);
                 if (order is not null)
                 {
-                    foreach (var line in sale.Lines.Where(l => l.OrderId is not null))
+                    foreach (var line in sale.Lines.Where(l => l.OrderLineId is not null))
                     {
                         var back = order.Lines.SingleOrDefault(x => x.Id == line.OrderLineId);
                         if (back is null) continue;
@@ -174,10 +174,10 @@ public sealed class SaleVoidService(
                         back.ReservedBaseQty = Math.Min(back.OpenBaseQty, back.ReservedBaseQty + line.BaseQty);
                     }
                     if (order.Status == OrderStatus.Completed && order.Lines.Any(l => l.OpenBaseQty > 0))
-                        order.Status = OrderStatus.Confirmed;
+                        order.Status = OrderStatus.Open;
                     order.Version++;
                     await outbox.AddAsync(actor, "customer_order.updated", "customer_order", order.Id,
-                        OrderService.EventPayload(order, await OrderService.TaxRatesAsync(db, [order], ct)), ct, version: order.Version);
+                        OrderService.EventPayload(order, await OrderService.TaxRatesAsync(db, [order], ct)), ct, aggregateVersion: order.Version);
                 }
             }
 
@@ -210,8 +210,8 @@ public sealed class SaleVoidService(
                 }),
                 voidedBy = sale.VoidedBy, voidedByName = sale.VoidedByName,
                 shiftId = sale.VoidShiftId, commandId = r.CommandId,
-            }, ct, version: 2);
-            guard.Record(actor, r.CommandId, PermissionCodes.SaleVoid, hash, "sale", sale.Id);
+            }, ct, aggregateVersion: 2);
+            guard.Record(actor, r.CommandId, "sale.void", hash, "sale", sale.Id);
             return sale.Id;
         }, ct);
         await fiscal.ReportAfterPostingAsync(id, null, true);

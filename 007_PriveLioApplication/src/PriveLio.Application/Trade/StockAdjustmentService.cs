@@ -36,7 +36,7 @@ public sealed class StockAdjustmentService(
 
         var hash = RequestHash.Of(r);
 
-        var kind = r.Kind;
+        var kind = (AdjustmentKind)r.Kind;
         if (!Enum.IsDefined(kind))
             throw new DomainException("adjustment.bad_kind",
                 "Choose opening stock, increase, decrease, mark damaged or an opening stock correction.");
@@ -155,8 +155,8 @@ public sealed class StockAdjustmentService(
                         line.Value = Money.Round(input.Qty * line.UnitCost);
                         line.State = StockState.Sellable;
                         await stock.ReceiveAsync(actor, adj.LocationId, product.Id, StockState.Sellable, baseQty,
-                            line.Value, MovementType.OpeningStock, src, snapshot, ct,
-                            plan: lot is null ? LotPlan.NoDate : LotPlan.Into([lot], LotRest.NoDate));
+                            line.Value, MovementType.OpeningBalance, src, snapshot, ct,
+                            lots: lot is null ? LotPlan.NoDate : LotPlan.Into([lot], LotRest.NoDate));
                         break;
 
                     case AdjustmentKind.Increase:
@@ -175,7 +175,7 @@ public sealed class StockAdjustmentService(
                         }
                         await stock.ReceiveAsync(actor, adj.LocationId, product.Id, line.State, baseQty,
                             line.Value, MovementType.Adjustment, src, snapshot, ct,
-                            plan: lot is null ? LotPlan.Earliest : LotPlan.Into([lot], LotRest.NoDate));
+                            lots: lot is null ? LotPlan.Earliest : LotPlan.Into([lot], LotRest.NoDate));
                         break;
 
                     case AdjustmentKind.Decrease:
@@ -183,7 +183,7 @@ public sealed class StockAdjustmentService(
                         var taken = new List<LotTake>();
                         line.Value = await stock.IssueFromAsync(actor, adj.LocationId, product.Id, line.State,
                             product.DisplayName, baseQty, MovementType.Adjustment, src, snapshot, ct,
-                            lots: await StockLots.ChosenAsync(db, stock, adj.LocationId, product.Id, line.State,
+                            prefer: await StockLots.ChosenAsync(db, stock, adj.LocationId, product.Id, line.State,
                                 product.DisplayName, input.FromLots, baseQty, $"lines[{lineNo - 1}].fromLots", ct),
                             taken: taken);
                         lotsTaken[line.Id] = taken;
@@ -203,12 +203,12 @@ public sealed class StockAdjustmentService(
                         line.State = StockState.Damaged;
                         var taken = new List<LotTake>();
                         line.Value = await stock.IssueFromAsync(actor, adj.LocationId, product.Id, StockState.Sellable,
-                            product.DisplayName, baseQty, MovementType.ReclassifyToDamaged, src, snapshot, ct,
-                            lots: await StockLots.ChosenAsync(db, stock, adj.LocationId, product.Id, StockState.Sellable,
+                            product.DisplayName, baseQty, MovementType.StateChange, src, snapshot, ct,
+                            prefer: await StockLots.ChosenAsync(db, stock, adj.LocationId, product.Id, StockState.Sellable,
                                 product.DisplayName, input.FromLots, baseQty, $"lines[{lineNo - 1}].fromLots", ct),
                             taken: taken);
                         await stock.ReceiveAsync(actor, adj.LocationId, product.Id, StockState.Damaged, baseQty,
-                            line.Value, MovementType.ReclassifyToDamaged, src, snapshot, ct,
+                            line.Value, MovementType.StateChange, src, snapshot, ct,
                             LotPlan.Into(taken.Select(t => t.ToSpec()), LotRest.NoDate));
                         lotsTaken[line.Id] = taken;
                         break;
@@ -389,7 +389,7 @@ public sealed class StockAdjustmentService(
             product.DisplayName, input.FromLots, baseQty, $"lines[{index}].fromLots", ct)
             ?? await OpeningLotsAsync(c.Opening.Id, opening1.Id, ct);
         await stock.IssueValueAsync(actor, adj.LocationId, product.Id, StockState.Sellable, product.DisplayName,
-            baseQty, value, MovementType.CorrectOpeningStock, source, snapshot, ct, lots, taken);
+            baseQty, value, MovementType.OpeningCorrection, source, snapshot, ct, lots, taken);
         lotsTaken[line.Id] = taken;
 
         c.Remaining[opening1.Id] = left - baseQty;
@@ -531,9 +531,9 @@ public sealed class StockAdjustmentService(
     }
 
     private static StockAdjustmentDto ToDto(StockAdjustment a, string staff, string? journalNumber = null) =>
-        new(a.Id, a.Number, a.Kind, a.Reason, a.BusinessDate, a.PostedAtUtc, a.ValueTotal, staff,
+        new(a.Id, a.Number, (AdjustmentKindDto)a.Kind, a.Reason, a.BusinessDate, a.PostedAtUtc, a.ValueTotal, staff,
             a.Lines.OrderBy(l => l.LineNo).Select(l => new StockAdjustmentLineDto(
-                l.ProductId, l.Sku, l.Description, l.UnitCode, l.Qty, l.BaseQty, l.UnitCost, l.Value, l.State,
+                l.ProductId, l.Sku, l.Description, l.UnitCode, l.Qty, l.BaseQty, l.UnitCost, l.Value, (StockStateDto)l.State,
                 l.OpeningValue, l.CorrectsLineId)).ToList(),
             a.Status == DocumentStatus.Voided ? "voided" : "posted",
             a.Status == DocumentStatus.Voided && a.VoidedAtUtc is { } voidedAt

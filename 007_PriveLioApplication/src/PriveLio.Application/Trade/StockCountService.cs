@@ -60,7 +60,7 @@ public sealed partial class StockCountService
         }
 
         var query = _db.Products.AsNoTracking().Include(p => p.Units)
-            .Where(p => p.TenantId == actor.TenantId && p.Status == ItemStatus.Active && p.Kind != ProductKind.Service);
+            .Where(p => p.TenantId == actor.TenantId && p.Status == ProductStatus.Active && p.Kind != ProductKind.NonStock);
         if (r.ProductIds is { Count: > 0 } ids)
         {
             query = query.Where(p => ids.Contains(p.Id));
@@ -127,7 +127,7 @@ public sealed partial class StockCountService
         await _uow.WriteAsync(async () =>
         {
             var count = await LoadAsync(actor, id, tracking: true, ct);
-            if (count.Status != StockCountStatus.Draft)
+            if (count.Status != StockCountStatus.Counting)
             {
                 throw new DomainException("stock_count.closed", $"{count.Number} is already {count.Status.ToString().ToLowerInvariant()}.");
             }
@@ -202,7 +202,7 @@ public sealed partial class StockCountService
                 throw new DomainException("stock_count.reason_required", "Say what was counted and by whom, e.g. year-end count by Sam and Lee.");
             }
             var count = await LoadAsync(actor, id, tracking: true, ct);
-            if (count.Status != StockCountStatus.Draft)
+            if (count.Status != StockCountStatus.Counting)
             {
                 throw new DomainException("stock_count.closed", $"{count.Number} is already {count.Status.ToString().ToLowerInvariant()}.");
             }
@@ -238,12 +238,12 @@ public sealed partial class StockCountService
                         if (lotDelta < 0)
                         {
                             var held = (await _stock.BalanceAsync(actor.TenantId, count.LocationId, line.ProductId,
-                                StockState.Available, ct)).QtyBase;
+                                StockState.Sellable, ct)).QtyBase;
                             var driven = Math.Min(-lotDelta, held);
                             if (driven > 0)
                             {
                                 var value = await _stock.IssueFromAsync(actor, count.LocationId, line.ProductId,
-                                    StockState.Available, line.Description, driven, MovementType.Adjustment,
+                                    StockState.Sellable, line.Description, driven, MovementType.Adjustment,
                                     movement, cost with { UnitQty = driven },
                                     ct, [spec with { Qty = driven }]);
                                 line.Value -= value;
@@ -255,9 +255,9 @@ public sealed partial class StockCountService
                         else if (lotDelta > 0)
                         {
                             var pool = await _stock.BalanceAsync(actor.TenantId, count.LocationId, line.ProductId,
-                                StockState.Available, ct);
+                                StockState.Sellable, ct);
                             var each = pool.QtyBase > 0 ? Money.Round(Valuation.AverageUnitCost(pool.QtyBase, pool.Value) * lotDelta) : 0;
-                            await _stock.ReceiveAsync(actor, count.LocationId, line.ProductId, StockState.Available,
+                            await _stock.ReceiveAsync(actor, count.LocationId, line.ProductId, StockState.Sellable,
                                 lotDelta, each, MovementType.Adjustment, movement, cost with { UnitQty = lotDelta },
                                 ct, LotPlan.Into([spec], LotRest.NoDate));
                             line.Value += each;
@@ -272,11 +272,11 @@ public sealed partial class StockCountService
 
                 if (delta < 0)
                 {
-                    var held = (await _stock.BalanceAsync(actor.TenantId, count.LocationId, line.ProductId, StockState.Available, ct)).QtyBase;
+                    var held = (await _stock.BalanceAsync(actor.TenantId, count.LocationId, line.ProductId, StockState.Sellable, ct)).QtyBase;
                     var driven = Math.Min(-delta, held);
                     if (driven > 0)
                     {
-                        var value = await _stock.IssueFromAsync(actor, count.LocationId, line.ProductId, StockState.Available,
+                        var value = await _stock.IssueFromAsync(actor, count.LocationId, line.ProductId, StockState.Sellable,
                             line.Description, driven, MovementType.Adjustment, movement, cost with { UnitQty = driven }, ct);
                         line.Value = -value;
                         count.LossValue += -line.Value;
@@ -285,9 +285,9 @@ public sealed partial class StockCountService
                 }
                 else
                 {
-                    var pool = await _stock.BalanceAsync(actor.TenantId, count.LocationId, line.ProductId, StockState.Available, ct);
+                    var pool = await _stock.BalanceAsync(actor.TenantId, count.LocationId, line.ProductId, StockState.Sellable, ct);
                     var value = pool.QtyBase > 0 ? Money.Round(Valuation.AverageUnitCost(pool.QtyBase, pool.Value) * delta) : 0;
-                    await _stock.ReceiveAsync(actor, count.LocationId, line.ProductId, StockState.Available, delta, value,
+                    await _stock.ReceiveAsync(actor, count.LocationId, line.ProductId, StockState.Sellable, delta, value,
                         MovementType.Adjustment, movement, cost, ct, LotPlan.Earliest);
                     line.Value = value;
                     count.GainValue += value;
@@ -332,7 +332,7 @@ public sealed partial class StockCountService
                     l.Id, l.ProductId, l.Sku, l.Description, l.BaseUnitCode, l.CountedQty, l.BookQtyAtCount, l.VarianceQty, l.Value, l.CountedAtUtc,
                 }),
                 Reason = count.Reason, count.LocationId, count.CreatedAtUtc, PostedBy = count.PostedBy, PostedByName = actor.StaffName, CommandId = count.CommandId, PostedAtUtc = count.PostedAtUtc,
-            }, ct, priority: 1);
+            }, ct);
 
             _guard.Record(actor, r.CommandId, "stock_count.post", hash, "stock_count", count.Id);
             return count.Id;
@@ -346,7 +346,7 @@ public sealed partial class StockCountService
         await _uow.WriteAsync(async () =>
         {
             var count = await LoadAsync(actor, id, tracking: true, ct);
-            if (count.Status != StockCountStatus.Draft)
+            if (count.Status != StockCountStatus.Counting)
             {
                 throw new DomainException("stock_count.closed", $"{count.Number} is already {count.Status.ToString().ToLowerInvariant()}.");
             }
@@ -367,7 +367,7 @@ public sealed partial class StockCountService
         var ids = count.Lines.Select(l => l.ProductId).ToList();
         var book = await BookAsync(count.LocationId, ids, ct);
         var raw = await _db.StockLots.AsNoTracking()
-            .Where(l => l.LocationId == count.LocationId && l.State == StockState.Available && ids.Contains(l.ProductId))
+            .Where(l => l.LocationId == count.LocationId && l.State == StockState.Sellable && ids.Contains(l.ProductId))
             .ToListAsync(ct);
         var lots = raw.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.ToList());
         // Which of these items keep batches at all.
@@ -420,7 +420,7 @@ public sealed partial class StockCountService
     private async Task<decimal> MovedSinceAsync(Guid locationId, Guid productId, DateTime since, CancellationToken ct)
     {
         return (await _db.InventoryMovements.AsNoTracking()
-            .Where(m => m.LocationId == locationId && m.ProductId == productId && m.State == StockState.Available && m.OccurredAtUtc > since)
+            .Where(m => m.LocationId == locationId && m.ProductId == productId && m.State == StockState.Sellable && m.OccurredAtUtc > since)
             .Select(m => m.QtyBase).ToListAsync(ct)).Sum();
     }
 
@@ -463,7 +463,7 @@ public sealed partial class StockCountService
             throw new DomainException("stock_count.lots_not_tracked", $"'{line.Description}' does not track expiry: count it as a whole.");
         }
 
-        var onRecord = await StockLots.AtAsync(_db, count.LocationId, line.ProductId, StockState.Available, ct);
+        var onRecord = await StockLots.AtAsync(_db, count.LocationId, line.ProductId, StockState.Sellable, ct);
         var heldThen = await LotsAtAsync(onRecord, at, ct);
         var shown = entry.ShownLots is { } keys ? keys.Select(k => Lots.Key(k.ExpiryDate, k.BatchNo)).ToHashSet()
             : (await LotsAtAsync(onRecord, count.CreatedAtUtc, ct)).Where(x => x.Value > 0).Select(x => x.Key).ToHashSet();
@@ -535,6 +535,19 @@ public sealed partial class StockCountService
                 LotsOf(c, l, lots), tracked?.Contains(l.ProductId) ?? false, l.EnteredAtUtc)).ToList()),
         c.LocationId, names.Places.GetValueOrDefault(c.LocationId), names.Staff.GetValueOrDefault(c.CreatedBy),
         c.PostedBy is { } postedBy ? names.Staff.GetValueOrDefault(postedBy) : null);
+
+    /// <summary>A line's lots: each counted lot with what it holds now, then the lots held now that were not counted.</summary>
+    private static IReadOnlyList<StockCountLotDto>? LotsOf(StockCount c, StockCountLine l, IReadOnlyDictionary<Guid, List<StockLot>>? lots)
+    {
+        if (lots is null) return null;
+        var now = (lots.GetValueOrDefault(l.ProductId) ?? []).GroupBy(x => x.LotKey)
+            .ToDictionary(g => g.Key, g => (g.First().ExpiryDate, g.First().BatchNo, Qty: g.Sum(x => x.QtyBase)));
+        return l.Lots.Select(x => new StockCountLotDto(x.ExpiryDate, x.BatchNo ?? string.Empty, now.GetValueOrDefault(x.LotKey).Qty,
+                x.CountedQty, x.BookQtyAtCount, c.Status == StockCountStatus.Posted ? x.VarianceQty : x.CountedQty - x.BookQtyAtCount))
+            .Concat(now.Where(n => l.Lots.All(x => x.LotKey != n.Key))
+                .Select(n => new StockCountLotDto(n.Value.ExpiryDate, n.Value.BatchNo ?? string.Empty, n.Value.Qty)))
+            .OrderBy(x => x.ExpiryDate is null).ThenBy(x => x.ExpiryDate).ToList();
+    }
 
     private async Task<StockCount> LoadAsync(Actor actor, Guid id, bool tracking, CancellationToken ct)
     {

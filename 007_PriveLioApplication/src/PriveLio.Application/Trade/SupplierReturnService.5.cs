@@ -39,7 +39,7 @@ public sealed partial class SupplierReturnService
                     .SingleOrDefaultAsync(x => x.Id == returnId && x.TenantId == actor.TenantId, ct)
                   ?? throw new NotFoundException("Supplier return", returnId);
 
-        if (ret.Status == DocumentStatus.Void)
+        if (ret.Status == DocumentStatus.Voided)
             throw new DomainException("supplier_return.already_voided", $"{ret.Number} is already voided.");
 
         var credited = await _db.SupplierCreditNotes.AsNoTracking()
@@ -70,7 +70,7 @@ public sealed partial class SupplierReturnService
             back[m.Id] = await StockLots.OfMovementAsync(_db, m.Id, ct);
             await _stockLedger.ReceiveAsync(
                 actor, m.LocationId, m.ProductId, m.State,
-                -m.QtyBase, -m.Value, MovementType.Adjust,
+                -m.QtyBase, -m.Value, MovementType.Adjustment,
                 new MovementSource(VoidSource, ret.Id, m.SourceLineId, date),
                 new UnitSnapshot(m.UnitCode, m.UnitQty, m.Factor), ct,
                 LotPlan.Into(back[m.Id], LotRest.NoDate));
@@ -92,7 +92,7 @@ public sealed partial class SupplierReturnService
             jrn.ReversalOfId = original.Id;
         }
 
-        ret.Status = DocumentStatus.Void;
+        ret.Status = DocumentStatus.Voided;
         ret.VoidedAtUtc = now;
         ret.VoidedBy = actor.StaffId == Guid.Empty ? null : actor.StaffId;
         ret.VoidedByName = actor.StaffName;

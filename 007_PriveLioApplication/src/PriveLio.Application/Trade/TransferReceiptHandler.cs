@@ -28,7 +28,7 @@ public sealed class TransferReceiptHandler : IInboundChangeHandler
                         .SingleOrDefaultAsync(t => t.Id == p.TransferId, ct);
         if (t is null)
         {
-            change.Status = InboundChangeStatus.Ignored;
+            change.Status = InboundChangeStatus.Rejected;
             change.Detail = "No transfer with that ID was sent from this branch.";
             return;
         }

@@ -38,7 +38,7 @@ public sealed partial class CatalogService
 
         if (r.ReorderLevel is { } rll) p.ReorderLevelQty = rll != 0 ? rll : null;
         if (r.ReorderQuantity is { } rqq) p.RestockQty = rqq != 0 ? rqq : null;
-        if (r.Kind == ProductKindDto.Service) p.RestockQty = null; // a service has no supplier to order from
+        if (r.Kind == ProductKindDto.NonStock) p.RestockQty = null; // a service has no supplier to order from
         if (r.TaxRate is { } trx) p.TaxRate = trx;
         if (r.PctCode != null) p.PctCode = pct;
         if (r.ThirdSchedule is { } ts) p.ThirdSchedule = ts;
@@ -48,7 +48,7 @@ public sealed partial class CatalogService
             throw new DomainException("product.kind_locked",
                 "This item already has stock movements, so it cannot become a service or charge (or the other way round). Add a new item instead.");
 
-        if (r.Kind == ProductKindDto.Service && r.AllowFractionalBase)
+        if (r.Kind == ProductKindDto.NonStock && r.AllowFractionalBase)
             throw new DomainException("validation.failed", "Please correct the highlighted fields.",
                 new Dictionary<string, object?> { ["allowFractionalBase"] = "A service or charge is not sold loose." });
         p.Kind = (ProductKind)(int)r.Kind;
@@ -60,7 +60,7 @@ public sealed partial class CatalogService
         p.Category = Clean(r.Category);
         p.ShelfLocation = Clean(r.ShelfLocation);
         p.AllowFractionalBase = r.AllowFractionalBase;
-        if (r.TrackExpiry is { } te) p.TrackExpiry = te && p.Kind != ProductKind.Service;
+        if (r.TrackExpiry is { } te) p.TrackExpiry = te && p.Kind != ProductKind.NonStock;
         p.Notes = Clean(r.Notes);
         if (!isNew && r.Status is { } st)
             p.Status = st.Equals("discontinued", StringComparison.OrdinalIgnoreCase) ? ProductStatus.Discontinued : ProductStatus.Active;
@@ -90,7 +90,7 @@ public sealed partial class CatalogService
         if (plu != null)
         {
             if ((!p.AllowFractionalBase || p.BaseUnit.Code.ToUpperInvariant() is not ("KG" or "G")) &&
-                (p.Kind != ProductKind.Product ||
+                (p.Kind != ProductKind.Goods ||
                  !await _db.BillingScales.AsNoTracking().AnyAsync(s => s.TenantId == actor.TenantId, ct)))
                 throw new DomainException("product.scale_code_not_weighed",
                     "Only an item sold loose by the KG or G can have a scale item code (scale labels carry a weight), unless the shop has a billing scale (Settings › Scales).",

@@ -377,7 +377,7 @@ public sealed partial class SaleService(
                 PricesIncludeTax = inclusive,
                 BusinessDate = today,
                 PostedAtUtc = now,
-                FiscalStatus = FiscalStatus.NotRequired,
+                FiscalStatus = FiscalStatus.NotApplicable,
                 CommandId = r.CommandId,
                 StaffId = actor.StaffId,
                 StaffName = actor.StaffName,
@@ -431,7 +431,7 @@ public sealed partial class SaleService(
                 var source = new MovementSource("sale", sale.Id, line.Id, today);
                 var snap = new UnitSnapshot(x.Unit.Code, x.Input.Qty, x.Unit.FactorToBase);
 
-                line.Cost = x.Product.Kind == ProductKind.Service
+                line.Cost = x.Product.Kind == ProductKind.NonStock
                     ? 0m
                     : await stock.IssueAsync(actor, sale.LocationId, x.Product.Id, x.Product.DisplayName, x.BaseQty,
                         MovementType.Sale, source, snap, ct);

@@ -142,7 +142,7 @@ public sealed class DocumentVoidService(
                 var lots = await StockLots.OfMovementAsync(db, m.Id, ct);
                 await stock.IssueValueAsync(actor, m.LocationId, m.ProductId,
                     m.State, names.GetValueOrDefault(m.ProductId, "?"),
-                    m.QtyBase, m.Value, MovementType.PurchaseReversal,
+                    m.QtyBase, m.Value, MovementType.PurchaseVoid,
                     source with { LineId = m.SourceLineId },
                     new UnitSnapshot(m.UnitCode, m.UnitQty, m.Factor), ct,
                     lots);
@@ -175,13 +175,13 @@ public sealed class DocumentVoidService(
                         }
                     }
 
-                    if (order.Status is PurchaseOrderStatus.PartiallyReceived or PurchaseOrderStatus.Completed)
+                    if (order.Status is PurchaseOrderStatus.PartlyReceived or PurchaseOrderStatus.Received)
                     {
                         order.Status = order.Lines.All(l => l.ReceivedBaseQty == 0)
                             ? PurchaseOrderStatus.Open
                             : order.Lines.All(l => l.OutstandingBaseQty == 0)
-                                ? PurchaseOrderStatus.Completed
-                                : PurchaseOrderStatus.PartiallyReceived;
+                                ? PurchaseOrderStatus.Received
+                                : PurchaseOrderStatus.PartlyReceived;
                     }
 
                     order.Version++;
@@ -554,13 +554,13 @@ public sealed class DocumentVoidService(
                 {
                     await stock.IssueValueAsync(actor, m.LocationId, m.ProductId, m.State,
                         names.GetValueOrDefault(m.ProductId, "?"), m.QtyBase, m.Value,
-                        MovementType.AdjustmentReversal, source with { LineId = m.SourceLineId },
+                        MovementType.AdjustmentVoid, source with { LineId = m.SourceLineId },
                         snap, ct, lots);
                 }
                 else
                 {
                     await stock.ReceiveAsync(actor, m.LocationId, m.ProductId, m.State,
-                        -m.QtyBase, -m.Value, MovementType.AdjustmentReversal,
+                        -m.QtyBase, -m.Value, MovementType.AdjustmentVoid,
                         source with { LineId = m.SourceLineId }, snap, ct,
                         LotPlan.Into(lots, LotRest.NoDate));
                 }

@@ -46,34 +46,34 @@ public sealed class ProductPageService
         IOrderedEnumerable<ProductPlaceStockDto> source = from x in list.Select(delegate(Location l)
             {
                 List<StockBalance> list2 = balances.Where((StockBalance b) => b.LocationId == l.Id).ToList();
-                return new ProductPlaceStockDto(l.Id, l.Name, l.Id == settings.DefaultLocationId, list2.Where((StockBalance b) => b.State == StockState.OnHand).Sum((StockBalance b) => b.QtyBase), list2.Where((StockBalance b) => b.State != StockState.OnHand).Sum((StockBalance b) => b.QtyBase), list2.Sum((StockBalance b) => b.Value));
+                return new ProductPlaceStockDto(l.Id, l.Name, l.Id == settings.DefaultLocationId, list2.Where((StockBalance b) => b.State == StockState.Sellable).Sum((StockBalance b) => b.QtyBase), list2.Where((StockBalance b) => b.State != StockState.Sellable).Sum((StockBalance b) => b.QtyBase), list2.Sum((StockBalance b) => b.Value));
             })
             orderby x.IsShopFloor descending
             select x;
         List<ProductPlaceStockDto> places = source.ThenBy((ProductPlaceStockDto x) => x.Location).ToList();
-        decimal onHand = balances.Where((StockBalance b) => b.State == StockState.OnHand).Sum((StockBalance b) => b.QtyBase);
-        decimal value = balances.Where((StockBalance b) => b.State == StockState.OnHand).Sum((StockBalance b) => b.Value);
+        decimal onHand = balances.Where((StockBalance b) => b.State == StockState.Sellable).Sum((StockBalance b) => b.QtyBase);
+        decimal value = balances.Where((StockBalance b) => b.State == StockState.Sellable).Sum((StockBalance b) => b.Value);
         DateOnly? fromDate = await (from l in db.SaleLines.AsNoTracking()
             where l.ProductId == productId
-            join s in db.Sales.AsNoTracking().Where((Sale x) => x.Status == DocStatus.Posted && x.TenantId == actor.TenantId)
+            join s in db.Sales.AsNoTracking().Where((Sale x) => x.Status == DocumentStatus.Posted && x.TenantId == actor.TenantId)
             on l.SaleId equals s.Id
             select s.BusinessDate into d
             orderby d descending
             select (DateOnly?)d).FirstOrDefaultAsync(ct);
         DateOnly? fromOut = await db.InventoryMovements.AsNoTracking().Where((InventoryMovement m) =>
             m.TenantId == actor.TenantId && m.ProductId == productId
-            && (m.Type == MovementType.Receipt || (m.Type == MovementType.TransferIn && m.SourceType == "branch_receipt"))
-            && !db.InventoryMovements.Any((InventoryMovement v) => v.SourceId == m.SourceId && v.Type == MovementType.Reversal))
+            && (m.Type == MovementType.PurchaseReceipt || (m.Type == MovementType.TransferIn && m.SourceType == "branch_receipt"))
+            && !db.InventoryMovements.Any((InventoryMovement v) => v.SourceId == m.SourceId && v.Type == MovementType.PurchaseVoid))
             .OrderByDescending((InventoryMovement m) => m.BusinessDate).Select((InventoryMovement m) => (DateOnly?)m.BusinessDate)
             .FirstOrDefaultAsync(ct);
         Dictionary<Guid, LastPurchase> value2 = await LastPurchasesAsync(db, actor.TenantId, [productId], ct);
         LastPurchase lastPurchase = value2.GetValueOrDefault(productId);
-        return new ProductStockDto(p.Id, p.Sku, p.Title, p.Variant, p.BaseUnit.Code, balances.Sum((StockBalance b) => b.QtyBase), onHand, balances.Where((StockBalance b) => b.State != StockState.OnHand).Sum((StockBalance b) => b.QtyBase), balances.Sum((StockBalance b) => b.Value), Math.Round(Valuation.AverageUnitCost(onHand, value), 4), p.ReorderLevelQty, ProductFilters.IsLow(onHand, p.ReorderLevelQty), fromDate, fromOut, lastPurchase?.Supplier, lastPurchase?.CostPerBase, places, await LotsAsync(p, list, settings.DefaultLocationId, ct), p.TrackExpiry);
+        return new ProductStockDto(p.Id, p.Sku, p.Title, p.Variant, p.BaseUnit.Code, balances.Sum((StockBalance b) => b.QtyBase), onHand, balances.Where((StockBalance b) => b.State != StockState.Sellable).Sum((StockBalance b) => b.QtyBase), balances.Sum((StockBalance b) => b.Value), Math.Round(Valuation.AverageUnitCost(onHand, value), 4), p.ReorderLevelQty, ProductFilters.IsLow(onHand, p.ReorderLevelQty), fromDate, fromOut, lastPurchase?.Supplier, lastPurchase?.CostPerBase, places, await LotsAsync(p, list, settings.DefaultLocationId, ct), p.TrackExpiry);
     }
 
     private async Task<IReadOnlyList<StockLotDto>> LotsAsync(Product p, IReadOnlyList<Location> locations, Guid shopFloor, CancellationToken ct)
     {
-        if (!p.TrackExpiry || p.Kind != ProductKind.Good)
+        if (!p.TrackExpiry || p.Kind != ProductKind.Goods)
         {
             return null;
         }
@@ -95,7 +95,7 @@ public sealed class ProductPageService
             lines = lines.Where((PurchaseReceiptLine l) => productIds.Contains(l.ProductId));
         }
         var list = await (from l in lines
-            join r in db.PurchaseReceipts.AsNoTracking().Where((PurchaseReceipt r) => r.TenantId == tenantId && r.Status == DocStatus.Posted)
+            join r in db.PurchaseReceipts.AsNoTracking().Where((PurchaseReceipt r) => r.TenantId == tenantId && r.Status == DocumentStatus.Posted)
             on l.ReceiptId equals r.Id
             select new { ProductId = l.ProductId, BusinessDate = r.BusinessDate, PostedAtUtc = r.PostedAtUtc, SupplierName = r.SupplierName, UnitCost = l.UnitCost, Factor = l.Factor, LineNo = l.LineNo }).ToListAsync(ct);
         return list.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g =>
@@ -135,7 +135,7 @@ public sealed class ProductPageService
         List<ProductHistoryRowDto> list;
         if (isSales)
         {
-            IQueryable<Sale> queryable = db.Sales.AsNoTracking().Where((Sale s) => s.Status == DocStatus.Posted && s.TenantId == actor.TenantId);
+            IQueryable<Sale> queryable = db.Sales.AsNoTracking().Where((Sale s) => s.Status == DocumentStatus.Posted && s.TenantId == actor.TenantId);
             if (from.HasValue)
             {
                 DateOnly from2 = from.Value;
@@ -163,7 +163,7 @@ public sealed class ProductPageService
         }
         else
         {
-            IQueryable<PurchaseReceipt> receipts = db.PurchaseReceipts.AsNoTracking().Where((PurchaseReceipt r) => r.TenantId == actor.TenantId && r.Status == DocStatus.Posted);
+            IQueryable<PurchaseReceipt> receipts = db.PurchaseReceipts.AsNoTracking().Where((PurchaseReceipt r) => r.TenantId == actor.TenantId && r.Status == DocumentStatus.Posted);
             if (from.HasValue)
             {
                 DateOnly from2 = from.Value;

@@ -54,7 +54,7 @@ public sealed class ReturnWithoutBillService(
             ?? throw new NotFoundException("Product", productId);
         var unit = product.Units.SingleOrDefault(u => u.Id == unitId) ??
             throw new DomainException("uom.unknown", $"That unit does not belong to '{product.DisplayName}'.");
-        var cost = product.Kind == Domain.Catalog.ProductKind.Service ? 0 : await UnitCostAsync(actor, product.Id, ct);
+        var cost = product.Kind == Domain.Catalog.ProductKind.NonStock ? 0 : await UnitCostAsync(actor, product.Id, ct);
         return new ReturnPriceDto(product.Id, unit.Id, product.Sku, product.DisplayName, unit.Code, unit.Name,
             TodayPrice(product, unit, clock.BusinessDate(clock.UtcNow)), product.TaxRate,
             cost is null ? NoCost(product) : null);
@@ -94,7 +94,7 @@ public sealed class ReturnWithoutBillService(
             // Whoever the customer is, what happens to the money is still decided by the tender:
             // it goes back in coins, it goes back on someone else's account, or it stays the
             // shop's until they come for it.
-            var refund = r.RefundTender;
+            var refund = (Tender)r.RefundTender;
             var refundName = "";
             if (r.CustomerId is { } cid)
             {
@@ -107,7 +107,7 @@ public sealed class ReturnWithoutBillService(
                     new Dictionary<string, object?> { ["customerId"] = "Choose the customer." });
 
             var money = await moneyAccounts.ChooseAsync(actor.TenantId, refund, r.RefundMoneyAccountId,
-                ct, messageKey: "refundMoneyAccountId");
+                ct, field: "refundMoneyAccountId");
             // Every item on the bill is loaded in one go.
             var productIds = r.Lines.Select(l => l.ProductId).Distinct().ToList();
             var products = await db.Products.AsNoTracking().Include(p => p.Units).Include(p => p.Prices)
@@ -163,7 +163,7 @@ public sealed class ReturnWithoutBillService(
                         new Dictionary<string, object?> { ["productId"] = product.Id, ["priceToday"] = today });
 
                 decimal unitCost;
-                if (product.Kind == Domain.Catalog.ProductKind.Service) unitCost = 0;
+                if (product.Kind == Domain.Catalog.ProductKind.NonStock) unitCost = 0;
                 else
                 {
                     var cost = await UnitCostAsync(actor, product.Id, ct);
@@ -182,16 +182,16 @@ public sealed class ReturnWithoutBillService(
                     Description = product.DisplayName,
                     UrduName = string.IsNullOrWhiteSpace(product.UrduName) ? null : product.UrduName.Trim(),
                     UnitCode = unit.Code, UnitQty = input.Qty, Factor = unit.FactorToBase, BaseQty = baseQty,
-                    Net = l.Net, Tax = l.Tax, Cost = cost2, RestockState = input.RestockState,
+                    Net = l.Net, Tax = l.Tax, Cost = cost2, RestockState = (StockState)input.RestockState,
                     PriceReason = unitPrice == today ? null : reason
                 };
                 ret.Lines.Add(line);
                 credit.Add(new PralInvoice.CreditLine(product.Sku, product.DisplayName, unit.Name, input.Qty,
                     product.PctCode, product.TaxRate, product.ThirdSchedule, l.Net, l.Tax));
 
-                if (product.Kind == Domain.Catalog.ProductKind.Service) continue;
-                await stock.ReceiveAsync(poster, ret.LocationId, product.Id, input.RestockState, baseQty, cost2,
-                    MovementType.Return, new MovementSource("sale_return", ret.Id, line.Id, ret.BusinessDate),
+                if (product.Kind == Domain.Catalog.ProductKind.NonStock) continue;
+                await stock.ReceiveAsync(poster, ret.LocationId, product.Id, (StockState)input.RestockState, baseQty, cost2,
+                    MovementType.CustomerReturn, new MovementSource("sale_return", ret.Id, line.Id, ret.BusinessDate),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct);
             }
 

@@ -1,3 +1,4 @@
+using PriveLio.Domain.Identity;
 using Microsoft.EntityFrameworkCore;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Catalog;
@@ -72,7 +73,7 @@ public sealed class ContractPriceService
                     unit.Code, unit.Name,
                     c.Price, StandardPrice(product, unit, today),
                     c.EffectiveFrom, c.EffectiveTo,
-                    Active: c.EffectiveFrom <= today && (c.EffectiveTo is null || c.EffectiveTo >= today));
+                    InForce: c.EffectiveFrom <= today && (c.EffectiveTo is null || c.EffectiveTo >= today));
             })
             .OrderBy(i => i.Title, StringComparer.OrdinalIgnoreCase)
             .ThenBy(i => i.Variant).ThenBy(i => i.UnitCode).ThenBy(i => i.EffectiveFrom)

@@ -145,7 +145,7 @@ public sealed class LaterChargeService(IStoreDb db, UnitOfWork uow, CommandGuard
                     }
 
                     var account = await moneyAccounts.ChooseAsync(actor.TenantId, tender,
-                        c.MoneyAccountId, ct, column: $"charges[{i}].moneyAccountId");
+                        c.MoneyAccountId, ct, field: $"charges[{i}].moneyAccountId");
                     item.Tender = tender;
                     item.MoneyAccountId = account.MoneyAccountId;
                     item.MoneyAccountName = account.Name;
@@ -172,7 +172,7 @@ public sealed class LaterChargeService(IStoreDb db, UnitOfWork uow, CommandGuard
                 charge.Lines.Add(line);
                 foreach (var (row, qty) in p.Spread)
                     await stock.RevalueAsync(actor, row.LocationId, row.ProductId, row.State,
-                        p.Line.Description, qty, MovementType.PurchaseCharge,
+                        p.Line.Description, qty, MovementType.LaterCharge,
                         new MovementSource(Source, charge.Id, line.Id, businessDate),
                         new UnitSnapshot(p.BaseUnit, 0m, 1m), ct);
             }

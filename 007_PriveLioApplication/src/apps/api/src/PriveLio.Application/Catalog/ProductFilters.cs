@@ -112,7 +112,7 @@ internal static class ProductFilters
     {
         var query = db.StockBalances.AsNoTracking()
             .Where(b => b.TenantId == tenantId
-                      && b.State == StockState.Actual && b.QtyBase != 0);
+                      && b.State == StockState.Sellable && b.QtyBase != 0);
 
         if (locationId is { } l)
             query = query.Where(b => b.LocationId == l);
