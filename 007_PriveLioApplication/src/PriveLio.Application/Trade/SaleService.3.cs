@@ -103,14 +103,13 @@ public sealed partial class SaleService
             : [];
         return new SaleListDto(rows.Select(s => new SaleSummaryDto(
             s.Id, s.Number, s.BusinessDate, s.PostedAtUtc, s.CustomerName, s.Total, s.ReturnedTotal,
-            s.Lines, s.StaffName, s.FiscalStatus, s.Fbr is { } fid ? $"/v1/fiscal/documents/{fid}/pdf" : null,
+            s.Lines, s.StaffName, Snake(s.FiscalStatus), s.Fbr,
             s.OnAccountAmount, s.CounterId is { } cid2 && counters.TryGetValue(cid2, out var code) ? code : null,
             s.CustomerId, s.Status switch
             {
                 DocumentStatus.Posted => "active",
-                DocumentStatus.Quote => "quote",
                 _ => "voided"
-            }, s.BuyerName, s.BuyerPhone, s.PriceTier == PriceTier.Wholesale ? "wholesale" : "retail")).ToList(), page, pageSize,
+            }, s.BuyerName, s.BuyerPhone, (PriceTierDto)s.PriceTier)).ToList(), page, pageSize,
             total, totals, staff);
     }
 }
