@@ -87,7 +87,7 @@ public sealed class PartyService(IStoreDb db, UnitOfWork uow, ILedgerQueries led
             customer.Phone = string.IsNullOrWhiteSpace(r.Phone) ? null : r.Phone.Trim();
             customer.Address = string.IsNullOrWhiteSpace(r.Address) ? null : r.Address.Trim();
             customer.Kind = kind;
-            customer.PriceTier = r.PriceTier;
+            customer.PriceTier = (PriceTier)r.PriceTier;
             customer.CreditLimit = r.CreditLimit;
             customer.Code = code;
             customer.Cnic = cnic;
@@ -215,7 +215,7 @@ public sealed class PartyService(IStoreDb db, UnitOfWork uow, ILedgerQueries led
     private static CustomerDto ToDto(Customer c, decimal balance, decimal advance, string? priceListName, IReadOnlyDictionary<Guid, CustomerGroup> groups)
     {
         var credit = CustomerGroupService.CreditOf(c, groups);
-        return new CustomerDto(c.Id, c.Name, c.Phone, c.Address, c.Kind.ToString().ToLowerInvariant(), c.PriceTier,
+        return new CustomerDto(c.Id, c.Name, c.Phone, c.Address, c.Kind.ToString().ToLowerInvariant(), (PriceTierDto)c.PriceTier,
             c.CreditLimit, balance, c.IsActive, c.Version, advance, c.PriceListId, priceListName, c.Code, c.Cnic, c.CreditDays,
             c.Notes, c.GroupId, c.GroupId is { } gid ? groups.GetValueOrDefault(gid)?.Name : null,
             credit.Limit, CustomerGroupService.From(credit.LimitFrom), credit.Days, CustomerGroupService.From(credit.DaysFrom), c.NoSms);
