@@ -57,7 +57,7 @@ public sealed class PartyService(IStoreDb db, UnitOfWork uow, ILedgerQueries led
         if (cnic != null) { var normalized = NormalizeCnic(cnic); if (normalized != null) cnic = normalized; else bad["cnic"] = "A CNIC has 13 digits, e.g. 35202-1234567-1."; }
         if (r.CreditDays is { } days && (days is < 0 or > 365)) bad["creditDays"] = "Enter the days given to pay (0 to 365), or leave it empty.";
         if (bad.Count > 0) throw new DomainException("validation.failed", "Please correct the highlighted fields.", bad);
-        var kind = Enum.TryParse<CustomerKind>(r.Kind, true, out var parsedKind) ? parsedKind : CustomerKind.Regular;
+        var kind = Enum.TryParse<CustomerKind>(r.Kind, true, out var parsedKind) ? parsedKind : CustomerKind.Retail;
         var savedId = await uow.WriteAsync(async () =>
         {
             if (r.PriceListId is { } listId && !await db.PriceLists.AnyAsync(l => l.Id == listId && l.TenantId == actor.TenantId, ct))
@@ -87,7 +87,7 @@ public sealed class PartyService(IStoreDb db, UnitOfWork uow, ILedgerQueries led
             customer.Phone = string.IsNullOrWhiteSpace(r.Phone) ? null : r.Phone.Trim();
             customer.Address = string.IsNullOrWhiteSpace(r.Address) ? null : r.Address.Trim();
             customer.Kind = kind;
-            customer.PriceTier = r.PriceTier;
+            customer.PriceTier = (PriceTier)r.PriceTier;
             customer.CreditLimit = r.CreditLimit;
             customer.Code = code;
             customer.Cnic = cnic;
@@ -215,7 +215,7 @@ public sealed class PartyService(IStoreDb db, UnitOfWork uow, ILedgerQueries led
     private static CustomerDto ToDto(Customer c, decimal balance, decimal advance, string? priceListName, IReadOnlyDictionary<Guid, CustomerGroup> groups)
     {
         var credit = CustomerGroupService.CreditOf(c, groups);
-        return new CustomerDto(c.Id, c.Name, c.Phone, c.Address, c.Kind.ToString().ToLowerInvariant(), c.PriceTier,
+        return new CustomerDto(c.Id, c.Name, c.Phone, c.Address, c.Kind.ToString().ToLowerInvariant(), (PriceTierDto)c.PriceTier,
             c.CreditLimit, balance, c.IsActive, c.Version, advance, c.PriceListId, priceListName, c.Code, c.Cnic, c.CreditDays,
             c.Notes, c.GroupId, c.GroupId is { } gid ? groups.GetValueOrDefault(gid)?.Name : null,
             credit.Limit, CustomerGroupService.From(credit.LimitFrom), credit.Days, CustomerGroupService.From(credit.DaysFrom), c.NoSms);
