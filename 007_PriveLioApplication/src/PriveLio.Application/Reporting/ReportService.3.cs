@@ -4,6 +4,7 @@ using PriveLio.Domain.Common;
 using PriveLio.Domain.Identity;
 using PriveLio.Domain.Inventory;
 using PriveLio.Domain.Store;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
@@ -35,6 +36,23 @@ public sealed partial class ReportService
         var staff = await _db.Staff.AsNoTracking().Where(x => staffIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
         var numbers = await SourceNumbersAsync(rows.Select(m => m.SourceId).Distinct().ToList(), ct);
         return new Paged<StockMovementRowDto>(rows.Select(m => new StockMovementRowDto(
-            m.Id, m.OccurredAtUtc, m.BusinessDate, m.ProductId, products.GetValueOrDefault(m.ProductId)?.Sku, products.GetValueOrDefault(m.ProductId)?.Title, products.GetValueOrDefault(m.ProductId)?.Variant, products.GetValueOrDefault(m.ProductId)?.Base, m.LocationId, places.GetValueOrDefault(m.LocationId), m.StaffId, m.StaffId is null ? null : staff.GetValueOrDefault(m.StaffId.Value), m.Type, m.QuantityDelta, m.UnitCostSnapshot, m.SourceType, m.SourceId, numbers.GetValueOrDefault(m.SourceId), m.ReferenceNote)).ToList(), page, pageSize, total);
+            m.Id, m.OccurredAtUtc, m.BusinessDate, JsonNamingPolicy.SnakeCaseLower.ConvertName(m.Type.ToString()), (StockStateDto)m.State,
+            m.QtyBase, m.Value, m.UnitCode, m.UnitQty, m.SourceType, m.SourceId, numbers.GetValueOrDefault(m.SourceId) ?? string.Empty,
+            m.ProductId, products.GetValueOrDefault(m.ProductId)?.Sku ?? string.Empty, products.GetValueOrDefault(m.ProductId)?.Title ?? string.Empty,
+            products.GetValueOrDefault(m.ProductId)?.Variant ?? string.Empty, products.GetValueOrDefault(m.ProductId)?.Base ?? string.Empty,
+            m.LocationId, places.GetValueOrDefault(m.LocationId) ?? string.Empty,
+            m.StaffId is null ? string.Empty : staff.GetValueOrDefault(m.StaffId.Value) ?? string.Empty)).ToList(), page, pageSize, total);
+    }
+
+    /// <summary>The document number behind each source id: from its journal entry, or its move between places.</summary>
+    private async Task<Dictionary<Guid, string>> SourceNumbersAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct)
+    {
+        var numbers = await _db.JournalEntries.AsNoTracking().Where(e => ids.Contains(e.SourceId))
+            .Select(e => new { e.SourceId, e.SourceNumber }).ToListAsync(ct);
+        var moves = await _db.StockTransfers.AsNoTracking().Where(t => ids.Contains(t.Id))
+            .Select(t => new { t.Id, t.Number }).ToListAsync(ct);
+        return numbers.Where(n => n.SourceNumber != string.Empty).GroupBy(n => n.SourceId).Select(g => (g.Key, g.First().SourceNumber))
+            .Concat(moves.Select(t => (t.Id, t.Number)))
+            .GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
     }
 }

@@ -58,7 +58,7 @@ public sealed partial class ReportService
         actor.Require("reports.view");
         DateOnly day = date ?? _clock.BusinessDate(_clock.UtcNow);
         List<Sale> sales = await _db.Sales.AsNoTracking()
-            .Where(s => s.Status == SaleStatus.Completed && s.TenantId == actor.TenantId && s.BusinessDate == day)
+            .Where(s => s.Status == DocumentStatus.Posted && s.TenantId == actor.TenantId && s.BusinessDate == day)
             .Include(s => s.Lines).Include(s => s.Payments).ToListAsync(ct);
         List<SaleReturn> returns = await _db.SaleReturns.AsNoTracking()
             .Where(r => r.TenantId == actor.TenantId && r.BusinessDate == day).ToListAsync(ct);
@@ -70,9 +70,9 @@ public sealed partial class ReportService
             await AnalysisService.LaterChargesToCostOfSalesAsync(_db, actor.TenantId, day, day, ct);
         cogs += residual.GetValueOrDefault(day);
         var byTender = sales.SelectMany(s => s.Payments.Select(p => (p.Tender, p.Amount)))
-            .Concat(returns.Select(r => (r.RefundTender, -r.Total)))
+            .Concat(returns.Select(r => (Tender: r.RefundTender, Amount: -r.Total)))
             .GroupBy(x => x.Tender).OrderBy(g => g.Key)
-            .Select(g => new TenderTotalDto(g.Key, g.Sum(x => x.Item2))).ToList();
+            .Select(g => new TenderTotalDto((TenderDto)g.Key, g.Sum(x => x.Amount))).ToList();
         // Profit is recognised REVENUE minus recognised COST OF SALES.
         return new DailySalesDto(day, sales.Count, returns.Count,
             lines.Sum(l => l.Gross), lines.Sum(l => l.Discount), netSales, returnsNet,

@@ -4,7 +4,7 @@ namespace PriveLio.Application.Reporting;
 
 public sealed partial class StockReportService
 {
-    private async Task<Dictionary<Guid, ProductName>> _names(
+    private async Task<Dictionary<Guid, ProductName>> ProductNamesAsync(
         Guid tenantId,
         IReadOnlyCollection<Guid> ids,
         CancellationToken ct)

@@ -12,7 +12,7 @@ namespace PriveLio.Application.Reporting;
 /// VALUE and what gets reported are the CURRENT in-hand quantities.</summary>
 public sealed partial class StockReportService
 {
-    public async Task<SlowMovingDto> GetSlowMovingAsync(Actor actor, int? days, CancellationToken ct)
+    public async Task<SlowMovingDto> SlowMovingAsync(Actor actor, int? days, CancellationToken ct)
     {
         actor.Require("stock.view");
         actor.Require("cost.view");
@@ -20,7 +20,7 @@ public sealed partial class StockReportService
         if (n is < 1 or > 3650)
             throw new DomainException("validation.failed", "Please correct the highlighted fields.",
                 new Dictionary<string, object> { ["days"] = "Choose from 1 to 3,650 days." });
-        var today = _ctx.BusinessDate(_ctx.UtcNow);
+        var today = _clock.BusinessDate(_clock.UtcNow);
 
         var stock = await _db.StockBalances.AsNoTracking()
             .Where(b => b.TenantId == actor.TenantId && b.QtyBase != 0)
@@ -35,7 +35,7 @@ public sealed partial class StockReportService
         // sale appearance.
         var saleDates = await _db.SaleLines.AsNoTracking()
             .Where(l => ids.Contains(l.ProductId))
-            .Join(_db.Sales.AsNoTracking().Where(s => s.Status == SaleStatus.Final && s.TenantId == actor.TenantId),
+            .Join(_db.Sales.AsNoTracking().Where(s => s.Status == DocumentStatus.Posted && s.TenantId == actor.TenantId),
                 l => l.SaleId, s => s.Id, (l, s) => new { l.ProductId, s.BusinessDate })
             .ToListAsync(ct);
         var lastSold = saleDates.GroupBy(x => x.ProductId)

@@ -9,7 +9,7 @@ public sealed partial class StockReportService
 {
     /// <summary>On-hand stock of expiry-tracked products: one row per expiry date and batch,
     /// plus the undated on-hand quantity per product.</summary>
-    public static async Task<(List<NearExpiryRowDto> Rows, List<NearExpiryUnknownDto> Unknown)> NearExpiryCoreAsync(
+    public static async Task<(List<NearExpiryRowDto> Rows, List<NearExpiryUnknownDto> Unknown)> ExpiryBatchesAsync(
         IStoreDb db, Guid tenantId, DateOnly today, CancellationToken ct)
     {
         var products = await db.Products.AsNoTracking()

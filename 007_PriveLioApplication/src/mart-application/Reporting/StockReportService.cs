@@ -7,7 +7,7 @@ namespace PriveLio.Application.Reporting;
 // Stock analytics: near-expiry, expired, reorder watch-list.
 public sealed partial class StockReportService
 {
-    public async Task<int> GetLowStockCountAsync(Guid tenantId, IStoreDb db, CancellationToken ct)
+    public static async Task<int> BelowReorderLevelAsync(IStoreDb db, Guid tenantId, CancellationToken ct)
     {
         var all = await db.Products.AsNoTracking()
             .Where(p => p.TenantId == tenantId && p.Status == ProductStatus.Active

@@ -13,21 +13,21 @@ public sealed partial class StockReportService
     public async Task<LowStockDto> LowStockAsync(Actor actor, CancellationToken ct)
     {
         actor.Require("stock.view");
-        var today = clock.BusinessDate(clock.UtcNow);
+        var today = _clock.BusinessDate(_clock.UtcNow);
         var sold = await SoldAsync(actor.TenantId, today.AddDays(-29), today, ct);
         var soldIds = sold.Where(kv => kv.Value > 0).Select(kv => kv.Key).ToList();
 
-        var prods = await db.Products.AsNoTracking()
+        var prods = await _db.Products.AsNoTracking()
             .Where(p => p.TenantId == actor.TenantId && (int)p.Status == 1 && (int)p.Kind != 2
                      && (p.ReorderLevelQty != null && p.ReorderLevelQty > 0m || soldIds.Contains(p.Id)))
             .Select(p => new { p.Id, p.Sku, p.Title, p.Variant, p.BrandId, p.ReorderLevelQty,
                                p.RestockQty, p.AllowFractionalBase, Base = p.Units.Where(u => u.IsBase).Select(u => u.Code).First() })
             .ToListAsync(ct);
-        var onHand = await Catalog.ProductFilters.SellableAsync(db, actor.TenantId, null, prods.Select(p => p.Id).ToList(), ct);
+        var onHand = await Catalog.ProductFilters.SellableAsync(_db, actor.TenantId, null, prods.Select(p => p.Id).ToList(), ct);
         var brands = await BrandsAsync(actor.TenantId, ct);
         var rows = prods.Select(x => (p: x, oh: onHand.GetValueOrDefault(x.Id), s30: sold.GetValueOrDefault(x.Id)))
                         .Where(x => x.p.ReorderLevelQty is { } rl && x.oh <= rl).ToList();
-        var last = await Catalog.ProductPageService.LastPurchasesAsync(db, actor.TenantId, rows.Select(x => x.p.Id).ToList(), ct);
+        var last = await Catalog.ProductPageService.LastPurchasesAsync(_db, actor.TenantId, rows.Select(x => x.p.Id).ToList(), ct);
 
         var items = rows.Select(x => new LowStockRowDto(
             x.p.Id, x.p.Sku, DisplayName.Of(x.p.Title, x.p.Variant), x.p.Base,

@@ -15,7 +15,7 @@ public sealed partial class StockReportService
         // Every ledger entry from the start of the range, minus duplicates
         // of the same movement: revenue reversals of a sale void and the
         // transfer-document entries of a transfer.
-        var all = await Db.InventoryMovements.AsNoTracking()
+        var all = await _db.InventoryMovements.AsNoTracking()
             .Where(m => m.TenantId == actor.TenantId && m.BusinessDate >= from)
             .Select(m => new { m.ProductId, m.BusinessDate, m.Type, m.SourceType, m.SourceId, m.QtyBase })
             .ToListAsync(ct);
@@ -34,7 +34,7 @@ public sealed partial class StockReportService
         // Closing = live balance rolled back past everything after the range;
         // opening = closing minus the net movement in range. Negative live
         // balances pass through, so stock can be negative.
-        var balances = await Db.StockBalances.AsNoTracking()
+        var balances = await _db.StockBalances.AsNoTracking()
             .Where(b => b.TenantId == actor.TenantId && b.QtyBase != 0)
             .Select(b => new { b.ProductId, b.QtyBase })
             .ToListAsync(ct);

@@ -30,8 +30,8 @@ public sealed partial class StockReportService
         Period(from, to);
 
         // Lines of posted receipts whose business date falls in the period.
-        var purchaseLines = await db.PurchaseReceiptLines.AsNoTracking()
-            .Join(db.PurchaseReceipts.AsNoTracking().Where(r =>
+        var purchaseLines = await _db.PurchaseReceiptLines.AsNoTracking()
+            .Join(_db.PurchaseReceipts.AsNoTracking().Where(r =>
                     r.TenantId == actor.TenantId && r.Status == PurchaseReceiptStatus.Posted
                     && r.BusinessDate >= from && r.BusinessDate <= to),
                 l => l.ReceiptId, r => r.Id,

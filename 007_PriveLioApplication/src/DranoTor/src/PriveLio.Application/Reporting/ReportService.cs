@@ -4,6 +4,7 @@ using PriveLio.Domain.Store;
 using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Purchasing;
 using PriveLio.Domain.Identity;
+using PriveLio.Domain.Common;
 namespace PriveLio.Application.Reporting;
 
 using Microsoft.EntityFrameworkCore;
@@ -28,11 +29,11 @@ public sealed partial class ReportService
         pageSize = Math.Clamp(pageSize, 1, 500);
         page = Math.Max(1, page);
 
-        var opts = ProductFilters.Validate(filter);
+        var opts = ProductFilters.Validate(filter ?? new ProductFilter());
 
         // Services hold no stock, so they never appear here.
         var products = _db.Products.AsNoTracking()
-            .Where(p => p.TenantId == actor.TenantId && p.Kind != ProductKind.Service);
+            .Where(p => p.TenantId == actor.TenantId && p.Kind != ProductKind.NonStock);
         products = ProductFilters.Apply(products, opts);
 
         // Case-insensitive search on title or SKU.
@@ -60,7 +61,7 @@ public sealed partial class ReportService
         if (choice is not null)
         {
             var onHand = grouped
-                .Where(r => r.State == StockState.Available)
+                .Where(r => r.State == StockState.Sellable)
                 .GroupBy(r => r.ProductId)
                 .ToDictionary(g => g.Key, g => g.Sum(r => r.QtyBase));
 
@@ -90,14 +91,14 @@ public sealed partial class ReportService
                     .ToList();
 
                 var withSellable = grouped
-                    .Where(r => r.State == StockState.Available)
+                    .Where(r => r.State == StockState.Sellable)
                     .Select(r => r.ProductId)
                     .ToHashSet();
 
                 grouped.AddRange(amended
                     .Where(c => !withSellable.Contains(c.Id))
                     .Select(c => new StockRow(
-                        c.Id, opts.LocationId ?? Guid.Empty, StockState.Available, 0, 0, c.Title, c.Sku)));
+                        c.Id, opts.LocationId ?? Guid.Empty, StockState.Sellable, 0, 0, c.Title, c.Sku)));
             }
         }
 
@@ -142,43 +143,23 @@ public sealed partial class ReportService
         {
             var pE = products2[g.Key.ProductId];
 
-            var flags = new HashSet<StockFlag>();
-
-            // Low stock shows up as a flag, not as a third bucket — below
-            // reorder-level the product is still sellable.
-            if (g.Key.State == StockState.Available
-                && pE.ReorderLevelQty is { } reorderAt
-                && g.Sum(r => r.QtyBase) <= reorderAt)
-                flags.Add(StockFlag.LowStock);
-
-            // Sellable stock held away from the default sales location.
-            if (g.Key.State == StockState.Available
-                && g.Any(r => r.LocationId != shopFloor))
-                flags.Add(StockFlag.Missplaced);
-
-            flags.UnionWith(g.SelectMany(r => r.State == StockState.Damaged
-                ? [StockFlag.Damaged]
-                : Array.Empty<StockFlag>()));
-            flags.UnionWith(g.SelectMany(r => r.State == StockState.Quarantine
-                ? [StockFlag.Quarantine]
-                : Array.Empty<StockFlag>()));
-
             var location = g.First().LocationId;
 
+            decimal qty = g.Sum(r => r.QtyBase), value = g.Sum(r => r.Value);
             return new StockBalanceDto(
                 g.Key.ProductId,
                 pE.Sku,
                 pE.Title,
-                pE.Variant,
-                pE.UrduName,
+                pE.Variant ?? string.Empty,
                 pE.Base,
-                pE.ReorderLevelQty,
-                g.Key.State,
-                location,
+                (StockStateDto)g.Key.State,
+                qty,
+                value,
+                qty == 0 ? 0m : Money.Round(value / qty),
                 places.TryGetValue(location, out var lname) ? lname : null,
-                g.Sum(r => r.QtyBase),
-                g.Sum(r => r.Value),
-                flags);
+                pE.ReorderLevelQty,
+                location,
+                pE.UrduName);
         }).ToList();
 
         return new Paged<StockBalanceDto>(dtos, page, pageSize, pairs.Count);

@@ -26,8 +26,8 @@ public sealed partial class ReportService
         var mapped = new List<MovementDto>(newest.Count);
         foreach (var m in newest)
         {
-            if (m.State == StockState.Posted) balance += m.QtyBase;
-            mapped.Add(new MovementDto(m.Id, m.OccurredAtUtc, m.BusinessDate, Snake(m.Type), m.State,
+            if (m.State == StockState.Sellable) balance += m.QtyBase;
+            mapped.Add(new MovementDto(m.Id, m.OccurredAtUtc, m.BusinessDate, Snake(m.Type), (StockStateDto)m.State,
                 m.QtyBase, m.Value, m.UnitCode, m.UnitQty, m.SourceType,
                 names.GetValueOrDefault(m.SourceId, string.Empty), balance));
         }
