@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop;
-using PriveLio.Desktop.Navigation;
 using PriveLio.Desktop.Services;
 using PriveLio.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,7 +13,7 @@ namespace PriveLio.Desktop.Dev;
 /// <summary>Puts the app into a named demo state before a screenshot is taken.</summary>
 internal static partial class Snapshot
 {
-    public static async Task<bool> RunAsync(string key, ShellViewModel shell, PriveLioApi api)
+    public static async Task<bool> RunAsync(string key, ShellViewModel shell, StoreApi api)
     {
         switch (key)
         {
