@@ -11,11 +11,11 @@ public sealed class Device
     public DateTime EnrolledAtUtc { get; set; }
     public DeviceKind Kind { get; set; }
     public string? LastSeenAddress { get; set; }
-    public DateTime? RevokedAtUtc { get; set; }
     public DateTime? LastSeenAtUtc { get; set; }
     public string Name { get; set; } = string.Empty;
     public string PcUse { get; set; } = string.Empty;
     public bool PinSignIn { get; set; }
+    public DateTime? RevokedAtUtc { get; set; }
     public string SignInRoles { get; set; } = string.Empty;
     public DeviceStatus Status { get; set; }
     public string? TokenHash { get; set; }

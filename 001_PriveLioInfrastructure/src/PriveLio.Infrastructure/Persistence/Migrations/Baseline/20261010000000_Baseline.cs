@@ -319,10 +319,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     kind = table.Column<int>(type: "INTEGER", nullable: false),
                     last_seen_address = table.Column<string>(type: "TEXT", nullable: true),
                     last_seen_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    revoked_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     name = table.Column<string>(type: "TEXT", nullable: false),
                     pc_use = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     pin_sign_in = table.Column<bool>(type: "INTEGER", nullable: false),
+                    revoked_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     sign_in_roles = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
                     status = table.Column<int>(type: "INTEGER", nullable: false),
                     token_hash = table.Column<string>(type: "TEXT", nullable: true)
