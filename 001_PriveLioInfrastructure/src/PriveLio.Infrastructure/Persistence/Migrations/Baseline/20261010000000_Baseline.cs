@@ -312,6 +312,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     id = table.Column<Guid>(type: "TEXT", nullable: false),
                     tenant_id = table.Column<Guid>(type: "TEXT", nullable: false),
                     branch_id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    app_version = table.Column<string>(type: "TEXT", nullable: true),
                     certificate_confirmed_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     certificate_fingerprint = table.Column<string>(type: "TEXT", nullable: true),
                     enrolled_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -321,6 +322,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     name = table.Column<string>(type: "TEXT", nullable: false),
                     pc_use = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     pin_sign_in = table.Column<bool>(type: "INTEGER", nullable: false),
+                    revoked_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     sign_in_roles = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
                     status = table.Column<int>(type: "INTEGER", nullable: false),
                     token_hash = table.Column<string>(type: "TEXT", nullable: true)

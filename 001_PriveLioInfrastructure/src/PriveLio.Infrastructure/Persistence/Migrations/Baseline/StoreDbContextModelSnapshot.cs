@@ -8120,6 +8120,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("id");
 
+                    b.Property<string>("AppVersion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("app_version");
+
                     b.Property<Guid>("BranchId")
                         .HasColumnType("TEXT")
                         .HasColumnName("branch_id");
@@ -8162,6 +8166,10 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     b.Property<bool>("PinSignIn")
                         .HasColumnType("INTEGER")
                         .HasColumnName("pin_sign_in");
+
+                    b.Property<DateTime?>("RevokedAtUtc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("revoked_at_utc");
 
                     b.Property<string>("SignInRoles")
                         .IsRequired()
