@@ -40,6 +40,10 @@ services.AddHostedService<BillingScaleWorker>();
 services.AddHostedService<CrashReportWorker>();
 services.AddHostedService<PaymentGatewayWorker>();
 services.AddHostedService<LanCertificateWorker>();
+services.AddHostedService<FiscalWorker>();
+services.AddHostedService<BackupWorker>();
+services.AddHostedService<CloudBackupWorker>();
+services.AddHostedService<SmsReminderWorker>();
 
 builder.WebHost.ConfigureKestrel(k =>
 {
