@@ -12,8 +12,8 @@ public static class Fmt
     // than let the culture decide.
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
-    public static string Money(decimal value) => value.ToString("#,##0.00", Invariant);
-    public static string Qty(decimal value) => value.ToString("#,##0.###", Invariant);
+    public static string Money(this decimal value) => value.ToString("#,##0.00", Invariant);
+    public static string Qty(this decimal value) => value.ToString("#,##0.###", Invariant);
     public static string Rate(decimal value) => "@" + value.ToString("0.##", Invariant) + "%";
 
     // Linux names the zone "Asia/Karachi", Windows "Pakistan Standard Time";
@@ -23,7 +23,7 @@ public static class Fmt
         : TimeZoneInfo.TryFindSystemTimeZoneById("Pakistan Standard Time", out var pakistan) ? pakistan
         : TimeZoneInfo.CreateCustomTimeZone("PKT", TimeSpan.FromHours(5), "Pakistan", "PKT");
 
-    public static string LocalTime(DateTime utc)
+    public static string LocalTime(this DateTime utc)
         => TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), Karachi)
         .ToString("dd-MM-yyyy HH:mm", Invariant);
 

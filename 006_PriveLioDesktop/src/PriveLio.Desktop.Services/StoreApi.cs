@@ -77,7 +77,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
         => PostAsync<ReturnDto>("api/v1/returns/without-bill", r);
 
     // Accounts on one date.
-    public Task<ChartOfAccountsDto> AccountsAsync(DateOnly? asOf) => GetAsync<ChartOfAccountsDto>(Url("api/v1/accounting/accounts", ("asOf", asOf)));
+    public Task<ChartOfAccountsDto> AccountsAsync(DateOnly? asOf = null) => GetAsync<ChartOfAccountsDto>(Url("api/v1/accounting/accounts", ("asOf", asOf)));
     public Task<AccountLedgerDto> AccountLedgerAsync(string code, DateOnly? from, DateOnly? to, int page, int pageSize = 100) =>
         GetAsync<AccountLedgerDto>(Url($"api/v1/accounting/accounts/{Uri.EscapeDataString(code)}/ledger", ("from", from), ("to", to), ("page", page), ("pageSize", pageSize)));
     public Task<BalanceSheetDto> BalanceSheetAsync(DateOnly? asOf) => GetAsync<BalanceSheetDto>(Url("api/v1/accounting/balance-sheet", ("asOf", asOf)));
@@ -158,7 +158,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
 
     /// <summary>The movements behind the cash drawer. The filters stay server-side.</summary>
     public Task<List<CashMovementDto>> CashMovementsAsync(
-        DateOnly? from, DateOnly? to, string? kind, string? category, string? status = null)
+        DateOnly? from, DateOnly? to, string? kind, string? category = null, string? status = null)
         => GetAsync<List<CashMovementDto>>(Url("api/v1/cash-movements",
             ("from", from), ("to", to), ("kind", kind), ("category", category), ("status", status)));
     /// <summary>The stock book. Paged because a busy month is more lines than anyone wants in one reply.</summary>
@@ -571,10 +571,10 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
     public Task<ProductDetailDto> RemoveBarcodeAsync(Guid id, RemoveBarcodeRequest r) => PostAsync<ProductDetailDto>($"api/v1/products/{id}/barcodes/remove", r);
 
     public Task<ScanResultDto> ScanAsync(string code) => GetAsync<ScanResultDto>("api/v1/scan/" + Q(code));
-    public Task<List<CustomerDto>> CustomersAsync(string? q) => GetAsync<List<CustomerDto>>("api/v1/customers?q=" + Q(q));
+    public Task<List<CustomerDto>> CustomersAsync(string? q = null) => GetAsync<List<CustomerDto>>("api/v1/customers?q=" + Q(q));
     public Task<CustomerDto> SaveCustomerAsync(Guid? id, CustomerUpsertRequest r)
         => id is null ? PostAsync<CustomerDto>("api/v1/customers", r) : SendJsonAsync<CustomerDto>(HttpMethod.Put, $"api/v1/customers/{id}", r);
-    public Task<List<SupplierDto>> SuppliersAsync(string? q) => GetAsync<List<SupplierDto>>("api/v1/suppliers?q=" + Q(q));
+    public Task<List<SupplierDto>> SuppliersAsync(string? q = null) => GetAsync<List<SupplierDto>>("api/v1/suppliers?q=" + Q(q));
     public Task<SupplierDto> SaveSupplierAsync(SupplierUpsertRequest r) => PostAsync<SupplierDto>("api/v1/suppliers", r);
     public Task<SupplierDto> SupplierAsync(Guid id) => GetAsync<SupplierDto>($"api/v1/suppliers/{id}");
 
@@ -681,7 +681,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
 
     // Cloud changes waiting on a person.
     /// <param name="status"><c>null</c> asks for the newest twelve, unfiltered.</param>
-    public Task<List<InboundChangeDto>> CloudChangesAsync(string? status)
+    public Task<List<InboundChangeDto>> CloudChangesAsync(string? status = null)
         => GetAsync<List<InboundChangeDto>>(status is null
             ? "api/v1/cloud/changes?take=12"
             : "api/v1/cloud/changes?status=" + status + "&take=100");
@@ -699,7 +699,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
 
     // Quantity tiers and promotions.
     /// <summary>All tiers, or one product's.</summary>
-    public Task<List<QuantityBreakDto>> QuantityBreaksAsync(Guid? productId)
+    public Task<List<QuantityBreakDto>> QuantityBreaksAsync(Guid? productId = null)
         => GetAsync<List<QuantityBreakDto>>(productId is { } id
             ? $"api/v1/quantity-breaks?productId={id}"
             : "api/v1/quantity-breaks");
@@ -907,7 +907,7 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
     public Task<List<AuditActionDto>> AuditActionsAsync() => GetAsync<List<AuditActionDto>>("api/v1/audit/actions");
 
     /// <summary>A sale's invoice as a PDF.</summary>
-    public Task<byte[]> SaleInvoicePdfAsync(Guid id, int copy)
+    public Task<byte[]> SaleInvoicePdfAsync(Guid id, int copy = 1)
         => BytesAsync($"api/v1/sales/{id}/invoice.pdf?copy={copy}");
     public Task<ReturnDto> PostReturnAsync(PostReturnRequest r) => PostAsync<ReturnDto>("api/v1/returns", r);
 

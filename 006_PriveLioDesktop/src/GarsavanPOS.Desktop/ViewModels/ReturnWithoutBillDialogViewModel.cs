@@ -180,12 +180,12 @@ public sealed partial class ReturnWithoutBillDialogViewModel : DialogViewModel
 
         var request = new PostReturnWithoutBillRequest(
             _commandId, _session.Counter.Id, Customer?.Id, lines, RefundTender,
-            Reason.Trim(), AccountId: Account.Id);
+            Reason.Trim(), RefundMoneyAccountId: Account.Id);
 
         if (NeedsApproval)
         {
             _approval = await ManagerApproval.AskAsync(_shell, _api,
-                new CreateApprovalRequest("return_without_bill", new[] { "sale.return" },
+                new CreateApprovalRequest("return_without_bill", new[] { "sale.return" }, Guid.Empty, string.Empty,
                     ReturnWithoutBill: request),
                 $"A return without a bill of {lines.Count} {(lines.Count == 1 ? "item" : "items")}, " +
                 $"refunding {TotalText} ({Fmt.Tender(RefundTender)})");

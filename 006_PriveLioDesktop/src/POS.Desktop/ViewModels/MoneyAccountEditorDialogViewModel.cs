@@ -15,7 +15,7 @@ public sealed partial class MoneyAccountEditorDialogViewModel : DialogViewModel
     public static IReadOnlyList<(MoneyAccountKindDto Kind, string Label)> Kinds { get; } =
     [
         (MoneyAccountKindDto.Bank, "Bank account"),
-        (MoneyAccountKindDto.Card, "Card machine (settlements)"),
+        (MoneyAccountKindDto.CardSettlement, "Card machine (settlements)"),
         (MoneyAccountKindDto.EasyPaisa, "EasyPaisa wallet"),
         (MoneyAccountKindDto.JazzCash, "JazzCash wallet"),
     ];
@@ -96,7 +96,7 @@ public sealed partial class MoneyAccountEditorDialogViewModel : DialogViewModel
         => Kind?.Kind switch
         {
             MoneyAccountKindDto.EasyPaisa or MoneyAccountKindDto.JazzCash => "e.g. 0300-1234567",
-            MoneyAccountKindDto.Card => "e.g. merchant ID or the bank account it pays into",
+            MoneyAccountKindDto.CardSettlement => "e.g. merchant ID or the bank account it pays into",
             _ => "e.g. PK36MEZN0001234567890123",
         };
 
@@ -109,7 +109,7 @@ public sealed partial class MoneyAccountEditorDialogViewModel : DialogViewModel
     private static string Group(MoneyAccountKindDto kind) => kind switch
     {
         MoneyAccountKindDto.Bank => "1010",
-        MoneyAccountKindDto.Card => "1020",
+        MoneyAccountKindDto.CardSettlement => "1020",
         MoneyAccountKindDto.EasyPaisa => "1030",
         _ => "1031",
     };

@@ -135,7 +135,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 	/// <summary>The menu order: groups, the pages under each (top to bottom); groups with no page shown
 	/// are left out.</summary>
 	public IReadOnlyList<SettingsGroup> SectionGroups => _groups ??= GroupOrder
-		.Select(g => new SettingsGroup(g.Heading, g.Pages.Select(k => Sections.FirstOrDefault(s => s.Key == k))
+		.Select(g => new SettingsGroup(g.Group, g.Keys.Select(k => Sections.FirstOrDefault(s => s.Key == k))
 			.OfType<SettingsSection>().ToList(), ToggleGroup))
 		.Where(g => g.Sections.Count > 0)
 		.ToList();
@@ -144,7 +144,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private static IReadOnlyList<SettingsSection> InMenuOrder(IEnumerable<SettingsSection> sections)
 	{
 		var list = sections.ToList();
-		var order = GroupOrder.SelectMany(g => g.Pages).ToList();
+		var order = GroupOrder.SelectMany(g => g.Keys).ToList();
 		return list.OrderBy(s => { var at = order.IndexOf(s.Key); return at < 0 ? int.MaxValue : at; }).ToList();
 	}
 

@@ -136,7 +136,7 @@ public sealed partial class StockViewModel(ShellViewModel shell, StoreApi api, S
     private Task LoadPageAsync(int page) => RunAsync(async () =>
     {
         // Those who can't see cost see no arriving count at all.
-        Arriving = CanSeeCost ? (await api.IncomingTransfersAsync(waitingOnly: false)).Count : 0;
+        Arriving = CanSeeCost ? (await api.IncomingTransfersAsync(all: true)).Count : 0;
         var paged = await api.StockAsync(Query, Filters.Filter, page, Pager.PageSize);
         Balances.Clear();
         foreach (var balance in paged.Items) Balances.Add(balance);
@@ -175,7 +175,7 @@ public sealed partial class StockViewModel(ShellViewModel shell, StoreApi api, S
             rows,
             string.Join(" · ", new[] { string.IsNullOrWhiteSpace(Query) ? null : $"\"{Query.Trim()}\"", Filters.Text }
                 .Where(x => !string.IsNullOrEmpty(x))),
-            truncated: rows.Count < total, showCost: CanSeeCost, words: ReportWords,
-            forSpreadsheet: ForSpreadsheet);
+            partial: rows.Count < total, withCost: CanSeeCost, words: ReportWords,
+            spreadsheet: ForSpreadsheet);
     }
 }

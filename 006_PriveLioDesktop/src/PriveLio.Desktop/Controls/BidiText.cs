@@ -33,7 +33,7 @@ public static class BidiText
     /// appended after each run of RTL characters. For an all-LTR string it is returned
     /// unchanged; a null one comes back empty.
     /// </summary>
-    public static string Safe(string? text)
+    public static string Safe(this string? text)
     {
         if (string.IsNullOrEmpty(text) || !text.Any(IsRtl))
         {

@@ -98,7 +98,7 @@ public sealed class ReceiptPrinter(StoreApi api, Session session, TerminalSettin
         {
             await PrintAsync(session.WithLogo(doc), settings.PrinterName, settings.PrintMode,
                 settings.Profile(session.ShopReceipt));
-            await api.UpdatePrintJobAsync(job.Id, new UpdatePrintJobRequest("sent"));
+            await api.UpdatePrintJobAsync(job.Id, new UpdatePrintJobRequest("sent", null));
             var message = job.CopyNumber > 0
                 ? $"Duplicate copy {job.CopyNumber} sent to the printer."
                 : "Receipt sent to the printer.";
@@ -167,7 +167,7 @@ public sealed class ReceiptPrinter(StoreApi api, Session session, TerminalSettin
 /// </summary>
 public static class PrintErrors
 {
-    public static string Describe(Exception ex, string printer)
+    public static string Describe(Exception ex, string printer = "")
     {
         var name = string.IsNullOrWhiteSpace(printer) ? "the printer" : $"'{printer}'";
         return ex switch

@@ -238,7 +238,7 @@ public static class ReceiptVisual
         for (var i = 0; i < text.Length; i++)
         {
             var c = text[i];
-            var kind = ReceiptText.IsRightToLeft(c)
+            bool? kind = ReceiptText.IsRightToLeft(c)
                 ? true
                 : char.IsWhiteSpace(c) ||
                   System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) is

@@ -55,10 +55,10 @@ public sealed record ScaleDeviceSettings
 
     /// <summary>The scale's rules, in the form the domain guard takes.</summary>
     public ScaleGuardOptions GuardOptions() => new(
-        MaximumAge: TimeSpan.FromSeconds((double)MaxAgeSeconds),
+        MaxAge: TimeSpan.FromSeconds((double)MaxAgeSeconds),
         CapacityKg: CapacityKg,
         ResolutionKg: ResolutionKg,
-        ContainerTareKg: ContainerTareKg,
+        CounterTareKg: ContainerTareKg,
         SoftwareStability: SoftwareStability,
         StableSamples: StableSamples);
 

@@ -188,7 +188,7 @@ public sealed class TerminalSettings
     [JsonIgnore]
     public bool HasPrinter
         => !string.IsNullOrWhiteSpace(PrinterName)
-           && (PrinterTarget.IsNetwork(PrinterName) || PrintMode != PrintMode.Direct);
+           && (PrinterTarget.IsNetwork(PrinterName) || PrintMode != PrintMode.PreviewOnly);
 
     public string? DeviceToken()
     {

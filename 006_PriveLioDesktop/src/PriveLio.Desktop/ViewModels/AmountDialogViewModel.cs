@@ -14,9 +14,10 @@ public sealed partial class AmountDialogViewModel : DialogViewModel
     private readonly string _unit;   // "kg"
     private readonly decimal? _price; // rupees per that unit
 
-    public AmountDialogViewModel(string item, string unit, decimal? pricePerUnit)
+    public AmountDialogViewModel(string item, string unit, decimal? pricePerUnit, decimal? asked = null)
     {
         _item = item; _unit = unit; _price = pricePerUnit;
+        _amountText = asked?.ToString("0.##", CultureInfo.InvariantCulture) ?? string.Empty; // the amount asked for last time
     }
 
     public override string Title => "Sell by amount";
@@ -46,7 +47,7 @@ public sealed partial class AmountDialogViewModel : DialogViewModel
     }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Preview))]
-    private string _amountText = string.Empty;
+    private string _amountText;
 
     [RelayCommand]
     private void Confirm()

@@ -380,7 +380,7 @@ public sealed partial class BillingScaleEditorViewModel : DialogViewModel
             Active: Active,
             KeyCount: Whole(KeyCount, "keyCount"),
             KeyColumns: Whole(KeyColumns, "keyColumns"),
-            Version: _existing?.Version ?? 0);
+            ExpectedVersion: _existing?.Version ?? 0);
 
         if (Counter is null) bad["counterId"] = "Choose the counter the scale bills on, or add one.";
 

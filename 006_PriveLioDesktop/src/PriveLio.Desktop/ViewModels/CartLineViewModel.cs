@@ -162,7 +162,7 @@ public sealed partial class CartLineViewModel : ObservableObject
 
     /// <summary>A typed quantity: a loose base line records it as a manual
     /// measurement; a label line ignores it.</summary>
-    public void ApplyTyped(decimal qty, string? reason)
+    public void ApplyTyped(decimal qty, string? reason = null)
     {
         if (qty <= 0 || IsLabel)
         {
@@ -353,8 +353,10 @@ public sealed partial class CartLineViewModel : ObservableObject
         ProductId,
         Unit.Id,
         Qty,
+        ManualPrice: null,
         DiscountPercent: DiscountPercent is > 0 ? DiscountPercent : null,
-        BelowCostReason: BelowCostReason,
+        DiscountAmount: null,
+        DiscountReason: BelowCostReason,
         Measure: MeasureToSend);
 
     /// <summary>The same line as an order line.</summary>
@@ -362,7 +364,9 @@ public sealed partial class CartLineViewModel : ObservableObject
         ProductId,
         Unit.Id,
         Qty,
-        DiscountPercent: DiscountPercent is > 0 ? DiscountPercent : null);
+        ManualPrice: null,
+        DiscountPercent: DiscountPercent is > 0 ? DiscountPercent : null,
+        Note: null);
 
     public Services.CartStore.CartLine ToSaved() => new(
         ProductId,

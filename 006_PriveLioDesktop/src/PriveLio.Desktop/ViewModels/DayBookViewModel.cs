@@ -44,7 +44,7 @@ public sealed partial class DayBookViewModel : PageViewModel
             ClosedThrough = saved.ClosedThrough;
             Shell.Notify(saved.ClosedThrough is { } d
                 ? $"Books closed through {d:dd-MM-yyyy}."
-                : "The books are open again.", Desktop.ToastKind.Success);
+                : "The books are open again.", ToastKind.Success);
         }
     }
 
@@ -63,12 +63,12 @@ public sealed partial class DayBookViewModel : PageViewModel
         if (await Shell.ShowDialogAsync(dialog)
             && dialog.Posted is { } movement)
         {
-            Shell.Notify($"{movement.Number}: {movement.CategoryName} Rs {movement.Amount:#,##0.00} recorded.", Desktop.ToastKind.Success);
+            Shell.Notify($"{movement.Number}: {movement.CategoryName} Rs {movement.Amount:#,##0.00} recorded.", ToastKind.Success);
             await LoadAsync();
         }
         else if (dialog.DraftSaved is not null)
         {
-            Shell.Notify("Draft saved on the store server; finish it from Expenses › Drafts. Nothing is posted yet.", Desktop.ToastKind.Success);
+            Shell.Notify("Draft saved on the store server; finish it from Expenses › Drafts. Nothing is posted yet.", ToastKind.Success);
         }
     }
 
@@ -79,7 +79,7 @@ public sealed partial class DayBookViewModel : PageViewModel
         var dialog = CashTransferDialogViewModel.For(Shell, _api, _session);
         if (await Shell.ShowDialogAsync(dialog) && dialog.Posted is { } movement)
         {
-            Shell.Notify($"{movement.Number}: Rs {movement.Amount:#,##0.00} {CashTransferDialogViewModel.Done(movement)}", Desktop.ToastKind.Success);
+            Shell.Notify($"{movement.Number}: Rs {movement.Amount:#,##0.00} {CashTransferDialogViewModel.Done(movement)}", ToastKind.Success);
             await LoadAsync();
         }
     }

@@ -75,7 +75,7 @@ public sealed class VoidPrompt
 
     public async Task<VoidDocumentRequest?> AskAsync(ShellViewModel shell, Guid document, string title,
         string rule, string placeholder, string confirmTitle, IEnumerable<string> what,
-        string confirmText, Guid? counterId)
+        string confirmText, Guid? counterId = null)
     {
         var reason = new ReasonDialogViewModel(title, rule, "Continue", placeholder);
         if (!await shell.ShowDialogAsync(reason)) return null;

@@ -82,7 +82,7 @@ public sealed partial class FiscalProfileDialogViewModel : DialogViewModel
                 Route.Value,
                 Ntn, Strn,
                 RegisteredName, RegisteredAddress,
-                BusinessActivityDate: null,
+                EffectiveFrom: null,
                 OutageQueueAllowed: OutageQueue,
                 MockBehaviour: Behaviour.Value,
                 ExpectedVersion: _current.Version != 0 ? _current.Version : null))))

@@ -161,7 +161,7 @@ public sealed partial class HeldBillsDialogViewModel : DialogViewModel
             {
                 var at = Rows.IndexOf(row);
                 Rows[at] = new HeldBillRow(moved, null, _session.Counter.Id, _anyCounter, _counterId == _session.Counter.Id,
-                    _session.Store.WalkIn?.Name ?? "Walk-in customer");
+                    _session.Store.WalkIn?.Name ?? "Walk-in customer", Rows[at].OnThisTill ? moved.Id : null);
                 Selected = Rows[at];
             }
             _shell.Notify("Held bill moved to " + to.Name + "'s list.");

@@ -162,7 +162,7 @@ public sealed partial class LabelSettingsViewModel : ObservableObject
             return;
         }
         // The first layout becomes the default — there is always one.
-        Layouts.Add(new LabelLayoutRow(layout, IsDefault: Layouts.Count == 0, MadeDefault));
+        Layouts.Add(new LabelLayoutRow(layout, isDefault: Layouts.Count == 0, MadeDefault));
     }
 
     [RelayCommand]
@@ -297,7 +297,7 @@ public sealed partial class LabelSettingsViewModel : ObservableObject
         _version = settings.Version;
         Layouts.Clear();
         foreach (var layout in settings.Layouts)
-            Layouts.Add(new LabelLayoutRow(layout, IsDefault: layout.Id == settings.DefaultLayout.Id, MadeDefault));
+            Layouts.Add(new LabelLayoutRow(layout, isDefault: layout.Id == settings.DefaultLayout.Id, MadeDefault));
         Error = null;
     }
 }

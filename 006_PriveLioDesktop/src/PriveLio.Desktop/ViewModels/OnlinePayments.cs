@@ -28,7 +28,7 @@ public sealed class OnlinePaymentRow
     {
         PaymentIntentStatusDto.Paid => this.Intent.SaleId.HasValue ? "success" : "danger",
         PaymentIntentStatusDto.Refunded => "info",
-        PaymentIntentStatusDto.AwaitingCustomer or PaymentIntentStatusDto.RequestPending => "warning",
+        PaymentIntentStatusDto.AwaitingCustomer or PaymentIntentStatusDto.Created => "warning",
         _ => "muted",
     };
 
@@ -172,7 +172,7 @@ public sealed partial class OnlinePaymentsViewModel : PageViewModel
         PaymentIntentDto? handed = null;
         if (await this.RunAsync(async () => handed = await this.api.AssignPaymentIntentAsync(row.Intent.Id, new AssignPaymentIntentRequest(command, row.Intent.Version))) && handed is not null)
         {
-            this.carts.SaveCurrent(this.session.Counter.Id, new CartStore.Cart(Guid.NewGuid(), null, null, [], DateTime.UtcNow, null, PaymentIntentId: handed.Id, PaymentIntentCommandId: command));
+            this.carts.SaveCurrent(this.session.Counter.Id, new CartStore.Cart(Guid.NewGuid(), null, null, [], DateTime.UtcNow, null, PaymentIntentId: handed.Id, BillCommandId: command));
             await this.Shell.NavigateAsync("pos");
         }
     }

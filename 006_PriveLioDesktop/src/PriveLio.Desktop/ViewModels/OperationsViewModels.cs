@@ -77,7 +77,7 @@ public sealed partial class OpeningCorrectionDialogViewModel : DialogViewModel
 
     public async Task LoadAsync() => await TryAsync(async () =>
     {
-        foreach (var d in (await _api.AdjustmentsAsync(kind: "opening", limit: 200, status: "posted"))
+        foreach (var d in (await _api.AdjustmentsAsync(from: null, to: null, kind: "opening", take: 200, status: "posted"))
                      .OrderByDescending(a => a.PostedAtUtc))
         {
             Openings.Add(d);
@@ -121,14 +121,14 @@ public sealed partial class OpeningCorrectionDialogViewModel : DialogViewModel
             }
 
             lines.Add(new StockAdjustmentLineInput(
-                row.Line.ProductId, row.Line.BaseUnitId, qty, OpeningLineId: row.Line.LineId));
+                row.Line.ProductId, row.Line.BaseUnitId, qty, null, null, CorrectsLineId: row.Line.LineId));
         }
 
         if (lines.Count == 0) { Error = "Enter how many to take back on at least one line."; return; }
         if (string.IsNullOrWhiteSpace(Reason)) { Error = "Say why (e.g. opening stock entered twice)."; return; }
 
         if (await TryAsync(async () => Posted = await _api.PostAdjustmentAsync(new PostStockAdjustmentRequest(
-            _commandId, AdjustmentKindDto.OpeningCorrection, lines, Reason.Trim(), OpeningId: opening.Id))))
+            _commandId, AdjustmentKindDto.OpeningCorrection, lines, Reason.Trim(), CorrectsAdjustmentId: opening.Id))))
         { Complete(); }
     }
 

@@ -17,6 +17,17 @@ public sealed partial class OwnerCashDialogViewModel : DialogViewModel
     private readonly Guid _counterId;
     private readonly Guid _commandId;
 
+    public OwnerCashDialogViewModel(StoreApi api, Guid counterId, StoreInfoDto store, string mode)
+    {
+        _api = api;
+        _counterId = counterId;
+        _commandId = Guid.NewGuid();
+        this.mode = mode;
+        throughDrawer = true;
+        Account = new MoneyAccountChoice(store);
+        Account.Of(MoneyAccountKindDto.Bank, MoneyAccountKindDto.EasyPaisa, MoneyAccountKindDto.JazzCash);
+    }
+
     public override string Title => "The owner's own cash";
     public override double Width => 540;
 

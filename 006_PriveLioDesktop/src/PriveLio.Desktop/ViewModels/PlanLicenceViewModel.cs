@@ -87,8 +87,8 @@ public sealed partial class PlanLicenceViewModel : PageViewModel
                 new UsageRow("Counters (tills) open", "bi-shop", u.Counters, u.MaxCounters),
                 u.OwnerNotCounted
                     ? new UsageRow("Staff logins", "bi-people", u.Staff, u.MaxStaff,
-                        Detail: " staff logins (owner not counted)",
-                        Consolidated: u.StaffTotal is not { } total || total == u.MaxStaff
+                        Unit: " staff logins (owner not counted)",
+                        More: u.StaffTotal is not { } total || total == u.MaxStaff
                             ? null
                             : $"{total} for the whole business, shared between its branches")
                     : new UsageRow("Staff accounts active", "bi-people", u.Staff, u.MaxStaff),

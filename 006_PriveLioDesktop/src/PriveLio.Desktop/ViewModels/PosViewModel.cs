@@ -1098,7 +1098,7 @@ public sealed partial class PosViewModel : PageViewModel
         ResetApproval();
         LastSale = sale;
         LastReceipt = TextReceiptRenderer.Render(
-            _session.WithLogo(ReceiptBuilder.ForSale(sale, _session.PrintStore, 1)), _session.ReceiptColumns);
+            _session.WithLogo(ReceiptBuilder.ForSale(sale, _session.PrintStore, 0)), _session.ReceiptColumns);
         var cash = request.Payments.Where(p => p.Tender == TenderDto.Cash).Sum(p => p.Amount);
         Shell.Notify($"{sale.Number} saved: Rs {sale.Total:#,##0.00}.", ToastKind.Success,
             request.CashTendered > cash ? $"Change Rs {request.CashTendered - cash:#,##0.00}." : null);
@@ -1399,7 +1399,7 @@ public sealed partial class PosViewModel : PageViewModel
         var snapshot = Snapshot();
         try
         {
-            await _api.HoldBillAsync(HeldBillHandOver.Request(snapshot, _session.Counter.Id));
+            await _api.HoldBillAsync(HeldBillHandOver.Request(snapshot, _session.Counter.Id, false));
             Shell.StoreReachable = true;
             ResetCart();
             Shell.Notify("Bill held on the store PC" + (note is null ? string.Empty : ": " + note) + ". It reserves no stock.",
@@ -1943,7 +1943,7 @@ public sealed partial class PosViewModel : PageViewModel
 
         if (mode == "empty")
         {
-            _scale.Simulate(0, stable: true, underload: false);
+            _scale.Simulate(0, stable: true, overload: false);
             return;
         }
 
@@ -1954,7 +1954,7 @@ public sealed partial class PosViewModel : PageViewModel
             return;
         }
 
-        _scale.Simulate(kg, stable: mode != "moving", underload: false);
+        _scale.Simulate(kg, stable: mode != "moving", overload: false);
     }
 
     // ---- sell by amount ----

@@ -342,7 +342,7 @@ public sealed partial class PricingViewModel : PageViewModel
         if (await RunAsync(async () =>
             {
                 await api.SaveQuantityBreaksAsync(product.Id, new SaveQuantityBreaksRequest(
-                    existing.Append(new QuantityBreakInput(unit.Id, min, price)).ToList()));
+                    existing.Append(new QuantityBreakInput(unit.Id, min, price, null, null)).ToList()));
             }))
         {
             BreakMinQty = string.Empty;

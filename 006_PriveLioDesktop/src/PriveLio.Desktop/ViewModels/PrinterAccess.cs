@@ -36,7 +36,7 @@ public static class RawLabels
     {
         if (PrinterTarget.IsNetwork(target))
         {
-            await NetworkPrinter.SendAsync(target, bytes);
+            await NetworkPrinter.SendAsync(target, bytes, CancellationToken.None);
             return;
         }
 

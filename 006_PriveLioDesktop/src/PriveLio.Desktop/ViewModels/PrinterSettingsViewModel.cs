@@ -362,7 +362,7 @@ public sealed partial class PrinterSettingsViewModel : ObservableObject
             return;
         if (LabelTarget(out var labelAddressError) is null)
         {
-            Errors = new ErrorBag(new() { ["labelAddress"] = labelAddressError! });
+            Errors = new ErrorBag(new Dictionary<string, string> { ["labelAddress"] = labelAddressError! });
             _notify("Please correct the highlighted fields. Nothing was saved.", ToastKind.Warning, null);
             return;
         }
@@ -479,7 +479,7 @@ public sealed partial class PrinterSettingsViewModel : ObservableObject
             return PrinterChoice?.Value ?? string.Empty;
         if (!PrinterTarget.TryNormalizeNetwork(PrinterAddress, out var normalized, out var error))
         {
-            Errors = new ErrorBag(new() { ["printer"] = error! });
+            Errors = new ErrorBag(new Dictionary<string, string> { ["printer"] = error! });
             return null;
         }
 
@@ -588,7 +588,7 @@ public sealed partial class PrinterSettingsViewModel : ObservableObject
             var target = LabelTarget(out var addressError);
             if (target is not { Length: > 0 })
             {
-                Errors = new ErrorBag(new() { ["labelAddress"] = addressError ?? "Enter the label printer's IP address, like 192.168.1.60." });
+                Errors = new ErrorBag(new Dictionary<string, string> { ["labelAddress"] = addressError ?? "Enter the label printer's IP address, like 192.168.1.60." });
                 LabelTest = new PrintTestResult(false, "Correct the label printer's address first.");
                 return;
             }

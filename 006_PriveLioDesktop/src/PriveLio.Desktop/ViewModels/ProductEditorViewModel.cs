@@ -289,7 +289,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
     /// <summary>
     /// Set when items that are not loose may carry a scale code too.
     /// </summary>
-    public bool CountedScaleCodes { get; init; }
+    public bool CountedScaleCodes { get; set; }
 
     /// <summary>
     /// Whether the scale code field shows: always for a loose item, and for a

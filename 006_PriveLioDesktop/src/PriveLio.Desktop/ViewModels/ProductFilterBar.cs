@@ -70,10 +70,9 @@ public sealed partial class ProductFilterBar : ObservableObject
 
     /// <summary>The page query's input: what the bar selects, with no search text.</summary>
     public ProductFilter Filter => new(
-        Search: null,
         BrandId: Brand?.Id,
         Category: Category?.Value,
-        Sold: Selling.Value switch
+        Loose: Selling.Value switch
         {
             "loose" => true,
             "packed" => false,
@@ -81,7 +80,7 @@ public sealed partial class ProductFilterBar : ObservableObject
         },
         Status: Status.Value,
         Stock: Stock.Value,
-        PlaceId: Place?.Id,
+        LocationId: Place?.Id,
         // Untouched, the review filter is not applied at all.
         NeedsReview: NeedsReview ? true : null);
 

@@ -197,7 +197,7 @@ public sealed partial class ProductPageViewModel : ExportPageViewModel
     {
         if (Tab == "movements")
         {
-            var result = await _api.StockMovementsAsync(productId: _productId, page: page, size: Pager.PageSize);
+            var result = await _api.StockMovementsAsync(null, null, null, _productId, null, null, page, Pager.PageSize);
             Movements.Clear();
             foreach (var m in result.Items) Movements.Add(new MovementRow(m));
             Pager.Update(result.Page, result.Total);
@@ -209,7 +209,7 @@ public sealed partial class ProductPageViewModel : ExportPageViewModel
         }
         else
         {
-            var result = await _api.ProductHistoryAsync(_productId, Tab, page: page, size: Pager.PageSize);
+            var result = await _api.ProductHistoryAsync(_productId, Tab, null, null, page, Pager.PageSize);
             History.Clear();
             foreach (var r in result.Items) History.Add(new ProductHistoryRow(r, Tab == "sales"));
             Pager.Update(result.Page, result.Total);
@@ -254,7 +254,7 @@ public sealed partial class ProductPageViewModel : ExportPageViewModel
     {
         if (Product is null) return;
         var editor = new ProductEditorViewModel(_api, Product, Shell.Store.Fiscal.Mode == "pral",
-            categoryLocked: false, isNew: false) { ShowDialog = Shell.ShowDialogAsync };
+            false, false) { ShowDialog = Shell.ShowDialogAsync };
         editor.CountedScaleCodes = Shell.Store.BillingScales is > 0;
         await editor.LoadAsync();
         if (await Shell.ShowDialogAsync(editor))
@@ -269,7 +269,7 @@ public sealed partial class ProductPageViewModel : ExportPageViewModel
     private async Task AdjustAsync()
     {
         if (Product is null) return;
-        var dialog = new StockAdjustmentDialogViewModel(_api, AdjustmentKindDto.Count);
+        var dialog = new StockAdjustmentDialogViewModel(_api, AdjustmentKindDto.Increase);
         dialog.AddProductCommand.Execute(Summary(Product));
         if (await Shell.ShowDialogAsync(dialog) && dialog.Posted is { } posted)
         {

@@ -243,7 +243,7 @@ public sealed partial class PurchasesViewModel : ExportPageViewModel
 
     /// <summary>A posted bill can be moved to another supplier while it came from no purchase order, was not paid from the supplier's advance and has no posted charge that came later.</summary>
     public bool CanChangeSupplier => Session.Can("purchase.correct") && Bill is { Status: "posted", PurchaseOrderNumber: null } bill
-        && bill.PaidWith != TenderDto.SupplierAdvance
+        && bill.PaidWith != TenderDto.Advance
         && (bill.LaterCharges is not { } charges || !charges.Any(charge => charge.Status == "posted"));
 
     /// <summary>Each time this bill was moved between suppliers, in one line; null until it has been.</summary>
@@ -270,7 +270,7 @@ public sealed partial class PurchasesViewModel : ExportPageViewModel
     /// <summary>What added to a bill's cost and how, reconciling to what was charged.</summary>
     public string ChargesText => Bill is not { } bill || bill.ChargesTotal <= 0 ? null
         : $"Charges Rs {Fmt.Money(bill.ChargesTotal)} went into the items' cost {(bill.ChargesMethod == "quantity" ? "by quantity" : "by value")}: " +
-          string.Join("; ", (bill.Charges ?? []).Select(charge => $"{charge.Description ?? PurchaseCharges.Label(charge.Kind)} Rs {Fmt.Money(charge.Amount)} {(charge.OnSupplierBill ? "on their bill" : $"paid by {Fmt.Tender(charge.Tender ?? TenderDto.Counter).ToLowerInvariant()}{(charge.MoneyAccount is { } account ? " from " + account : "")}")}")) + ".";
+          string.Join("; ", (bill.Charges ?? []).Select(charge => $"{charge.Description ?? PurchaseCharges.Label(charge.Kind)} Rs {Fmt.Money(charge.Amount)} {(charge.OnSupplierBill ? "on their bill" : $"paid by {Fmt.Tender(charge.Tender ?? TenderDto.Cash).ToLowerInvariant()}{(charge.MoneyAccount is { } account ? " from " + account : "")}")}")) + ".";
 
     /// <summary>Posted, with no posted charge that came later on it. A bill of the current business day needs the void permission; an older one needs the correct permission.</summary>
     public bool CanVoid => Bill is { Status: "posted" } bill && (bill.LaterCharges is not { } voidCharges || !voidCharges.Any(charge => charge.Status == "posted"))
@@ -298,8 +298,8 @@ public sealed partial class PurchasesViewModel : ExportPageViewModel
         {
             consequences.Add(bill.PaidWith switch
             {
-                TenderDto.Counter => $"Rs {Fmt.Money(bill.PaidAmount)} paid with it in cash comes back into a drawer: take it back from the supplier.",
-                TenderDto.SupplierAdvance => $"Rs {Fmt.Money(bill.PaidAmount)} paid from the advance goes back onto it.",
+                TenderDto.Cash => $"Rs {Fmt.Money(bill.PaidAmount)} paid with it in cash comes back into a drawer: take it back from the supplier.",
+                TenderDto.Advance => $"Rs {Fmt.Money(bill.PaidAmount)} paid from the advance goes back onto it.",
                 _ => $"Rs {Fmt.Money(bill.PaidAmount)} paid with it by {Fmt.Tender(bill.PaidWith ?? TenderDto.Card).ToLowerInvariant()} is reversed in the books; get it back the same way.",
             });
         }

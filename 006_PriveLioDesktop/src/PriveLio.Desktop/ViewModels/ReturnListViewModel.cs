@@ -20,7 +20,7 @@ public sealed record ReturnListRow(ReturnSummaryDto Return, bool ManyDays)
     public string Customer => BidiText.Safe(Return.CustomerName);
 
     public string Refund => Fmt.Tender(Return.RefundTender);
-    public bool ToAccount => Return.RefundTender is TenderDto.CustomerCredit or TenderDto.IssuedCredit;
+    public bool ToAccount => Return.RefundTender is TenderDto.OnAccount or TenderDto.Advance;
 
     public string Restocked => ReturnWords.Restocked(Return.Restocked);
     public bool Damaged => Return.Restocked != "sellable";
@@ -109,8 +109,8 @@ public sealed partial class ReturnDetailViewModel : PageViewModel
     {
         null => string.Empty,
         TenderDto.Cash => "Paid from the drawer",
-        TenderDto.CustomerCredit => "Taken off the customer's khata",
-        TenderDto.IssuedCredit => "Put back on the customer's advance",
+        TenderDto.OnAccount => "Taken off the customer's khata",
+        TenderDto.Advance => "Put back on the customer's advance",
         _ => Return?.RefundMoneyAccount is { } account ? $"Paid back out of {account}" : "Paid back by the same route",
     };
 

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
+using PriveLio.Printing;
 
 namespace PriveLio.Desktop.ViewModels;
 

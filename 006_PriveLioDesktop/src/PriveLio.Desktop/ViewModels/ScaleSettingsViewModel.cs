@@ -222,12 +222,12 @@ public sealed partial class ScaleSettingsViewModel : ObservableObject
         switch (mode)
         {
             case "empty":
-                _scale.Simulate(0, stable: true, overloaded: false); break;
+                _scale.Simulate(0, stable: true, overload: false); break;
             case "overload":
-                _scale.Simulate(_scale.Options.CapacityKg + 1, stable: true, overloaded: true); break;
+                _scale.Simulate(_scale.Options.CapacityKg + 1, stable: true, overload: true); break;
             default:
                 if (Parse.Decimal(SimulatedKg) is not { } kg || kg < 0) { _notify("Type a weight in kg, such as 0.625.", ToastKind.Warning, null); return; }
-                _scale.Simulate(kg, stable: mode != "moving", overloaded: false); break;
+                _scale.Simulate(kg, stable: mode != "moving", overload: false); break;
         }
         RefreshTest();
     }

@@ -182,7 +182,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         RefuseObviousPins: RefuseObviousPins,
         LockoutTries: LockoutTries?.Value ?? 5,
         LockoutMinutes: LockoutMinutes?.Value ?? 5,
-        Version: _signInVersion,
+        ExpectedVersion: _signInVersion,
         PasswordHistory: PasswordHistory?.Value ?? 0,
         PinHistory: PinHistory?.Value ?? 0);
 

@@ -310,7 +310,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         };
 
         var columns = ReceiptLayout.Columns(r);
-        var document = ReceiptBuilder.ForSale(ReceiptBuilder.SampleSale(store, DateTime.UtcNow), store) with
+        var document = ReceiptBuilder.ForSale(ReceiptBuilder.SampleSale(store, DateTime.UtcNow), store, 0) with
         {
             Logo = _logoImage,
         };

@@ -389,6 +389,15 @@ public sealed partial class OpenShiftDialogViewModel : DialogViewModel
     [ObservableProperty]
     private string _openingFloat = "0";
 
+    public OpenShiftDialogViewModel(StoreApi api, CounterDto counter, decimal? usualFloat, OpeningHoursDto? hours)
+    {
+        _api = api;
+        _counter = counter;
+        if (usualFloat is { } usual) _openingFloat = Parse.Money(usual);
+        FloatHint = usualFloat is { } u ? $"The usual opening cash is Rs {u:#,##0}: count the drawer and change it if it differs." : "Count the cash in the drawer.";
+        HoursNotice = hours?.ShiftNotice(DateTime.Now) ?? string.Empty;
+    }
+
     public string HoursNotice { get; }
     public override string Title => "Open shift · " + _counter.Name;
     public override double Width => 440;

@@ -116,7 +116,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private IReadOnlyList<NavSection> BuildMenu()
     {
         return NavGroups.Group(Nav.Where(InMenu))
-            .Select(g => new NavSection(g.Group, [.. g.Items.Select(i => new NavEntry(i))]))
+            .Select(g => new NavSection(g.Section, [.. g.Items.Select(i => new NavEntry(i))]))
             .ToList();
     }
 
@@ -587,7 +587,7 @@ public sealed partial class ShellViewModel : ObservableObject
         }
     }
 
-    public async Task<bool> RunAsync(Func<Task> action, string? success, Action<bool>? busy = null)
+    public async Task<bool> RunAsync(Func<Task> action, string? success = null, Action<bool>? busy = null)
     {
         busy?.Invoke(true);
         try

@@ -19,7 +19,7 @@ public sealed partial class SupplierEditorDialogViewModel : DialogViewModel
     private readonly SupplierDto? _existing;
 
     /// <summary>New supplier when <paramref name="existing"/> is null.</summary>
-    public SupplierEditorDialogViewModel(StoreApi storeApi, SupplierDto? existing = null)
+    public SupplierEditorDialogViewModel(StoreApi storeApi, SupplierDto? existing = null, int? creditDays = null)
     {
         _storeApi = storeApi;
         _existing = existing;
@@ -30,7 +30,7 @@ public sealed partial class SupplierEditorDialogViewModel : DialogViewModel
             Phone = existing.Phone ?? string.Empty;
             Email = existing.Email ?? string.Empty;
             Address = existing.Address ?? string.Empty;
-            Ntn = existing.NTN ?? string.Empty;
+            Ntn = existing.Ntn ?? string.Empty;
             CreditDays = existing.CreditDays?.ToString() ?? string.Empty;
             ReturnWindowDays = existing.ReturnWindowDays?.ToString() ?? string.Empty;
             Notes = existing.Notes ?? string.Empty;
@@ -38,7 +38,8 @@ public sealed partial class SupplierEditorDialogViewModel : DialogViewModel
         else
         {
             Name = ContactPerson = Phone = Email = Address = Notes = string.Empty;
-            Ntn = CreditDays = ReturnWindowDays = string.Empty;
+            Ntn = ReturnWindowDays = string.Empty;
+            CreditDays = creditDays?.ToString() ?? string.Empty; // the shop's usual credit days
         }
     }
 
@@ -78,7 +79,7 @@ public sealed partial class SupplierEditorDialogViewModel : DialogViewModel
         var request = new SupplierUpsertRequest(
             Name, Blank(Phone), Blank(Address), Blank(Notes), _existing?.Version,
             ReturnWindowDays: returnDays, ContactPerson: Blank(ContactPerson), Email: Blank(Email),
-            NTN: Blank(Ntn), CreditDays: creditDays);
+            Ntn: Blank(Ntn), CreditDays: creditDays);
 
         if (!await TryAsync(async () =>
         {

@@ -19,4 +19,6 @@ public sealed partial class UnitRow : ObservableObject
     [ObservableProperty] private string _wholesale = string.Empty;
     [ObservableProperty] private string _barcodes = string.Empty;
     public Guid? Id { get; init; }
+
+    public bool IsExisting => Id is not null;
 }

@@ -77,7 +77,7 @@ public sealed partial class TransfersViewModel(ShellViewModel shell, StoreApi ap
     [RelayCommand]
     private async Task MoveAsync()
     {
-        var d = new TransferDialogViewModel(api, editor: true);
+        var d = new TransferDialogViewModel(api, showRecent: true);
         await d.LoadAsync(false);
         if (!await Shell.ShowDialogAsync(d) || d.Posted == null) return;
         Shell.Notify($"{d.Posted.Number}: {d.Posted.Lines.Count} item(s) moved from {d.Posted.From} to {d.Posted.To}.",
@@ -88,7 +88,7 @@ public sealed partial class TransfersViewModel(ShellViewModel shell, StoreApi ap
     [RelayCommand]
     private async Task SendAsync()
     {
-        var d = new SendToBranchDialogViewModel(api, manager: (request, what) =>
+        var d = new SendToBranchDialogViewModel(api, askManager: (request, what) =>
             BranchTransferAsk.ManagerAsync(Shell, api, request, what));
         await d.LoadAsync();
         if (!await Shell.ShowDialogAsync(d) || d.Sent == null) return;

@@ -49,8 +49,8 @@ public sealed partial class BranchTransfersDialogViewModel : DialogViewModel
 
         var lots = row.Lots is { Count: > 0 } kept ? kept : [new LotInput(null, null, count)];
         var dialog = new LotSplitDialogViewModel(row.DisplayTitle, count, row.Line.BaseUnitCode,
-            lots, DateOnly.FromDateTime(DateTime.Today), dated: false, allowEmpty: false,
-            reason: $"The sending branch did not send the expiry dates. Enter each date on the packs "
+            lots, DateOnly.FromDateTime(DateTime.Today), dateRequired: false,
+            intro: $"The sending branch did not send the expiry dates. Enter each date on the packs "
                     + $"(and batch, if printed); the lots must add up to the "
                     + $"{count.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} "
                     + $"{row.Line.BaseUnitCode} counted in. A lot left without a date is kept as \"no date\".");

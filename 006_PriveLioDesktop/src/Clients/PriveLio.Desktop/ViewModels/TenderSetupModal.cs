@@ -126,7 +126,7 @@ public sealed partial class TenderSettingRow : ObservableObject
 
         // The deposit choices are this row's tender's money accounts. On a row with no
         // account of its own there is nothing to choose.
-        var choice = new MoneyAccountChoice(accounts, new PaymentSettingsDto(new[] { rule }));
+        var choice = new MoneyAccountChoice(accounts, new PaymentSettingsDto(new[] { rule }, 0));
         choice.For(HasAccount ? Tender : null);
 
         Accounts = choice.Options;

@@ -76,7 +76,7 @@ public static class AuditWords
         "sale" => "Bill",
         "sale_return" => "Return",
         "purchase" => "Purchase",
-        _ => new Words().Convert(entityType, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture) as string ?? entityType,
+        _ => entityType.Length == 0 ? entityType : char.ToUpperInvariant(entityType[0]) + entityType[1..].Replace('_', ' '),
     };
 }
 

@@ -164,7 +164,7 @@ public sealed partial class ExpensesViewModel : ExportPageViewModel
         {
             m.Tender == TenderDto.Cash
                 ? $"Rs {Fmt.Money(m.Amount)} in cash comes back into a drawer (its own shift's while open, otherwise this counter's)."
-                : $"Rs {Fmt.Money(m.Amount)} paid by {Fmt.Tender(m.Tender).ToLowerInvariant()} is reversed in the books; get it back the same way.",
+                : $"Rs {Fmt.Money(m.Amount)} paid by {Fmt.Tender(m.Tender ?? TenderDto.Cash).ToLowerInvariant()} is reversed in the books; get it back the same way.",
             "It leaves the expenses and the profit for today.",
         };
         var request = await _void.AskAsync(

@@ -60,7 +60,7 @@ public sealed record SaleRow(SaleSummaryDto Sale, bool ManyDays)
     public string Customer => BidiText.Safe(Sale.CustomerName);
     // Who the sale was for, apart from who served.
     public string? Buyer =>
-        string.Join(" · ", (IEnumerable<string?>)[Sale.BuyerName is { Length: > 0 } n ? BidiText.Safe(n) : null, WalkInBuyer.MaskPhone(Sale.BuyerPhone)]
+        string.Join(" · ", new[] { Sale.BuyerName is { Length: > 0 } n ? BidiText.Safe(n) : null, WalkInBuyer.MaskPhone(Sale.BuyerPhone) }
             .Where(p => !string.IsNullOrEmpty(p))) is { Length: > 0 } b ? b : null;
     public string Cashier => Sale.StaffName;
     public string Counter => Sale.CounterCode ?? string.Empty;

@@ -16,7 +16,7 @@ public sealed record MoneyAccountRow(MoneyAccountDto Account, bool IsDefaultFor)
     public string Icon => Account.Kind switch
     {
         MoneyAccountKindDto.Bank => "bi-bank",
-        MoneyAccountKindDto.Card => "bi-credit-card",
+        MoneyAccountKindDto.CardSettlement => "bi-credit-card",
         _ => "bi-phone",
     };
 

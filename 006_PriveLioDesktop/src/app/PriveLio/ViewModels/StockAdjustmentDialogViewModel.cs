@@ -54,7 +54,7 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
             {
                 if (!details.TryGetValue(l.ProductId, out var detail))
                     details[l.ProductId] = detail = await _api.ProductAsync(l.ProductId);
-                var row = new AdjustmentLineRow(ProductDtos.ToSummary(detail));
+                var row = new AdjustmentLineRow(ProductDtos.ToSummary(detail, null));
                 row.Unit = row.Units.FirstOrDefault(u => u.Id == l.UnitId) ?? row.Unit;
                 row.Qty = DraftText.Input(l.Qty);
                 row.UnitCost = l.UnitCost is { } c ? DraftText.Input(c) : string.Empty;
@@ -106,7 +106,7 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
         if (await TryAsync(async () =>
         {
             DraftSaved = await _api.SaveDraftAsync(Draft?.Id ?? _newDraftId,
-                new SaveDraftRequest("stock_adjustment", Draft?.Version ?? 0, StockAdjustment: content));
+                new SaveDraftRequest("stock_adjustment", Draft?.Version ?? 0, Adjustment: content));
         })) Complete();
     }
 

@@ -284,7 +284,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
         {
             Sale = await _api.SaleAsync(_saleId);
             Receipt = TextReceiptRenderer.Render(
-                _session.WithLogo(ReceiptBuilder.ForSale(Sale, _session.PrintStore)),
+                _session.WithLogo(ReceiptBuilder.ForSale(Sale, _session.PrintStore, 0)),
                 _session.ReceiptColumns);
         });
     }
@@ -316,9 +316,9 @@ public sealed partial class SaleDetailViewModel : PageViewModel
 
         var reason = new ReasonDialogViewModel(
             title: "Void " + sale.Number,
-            body: "Only today's bills with nothing returned can be voided. The bill stays on record, marked VOIDED; later corrections are returns.",
-            confirm: "Continue",
-            hint: "e.g. wrong items, customer changed their mind");
+            message: "Only today's bills with nothing returned can be voided. The bill stays on record, marked VOIDED; later corrections are returns.",
+            confirmText: "Continue",
+            placeholder: "e.g. wrong items, customer changed their mind");
         if (!await Shell.ShowDialogAsync(reason))
         {
             return;
@@ -336,7 +336,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
                 $"{PriveLio.Contracts.V1.GatewayProviders.Name(gatewayPayments[0].GatewayProvider!)}. Refund it in the gateway's " +
                 "merchant portal (PriveLio does not send refunds), then enter that refund's reference.",
                 "Continue",
-                hint: "Refund reference");
+                placeholder: "Refund reference");
             if (!await Shell.ShowDialogAsync(refundNote))
             {
                 return;
@@ -363,7 +363,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
         }
 
         if (sale.Payments.Any(p => p.Tender
-                is TenderDto.Card or TenderDto.BankTransfer or TenderDto.Wallet or TenderDto.OnlineTransfer
+                is TenderDto.Card or TenderDto.BankTransfer or TenderDto.EasyPaisa or TenderDto.JazzCash
                 && p.GatewayProvider is null))
         {
             effects.Add("Card, bank and wallet payments are reversed in the books; pay those back the same way.");

@@ -113,9 +113,7 @@ public static class InstalledPrinters
                     queue.FullName,
                     Read(() => queue.QueueDriver?.Name),
                     Read(() => queue.QueuePort?.Name),
-                    IsDefault: string.Equals(queue.FullName, defaultName, StringComparison.OrdinalIgnoreCase),
-                    Inferred: false,
-                    JobsWaiting: 0)));
+                    IsDefault: string.Equals(queue.FullName, defaultName, StringComparison.OrdinalIgnoreCase))));
             }
         }
         return Printing.PrinterDetection.Rank(printers);

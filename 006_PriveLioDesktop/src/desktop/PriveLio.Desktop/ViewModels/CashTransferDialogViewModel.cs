@@ -42,11 +42,27 @@ public sealed partial class CashTransferDialogViewModel : DialogViewModel
         }
     }
 
+    public CashTransferDialogViewModel(StoreApi api, Guid counterId, StoreInfoDto store,
+        Func<PostCashTransferRequest, string, Task<Guid?>>? askManager, bool mayMoveLarge)
+    {
+        _api = api;
+        _counterId = counterId;
+        _askManager = askManager;
+        _mayMoveLarge = mayMoveLarge;
+        _approvalFrom = store.Cash?.TransferApprovalFrom;
+        MoneyAccountKindDto[] kinds = [MoneyAccountKindDto.Bank, MoneyAccountKindDto.CardSettlement, MoneyAccountKindDto.EasyPaisa, MoneyAccountKindDto.JazzCash];
+        Account = new MoneyAccountChoice(store);
+        Account.Of(kinds);
+        To = new MoneyAccountChoice(store);
+        To.Of(kinds);
+        CanMoveBetween = Account.Options.Count > 1;
+    }
+
     public static CashTransferDialogViewModel For(ShellViewModel shell, StoreApi api, Session session) =>
         new(api, session.Counter.Id, session.Store, async (request, what) =>
             (await ManagerApproval.AskAsync(shell, api, new CreateApprovalRequest(
-                "cash_move", ["cash.move_large"],
-                CashMovement: request), what))?.Id,
+                "cash_move", ["cash.move_large"], Guid.Empty, string.Empty,
+                CashTransfer: request), what))?.Id,
             session.Can("cash.move_large"));
 
     public override string Title => "Cash and the bank";

@@ -206,7 +206,7 @@ public sealed partial class RestoreWizardViewModel : DialogViewModel
                 if (file.FilePath is { } path)
                 {
                     Progress = "Sending the file to the store server…";
-                    uploadId = (await _api.UploadBackupAsync(path)).UploadId;
+                    uploadId = (await _api.UploadBackupAsync(path, CancellationToken.None)).UploadId;
                 }
 
                 Progress = "Checking the backup…";

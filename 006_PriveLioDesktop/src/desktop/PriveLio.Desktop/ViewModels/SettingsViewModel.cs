@@ -108,7 +108,7 @@ public sealed partial class SettingsViewModel : PageViewModel
             "Stop copying backups to PriveLio Cloud?",
             "New backups stay on this PC (and in the second folder). The copies already "
             + "on PriveLio Cloud stay there until its retention removes them.",
-            confirmLabel: "Stop copying");
+            confirmText: "Stop copying");
         if (await Shell.ShowDialogAsync(confirm))
         {
             await SaveCloudCopyAsync(

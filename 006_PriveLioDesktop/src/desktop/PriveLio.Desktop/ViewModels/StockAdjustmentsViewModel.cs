@@ -156,7 +156,7 @@ public sealed partial class StockAdjustmentsViewModel : ExportPageViewModel
         {
             Adjustment.Kind switch
             {
-                AdjustmentKindDto.Decrease or AdjustmentKindDto.WriteOff =>
+                AdjustmentKindDto.Decrease or AdjustmentKindDto.Decrease =>
                     "The stock it took out comes back at the value it left with.",
                 AdjustmentKindDto.MarkDamaged => "The stock it marked damaged is sellable again.",
                 _ => "The stock it added goes back out; all of it must still be here, none sold or moved since.",

@@ -238,7 +238,7 @@ public sealed partial class StockMovementsViewModel : ExportPageViewModel
             Person?.Id is null ? null : Person.Label,
         }.Where(s => s is not null));
 
-        return ReportDocs.StockMovements(all, narrowing, truncated: all.Count < total,
-            canSeeCost: CanSeeCost, ReportWords);
+        return ReportDocs.StockMovements(all, narrowing, partial: all.Count < total,
+            withCost: CanSeeCost, words: ReportWords);
     }
 }

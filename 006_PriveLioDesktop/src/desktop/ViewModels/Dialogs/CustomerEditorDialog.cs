@@ -203,3 +203,10 @@ public sealed partial class CustomerEditorDialogViewModel : DialogViewModel
 /// none, which is sent as exactly that.
 /// </summary>
 public sealed record PriceListChoice(Guid? Id, string Label);
+
+/// <summary>The kinds of customer, as the store server reads them.</summary>
+public static class CustomerKind
+{
+    public const string Ordinary = "retail";
+    public static IReadOnlyList<string> All { get; } = [Ordinary, "wholesale", "institution"];
+}

@@ -217,7 +217,7 @@ public sealed partial class LabelDesignerViewModel : DialogViewModel
                              Align: "center"),
             "shop" => new(kind, 2, 1, w - 4, 4, 7, true, Align: "center"),
             "date" => new(kind, Half(w), h - 5, Half(w) - 2, 3.5m, 7, Align: "right",
-                          Text: "Exp", DateSource: "expiry"),
+                          Text: "Exp", Date: "expiry"),
             "text" => new(kind, 2, 2, Half(w), 4, 8, Text: "Your words"),
             "line" => new(kind, 2, Half(h), w - 4, 0.3m, 8),
             _ => new(kind, 0.5m, 0.5m, w - 1, h - 1, 8),

@@ -58,6 +58,11 @@ public sealed partial record PcAccessDto(
     // The pills are the identity; the word is not — that one is set on the computer itself.
     public override int GetHashCode() => HashCode.Combine(DeviceId, Use, Roles.Count);
 
+    /// <summary>What this computer is for and who may use it, in words ("till only, for Cashiers").</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Summary => PcUses.Label(Use).ToLowerInvariant() + ", for "
+        + (StaffRoles.All.All(Roles.Contains) ? "everyone" : Roles.Count == 0 ? "nobody" : string.Join(", ", Roles.Select(StaffRoles.Label)));
+
     /// <summary>Whether this computer may be used by a staff member holding <paramref name="role"/>.</summary>
     public bool Allows(string role) => (IsStorePc && role == "owner")
         || Roles.Contains(role, StringComparer.OrdinalIgnoreCase);

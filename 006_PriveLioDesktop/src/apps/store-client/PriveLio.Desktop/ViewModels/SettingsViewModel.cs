@@ -161,14 +161,14 @@ public sealed partial class SettingsViewModel : PageViewModel
         }
 
         return (new SaveSmsReminderSettingsRequest(
-            clearKey ? null : Trim(SmsApiKey),
+            clearKey ? null : TrimmedOrNull(SmsApiKey),
             clearKey,
-            Trim(SmsSender),
-            Trim(SmsTemplate),
-            Trim(SmsNameVariable),
-            Trim(SmsAmountVariable),
-            Trim(SmsShopVariable),
-            Trim(SmsDaysVariable),
+            TrimmedOrNull(SmsSender),
+            TrimmedOrNull(SmsTemplate),
+            TrimmedOrNull(SmsNameVariable),
+            TrimmedOrNull(SmsAmountVariable),
+            TrimmedOrNull(SmsShopVariable),
+            TrimmedOrNull(SmsDaysVariable),
             minDays!.Value,
             _smsVersion), ErrorBag.Empty);
     }
@@ -230,8 +230,8 @@ public sealed partial class SettingsViewModel : PageViewModel
     /// </summary>
     public void FillMoneyAccounts(IReadOnlyList<MoneyAccountDto> accounts, PaymentSettingsDto? payments)
     {
-        var mapped = (payments ?? PaymentSettingsDto.Default).Tenders.Where(t => t.AccountId is not null)
-            .Select(t => t.AccountId!.Value).ToHashSet();
+        var mapped = (payments ?? PaymentSettingsDto.Default).Tenders.Where(t => t.DefaultMoneyAccountId is not null)
+            .Select(t => t.DefaultMoneyAccountId!.Value).ToHashSet();
         MoneyAccountRows.Clear();
         foreach (var account in accounts)
         {

@@ -22,6 +22,16 @@ public sealed partial class ReturnDialogViewModel(
     private readonly Guid _sessionId = sessionId;
     private readonly Func<PostReturnRequest, Task<Guid?>>? _approver = approver;
 
+    public ReturnDialogViewModel(StoreApi api, SaleDto sale, IReadOnlyList<ReturnRow> rows, Guid counterId,
+        Func<PostReturnRequest, Task<Guid?>>? approver, StoreInfoDto store) : this(api, sale, counterId, approver)
+    {
+        Rows = rows;
+        Account = new MoneyAccountChoice(store);
+        RefundTenders = sale.Payments.Select(p => p.Tender).Prepend(TenderDto.Cash).Distinct().ToList();
+        RefundTender = RefundTenders[0];
+        Account.For(RefundTender, sale.Payments.FirstOrDefault(p => p.Tender == RefundTender)?.MoneyAccountId);
+    }
+
     public MoneyAccountChoice Account { get; }
 
     public IReadOnlyList<ReturnRow> Rows { get; }
@@ -109,7 +119,7 @@ public sealed partial class ReturnDialogViewModel(
             Reason,
             ApprovalId: null,
             Account.Id,
-            GatewayRefundReference: string.IsNullOrWhiteSpace(RefundReference) ? null : RefundReference.Trim());
+            RefundReference: string.IsNullOrWhiteSpace(RefundReference) ? null : RefundReference.Trim());
         if (_approver is not null)
         {
             // Under a configured approval rule a manager's identity must travel with the request

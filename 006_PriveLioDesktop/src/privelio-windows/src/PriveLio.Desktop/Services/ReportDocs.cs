@@ -16,7 +16,7 @@ public static class ReportDocs
     internal static DocumentWords? Keep(DocumentWords w) => w.HasUrdu ? w : null;
 
     /// <summary>A tender's name, in Urdu too when the words carry it.</summary>
-    internal static string Tender(TenderDto? tender, DocumentWords w) => w.HasUrdu ? w.Tender(tender) : Fmt.Tender(tender);
+    internal static string Tender(TenderDto? tender, DocumentWords w) => tender is not { } t ? "—" : w.HasUrdu ? w.Tender(t) : Fmt.Tender(t);
 
     private static string Date(DateOnly d) => d.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
 
