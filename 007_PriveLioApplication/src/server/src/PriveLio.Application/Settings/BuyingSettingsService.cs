@@ -1,6 +1,7 @@
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Identity;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 
@@ -235,6 +236,5 @@ public sealed class BuyingSettingsService
 
     /// <summary>The transfer choices a row holds.</summary>
     public static TransferSettingsDto TransfersOf(StoreSettings s) => new(
-        s.TransferSendApproval, s.TransferReceiveShort, s.TransfersVersion,
-        SendingApprovalAvailable: false);
+        s.TransferSendApproval, s.TransferReceiveShort, s.TransfersVersion);
 }
