@@ -90,7 +90,7 @@ public partial class App : Application
         if (e.Args.Contains("--snapshot"))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            Shutdown(await Dev.Snapshot.RunAsync(services, e.Args));
+            Shutdown(await Dev.Snapshot.RunAsync(e.Args, services));
             return;
         }
 
