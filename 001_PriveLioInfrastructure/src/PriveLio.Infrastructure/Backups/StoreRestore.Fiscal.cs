@@ -19,7 +19,7 @@ public static partial class StoreRestore
         foreach (var doc in docs)
         {
             doc.Attempts += 1;
-            doc.Status = FiscalStatus.Unknown;
+            doc.Status = FiscalStatus.UnknownOutcome;
             doc.LastMessage = FiscalRestoredMessage;
             doc.NextAttemptAtUtc = null;
             doc.UpdatedAtUtc = now;
@@ -29,7 +29,7 @@ public static partial class StoreRestore
                 StartedAtUtc = now, FinishedAtUtc = now, Outcome = "unknown", Message = FiscalRestoredMessage,
             });
             if (doc.Kind == FiscalDocumentKind.Sale && doc.SaleId is { } saleId)
-                (await db.Sales.SingleAsync(s => s.Id == saleId, ct)).FiscalStatus = FiscalStatus.Unknown;
+                (await db.Sales.SingleAsync(s => s.Id == saleId, ct)).FiscalStatus = FiscalStatus.UnknownOutcome;
         }
         return docs.Count;
     }

@@ -5,7 +5,7 @@ public sealed class CloudBackupUpload
     public Guid Id { get; set; }
     public DateTime BackupCreatedAtUtc { get; set; }
     public long Bytes { get; set; }
-    public Guid CloudId { get; set; }
+    public Guid? CloudId { get; set; }
     public DateTime? CompletedAtUtc { get; set; }
     public DateTime CreatedAtUtc { get; set; }
     public string? Error { get; set; }

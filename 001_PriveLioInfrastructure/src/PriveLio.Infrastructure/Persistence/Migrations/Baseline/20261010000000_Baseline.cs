@@ -180,7 +180,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     id = table.Column<Guid>(type: "TEXT", nullable: false),
                     backup_created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     bytes = table.Column<long>(type: "INTEGER", nullable: false),
-                    cloud_id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    cloud_id = table.Column<Guid>(type: "TEXT", nullable: true),
                     completed_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     created_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     error = table.Column<string>(type: "TEXT", maxLength: 600, nullable: true),

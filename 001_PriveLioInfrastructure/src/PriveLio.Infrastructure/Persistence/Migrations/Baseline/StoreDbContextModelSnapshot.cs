@@ -8008,7 +8008,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("INTEGER")
                         .HasColumnName("bytes");
 
-                    b.Property<Guid>("CloudId")
+                    b.Property<Guid?>("CloudId")
                         .HasColumnType("TEXT")
                         .HasColumnName("cloud_id");
 
