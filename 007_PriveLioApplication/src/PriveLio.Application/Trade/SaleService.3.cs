@@ -54,14 +54,14 @@ public sealed partial class SaleService
         }
 
         var fbrDocs = db.FiscalDocuments.AsNoTracking()
-            .Where(d => d.Mode == FiscalMode.Production && d.Kind == FiscalDocumentKind.Invoice);
+            .Where(d => d.Mode == FiscalMode.Pral && d.Kind == FiscalDocumentKind.Sale);
         q = f.Status switch
         {
             "on_account" => q.Where(s => s.OnAccountAmount > 0 && s.Status == DocumentStatus.Posted),
             "returned" => q.Where(s => s.ReturnedTotal > 0),
-            "voided" => q.Where(s => s.Status == DocumentStatus.VoidSale),
-            "fbr_pending" => q.Where(s => fbrDocs.Any(d => d.SaleId == s.Id && d.Status != FiscalStatus.Deleted &&
-                                               d.Status != FiscalStatus.Transmitted)),
+            "voided" => q.Where(s => s.Status == DocumentStatus.Voided),
+            "fbr_pending" => q.Where(s => fbrDocs.Any(d => d.SaleId == s.Id && d.Status != FiscalStatus.Cancelled &&
+                                               d.Status != FiscalStatus.Accepted)),
             _ => q
         };
 
@@ -103,14 +103,13 @@ public sealed partial class SaleService
             : [];
         return new SaleListDto(rows.Select(s => new SaleSummaryDto(
             s.Id, s.Number, s.BusinessDate, s.PostedAtUtc, s.CustomerName, s.Total, s.ReturnedTotal,
-            s.Lines, s.StaffName, s.FiscalStatus, s.Fbr is { } fid ? $"/v1/fiscal/documents/{fid}/pdf" : null,
+            s.Lines, s.StaffName, Snake(s.FiscalStatus), s.Fbr,
             s.OnAccountAmount, s.CounterId is { } cid2 && counters.TryGetValue(cid2, out var code) ? code : null,
             s.CustomerId, s.Status switch
             {
                 DocumentStatus.Posted => "active",
-                DocumentStatus.Quote => "quote",
                 _ => "voided"
-            }, s.BuyerName, s.BuyerPhone, s.PriceTier == PriceTier.Wholesale ? "wholesale" : "retail")).ToList(), page, pageSize,
+            }, s.BuyerName, s.BuyerPhone, (PriceTierDto)s.PriceTier)).ToList(), page, pageSize,
             total, totals, staff);
     }
 }
