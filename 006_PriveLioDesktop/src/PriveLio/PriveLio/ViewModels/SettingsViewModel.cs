@@ -130,7 +130,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(IsBusiness), nameof(IsReceipts), nameof(IsPrinter), nameof(IsFbr), nameof(IsSystem), nameof(IsSecurity), nameof(IsBackups), nameof(IsScales), nameof(IsPreset), nameof(IsPayments), nameof(IsSalesRules), nameof(IsCash), nameof(IsAlerts), nameof(IsAppearance), nameof(IsMoneyAccounts), nameof(ShowsGatewaySection), nameof(IsLabels), nameof(IsProducts), nameof(IsBuying), nameof(IsPcAccess), nameof(IsHistory), nameof(InheritanceRows), nameof(HasInheritance))]
-	private SettingsSection _section = SettingsSection.Business;
+	private SettingsSection _section;
 
 	[ObservableProperty]
 	private string _businessName = "";
@@ -160,13 +160,13 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private ErrorBag _businessErrors = new();
 
 	[ObservableProperty]
-	private ChoiceOption _rounding = RoundingOptions[0];
+	private ChoiceOption _rounding;
 
 	[ObservableProperty]
-	private NumberChoice _paperWidth = WidthOptions[1];
+	private NumberChoice _paperWidth;
 
 	[ObservableProperty]
-	private NumberChoice _charsPerLine = CharsOptions[1];
+	private NumberChoice _charsPerLine;
 
 	[ObservableProperty]
 	private int _copies = 1;
@@ -305,10 +305,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(BusinessDayNote))]
-	private ChoiceOption _cutoff = new("Settings.Section.Buying.Cutoff", "Cutoff")
-	{
-	    Options = [("off", "Settings.Section.Buying.Cutoff.Option.Off"), ("warn", "Settings.Section.Buying.Cutoff.Option.Warn"), ("block", "Settings.Section.Buying.Cutoff.Option.Block")],
-	};
+	private ChoiceOption? _cutoff;
 
 	[ObservableProperty]
 	private ErrorBag _businessDayErrors = new();
@@ -317,24 +314,15 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DocumentSample))]
-	private ChoiceOption _documentLanguage = new("Settings.Section.Appearance.Document.Language", "Document language (PO wording)")
-	{
-	    Options = [("en", "Settings.Section.Appearance.Document.Language.Option.English"), ("ur", "Settings.Section.Appearance.Document.Language.Option.Urdu")],
-	};
+	private ChoiceOption? _documentLanguage;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DocumentSample))]
-	private ChoiceOption _documentDate = new("Settings.Section.Appearance.Document.Date", "Document date format")
-	{
-	    Options = [("02/09/2026", "Settings.Section.Appearance.Document.Date.Option.Slash"), ("02-09-2026", "Settings.Section.Appearance.Document.Date.Option.Dash"), ("2026-09-02", "Settings.Section.Appearance.Document.Date.Option.Iso"), ("02-Sep-2026", "Settings.Section.Appearance.Document.Date.Option.Month")],
-	};
+	private ChoiceOption? _documentDate;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DocumentSample))]
-	private ChoiceOption _documentGrouping = new("Settings.Section.Appearance.Document.Grouping", "Digit grouping")
-	{
-	    Options = [("lac", "Settings.Section.Appearance.Document.Grouping.Option.Lac"), ("thousand", "Settings.Section.Appearance.Document.Grouping.Option.Thousand")],
-	};
+	private ChoiceOption? _documentGrouping;
 
 	[ObservableProperty]
 	private ErrorBag _documentErrors = new();
@@ -356,10 +344,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(BuyingNote))]
-	private ChoiceOption _supplierTender = new("Settings.Section.Buying.SupplierTender", "Owed is paid by")
-	{
-	    Options = [("cash", "Settings.Section.Buying.SupplierTender.Option.Cash"), ("either", "Settings.Section.Buying.SupplierTender.Option.Either"), ("bank", "Settings.Section.Buying.SupplierTender.Option.Bank")],
-	};
+	private ChoiceOption? _supplierTender;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(LandedByValue), nameof(BuyingNote))]
@@ -605,7 +590,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(PresetShownText), nameof(PresetHiddenText), nameof(PresetDefaultsText), nameof(PresetChanged))]
-	private PresetChoice _chosenPreset = PresetChoice.Defaults;
+	private PresetChoice _chosenPreset;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(PresetShownText), nameof(PresetHiddenText), nameof(PresetChanged))]
@@ -858,11 +843,11 @@ public sealed partial class SettingsViewModel : PageViewModel
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(BuyerOff), nameof(BuyerOptional), nameof(BuyerRequired), nameof(WalkInNote))]
-	private string _buyerDetails = BuyerOptions.Off;
+	private string _buyerDetails;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(WalkInNote))]
-	private string _buyerRequiredFrom = BuyerOptions.Retail;
+	private string _buyerRequiredFrom;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(WalkInNote), nameof(BuyerChoicesEnabled))]
@@ -883,14 +868,14 @@ public sealed partial class SettingsViewModel : PageViewModel
 	private string _returnPattern = "";
 
 	[ObservableProperty]
-	private NumberChoice _billDigits = NumberDigits.Four;
+	private NumberChoice _billDigits;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(NumberPerCounter))]
 	private bool _numberAcrossShop;
 
 	[ObservableProperty]
-	private ChoiceOption _billRestart = NumberingRestart.Daily;
+	private ChoiceOption _billRestart;
 
 	[ObservableProperty]
 	private ErrorBag _billNumberErrors = null!;

@@ -1,9 +1,9 @@
+using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Controls;
-using PriveLio.Desktop.Printing;
 using PriveLio.Desktop.Services;
 using PriveLio.Printing;
 
@@ -144,6 +144,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
         && (s.Returns?.Count ?? 0) == 0;
 
     /// <summary>The bill's customer, when the cashier chose one to put it against.</summary>
+    public bool HasCustomer => Sale?.CustomerId is not null;
     public string CustomerText => Sale is { } s ? BidiText.Safe(s.CustomerName) : string.Empty;
 
     /// <summary>The buyer recorded on the bill, when the cashier entered a name.</summary>
@@ -487,7 +488,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
         await RunAsync(async () =>
         {
             var (printed, message) = await ReportFiles.PrintInvoiceAsync(sale, _session.PrintStore, _session.Logo?.Png, _session.Printing);
-            Shell.Notify(message, printed ? ToastKind.Success : ToastKind.Danger);
+            Shell.Notify(message, printed ? ToastKind.Success : ToastKind.Error);
         });
     }
 
@@ -506,7 +507,7 @@ public sealed partial class SaleDetailViewModel : PageViewModel
             Shell.Notify(sent!.Status == "accepted"
                     ? Sale!.Number + " is with FBR: " + sent.ProviderReference + "."
                     : Sale!.Number + ": " + sent.LastMessage,
-                sent.Status == "accepted" ? ToastKind.Success : ToastKind.Danger);
+                sent.Status == "accepted" ? ToastKind.Success : ToastKind.Error);
             await Shell.RefreshStatusAsync();
             await LoadAsync();
         }
