@@ -299,7 +299,7 @@ public sealed class LaterChargeService(IStoreDb db, UnitOfWork uow, CommandGuard
             {
                 await stock.RevalueAsync(actor, m.LocationId, m.ProductId, m.State,
                     ids.GetValueOrDefault(m.ProductId, "?"), -m.Value,
-                    MovementType.Reversal,
+                    MovementType.LaterChargeVoid,
                     new MovementSource(VoidSource, charge.Id, m.SourceLineId, businessDate),
                     new UnitSnapshot(m.UnitCode, 0m, m.Factor), ct);
             }
