@@ -10,6 +10,6 @@ public sealed class AuditEntry
     public string EntityType { get; set; } = string.Empty;
     public string? NewValuesJson { get; set; }
     public string? OldValuesJson { get; set; }
-    public string Reason { get; set; } = string.Empty;
+    public string? Reason { get; set; }
     public Guid? StaffId { get; set; }
 }

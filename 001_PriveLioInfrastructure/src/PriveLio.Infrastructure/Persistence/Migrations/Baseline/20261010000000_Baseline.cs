@@ -46,7 +46,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     entity_type = table.Column<string>(type: "TEXT", nullable: false),
                     new_values_json = table.Column<string>(type: "TEXT", nullable: true),
                     old_values_json = table.Column<string>(type: "TEXT", nullable: true),
-                    reason = table.Column<string>(type: "TEXT", nullable: false),
+                    reason = table.Column<string>(type: "TEXT", nullable: true),
                     staff_id = table.Column<Guid>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>

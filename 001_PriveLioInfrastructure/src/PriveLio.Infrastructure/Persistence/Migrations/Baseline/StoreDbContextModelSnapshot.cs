@@ -3217,7 +3217,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("old_values_json");
 
                     b.Property<string>("Reason")
-                        .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("reason");
 
