@@ -247,12 +247,12 @@ public sealed class CrashReportService
             }
             catch (Sync.CloudUnreachableException ex)
             {
-                state.Failed(now, ex.Message, options, refusal: false);
+                state.Failed(now, ex.Message, options, refused: false);
                 return new CrashUploadResult(sent, "error");
             }
             catch (Sync.CloudRefusedException ex)
             {
-                state.Failed(now, $"{ex.Message} ({ex.Code})", options, refusal: true);
+                state.Failed(now, $"{ex.Message} ({ex.Code})", options, refused: true);
                 return new CrashUploadResult(sent, "refused");
             }
 

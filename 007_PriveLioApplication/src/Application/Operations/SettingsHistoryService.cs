@@ -81,6 +81,6 @@ public sealed class SettingsHistoryService
         var sections = Sections.Where(s => counts.ContainsKey(s.Key))
             .Select(s => new SettingsSectionOptionDto(s.Key, s.Label, counts[s.Key])).ToList();
 
-        return new SettingsHistoryDto(items, total, sections);
+        return new SettingsHistoryDto(items, page, pageSize, total, sections);
     }
 }

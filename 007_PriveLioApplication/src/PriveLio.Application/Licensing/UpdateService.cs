@@ -151,7 +151,7 @@ public sealed class UpdateService(IStoreDb db, UnitOfWork uow, Audit audit, IUpd
             File.Move(staging, path, overwrite: true);
             // The tills take this installer once the store PC runs the same version.
             await File.WriteAllTextAsync(Path.Combine(Folder, TillFile), JsonSerializer.Serialize(
-                new TillInstallerDto(offer.Manifest.Version, offer.File.Name, offer.File.Size, offer.Signed), Json));
+                new TillInstallerDto(offer.Manifest.Version, offer.File.Name, offer.File.Size, offer.File.Sha256, offer.Signed), Json));
             lock (state.Sync) (state.ReadyPath, state.State, state.Message) = (path, "ready", $"PriveLio {offer.Manifest.Version} is ready to install.");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CloudRefusedException or CloudUnreachableException or HttpRequestException)

@@ -447,8 +447,8 @@ public sealed class DraftService
     public static string AdjustmentTitle(AdjustmentKindDto kind) => kind switch
     {
         AdjustmentKindDto.Opening => "Opening stock",
-        AdjustmentKindDto.Found => "Found stock",
-        AdjustmentKindDto.Lost => "Lost or written off",
+        AdjustmentKindDto.Increase => "Found stock",
+        AdjustmentKindDto.Decrease => "Lost or written off",
         _ => "Marked damaged",
     };
 

@@ -154,7 +154,6 @@ public sealed partial class LabelSettingsService(IStoreDb db, UnitOfWork uow, Au
             Date = date,
             ExpiryDays = kind == "date" && date == "expiry" ? e.ExpiryDays : 0,
             LineMm = kind == "box" ? e.LineMm : 0.3m,
-            Colour = LabelElementDto.Black,
         };
     }
 

@@ -26,7 +26,7 @@ public sealed class ProductSettingsService
         var dto = BarcodesOf(s);
         var branch = await db.Branches.AsNoTracking().SingleAsync(b => b.Id == s.BranchId, ct);
         var (number, sku, barcode) = await numbering.NextSkuAsync(s.TenantId, branch, dto, advance: false, ct);
-        dto.NextNumber = number; dto.NextSku = sku; dto.NextBarcode = barcode;
+        dto = dto with { NextNumber = number, NextSku = sku, NextBarcode = barcode };
         return dto;
     }
 
