@@ -15,12 +15,12 @@ public sealed partial class GatewaySettlementService
         var tenantId = actor.TenantId;
         var today = _clock.BusinessDate(_clock.UtcNow);
         var intents = (await _db.PaymentIntents.AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.Status == PaymentIntentStatuses.Paid)
+                .Where(x => x.TenantId == tenantId && x.Status == PaymentIntentStatus.Paid)
                 .ToListAsync(ct))
             .Where(x => x.Provider == provider)
             .ToList();
         var outstanding = intents.Where(x => x.SettlementId is null).ToList();
-        var refunds = intents.Sum(i => i.RefundAmount - i.SettledRefundAmount);
+        var refunds = intents.Sum(i => i.RefundedAmount - i.SettledRefundAmount);
         var oldest = outstanding.Where(i => i.PaidAtUtc.HasValue)
             .Select(i => _clock.BusinessDate(i.PaidAtUtc!.Value))
             .DefaultIfEmpty()

@@ -17,17 +17,16 @@ public sealed partial class GatewaySettlementService
     {
         var paid = _db.PaymentIntents.AsNoTracking()
             .Where(i => i.TenantId == tenantId && i.PaidAtUtc != null && i.SettlementId == null
-                        && (i.Status == PaymentStatus.PartiallyRefunded || i.Status == PaymentStatus.Refunded));
+                        && (i.Status == PaymentIntentStatus.Paid || i.Status == PaymentIntentStatus.Refunded));
         if (provider is not null) paid = paid.Where(i => i.Provider == provider);
         var rows = await paid.OrderBy(i => i.PaidAtUtc).Take(500).ToListAsync(ct);
 
         var sales = await SaleNumbersAsync(rows, ct);
         return rows.Select(i => new UnsettledPaymentDto(
-            i.Id, i.Provider, i.PaymentMethod?.ToStorage(), i.ProviderReference, i.Amount,
-            i.RefundedAmount - i.SettledRefundAmount,
-            BillBase(i, sales.GetValueOrDefault(InvoiceOf(i) ?? default)),
-            sales.GetValueOrDefault(InvoiceOf(i) ?? default),
-            i.PaidAtUtc!.Value, today.DayNumber - _clock.BusinessDate(i.PaidAtUtc.Value).DayNumber)).ToList();
+            i.Id, i.Provider, GatewayProviders.Name(i.Provider), GatewayProviders.IsTest(i.Provider), (TenderDto)i.Tender,
+            i.Amount, i.RefundedAmount, i.RefundedAmount - i.SettledRefundAmount, i.ProviderReference,
+            i.PaidAtUtc!.Value, today.DayNumber - _clock.BusinessDate(i.PaidAtUtc.Value).DayNumber,
+            i.SaleId is { } sale ? sales.GetValueOrDefault(sale) : null, i.MoneyAccountName, i.SaleId != null)).ToList();
     }
 
     // ------------------------------------------------------------------ the testbench's gateway
@@ -46,7 +45,7 @@ public sealed partial class GatewaySettlementService
 
         var pending = await _db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == tenantId
                 && i.Provider == "simulator" && i.PaidAtUtc != null
-                && (i.Status == PaymentStatus.PartiallyRefunded || i.Status == PaymentStatus.Refunded)
+                && (i.Status == PaymentIntentStatus.Paid || i.Status == PaymentIntentStatus.Refunded)
                 && (i.SettlementId == null || i.RefundedAmount > i.SettledRefundAmount))
             .OrderBy(i => i.PaidAtUtc).ToListAsync(ct);
         var due = pending.Where(i => _clock.BusinessDate(i.PaidAtUtc!.Value) <= day).ToList();
@@ -65,7 +64,7 @@ public sealed partial class GatewaySettlementService
                 var fee = Money.Round(intent.Amount * 0.015m);
                 lines.Add(new GatewaySettlementLineInput("payment", reference, intent.Amount, fee,
                     Money.Round(fee * 0.16m),
-                    ForDate: _clock.BusinessDate(intent.PaidAtUtc!.Value)));
+                    TransactionDate: _clock.BusinessDate(intent.PaidAtUtc!.Value)));
             }
 
             var newlyRefunded = intent.RefundedAmount - intent.SettledRefundAmount;

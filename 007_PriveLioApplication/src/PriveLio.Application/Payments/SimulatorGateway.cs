@@ -60,8 +60,8 @@ public sealed class SimulatorGateway : IPaymentGateway
         Read(call.ProviderData) is not { } script
             ? Task.FromResult(new GatewayState(
                 GatewayOutcome.Cancelled,
-                ErrorCode: "not_found",
-                ErrorMessage: NotFound))
+                Code: "not_found",
+                Message: NotFound))
             : Task.FromResult(StateAt(call, script));
 
     /// <summary>One delivery of one business notice through the relay.</summary>
@@ -87,7 +87,7 @@ public sealed class SimulatorGateway : IPaymentGateway
             transactionReference,
             amount,
             refundReference,
-            failureReason: type == "payment.failed" ? "declined" : null);
+            failureCode: type == "payment.failed" ? "declined" : null);
 
         return relay.SendAsync(body, nowUtc, ct);
     }
@@ -119,7 +119,7 @@ public sealed class SimulatorGateway : IPaymentGateway
 
         if (Read(call.ProviderData) is not { } script)
         {
-            return Task.FromResult(new GatewayState(GatewayOutcome.Cancelled, ErrorCode: "not_found", ErrorMessage: NotFound));
+            return Task.FromResult(new GatewayState(GatewayOutcome.Cancelled, Code: "not_found", Message: NotFound));
         }
 
         var current = StateAt(call, script);
@@ -135,15 +135,15 @@ public sealed class SimulatorGateway : IPaymentGateway
         {
             return Task.FromResult(new GatewayState(
                 GatewayOutcome.Pending,
-                ErrorCode: "cancel_refused",
-                ErrorMessage: "The test gateway is still processing the customer's payment and did not cancel it (simulated).",
+                Code: "cancel_refused",
+                Message: "The test gateway is still processing the customer's payment and did not cancel it (simulated).",
                 ProviderData: Write(script)));
         }
 
         return Task.FromResult(new GatewayState(
             GatewayOutcome.Cancelled,
-            ErrorCode: "cashier_cancelled",
-            ErrorMessage: "Cancelled at the till.",
+            Code: "cashier_cancelled",
+            Message: "Cancelled at the till.",
             ProviderData: Write(script with { Cancelled = true })));
     }
 
@@ -170,7 +170,7 @@ public sealed class SimulatorGateway : IPaymentGateway
     {
         if (script.Cancelled)
         {
-            return new GatewayState(GatewayOutcome.Cancelled, ErrorCode: "cashier_cancelled", ErrorMessage: "Cancelled at the till.", ProviderData: Write(script));
+            return new GatewayState(GatewayOutcome.Cancelled, Code: "cashier_cancelled", Message: "Cancelled at the till.", ProviderData: Write(script));
         }
 
         var data = Write(script);
@@ -186,16 +186,16 @@ public sealed class SimulatorGateway : IPaymentGateway
                 return new GatewayState(GatewayOutcome.Pending, ProviderData: data);
 
             case "decline" when decided:
-                return new GatewayState(GatewayOutcome.Failed, ErrorCode: "declined", ErrorMessage: "Declined by the customer's bank (simulated).", ProviderData: data);
+                return new GatewayState(GatewayOutcome.Failed, Code: "declined", Message: "Declined by the customer's bank (simulated).", ProviderData: data);
 
             case "customer_cancels" when decided:
-                return new GatewayState(GatewayOutcome.Cancelled, ErrorCode: "customer_cancelled", ErrorMessage: "The customer cancelled on their phone (simulated).", ProviderData: data);
+                return new GatewayState(GatewayOutcome.Cancelled, Code: "customer_cancelled", Message: "The customer cancelled on their phone (simulated).", ProviderData: data);
 
             case var _ when call.NowUtc < call.ExpiresAtUtc:
                 return new GatewayState(GatewayOutcome.Pending, ProviderData: data);
 
             default:
-                return new GatewayState(GatewayOutcome.Expired, ErrorCode: "timeout", ErrorMessage: "Nobody paid before the request expired (simulated).", ProviderData: data);
+                return new GatewayState(GatewayOutcome.Expired, Code: "timeout", Message: "Nobody paid before the request expired (simulated).", ProviderData: data);
         }
     }
 

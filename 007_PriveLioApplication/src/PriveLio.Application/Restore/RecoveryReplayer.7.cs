@@ -1,3 +1,4 @@
+using PriveLio.Contracts.V1;
 using System.Text.Json;
 using PriveLio.Application.Catalog;
 using PriveLio.Application.Fiscal;

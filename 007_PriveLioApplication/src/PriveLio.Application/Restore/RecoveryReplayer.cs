@@ -171,6 +171,62 @@ public sealed partial class RecoveryReplayer
         _search = search;
     }
 
+    /// <summary>
+    /// Puts one recorded event back on this PC in its own transaction. One that cannot be put back is listed
+    /// for a person with the reason, and the recovery mark moves past it either way.
+    /// </summary>
+    public async Task<bool> RecoverAsync(Actor owner, SyncEventDto e, CancellationToken ct)
+    {
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        string problem;
+        try
+        {
+            return await _uow.WriteAsync(async () =>
+            {
+                Begin(e);
+                try
+                {
+                    using var doc = JsonDocument.Parse(e.PayloadJson);
+                    var p = doc.RootElement;
+                    // A payload that is not an object does not map onto its own type.
+                    if (p.ValueKind != JsonValueKind.Object)
+                        throw new NotRecoveredException("Its record could not be read.");
+                    await ReplayAsync(owner, e, p, ct);
+                    await FiscalToCheckAsync(ct);
+                    Keep(e, settings);
+                    var record = await _db.StoreSettings.SingleAsync(ct);
+                    record.RecoveredThroughSequence = Math.Max(record.RecoveredThroughSequence, e.Sequence);
+                    record.RecoveryApplied++;
+                    return true;
+                }
+                finally { End(); }
+            }, ct);
+        }
+        catch (Exception ex) when (ex is NotRecoveredException or DomainException or JsonException or KeyNotFoundException or FormatException)
+        {
+            problem = ex.Message;
+        }
+
+        _db.ChangeTracker.Clear();
+        var (number, businessDate, summary) = Describe(e);
+        await _uow.WriteAsync(async () =>
+        {
+            // This store's own record stays acknowledged in its outbox, so it is never sent again.
+            if (e.DeviceId == settings.StoreHostDeviceId) Keep(e, settings);
+            _db.RecoveryItems.Add(new RecoveryItem
+            {
+                Id = Ids.New(), EventId = e.EventId, Sequence = e.Sequence, EventType = e.EventType,
+                Number = number, BusinessDate = businessDate, OccurredAtUtc = e.OccurredAtUtc,
+                Summary = Cut(summary, 300), Reason = Cut(problem, 600), ListedAtUtc = _clock.UtcNow,
+            });
+            var record = await _db.StoreSettings.SingleAsync(ct);
+            record.RecoveredThroughSequence = Math.Max(record.RecoveredThroughSequence, e.Sequence);
+            record.RecoveryListed++;
+            return true;
+        }, ct);
+        return false;
+    }
+
     /// <summary>Moves the recovery mark past this event, and counts it if it was applied.</summary>
     private async Task AdvanceAsync(SyncEventDto e, bool applied, CancellationToken ct)
     {

@@ -1,3 +1,4 @@
+using PriveLio.Contracts.V1;
 using PriveLio.Application.Catalog;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Trade;

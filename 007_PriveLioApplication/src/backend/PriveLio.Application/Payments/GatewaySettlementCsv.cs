@@ -60,6 +60,56 @@ public static partial class GatewaySettlementCsv
         return sb.ToString();
     }
 
+    /// <summary>Reads a settlement file (the layout <see cref="Write"/> writes) into a settlement to preview. A file
+    /// with any problem is refused whole, every problem listed.</summary>
+    public static GatewaySettlementCsvDto Parse(string csv, string? fileName)
+    {
+        var errors = new List<string>();
+        void add(string e) { if (errors.Count < MaxErrors) errors.Add(e); }
+        if (string.IsNullOrWhiteSpace(csv)) throw Invalid(["the file is empty."]);
+        if (csv.Length > MaxChars) throw Invalid([$"the file is longer than {MaxChars:#,##0} characters."]);
+        var text = string.Join('\n', csv.Replace("\r\n", "\n").Split('\n').Where(l => !l.TrimStart().StartsWith('#')));
+        var records = Csv.Parse(text, Csv.DetectDelimiter(text));
+        if (records.Count < 2) throw Invalid(["it has no rows under the header."]);
+        var header = records[0].Cells.Select(c => c.Trim().ToLowerInvariant()).ToList();
+        var missing = Required.Where(c => !header.Contains(c)).ToList();
+        if (missing.Count > 0) throw Invalid([$"the header row lacks {string.Join(", ", missing)}."]);
+        int col(string name) => header.IndexOf(name);
+        var rows = records.Skip(1).Where(r => r.Cell(col("kind")) != "total").ToList();
+        if (rows.Count > MaxRows) throw Invalid([$"it has more than {MaxRows:#,##0} rows."]);
+
+        string? reference = null, provider = null;
+        DateOnly? date = null;
+        var lines = new List<GatewaySettlementLineInput>();
+        foreach (var r in rows)
+        {
+            var kind = r.Cell(col("kind"));
+            if (kind is not ("payment" or "refund")) { add($"Row {r.Row}: kind \"{kind}\" is not payment or refund."); continue; }
+            reference ??= r.Cell(col("settlement_reference"));
+            provider ??= r.Cell(col("provider"));
+            date ??= Day(r, r.Cell(col("settlement_date")), "settlement_date", add);
+            if (r.Cell(col("settlement_reference")) != reference || r.Cell(col("provider")) != provider)
+                add($"Row {r.Row}: a file holds one settlement of one provider.");
+            var transaction = r.Cell(col("transaction_reference"));
+            if (transaction is null) add($"Row {r.Row}: transaction_reference is empty.");
+            var amount = Amount(r, r.Cell(col("amount")), "amount", true, add);
+            var fee = Amount(r, r.Cell(col("fee")), "fee", false, add, allowZero: true);
+            var feeTax = Amount(r, r.Cell(col("fee_tax")), "fee_tax", false, add, allowZero: true);
+            var day = Day(r, r.Cell(col("transaction_date")), "transaction_date", add);
+            if (transaction is not null && amount is { } a) lines.Add(new GatewaySettlementLineInput(kind, transaction, a, fee, feeTax, day));
+        }
+        if (reference is null) add("settlement_reference is empty.");
+        if (provider is null) add("provider is empty.");
+        if (date is null) add("settlement_date is missing.");
+        if (errors.Count > 0) throw Invalid(errors);
+
+        decimal gross = lines.Sum(l => l.Kind == "refund" ? -l.Amount : l.Amount);
+        decimal fees = lines.Sum(l => l.Fee ?? 0m), tax = lines.Sum(l => l.FeeTax ?? 0m);
+        var settlement = new GatewaySettlementRequest(Guid.NewGuid(), provider!, date!.Value, reference!, null, lines,
+            fees, tax, gross - fees - tax, Source: "csv", FileName: fileName);
+        return new GatewaySettlementCsvDto(settlement, lines.Count, gross, fees, tax, gross - fees - tax);
+    }
+
     /// <summary>The exception for a file that was not read, with every problem listed under <c>errors</c>.</summary>
     private static PriveLio.Domain.Common.DomainException Invalid(IReadOnlyList<string> errors) =>
         new(

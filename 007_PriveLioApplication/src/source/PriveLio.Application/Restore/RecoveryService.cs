@@ -5,7 +5,6 @@ using PriveLio.Domain.Common;
 using PriveLio.Domain.Operations;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Options;
 
 namespace PriveLio.Application.Restore;
 
@@ -56,6 +55,42 @@ public sealed class RecoveryService
             }
             return true;
         }, ct);
+        return await finish.StatusAsync(actor, ct);
+    }
+
+    /// <summary>
+    /// Replays, oldest first, what the branch sent to PriveLio Cloud after the restored copy was taken, one page of
+    /// at most <see cref="RecoverFromCloudRequest.MaxEvents"/> records a call. Each record is put back on its own,
+    /// or listed for a person when it cannot be.
+    /// </summary>
+    public async Task<RestoreFinishDto> RecoverAsync(Actor actor, RecoverFromCloudRequest r, CancellationToken ct)
+    {
+        actor.Require("backup.restore");
+        var s = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        if (!s.IsPaired)
+            throw new ConflictException("restore.not_paired",
+                "This PC is not paired with PriveLio Cloud, so there is nothing to recover from: pair it first (Sync & FBR).");
+        await MarkAsync(actor, "running", null, ct);
+        try
+        {
+            var page = await cloud.HistoryAsync(new Uri(s.CloudUrl!), secrets.Unprotect(s.DeviceTokenProtected),
+                s.RecoveredThroughSequence, Math.Clamp(r.MaxEvents, 1, MaxPage), s.AuthorityEpoch, ct);
+            foreach (var e in page.Events.Where(e => e.Sequence > s.RecoveredThroughSequence).OrderBy(e => e.Sequence))
+                await replayer.RecoverAsync(actor, e, ct);
+            if (!page.More)
+            {
+                await MarkAsync(actor, "done", null, ct);
+                await uow.WriteAsync(async () =>
+                {
+                    (await db.StoreSettings.SingleAsync(ct)).RecoveryFinishedAtUtc = clock.UtcNow;
+                    return true;
+                }, ct);
+            }
+        }
+        catch (Exception ex) when (ex is CloudUnreachableException or CloudRefusedException or HttpRequestException)
+        {
+            await MarkAsync(actor, "failed", "PriveLio Cloud could not send the records (" + ex.Message + "). Try again.", ct);
+        }
         return await finish.StatusAsync(actor, ct);
     }
 
