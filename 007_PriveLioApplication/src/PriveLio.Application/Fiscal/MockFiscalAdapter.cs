@@ -26,7 +26,7 @@ public sealed class MockFiscalAdapter : IFiscalAdapter
     {
         switch (submission.Profile.MockBehaviour)
         {
-            case MockBehaviour.Offline:
+            case MockBehaviour.Down:
                 throw new FiscalUnreachableException(
                     "The mock route is set to be down: nothing was sent.");
 
@@ -35,7 +35,7 @@ public sealed class MockFiscalAdapter : IFiscalAdapter
                     "rejected", null,
                     "Mock rejection (test mode): the route refused this invoice."));
 
-            case MockBehaviour.LoseAnswer:
+            case MockBehaviour.Timeout:
                 // It WAS received - and it is kept - so the caller's re-ask finds it. The
                 // exception still wins: from where the caller stands, the send failed, so the
                 // sale stays PENDING rather than claiming an accept it never saw.

@@ -174,9 +174,9 @@ public static class ImportFields
     /// <summary>The columns a kind uses.</summary>
     public static IReadOnlyList<ImportField> For(ImportKind kind) => kind switch
     {
-        ImportKind.Product => Products,
+        ImportKind.Products => Products,
         ImportKind.OpeningStock => OpeningStock,
-        ImportKind.Customer => Customers,
+        ImportKind.Customers => Customers,
         _ => Suppliers,
     };
 
@@ -215,7 +215,7 @@ public static class ImportFields
 
         // With a scale's PLU column and a mode column, a header called just "Code"
         // is the scale's code, not a barcode.
-        if ((kind == ImportKind.Product || kind == ImportKind.OpeningStock)
+        if ((kind == ImportKind.Products || kind == ImportKind.OpeningStock)
             && suggestions.ContainsKey("scalecode")
             && (suggestions.ContainsKey("scalemode") || normalized.Contains("mode"))
             && suggestions.TryGetValue("barcode", out var code) && normalized[code] == "code")
