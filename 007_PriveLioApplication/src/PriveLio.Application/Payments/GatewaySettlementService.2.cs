@@ -10,9 +10,8 @@ namespace PriveLio.Application.Payments;
 
 public sealed partial class GatewaySettlementService
 {
-    public async Task<GatewayProviderTotalsDto> GetTotalsAsync(Actor actor, string provider, CancellationToken ct)
+    public async Task<GatewayProviderTotalsDto> GetTotalsAsync(Guid tenantId, string provider, CancellationToken ct)
     {
-        var tenantId = actor.TenantId;
         var today = _clock.BusinessDate(_clock.UtcNow);
         var intents = (await _db.PaymentIntents.AsNoTracking()
                 .Where(x => x.TenantId == tenantId && x.Status == PaymentIntentStatus.Paid)

@@ -25,7 +25,7 @@ public sealed partial class GatewaySettlementService
         actor.RequireAny("gateway.reconcile", "accounting.view");
         var t = actor.TenantId;
         var today = _clock.BusinessDate(_clock.UtcNow);
-        var (totals, orphanSettlements) = await TotalsAsync(actor, ct);
+        var (totals, orphanSettlements) = await TotalsAsync(t, ct);
         var unsettled = await ListUnsettledAsync(t, null, today, ct);
         var recent = await _db.GatewaySettlements.AsNoTracking()
             .Include(s => s.Lines)
@@ -186,13 +186,13 @@ public sealed partial class GatewaySettlementService
     }
 
     /// <summary>Each provider's totals (<see cref="GetTotalsAsync"/>), and how many settlements differ.</summary>
-    private async Task<(IReadOnlyList<GatewayProviderTotalsDto>, int)> TotalsAsync(Actor actor, CancellationToken ct)
+    internal async Task<(IReadOnlyList<GatewayProviderTotalsDto> Providers, int WithDifferences)> TotalsAsync(Guid tenantId, CancellationToken ct)
     {
-        var providers = (await _db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == actor.TenantId).Select(i => i.Provider).Distinct().ToListAsync(ct))
-            .Union(await _db.GatewaySettlements.AsNoTracking().Where(s => s.TenantId == actor.TenantId).Select(s => s.Provider).Distinct().ToListAsync(ct))
+        var providers = (await _db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == tenantId).Select(i => i.Provider).Distinct().ToListAsync(ct))
+            .Union(await _db.GatewaySettlements.AsNoTracking().Where(s => s.TenantId == tenantId).Select(s => s.Provider).Distinct().ToListAsync(ct))
             .Order(StringComparer.Ordinal).ToList();
         var totals = new List<GatewayProviderTotalsDto>();
-        foreach (var provider in providers) totals.Add(await GetTotalsAsync(actor, provider, ct));
+        foreach (var provider in providers) totals.Add(await GetTotalsAsync(tenantId, provider, ct));
         return (totals, totals.Sum(x => x.WithDifferences));
     }
 

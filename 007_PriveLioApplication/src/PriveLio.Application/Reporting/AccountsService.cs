@@ -44,8 +44,8 @@ public sealed class AccountsService(IStoreDb db, ILedgerQueries ledger, IClock c
         var counters = await db.Counters.AsNoTracking()
             .Where(c => c.TenantId == actor.TenantId).ToDictionaryAsync(c => c.Id, ct);
         var drawers = cash.Select(c => c.CounterId is { } id && counters.TryGetValue(id, out var counter)
-            ? new DrawerCashDto(id, counter.Code, counter.Name, c.Amount)
-            : new DrawerCashDto(null, "-", "Not through a drawer", c.Amount))
+            ? new DrawerCashDto(id, counter.Code, counter.Name, c.Balance)
+            : new DrawerCashDto(null, "-", "Not through a drawer", c.Balance))
             // Registered drawers first (the unassigned '-' tile sorts last), then by code.
             .Where(d => d.CounterId.HasValue).OrderBy(d => !d.CounterId.HasValue)
             .ThenBy(d => d.Code.Length).ThenBy(d => d.Code, StringComparer.Ordinal)
@@ -129,7 +129,7 @@ public sealed class AccountsService(IStoreDb db, ILedgerQueries ledger, IClock c
         var equity = Lines(AccountType.Equity);
         // Revenue less expenses - the net result; it has no row of its own.
         var profit = accounts
-            .Where(a => a.Type is AccountType.Revenue or AccountType.Expense)
+            .Where(a => a.Type is AccountType.Income or AccountType.Expense)
             .Sum(a => totals.TryGetValue(a.Code, out var t) ? t.Credit - t.Debit : 0m);
         decimal Sum(List<BalanceSheetLineDto> lines) => lines.Sum(x => x.Amount);
         var totalAssets = Sum(assets);

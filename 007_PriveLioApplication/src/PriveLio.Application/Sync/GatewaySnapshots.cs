@@ -52,7 +52,7 @@ public sealed class GatewaySnapshots
         var branch = await db.Branches.AsNoTracking().SingleAsync(b => b.Id == s.BranchId, ct);
         var (providers, withDifferences) = await settlements.TotalsAsync(s.TenantId, ct);
         var totals = await ledger.AccountTotalsAsync(s.TenantId, today, ct);
-        var clearing = totals.Where(x => x.Key == "1040").Sum(x => x.Debit - x.Credit);
+        var clearing = totals.Where(x => x.Code == "1040").Sum(x => x.Debit - x.Credit);
         var attention = await db.GatewayNotices.AsNoTracking().CountAsync(n => n.TenantId == s.TenantId && (n.Status == "unknown_intent" || n.Status == "conflict"), ct);
         var rows = providers.Select(p => new
         {

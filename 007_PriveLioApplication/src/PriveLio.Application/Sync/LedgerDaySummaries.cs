@@ -111,14 +111,14 @@ public sealed class LedgerDaySummaries(
     public async Task<Dictionary<DateOnly, List<AccountTotal>>> TotalsAsync(Guid tenantId, IReadOnlyCollection<DateOnly> dates, CancellationToken ct)
     {
         var accounts = await db.Accounts.AsNoTracking()
-            .Where(a => a.TenantId == tenantId && (a.Type == AccountType.Revenue || a.Type == AccountType.Expense))
+            .Where(a => a.TenantId == tenantId && (a.Type == AccountType.Income || a.Type == AccountType.Expense))
             .ToDictionaryAsync(a => a.Code, ct);
         var codes = accounts.Keys.ToList();
         var lines = await db.JournalLines.AsNoTracking().Where(l => codes.Contains(l.AccountCode))
             .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == tenantId && dates.Contains(e.BusinessDate)), l => l.EntryId, e => e.Id, (l, e) => new { e.BusinessDate, l.AccountCode, l.Debit, l.Credit })
             .ToListAsync(ct);
         return lines.GroupBy(l => l.BusinessDate).ToDictionary(g => g.Key, g => g.GroupBy(l => l.AccountCode).Select(a => new AccountTotal(a.Key, accounts[a.Key].Name,
-                accounts[a.Key].Type == AccountType.Revenue ? "income" : "expense", a.Sum(l => l.Debit), a.Sum(l => l.Credit))).Where(a => a.Debit != 0 || a.Credit != 0)
+                accounts[a.Key].Type == AccountType.Income ? "income" : "expense", a.Sum(l => l.Debit), a.Sum(l => l.Credit))).Where(a => a.Debit != 0 || a.Credit != 0)
             .OrderBy(a => a.Code, StringComparer.Ordinal).ToList());
     }
 
