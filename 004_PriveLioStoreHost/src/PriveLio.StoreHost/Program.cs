@@ -25,6 +25,9 @@ if (WindowsServiceHelpers.IsWindowsService()) services.AddSingleton<IStoreRestar
 else services.AddSingleton<IStoreRestarter, StoppingStoreRestarter>();
 services.AddSingleton<IUpdateInstaller, ServiceUpdateInstaller>();
 services.AddSingleton(new CrashRecorderOptions { PendingFile = Path.Combine(dataDirectory, "crash-pending.json") });
+// SendPK is reached at SendPk:BaseAddress (its default is SendPK itself).
+services.AddSingleton(builder.Configuration.GetSection("SendPk").Get<PriveLio.Application.Parties.SendPkOptions>()
+    ?? new PriveLio.Application.Parties.SendPkOptions());
 services.AddPriveLioInfrastructure(new StoreDatabaseOptions
 {
     DatabasePath = databasePath,
