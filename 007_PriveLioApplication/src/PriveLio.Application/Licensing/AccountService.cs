@@ -28,7 +28,7 @@ public sealed class AccountService(
         var owners = await db.Staff.AsNoTracking().CountAsync(
             s => s.TenantId == actor.TenantId && s.IsActive && s.Role == StaffRole.Owner, ct);
         var tills = await db.Devices.AsNoTracking().CountAsync(
-            d => d.BranchId == actor.BranchId && d.Kind == DeviceKind.Till && d.Status == DeviceStatus.Approved,
+            d => d.BranchId == actor.BranchId && d.Kind == DeviceKind.Terminal && d.Status == DeviceStatus.Active,
             ct);
 
         var counted = grant?.Limits?.Counted(staff, owners) ?? staff;
