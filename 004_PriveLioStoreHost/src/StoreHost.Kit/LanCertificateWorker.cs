@@ -63,7 +63,7 @@ internal sealed class LanCertificateWorker : BackgroundService
         var settings = await db.StoreSettings.AsNoTracking().SingleOrDefaultAsync(ct);
 
         var lanes = await db.Devices.AsNoTracking()
-            .Where(d => d.Kind == DeviceKind.Till && d.Status == DeviceStatus.Active)
+            .Where(d => d.Kind == DeviceKind.Terminal && d.Status == DeviceStatus.Active)
             .Select(d => new { d.Id, d.CertificateFingerprint, d.LastSeenAddress })
             .ToListAsync(ct);
 
@@ -78,7 +78,7 @@ internal sealed class LanCertificateWorker : BackgroundService
             {
                 // Tills with no pinned fingerprint are pinned to the certificate that was current before the switch.
                 if (change.HasFlag(LanCertificateChange.Switched))
-                    foreach (var lane in await db.Devices.Where(d => d.Kind == DeviceKind.Till && d.CertificateFingerprint == null).ToListAsync(ct))
+                    foreach (var lane in await db.Devices.Where(d => d.Kind == DeviceKind.Terminal && d.CertificateFingerprint == null).ToListAsync(ct))
                         lane.CertificateFingerprint = before;
 
                 scope.ServiceProvider.GetRequiredService<Audit>().Record(null, settings.TenantId,
@@ -92,7 +92,7 @@ internal sealed class LanCertificateWorker : BackgroundService
 
             // The tills are read again, because the write above may have pinned some of them.
             lanes = await db.Devices.AsNoTracking()
-                .Where(d => d.Kind == DeviceKind.Till && d.Status == DeviceStatus.Active)
+                .Where(d => d.Kind == DeviceKind.Terminal && d.Status == DeviceStatus.Active)
                 .Select(d => new { d.Id, d.CertificateFingerprint, d.LastSeenAddress })
                 .ToListAsync(ct);
         }

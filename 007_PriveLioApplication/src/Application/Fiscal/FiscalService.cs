@@ -68,7 +68,7 @@ public sealed partial class FiscalService
         actor.Require("store.configure");
         var mode = r.Mode switch
         {
-            "disabled" => FiscalMode.None,
+            "disabled" => FiscalMode.Disabled,
             "mock" => FiscalMode.Mock,
             "live" => throw new DomainException("fiscal.live_disabled",
                 "Live FBR submission is not set here: FBR POS reporting through PRAL, sandbox or production, "
@@ -184,7 +184,7 @@ public sealed partial class FiscalService
             if (!r.Enabled)
             {
                 // Disabling returns the store to ordinary receipts, and the decision is audited.
-                if (profile.Mode == FiscalMode.Pral) profile.Mode = FiscalMode.None;
+                if (profile.Mode == FiscalMode.Pral) profile.Mode = FiscalMode.Disabled;
                 _audit.Record(actor, actor.TenantId, "fiscal.fbr_pos", "tax_profile", profile.Id, null,
                     new { Enabled = false });
                 await _snapshots.QueueAsync(actor, ct);
@@ -424,7 +424,7 @@ public sealed partial class FiscalService
         {
             await RecordAsync(d.Id, "submit", "unknown", null,
                 "The submission was interrupted; its outcome is unknown. Reconcile before sending again.",
-                FiscalStatus.Unknown, null, ct);
+                FiscalStatus.UnknownOutcome, null, ct);
         }
         var due = await _db.FiscalDocuments.AsNoTracking()
             .Where(d => d.Status == FiscalStatus.Pending || d.Status == FiscalStatus.Retrying)
@@ -448,7 +448,7 @@ public sealed partial class FiscalService
         {
             var d = await _db.FiscalDocuments.SingleOrDefaultAsync(x => x.Id == id && x.TenantId == actor.TenantId, ct)
                 ?? throw new NotFoundException("Fiscal document", id);
-            if (d.Status is FiscalStatus.Unknown) throw new DomainException("fiscal.not_retryable",
+            if (d.Status is FiscalStatus.UnknownOutcome) throw new DomainException("fiscal.not_retryable",
                 "Its outcome is unknown: reconcile it first, so it is not issued twice.");
             if (d.Status is FiscalStatus.Accepted) throw new DomainException("fiscal.not_retryable", "It is already accepted.");
             if (d.Status is FiscalStatus.Submitting) throw new ConflictException("fiscal.in_flight", "It is being sent right now.");
@@ -474,7 +474,7 @@ public sealed partial class FiscalService
         actor.Require("store.configure");
         var doc = await _db.FiscalDocuments.AsNoTracking().SingleOrDefaultAsync(d => d.Id == id && d.TenantId == actor.TenantId, ct)
             ?? throw new NotFoundException("Fiscal document", id);
-        if (doc.Status != FiscalStatus.Unknown)
+        if (doc.Status != FiscalStatus.UnknownOutcome)
         {
             throw new DomainException("fiscal.not_unknown", "Only a document whose outcome is unknown is reconciled.");
         }
@@ -485,7 +485,7 @@ public sealed partial class FiscalService
             "rejected" => FiscalStatus.Rejected,
             // The route has no record of it: back to Pending so it is sent again; the attempt stays in the trail.
             "not_found" => FiscalStatus.Pending,
-            _ => FiscalStatus.Unknown
+            _ => FiscalStatus.UnknownOutcome
         };
         await RecordAsync(doc.Id, "reconcile", answer.Outcome, answer.Reference,
             answer.Outcome == "not_found" ? "The route has no record of it: it will be sent again." : answer.Message,
@@ -518,7 +518,7 @@ public sealed partial class FiscalService
         {
             var d = await _db.FiscalDocuments.SingleOrDefaultAsync(x => x.Id == id && x.TenantId == actor.TenantId, ct)
                 ?? throw new NotFoundException("Fiscal document", id);
-            if (d.Status != FiscalStatus.Unknown)
+            if (d.Status != FiscalStatus.UnknownOutcome)
             {
                 throw new DomainException("fiscal.not_unknown", "Only a document whose outcome is unknown is reconciled.");
             }
@@ -547,7 +547,7 @@ public sealed partial class FiscalService
                 ?? throw new NotFoundException("Fiscal document", id);
             if (d.Status is not (FiscalStatus.Pending or FiscalStatus.Retrying or FiscalStatus.Rejected or FiscalStatus.Failed))
             {
-                var because = d.Status == FiscalStatus.Unknown
+                var because = d.Status == FiscalStatus.UnknownOutcome
                     ? "Its outcome is unknown: reconcile it first, so it is not issued twice."
                     : d.Status == FiscalStatus.Cancelled
                         ? "It was cancelled: its bill was voided before FBR had it."
@@ -685,7 +685,7 @@ public sealed partial class FiscalService
             // Timeout after the request may have been received: no automatic retry, so the same invoice is not
             // reported twice; it is reconciled first.
             await RecordAsync(doc.Id, "submit", "unknown", null,
-                ex.Message + " Reconcile it before it is sent again.", FiscalStatus.Unknown, null, ct);
+                ex.Message + " Reconcile it before it is sent again.", FiscalStatus.UnknownOutcome, null, ct);
             Trip(pralDoc);
             return Sent.Unknown;
         }
@@ -719,7 +719,7 @@ public sealed partial class FiscalService
         {
             await RecordAsync(doc.Id, "submit", "unknown", null,
                 "The submission failed (" + ex.Message + "); its outcome is unknown. Reconcile before sending again.",
-                FiscalStatus.Unknown, null, ct);
+                FiscalStatus.UnknownOutcome, null, ct);
             return Sent.Unknown;
         }
     }
@@ -753,7 +753,7 @@ public sealed partial class FiscalService
             foreach (var v in await _db.FiscalDocuments
                          .Where(x => x.SaleId == d.SaleId && x.Kind == FiscalDocumentKind.VoidCreditNote).ToListAsync(ct))
             {
-                if (v.Status is not (FiscalStatus.Submitting or FiscalStatus.Accepted or FiscalStatus.Unknown))
+                if (v.Status is not (FiscalStatus.Submitting or FiscalStatus.Accepted or FiscalStatus.UnknownOutcome))
                 {
                     Cancel(v, $"FBR never had {d.SaleNumber}, so there is nothing to cancel there.");
                 }
@@ -833,7 +833,7 @@ public sealed partial class FiscalService
         var date = on ?? _clock.BusinessDate(_clock.UtcNow);
         var p = await _db.TaxProfiles.AsNoTracking().Where(x => x.TenantId == tenantId && x.EffectiveFrom <= date)
             .OrderByDescending(x => x.EffectiveFrom).FirstOrDefaultAsync(ct);
-        return p is null || p.Mode == FiscalMode.None ? null : p;
+        return p is null || p.Mode == FiscalMode.Disabled ? null : p;
     }
 
     /// <summary>A sale's buyer phone as saved: the walk-up phone, else the linked customer's.</summary>

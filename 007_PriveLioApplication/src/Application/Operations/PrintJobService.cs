@@ -98,7 +98,7 @@ public sealed class PrintJobService
         var job = await _uow.WriteAsync(async () =>
         {
             var j = await _db.PrintJobs.SingleOrDefaultAsync(j => j.Id == id && j.TenantId == actor.TenantId, ct) ?? throw new NotFoundException("Print job", id);
-            if (j.Status != PrintJobStatus.Pending) throw new ConflictException("print.already_final", "This print job already has a final status.");
+            if (j.Status != PrintJobStatus.Queued) throw new ConflictException("print.already_final", "This print job already has a final status.");
             j.Status = status;
             j.Error = r.Error;
             j.UpdatedAtUtc = _clock.UtcNow;

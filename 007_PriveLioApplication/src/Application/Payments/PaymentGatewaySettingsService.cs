@@ -81,7 +81,7 @@ public sealed class PaymentGatewaySettingsService(
                 problems["production.provider"] = "Only JazzCash's real-money system has this switch.";
             else
             {
-                if (production.On && actor.Role != StaffRole.StoreOwner)
+                if (production.On && actor.Role != StaffRole.Owner)
                     throw new PermissionDeniedException("owner", "Only the owner can switch on JazzCash with real money.");
                 if (production.On && !string.Equals(Clean(production.Confirmation), "TAKE REAL PAYMENTS", StringComparison.Ordinal))
                     problems["production.confirmation"] = "Type TAKE REAL PAYMENTS to switch on payments with real money.";

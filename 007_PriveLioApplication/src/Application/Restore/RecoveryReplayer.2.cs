@@ -59,7 +59,7 @@ public sealed partial class RecoveryReplayer
                 UnitCode = selected.Code,
                 Factor = Payload.Dec(l, "factor", selected.FactorToBase),
                 Qty = Payload.Dec(l, "qty", 0m), BaseQty = Payload.Dec(l, "baseQty", 0m),
-                State = Payload.Opt<StockState?>(l, "state") ?? StockState.Good,
+                State = Payload.Opt<StockState?>(l, "state") ?? StockState.Sellable,
                 UnitPrice = Payload.Dec(l, "unitPrice", 0m),
                 ClaimAmount = Payload.Dec(l, "claimAmount", 0m),
                 Cost = Payload.Dec(l, "cost", 0m),

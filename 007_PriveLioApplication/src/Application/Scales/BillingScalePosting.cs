@@ -307,7 +307,7 @@ public sealed class BillingScalePosting
             MeasureSource = "scale", MeasureDevice = Short(scale.Name + " (" + scale.Model + ")", 120),
             MeasureRaw = Short(record.Raw, 200),
         };
-        line.Cost = product.Kind == ProductKind.Service ? 0m
+        line.Cost = product.Kind == ProductKind.NonStock ? 0m
             : await stock.IssueAsync(actor, sale.LocationId, product.Id, product.DisplayName, qty,
                 MovementType.Sale, new MovementSource("sale", sale.Id, line.Id, record.BusinessDate), new UnitSnapshot(baseUnit.Code, qty, baseUnit.FactorToBase), ct);
         sale.Lines.Add(line);
@@ -353,7 +353,7 @@ public sealed class BillingScalePosting
         };
         ret.Number = await numbering.NextBillAsync(actor.TenantId, branch, counter, "return", record.BusinessDate, ct);
 
-        var unitCost = product.Kind == ProductKind.Service ? 0m
+        var unitCost = product.Kind == ProductKind.NonStock ? 0m
             : await UnitCostAsync(actor, product.Id, ct)
               ?? throw new DomainException("return.no_cost", "'" + product.DisplayName + "' has never been bought or counted in here, so it has no cost to go back at. Receive or count it first, then post the refund again.");
         var cost = Money.Round(unitCost * qty);
@@ -366,7 +366,7 @@ public sealed class BillingScalePosting
             PriceReason = "Refunded on the scale at the scale's price",
         };
         ret.Lines.Add(line);
-        if (product.Kind != ProductKind.Service)
+        if (product.Kind != ProductKind.NonStock)
             await stock.ReceiveAsync(actor, ret.LocationId, product.Id, StockState.Sellable, qty, cost,
                 MovementType.SaleReturn, new MovementSource("sale_return", ret.Id, line.Id, record.BusinessDate),
                 new UnitSnapshot(baseUnit.Code, qty, baseUnit.FactorToBase), ct);

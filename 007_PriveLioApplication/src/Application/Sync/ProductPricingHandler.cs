@@ -56,7 +56,7 @@ public sealed class ProductPricingHandler : IInboundChangeHandler
             await ChangedSinceAsync(cloud, p, lists, ct);
         if (handled.Count > 0)
         {
-            change.Status = InboundChangeStatus.Conflicted;
+            change.Status = InboundChangeStatus.Conflict;
             change.Detail =
                 $"Changed on this PC after the cloud saw it: {string.Join("; ", handled)}."
                     + " Nothing was applied. Choose which to keep.";

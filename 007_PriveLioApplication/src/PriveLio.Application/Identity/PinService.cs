@@ -253,7 +253,7 @@ public sealed class PinService
             Device device = await _db.Devices.SingleOrDefaultAsync(
                 d => d.Id == deviceId && d.TenantId == actor.TenantId && d.BranchId == actor.BranchId, ct)
                 ?? throw new NotFoundException("device", deviceId);
-            if (device.Status != DeviceStatus.Approved)
+            if (device.Status != DeviceStatus.Active)
                 throw new DomainException("terminals.revoked",
                     "This till's pairing was withdrawn; pair it again before allowing PIN sign-in.");
             if (device.PinSignIn != enabled)
@@ -281,7 +281,7 @@ public sealed class PinService
         Guid id = deviceId ?? settings.StoreHostDeviceId;
         Device? device = await _db.Devices.AsNoTracking().SingleOrDefaultAsync(
             d => d.Id == id && d.BranchId == settings.BranchId, ct);
-        if (device is null || device.Status != DeviceStatus.Approved || (deviceId is not null && device.Kind != DeviceKind.PosTill))
+        if (device is null || device.Status != DeviceStatus.Active || (deviceId is not null && device.Kind != DeviceKind.Terminal))
             return (settings.TenantId, "This PC is not a registered till of this store. Sign in with your password.");
 
         if (device.PinSignIn)

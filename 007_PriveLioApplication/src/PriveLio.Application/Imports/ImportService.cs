@@ -108,7 +108,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     internal async Task RunAsync(Guid batchId, int maxChunks, CancellationToken ct)
     {
         var batch = await db.ImportBatches.AsNoTracking().SingleAsync(b => b.Id == batchId, ct);
-        if (batch.Status is ImportStatus.Complete or ImportStatus.Failed) return; // already handled
+        if (batch.Status is ImportStatus.Completed or ImportStatus.Failed) return; // already handled
 
         var mapping = JsonSerializer.Deserialize<Dictionary<string, int>>(batch.MappingJson, ApiJson.Options)!;
         var options = JsonSerializer.Deserialize<ImportOptionsDto>(batch.OptionsJson, ApiJson.Options)!;
@@ -141,7 +141,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
             }
         }
 
-        await FinishAsync(batchId, ImportStatus.Complete, null, ct);
+        await FinishAsync(batchId, ImportStatus.Completed, null, ct);
     }
 
     /// <summary>One import with its counts and the rows that were not imported.</summary>
@@ -155,7 +155,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
         var staff = await db.Staff.AsNoTracking().Where(s => s.Id == batch.StaffId)
             .Select(s => s.DisplayName).SingleOrDefaultAsync(ct) ?? "unknown";
         var issues = await db.ImportRowResults.AsNoTracking()
-            .Where(x => x.BatchId == id && x.Status != ImportRowStatus.Imported)
+            .Where(x => x.BatchId == id && x.Status != ImportRowStatus.Created)
             .OrderBy(x => x.Row).Take(500)
             .Select(x => new ImportIssueDto(x.Row, x.Status == ImportRowStatus.Failed ? "error" : "info", null, x.Message ?? string.Empty))
             .ToListAsync(ct);
@@ -223,7 +223,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
 
                     // Keeps the change tracker from growing with every row the chunk creates.
                     db.ChangeTracker.Clear();
-                    result.Status = ImportRowStatus.Imported;
+                    result.Status = ImportRowStatus.Created;
                     created++;
                     break;
             }
@@ -307,7 +307,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
             batch.Error = error;
             batch.CompletedAtUtc = clock.UtcNow;
             scope.ServiceProvider.GetRequiredService<Audit>().Record(null!, batch.TenantId,
-                status == ImportStatus.Complete ? "import.complete" : "import.fail", "import_batch", batch.Id, null,
+                status == ImportStatus.Completed ? "import.complete" : "import.fail", "import_batch", batch.Id, null,
                 new { batch.Number, batch.Created, batch.Skipped, batch.Failed, batch.Error });
             return true;
         }, ct);
@@ -338,9 +338,9 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     /// <summary>What permission each kind needs, including the columns an import can open with.</summary>
     private static void RequireFor(Actor actor, ImportKind kind, IReadOnlyDictionary<string, int>? mapping)
     {
-        actor.Require(kind is ImportKind.Items or ImportKind.OpeningStock ? "catalog.edit" : "parties.edit");
+        actor.Require(kind is ImportKind.Products or ImportKind.OpeningStock ? "catalog.edit" : "parties.edit");
         if (mapping is null) return;
-        if (kind == ImportKind.OpeningStock || kind == ImportKind.Items && mapping.ContainsKey("qty")) actor.Require("stock.adjust");
+        if (kind == ImportKind.OpeningStock || kind == ImportKind.Products && mapping.ContainsKey("qty")) actor.Require("stock.adjust");
         if (kind is ImportKind.Customers or ImportKind.Suppliers && mapping.ContainsKey("opening"))
             actor.Require("opening.post");
     }
@@ -366,7 +366,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
         var existing = new ExistingRecords();
         switch (kind)
         {
-            case ImportKind.Items:
+            case ImportKind.Products:
                 var brands = await db.Brands.AsNoTracking().Where(p => p.TenantId == tenantId)
                     .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
                 var products = await db.Products.AsNoTracking().Where(p => p.TenantId == tenantId)

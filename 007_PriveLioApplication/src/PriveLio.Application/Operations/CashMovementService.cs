@@ -86,7 +86,7 @@ public sealed class CashMovementService
                 new Dictionary<string, object> { ["kind"] = "Choose whether the owner took cash out of the shop (drawing) or put cash in (capital)." }),
         };
         return await PostAsync(actor, r.CommandId, kind is CashMovementKind.OwnerDrawing ? "owner_cash.post" : "owner_cash.post",
-            RequestHash.Of(r), kind, r.Amount, r.MoneyAccountId is null ? Tender.Cash : Tender.Bank,
+            RequestHash.Of(r), kind, r.Amount, r.MoneyAccountId is null ? Tender.Cash : Tender.BankTransfer,
             r.MoneyAccountId is null ? r.CounterId : null, category: null,
             account: kind is CashMovementKind.OwnerDrawing ? "3200" : "3000",
             payee: null, reference: r.Reference, notes: r.Notes, ct, moneyAccountId: r.MoneyAccountId);
@@ -107,7 +107,7 @@ public sealed class CashMovementService
         // shop's accounts names none. The approval id is left out of the hash, so a retry that now
         // carries an approval replays the same command.
         return await PostAsync(actor, r.CommandId, "cash.transfer", RequestHash.Of(r with { ApprovalId = null }),
-            kind, r.Amount, kind == CashMovementKind.MoneyTransfer ? Tender.Bank : Tender.Cash,
+            kind, r.Amount, kind == CashMovementKind.MoneyTransfer ? Tender.BankTransfer : Tender.Cash,
             kind != CashMovementKind.MoneyTransfer ? r.CounterId : null, category: null, account: "1010",
             payee: null, reference: r.Reference, notes: r.Notes, ct, moneyAccountId: r.MoneyAccountId,
             toMoneyAccountId: r.ToMoneyAccountId, transfer: r);
@@ -200,7 +200,7 @@ public sealed class CashMovementService
                     break;
             }
             var ledgerAccount = fromAccount?.AccountCode ?? "1010";
-            var ledgerTender = fromAccount is null ? Tender.Bank : MoneyAccountKinds.TenderOf(fromAccount.Kind);
+            var ledgerTender = fromAccount is null ? Tender.BankTransfer : MoneyAccountKinds.TenderOf(fromAccount.Kind);
             var accountLabel = fromAccount is null
                 || (MoneyAccountService.IsUntouched(fromAccount) && fromAccount.Kind == MoneyAccountKind.Bank)
                 ? "the bank"

@@ -72,7 +72,7 @@ public sealed partial class DashboardService
         int? incoming = actor.Can("stock.adjust")
             ? await db.IncomingTransfers.AsNoTracking()
                 .CountAsync(x => x.TenantId == tenantId
-                    && x.Status == IncomingTransferStatus.Pending, ct)
+                    && x.Status == IncomingTransferStatus.Arrived, ct)
             : null;
 
         int? claims = CanSeeClaims(actor)
@@ -231,7 +231,7 @@ public sealed partial class DashboardService
         {
             var incoming = await db.IncomingTransfers.AsNoTracking()
                 .CountAsync(x => x.TenantId == actor.TenantId
-                    && x.Status == IncomingTransferStatus.Pending, ct);
+                    && x.Status == IncomingTransferStatus.Arrived, ct);
 
             if (incoming > 0)
             {

@@ -13,7 +13,7 @@ public sealed partial class StockReportService
         IStoreDb db, Guid tenantId, DateOnly today, CancellationToken ct)
     {
         var products = await db.Products.AsNoTracking()
-            .Where(p => p.TenantId == tenantId && p.TrackExpiry && p.Kind == ProductKind.Sellable)
+            .Where(p => p.TenantId == tenantId && p.TrackExpiry && p.Kind == ProductKind.Goods)
             .Select(p => new
             {
                 p.Id, p.Sku, p.Title, p.Variant,

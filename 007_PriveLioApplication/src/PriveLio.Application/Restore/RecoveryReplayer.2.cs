@@ -26,7 +26,7 @@ public sealed partial class RecoveryReplayer
         var id = Payload.Id(p, "id");
         var charge = await _db.PurchaseLaterCharges.Include(c => c.Lines).SingleOrDefaultAsync(c => c.Id == id, ct)
             ?? throw new NotRecoveredException("The charge it voids is not on this PC.");
-        if (charge.Status == DocumentStatus.Void)
+        if (charge.Status == DocumentStatus.Voided)
         {
             return; // a replay, or the snapshot already carried it.
         }
@@ -53,7 +53,7 @@ public sealed partial class RecoveryReplayer
             : null;
         await ReverseAsync(actor, "purchase_later_charge", id, "purchase_later_charge_void",
             charge.Number, reason, drawer, date, ct, true, null);
-        charge.Status = DocumentStatus.Void;
+        charge.Status = DocumentStatus.Voided;
         charge.VoidedAtUtc = Payload.TimeOrNull(p, "voidedAtUtc") ?? e.OccurredAtUtc;
         charge.VoidedBy = actor.StaffId == Guid.Empty ? null : actor.StaffId;
         charge.VoidedByName = actor.StaffName;

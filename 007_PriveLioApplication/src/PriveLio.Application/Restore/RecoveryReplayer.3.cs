@@ -22,7 +22,7 @@ public sealed partial class RecoveryReplayer
         var id = Payload.Id(p, "id");
         var adj = await _db.StockAdjustments.Include(a => a.Lines).SingleOrDefaultAsync(a => a.Id == id, ct)
             ?? throw new NotRecoveredException("The adjustment it voids is not on this PC.");
-        if (adj.Status == DocumentStatus.Void)
+        if (adj.Status == DocumentStatus.Voided)
             return;
         var actor = await ActorAsync(owner, e, p, ct, "voidedById", "voidedByName");
         var reason = Payload.StrOrNull(p, "reason") ?? "Voided on the old store PC";
@@ -48,7 +48,7 @@ public sealed partial class RecoveryReplayer
                     lots: LotPlan.Into(lots, LotRest.NoDate));
         }
         await ReverseAsync(actor, "stock_adjustment", id, "stock_adjustment_void", adj.Number, reason, null, date, ct, true);
-        adj.Status = DocumentStatus.Void;
+        adj.Status = DocumentStatus.Voided;
         adj.VoidedAtUtc = Payload.TimeOrNull(p, "voidedAtUtc") ?? e.OccurredAtUtc;
         adj.VoidedBy = actor.StaffId == Guid.Empty ? null : actor.StaffId;
         adj.VoidedByName = actor.StaffName;

@@ -60,7 +60,7 @@ public sealed partial class RecoveryReplayer
                 Factor = Payload.Dec(l, "factor", unit.FactorToBase),
                 Qty = Payload.Dec(l, "qty"), BaseQty = Payload.Dec(l, "baseQty"),
                 UnitCost = Payload.Dec(l, "unitCost"), Value = Payload.Dec(l, "value"),
-                State = Payload.Opt<StockState?>(l, "state") ?? StockState.Usable,
+                State = Payload.Opt<StockState?>(l, "state") ?? StockState.Sellable,
                 ExpiryDate = Payload.DateOrNull(l, "expiryDate"), BatchNo = Payload.StrOrNull(l, "batchNo"),
                 CorrectsLineId = Payload.GuidOrNull(l, "correctsLineId"),
                 OpeningValue = Payload.Dec(l, "openingValue"),
@@ -74,7 +74,7 @@ public sealed partial class RecoveryReplayer
             switch (kind)
             {
                 case AdjustmentKind.Surplus:
-                    await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Usable, line.BaseQty, line.Value,
+                    await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Sellable, line.BaseQty, line.Value,
                         MovementType.CountSurplus, source, each, ct,
                         dated is null ? LotPlan.NoDate : LotPlan.Into([dated], LotRest.NoDate));
                     break;
@@ -92,7 +92,7 @@ public sealed partial class RecoveryReplayer
                     break;
 
                 case AdjustmentKind.Correction:
-                    await _stock.IssueValueAsync(staff, locationId, product.Id, StockState.Usable, product.DisplayName,
+                    await _stock.IssueValueAsync(staff, locationId, product.Id, StockState.Sellable, product.DisplayName,
                         line.BaseQty, line.Value, MovementType.OpeningCorrection, source, each, ct,
                         lots: LotsOf(l, "lots", "qty"));
                     break;
@@ -100,11 +100,11 @@ public sealed partial class RecoveryReplayer
                 case AdjustmentKind.Replace:
                 {
                     var lots = LotsOf(l, "lots", "qty");
-                    await _stock.IssueValueAsync(staff, locationId, product.Id, StockState.Usable, product.DisplayName,
+                    await _stock.IssueValueAsync(staff, locationId, product.Id, StockState.Sellable, product.DisplayName,
                         line.BaseQty, line.Value, MovementType.Replacement, source, each, ct,
                         lots: lots);
 
-                    await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Stock, line.BaseQty, line.Value,
+                    await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Sellable, line.BaseQty, line.Value,
                         MovementType.Replacement, source, each, ct,
                         lots.Count > 0 ? LotPlan.Into(lots, LotRest.NoDate) : LotPlan.NoDate);
                     break;

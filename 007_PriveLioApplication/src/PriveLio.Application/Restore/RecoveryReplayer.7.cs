@@ -113,7 +113,7 @@ public sealed partial class RecoveryReplayer
             {
                 creditLines.Add(new PralInvoice.CreditLine(prod.Sku, prod.DisplayName, un.Name, line.UnitQty, prod.PctCode, prod.TaxRate, prod.ThirdSchedule, line.Net, line.Tax));
             }
-            if (prod.Kind == ProductKind.Service) continue;     // nothing was sold to take back
+            if (prod.Kind == ProductKind.NonStock) continue;     // nothing was sold to take back
             var lots = original != null && orig != null ? await StockLots.ReturnableAsync(_db, original.Id, orig.Id, ct) : null;
             await _stock.ReceiveAsync(actor, locationId, prod.Id, line.RestockState, line.BaseQty, line.Cost,
                 MovementType.SaleReturn, new MovementSource("sale_return", id, line.Id, businessDate, ret.Number),

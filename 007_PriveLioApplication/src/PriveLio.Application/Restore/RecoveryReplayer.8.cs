@@ -75,7 +75,7 @@ public sealed partial class RecoveryReplayer
             line.LocalProductId = productId;
 
             await _stock.ReceiveAsync(actor, locationId, productId,
-                StockState.Available, qty, line.ReceivedValue ?? 0m,
+                StockState.Sellable, qty, line.ReceivedValue ?? 0m,
                 MovementType.BranchTransferIn,
                 new MovementSource("branch_receipt", incoming.Id, line.Id, businessDate,
                     incoming.ReceiptNumber),

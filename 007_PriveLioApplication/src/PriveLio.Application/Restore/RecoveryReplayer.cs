@@ -129,7 +129,7 @@ public sealed partial class RecoveryReplayer
             if (doc.Status is not (FiscalStatus.Pending or FiscalStatus.Retrying))
                 continue;
             doc.Attempts += 1;
-            doc.Status = FiscalStatus.Unknown;
+            doc.Status = FiscalStatus.UnknownOutcome;
             doc.LastMessage = FiscalRecoveredMessage;
             doc.NextAttemptAtUtc = null;
             doc.UpdatedAtUtc = _clock.UtcNow;
@@ -143,7 +143,7 @@ public sealed partial class RecoveryReplayer
             {
                 var sale = _db.Sales.Local.FirstOrDefault(s => s.Id == saleId)
                            ?? await _db.Sales.SingleAsync(s => s.Id == saleId, ct);
-                sale.FiscalStatus = FiscalStatus.Unknown;
+                sale.FiscalStatus = FiscalStatus.UnknownOutcome;
             }
         }
     }

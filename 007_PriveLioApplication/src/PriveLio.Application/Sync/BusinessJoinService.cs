@@ -33,9 +33,9 @@ public sealed class BusinessJoinService(IStoreDb db, ICloudClient cloud, SetupSe
         // Pair with the same code, joining the tenant set up above.
         var settings = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
         var owner = await db.Staff.AsNoTracking()
-            .SingleAsync(s => s.TenantId == tenantId && s.Role == StaffRole.Admin, ct);
-        var actor = new Actor(owner.Id, owner.DisplayName, StaffRole.Admin,
-            Permissions.For(StaffRole.Admin), tenantId, settings.BranchId, "setup", Guid.NewGuid());
+            .SingleAsync(s => s.TenantId == tenantId && s.Role == StaffRole.Owner, ct);
+        var actor = new Actor(owner.Id, owner.DisplayName, StaffRole.Owner,
+            Permissions.For(StaffRole.Owner), tenantId, settings.BranchId, "setup", Guid.NewGuid());
         var status = await sync.PairAsync(actor, new PairStoreRequest(url.ToString(), code), ct);
         return new JoinBusinessResponse(info.BusinessName, branchCode, status);
     }

@@ -46,7 +46,7 @@ public sealed class ProductEditHandler : IInboundChangeHandler
         if (mine.Version != payload.BaseVersion)
         {
             // Edited here after the cloud last read it. Nothing is applied; this PC's copy is kept with the change so the shopkeeper can choose.
-            change.Status = InboundChangeStatus.Conflicted;
+            change.Status = InboundChangeStatus.Conflict;
             change.Detail = "Changed on this PC after the cloud saw it: the cloud's change was made on version " + payload.BaseVersion
                 + ", this PC has version " + mine.Version + ". Nothing was applied. Choose which to keep.";
             ProductDetailDto overTheirs = await catalog.GetAsync(cloud, mine.Id, ct);

@@ -102,8 +102,8 @@ public sealed partial class RecoveryReplayer
                 Net = Payload.Dec(l, "net"), Total = Payload.Dec(l, "total"), Cost = Payload.Dec(l, "cost")
             };
 
-            if (product.Kind != ProductKind.Service)
-                await _stock.IssueValueAsync(actor, locationId, product.Id, StockState.OnHand,
+            if (product.Kind != ProductKind.NonStock)
+                await _stock.IssueValueAsync(actor, locationId, product.Id, StockState.Sellable,
                     product.DisplayName, line.BaseQty, line.Cost, MovementType.Sale,
                     new MovementSource("sale", id, line.Id, date), new UnitSnapshot(unit.Code, line.Qty, unit.FactorToBase), ct);
 
@@ -122,7 +122,7 @@ public sealed partial class RecoveryReplayer
             var payment = new SalePayment
             {
                 Id = Ids.New(), SaleId = id, Tender = tender, Amount = Payload.Dec(h, "amount"),
-                Status = Payload.Opt<PaymentStatus?>(h, "status") ?? PaymentStatus.Captured,
+                Status = Payload.Opt<PaymentStatus?>(h, "status") ?? PaymentStatus.Recorded,
                 MoneyAccountId = Payload.GuidOrNull(h, "moneyAccountId"),
                 MoneyAccountName = Payload.StrOrNull(h, "moneyAccountName"),
                 GatewayProvider = Payload.StrOrNull(h, "gatewayProvider"),

@@ -32,11 +32,11 @@ public sealed partial class RecoveryReplayer
         // Cash, a bank deposit and a bank withdrawal go through the drawer, so they
         // carry its shift.
         var shiftId = tender == Tender.Cash
-            || kind is CashMovementKind.BankDepositOut or CashMovementKind.BankWithdrawal
+            || kind is CashMovementKind.BankDeposit or CashMovementKind.BankWithdrawal
             ? await DrawerAsync(p, counterId, ct, "shiftId") : null;
 
         if (!await _db.Accounts.AnyAsync(a => a.Code == account, ct)) throw new NotRecoveredException(
-            kind == CashMovementKind.ExpenseOut
+            kind == CashMovementKind.Expense
                 ? "Its expense category (" + (Payload.StrOrNull(p, "categoryName") ?? Payload.StrOrNull(p, "category"))
                     + ") was added on the old store PC after the backup. Add it again, then record the expense by hand."
                 : "Its bank or wallet account was added on the old store PC after the backup. Add the account again, then record this by hand.");
@@ -48,7 +48,7 @@ public sealed partial class RecoveryReplayer
 
         // A movement on a bank or wallet account that is not here has no book to be
         // posted to; only an expense falls back to its own account lookup.
-        if (moneyAccountId.HasValue && money is null && kind != CashMovementKind.ExpenseOut)
+        if (moneyAccountId.HasValue && money is null && kind != CashMovementKind.Expense)
             throw new NotRecoveredException("Its bank or wallet account was added on the old store PC after the backup. Add the account again, then record this by hand.");
 
         var on = Payload.Date(p, "businessDate");
@@ -77,7 +77,7 @@ public sealed partial class RecoveryReplayer
         string jt;
         switch (kind)
         {
-            case CashMovementKind.ExpenseOut:
+            case CashMovementKind.Expense:
                 var tenderAccount = await AccountOfAsync(owner.TenantId, tender, moneyAccountId, ct);
                 journal = new JournalDraft()
                     .Debit(account, amount)
@@ -86,7 +86,7 @@ public sealed partial class RecoveryReplayer
                           + (m.Payee is { Length: > 0 } pay ? ", " + pay : string.Empty);
                 jt = "expense";
                 break;
-            case CashMovementKind.BankDepositOut:
+            case CashMovementKind.BankDeposit:
                 journal = new JournalDraft()
                     .Debit(settleAccount, amount, tender: settleTender)
                     .Credit("1000", amount, shiftId: shiftId, tender: Tender.Cash);

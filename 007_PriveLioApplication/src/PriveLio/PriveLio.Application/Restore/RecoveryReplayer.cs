@@ -124,7 +124,7 @@ public sealed partial class RecoveryReplayer
                 : (line.ExpiryDate is not null || line.BatchNo is not null
                     ? LotPlan.Into([new LotSpec(line.ExpiryDate, line.BatchNo, line.BaseQty)], LotRest.NoDate)
                     : LotPlan.NoDate);
-            await _stock.ReceiveAsync(actor, location, product.Id, StockState.Available,
+            await _stock.ReceiveAsync(actor, location, product.Id, StockState.Sellable,
                 line.BaseQty, line.Net + line.LandedCost, MovementType.PurchaseReceipt,
                 new MovementSource("purchase", receipt.Id, line.Id, date, receipt.Number),
                 new UnitSnapshot(unit.Code, line.Qty + line.FreeQty, unit.FactorToBase), ct, plan);

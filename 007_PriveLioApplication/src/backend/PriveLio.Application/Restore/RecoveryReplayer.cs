@@ -26,7 +26,7 @@ public sealed partial class RecoveryReplayer
         var coreFields = product is null;
         product ??= new Product { Id = id, TenantId = owner.TenantId, CreatedAtUtc = e.OccurredAtUtc };
         product.Sku = Payload.Str(p, "sku");
-        product.Kind = Payload.StrOrNull(p, "kind") == "non_stock" ? ProductKind.NonStock : ProductKind.Stocked;
+        product.Kind = Payload.StrOrNull(p, "kind") == "non_stock" ? ProductKind.NonStock : ProductKind.Goods;
         product.Title = Payload.Str(p, "title");
         product.Variant = Payload.StrOrNull(p, "variant");
         product.UrduName = Payload.StrOrNull(p, "urduName");

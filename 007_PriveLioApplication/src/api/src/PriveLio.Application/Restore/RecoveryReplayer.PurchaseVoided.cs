@@ -69,12 +69,12 @@ public sealed partial class RecoveryReplayer
                         back.CancelledBaseQty += line.BaseQty;
                 }
 
-                if (order.Status is PurchaseOrderStatus.PartiallyReceived
+                if (order.Status is PurchaseOrderStatus.PartlyReceived
                                  or PurchaseOrderStatus.Received)
                     order.Status = order.Lines.All(x => x.ReceivedBaseQty == 0)
                         ? PurchaseOrderStatus.Open
                         : order.Lines.All(x => x.OutstandingBaseQty == 0)
-                            ? PurchaseOrderStatus.Received : PurchaseOrderStatus.PartiallyReceived;
+                            ? PurchaseOrderStatus.Received : PurchaseOrderStatus.PartlyReceived;
                 order.Version += 1;
             }
         }
