@@ -116,7 +116,7 @@ public sealed partial class CloudSyncService(
 
         // Records still waiting to be sent from an earlier authority are re-stamped with the current one.
         var batch = await db.OutboxEvents
-            .Where(e => e.BranchId == s.BranchId && (e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Failed))
+            .Where(e => e.BranchId == s.BranchId && (e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Sent))
             .OrderBy(e => e.Sequence)
             .ToListAsync(ct);
         var fromBackup = batch.Where(e => e.AuthorityEpoch < s.AuthorityEpoch).Select(e => e.Id).ToHashSet();
@@ -195,7 +195,7 @@ public sealed partial class CloudSyncService(
         await uow.WriteAsync(async () =>
         {
             var store = await db.StoreSettings.SingleAsync(ct);
-            var queued = await catalog.QueueCatalogSnapshotAsync(CloudChangeService.CloudActor(store), ct);
+            var queued = await catalog.QueueCatalogSnapshotAsync(CloudChangeService.CloudActor(store, null), ct);
             store.CatalogPublishedAtUtc = clock.UtcNow;
             audit.Record(null, store.TenantId, "cloud.catalog_published", "store_settings", store.TenantId, null,
                 new { queued });
@@ -212,7 +212,7 @@ public sealed partial class CloudSyncService(
         await uow.WriteAsync(async () =>
         {
             var s = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
-            await settingsSnapshots.QueueAsync(CloudChangeService.CloudActor(s), ct);
+            await settingsSnapshots.QueueAsync(CloudChangeService.CloudActor(s, null), ct);
             return true;
         }, ct);
     }
@@ -302,7 +302,7 @@ public sealed partial class CloudSyncService(
         q = status switch
         {
             null or "" => q,
-            "pending" => q.Where(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Failed),
+            "pending" => q.Where(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Sent),
             "dead_letter" => q.Where(e => e.Status == OutboxStatus.DeadLetter),
             "acknowledged" => q.Where(e => e.Status == OutboxStatus.Acknowledged),
             _ => throw new DomainException("validation.failed", "Unknown event status.",
@@ -322,7 +322,7 @@ public sealed partial class CloudSyncService(
             return new SyncResultDto(0, 0, 0, 0, "not_connected", "This store is not paired with PriveLio Cloud.", 0);
 
         var pending = await db.OutboxEvents.AsNoTracking()
-            .Where(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Failed)
+            .Where(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Sent)
             .OrderBy(e => e.Sequence)
             .Take(options.BatchSize)
             .ToListAsync(ct);
@@ -399,7 +399,7 @@ public sealed partial class CloudSyncService(
     {
         var last = batch.Count != 0 ? batch[^1].Sequence : long.MinValue;
         var waiting = db.OutboxEvents.AsNoTracking()
-            .Where(e => (e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Failed) && e.Sequence > last);
+            .Where(e => (e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Sent) && e.Sequence > last);
         var waitingCount = await waiting.CountAsync(ct);
         DateTime? oldestWaiting = waitingCount == 0
             ? null
@@ -426,7 +426,7 @@ public sealed partial class CloudSyncService(
     public async Task<CloudStatusDto> StatusAsync(CancellationToken ct)
     {
         var s = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
-        var pending = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Failed, ct);
+        var pending = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Sent, ct);
         var dead = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.DeadLetter, ct);
         var grant = await licence.CurrentGrantAsync(ct);
         return Describe(s, pending, dead, options, clock, grant);
@@ -603,7 +603,7 @@ public sealed partial class CloudSyncService(
                 var s = await db.StoreSettings.SingleAsync(ct);
                 if (!s.IsPaired)
                     throw new ConflictException("cloud.not_paired", "This store PC is not paired with PriveLio Cloud.", null);
-                var pending = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Failed, ct);
+                var pending = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Sent, ct);
                 if (pending > 0)
                     throw new ConflictException("cloud.unpair_pending", $"{pending} {(pending == 1 ? "record is" : "records are")} still waiting to go to PriveLio Cloud, and would not reach it after unpairing. "
                             + (s.SyncPaused ? "Resume sync, " : "") + "Sync now and unpair once nothing is waiting (the count on this page shows 0).",
@@ -714,7 +714,7 @@ public sealed partial class CloudSyncService(
             s.ResendOutcome = null;
             s.ResendNote = null;
             s.CatalogPublishedAtUtc = null;   // the catalogue goes up again at the next round
-            await settingsSnapshots.QueueAsync(CloudChangeService.CloudActor(s), ct);
+            await settingsSnapshots.QueueAsync(CloudChangeService.CloudActor(s, null), ct);
             audit.Record(actor, actor.TenantId, "cloud.resend_started", "store_settings", s.TenantId,
                 null, new { Total = s.ResendTotal, s.ResendUntilSequence, s.ResendId });
             uow.AfterCommit(() =>

@@ -39,7 +39,7 @@ public sealed class GatewaySnapshots
         if (last is not null && last.Content == content) return false;
         await uow.WriteAsync(async () =>
         {
-            await outbox.AddAsync(CloudChangeService.CloudActor(s), EventType, "gateway_snapshot", s.BranchId, payload, ct);
+            await outbox.AddAsync(CloudChangeService.CloudActor(s, null), EventType, "gateway_snapshot", s.BranchId, payload, ct);
             return true;
         }, ct);
         memory.Remember(EventType, new CloudSnapshotMemory.Sent(identity, content, now));

@@ -97,7 +97,7 @@ public sealed class LedgerDaySummaries(
 
         await uow.WriteAsync(async () =>
         {
-            var actor = CloudChangeService.CloudActor(s);
+            var actor = CloudChangeService.CloudActor(s, null);
             foreach (var q in queue.OrderBy(q => q.Date))
                 await outbox.AddAsync(actor, EventType, AggregateType, DayId(s.BranchId, q.Date), q.Payload, ct, q.Version);
             return true;

@@ -36,7 +36,7 @@ public sealed class ProductCreateHandler : IInboundChangeHandler
             .Select(x => x.Sku).SingleOrDefaultAsync(ct);
         if (already is not null)
         {
-            change.Status = InboundChangeStatus.NotApplicable;
+            change.Status = InboundChangeStatus.Rejected;
             change.Detail = "This item is already in this store's catalogue as " + already + ". Nothing was added; change it instead.";
             return;
         }
@@ -57,18 +57,12 @@ public sealed class ProductCreateHandler : IInboundChangeHandler
             AllowFractionalBase: payload.SoldLoose ?? false,
             Notes: null,
             Status: null,
-            Version: null,
+            ExpectedVersion: null,
             Units: units.Select(u => new UnitInput(null, u.Code, u.Name ?? u.Code, u.Factor, u.IsBase,
                 u.IsSellable ?? true, u.IsPurchasable ?? true, u.Retail, u.Wholesale, u.Barcodes)).ToList(),
             TaxRate: payload.TaxRate ?? 0m,
             PctCode: string.IsNullOrWhiteSpace(payload.PctCode) ? null : payload.PctCode,
-            IsAiExpected: null,
-            ReorderLevel: payload.ReorderLevel,
-            DefaultScaleGroupId: null,
-            IsAgeRestricted: null,
-            IsReturnable: null,
-            DefaultShrinkagePercent: null,
-            HasCost: null);
+            ReorderLevel: payload.ReorderLevel);
 
         ProductDetailDto made = await catalog.CreateAsync(cloud, request, payload.ProductId, ct, false);
         change.Status = InboundChangeStatus.Applied;

@@ -36,7 +36,7 @@ public sealed class ProductEditHandler : IInboundChangeHandler
         if (mine is null)
         {
             // Not a field conflict: this store does not have the item. Show it; do not touch it.
-            change.Status = InboundChangeStatus.NotApplicable;
+            change.Status = InboundChangeStatus.Rejected;
             change.Detail = "This item is not in this store's catalogue.";
             return;
         }
@@ -114,7 +114,7 @@ public sealed class ProductEditHandler : IInboundChangeHandler
             UrduName: payload.UrduName ?? have.UrduName, SearchNames: have.SearchNames, Brand: payload.Brand ?? have.Brand,
             Variant: payload.Variant ?? have.Variant, Category: payload.Category ?? have.Category, ShelfLocation: have.ShelfLocation,
             AllowFractionalBase: have.AllowFractionalBase, Notes: have.Notes, Status: payload.Status ?? have.Status,
-            Version: have.Version, Units: units, TaxRate: payload.TaxRate, PctCode: payload.PctCode,
+            ExpectedVersion: have.Version, Units: units, TaxRate: payload.TaxRate, PctCode: payload.PctCode,
             ReorderLevel: payload.ReorderLevel), ct);
     }
 

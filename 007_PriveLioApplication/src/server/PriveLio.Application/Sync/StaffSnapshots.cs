@@ -49,7 +49,7 @@ public sealed class StaffSnapshots
 
         await uow.WriteAsync(async () =>
         {
-            await outbox.AddAsync(CloudChangeService.CloudActor(s),
+            await outbox.AddAsync(CloudChangeService.CloudActor(s, null),
                 EventType, "staff_list", s.BranchId, payload, ct);
             return true;
         }, ct);
