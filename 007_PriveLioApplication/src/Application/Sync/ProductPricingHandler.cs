@@ -197,7 +197,7 @@ public sealed class ProductPricingHandler : IInboundChangeHandler
 
                 case "update":
                     PriveLio.Contracts.V1.PromotionDto? current =
-                        (await _pricing.PromotionsAsync(actor, includeClosed: true, ct)).SingleOrDefault(x => x.Id == promo.PromotionId) ?? throw new DomainException("cloud_change.unknown_promotion", "The change names a promotion this store does not have.");
+                        (await _pricing.PromotionsAsync(actor, includeFinished: true, ct)).SingleOrDefault(x => x.Id == promo.PromotionId) ?? throw new DomainException("cloud_change.unknown_promotion", "The change names a promotion this store does not have.");
                     await _pricing.SavePromotionAsync(
                         actor,
                         current.Id,
@@ -217,7 +217,7 @@ public sealed class ProductPricingHandler : IInboundChangeHandler
 
                 case "end":
                     PriveLio.Contracts.V1.PromotionDto? seen =
-                        (await _pricing.PromotionsAsync(actor, includeClosed: true, ct)).SingleOrDefault(x => x.Id == promo.PromotionId);
+                        (await _pricing.PromotionsAsync(actor, includeFinished: true, ct)).SingleOrDefault(x => x.Id == promo.PromotionId);
                     if (seen != null && seen.Status != "ended")
                         await _pricing.EndPromotionAsync(
                             actor,

@@ -66,7 +66,7 @@ public sealed class AlertSnapshots(IStoreDb db, Outbox outbox, IClock clock, Uni
         if (s.AlertLowStock)
         {
             var products = await db.Products.AsNoTracking()
-                .Where(p => p.TenantId == tenant && p.Status == (int)ProductStatus.Active
+                .Where(p => p.TenantId == tenant && p.Status == ProductStatus.Active
                             && p.ReorderLevelQty != null && p.ReorderLevelQty > 0)
                 .Select(p => new
                 {

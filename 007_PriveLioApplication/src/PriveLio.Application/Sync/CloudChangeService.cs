@@ -204,9 +204,9 @@ public sealed class CloudChangeService
             q = q.Where(c => c.Status == InboundChangeStatus.Conflict);
         }
         return (await q.OrderByDescending(c => c.Sequence).Take(Math.Clamp(take, 1, 500)).ToListAsync(ct))
-            .Select(c => new InboundChangeDto(c.Id, c.Sequence, c.Kind, c.Subject, c.Summary,
-                Word(c.Status), c.Detail, c.RequestedBy, c.CreatedAtUtc, c.ReceivedAtUtc,
-                c.SettledAtUtc, c.SettledBy.HasValue, c.HandledByUser))
+            .Select(c => new InboundChangeDto(c.Id, c.Sequence, c.Kind, c.Subject ?? string.Empty, c.Summary,
+                c.RequestedBy, c.CreatedAtUtc, c.ReceivedAtUtc, Word(c.Status), c.Detail ?? string.Empty,
+                c.LocalSnapshotJson, c.SettledAtUtc, c.ReportedAtUtc.HasValue))
             .ToList();
     }
 
