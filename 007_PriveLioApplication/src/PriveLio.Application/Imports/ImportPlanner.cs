@@ -299,7 +299,7 @@ public static partial class ImportPlanner
             row.Warning("retail", "No retail price: the item cannot be sold until a price is set.");
         return new RowPlan(row.Number, PlanStatus.New, label, new ProductPlan(
             new ProductUpsertRequest(
-                isService ? ProductKindDto.Service : ProductKindDto.Stock,
+                isService ? ProductKindDto.NonStock : ProductKindDto.Goods,
                 title!,
                 null,
                 row.Text("urduname"),
@@ -472,7 +472,7 @@ public static partial class ImportPlanner
         Dictionary<string, int> seenNames,
         DateOnly today)
     {
-        var isCustomer = kind == ImportKind.Parties;
+        var isCustomer = kind == ImportKind.Customers;
 
         var name = row.Text("name");
         if (name is null)

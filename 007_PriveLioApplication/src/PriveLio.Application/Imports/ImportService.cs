@@ -34,19 +34,19 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     public Task<InspectImportResponse> InspectAsync(Actor actor, InspectImportRequest r, CancellationToken ct)
     {
         var kind = r.Kind;
-        RequireFor(actor, kind, null);
+        RequireFor(actor, (ImportKind)kind, null);
         var parsed = Read(r.Content);
-        var fields = ImportFields.For(kind);
+        var fields = ImportFields.For((ImportKind)kind);
         return Task.FromResult(new InspectImportResponse(
             parsed.Delimiter == '\t' ? "tab" : parsed.Delimiter.ToString(), parsed.Header.Cells,
             parsed.Data.Take(5).Select(d => d.Cells).ToList(), parsed.Data.Count,
-            fields.Select(f => f.ToDto()).ToList(), ImportFields.Suggest(kind, parsed.Header.Cells)));
+            fields.Select(f => f.ToDto()).ToList(), ImportFields.Suggest((ImportKind)kind, parsed.Header.Cells)));
     }
 
     /// <summary>Works out what each row would do, and changes nothing.</summary>
     public async Task<ImportPreviewDto> PreviewAsync(Actor actor, PreviewImportRequest r, CancellationToken ct)
     {
-        var (_, plan) = await PlanAsync(actor, r.Kind, r.Content, r.Mapping, r.Options, ct);
+        var (_, plan) = await PlanAsync(actor, (ImportKind)r.Kind, r.Content, r.Mapping, r.Options, ct);
         var fresh = plan.Plans.Where(p => p.Status == PlanStatus.New).ToList();
         return new ImportPreviewDto(
             plan.Plans.Count, fresh.Count,
@@ -64,7 +64,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     public async Task<ImportBatchDto> StartAsync(Actor actor, StartImportRequest r, CancellationToken ct)
     {
         var kind = r.Kind;
-        var (rows, plan) = await PlanAsync(actor, kind, r.Content, r.Mapping, r.Options, ct);
+        var (rows, plan) = await PlanAsync(actor, (ImportKind)kind, r.Content, r.Mapping, r.Options, ct);
         var errors = plan.Plans.Count(p => p.Status == PlanStatus.Error);
         if (errors > 0 && !r.Options.SkipRowsWithErrors)
             throw new Domain.Common.DomainException("import.has_errors",
@@ -76,13 +76,13 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
         var hash = RequestHash.Of(r);
         var id = await uow.WriteAsync(async () =>
         {
-            if (await guard.ExistingResultAsync<Guid>(r.CommandId, "import.start", hash, ct) is { } again) return again;
+            if (await guard.ExistingResultAsync(r.CommandId, "import.start", hash, ct) is { } again) return again;
             var branch = await db.Branches.AsNoTracking().SingleAsync(b => b.Id == actor.BranchId, ct);
             var batch = new ImportBatch
             {
                 Id = Ids.New(), TenantId = actor.TenantId, BranchId = actor.BranchId,
                 Number = await numbering.NextAsync(actor.TenantId, actor.BranchId, null, "import", branch.Code + "-IMP", ct),
-                Kind = kind, FileName = Path.GetFileName(r.FileName ?? "import.csv"),
+                Kind = (ImportKind)kind, FileName = Path.GetFileName(r.FileName ?? "import.csv"),
                 FileHash = RequestHash.OfText(r.Content), Content = r.Content,
                 MappingJson = JsonSerializer.Serialize(r.Mapping, ApiJson.Options),
                 OptionsJson = JsonSerializer.Serialize(r.Options, ApiJson.Options),
@@ -159,7 +159,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
             .OrderBy(x => x.Row).Take(500)
             .Select(x => new ImportIssueDto(x.Row, x.Status == ImportRowStatus.Failed ? "error" : "info", null, x.Message ?? string.Empty))
             .ToListAsync(ct);
-        return new ImportBatchDto(batch.Id, batch.Number, batch.Kind, batch.FileName, batch.FileHash,
+        return new ImportBatchDto(batch.Id, batch.Number, (ImportKindDto)batch.Kind, batch.FileName, batch.FileHash,
             batch.Status.ToString().ToLowerInvariant(), batch.Rows, batch.Processed, batch.Created, batch.Skipped,
             batch.Failed, batch.Error, staff, batch.CreatedAtUtc, batch.CompletedAtUtc, issues);
     }
@@ -235,7 +235,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
         if (openingStock.Count > 0)
         {
             await services.GetRequiredService<StockAdjustmentService>().PostAsync(actor, new PostStockAdjustmentRequest(
-                Ids.New(), AdjustmentKindDto.Receipt, openingStock,
+                Ids.New(), AdjustmentKindDto.Opening, openingStock,
                 $"Opening stock from import {info.Number}, rows {chunk[0].Row}-{chunk[^1].Row}"), ct);
             db.ChangeTracker.Clear();
         }
