@@ -379,7 +379,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
                 }
                 existing.HasBillingScale = await db.BillingScales.AsNoTracking().AnyAsync(s => s.TenantId == tenantId, ct);
                 existing.Barcodes.UnionWith(await db.ProductBarcodes.AsNoTracking()
-                    .Where(b => b.TenantId == tenantId && b.Kind != BarcodeKind.Scale).Select(b => b.Code).ToListAsync(ct));
+                    .Where(b => b.TenantId == tenantId).Select(b => b.Code).ToListAsync(ct));
                 break;
             case ImportKind.OpeningStock:
                 await StockItemsAsync(tenantId, existing, ct);
@@ -421,7 +421,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
             var baseUnit = p.Units.Single(u => u.IsBase);
             var name = string.IsNullOrWhiteSpace(p.Variant) ? p.Title : $"{p.Title} ({p.Variant})";
             var item = new StockItem(p.Id, baseUnit.Id, p.Sku, name,
-                p.Kind == ProductKind.Bundle, p.AllowFractionalBase,
+                p.Kind == ProductKind.Goods, p.AllowFractionalBase,
                 baseUnit.Code, quantities.GetValueOrDefault(p.Id), on.GetValueOrDefault(p.Id));
             var brand = p.BrandId is { } id ? brands.GetValueOrDefault(id) : null;
             existing.Add(item, p.ScaleItemCode, ImportPlanner.Key(p.Title, p.Variant, brand),
@@ -436,11 +436,11 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     private static async Task<Dictionary<Guid, decimal>> OpeningStockAsync(IStoreDb db, Guid tenantId, Guid? productId, CancellationToken ct)
     {
         var quantities = await db.StockAdjustmentLines.AsNoTracking()
-            .Join(db.StockAdjustments.AsNoTracking().Where(a => a.TenantId == tenantId && a.Status == AdjustmentStatus.Posted
-                && (a.Kind == AdjustmentKind.Receipt || a.Kind == AdjustmentKind.Adjustment)),
+            .Join(db.StockAdjustments.AsNoTracking().Where(a => a.TenantId == tenantId && a.Status == DocumentStatus.Posted
+                && (a.Kind == AdjustmentKind.Opening || a.Kind == AdjustmentKind.OpeningCorrection)),
                 l => l.AdjustmentId, a => a.Id, (l, a) => new { l.ProductId, a.Kind, l.BaseQty })
             .Where(l => productId == null || l.ProductId == productId)
             .ToListAsync(ct);
-        return quantities.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Kind == AdjustmentKind.Receipt ? l.BaseQty : -l.BaseQty));
+        return quantities.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Kind == AdjustmentKind.Opening ? l.BaseQty : -l.BaseQty));
     }
 }
