@@ -436,7 +436,7 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     private static async Task<Dictionary<Guid, decimal>> OpeningStockAsync(IStoreDb db, Guid tenantId, Guid? productId, CancellationToken ct)
     {
         var quantities = await db.StockAdjustmentLines.AsNoTracking()
-            .Join(db.StockAdjustments.AsNoTracking().Where(a => a.TenantId == tenantId && a.Status == DocumentStatus.Posted
+            .Join(db.StockAdjustments.AsNoTracking().Where(a => a.TenantId == tenantId && a.Status == PriveLio.Domain.Sales.DocumentStatus.Posted
                 && (a.Kind == AdjustmentKind.Opening || a.Kind == AdjustmentKind.OpeningCorrection)),
                 l => l.AdjustmentId, a => a.Id, (l, a) => new { l.ProductId, a.Kind, l.BaseQty })
             .Where(l => productId == null || l.ProductId == productId)

@@ -747,6 +747,99 @@ public sealed partial class CloudSyncService(
         return await StatusAsync(ct);
     }
 
+    /// <summary>Fetches the payment-gateway notices PriveLio Cloud relays, applies them, then reports their verdicts.</summary>
+    async Task<string?> PullGatewayNoticesAsync(CancellationToken ct)
+    {
+        var s = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        if (s.RestoreFinishPending) return null;
+        var url = new Uri(s.CloudUrl!);
+        var token = secrets.Unprotect(s.DeviceTokenProtected);
+        try
+        {
+            var response = await cloud.GatewayEventsAsync(url, token, s.GatewayEventCursor, 100, ct);
+            var cursor = s.GatewayEventCursor;
+            foreach (var e in response.Events.OrderBy(e => e.Sequence))
+            {
+                try { await notices.ReceiveAsync(s.TenantId, e, ct); }
+                catch (DomainException ex)
+                {
+                    if (!await notices.KeepUnappliedAsync(s.TenantId, e, ex.Message, ct)) break;
+                }
+                cursor = e.Sequence;
+            }
+            if (cursor != s.GatewayEventCursor)
+                await uow.WriteAsync(async () =>
+                {
+                    var st = await db.StoreSettings.SingleAsync(ct);
+                    st.GatewayEventCursor = Math.Max(st.GatewayEventCursor, cursor);
+                    return true;
+                }, ct);
+
+            var unreported = await notices.UnreportedAsync(ct);
+            if (unreported.Count > 0)
+            {
+                await cloud.GatewayEventResultsAsync(url, token, new GatewayEventResultsRequest(unreported), ct);
+                await notices.MarkReportedAsync(unreported.Select(r => r.EventId).ToList(), clock.UtcNow, ct);
+            }
+            return null;
+        }
+        catch (Exception ex) when (ex is CloudUnreachableException or CloudRefusedException)
+        {
+            return ex is CloudRefusedException refused
+                ? $"Payment notices from PriveLio Cloud were not fetched: {refused.Message} ({refused.Code})"
+                : "Payment notices from PriveLio Cloud were not fetched; they are fetched at the next sync.";
+        }
+    }
+
+    /// <summary>Sends one page of a running "send everything again". True while more pages remain.</summary>
+    async Task<bool> ResendRoundAsync(CancellationToken ct)
+    {
+        var s = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        if (ResendOf(s) is not { State: "running" or "stopping" } || s.ResendId is not { } id) return false;
+        var stop = s.ResendStopRequested;
+        var page = stop ? new List<OutboxEvent>() : await db.OutboxEvents.AsNoTracking()
+            .Where(e => e.BranchId == s.BranchId && e.Status == OutboxStatus.Acknowledged
+                        && e.Sequence >= s.ResendNextSequence && e.Sequence <= s.ResendUntilSequence)
+            .OrderBy(e => e.Sequence)
+            .Take(options.ResendBatchSize)
+            .ToListAsync(ct);
+        var final = !stop && page.Count < options.ResendBatchSize;
+        CloudResendResponse? response = null;
+        string? refusal = null;
+        try
+        {
+            response = await cloud.ResendAsync(new Uri(s.CloudUrl!), secrets.Unprotect(s.DeviceTokenProtected),
+                new CloudResendRequest(s.BranchId, s.AuthorityEpoch, id, s.ResendUntilSequence, s.ResendTotal,
+                    page.Select(ToDto).ToList(), final, stop), ct);
+        }
+        catch (CloudUnreachableException) { return false; }   // the same page goes again at the next round
+        catch (CloudRefusedException ex) { refusal = ex.Message; }
+
+        await uow.WriteAsync(async () =>
+        {
+            var st = await db.StoreSettings.SingleAsync(ct);
+            if (st.ResendId != id) return true;
+            var now = clock.UtcNow;
+            st.ResendLastBatchAtUtc = now;
+            if (response is not null)
+            {
+                st.ResendSent += page.Count;
+                st.ResendAccepted += response.Accepted.Count;
+                st.ResendKnown += response.Known.Count;
+                st.ResendConflicts += response.Conflicts.Count;
+                if (page.Count > 0) st.ResendNextSequence = page[^1].Sequence + 1;
+            }
+            if (refusal is not null || final || stop)
+            {
+                st.ResendFinishedAtUtc = now;
+                st.ResendOutcome = refusal is not null ? "failed" : stop ? "stopped" : "done";
+                st.ResendNote = refusal;
+            }
+            return true;
+        }, ct);
+        return refusal is null && !final && !stop;
+    }
+
     /// <summary>The running resend's progress (system status, Sync &amp; FBR).</summary>
     public static ResendStatusDto? ResendOf(StoreSettings s)
         => s.ResendId is { } id && s.ResendStartedAtUtc is { } started
