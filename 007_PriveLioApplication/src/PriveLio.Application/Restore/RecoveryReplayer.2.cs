@@ -43,7 +43,7 @@ public sealed partial class RecoveryReplayer
         foreach (var m in moves.OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
         {
             await _stock.RevalueAsync(actor, m.LocationId, m.ProductId, m.State,
-                names.GetValueOrDefault(m.ProductId, "?"), delta: -m.Value, MovementType.Adjustment,
+                names.GetValueOrDefault(m.ProductId, "?"), value: -m.Value, MovementType.Adjustment,
                 new MovementSource("purchase_later_charge_void", id, m.SourceLineId, date),
                 new UnitSnapshot(m.UnitCode, 0m, m.Factor), ct);
         }

@@ -41,10 +41,10 @@ public sealed partial class RecoveryReplayer
             if (m.QtyBase > 0)
                 await _stock.IssueValueAsync(actor, m.LocationId, m.ProductId, m.State,
                     names.GetValueOrDefault(m.ProductId, "?"), m.QtyBase, m.Value,
-                    MovementType.Void, source with { LineId = m.SourceLineId }, unit, ct, lots: lots);
+                    MovementType.AdjustmentVoid, source with { LineId = m.SourceLineId }, unit, ct, prefer: lots);
             else
                 await _stock.ReceiveAsync(actor, m.LocationId, m.ProductId, m.State, -m.QtyBase, -m.Value,
-                    MovementType.Void, source with { LineId = m.SourceLineId }, unit, ct,
+                    MovementType.AdjustmentVoid, source with { LineId = m.SourceLineId }, unit, ct,
                     lots: LotPlan.Into(lots, LotRest.NoDate));
         }
         await ReverseAsync(actor, "stock_adjustment", id, "stock_adjustment_void", adj.Number, reason, null, date, ct, true);

@@ -73,39 +73,39 @@ public sealed partial class RecoveryReplayer
 
             switch (kind)
             {
-                case AdjustmentKind.Surplus:
+                case AdjustmentKind.Opening:
                     await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Sellable, line.BaseQty, line.Value,
-                        MovementType.CountSurplus, source, each, ct,
+                        MovementType.OpeningBalance, source, each, ct,
                         dated is null ? LotPlan.NoDate : LotPlan.Into([dated], LotRest.NoDate));
                     break;
 
-                case AdjustmentKind.Restore:
+                case AdjustmentKind.Increase:
                     await _stock.ReceiveAsync(staff, locationId, product.Id, line.State, line.BaseQty, line.Value,
-                        MovementType.CountDeficit, source, each, ct,
+                        MovementType.Adjustment, source, each, ct,
                         dated is null ? LotPlan.Earliest : LotPlan.Into([dated], LotRest.NoDate));
                     break;
 
-                case AdjustmentKind.Deficit:
+                case AdjustmentKind.Decrease:
                     await _stock.IssueValueAsync(staff, locationId, product.Id, line.State, product.DisplayName,
-                        line.BaseQty, line.Value, MovementType.CountDeficit, source, each, ct,
-                        lots: LotsOf(l, "lots", "qty"));
+                        line.BaseQty, line.Value, MovementType.Adjustment, source, each, ct,
+                        prefer: LotsOf(l, "lots", "qty"));
                     break;
 
-                case AdjustmentKind.Correction:
+                case AdjustmentKind.OpeningCorrection:
                     await _stock.IssueValueAsync(staff, locationId, product.Id, StockState.Sellable, product.DisplayName,
                         line.BaseQty, line.Value, MovementType.OpeningCorrection, source, each, ct,
-                        lots: LotsOf(l, "lots", "qty"));
+                        prefer: LotsOf(l, "lots", "qty"));
                     break;
 
-                case AdjustmentKind.Replace:
+                case AdjustmentKind.MarkDamaged:
                 {
                     var lots = LotsOf(l, "lots", "qty");
                     await _stock.IssueValueAsync(staff, locationId, product.Id, StockState.Sellable, product.DisplayName,
-                        line.BaseQty, line.Value, MovementType.Replacement, source, each, ct,
-                        lots: lots);
+                        line.BaseQty, line.Value, MovementType.StateChange, source, each, ct,
+                        prefer: lots);
 
                     await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Sellable, line.BaseQty, line.Value,
-                        MovementType.Replacement, source, each, ct,
+                        MovementType.StateChange, source, each, ct,
                         lots.Count > 0 ? LotPlan.Into(lots, LotRest.NoDate) : LotPlan.NoDate);
                     break;
                 }
@@ -119,15 +119,15 @@ public sealed partial class RecoveryReplayer
 
         var accounts = kind switch
         {
-            AdjustmentKind.Surplus => new JournalDraft().Debit("1200", adj.ValueTotal).Credit("3100", adj.ValueTotal),
-            AdjustmentKind.Restore => new JournalDraft().Debit("1200", adj.ValueTotal).Credit("5100", adj.ValueTotal),
-            AdjustmentKind.Deficit => new JournalDraft().Debit("5100", adj.ValueTotal).Credit("1200", adj.ValueTotal),
-            AdjustmentKind.Correction => StockAdjustmentService.CorrectionDraft(adj),
+            AdjustmentKind.Opening => new JournalDraft().Debit("1200", adj.ValueTotal).Credit("3100", adj.ValueTotal),
+            AdjustmentKind.Increase => new JournalDraft().Debit("1200", adj.ValueTotal).Credit("5100", adj.ValueTotal),
+            AdjustmentKind.Decrease => new JournalDraft().Debit("5100", adj.ValueTotal).Credit("1200", adj.ValueTotal),
+            AdjustmentKind.OpeningCorrection => StockAdjustmentService.CorrectionDraft(adj),
             _ => new JournalDraft(),                     // Replace moved value between two lots
         };
 
         if (accounts.Lines.Count > 0)
             await _journal.PostAsync(staff, adj.BusinessDate, "stock_adjustment", id, adj.Number,
-                kind == AdjustmentKind.Correction ? $"Opening stock correction of {adj.CorrectsNumber}: {adj.Reason}" : $"{kind}: {adj.Reason}", accounts, ct);
+                kind == AdjustmentKind.OpeningCorrection ? $"Opening stock correction of {adj.CorrectsNumber}: {adj.Reason}" : $"{kind}: {adj.Reason}", accounts, ct);
     }
 }

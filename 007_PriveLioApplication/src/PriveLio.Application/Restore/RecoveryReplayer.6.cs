@@ -27,7 +27,7 @@ public sealed partial class RecoveryReplayer
 
         var staff = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
         var party = Payload.Get<PartyType>(p, "partyType");
-        var purpose = Payload.Opt<PaymentPurpose?>(p, "purpose") ?? PaymentPurpose.Regular;
+        var purpose = Payload.Opt<PaymentPurpose?>(p, "purpose") ?? PaymentPurpose.Settlement;
         var partyId = Payload.Get<Guid>(p, "partyId");
         var toMe = party == PartyType.Customer;
 
@@ -73,13 +73,13 @@ public sealed partial class RecoveryReplayer
             PaymentPurpose.Advance when toMe =>
                 new JournalDraft().Debit(account, amount, shiftId: drawer, tender: tender)
                     .Credit("2100", amount, party, partyId),
-            PaymentPurpose.Refund when toMe =>
+            PaymentPurpose.AdvanceRefund when toMe =>
                 new JournalDraft().Debit("2100", amount, party, partyId)
                     .Credit(account, amount, shiftId: drawer, tender: tender),
             PaymentPurpose.Advance =>
                 new JournalDraft().Debit("1160", amount, party, partyId)
                     .Credit(account, amount, shiftId: drawer, tender: tender),
-            PaymentPurpose.Refund =>
+            PaymentPurpose.AdvanceRefund =>
                 new JournalDraft()
                     .Debit(account, amount, shiftId: drawer, tender: tender)
                     .Credit("1160", amount, party, partyId),
@@ -109,8 +109,8 @@ public sealed partial class RecoveryReplayer
         {
             PaymentPurpose.Advance when toMe => "Advance from",
             PaymentPurpose.Advance => "Advance paid to",
-            PaymentPurpose.Refund when toMe => "Advance refunded to",
-            PaymentPurpose.Refund => "Advance returned by",
+            PaymentPurpose.AdvanceRefund when toMe => "Advance refunded to",
+            PaymentPurpose.AdvanceRefund => "Advance returned by",
             _ => toMe ? "Received from" : "Paid to",
         };
 

@@ -116,7 +116,7 @@ public sealed partial class RecoveryReplayer
             if (prod.Kind == ProductKind.NonStock) continue;     // nothing was sold to take back
             var lots = original != null && orig != null ? await StockLots.ReturnableAsync(_db, original.Id, orig.Id, ct) : null;
             await _stock.ReceiveAsync(actor, locationId, prod.Id, line.RestockState, line.BaseQty, line.Cost,
-                MovementType.SaleReturn, new MovementSource("sale_return", id, line.Id, businessDate, ret.Number),
+                MovementType.CustomerReturn, new MovementSource("sale_return", id, line.Id, businessDate, ret.Number),
                 new UnitSnapshot(un.Code, line.UnitQty, un.FactorToBase), ct,
                 lots == null ? null : LotPlan.Into(lots, LotRest.NoDate));
         }

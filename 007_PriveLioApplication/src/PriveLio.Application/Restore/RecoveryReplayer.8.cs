@@ -33,7 +33,7 @@ public sealed partial class RecoveryReplayer
         // The store keeps receiving both while the event is queued and while the replay runs;
         // a delivery that has since been dropped or recorded again by hand must not be
         // replayed a second time.
-        if (incoming.Status is not IncomingTransferStatus.Sent) return;
+        if (incoming.Status is not IncomingTransferStatus.Arrived) return;
 
         var actor = await ActorAsync(owner, e, p, ct, "staffId", "staffName");
 
@@ -76,7 +76,7 @@ public sealed partial class RecoveryReplayer
 
             await _stock.ReceiveAsync(actor, locationId, productId,
                 StockState.Sellable, qty, line.ReceivedValue ?? 0m,
-                MovementType.BranchTransferIn,
+                MovementType.TransferIn,
                 new MovementSource("branch_receipt", incoming.Id, line.Id, businessDate,
                     incoming.ReceiptNumber),
                 new UnitSnapshot(line.BaseUnitCode, qty, 1m),
@@ -87,7 +87,7 @@ public sealed partial class RecoveryReplayer
         incoming.ReceivedValue = incoming.Lines.Sum(l => l.ReceivedValue ?? 0m);
         incoming.ShortValue = incoming.ValueTotal - incoming.ReceivedValue;
         incoming.Status = incoming.Lines.Any(l => l.ReceivedBaseQty < l.BaseQty)
-            ? IncomingTransferStatus.PartiallyReceived
+            ? IncomingTransferStatus.ReceivedShort
             : IncomingTransferStatus.Received;
 
         incoming.Note = p.StrOrNull("note");
@@ -108,7 +108,7 @@ public sealed partial class RecoveryReplayer
         var change = await _db.InboundChanges.SingleOrDefaultAsync(c => c.Id == incoming.ChangeId, ct);
         if (change is not null)
         {
-            change.Status = InboundChangeStatus.Settled;
+            change.Status = InboundChangeStatus.Applied;
             change.Detail = $"Counted in as {incoming.ReceiptNumber} (recovered from PriveLio Cloud after a restore).";
             change.SettledAtUtc = _clock.UtcNow;
             change.ReportedAtUtc = null;
