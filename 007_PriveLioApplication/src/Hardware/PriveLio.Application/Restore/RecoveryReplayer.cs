@@ -50,7 +50,7 @@ public sealed partial class RecoveryReplayer
             Reason = reason,
             BusinessDate = Payload.Date(p, "businessDate"),
             ChangedAtUtc = Payload.TimeOrNull(p, "changedAtUtc") ?? e.OccurredAtUtc,
-            StaffId = moved.StaffId == Guid.Empty ? null : moved.StaffId,
+            StaffId = moved.StaffId,
             StaffName = moved.StaffName,
             CommandId = Payload.GuidOrNull(p, "commandId") ?? e.EventId
         });

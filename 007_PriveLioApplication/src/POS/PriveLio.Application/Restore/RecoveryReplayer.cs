@@ -101,8 +101,8 @@ public sealed partial class RecoveryReplayer
             {
                 var state = Enum.Parse<StockState>(Payload.StrOrNull(mv, "state") ?? "sellable", true);
                 await _stock.RevalueAsync(actor, Payload.Get<Guid>(mv, "locationId"), shared.ProductId, state,
-                    shared.Description, Payload.Dec(mv, "value"), MovementType.StockCorrection,
-                    new MovementSource("purchase_later_charge", id, shared.Id, date), new UnitSnapshot(shared.BaseUnitCode), ct);
+                    shared.Description, Payload.Dec(mv, "value"), MovementType.LaterCharge,
+                    new MovementSource("purchase_later_charge", id, shared.Id, date), new UnitSnapshot(shared.BaseUnitCode, 0m, 1m), ct);
             }
         }
 

@@ -92,7 +92,7 @@ public sealed partial class RecoveryReplayer
                 UnitName = (x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "unitName") : null) ?? unit.Name,
                 Factor = Payload.Dec(l, "factor", unit.FactorToBase),
                 Qty = Payload.Dec(l, "qty"), BaseQty = Payload.Dec(l, "baseQty"),
-                UnitPrice = Payload.Dec(l, "unitPrice"), PriceSource = Payload.Opt<PriceSource?>(l, "priceSource") ?? PriceSource.ShopDefault,
+                UnitPrice = Payload.Dec(l, "unitPrice"), PriceSource = Payload.Opt<PriceSource?>(l, "priceSource") ?? PriceSource.StandardPrice,
                 PriceNote = x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "priceNote") : null,
                 Gross = Payload.Dec(l, "gross"), Discount = Payload.Dec(l, "discount"),
                 DiscountReason = x.ValueKind == JsonValueKind.Object ? Payload.StrOrNull(x, "discountReason") : null,

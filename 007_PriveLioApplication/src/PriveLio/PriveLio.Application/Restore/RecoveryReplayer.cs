@@ -146,7 +146,7 @@ public sealed partial class RecoveryReplayer
         if (receipt.PaidAmount > 0 && receipt.PaidWith is { } paidWith)
         {
             postingDraft.Debit("2000", receipt.PaidAmount, PartyType.Supplier, supplierId);
-            if (paidWith == Tender.Cheque)
+            if (paidWith == Tender.Advance)
                 postingDraft.Credit("1160", receipt.PaidAmount, PartyType.Supplier, supplierId);
             else
                 postingDraft.Credit(await AccountOfAsync(owner.TenantId, paidWith, receipt.PaidMoneyAccountId, ct),

@@ -37,7 +37,7 @@ public sealed partial class RecoveryReplayer
         foreach (var m in returns)
         {
             await _stock.ReceiveAsync(by, m.LocationId, m.ProductId, m.State, -m.QtyBase, -m.Value,
-                MovementType.AdjustmentIn,
+                MovementType.SupplierReturnVoid,
                 new MovementSource("supplier_return_void", sr.Id, m.SourceLineId, on),
                 new UnitSnapshot(m.UnitCode, m.UnitQty, m.Factor), ct,
                     PriveLio.Application.Posting.LotPlan.Into(await PriveLio.Application.Posting.StockLots.OfMovementAsync(_db, m.Id, ct),
