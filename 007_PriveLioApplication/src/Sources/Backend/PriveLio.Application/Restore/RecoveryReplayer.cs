@@ -45,16 +45,16 @@ public sealed partial class RecoveryReplayer
             var src = new MovementSource("stock_transfer", move.Id, line.Id, move.BusinessDate);
             var snap = new UnitSnapshot(u.Code, line.Qty, u.FactorToBase);
             var taken = new List<LotTake>();
-            await _stock.IssueValueAsync(staff, from, product.Id, StockState.SALEABLE, product.DisplayName, line.BaseQty,
-                line.Value, MovementType.TRANSFER_OUT, src, snap, ct);
-            foreach (var m in _db.StockLotMoves.Local.Where(m => m.SourceDocType == "stock_transfer"
-                && m.SourceDocId == id && m.SourceLineId == line.Id && m.Qty < 0))
+            await _stock.IssueValueAsync(staff, from, product.Id, StockState.Sellable, product.DisplayName, line.BaseQty,
+                line.Value, MovementType.TransferOut, src, snap, ct);
+            foreach (var m in _db.StockLotMoves.Local.Where(m => m.SourceType == "stock_transfer"
+                && m.SourceId == id && m.SourceLineId == line.Id && m.QtyBase < 0))
             {
                 var lot = _db.StockLots.Local.FirstOrDefault(x => x.Id == m.LotId)
                     ?? await _db.StockLots.AsNoTracking().SingleAsync(x => x.Id == m.LotId, ct);
                 taken.Add(new LotTake(lot.Id, lot.ExpiryDate, lot.BatchNo, -m.QtyBase));
             }
-            await _stock.ReceiveAsync(staff, to, product.Id, StockState.SALEABLE, line.BaseQty, line.Value, MovementType.TRANSFER_IN,
+            await _stock.ReceiveAsync(staff, to, product.Id, StockState.Sellable, line.BaseQty, line.Value, MovementType.TransferIn,
                 src, snap, ct, LotPlan.Into(taken.Select(t => t.ToSpec()), LotRest.NoDate));
             move.Lines.Add(line);
         }

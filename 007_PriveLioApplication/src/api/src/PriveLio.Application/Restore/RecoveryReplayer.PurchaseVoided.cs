@@ -36,10 +36,10 @@ public sealed partial class RecoveryReplayer
             .ToListAsync(ct);
 
         var names = receipt.Lines.GroupBy(l => l.ProductId)
-            .ToDictionary(g => g.Key, g => g.First().ProductName);
+            .ToDictionary(g => g.Key, g => g.First().Description);
 
         foreach (var move in moves
-                     .Where(m => m.QtyBase < 0 && m.State != StockState.Allocated)
+                     .Where(m => m.QtyBase < 0)
                      .OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
             await _stock.IssueValueAsync(actor, move.LocationId, move.ProductId,
                 move.State, names.GetValueOrDefault(move.ProductId, "?"),
