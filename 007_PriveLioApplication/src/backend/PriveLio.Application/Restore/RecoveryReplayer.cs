@@ -135,7 +135,7 @@ public sealed partial class RecoveryReplayer
                 ProductId = product.Id,
                 ProductUnitId = product.Units.Single(u => u.IsBase).Id,
                 Code = product.Sku,
-                Kind = BarcodeKind.Generated,
+                Kind = BarcodeKind.Internal,
             });
         }
 
@@ -149,12 +149,12 @@ public sealed partial class RecoveryReplayer
 
         void UpsertPrice(ProductUnit unit, PriceTier tier, decimal? price)
         {
-            var current = unit.Prices.FirstOrDefault(p => p.PriceTier == tier && p.ValidTo is null);
+            var current = product.Prices.FirstOrDefault(p => p.ProductUnitId == unit.Id && p.Tier == tier && p.EffectiveTo is null);
             if (price is null)
             {
                 if (current is not null)
                 {
-                    current.ValidTo = date;
+                    current.EffectiveTo = date;
                 }
 
                 return;
@@ -165,15 +165,15 @@ public sealed partial class RecoveryReplayer
                 return;
             }
 
-            current?.ValidTo = date;
-            unit.Prices.Add(new ProductPrice
+            current?.EffectiveTo = date;
+            product.Prices.Add(new ProductPrice
             {
                 Id = Ids.New(),
-                TenantId = unit.Product?.TenantId ?? Guid.Empty,
+                TenantId = product.TenantId,
                 ProductUnitId = unit.Id,
-                PriceTier = tier,
+                Tier = tier,
                 Price = price.Value,
-                ValidFrom = date,
+                EffectiveFrom = date,
             });
         }
     }

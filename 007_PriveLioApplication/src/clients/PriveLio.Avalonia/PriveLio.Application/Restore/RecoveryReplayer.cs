@@ -45,7 +45,7 @@ public sealed partial class RecoveryReplayer
             Reason            = p.StrOrNull("reason"),
             BusinessDate      = on,
             DispatchedAtUtc   = e.OccurredAtUtc,
-            Status            = BranchTransferStatus.Posted,
+            Status            = BranchTransferStatus.Dispatched,
             CommandId         = p.GuidOrNull("commandId") ?? e.EventId,
             StaffId           = actor.StaffId,
             ApprovedByName    = p.StrOrNull("approvedByName"),
@@ -79,7 +79,7 @@ public sealed partial class RecoveryReplayer
             };
             await _stock.IssueValueAsync(
                 actor, giver, m.Id, StockState.Sellable, m.DisplayName,
-                line.BaseQty, line.Value, MovementType.BranchTransferOut,
+                line.BaseQty, line.Value, MovementType.TransferOut,
                 new MovementSource("branch_transfer", t.Id, line.Id, on),
                 new UnitSnapshot(u.Code, line.Qty, u.FactorToBase),
                 ct, batches: lots);

@@ -90,9 +90,9 @@ namespace PriveLio.Application.Restore
                             loss += -await _stock.IssueFromAsync(
                                 counter, location, product.Id, StockState.Sellable,
                                 paper.Description, -qty,
-                                MovementType.CountCorrection, source,
+                                MovementType.CountAdjustment, source,
                                 new UnitSnapshot(paper.BaseUnitCode, -qty, decimal.One),
-                                ct, new(spec));
+                                ct, [spec]);
                         }
                         else if (qty > decimal.Zero)
                         {
@@ -103,9 +103,9 @@ namespace PriveLio.Application.Restore
                                 : decimal.Zero;
                             await _stock.ReceiveAsync(
                                 counter, location, product.Id, StockState.Sellable,
-                                qty, value, MovementType.CountCorrection, source,
+                                qty, value, MovementType.CountAdjustment, source,
                                 new UnitSnapshot(paper.BaseUnitCode, qty, decimal.One), ct,
-                                LotPlan.Into(new(spec), LotRest.NoDate));
+                                LotPlan.Into([spec], LotRest.NoDate));
                             gain += value;
                         }
                     }
@@ -118,7 +118,7 @@ namespace PriveLio.Application.Restore
                     await _stock.IssueValueAsync(
                         counter, location, product.Id, StockState.Sellable,
                         paper.Description, -variance, -paper.Value,
-                        MovementType.CountCorrection, source,
+                        MovementType.CountAdjustment, source,
                         new UnitSnapshot(
                             paper.BaseUnitCode, -variance, decimal.One), ct);
                     loss += -paper.Value;
@@ -127,7 +127,7 @@ namespace PriveLio.Application.Restore
                 {
                     await _stock.ReceiveAsync(
                         counter, location, product.Id, StockState.Sellable,
-                        variance, paper.Value, MovementType.CountCorrection, source,
+                        variance, paper.Value, MovementType.CountAdjustment, source,
                         new UnitSnapshot(
                             paper.BaseUnitCode, variance, decimal.One), ct,
                         LotPlan.Earliest);
