@@ -82,7 +82,7 @@ public sealed partial class RecoveryReplayer
                 line.BaseQty, line.Value, MovementType.TransferOut,
                 new MovementSource("branch_transfer", t.Id, line.Id, on),
                 new UnitSnapshot(u.Code, line.Qty, u.FactorToBase),
-                ct, batches: lots);
+                ct, prefer: lots);
             t.Lines.Add(line);
         }
         t.ValueTotal = p.Dec("valueTotal", t.Lines.Sum(x => x.Value));
