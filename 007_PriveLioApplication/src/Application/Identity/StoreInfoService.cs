@@ -5,6 +5,7 @@ using PriveLio.Application.Sync;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Operations;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 
@@ -24,7 +25,7 @@ public sealed class StoreInfoService(
         var counters = await db.Counters.AsNoTracking()
             .Where(c => c.BranchId == s.BranchId && c.IsActive).OrderBy(c => c.Code)
             .Select(c => new CounterDto(c.Id, c.Code, c.Name)).ToListAsync(ct);
-        var queued = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.Pending || e.Status == OutboxStatus.Retrying, ct);
+        var queued = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.Pending, ct);
         var dead = await db.OutboxEvents.CountAsync(e => e.Status == OutboxStatus.DeadLetter, ct);
         var licenceState = await licence.StatusAsync(ct);
         var tills = await MoneyAccountService.AllAsync(db, s.TenantId, ct);

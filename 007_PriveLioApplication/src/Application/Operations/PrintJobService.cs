@@ -68,7 +68,7 @@ public sealed class PrintJobService
                 DocumentType = r.DocumentType,
                 DocumentId = r.DocumentId,
                 CopyNumber = copiesSoFar,
-                Format = r.Format,
+                Format = (PrintFormat)r.Format,
                 PrinterName = r.PrinterName,
                 StaffId = actor.StaffId,
                 DeviceName = string.IsNullOrWhiteSpace(r.DeviceName) ? actor.DeviceName : r.DeviceName,
@@ -107,5 +107,5 @@ public sealed class PrintJobService
         return ToDto(job);
     }
 
-    private static PrintJobDto ToDto(PrintJob j) => new(j.Id, j.DocumentType, j.DocumentId, j.CopyNumber, j.Format, j.Status.ToString().ToLowerInvariant(), j.Error);
+    private static PrintJobDto ToDto(PrintJob j) => new(j.Id, j.DocumentType, j.DocumentId, j.CopyNumber, (PrintFormatDto)j.Format, j.Status.ToString().ToLowerInvariant(), j.Error);
 }

@@ -61,11 +61,11 @@ public sealed class CashMovementService
     public async Task<CashMovementDto> ExpenseAsync(Actor actor, PostExpenseRequest r, CancellationToken ct)
     {
         actor.Require("expense.post");
-        if (r.Tender is Tender.Credit or Tender.StoreCredit)
+        if ((Tender)r.Tender is Tender.OnAccount or Tender.Advance)
             throw new DomainException("payment.bad_tender",
                 "Choose how it was paid: cash, bank, card or wallet. An unpaid bill from a supplier is a purchase.");
         return await PostAsync(actor, r.CommandId, "expense.post", RequestHash.Of(r), CashMovementKind.Expense,
-            r.Amount, r.Tender, r.CounterId, r.Category, "6000", r.Payee, r.Reference, r.Notes, ct,
+            r.Amount, (Tender)r.Tender, r.CounterId, r.Category, "6000", r.Payee, r.Reference, r.Notes, ct,
             r.DraftId, r.DraftVersion, r.MoneyAccountId);
     }
 
@@ -351,7 +351,7 @@ public sealed class CashMovementService
         var categories = await ExpenseCategoryService.NamesAsync(_db, actor.TenantId, ct);
         return top.Select(m => new CashMovementDto(
             m.Id, m.Number, KindOf(m.Kind), m.Category, m.Category is { } c ? categories.GetValueOrDefault(c) : null,
-            m.Amount, m.Tender, m.Payee,
+            m.Amount, (TenderDto)m.Tender, m.Payee,
             m.Reference, m.Notes, m.BusinessDate, m.PostedAtUtc,
             names.GetValueOrDefault(m.StaffId, string.Empty),
             m.Status == DocumentStatus.Voided ? "voided" : "posted",

@@ -21,12 +21,12 @@ public sealed partial class StockReportService
             .ToListAsync(ct);
         var movements = all
             .Where(m =>
-                m.Type != MovementType.VoidRevenueReversal &&
+                // (the Domain has no separate revenue-reversal movement type to skip)
                 !((m.Type == MovementType.TransferOut || m.Type == MovementType.TransferIn) &&
                   m.SourceType == "stock_transfer"))
             .ToList();
         var voided = movements
-            .Where(m => m.Type is MovementType.VoidRestock or MovementType.DefectRestock or MovementType.DefectConsume)
+            .Where(m => m.Type is MovementType.SaleVoid or MovementType.PurchaseVoid or MovementType.AdjustmentVoid)
             .Select(m => m.SourceId)
             .ToHashSet();
         movements = movements.Where(m => m.SourceType != "inventory_count" || !voided.Contains(m.SourceId)).ToList();
@@ -54,7 +54,7 @@ public sealed partial class StockReportService
             if (closing == 0 && moves.Count == 0) continue;
             decimal inn = moves.Where(m => m.QtyBase > 0).Sum(m => m.QtyBase);
             decimal outt = -moves.Where(m => m.QtyBase < 0).Sum(m => m.QtyBase);
-            decimal adjNet = -moves.Where(m => m.Type is MovementType.AdjustmentGain or MovementType.AdjustmentLoss)
+            decimal adjNet = -moves.Where(m => m.Type is MovementType.Adjustment or MovementType.CountAdjustment)
                 .Sum(m => m.QtyBase);
             var p = names[pid];
             rows.Add(new StockInOutRowDto(pid, p.Sku, p.Title, p.Edition, p.Base, closing - (inn - outt), inn, outt, adjNet, closing));
