@@ -362,7 +362,7 @@ public sealed class AuthService(
                 // The typed password WAS the current one — the problem to report is the reuse,
                 // not a blanket "wrong password".
                 await db.SaveChangesAsync(ct);
-                throw CredentialHistory.PasswordReused(policy.PasswordHistory);
+                throw CredentialHistory.PasswordReused(policy.PasswordHistory, "newPassword");
             }
 
             // The password being retired goes into the history.

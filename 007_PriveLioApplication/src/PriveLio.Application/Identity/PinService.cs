@@ -39,7 +39,7 @@ public sealed class PinService
         SignInPolicyDto policy = await SignInPolicyService.CurrentAsync(_db, ct);
         if (policy.PinProblem(pin) is { } bad)
         {
-            throw bad.Reason == "pin.weak"
+            throw bad.Code == "pin.weak"
                 ? new DomainException("pin.weak", "Choose a PIN that is harder to guess than 1234 or 1111.",
                       new Dictionary<string, object?> { ["pin"] = bad.Message })
                 : new DomainException("pin.invalid",
@@ -133,7 +133,7 @@ public sealed class PinService
                 $"{candidate.DisplayName} has not set a PIN yet. It is set under My profile.",
                 new Dictionary<string, object?> { ["pin"] = "No PIN set." });
 
-        bool ok = PinRules.IsWellFormed(pin) && _hasher.Verify(pin, candidate.PinHash);
+        bool ok = !string.IsNullOrEmpty(pin) && pin.All(char.IsDigit) && _hasher.Verify(pin, candidate.PinHash);
         DateTime now = _clock.UtcNow;
 
         SignInPolicyDto policy = await SignInPolicyService.CurrentAsync(_db, ct);
@@ -160,7 +160,7 @@ public sealed class PinService
 
             staff.PinLockouts++;
             staff.PinFailedAttempts = 0;
-            TimeSpan lockTime = PinRules.LockFor(staff.PinLockouts, policy.LockoutMinutes);
+            TimeSpan lockTime = TimeSpan.FromMinutes(policy.LockoutMinutes);   // as a password lockout
             staff.PinLockedUntilUtc = now + lockTime;
             _audit.Record(null, staff.TenantId, "staff.pin_locked", "staff", staff.Id, null,
                 new { name = staff.DisplayName, minutes = (int)lockTime.TotalMinutes },
@@ -235,7 +235,7 @@ public sealed class PinService
             StoreSettings settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
             await _auth.CheckPcAsync(tracked, settings, deviceId, ct);
             if (SignInPolicyService.MustChange(tracked, settings, _clock.UtcNow))
-                throw AuthService.PasswordExpired(tracked, pinAllowed: true);
+                throw AuthService.PasswordExpired(tracked, withPin: true);
             _audit.Record(null, tracked.TenantId, "auth.pin_sign_in", "staff", tracked.Id,
                 null, new { who = tracked.DisplayName, device = string.IsNullOrWhiteSpace(r.DeviceName) ? "unknown" : r.DeviceName.Trim() });
             return await _auth.OpenPinSessionAsync(tracked, r.DeviceName, deviceId, ct);

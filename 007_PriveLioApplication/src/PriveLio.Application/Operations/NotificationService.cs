@@ -171,7 +171,7 @@ public sealed class NotificationService
             // stay on the scale, so the money is intact but the till is blind —
             // and last time nothing pointed at them at all.
             if (await db.BillingScaleRecords.AsNoTracking()
-                .CountAsync(r => r.TenantId == actor.TenantId && r.Status == "review", ct) is var review and review > 0)
+                .CountAsync(r => r.TenantId == actor.TenantId && r.Status == "review", ct) is int review and > 0)
             {
                 Add("billing_scale_review", "attention", "bi-speedometer", "warning",
                     $"{review} scale record(s) wait for you (Settings › Scales › Records to review)",
