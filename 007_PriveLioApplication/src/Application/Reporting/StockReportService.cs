@@ -21,7 +21,7 @@ public sealed partial class StockReportService
         };
 
         var salesQuery = _db.Sales.AsNoTracking()
-            .Where(s => s.Status == SaleStatus.Completed && s.TenantId == actor.TenantId
+            .Where(s => s.Status == DocumentStatus.Posted && s.TenantId == actor.TenantId
                 && s.BusinessDate >= from && s.BusinessDate <= to);
         var sales = await salesQuery
             .Select(s => new { s.Id, s.StaffId, s.CounterId })
@@ -50,12 +50,18 @@ public sealed partial class StockReportService
 
         var rows = sales.Select(s => byCounter ? s.CounterId : s.StaffId).Concat(returns.Select(r => byCounter ? r.CounterId : r.StaffId))
             .Distinct()
-            .Select(key => new CashierSalesRowDto(
-                names.TryGetValue(key, out var n) ? n : key.ToString(),
-                sales.Count(s => byCounter ? s.CounterId == key : s.StaffId == key),
-                lines.Where(l => saleKey.TryGetValue(l.SaleId, out var k) && k == key).Sum(l => l.Net),
-                lines.Where(l => saleKey.TryGetValue(l.SaleId, out var k) && k == key).Sum(l => l.Discount),
-                returns.Where(r => (byCounter ? r.CounterId : r.StaffId) == key).Sum(r => r.NetTotal)))
+            .Select(key =>
+            {
+                int bills = sales.Count(s => byCounter ? s.CounterId == key : s.StaffId == key);
+                decimal net = lines.Where(l => saleKey.TryGetValue(l.SaleId, out var k) && k == key).Sum(l => l.Net);
+                var own = returns.Where(r => (byCounter ? r.CounterId : r.StaffId) == key).ToList();
+                decimal returned = own.Sum(r => r.NetTotal);
+                return new CashierSalesRowDto(key,
+                    names.TryGetValue(key, out var n) ? n : key.ToString(),
+                    bills, net,
+                    lines.Where(l => saleKey.TryGetValue(l.SaleId, out var k) && k == key).Sum(l => l.Discount),
+                    own.Count, returned, net - returned, bills > 0 ? net / bills : null);
+            })
             .OrderByDescending(r => r.Sales).ThenBy(r => r.Name).ToList();
 
         return new SalesByCashierDto(from, to, byCounter ? "counter" : "cashier", rows, sales.Count, rows.Sum(r => r.Net));

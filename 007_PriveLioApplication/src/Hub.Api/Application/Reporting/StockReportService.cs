@@ -30,12 +30,13 @@ public sealed partial class StockReportService
         var last = await Catalog.ProductPageService.LastPurchasesAsync(_db, actor.TenantId, rows.Select(x => x.p.Id).ToList(), ct);
 
         var items = rows.Select(x => new LowStockRowDto(
-            x.p.Id, x.p.Sku, DisplayName.Of(x.p.Title, x.p.Variant), x.p.Base,
-            brands.GetValueOrDefault(x.p.BrandId!.Value), x.oh, x.p.ReorderLevelQty!.Value, x.p.RestockQty,
-            x.oh < 0, last.GetValueOrDefault(x.p.Id).At, last.GetValueOrDefault(x.p.Id).By,
-            x.s30, Math.Round(x.s30 / 30m, 2), x.p.AllowFractionalBase))
-            .OrderBy(r => r.OnHand).ThenBy(r => r.Brand).ThenBy(r => r.Name).ToList();
-        return new LowStockDto(today, items, items.Count(r => r.Negative),
-            items.Count(r => !r.Negative && r.Suggested is > 0), items.Where(r => r.Suggested is > 0).Sum(r => r.Suggested!.Value));
+            x.p.Id, x.p.Sku, x.p.Title, x.p.Variant ?? "",
+            (x.p.BrandId is { } bid ? brands.GetValueOrDefault(bid) : null) ?? "", x.p.Base,
+            x.oh, x.p.ReorderLevelQty, x.s30, x.p.RestockQty ?? 0m,
+            last.GetValueOrDefault(x.p.Id)?.Supplier ?? "", last.GetValueOrDefault(x.p.Id)?.CostPerBase,
+            last.GetValueOrDefault(x.p.Id)?.On))
+            .OrderBy(r => r.OnHand).ThenBy(r => r.Brand).ThenBy(r => r.Title).ToList();
+        return new LowStockDto(today, items, items.Count(r => r.OnHand < 0),
+            items.Count(r => r.OnHand >= 0 && r.Suggested is > 0), items.Where(r => r.Suggested is > 0).Sum(r => r.Suggested));
     }
 }

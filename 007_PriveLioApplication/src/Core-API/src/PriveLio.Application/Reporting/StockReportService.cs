@@ -32,7 +32,7 @@ public sealed partial class StockReportService
         // Lines of posted receipts whose business date falls in the period.
         var purchaseLines = await _db.PurchaseReceiptLines.AsNoTracking()
             .Join(_db.PurchaseReceipts.AsNoTracking().Where(r =>
-                    r.TenantId == actor.TenantId && r.Status == PurchaseReceiptStatus.Posted
+                    r.TenantId == actor.TenantId && r.Status == DocumentStatus.Posted
                     && r.BusinessDate >= from && r.BusinessDate <= to),
                 l => l.ReceiptId, r => r.Id,
                 (l, r) => new
@@ -50,11 +50,18 @@ public sealed partial class StockReportService
             .GroupBy(l => l.ProductId)
             .Select(g => new TitlePurchasesRowDto(
                 g.Key,
-                products.GetValueOrDefault(g.Key)?.Name ?? "",
                 products.GetValueOrDefault(g.Key)?.Sku ?? "",
-                products.GetValueOrDefault(g.Key)?.BrandId is { } bid
-                    ? brands.GetValueOrDefault(bid) : null,
-                g.Sum(l => l.Net)))
+                products.GetValueOrDefault(g.Key)?.Title ?? "",
+                products.GetValueOrDefault(g.Key)?.Edition ?? "",
+                (products.GetValueOrDefault(g.Key)?.BrandId is { } bid
+                    ? brands.GetValueOrDefault(bid) : null) ?? "",
+                products.GetValueOrDefault(g.Key)?.Base ?? "",
+                g.Select(l => l.ReceiptId).Distinct().Count(),
+                g.Sum(l => l.Qty * l.Factor),
+                g.Sum(l => l.FreeQty * l.Factor),
+                g.Sum(l => l.Net),
+                g.Sum(l => l.Qty * l.Factor) is > 0 and var paid ? g.Sum(l => l.Net) / paid : null,
+                g.OrderByDescending(l => l.PostedAtUtc).First().SupplierName ?? ""))
             .OrderByDescending(r => r.Net).ThenBy(r => r.Title).ThenBy(r => r.Sku)
             .ToList();
 
