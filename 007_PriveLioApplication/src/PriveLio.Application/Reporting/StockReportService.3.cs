@@ -56,14 +56,13 @@ public sealed partial class StockReportService
         {
             lastSold.TryGetValue(s.Pid, out var ls);
             firstIn.TryGetValue(s.Pid, out var fi);
-            var terms = products.TryGetValue(s.Pid, out var p) ? p.ProductPaymentTerms : null;
-            return new SlowMovingRowDto(p?.Title ?? "—", p?.Sku, s.Pid,
-                p?.BrandId is { } b && brands.TryGetValue(b, out var bn) ? bn : null,
-                s.Qty, s.Val, fi.Min == default ? null : fi.Min, ls == default ? null : ls,
+            products.TryGetValue(s.Pid, out var p);
+            return new SlowMovingRowDto(s.Pid, p?.Sku ?? "", p?.Title ?? "—", p?.Edition ?? "",
+                (p?.BrandId is { } b && brands.TryGetValue(b, out var bn) ? bn : null) ?? "", p?.Base ?? "",
+                s.Qty, s.Val, ls == default ? null : ls,
                 ls == default ? null : today.DayNumber - ls.DayNumber,
-                terms?.Header.Label,
-                terms?.Installments.Select(i => new SlowMovingInstallmentDto(i.DueOn, i.AmountDue)).ToList() ?? []);
-        }).Where(r => r.LastSoldOn == null || r.DaysSinceSold >= n)
+                fi.Max == default ? null : fi.Max);
+        }).Where(r => r.LastSoldOn == null || r.DaysIdle >= n)
           .OrderByDescending(r => r.Value).ThenBy(r => r.Title).ThenBy(r => r.Sku)
           .ToList();
 

@@ -25,7 +25,7 @@ public sealed partial class StockReportService
 
         var ids = products.Select(p => p.Id).ToList();
         var lots = await db.StockLots.AsNoTracking()
-            .Where(l => ids.Contains(l.ProductId) && l.State == StockLotState.Saleable && l.QtyBase > 0m)
+            .Where(l => ids.Contains(l.ProductId) && l.State == StockState.Sellable && l.QtyBase > 0m)
             .ToListAsync(ct);
 
         // Location names are fetched once, not once per row.
