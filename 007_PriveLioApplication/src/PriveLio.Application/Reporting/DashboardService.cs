@@ -55,7 +55,7 @@ public sealed partial class DashboardService
         int? orders = actor.Can("sale.post") || actor.Can("reports.view")
             ? await db.CustomerOrders.AsNoTracking()
                 .CountAsync(o => o.TenantId == tenantId
-                    && o.Status == Domain.Sales.CustomerOrderStatus.Confirmed, ct)
+                    && o.Status == Domain.Sales.OrderStatus.Open, ct)
             : null;
 
         int? fbr = actor.Can("reports.view") || actor.Can("store.configure")
@@ -130,7 +130,7 @@ public sealed partial class DashboardService
         return new DashboardDto(
             today,
             CanSeeSales: canSales,
-            CanSeeStock: canSales,
+            CanSeeProfit: canSales,
             todayFigures,
             yesterday,
             month,
@@ -151,10 +151,10 @@ public sealed partial class DashboardService
     private Task<int> FbrWaitingAsync(Guid tenantId, CancellationToken ct, bool billsOnly = false)
         => db.FiscalDocuments.AsNoTracking()
             .CountAsync(d => d.TenantId == tenantId
-                          && d.Mode == Domain.Fiscal.FiscalMode.FbrInvoicing
-                          && d.Status != Domain.Fiscal.FiscalDocumentStatus.Posted
-                          && d.Status != Domain.Fiscal.FiscalDocumentStatus.Void
-                          && (!billsOnly || d.Kind == Domain.Fiscal.FiscalDocumentKind.Invoice), ct);
+                          && d.Mode == Domain.Fiscal.FiscalMode.Pral
+                          && d.Status != Domain.Fiscal.FiscalStatus.Accepted
+                          && d.Status != Domain.Fiscal.FiscalStatus.Cancelled
+                          && (!billsOnly || d.Kind == Domain.Fiscal.FiscalDocumentKind.Sale), ct);
 
     private static readonly string[] MoneyAccounts =
         ["1000", "1010", "1020", "1030", "1031"];
@@ -204,7 +204,7 @@ public sealed partial class DashboardService
                 .Where(l => l.ReservedBaseQty > 0)
                 .Join(db.CustomerOrders.AsNoTracking()
                         .Where(o => o.TenantId == actor.TenantId
-                            && o.Status == Domain.Sales.CustomerOrderStatus.Confirmed),
+                            && o.Status == Domain.Sales.OrderStatus.Open),
                     l => l.OrderId, o => o.Id, (l, o) => new { o.Id, o.ReserveUntil })
                 .ToListAsync(ct);
             var lapsed = lines.Where(l => l.ReserveUntil < today).Select(l => l.Id).Distinct().Count();
@@ -461,7 +461,7 @@ public sealed partial class DashboardService
         }
 
         var tills = await db.Devices.AsNoTracking()
-            .Where(d => d.Kind == Domain.Store.DeviceKind.PosCounter
+            .Where(d => d.Kind == Domain.Store.DeviceKind.Terminal
                 && d.Status == Domain.Store.DeviceStatus.Active)
             .Select(d => new { d.AppVersion, d.CertificateFingerprint })
             .ToListAsync(ct);
@@ -516,7 +516,7 @@ public sealed partial class DashboardService
         var paid = await db.SalePayments.AsNoTracking()
             .Join(db.Sales.AsNoTracking(), p => p.SaleId, s => s.Id,
                 (p, s) => new { s.TenantId, s.BusinessDate, s.Status, p.Tender, p.Amount })
-            .Where(p => p.Status == Domain.Sales.SaleStatus.Posted
+            .Where(p => p.Status == Domain.Sales.DocumentStatus.Posted
                 && p.TenantId == actor.TenantId && p.BusinessDate == today)
             .Select(p => new { p.Tender, p.Amount })
             .ToListAsync(ct);
@@ -548,7 +548,7 @@ public sealed partial class DashboardService
         var from = seriesStart < monthStart ? seriesStart : monthStart;
 
         var sales = db.Sales.AsNoTracking()
-            .Where(s => s.Status == Domain.Sales.SaleStatus.Posted
+            .Where(s => s.Status == Domain.Sales.DocumentStatus.Posted
                 && s.TenantId == actor.TenantId
                 && s.BusinessDate >= from
                 && s.BusinessDate <= today);
