@@ -56,8 +56,8 @@ public sealed partial class StockReportService
                 decimal net = lines.Where(l => saleKey.TryGetValue(l.SaleId, out var k) && k == key).Sum(l => l.Net);
                 var own = returns.Where(r => (byCounter ? r.CounterId : r.StaffId) == key).ToList();
                 decimal returned = own.Sum(r => r.NetTotal);
-                return new CashierSalesRowDto(key,
-                    names.TryGetValue(key, out var n) ? n : key.ToString(),
+                return new CashierSalesRowDto(key ?? Guid.Empty,
+                    names.TryGetValue(key ?? Guid.Empty, out var n) ? n : key.ToString(),
                     bills, net,
                     lines.Where(l => saleKey.TryGetValue(l.SaleId, out var k) && k == key).Sum(l => l.Discount),
                     own.Count, returned, net - returned, bills > 0 ? net / bills : null);

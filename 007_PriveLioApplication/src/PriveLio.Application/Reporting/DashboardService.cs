@@ -530,7 +530,7 @@ public sealed partial class DashboardService
             .Concat(refunded)
             .GroupBy(p => p.Tender)
             .OrderBy(g => g.Key)
-            .Select(g => new DashboardTenderDto(g.Key, g.Sum(p => p.Amount)))
+            .Select(g => new DashboardTenderDto((TenderDto)g.Key, g.Sum(p => p.Amount)))
             .Where(t => t.Amount != 0)
             .ToList();
     }

@@ -39,9 +39,9 @@ public sealed partial class StockReportService
 
             // One row per expiry date and batch; the earliest lot supplies the source number.
             foreach (var g in own.Where(l => l.ExpiryDate != null)
-                         .GroupBy(l => (l.ExpiryDate!.Value, l.BatchNumber ?? string.Empty)))
+                         .GroupBy(l => (l.ExpiryDate!.Value, l.BatchNo ?? string.Empty)))
             {
-                var first = g.OrderBy(l => l.ReceivedOn).ThenBy(l => l.CreatedAt).First();
+                var first = g.OrderBy(l => l.FirstReceivedOn).ThenBy(l => l.CreatedAtUtc).First();
                 var spread = g.Count() <= 1
                     ? null
                     : string.Join(" · ", g.OrderBy(l => places.GetValueOrDefault(l.LocationId) ?? string.Empty)
