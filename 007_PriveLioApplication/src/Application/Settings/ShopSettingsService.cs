@@ -79,7 +79,7 @@ public sealed class ShopSettingsService(
         {
             var prefix = $"tenders.{Name(t.Tender)}.defaultMoneyAccountId";
             var account = accounts.SingleOrDefault(a => a.Id == t.DefaultMoneyAccountId);
-            if (account is null || MoneyAccountKinds.TenderOf(account.Kind) != t.Tender)
+            if (account is null || MoneyAccountKinds.TenderOf(account.Kind) != (Tender)t.Tender)
                 careless[prefix] = $"Choose one of the shop's {Tenders.Label(t.Tender)} accounts.";
             else if (!account.IsActive)
                 careless[prefix] = $"{account.Name} is switched off: switch it on first (Settings › Bank & wallet accounts).";
@@ -111,7 +111,7 @@ public sealed class ShopSettingsService(
             // renames the tender's account; leaving it blank leaves the account as it is.
             foreach (var t in given.Where(t => PaymentSettingsDto.WithAccount.Contains(t.Tender) && Clean(t.AccountLabel) is not null))
             {
-                var kind = MoneyAccountKinds.ForTender(t.Tender)!.Value;
+                var kind = MoneyAccountKinds.ForTender((Tender)t.Tender)!.Value;
                 var chosen = rules[t.Tender].DefaultMoneyAccountId;
                 var account = chosen is { } id
                     ? await db.MoneyAccounts.SingleOrDefaultAsync(a => a.Id == id, ct)
@@ -140,7 +140,7 @@ public sealed class ShopSettingsService(
     /// <summary>The stored rule with the shop's store account folded in.</summary>
     private static TenderSettingDto TillFor(TenderSettingDto t, IReadOnlyList<MoneyAccount> accounts)
     {
-        var kind = MoneyAccountKinds.ForTender(t.Tender)!.Value;
+        var kind = MoneyAccountKinds.ForTender((Tender)t.Tender)!.Value;
         var account = accounts.FirstOrDefault(a => a.Id == t.DefaultMoneyAccountId && a.IsActive && a.Kind == kind)
                       ?? accounts.FirstOrDefault(a => a.Kind == kind && a.IsMain);
         return t with
@@ -273,7 +273,7 @@ public sealed class ShopSettingsService(
             var before = PriceModeOf(s, counters) with { Version = 0 };
             s.PriceMode = mode;
             s.WholesaleNeedsCustomer = r.WholesaleNeedsCustomer;
-            foreach (var c in given) counters.Single(x => x.Id == c.CounterId).StartingTier = c.StartingTier;
+            foreach (var c in given) counters.Single(x => x.Id == c.CounterId).StartingTier = (PriceTier)c.StartingTier;
             s.PriceModeVersion++;
             audit.Record(actor, actor.TenantId, "settings.price_mode", "store_settings", s.TenantId,
                 before, PriceModeOf(s, counters) with { Version = 0 });
@@ -285,7 +285,7 @@ public sealed class ShopSettingsService(
     public static PriceModeSettingsDto PriceModeOf(StoreSettings s, IEnumerable<Counter> counters) =>
         new(ModeOf(s), s.WholesaleNeedsCustomer,
             counters.Where(c => c.BranchId == s.BranchId && c.IsActive).OrderBy(c => c.Code, StringComparer.Ordinal)
-                .Select(c => new CounterPriceDto(c.Id, c.Code, c.Name, c.StartingTier)).ToList(),
+                .Select(c => new CounterPriceDto(c.Id, c.Code, c.Name, (PriceTierDto)c.StartingTier)).ToList(),
             s.PriceModeVersion);
 
     /// <summary>The mode for a known value; an unreadable stored value reads as "retail" rather than failing.</summary>

@@ -11,26 +11,26 @@ public static class GatewayCatalog
     [
         new(
             "simulator",
-            [Tender.SimulatedOnline],
+            [TenderDto.Card],
             "a URL"),
         new(
             "easypaisa",
-            [Tender.EasypaisaWallet],
+            [TenderDto.EasyPaisa],
             "a store ID and a credit hash",
             NotBuilt: "The easypaisa driver is not in this build yet, so taking one now would only pretend to work."),
         new(
             "jazzcash",
-            [Tender.JazzcashWallet],
+            [TenderDto.JazzCash],
             "a merchant ID and an integrity salt",
             NotBuilt: "The JazzCash driver is not in this build yet, so taking one now would only pretend to work."),
         new(
             "onebill",
-            [Tender.CardOnline],
+            [TenderDto.Card],
             "a merchant ID and an API key",
             NotBuilt: "The OneBill driver is not in this build yet, so taking one now would only pretend to work."),
         new(
-            GenericGateway.Code,
-            [Tender.BankTransfer],
+            "generic",
+            [TenderDto.BankTransfer],
             "an endpoint URL",
             NotBuilt: "A generic driver is built and tested, but CONTRACTS.md still needs to name its partner; that is a decision rather than code, and it has to land first (see C.2)."),
     ];

@@ -53,7 +53,7 @@ public static partial class PralInvoice
             : distinct.FirstOrDefault(Tender.Cash) switch
             {
                 Tender.Cash => 1,
-                Tender.Card or Tender.Debit or Tender.Wallet or Tender.Online => 2,
+                Tender.Card or Tender.EasyPaisa or Tender.JazzCash or Tender.BankTransfer => 2,
                 _ => 5,
             };
     }
