@@ -297,7 +297,7 @@ public sealed class BillingScalePosting
             UnitCode = baseUnit.Code, UnitName = baseUnit.Name, Factor = baseUnit.FactorToBase,
             Qty = qty, BaseQty = qty,
             // The scale's own price, per gram for a weighed item kept in grams
-            UnitPrice = UnitPriceOf(record, baseUnit), PriceSource = PriceSource.ProductPrice,
+            UnitPrice = UnitPriceOf(record, baseUnit), PriceSource = PriceSource.StandardPrice,
             PriceNote = Short(FormattableString.Invariant($"Scale {scale.Name}: Rs {record.UnitPrice:0.00}{(record.WeighMode == BillingWeighMode.Weight ? " a kg" : string.Empty)}"), 200),
             Gross = amounts.Gross, Discount = amounts.Discount,
             DiscountReason = amounts.Discount > 0m ? "Discount given on the scale" : null,
@@ -314,7 +314,7 @@ public sealed class BillingScalePosting
 
         sale.GrossTotal = amounts.Gross; sale.DiscountTotal = amounts.Discount;
         sale.TaxTotal = amounts.Tax; sale.Total = amounts.Total;
-        sale.Payments.Add(new SalePayment { Id = Ids.New(), SaleId = sale.Id, Tender = Tender.Cash, Amount = sale.Total, Status = PaymentStatus.Posted });
+        sale.Payments.Add(new SalePayment { Id = Ids.New(), SaleId = sale.Id, Tender = Tender.Cash, Amount = sale.Total, Status = PaymentStatus.Recorded });
         sale.CashTendered = sale.Total; sale.ChangeGiven = 0m;
 
         var draft = new JournalDraft()
@@ -368,7 +368,7 @@ public sealed class BillingScalePosting
         ret.Lines.Add(line);
         if (product.Kind != ProductKind.NonStock)
             await stock.ReceiveAsync(actor, ret.LocationId, product.Id, StockState.Sellable, qty, cost,
-                MovementType.SaleReturn, new MovementSource("sale_return", ret.Id, line.Id, record.BusinessDate),
+                MovementType.CustomerReturn, new MovementSource("sale_return", ret.Id, line.Id, record.BusinessDate),
                 new UnitSnapshot(baseUnit.Code, qty, baseUnit.FactorToBase), ct);
 
         ret.NetTotal = line.Net; ret.TaxTotal = line.Tax; ret.Total = line.Net + line.Tax;

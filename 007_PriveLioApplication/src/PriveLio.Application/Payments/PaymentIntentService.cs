@@ -364,7 +364,7 @@ public sealed partial class PaymentIntentService
             else
             {
                 state = await adapter.StatusAsync(call, ct);
-                if (state.Outcome == GatewayOutcome.Open && now >= intent.ExpiresAtUtc)
+                if (state.Outcome == GatewayOutcome.Pending && now >= intent.ExpiresAtUtc)
                 {
                     expiring = "timeout";
                     state = await adapter.CancelAsync(call with { ProviderData = state.ProviderData ?? call.ProviderData }, ct);

@@ -73,7 +73,7 @@ public sealed class SettingsInheritanceHandler(
             return;
         }
 
-        change.Status = InboundChangeStatus.Skipped;
+        change.Status = InboundChangeStatus.ResolvedLocal;
         change.Detail = link is null
             ? $"{p.Section.Title} does not follow the business on this store PC: it was left as it is."
             : $"This branch keeps its own {p.Section.Title}: {Why(link)}. "

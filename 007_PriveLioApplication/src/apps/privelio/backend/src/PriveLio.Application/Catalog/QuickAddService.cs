@@ -92,7 +92,7 @@ public sealed partial class QuickAddService
                 opening = await adjustments.PostAsync(
                     approval?.Actor ?? actor, new PostStockAdjustmentRequest(
                         OpeningCommand(r.CommandId),
-                        AdjustmentKindDto.OpeningStock,
+                        AdjustmentKindDto.Opening,
                         [new StockAdjustmentLineInput(
                             product.Id, unit.Id, stock.Qty, stock.UnitCost, StockStateDto.Sellable,
                             null, null, null, null)],
