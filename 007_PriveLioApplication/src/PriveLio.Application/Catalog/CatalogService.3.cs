@@ -95,7 +95,7 @@ public sealed partial class CatalogService
                 ? await _db.Brands.AsNoTracking().Where(b => b.Id == brandId).Select(b => b.Name).SingleOrDefaultAsync(ct)
                 : null;
             await _search.IndexAsync(product, brandName, ct);
-            _audit.Record(actor, actor.TenantId, AuditActions.ProductBarcodeRemoved, "product", product.Id, before, Snapshot(product), reason);
+            _audit.Record(actor, actor.TenantId, "product.barcode_removed", "product", product.Id, before, Snapshot(product), reason);
             await _outbox.AddAsync(actor, "product.upserted", "product", product.Id,
                 _snapshots.Build(product, brandName, await _snapshots.PricingAsync(actor.TenantId, [product.Id], ct)), ct, product.Version);
             return true;

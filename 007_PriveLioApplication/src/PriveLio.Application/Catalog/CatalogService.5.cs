@@ -25,7 +25,7 @@ public sealed partial class CatalogService
             : null;
         var today = _clock.BusinessDate(_clock.UtcNow);
         return new ProductDetailDto(
-            p.Id, p.Sku, p.Kind, p.Status.ToString().ToLowerInvariant(), p.Title, p.Subtitle, p.UrduName,
+            p.Id, p.Sku, (ProductKindDto)p.Kind, p.Status.ToString().ToLowerInvariant(), p.Title, p.Subtitle, p.UrduName,
             p.SearchNames, p.BrandId, brandName, p.Variant,
             p.Category, p.ShelfLocation,
             p.TaxCategory, p.AllowFractionalBase, p.Notes, p.Version,

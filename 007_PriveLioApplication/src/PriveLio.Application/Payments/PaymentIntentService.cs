@@ -170,7 +170,7 @@ public sealed partial class PaymentIntentService
         }
 
         // The money account the payment is routed to, chosen before the row is written.
-        var choice = await moneyAccounts.ChooseAsync(actor.TenantId, r.Tender, r.MoneyAccountId, ct);
+        var choice = await moneyAccounts.ChooseAsync(actor.TenantId, (Tender)r.Tender, r.MoneyAccountId, ct);
 
         var hash = RequestHash.Of(r with { CustomerPhone = phone, CustomerCnic = null });
         var repeated = false;
@@ -193,7 +193,7 @@ public sealed partial class PaymentIntentService
                 TenantId = actor.TenantId,
                 BranchId = actor.BranchId,
                 Provider = provider,
-                Tender = r.Tender,
+                Tender = (Tender)r.Tender,
                 Amount = r.Amount,
                 MoneyAccountId = choice.MoneyAccountId,
                 MoneyAccountName = choice.Name,
@@ -525,7 +525,7 @@ public sealed partial class PaymentIntentService
             {
                 throw new DomainException("payment_intent.not_refundable", i.SaleId != null
                     ? "This payment is on a bill: return or void that bill instead."
-                    : $"Only a paid payment with no bill can be marked refunded; this one is {PaymentIntents.Label(i.Status).ToLowerInvariant()}.",
+                    : $"Only a paid payment with no bill can be marked refunded; this one is {PaymentIntents.Label((PaymentIntentStatusDto)i.Status).ToLowerInvariant()}.",
                     new Dictionary<string, object?> { ["status"] = Snake(i.Status) });
             }
             var now = clock.UtcNow;
@@ -597,7 +597,7 @@ public sealed partial class PaymentIntentService
         }
         if (i.Status != PaymentIntentStatus.Paid)
         {
-            throw new DomainException("payment_intent.not_paid", $"The {gateway} payment is {PaymentIntents.Label(i.Status).ToLowerInvariant()}, not paid. Take the payment another way.", new Dictionary<string, object?> { [field] = intentId, ["status"] = Snake(i.Status) });
+            throw new DomainException("payment_intent.not_paid", $"The {gateway} payment is {PaymentIntents.Label((PaymentIntentStatusDto)i.Status).ToLowerInvariant()}, not paid. Take the payment another way.", new Dictionary<string, object?> { [field] = intentId, ["status"] = Snake(i.Status) });
         }
         if ((int)i.Tender != (int)tender)
         {
@@ -745,7 +745,7 @@ public sealed partial class PaymentIntentService
         => $"The online gateway cannot be reached from the store PC. Take this {Tenders.Label(intent.Tender)} payment the manual way (its reference), or another way." + (detail == null ? string.Empty : $" ({detail})");
 
     private GatewayCall Call(PaymentIntent i, GatewayConfig config, string? customerPhone, string? customerCnic = null, bool retry = false)
-        => new(i.Id, i.Tender, i.Amount, i.CreatedAtUtc, i.ExpiresAtUtc, i.ProviderIntentId, i.ProviderData, customerPhone ?? i.CustomerPhone, config, clock.UtcNow, customerCnic, retry);
+        => new(i.Id, (TenderDto)i.Tender, i.Amount, i.CreatedAtUtc, i.ExpiresAtUtc, i.ProviderIntentId, i.ProviderData, customerPhone ?? i.CustomerPhone, config, clock.UtcNow, customerCnic, retry);
 
     private async Task UpdateAsync(Guid id, Action<PaymentIntent> change, CancellationToken ct)
     {
@@ -794,7 +794,7 @@ public sealed partial class PaymentIntentService
         // Given back through the gateway's own portal before PriveLio recorded it.
         if (i.SaleId != null && i.ProviderRefundedAmount > i.RefundedAmount)
         {
-            return $"{gateway} says Rs {Money.Format(i.ProviderRefundedAmount!.Value)} of it was refunded; PriveLio has recorded Rs {Money.Format(i.RefundedAmount)}. " +
+            return $"{gateway} says Rs {Money.Format(i.ProviderRefundedAmount)} of it was refunded; PriveLio has recorded Rs {Money.Format(i.RefundedAmount)}. " +
                 "Record the return or void of its bill with that refund's reference.";
         }
         if (!i.IsOpen)

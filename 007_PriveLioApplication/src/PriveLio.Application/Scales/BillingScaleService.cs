@@ -561,7 +561,7 @@ public sealed partial class BillingScaleService
                 var ids = wanted.Select(w => w.Product.Id).ToList();
                 var since = today.AddDays(-90);
                 var sold = (await _db.SaleLines.AsNoTracking().Where(l => ids.Contains(l.ProductId))
-                    .Join(_db.Sales.AsNoTracking().Where(s => s.BusinessDate >= since && s.Status == SaleStatus.Completed),
+                    .Join(_db.Sales.AsNoTracking().Where(s => s.BusinessDate >= since && s.Status == DocumentStatus.Posted),
                         l => l.SaleId, s => s.Id, (l, s) => new { l.ProductId, l.Net })
                     .ToListAsync(ct)).GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(x => x.Net));
                 ordered = wanted.OrderByDescending(w => sold.GetValueOrDefault(w.Product.Id)).ThenBy(w => w.Plu).ToList();
