@@ -152,7 +152,7 @@ public abstract class JazzCashGateway : IPaymentGateway
             new("pp_Description", Description),
             new("pp_TxnExpiryDateTime", PakistanTime(call.ExpiresAtUtc)),
         };
-        fields.Add(new("pp_SecureHash", JazzCashSecureHash.Compute(config.SecretKey ?? string.Empty, fields, withSalt: false)));
+        fields.Add(new("pp_SecureHash", JazzCashSecureHash.Compute(config.SecretKey ?? string.Empty, fields)));
         return fields;
     }
 
@@ -222,7 +222,7 @@ public abstract class JazzCashGateway : IPaymentGateway
             new("pp_Amount", "2995"), new("pp_MerchantID", "MER123"), new("pp_OrderInfo", "A48cvE28"),
         };
         var expected = "c7689cda7474eb1adcd343fd0c0b676bad0ba66361cc46db589bdb0da4c1c867";
-        if (JazzCashSecureHash.Compute("0F5DD14AE2", worked, withSalt: false) != expected)
+        if (JazzCashSecureHash.Compute("0F5DD14AE2", worked) != expected)
             throw new GatewayUnreachableException("The secure hash on this PC does not match JazzCash's documented example: do not take JazzCash payments.");
 
         var host = Uri.TryCreate(config.ApiUrl, UriKind.Absolute, out var uri) ? uri.Host : config.ApiUrl!;
@@ -236,11 +236,11 @@ public abstract class JazzCashGateway : IPaymentGateway
 
     private GatewayStarted Started(GatewayCall call, Data data) => new(
         data.TxnRefNo,
-        ExpiresAtUtc: null, // JazzCash's expiry is the request's own field (the pp_TxnExpiryDateTime above), not an answer's
-        DisplayText: "Sent to " + SimulatorGateway.MaskPhone(call.CustomerPhone ?? string.Empty)
+        QrPayload: null!, // JazzCash's expiry is the request's own field (the pp_TxnExpiryDateTime above), not an answer's; there is no QR: the customer approves on their phone
+        Deeplink: "Sent to " + SimulatorGateway.MaskPhone(call.CustomerPhone ?? string.Empty)
                      + ": the customer approves it in JazzCash on their phone" + (Production ? "." : " (JazzCash sandbox, no real money)."),
         ProviderData: Write(data),
-        State: data.Answer is null ? null : State(data));
+        Answered: data.Answer is null ? null : State(data));
 
     private GatewayState Now(GatewayCall call, bool cancel)
     {
