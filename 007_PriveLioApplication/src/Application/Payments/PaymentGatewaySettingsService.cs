@@ -362,18 +362,18 @@ public sealed class PaymentGatewaySettingsService(
                     : "Not connected: needs its " + (isJazzCash ? "production" : "sandbox") + " settings";
             return new GatewayProviderDto(
                 Code: e.Code, Name: GatewayProviders.Name(e.Code),
-                Implemented: implemented, Test: GatewayProviders.IsTest(e.Code),
-                State: state, Tenders: e.Tenders, Needs: e.Needs,
-                MerchantIdHint: hint?.MerchantIdHint, HasSecretKey: hint?.HasSecretKey ?? false, IsBuilt: adapter is not null, HasPassword: hint?.HasPassword ?? false, ApiUrl: apiUrl, IsJazzCash: isJazzCash,
-                Production: live ?? false, ProductionBy: live == true ? stored.Production!.GetValueOrDefault(e.Code)!.By : null,
-                ProductionAtUtc: live == true ? stored.Production!.GetValueOrDefault(e.Code)!.AtUtc : null);
+                Connected: implemented, IsTest: GatewayProviders.IsTest(e.Code),
+                Status: state, Tenders: e.Tenders, Needs: e.Needs,
+                MerchantIdHint: hint?.MerchantIdHint, HasSecretKey: hint?.HasSecretKey ?? false, Built: adapter is not null, HasPassword: hint?.HasPassword ?? false, ApiUrl: apiUrl,
+                ProductionOn: live ?? false, ProductionOnBy: live == true ? stored.Production!.GetValueOrDefault(e.Code)!.By : null,
+                ProductionOnAtUtc: live == true ? stored.Production!.GetValueOrDefault(e.Code)!.AtUtc : null);
         }).ToList();
         var simAdapter = Adapter("simulator");
         return new PaymentGatewaySettingsDto(
-            Providers: providers, Behaviour: stored.Behaviour, DelaySeconds: stored.DelaySeconds,
-            Lifetime: (int)(simAdapter?.Lifetime.TotalSeconds ?? 120d),
+            Providers: providers, SimulatorBehaviour: stored.Behaviour, SimulatorDelaySeconds: stored.DelaySeconds,
+            IntentLifetimeSeconds: (int)(simAdapter?.Lifetime.TotalSeconds ?? 120d),
             Version: s.GatewaysVersion,
-            Relay: stored.RelayOn, RelayUrl: stored.RelayUrl, WebhookSecretSet: stored.RelayHint is not null, RelayHint: stored.RelayHint);
+            RelayOn: stored.RelayOn, RelayUrl: stored.RelayUrl, HasRelaySecret: stored.RelayHint is not null, RelaySecretHint: stored.RelayHint);
     }
 
     /// <summary>What the audit trail records about gateway settings: masked hints only, never a key, never a salt.</summary>
