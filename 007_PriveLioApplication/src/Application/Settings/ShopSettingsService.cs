@@ -3,7 +3,9 @@ using PriveLio.Application.Payments;
 using PriveLio.Application.Posting;
 using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
+using PriveLio.Domain.Catalog;
 using PriveLio.Domain.Common;
+using PriveLio.Domain.Sales;
 using PriveLio.Domain.Store;
 using Microsoft.EntityFrameworkCore;
 

@@ -32,15 +32,14 @@ public sealed class SharedSectionWriter(
                     ShowSavings: Pick(c, "showSavings", r.ShowSavings),
                     ShowBarcode: Pick(c, "showBarcode", r.ShowBarcode),
                     ShowNtn: Pick(c, "showNtn", r.ShowNtn),
-                    Version: r.Version,
+                    ExpectedVersion: r.Version,
                     Rounding: Pick(c, "rounding", r.Rounding) ?? string.Empty,
                     ReturnPolicy: Pick(c, "returnPolicy", r.ReturnPolicy) ?? string.Empty,
                     ShowCustomerBalance: Pick(c, "showCustomerBalance", r.ShowCustomerBalance),
                     // The older email sheet doesn't send this; keep the saved choice, don't reset it to English.
                     Language: Pick(c, "language", r.Language) ?? string.Empty,
                     ItemNames: Pick(c, "itemNames", r.ItemNames) ?? string.Empty,
-                    FontSize: Pick(c, "fontSize", r.FontSize) ?? string.Empty,
-                    ShowChange: null, ShowDiscounts: null), ct);
+                    FontSize: Pick(c, "fontSize", r.FontSize) ?? string.Empty), ct);
                 break;
             case "business":
                 var bp = await profiles.BusinessAsync(actor, ct);
@@ -75,7 +74,7 @@ public sealed class SharedSectionWriter(
             case "priceMode":
                 await shop.SavePriceModeAsync(actor, new SavePriceModeSettingsRequest(
                     Pick(c, "mode", ShopSettingsService.ModeOf(store)), Pick(c, "wholesaleNeedsCustomer", store.WholesaleNeedsCustomer),
-                    CounterPrices: null, store.PriceModeVersion), ct);
+                    Counters: null!, ExpectedVersion: store.PriceModeVersion), ct);
                 break;
             case "heldBills":
                 var hb = ShopSettingsService.HeldBillsOf(store);
@@ -95,7 +94,7 @@ public sealed class SharedSectionWriter(
                 await shop.SaveCashAsync(actor, new SaveCashSettingsRequest(
                     cash.OpeningFloatDefault, Pick(c, "blindClose", cash.BlindClose),
                     Pick(c, "countByDenomination", cash.CountByDenomination), cash.Version,
-                    ChangeTransferApprovalFrom: approval.HasValue, TransferApprovalFrom: approval), ct);
+                    TransferApproval: approval.HasValue, TransferApprovalFrom: approval), ct);
                 break;
             case "khata":
                 var kh = ShopSettingsService.KhataOf(store);
@@ -119,7 +118,7 @@ public sealed class SharedSectionWriter(
                 var br = ProductSettingsService.BarcodesOf(store);
                 await products.SaveBarcodesAsync(actor, new SaveBarcodeRulesRequest(
                     Pick(c, "skuPrefix", br.SkuPrefix), Pick(c, "skuDigits", br.SkuDigits), Pick(c, "ownBarcode", br.OwnBarcode),
-                    SkuPlainRestart: null, Pick(c, "duplicates", br.Duplicates), NextOwnBarcode: null, br.Version), ct);
+                    OwnBarcodePrefix: null, Pick(c, "duplicates", br.Duplicates), NextNumber: null, ExpectedVersion: br.Version), ct);
                 break;
             case "itemDefaults":
                 var idf = ProductSettingsService.ItemDefaultsOf(store);
