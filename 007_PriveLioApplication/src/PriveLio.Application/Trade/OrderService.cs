@@ -258,7 +258,7 @@ public sealed class OrderService
         }, ct);
 
         // A delivery is an ordinary posted sale and never a return: report it like one.
-        await fiscal.ReportAfterPostingAsync(saleId);
+        await fiscal.ReportAfterPostingAsync(saleId, null);
         return await sales.PostedAsync(actor, saleId, ct);
     }
 

@@ -86,7 +86,7 @@ public sealed class ReturnService
                 .Where(p => p.SaleId == sale.Id && p.Tender == tender && p.MoneyAccountId != null)
                 .Select(p => p.MoneyAccountId).FirstOrDefaultAsync(ct);
             var refund = await moneyAccounts.ChooseAsync(actor.TenantId, tender, r.RefundMoneyAccountId, ct,
-                source: soldInto, explicitField: "refundMoneyAccountId");
+                preferred: soldInto, field: "refundMoneyAccountId");
             // The gateway the bill's money came in through with this tender, if any.
             var refundGateway = await db.SalePayments.AsNoTracking()
                 .Where(p => p.SaleId == sale.Id && p.Tender == tender && p.PaymentIntentId != null)
@@ -165,7 +165,7 @@ public sealed class ReturnService
                     share.Cost, MovementType.CustomerReturn,
                     new MovementSource("sale_return", ret.Id, retLine.Id, localDay, ret.Number),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct,
-                    plan: LotPlan.Into(returnable, LotRest.NoDate));
+                    lots: LotPlan.Into(returnable, LotRest.NoDate));
             }
 
             ret.NetTotal = ret.Lines.Sum(l => l.Net);

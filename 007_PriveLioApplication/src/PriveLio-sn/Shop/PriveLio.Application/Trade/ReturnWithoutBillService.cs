@@ -204,8 +204,8 @@ public sealed class ReturnWithoutBillService(
                 .Debit("4100", ret.NetTotal)
                 .Debit("2200", ret.TaxTotal)
                 .Credit(money.AccountCode, ret.Total,
-                    accountKind: SystemAccounts.IsCustomerAccount(refund) ? PartyType.Customer : null,
-                    customerId: SystemAccounts.IsCustomerAccount(refund) ? r.CustomerId : null,
+                    partyType: SystemAccounts.IsCustomerAccount(refund) ? PartyType.Customer : null,
+                    partyId: SystemAccounts.IsCustomerAccount(refund) ? r.CustomerId : null,
                     shiftId: refund == Tender.Cash ? shift.Id : null, tender: refund)
                 .Debit("1200", ret.CostTotal)
                 .Credit("5000", ret.CostTotal);
