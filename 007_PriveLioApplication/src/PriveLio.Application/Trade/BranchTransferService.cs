@@ -259,12 +259,12 @@ public sealed class BranchTransferService(
             t.Lines.OrderBy(l => l.LineNo).Select(l =>
             {
                 var m = matches[l.Id];
-                return new IncomingLineDto(l.Id, l.ProductId, l.Sku, l.Kind, l.Title, l.Variant, l.UrduName,
-                    l.Barcode, l.Brand, l.Category, l.SoldLoose, l.BaseUnitCode, l.BaseUnitName, l.Retail,
-                    l.Wholesale, l.ProductId, l.Title, l.UnitCode, l.Qty, l.TaxRate, l.PctCode, l.ThirdSchedule,
-                    l.ReceivedBaseQty, l.ReceivedValue, m.How, m.ProductId, Local(m.ProductId), m.Note,
-                    m.ProductId is { } pid && locals.TryGetValue(pid, out var lp) && lp.Tracks,
-                    l.Factor, l.LocalFactor, BranchTransferService.SentLots(l));
+                return new IncomingLineDto(l.Id, l.ProductId, l.Sku, l.Title, l.Variant ?? string.Empty,
+                    l.BaseUnitCode, l.BaseQty, l.Value, l.ReceivedBaseQty, KnownHere: m.ProductId is not null,
+                    Lots: BranchTransferService.SentLots(l),
+                    TracksExpiryHere: m.ProductId is { } pid && locals.TryGetValue(pid, out var lp) && lp.Tracks,
+                    Match: m.How, MatchProductId: m.ProductId, MatchTitle: Local(m.ProductId), MatchNote: m.Note,
+                    SoldLoose: l.SoldLoose, UnitCode: l.UnitCode, Factor: l.Factor);
             }).ToList())).ToList();
     }
 
