@@ -162,7 +162,7 @@ public sealed class BillingScaleSync(
     // A posting that cannot be done is left for review.
     public async Task<string> PostOneAsync(Guid recordId, CancellationToken ct)
     {
-        try { return await posting.PostRecordAsync(recordId, ct); }
+        try { return await posting.PostAsync(recordId, ct); }
         catch (Exception e) when (e is not OperationCanceledException)
         {
             return await uow.WriteAsync<string>(async () =>
@@ -539,7 +539,7 @@ public sealed class BillingScaleSync(
             BillingScale scale = await db.BillingScales.SingleAsync(x => x.Id == scaleId, ct);
             StoreSettings settings = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
             var existing = (await db.BillingScaleRecords.AsNoTracking()
-                .Where(r => r.ScaleId == scaleId && r.Epoch == scale.RecordEpoch)
+                .Where(r => r.ScaleId == scaleId && r.Epoch == scale.RecordEpoch.ToString())
                 .Select(r => new { r.RecordNo, r.Body, r.Kind }).ToListAsync(ct)).ToList();
             var byNumber = records.ToDictionary(r => r.Number);
             int last = from + records.Count - 1;
@@ -588,7 +588,7 @@ public sealed class BillingScaleSync(
         DateTime? beforeTakeOver = SoldBeforeTakeOver(scale, raw.SoldAt);
         var rec = new BillingScaleRecord
         {
-            Id = Ids.New(), TenantId = scale.TenantId, ScaleId = scale.Id, Epoch = scale.RecordEpoch,
+            Id = Ids.New(), TenantId = scale.TenantId, ScaleId = scale.Id, Epoch = scale.RecordEpoch.ToString(),
             RecordNo = r.Number, Raw = r.Raw.Length <= 200 ? r.Raw : r.Raw[..200], Body = raw.Body, Kind = KindOf(raw),
             CollectionId = collection, CollectedAtUtc = now,
             WeighMode = raw.WeighMode, Department = raw.Department, Shop = raw.Shop,

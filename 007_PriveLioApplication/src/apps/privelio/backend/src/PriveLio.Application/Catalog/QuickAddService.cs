@@ -96,7 +96,7 @@ public sealed partial class QuickAddService
                         [new StockAdjustmentLineInput(
                             product.Id, unit.Id, stock.Qty, stock.UnitCost, StockStateDto.Sellable,
                             null, null, null, null)],
-                        Note: $"Opening stock of {item.Name}, added at the till (barcode {item.Barcode})"),
+                        Reason: $"Opening stock of {item.Name}, added at the till (barcode {item.Barcode})"),
                     ct);
             }
 
