@@ -101,7 +101,7 @@ public sealed class DocumentVoidService(
             // its own and has to be voided first.
             var later = await db.PurchaseLaterCharges.AsNoTracking()
                 .Where(c => c.ReceiptId == receipt.Id
-                            && c.Status == PurchaseLaterChargeStatus.Active)
+                            && c.Status == DocumentStatus.Posted)
                 .Select(c => c.Number)
                 .ToListAsync(ct);
             if (later.Count > 0)
@@ -119,7 +119,7 @@ public sealed class DocumentVoidService(
                     cashBack, receipt.Number, "paid with", ct)
                 : null;
 
-            var source = new MovementSource(PurchaseVoidSource, receipt.Id,
+            var source = new MovementSource(PurchaseVoidSource, receipt.Id, LineId: null,
                 BusinessDate: today);
 
             var movements = await db.InventoryMovements.AsNoTracking()
@@ -158,7 +158,7 @@ public sealed class DocumentVoidService(
 
                 if (order is not null)
                 {
-                    foreach (var line in receipt.Lines.Where(l => l.Kind == PurchaseLineKind.Stock))
+                    foreach (var line in receipt.Lines)
                     {
                         var row = order.Lines.SingleOrDefault(x => x.Id == line.PurchaseOrderLineId);
                         if (row is null)
@@ -326,7 +326,7 @@ public sealed class DocumentVoidService(
             // on the bill's old supplier.
             var later = await db.PurchaseLaterCharges.AsNoTracking()
                 .Where(c => c.ReceiptId == receipt.Id
-                            && c.Status == PurchaseLaterChargeStatus.Active)
+                            && c.Status == DocumentStatus.Posted)
                 .Select(c => c.Number)
                 .ToListAsync(ct);
             if (later.Count > 0)
@@ -438,7 +438,7 @@ public sealed class DocumentVoidService(
                 Reason = reason,
                 BusinessDate = today,
                 ChangedAtUtc = now,
-                StaffId = actor.StaffId == Guid.Empty ? null : actor.StaffId,
+                StaffId = actor.StaffId,
                 StaffName = actor.StaffName,
                 CommandId = r.CommandId,
             };
@@ -531,7 +531,7 @@ public sealed class DocumentVoidService(
             SameDay(adj.BusinessDate, today, adj.Number,
                 "adjustment.void_too_late", "Record a new adjustment instead.");
 
-            var source = new MovementSource(AdjustmentVoidSource, adj.Id,
+            var source = new MovementSource(AdjustmentVoidSource, adj.Id, LineId: null,
                 BusinessDate: today);
 
             var moves = await db.InventoryMovements.AsNoTracking()
