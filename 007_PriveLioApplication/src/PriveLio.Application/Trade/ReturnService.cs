@@ -161,7 +161,7 @@ public sealed class ReturnService
 
                 // The quantity goes back into the lots this bill issued, in the state the cashier chose.
                 var returnable = await StockLots.ReturnableAsync(db, sale.Id, line.Id, ct);
-                await stock.ReceiveAsync(actor, sale.LocationId, line.ProductId, input.RestockState, baseQty,
+                await stock.ReceiveAsync(actor, sale.LocationId, line.ProductId, (StockState)input.RestockState, baseQty,
                     share.Cost, MovementType.CustomerReturn,
                     new MovementSource("sale_return", ret.Id, retLine.Id, localDay, ret.Number),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct,
