@@ -677,6 +677,14 @@ public sealed partial class PaymentIntentService
             i.CounterId == null ? null : counters.GetValueOrDefault(i.CounterId.Value), Attention(i, now),
             i.SettlementId == null ? null : settlements.GetValueOrDefault(i.SettlementId.Value))).ToList();
     }
+
+    private static PaymentIntentDto ToDto(PaymentIntent i, string? saleNumber, string? counterCode, string? attention, string? settlementNumber) => new(
+        i.Id, i.Provider, GatewayProviders.Name(i.Provider), GatewayProviders.IsTest(i.Provider), (TenderDto)i.Tender, i.Amount,
+        i.MoneyAccountId, i.MoneyAccountName, i.BillCommandId, (PaymentIntentStatusDto)i.Status, i.ProviderReference,
+        i.QrPayload, i.Deeplink, i.CustomerPhone, i.FailureCode, i.Message, i.CreatedAtUtc, i.ExpiresAtUtc, i.PaidAtUtc,
+        i.UpdatedAtUtc, i.LastCheckedAtUtc, i.GatewayReachable, i.CancelRequestedAtUtc != null, i.CreatedByName, counterCode,
+        i.SaleId, saleNumber, i.RefundedAmount, i.RefundReference, i.RefundNote, i.RefundedByName, i.RefundedAtUtc,
+        attention!, i.Version, i.SettlementId, settlementNumber, i.SettledAtUtc, i.ProviderRefundedAmount, i.ProviderRefundReference);
     #endregion
 
     #region States and helpers
