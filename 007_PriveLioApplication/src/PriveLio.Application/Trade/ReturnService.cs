@@ -86,7 +86,7 @@ public sealed class ReturnService
                 .Where(p => p.SaleId == sale.Id && p.Tender == tender && p.MoneyAccountId != null)
                 .Select(p => p.MoneyAccountId).FirstOrDefaultAsync(ct);
             var refund = await moneyAccounts.ChooseAsync(actor.TenantId, tender, r.RefundMoneyAccountId, ct,
-                source: soldInto, explicitField: "refundMoneyAccountId");
+                preferred: soldInto, field: "refundMoneyAccountId");
             // The gateway the bill's money came in through with this tender, if any.
             var refundGateway = await db.SalePayments.AsNoTracking()
                 .Where(p => p.SaleId == sale.Id && p.Tender == tender && p.PaymentIntentId != null)
@@ -161,11 +161,11 @@ public sealed class ReturnService
 
                 // The quantity goes back into the lots this bill issued, in the state the cashier chose.
                 var returnable = await StockLots.ReturnableAsync(db, sale.Id, line.Id, ct);
-                await stock.ReceiveAsync(actor, sale.LocationId, line.ProductId, input.RestockState, baseQty,
+                await stock.ReceiveAsync(actor, sale.LocationId, line.ProductId, (StockState)input.RestockState, baseQty,
                     share.Cost, MovementType.CustomerReturn,
                     new MovementSource("sale_return", ret.Id, retLine.Id, localDay, ret.Number),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct,
-                    plan: LotPlan.Into(returnable, LotRest.NoDate));
+                    lots: LotPlan.Into(returnable, LotRest.NoDate));
             }
 
             ret.NetTotal = ret.Lines.Sum(l => l.Net);
