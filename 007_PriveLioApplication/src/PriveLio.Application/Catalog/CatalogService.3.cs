@@ -209,4 +209,38 @@ public sealed partial class CatalogService
     private static string? Clean(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     internal static string Lots(int n) => n == 1 ? "1 lot" : $"{n} lots";
+
+    // Catalog search heroes (invariant 3). Text search goes through the pluggable adapter
+    // (invariant 6); the authoritative rows still load here under RLS (invariant 2 unchanged).
+    private async Task<List<Guid>> MatchIdsAsync(Actor actor, PriveLio.Contracts.V1.ProductFilter f, string? q, CancellationToken ct)
+    {
+        var baseQuery = _db.Products.AsNoTracking().Where(p => p.TenantId == actor.TenantId);
+        var filtered = ProductFilters.Apply(baseQuery, f);
+        List<(Guid Id, decimal? ReorderLevelQty)> cands;
+
+        if (!string.IsNullOrWhiteSpace(q))
+        {
+            var ranked = (await _search.SearchAsync(actor.TenantId, q, 500, ct)).ToList();
+            var allowed = await filtered.Where(p => ranked.Contains(p.Id))
+                .Select(p => new { p.Id, p.ReorderLevelQty }).ToListAsync(ct);
+            var allowedMap = allowed.ToDictionary(p => p.Id, p => p.ReorderLevelQty);
+            cands = ranked.Where(allowedMap.ContainsKey)
+                .Select(c => (c, allowedMap[c]))
+                .ToList();
+        }
+        else
+        {
+            var ordered = filtered.OrderBy(p => p.Title).ThenBy(p => p.Sku);
+            var rows = await ordered.Select(p => new { p.Id, p.ReorderLevelQty }).ToListAsync(ct);
+            cands = rows.Select(p => (p.Id, p.ReorderLevelQty)).ToList();
+        }
+
+        var stock = ProductFilters.StockChoice(f);
+        if (stock is null) return cands.Select(c => c.Id).ToList();
+
+        var sellable = await ProductFilters.SellableAsync(_db, actor.TenantId, f.LocationId,
+            stock == "in" ? null : cands.Select(c => c.Id).ToList(), ct);
+        return cands.Where(c => ProductFilters.Matches(stock, sellable.GetValueOrDefault(c.Id), c.ReorderLevelQty))
+            .Select(c => c.Id).ToList();
+    }
 }

@@ -159,6 +159,52 @@ public sealed partial class DashboardService
     private static readonly string[] MoneyAccounts =
         ["1000", "1010", "1020", "1030", "1031"];
 
+    /// <summary>The cash and bank balances, what customers owe and what is owed to suppliers.</summary>
+    private async Task<DashboardMoneyDto?> MoneyAsync(Actor actor, DateOnly today, CancellationToken ct)
+    {
+        if (!actor.Can("accounting.view"))
+        {
+            return null;
+        }
+
+        var balances = (await ledger.AccountTotalsAsync(actor.TenantId, today, ct))
+            .ToDictionary(t => t.Code, t => t.Debit - t.Credit);
+        var accounts = (await db.Accounts.AsNoTracking()
+                .Where(a => a.TenantId == actor.TenantId && MoneyAccounts.Contains(a.Code))
+                .OrderBy(a => a.Code)
+                .ToListAsync(ct))
+            .Select(a => new DashboardAccountDto(a.Code, a.Name, balances.GetValueOrDefault(a.Code)))
+            .ToList();
+
+        var customers = (await ledger.PartyBalancesAsync("1100", ct)).Values.Where(b => b > 0m).Sum();
+        var suppliers = (await ledger.PartyBalancesAsync("2000", ct)).Values.Where(b => b < 0m).Sum();
+
+        return new DashboardMoneyDto(accounts, customers, -suppliers);
+    }
+
+    /// <summary>The changeover steps; <c>printer</c> is the till's own, so it is never done here.</summary>
+    private async Task<IReadOnlyList<DashboardStepDto>> ChecklistAsync(Actor actor, CancellationToken ct)
+    {
+        if (!actor.Can("store.configure"))
+        {
+            return [];
+        }
+
+        var t = actor.TenantId;
+        return
+        [
+            new("items", "Add your items", "Import them from a spreadsheet or add them one by one",
+                await db.Products.AnyAsync(p => p.TenantId == t, ct), "imports"),
+            new("opening_stock", "Enter the stock on hand", "Count what is on the shelves",
+                await db.StockLots.AnyAsync(l => l.TenantId == t, ct), "stock"),
+            new("khata", "Bring over the khata", "What each customer and supplier owed on the day you start",
+                await db.PartyOpeningBalances.AnyAsync(o => o.TenantId == t, ct), "khata", Optional: true),
+            new("staff", "Add your staff", "Each cashier signs in with their own PIN",
+                await db.Staff.CountAsync(s => s.TenantId == t, ct) > 1, "staff", Optional: true),
+            new("printer", "Set up the receipt printer", "On each till, in Settings", false, "settings"),
+        ];
+    }
+
     /// <summary>Returns to suppliers whose claim is not yet met by credit notes.</summary>
     private async Task<IReadOnlyList<decimal>> OpenClaimsAsync(Guid tenantId, CancellationToken ct)
     {

@@ -18,15 +18,15 @@ public sealed partial class SupplierReturnService
 {
     public async Task<Guid> PostAsync(Actor actor, PostSupplierReturnRequest r, string hash, CancellationToken ct)
     {
-        var prior = await _commands.ExistingResultAsync(r.CommandId, "supplier_return.post", hash, ct);
+        var prior = await _guard.ExistingResultAsync(r.CommandId, "supplier_return.post", hash, ct);
         if (prior is not null) return prior.Value;
         if (string.IsNullOrWhiteSpace(r.Reason)) throw new DomainException("supplier_return.reason_required", "Enter why the goods are going back (e.g. not selling, damaged in transit).");
         if (r.Lines is null || r.Lines.Count == 0) throw new DomainException("supplier_return.empty", "Add at least one item.");
 
-        var supplier = await _ctx.Suppliers.AsNoTracking().SingleOrDefaultAsync(s => s.Id == r.SupplierId && s.TenantId == actor.TenantId, ct)
+        var supplier = await _db.Suppliers.AsNoTracking().SingleOrDefaultAsync(s => s.Id == r.SupplierId && s.TenantId == actor.TenantId, ct)
             ?? throw new NotFoundException("Supplier", r.SupplierId);
-        var settings = await _ctx.StoreSettings.AsNoTracking().SingleAsync(ct);
-        var branch = await _ctx.Branches.AsNoTracking().SingleAsync(b => b.Id == actor.BranchId, ct);
+        var settings = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
+        var branch = await _db.Branches.AsNoTracking().SingleAsync(b => b.Id == actor.BranchId, ct);
         var now = _clock.UtcNow;
         var d = _clock.BusinessDate(now);
 
@@ -37,7 +37,7 @@ public sealed partial class SupplierReturnService
             SupplierName = supplier.Name, BusinessDate = d, PostedAtUtc = now,
             Reason = r.Reason.Trim(), Reference = string.IsNullOrWhiteSpace(r.Reference) ? null : r.Reference.Trim(),
             CommandId = r.CommandId, StaffId = actor.StaffId,
-            Number = await _numbers.NextPurchaseDocumentAsync(actor.TenantId, branch, "supplier_return", d, ct),
+            Number = await _num.NextPurchaseDocumentAsync(actor.TenantId, branch, "supplier_return", d, ct),
         };
 
         var buying = BuyingSettingsService.BuyingOf(settings);
@@ -56,7 +56,7 @@ public sealed partial class SupplierReturnService
         // The products are read once for all lines; the loop reads one recent
         // bill per line.
         var productIds = r.Lines.Select(l => l.ProductId).Distinct().ToList();
-        var products = await _ctx.Products.AsNoTracking().Include(p => p.Units)
+        var products = await _db.Products.AsNoTracking().Include(p => p.Units)
             .Where(p => p.TenantId == actor.TenantId && productIds.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
         var outside = new List<string>();
@@ -70,7 +70,7 @@ public sealed partial class SupplierReturnService
             var product = products.GetValueOrDefault(input.ProductId)
                 ?? throw new NotFoundException("Product", input.ProductId);
             product = NonStockItems.RequireStocked(product, "sent back to a supplier");
-            var pu = product.Units.SingleOrDefault(u => u.Id == input.ProductUnitId)
+            var pu = product.Units.SingleOrDefault(u => u.Id == input.UnitId)
                 ?? throw new DomainException("uom.unknown", $"That unit does not belong to '{product.DisplayName}'.");
             // Only sellable or damaged stock goes back to a supplier.
             var stateRaw = (StockState?)input.State ?? StockState.Sellable;
@@ -82,11 +82,11 @@ public sealed partial class SupplierReturnService
             // bill's price and the goods come off that bill's own lots.
             Delivery? deliveryOfLine = null;
             if (input.FromReceiptId is { } fromId)
-                deliveryOfLine = await FromBillAsync(actor, supplier, product, fromId, baseQty,
-                    sold, $"lines[{n}]", ct);
+                deliveryOfLine = await EnsureBillAsync(actor, supplier, product, fromId, baseQty,
+                    $"lines[{n}]", sold, ct);
             else
             {
-                var recent = await DeliveriesAsync(actor, supplier.Id, product.Id, null, 1, ct);
+                var recent = await ListEligibleDeliveriesAsync(actor, supplier.Id, product.Id, null, 1, ct);
                 deliveryOfLine = recent.FirstOrDefault();
             }
             // Price: the rate they will actually credit. A named bill hands it
@@ -124,14 +124,14 @@ public sealed partial class SupplierReturnService
             // those. Otherwise sellable stock from a named bill goes back off that
             // bill's own lots. With nothing named, the oldest open of that state.
             var takes = new List<LotTake>();
-            var cost = await _ledger.IssueFromAsync(actor, ret.LocationId, product.Id, stateRaw, product.DisplayName, baseQty,
+            var cost = await _stock.IssueFromAsync(actor, ret.LocationId, product.Id, stateRaw, product.DisplayName, baseQty,
                 MovementType.SupplierReturn,
                 new MovementSource("supplier_return", ret.Id, line.Id, d),
                 new UnitSnapshot(pu.Code, input.Qty, pu.FactorToBase), ct,
-                await StockLots.ChosenAsync(_ctx, _ledger, ret.LocationId, product.Id, stateRaw, product.DisplayName,
+                await StockLots.ChosenAsync(_db, _stock, ret.LocationId, product.Id, stateRaw, product.DisplayName,
                     input.FromLots, baseQty, $"lines[{line.LineNo - 1}].fromLots", ct)
                 ?? (input.FromReceiptId is not null && deliveryOfLine is not null && stateRaw == StockState.Sellable
-                    ? await BillLotsAsync(deliveryOfLine, ret.LocationId, ct)
+                    ? await ReceivedLotsAsync(deliveryOfLine, ret.LocationId, ct)
                     : null), takes);
             line.Cost = cost;
             ret.Lines.Add(line);
@@ -167,7 +167,7 @@ public sealed partial class SupplierReturnService
 
         ret.ClaimTotal = ret.Lines.Sum(l => l.ClaimAmount);
         ret.CostTotal = ret.Lines.Sum(l => l.Cost);
-        _ctx.SupplierReturns.Add(ret);
+        _db.SupplierReturns.Add(ret);
 
         // Sending past the shop's own limit is audited.
         if (ret.PastShopLimit)
@@ -181,17 +181,17 @@ public sealed partial class SupplierReturnService
         if (residual > 0) draft.Credit("5200", residual);
         else if (residual < 0) draft.Debit("5200", -residual);
 
-        await _gl.PostAsync(actor, d, "supplier_return", ret.Id, ret.Number,
+        await _journal.PostAsync(actor, d, "supplier_return", ret.Id, ret.Number,
             $"Returned to {supplier.Name}: {ret.Reason}", draft, ct);
 
         if (ret.OutsideWindow)
             _audit.Record(actor, actor.TenantId, "supplier_return.window_override", "supplier_return", ret.Id, null,
                 new { ret.Number, ret.WindowOverrideReason, Items = outside });
 
-        var place = await StockPlaces.NameAsync(_ctx, ret.LocationId, ct);
+        var place = await StockPlaces.NameAsync(_db, ret.LocationId, ct);
         // One record to print from: the lines, their price, the amount, and the lots
         // they came off.
-        await _reprints.AddAsync(actor, "supplier_return.posted", "supplier_return", ret.Id,
+        await _outbox.AddAsync(actor, "supplier_return.posted", "supplier_return", ret.Id,
             new
             {
                 ret.Id, ret.Number, ret.SupplierId, ret.BusinessDate, ret.ClaimTotal, ret.CostTotal, ret.OutsideWindow,
@@ -199,7 +199,7 @@ public sealed partial class SupplierReturnService
                 {
                     l.Id, l.ProductId, l.Description, l.Qty, l.Factor, l.BaseQty, l.State,
                     l.UnitPrice, l.ClaimAmount, l.Cost, ret.LocationId, Place = place, l.ProductUnitId, l.LastReceivedOn,
-                    Taken = taken[l.Id].Select(t => new { t.ExpiryDate, t.PartyName, t.Qty })
+                    Taken = taken[l.Id].Select(t => new { t.ExpiryDate, t.BatchNo, t.Qty })
                         .ToList(),
                     l.FromReceiptId, l.FromReceiptNumber,
                 }),
@@ -209,20 +209,9 @@ public sealed partial class SupplierReturnService
 
         // One unique command record wins cross-connection races; if it already exists,
         // this attempt is rolled back and the prior result is returned.
-        _commands.Record(actor, r.CommandId, "supplier_return.post", hash, "supplier_return", ret.Id);
+        _guard.Record(actor, r.CommandId, "supplier_return.post", hash, "supplier_return", ret.Id);
         approval?.Complete("supplier_return", ret.Id);
-        try
-        {
-            await _ctx.SaveChangesAsync(ct);
-        }
-        catch (DbUpdateException ex) when (ex.PostgresSqlState() == PostgresError.UniqueViolation)
-        {
-            var winner = (await _commands.ExistingResultAsync(r.CommandId, "supplier_return.post", hash, ct))!.Value;
-            return winner == ret.Id
-                ? throw new IdempotencyConflictException("supplier_return.command_result_lost",
-                    "This return was saved but its result could not be read back cleanly.")
-                : winner;
-        }
+        await _db.SaveChangesAsync(ct);
         return ret.Id;
     }
 }

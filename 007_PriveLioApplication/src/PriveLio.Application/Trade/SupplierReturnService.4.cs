@@ -13,14 +13,15 @@ namespace PriveLio.Application.Trade;
 
 public sealed partial class SupplierReturnService
 {
-    public async Task<Guid> ApplySupplierCreditAsync(Guid returnId, PostSupplierCreditRequest r, CancellationToken ct)
+    private const string PayableAccount = "2000", BookedPayableAccount = "1150", CostOfReturnsAccount = "5200";
+
+    private async Task<Guid> ApplySupplierCreditAsync(Actor actor, Guid returnId, PostSupplierCreditRequest r, CancellationToken ct)
     {
-        var actor = tenant.RequireActor(r.Code);
-        var hash = hasher.Hash(r);
-        var existing = await idempotency.ExistingResultAsync(r.CommandId, "supplier_credit.post", hash, ct);
+        var hash = RequestHash.Of(r);
+        var existing = await _guard.ExistingResultAsync(r.CommandId, "supplier_credit.post", hash, ct);
         if (existing is not null) return existing.Value;
 
-        var ret = await db.SupplierReturns.AsNoTracking().SingleOrDefaultAsync(x => x.Id == returnId && x.TenantId == actor.TenantId, ct)
+        var ret = await _db.SupplierReturns.AsNoTracking().SingleOrDefaultAsync(x => x.Id == returnId && x.TenantId == actor.TenantId, ct)
             ?? throw new NotFoundException("Supplier return", returnId);
         if (ret.Status == DocumentStatus.Voided)
             throw new DomainException("supplier_return.voided",
@@ -28,7 +29,7 @@ public sealed partial class SupplierReturnService
         Money.Exact(r.Amount, "amount");
         if (r.Amount < 0) throw new DomainException("supplier_credit.negative", "Enter the amount the supplier credited.");
 
-        var credits = await db.SupplierCreditNotes.AsNoTracking()
+        var credits = await _db.SupplierCreditNotes.AsNoTracking()
             .Where(c => c.ReturnId == ret.Id).Select(c => new { c.Amount, c.WrittenOff }).ToListAsync(ct);
         var open = ret.ClaimTotal - credits.Sum(c => c.Amount + c.WrittenOff);
         if (open <= 0) throw new DomainException("supplier_credit.settled", $"{ret.Number} is already settled.");
@@ -43,9 +44,9 @@ public sealed partial class SupplierReturnService
         if (writeOff > 0 && string.IsNullOrWhiteSpace(r.Notes))
             throw new DomainException("supplier_credit.reason_required", "Say why the rest is written off (e.g. supplier rejected 2 damaged packs).");
 
-        var branch = await db.Branches.AsNoTracking().SingleAsync(b => b.Id == actor.BranchId, ct);
-        var at = clock.UtcNow;
-        var day = clock.BusinessDate(at);
+        var branch = await _db.Branches.AsNoTracking().SingleAsync(b => b.Id == actor.BranchId, ct);
+        var at = _clock.UtcNow;
+        var day = _clock.BusinessDate(at);
         var note = new SupplierCreditNote
         {
             Id = Ids.New(), TenantId = actor.TenantId, BranchId = actor.BranchId,
@@ -55,8 +56,8 @@ public sealed partial class SupplierReturnService
             Notes = string.IsNullOrWhiteSpace(r.Notes) ? null : r.Notes.Trim(),
             BusinessDate = day, PostedAtUtc = at, CommandId = r.CommandId, StaffId = actor.StaffId
         };
-        note.Number = await numbering.NextAsync(actor.TenantId, actor.BranchId, null, "supplier_credit", branch.Code + "-CN", ct);
-        db.SupplierCreditNotes.Add(note);
+        note.Number = await _num.NextAsync(actor.TenantId, actor.BranchId, null, "supplier_credit", branch.Code + "-CN", ct);
+        _db.SupplierCreditNotes.Add(note);
 
         // A supplier credit amount of zero is not in scope — a line only exists for money moved.
         var journal = new JournalDraft();
@@ -66,17 +67,17 @@ public sealed partial class SupplierReturnService
 
         if (writeOff > 0) journal.Debit(CostOfReturnsAccount, writeOff).Credit(BookedPayableAccount, writeOff, PartyType.Supplier, ret.SupplierId);
 
-        await poster.PostAsync(actor, day, "supplier_credit", note.Id, note.Number,
+        await _journal.PostAsync(actor, day, "supplier_credit", note.Id, note.Number,
             $"Credit from {ret.SupplierName} for {ret.Number}{(note.SupplierReference is null ? string.Empty : $" ({note.SupplierReference})")}",
             journal, ct);
 
-        await events.AddAsync(actor, "supplier_credit.posted", "supplier_credit", note.Id, new
+        await _outbox.AddAsync(actor, "supplier_credit.posted", "supplier_credit", note.Id, new
         {
             note.Id, note.Number, note.SupplierId, note.ReturnId, note.Amount, note.WrittenOff, note.BusinessDate,
             note.SupplierReference, note.Notes, note.StaffId, actor.StaffName, note.CommandId
         }, ct);
 
-        idempotency.Record(actor, r.CommandId, "supplier_credit.post", hash, "supplier_credit", note.Id);
+        _guard.Record(actor, r.CommandId, "supplier_credit.post", hash, "supplier_credit", note.Id);
         return note.Id;
     }
 }

@@ -1,5 +1,5 @@
 using PriveLio.Application.Posting;
-using PriveLio.Contracts;
+using PriveLio.Contracts.V1;
 using PriveLio.Domain.Accounting;
 using PriveLio.Domain.Common;
 using PriveLio.Domain.Identity;
@@ -21,12 +21,11 @@ public sealed partial class SupplierReturnService
     /// Un-posts a goods return: the stock it took out is put back into the lots it came from,
     /// its journal entry is reversed, and the document is kept with its lines.
     /// </summary>
-    public async Task<Guid> VoidAsync(Guid returnId, VoidSupplierReturnCommand r, CancellationToken ct = default)
+    private async Task<Guid> VoidReturnAsync(Actor actor, Guid returnId, VoidDocumentRequest r, CancellationToken ct)
     {
-        var actor = _session.Current;
-        var hash = Idempotency.RequestHash(r);
+        var hash = RequestHash.Of(new { returnId, r });
 
-        if ((await _idem.ExistingResultAsync(r.CommandId, "supplier_return.void", hash, ct)) is { } done)
+        if ((await _guard.ExistingResultAsync(r.CommandId, "supplier_return.void", hash, ct)) is { } done)
             return done;
 
         if (string.IsNullOrWhiteSpace(r.Reason))
@@ -68,7 +67,7 @@ public sealed partial class SupplierReturnService
         foreach (var m in movements)
         {
             back[m.Id] = await StockLots.OfMovementAsync(_db, m.Id, ct);
-            await _stockLedger.ReceiveAsync(
+            await _stock.ReceiveAsync(
                 actor, m.LocationId, m.ProductId, m.State,
                 -m.QtyBase, -m.Value, MovementType.Adjustment,
                 new MovementSource(VoidSource, ret.Id, m.SourceLineId, date),
@@ -103,17 +102,17 @@ public sealed partial class SupplierReturnService
             new { status = "voided", number = ret.Number, supplierName = ret.SupplierName, claimTotal = ret.ClaimTotal, costTotal = ret.CostTotal, journalNumber = jrn?.Number },
             reason);
         var place = await StockPlaces.NameAsync(_db, ret.LocationId, ct);
-        await _domainEvents.AddAsync(actor, "supplier_return.voided", "supplier_return", ret.Id,
+        await _outbox.AddAsync(actor, "supplier_return.voided", "supplier_return", ret.Id,
             new
             {
                 returnId = ret.Id, number = ret.Number, supplierId = ret.SupplierId,
                 businessDate = ret.BusinessDate, voidedAtUtc = now, voidedDate = date, reason, ret.ClaimTotal, ret.CostTotal,
                 // What came back in: one row per movement reversed, with the lots it went into.
                 lines = movements.Select(m => new { ret.LocationId, m.ProductId, m.QtyBase, m.Value, state = m.State, m.SourceLineId, place,
-                    batches = back[m.Id].Select(l => new { expiry = l.BestBefore, batch = l.Batch?.No, qty = l.Qty }).ToList() }),
+                    batches = back[m.Id].Select(l => new { expiry = l.ExpiryDate, batch = l.BatchNo, qty = l.Qty }).ToList() }),
                 voidedBy = ret.VoidedBy, voidedByName = ret.VoidedByName, commandId = r.CommandId},
             ct, 2);
-        _idem.Record(actor, r.CommandId, "supplier_return.void", hash, "supplier_return", ret.Id);
+        _guard.Record(actor, r.CommandId, "supplier_return.void", hash, "supplier_return", ret.Id);
         await _db.SaveChangesAsync(ct);
 
         return ret.Id;

@@ -19,8 +19,8 @@ public sealed partial class SupplierReturnService
     public async Task<Dictionary<Guid, decimal>> ReturnedFromAsync(
         IReadOnlyList<Guid> receiptIds, Guid productId, CancellationToken ct)
     {
-        var rows = await _tenantDb.SupplierReturns.AsNoTracking()
-            .Where(r => r.Status == SupplierReturnStatus.Active)
+        var rows = await _db.SupplierReturns.AsNoTracking()
+            .Where(r => r.Status == DocumentStatus.Posted)
             .SelectMany(r => r.Lines)
             .Where(l => l.ProductId == productId
                 && l.FromReceiptId != null
@@ -42,12 +42,12 @@ public sealed partial class SupplierReturnService
     /// and product — the same document can name it twice, and `ReturnedFromAsync` cannot see
     /// the second.
     /// </summary>
-    public async Task<Delivery> EnsureBillAsync(
+    private async Task<Delivery> EnsureBillAsync(
         Actor actor, Supplier supplier, Product product, Guid receiptId, decimal baseQty,
         string field, Dictionary<(Guid Receipt, Guid Product), decimal> inThisReturn,
         CancellationToken ct)
     {
-        var receipt = await _tenantDb.PurchaseReceipts.AsNoTracking()
+        var receipt = await _db.PurchaseReceipts.AsNoTracking()
             .Where(p => p.Id == receiptId && p.TenantId == actor.TenantId)
             .Select(p => new
             {
@@ -68,7 +68,7 @@ public sealed partial class SupplierReturnService
                 });
         }
 
-        if (receipt.Status != DocumentStatus.Active)
+        if (receipt.Status != DocumentStatus.Posted)
         {
             throw new DomainException(
                 "supplier_return.receipt_voided",
@@ -79,8 +79,8 @@ public sealed partial class SupplierReturnService
                 });
         }
 
-        var match = (await DeliveriesAsync(actor, supplier.Id, product.Id,
-                receiptId, DocumentStatus.Active, ct))
+        var match = (await ListEligibleDeliveriesAsync(actor, supplier.Id, product.Id,
+                receiptId, 1, ct))
             .SingleOrDefault();
         if (match is null)
         {

@@ -1,5 +1,6 @@
 using PriveLio.Application;
 using PriveLio.Domain.Purchasing;
+using PriveLio.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Trade;
@@ -8,13 +9,13 @@ public sealed partial class SupplierReturnService
 {
     /// <summary>Sumber: nota pembelian yang diposting dari supplier ini dan memuat produk tersebut (bisa dibatasi ke satu nota),
     /// tanggal posting terbaru dulu.</summary>
-    public async Task<IReadOnlyList<Delivery>> ListEligibleDeliveriesAsync(Actor actor, Guid supplierId, Guid productId, Guid? receiptId, int take, CancellationToken ct)
+    private async Task<IReadOnlyList<Delivery>> ListEligibleDeliveriesAsync(Actor actor, Guid supplierId, Guid productId, Guid? receiptId, int take, CancellationToken ct)
     {
-        var q = db.PurchaseReceipts.AsNoTracking()
+        var q = _db.PurchaseReceipts.AsNoTracking()
             .Where(p => p.TenantId == actor.TenantId && p.SupplierId == supplierId
-                && p.Status == PurchaseReceiptStatus.Posted);
+                && p.Status == DocumentStatus.Posted);
         if (receiptId is { } only) q = q.Where(p => p.Id == only);
-        var rows = await db.PurchaseReceiptLines.AsNoTracking().Where(l => l.ProductId == productId)
+        var rows = await _db.PurchaseReceiptLines.AsNoTracking().Where(l => l.ProductId == productId)
             .Join(q,
                 l => l.ReceiptId, p => p.Id,
                 (l, p) => new { l.Id, l.LineNo, l.ReceiptId, p.Number, p.BusinessDate, p.PostedAtUtc, p.SupplierInvoiceNo, l.Net, l.Qty, l.Factor, l.BaseQty })

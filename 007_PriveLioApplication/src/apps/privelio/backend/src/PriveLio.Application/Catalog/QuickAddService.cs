@@ -328,6 +328,28 @@ public sealed partial class QuickAddService
         return stock;
     }
 
+    /// <summary>
+    /// The catalog request for one checked till item: its base unit carries the
+    /// scanned code, or, for a pack, the pack does and the piece is sold on its
+    /// own only when it has a price.
+    /// </summary>
+    private static ProductUpsertRequest Request(Item item, decimal price)
+    {
+        var (code, name, loose) = item.Unit switch
+        {
+            QuickAddItemRequest.Kilogram => ("KG", "Kilogram", true),
+            QuickAddItemRequest.Service => (ServiceUnitCode, "Each", false),
+            _ => ("PCS", "Piece", false),
+        };
+        List<UnitInput> units = item.Pack is not { } pack
+            ? [new UnitInput(null, code, name, 1m, true, true, true, price, null, [item.Barcode])]
+            : [new UnitInput(null, code, name, 1m, true, pack.PiecePrice is not null, true, pack.PiecePrice, null, []),
+               new UnitInput(null, pack.Code, pack.Name ?? pack.Code, pack.Pieces, false, true, true, price, null, [item.Barcode])];
+        return new ProductUpsertRequest(
+            item.Unit == QuickAddItemRequest.Service ? ProductKindDto.NonStock : ProductKindDto.Goods,
+            item.Name, null, item.Urdu, null, null, null, item.Category, null, loose, null, null, null, units);
+    }
+
     /// <summary>A price: above 0, at most 2 decimals, within the ceiling.</summary>
     private static bool IsPrice(decimal price) =>
         price > 0m && Math.Round(price, 2) == price && price <= 100000000m;
