@@ -223,3 +223,13 @@ internal sealed class LanCertificateStore
 
     private sealed record Plan(DateTime? SwitchAtUtc, DateTime? PreviousUntilUtc);
 }
+
+/// <summary>What one <see cref="LanCertificateStore.Tick"/> changed.</summary>
+[Flags]
+public enum LanCertificateChange
+{
+    None = 0,
+    Announced = 1,
+    Switched = 2,
+    PreviousDropped = 4,
+}

@@ -85,7 +85,7 @@ internal sealed class LanCertificateWorker : BackgroundService
                     change.HasFlag(LanCertificateChange.Switched) ? "lan.certificate_switched"
                         : change.HasFlag(LanCertificateChange.Announced) ? "lan.certificate_announced" : "lan.certificate_previous_dropped",
                     nameof(Branch), settings.BranchId, new { Before = before },
-                    new { described.Current?.Fingerprint, described.Next?.Fingerprint, described.SwitchAtUtc, described.PreviousUntilUtc });
+                    new { Current = described.Current?.Fingerprint, Next = described.Next?.Fingerprint, described.SwitchAtUtc, described.PreviousUntilUtc });
                 return true;
             }, ct);
             log.LogInformation("LAN certificate: {Change} (current {Fingerprint})", change, described.Current?.Fingerprint);
