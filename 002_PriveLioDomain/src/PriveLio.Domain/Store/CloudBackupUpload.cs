@@ -13,7 +13,7 @@ public sealed class CloudBackupUpload
     public string Label { get; set; } = string.Empty;
     public DateTime? NextAttemptAtUtc { get; set; }
     public string Sha256 { get; set; } = string.Empty;
-    public string State { get; set; } = string.Empty;
+    public string State { get; set; } = "pending";
     public DateTime UpdatedAtUtc { get; set; }
     public int Attempts { get; set; }
     public long UploadedBytes { get; set; }

@@ -70,12 +70,15 @@ public sealed class RecoveryService
         if (!s.IsPaired)
             throw new ConflictException("restore.not_paired",
                 "This PC is not paired with PriveLio Cloud, so there is nothing to recover from: pair it first (Sync & FBR).");
+        if (!s.RestoreFinishPending)
+            throw new ConflictException("restore.not_pending", "No restore is waiting to be finished: there is nothing to recover.");
+        var after = Math.Max(s.RecoveredThroughSequence, s.RestoredOutboxMax ?? 0);   // the backup holds the rest
         await MarkAsync(actor, "running", null, ct);
         try
         {
             var page = await cloud.HistoryAsync(new Uri(s.CloudUrl!), secrets.Unprotect(s.DeviceTokenProtected),
-                s.RecoveredThroughSequence, Math.Clamp(r.MaxEvents, 1, MaxPage), s.AuthorityEpoch, ct);
-            foreach (var e in page.Events.Where(e => e.Sequence > s.RecoveredThroughSequence).OrderBy(e => e.Sequence))
+                after, Math.Clamp(r.MaxEvents, 1, MaxPage), s.AuthorityEpoch, ct);
+            foreach (var e in page.Events.Where(e => e.Sequence > after).OrderBy(e => e.Sequence))
                 await replayer.RecoverAsync(actor, e, ct);
             if (!page.More)
             {

@@ -1,0 +1,178 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using PriveLio.Application.Operations;
+using PriveLio.Contracts;
+using PriveLio.Contracts.V1;
+using PriveLio.OutsideHosts;
+using Xunit;
+
+namespace PriveLio.Tests;
+
+/// <summary>The cloud stand-in (stubs/PriveLio.OutsideHosts), on a free loopback port.</summary>
+public sealed class CloudStandIn : IAsyncLifetime
+{
+    public WebApplication App { get; private set; } = null!;
+    public string Url => App.Urls.First() + "/";
+
+    public async Task InitializeAsync()
+    {
+        App = OutsideHost.Build("cloud", ["--urls", "http://127.0.0.1:0", "--Cloud:Businesses:PAIR-1=Zam Zam Traders"])!;
+        await App.StartAsync();
+    }
+
+    public async Task DisposeAsync() => await App.DisposeAsync();
+}
+
+/// <summary>Jobs 24, 25, 29, 32, 33, 35 through their routes, the store paired with the cloud stand-in.</summary>
+public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn cloud)
+    : IClassFixture<StoreHostFixture>, IClassFixture<CloudStandIn>
+{
+    const string BackupPassword = "Backup#Pass2026";
+
+    Task<HttpResponseMessage> Post(string path, object body) => host.Api.PostAsJsonAsync(path, body, ApiJson.Options);
+    Task<HttpResponseMessage> Put(string path, object body) => host.Api.PutAsJsonAsync(path, body, ApiJson.Options);
+
+    async Task PairAsync()
+    {
+        if ((await host.GetAsync<CloudStatusDto>("cloud")).CloudUrl is null)
+            await host.PostAsync<CloudStatusDto>("cloud/pair", new PairStoreRequest(cloud.Url, "PAIR-1"));
+    }
+
+    [Fact]
+    public async Task Backups_take_an_encrypted_copy_under_their_password_and_settings()
+    {
+        Assert.Equal((422, "validation.failed"), await StoreHostFixture.RefusalAsync(await Put("backups/password", new SetBackupPasswordRequest("short"))));
+        Assert.True((await host.PutAsync<BackupStatusDto>("backups/password", new SetBackupPasswordRequest(BackupPassword))).Encrypted);
+        var file = await host.PostAsync<BackupFileDto>("backups", new { });
+        Assert.True(file.Encrypted);
+        Assert.Contains((await host.GetAsync<BackupStatusDto>("backups")).Files, f => f.Name == file.Name);
+
+        var settings = await host.GetAsync<BackupSettingsDto>("settings/backups");
+        var saved = await host.PutAsync<BackupSettingsDto>("settings/backups",
+            new SaveBackupSettingsRequest("22:30", true, 5, null, null, 3, settings.Version));
+        Assert.Equal(("22:30", 5, settings.Version + 1), (saved.DailyAt, saved.KeepCount, saved.Version));
+        Assert.Equal(409, (await StoreHostFixture.RefusalAsync(await Put("settings/backups",
+            new SaveBackupSettingsRequest("22:30", true, 5, null, null, 3, settings.Version)))).Status);
+    }
+
+    [Fact]
+    public async Task Cloud_sync_pairs_sends_the_outbox_and_unpairs()
+    {
+        Assert.Equal((422, "pairing.code_unknown"), await StoreHostFixture.RefusalAsync(await Post("cloud/pair", new PairStoreRequest(cloud.Url, "NOPE"))));
+        await PairAsync();
+        var pass = await host.PostAsync<SyncResultDto>("cloud/sync", new { });
+        Assert.Equal("connected", pass.State);
+        Assert.Equal(pass.Sent, pass.Acknowledged);
+        Assert.Empty(await host.GetAsync<List<OutboxEventDto>>("cloud/events?status=pending&take=100"));
+        Assert.Contains(await host.GetAsync<List<OutboxEventDto>>("cloud/events?status=acknowledged&take=100"), e => e.EventType == "store.staff_snapshot");
+        Assert.Empty(await host.GetAsync<List<InboundChangeDto>>("cloud/changes?take=12"));
+        Assert.Equal(404, (await StoreHostFixture.RefusalAsync(await Post($"cloud/changes/{Guid.NewGuid()}/resolve", new ResolveChangeRequest("cloud")))).Status);
+
+        Assert.Equal("running", (await host.PostAsync<CloudStatusDto>("cloud/resend", new { })).Resend!.State);
+        Assert.NotEqual("running", (await host.PostAsync<CloudStatusDto>("cloud/resend/stop", new { })).Resend!.State);
+        Assert.Equal(0, (await host.PostAsync<RetryDeadLettersDto>("cloud/events/retry", new RetryDeadLettersRequest())).Retried);
+        var sync = await host.GetAsync<SyncSettingsDto>("settings/sync");
+        Assert.True((await host.PutAsync<SyncSettingsDto>("settings/sync", new SaveSyncSettingsRequest(true, sync.Version))).Paused);
+        Assert.Equal("paused", (await host.PostAsync<SyncResultDto>("cloud/sync", new { })).State);
+        await host.PutAsync<SyncSettingsDto>("settings/sync", new SaveSyncSettingsRequest(false, sync.Version + 1));
+
+        Assert.Equal(422, (await StoreHostFixture.RefusalAsync(await Post("cloud/unpair", new UnpairCloudRequest("yes")))).Status);
+        await host.PostAsync<SyncResultDto>("cloud/sync", new { });   // the settings change goes up first
+        var unpaired = await host.PostAsync<UnpairResultDto>("cloud/unpair", new UnpairCloudRequest("UNPAIR"));
+        Assert.True(unpaired.CloudTold);
+        Assert.Equal("not_connected", unpaired.Status.State);
+    }
+
+    [Fact]
+    public async Task Cloud_backups_upload_to_the_cloud_list_and_download()
+    {
+        await PairAsync();
+        await host.PutAsync<BackupStatusDto>("backups/password", new SetBackupPasswordRequest(BackupPassword));
+        var settings = await host.GetAsync<BackupSettingsDto>("settings/backups");
+        var off = new SaveBackupSettingsRequest(null, false, 14, null, null, 2, settings.Version, CloudCopy: true);
+        Assert.Equal((422, "validation.failed"), await StoreHostFixture.RefusalAsync(await Put("settings/backups", off)));
+        await host.PutAsync<BackupSettingsDto>("settings/backups", off with { CloudCopyPasswordKept = true });
+
+        var file = await host.PostAsync<BackupFileDto>("backups", new { });
+        CloudBackupListDto list;
+        for (var i = 0; (list = await host.GetAsync<CloudBackupListDto>("backups/cloud")).Copies.Count == 0 && i < 60; i++)
+            await Task.Delay(250);
+        var copy = Assert.Single(list.Copies);
+        Assert.Equal((file.Name, file.Bytes), (copy.FileName, copy.Bytes));
+        Assert.Equal("copied", (await host.PostAsync<CloudCopyStatusDto>("backups/cloud/retry", new { })).State);
+
+        var back = await host.PostAsync<BackupFileDto>($"backups/cloud/{copy.Id}/download", new { });
+        Assert.Equal(file.Bytes, back.Bytes);
+        Assert.Contains((await host.GetAsync<BackupStatusDto>("backups")).Files, f => f.Name == back.Name);
+        Assert.Equal(404, (await StoreHostFixture.RefusalAsync(await Post($"backups/cloud/{Guid.NewGuid()}/download", new { }))).Status);
+    }
+
+    [Fact]
+    public async Task Crash_reports_are_kept_listed_and_sent_to_the_cloud()
+    {
+        var report = new CrashReportInput(new string('a', 32), new string('b', 32), "desktop", "1.0.0", "Windows 11", ".NET 10",
+            "BillingViewModel.Pay", "System.NullReferenceException", "Object reference not set", "at Pay()", 2,
+            DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow);
+        Assert.Equal((422, "validation.failed"), await StoreHostFixture.RefusalAsync(
+            await Post("crash-reports", new SubmitCrashReportsRequest([report with { App = "other" }]))));
+        Assert.Equal(1, (await host.PostAsync<SubmitCrashReportsResponse>("crash-reports", new SubmitCrashReportsRequest([report]))).Received);
+        var list = await host.GetAsync<CrashReportsDto>("crash-reports");
+        Assert.Equal(2, Assert.Single(list.Reports).Count);
+        Assert.Equal(409, (await StoreHostFixture.RefusalAsync(await Put("settings/crash-reports", new SaveCrashReportSettingsRequest(false, list.Version + 1)))).Status);
+
+        await PairAsync();
+        await using (var scope = host.Services.CreateAsyncScope())   // the CrashReportWorker's upload pass
+            Assert.Equal(1, (await scope.ServiceProvider.GetRequiredService<CrashReportService>().UploadAsync(default)).Sent);
+        Assert.NotNull((await host.GetAsync<CrashReportsDto>("crash-reports")).LastSentAtUtc);
+        Assert.False((await host.PutAsync<CrashReportsDto>("settings/crash-reports", new SaveCrashReportSettingsRequest(false, list.Version))).SendEnabled);
+        await host.PutAsync<CrashReportsDto>("settings/crash-reports", new SaveCrashReportSettingsRequest(true, list.Version + 1));
+    }
+
+    [Fact]
+    public async Task Updates_check_the_cloud_and_offer_the_tills_nothing_yet()
+    {
+        await PairAsync();
+        var status = await host.GetAsync<UpdateStatusDto>("system/updates");
+        Assert.Equal((422, "validation.failed"), await StoreHostFixture.RefusalAsync(
+            await Put("system/updates/settings", new SaveUpdateSettingsRequest("auto", "02:00", "04:00", status.Settings!.Version))));
+        var saved = await host.PutAsync<UpdateStatusDto>("system/updates/settings",
+            new SaveUpdateSettingsRequest("install-when-idle", "02:00", "04:00", status.Settings!.Version));
+        Assert.Equal(("install-when-idle", "02:00"), (saved.Settings!.Mode, saved.Settings.WindowStart));
+        var checkedNow = await host.PostAsync<UpdateStatusDto>("system/updates/check", new { });
+        Assert.NotNull(checkedNow.CheckedAtUtc);
+        Assert.Null(checkedNow.Available);
+
+        var offer = await host.GetAsync<TillUpdateDto>("terminals/update");
+        Assert.Null(offer.Installer);
+        Assert.Equal((422, "terminals.no_installer"), await StoreHostFixture.RefusalAsync(await host.Api.GetAsync("terminals/update/installer")));
+    }
+
+    [Fact]
+    public async Task Licence_stays_not_activated_when_the_cloud_refuses_it()
+    {
+        await PairAsync();
+        var refreshed = await host.PostAsync<LicenceDto>("licence/refresh", new { });
+        Assert.Equal(("not_activated", false), (refreshed.State, refreshed.CanPost));
+        Assert.Contains("has issued no licence", refreshed.Detail);
+        Assert.Equal("not_activated", (await host.GetAsync<LicenceDto>("licence")).State);
+    }
+
+    [Fact]
+    public async Task Drafts_are_saved_listed_read_and_deleted()
+    {
+        var id = Guid.NewGuid();
+        var expense = new ExpenseDraftContent("rent", 5000m, TenderDto.Cash, "Landlord", null, null);
+        Assert.Equal((422, "validation.failed"), await StoreHostFixture.RefusalAsync(await Put($"drafts/{id}", new SaveDraftRequest("invoice", 0))));
+        var draft = await host.PutAsync<DraftDto>($"drafts/{id}", new SaveDraftRequest("expense", 0, Expense: expense));
+        Assert.Equal(("Rent, Landlord", 1), (draft.Title, draft.Version));
+        draft = await host.PutAsync<DraftDto>($"drafts/{id}", new SaveDraftRequest("expense", 1, Expense: expense with { Amount = 6500m }));
+        Assert.Equal((409, "draft.stale"), await StoreHostFixture.RefusalAsync(await Put($"drafts/{id}", new SaveDraftRequest("expense", 1, Expense: expense))));
+        Assert.Contains(await host.GetAsync<List<DraftSummaryDto>>("drafts?kind=expense"), d => d.Id == id && d.Amount == 6500m);
+        Assert.Equal(6500m, (await host.GetAsync<DraftDto>($"drafts/{id}")).Expense!.Amount);
+        Assert.Equal(HttpStatusCode.NoContent, (await host.Api.DeleteAsync($"drafts/{id}?version={draft.Version}")).StatusCode);
+        Assert.Equal(404, (await StoreHostFixture.RefusalAsync(await host.Api.GetAsync($"drafts/{id}"))).Status);
+    }
+}
