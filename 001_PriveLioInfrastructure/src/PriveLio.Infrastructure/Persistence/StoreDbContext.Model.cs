@@ -131,6 +131,8 @@ public sealed partial class StoreDbContext
     {
         foreach (var entity in b.Model.GetEntityTypes())
         {
+            // ids are minted by the code (Ids.New()), so a new row added to a tracked parent's list is inserted
+            if (entity.FindPrimaryKey()?.Properties is [{ ClrType: var t } key] && t == typeof(Guid)) key.ValueGenerated = ValueGenerated.Never;
             foreach (var p in entity.GetProperties())
             {
                 p.SetColumnName(Snake(p.Name));

@@ -95,7 +95,7 @@ public sealed partial class StoreDbContext : DbContext, IStoreDb
         {
             e.ToTable("product_barcodes");
             // The hot path is a scan: one seek, no join.
-            e.HasIndex(x => x.Value).IsUnique();
+            e.HasIndex(x => x.Code);
         });
         b.Entity<ProductPrice>(e =>
         {

@@ -8,5 +8,4 @@ public sealed class ProductBarcode
     public BarcodeKind Kind { get; set; }
     public Guid ProductId { get; set; }
     public Guid? ProductUnitId { get; set; }
-    public string Value { get; set; } = string.Empty;
 }

@@ -11,7 +11,7 @@ public sealed class Promotion
     public Guid CreatedBy { get; set; }
     public decimal DiscountPercent { get; set; }
     public DateOnly EndsOn { get; set; }
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
     public string Name { get; set; } = string.Empty;
     public List<PromotionProduct> Products { get; set; } = [];
     public PromotionScope Scope { get; set; }

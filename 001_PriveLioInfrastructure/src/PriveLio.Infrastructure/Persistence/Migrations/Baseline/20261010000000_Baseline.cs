@@ -2181,8 +2181,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     code = table.Column<string>(type: "TEXT", nullable: false),
                     kind = table.Column<int>(type: "INTEGER", nullable: false),
                     product_id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    product_unit_id = table.Column<Guid>(type: "TEXT", nullable: true),
-                    value = table.Column<string>(type: "TEXT", nullable: false)
+                    product_unit_id = table.Column<Guid>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -4158,10 +4157,9 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                 column: "product_id");
 
             migrationBuilder.CreateIndex(
-                name: "ix_product_barcodes_value",
+                name: "ix_product_barcodes_code",
                 table: "product_barcodes",
-                column: "value",
-                unique: true);
+                column: "code");
 
             migrationBuilder.CreateIndex(
                 name: "ix_product_prices_product_id",

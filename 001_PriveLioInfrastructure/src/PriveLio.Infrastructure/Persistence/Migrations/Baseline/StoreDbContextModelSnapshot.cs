@@ -1165,19 +1165,13 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("tenant_id");
 
-                    b.Property<string>("Value")
-                        .IsRequired()
-                        .HasColumnType("TEXT")
-                        .HasColumnName("value");
-
                     b.HasKey("Id");
+
+                    b.HasIndex("Code")
+                        .HasDatabaseName("ix_product_barcodes_code");
 
                     b.HasIndex("ProductId")
                         .HasDatabaseName("ix_product_barcodes_product_id");
-
-                    b.HasIndex("Value")
-                        .IsUnique()
-                        .HasDatabaseName("ix_product_barcodes_value");
 
                     b.ToTable("product_barcodes", (string)null);
                 });
