@@ -8,5 +8,5 @@ public sealed class ProductBarcode
     public BarcodeKind Kind { get; set; }
     public Guid ProductId { get; set; }
     public Guid? ProductUnitId { get; set; }
-    public string Value { get; set; } = string.Empty;
+    public string Value { get => Code; set => Code = value; }
 }

@@ -6,7 +6,7 @@ public sealed class TaxProfile
     public Guid TenantId { get; set; }
     public string? DefaultPctCode { get; set; }
     public DateOnly? EffectiveFrom { get; set; }
-    public MockBehaviour MockBehaviour { get; set; }
+    public MockBehaviour MockBehaviour { get; set; } = MockBehaviour.Accept;
     public FiscalMode Mode { get; set; }
     public string? Ntn { get; set; }
     public bool OutageQueueAllowed { get; set; }

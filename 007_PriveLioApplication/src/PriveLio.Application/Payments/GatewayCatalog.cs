@@ -19,6 +19,10 @@ public static class GatewayCatalog
             "a store ID and a credit hash",
             NotBuilt: "The easypaisa driver is not in this build yet, so taking one now would only pretend to work."),
         new(
+            "jazzcash_sandbox",
+            [TenderDto.JazzCash],
+            "a merchant ID and an integrity salt"),
+        new(
             "jazzcash",
             [TenderDto.JazzCash],
             "a merchant ID and an integrity salt",

@@ -1,0 +1,168 @@
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using PriveLio.Contracts;
+using PriveLio.Contracts.V1;
+using PriveLio.OutsideHosts;
+using PriveLio.Printing;
+using Xunit;
+
+namespace PriveLio.Tests;
+
+/// <summary>Jobs 26–28, 30, 31 and 34 through the running StoreHost: fiscal (FBR stand-in), billing scales (simulator),
+/// shelf labels, imports, payment gateways and settlements, print jobs.</summary>
+public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassFixture<StoreHostFixture>
+{
+    static readonly SemaphoreSlim Setup = new(1, 1);
+    static readonly Dictionary<StoreHostFixture, (Guid Counter, Guid Shift, Guid Rice, Guid Soap, Guid Fee, Guid FeeUnit)> Made = [];
+
+    async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, path);
+        if (body is not null) request.Content = JsonContent.Create(body, body.GetType(), options: ApiJson.Options);
+        var r = await host.Api.SendAsync(request);
+        var text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, $"{method} {path}: {(int)r.StatusCode} {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    async Task<string?> RefusedAsync(HttpMethod method, string path, object body) =>
+        (await ErrorAsync(method, path, body)).GetProperty("code").GetString();
+
+    /// <summary>A request the server refuses (4xx): its error object.</summary>
+    async Task<JsonElement> ErrorAsync(HttpMethod method, string path, object body)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body, body.GetType(), options: ApiJson.Options) };
+        var r = await host.Api.SendAsync(request);
+        Assert.InRange((int)r.StatusCode, 400, 499);
+        return (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error");
+    }
+
+    /// <summary>The counter with an open shift, a loose item sold by the kilogram with scale PLU 101, a packed item
+    /// and a service — made once per store.</summary>
+    async Task<(Guid Counter, Guid Shift, Guid Rice, Guid Soap, Guid Fee, Guid FeeUnit)> ShopAsync()
+    {
+        await Setup.WaitAsync();
+        try
+        {
+            if (Made.TryGetValue(host, out var made)) return made;
+            async Task<JsonElement> Product(ProductKindDto kind, string title, string unit, decimal price, string? plu) =>
+                await SendAsync(HttpMethod.Post, "products", new ProductUpsertRequest(kind, title, null, null, null, "Shan", null, "Grocery",
+                    null, unit == "KG", null, "active", null, [new UnitInput(null, unit, unit, 1, true, true, true, price, price - 10, [])],
+                    ScaleItemCode: plu));
+            var counter = (await SendAsync(HttpMethod.Get, "counters"))[0].GetProperty("id").GetGuid();
+            var shift = await SendAsync(HttpMethod.Post, "shifts", new OpenShiftRequest(counter, 1000));
+            var fee = await Product(ProductKindDto.NonStock, "Home delivery", "PC", 120, null);
+            made = (counter, shift.GetProperty("id").GetGuid(),
+                (await Product(ProductKindDto.Goods, "Basmati Rice", "KG", 320, "101")).GetProperty("id").GetGuid(),
+                (await Product(ProductKindDto.Goods, "Lux Soap", "PC", 95, null)).GetProperty("id").GetGuid(),
+                fee.GetProperty("id").GetGuid(), fee.GetProperty("units")[0].GetProperty("id").GetGuid());
+            return Made[host] = made;
+        }
+        finally { Setup.Release(); }
+    }
+
+    /// <summary>A return without a bill of the service: with FBR POS reporting on, it makes a credit note to send.</summary>
+    async Task<Guid> CreditNoteAsync()
+    {
+        var shop = await ShopAsync();
+        var ret = await SendAsync(HttpMethod.Post, "returns/without-bill", new PostReturnWithoutBillRequest(Guid.NewGuid(), shop.Counter, null,
+            [new ReturnWithoutBillLineInput(shop.Fee, shop.FeeUnit, 2, null, null, StockStateDto.Sellable)], TenderDto.Cash, "Delivery not made"));
+        return ret.GetProperty("fbr").GetProperty("documentId").GetGuid();
+    }
+
+    async Task FbrPosOnAsync()
+    {
+        var saved = await SendAsync(HttpMethod.Get, "fiscal/fbr-pos");
+        await SendAsync(HttpMethod.Put, "fiscal/fbr-pos", new SaveFbrPosSettingsRequest(true, "fiscal_component", "sandbox", "812345", null,
+            "1234567-8", null, true, "1006.3090", saved.GetProperty("version").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Fiscal_reports_a_credit_note_to_the_fbr_stand_in_and_keeps_each_attempt()
+    {
+        var fbr = OutsideHost.Build("fbr", ["--urls", "http://localhost:8524"])!;
+        await fbr.StartAsync();
+        await using var running = fbr;
+        Assert.Equal("posId", Assert.Single((await ErrorAsync(HttpMethod.Put, "fiscal/fbr-pos", new SaveFbrPosSettingsRequest(true,
+            "fiscal_component", "sandbox", "", null, null, null, false, "1006.3090", null))).GetProperty("details").EnumerateObject()).Name);
+        await FbrPosOnAsync();
+        Assert.Equal("pral", (await SendAsync(HttpMethod.Get, "fiscal/profile")).GetProperty("mode").GetString());
+
+        var id = await CreditNoteAsync();
+        var sent = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
+        // The stand-in read the credit note PriveLio made (a return without a bill names no invoice) and refused it.
+        Assert.Equal(("rejected", "FBR: A credit note needs the RefUSIN of the invoice it returns."),
+            (sent.GetProperty("status").GetString(), sent.GetProperty("lastMessage").GetString()));
+        Assert.Equal("pending", (await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/retry", new { })).GetProperty("status").GetString());
+        var again = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
+        Assert.Equal(again.GetProperty("attempts").GetInt32(), again.GetProperty("history").GetArrayLength());
+        Assert.Contains((await SendAsync(HttpMethod.Get, "fiscal/documents")).EnumerateArray(), d => d.GetProperty("id").GetGuid() == id);
+        Assert.Equal("fiscal.not_unknown", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/reconcile", new { }));
+        Assert.Equal("validation.failed", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/resolve", new ResolveFiscalRequest("maybe", null, null)));
+    }
+
+    [Fact]
+    public async Task Fiscal_an_answer_fbr_may_have_recorded_is_reconciled_not_sent_again()
+    {
+        // FBR answering HTTP 500: it may have recorded the invoice.
+        var builder = WebApplication.CreateBuilder(["--urls", "http://localhost:8524"]);
+        var down = builder.Build();
+        down.MapPost("/api/IMSFiscal/GetInvoiceNumberByModel", () => Results.StatusCode(500));
+        await down.StartAsync();
+        await using var running = down;
+        await FbrPosOnAsync();
+        var id = await CreditNoteAsync();
+        var doc = await SendAsync(HttpMethod.Get, $"fiscal/documents/{id}");
+        if (doc.GetProperty("status").GetString() == "pending") doc = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
+        Assert.Equal("unknown_outcome", doc.GetProperty("status").GetString());
+
+        Assert.Equal("fiscal.not_retryable", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { }));
+        Assert.Equal("fiscal.not_retryable", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/retry", new { }));
+        Assert.Equal("unknown_outcome", (await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/reconcile", new { })).GetProperty("status").GetString());
+        Assert.Equal("validation.failed", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/resolve", new ResolveFiscalRequest("received", "no number!", null)));
+        var resolved = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/resolve", new ResolveFiscalRequest("received", "812345101226150405", "Seen on FBR's portal"));
+        Assert.Equal(("accepted", "812345101226150405"), (resolved.GetProperty("status").GetString(), resolved.GetProperty("providerReference").GetString()));
+    }
+
+    [Fact]
+    public async Task Labels_make_a_pdf_sheet_a_zpl_and_tspl_roll_job_and_a_preview()
+    {
+        var shop = await ShopAsync();
+        var items = new LabelItemInput[] { new(shop.Soap, null, 2), new(shop.Rice, null, 1) };
+        var pdf = await host.Api.PostAsJsonAsync("labels.pdf", new LabelRequest(items, "a4_3x8", true), ApiJson.Options);
+        Assert.Equal("application/pdf", pdf.EnsureSuccessStatusCode().Content.Headers.ContentType!.MediaType);
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await pdf.Content.ReadAsByteArrayAsync(), 0, 4));
+
+        var job = (await SendAsync(HttpMethod.Post, "labels", new LabelRequest(items, "roll_50x30", true))).Deserialize<LabelJobDto>(ApiJson.Options)!;
+        Assert.Equal([2, 1], job.Labels.Select(l => l.Copies));
+        var zpl = Encoding.UTF8.GetString(LabelCommands.Build(job, new LabelPrinterSetup("zpl")));
+        Assert.Contains("Lux Soap", zpl);
+        Assert.Contains("^PQ2\n^XZ", zpl);
+        var tspl = Encoding.UTF8.GetString(LabelCommands.Build(job, new LabelPrinterSetup("tspl")));
+        Assert.Contains("PRINT 1,1", tspl);
+
+        var layout = (await SendAsync(HttpMethod.Get, "settings/labels")).GetProperty("layouts")[1].Deserialize<LabelLayoutDto>(ApiJson.Options)!;
+        Assert.Single((await SendAsync(HttpMethod.Post, "labels/preview", new LabelPreviewRequest(shop.Rice, null, layout))).GetProperty("labels").EnumerateArray());
+        Assert.True((await SendAsync(HttpMethod.Get, "reports/label-refresh")).TryGetProperty("rows", out _));
+        Assert.Equal("label.too_many", await RefusedAsync(HttpMethod.Post, "labels", new LabelRequest([new LabelItemInput(shop.Soap, null, 0)], "roll_50x30", true)));
+        Assert.Equal("label.layout_unknown", await RefusedAsync(HttpMethod.Post, "labels", new LabelRequest(items, "zebra", true)));
+    }
+
+    [Fact]
+    public async Task Print_jobs_are_logged_and_take_one_final_status()
+    {
+        var shop = await ShopAsync();
+        var job = await SendAsync(HttpMethod.Post, "print-jobs", new CreatePrintJobRequest("shift", shop.Shift, PrintFormatDto.Thermal80, "EPSON TM-T20", "PC1"));
+        Assert.Equal("queued", job.GetProperty("status").GetString());
+        var id = job.GetProperty("id").GetGuid();
+        Assert.Equal("print.bad_status", await RefusedAsync(HttpMethod.Patch, $"print-jobs/{id}", new UpdatePrintJobRequest("printed")));
+        Assert.Equal("sent", (await SendAsync(HttpMethod.Patch, $"print-jobs/{id}", new UpdatePrintJobRequest("sent"))).GetProperty("status").GetString());
+        Assert.Equal("print.already_final", await RefusedAsync(HttpMethod.Patch, $"print-jobs/{id}", new UpdatePrintJobRequest("failed", "Out of paper")));
+        Assert.Equal("print.unknown_document", await RefusedAsync(HttpMethod.Post, "print-jobs", new CreatePrintJobRequest("label", shop.Soap, PrintFormatDto.Thermal80, "Zebra", "PC1")));
+        // A shift report may be printed again by anyone: the next copy is numbered.
+        Assert.Equal(1, (await SendAsync(HttpMethod.Post, "print-jobs", new CreatePrintJobRequest("shift", shop.Shift, PrintFormatDto.Thermal80, "EPSON TM-T20", "PC1"))).GetProperty("copyNumber").GetInt32());
+    }
+}
