@@ -1,4 +1,5 @@
 using PriveLio.Application.Fiscal;
+using PriveLio.Application.Licensing;
 using PriveLio.Application.Operations;
 using PriveLio.Application.Parties;
 using PriveLio.Application.Settings;
@@ -75,4 +76,17 @@ internal sealed class SmsReminderWorker(IServiceScopeFactory scopes, SmsSignal s
 
     protected override Task PassAsync(IServiceProvider services, CancellationToken ct)
         => services.GetRequiredService<SmsReminderService>().ProcessDueAsync(ct);
+}
+
+// Asks the cloud for a newer release every UpdateOptions.CheckIntervalHours, once the store is set up.
+internal sealed class UpdateCheckWorker(IServiceScopeFactory scopes, UpdateOptions options, ILogger<UpdateCheckWorker> log, CrashRecorder crashes)
+    : PassWorker(scopes, log, crashes, "update check")
+{
+    protected override Task WaitAsync(CancellationToken ct) => Task.Delay(TimeSpan.FromHours(options.CheckIntervalHours), ct);
+
+    protected override async Task PassAsync(IServiceProvider services, CancellationToken ct)
+    {
+        if (options.Enabled && (await services.GetRequiredService<Application.Identity.SetupService>().StatusAsync(ct)).IsConfigured)
+            await services.GetRequiredService<UpdateService>().CheckNowAsync(ct);
+    }
 }

@@ -50,6 +50,7 @@ services.AddHostedService<FiscalWorker>();
 services.AddHostedService<BackupWorker>();
 services.AddHostedService<CloudBackupWorker>();
 services.AddHostedService<SmsReminderWorker>();
+services.AddHostedService<UpdateCheckWorker>();
 
 builder.WebHost.ConfigureKestrel(k =>
 {

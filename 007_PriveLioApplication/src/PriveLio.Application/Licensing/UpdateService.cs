@@ -73,10 +73,17 @@ public sealed class UpdateService(IStoreDb db, UnitOfWork uow, Audit audit, IUpd
         return await StatusAsync(actor, ct);
     }
 
-    /// <summary>Asks the cloud for a newer release and keeps it only once its manifest verifies.</summary>
     public async Task<UpdateStatusDto> CheckAsync(Actor actor, CancellationToken ct)
     {
         actor.Require("store.configure");
+        await CheckNowAsync(ct);
+        return await StatusAsync(actor, ct);
+    }
+
+    /// <summary>Asks the cloud for a newer release and keeps it only once its manifest verifies.
+    /// The host also runs it unattended every <see cref="UpdateOptions.CheckIntervalHours"/>.</summary>
+    public async Task CheckNowAsync(CancellationToken ct)
+    {
         await state.Gate.WaitAsync(ct);
         try
         {
@@ -115,7 +122,6 @@ public sealed class UpdateService(IStoreDb db, UnitOfWork uow, Audit audit, IUpd
             }
         }
         finally { state.Gate.Release(); }
-        return await StatusAsync(actor, ct);
     }
 
     /// <summary>Starts the download in the background; the status shows its progress.</summary>
