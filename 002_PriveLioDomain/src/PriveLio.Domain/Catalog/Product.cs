@@ -25,7 +25,7 @@ public sealed class Product
     public string? SearchNames { get; set; }
     public string? ShelfLocation { get; set; }
     public string Sku { get; set; } = string.Empty;
-    public ProductStatus Status { get; set; }
+    public ProductStatus Status { get; set; } = ProductStatus.Active;
     public string? Subtitle { get; set; }
     public string TaxCategory { get; set; } = string.Empty;
     public decimal TaxRate { get; set; }

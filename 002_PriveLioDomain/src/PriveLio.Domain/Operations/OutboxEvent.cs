@@ -21,5 +21,5 @@ public sealed class OutboxEvent
     public long Sequence { get; set; }
     public int Attempts { get; set; }
     public string? LastError { get; set; }
-    public OutboxStatus Status { get; set; }
+    public OutboxStatus Status { get; set; } = OutboxStatus.Pending;
 }

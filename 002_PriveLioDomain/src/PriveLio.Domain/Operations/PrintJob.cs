@@ -13,6 +13,6 @@ public sealed class PrintJob
     public PrintFormat Format { get; set; }
     public string PrinterName { get; set; } = string.Empty;
     public Guid StaffId { get; set; }
-    public PrintJobStatus Status { get; set; }
+    public PrintJobStatus Status { get; set; } = PrintJobStatus.Queued;
     public DateTime UpdatedAtUtc { get; set; }
 }

@@ -15,7 +15,7 @@ public sealed class Customer
     public int? CreditDays { get; set; }
     public decimal? CreditLimit { get; set; }
     public Guid? GroupId { get; set; }
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
     public CustomerKind Kind { get; set; }
     public string? Mobile { get; set; }
     public string Name { get; set; } = string.Empty;

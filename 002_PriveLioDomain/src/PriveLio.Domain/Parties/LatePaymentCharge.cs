@@ -25,7 +25,7 @@ public sealed class LatePaymentCharge
     public string SourceType { get; set; } = string.Empty;
     public Guid StaffId { get; set; }
     public string StaffName { get; set; } = string.Empty;
-    public DocumentStatus Status { get; set; }
+    public DocumentStatus Status { get; set; } = DocumentStatus.Posted;
     public string? VoidReason { get; set; }
     public DateTime? VoidedAtUtc { get; set; }
     public Guid? VoidedBy { get; set; }

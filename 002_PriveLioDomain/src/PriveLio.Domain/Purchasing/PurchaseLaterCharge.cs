@@ -23,7 +23,7 @@ public sealed class PurchaseLaterCharge
     public Guid? ShiftId { get; set; }
     public Guid StaffId { get; set; }
     public string? StaffName { get; set; }
-    public DocumentStatus Status { get; set; }
+    public DocumentStatus Status { get; set; } = DocumentStatus.Posted;
     public Guid? SupplierId { get; set; }
     public string SupplierName { get; set; } = string.Empty;
     public decimal ToCostOfSales { get; set; }

@@ -14,7 +14,7 @@ public sealed class PurchaseOrder
     public string Number { get; set; } = string.Empty;
     public DateOnly OrderDate { get; set; }
     public Guid StaffId { get; set; }
-    public PurchaseOrderStatus Status { get; set; }
+    public PurchaseOrderStatus Status { get; set; } = PurchaseOrderStatus.Open;
     public Guid SupplierId { get; set; }
     public string SupplierName { get; set; } = string.Empty;
     public int Version { get; set; } = 1;

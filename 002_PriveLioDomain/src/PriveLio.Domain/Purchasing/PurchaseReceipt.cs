@@ -28,7 +28,7 @@ public sealed class PurchaseReceipt
     public Guid? PurchaseOrderId { get; set; }
     public Guid? ShiftId { get; set; }
     public Guid StaffId { get; set; }
-    public DocumentStatus Status { get; set; }
+    public DocumentStatus Status { get; set; } = DocumentStatus.Posted;
     public Guid SupplierId { get; set; }
     public DateOnly? SupplierInvoiceDate { get; set; }
     public string? SupplierInvoiceNo { get; set; }

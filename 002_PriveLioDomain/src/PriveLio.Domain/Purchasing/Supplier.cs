@@ -9,7 +9,7 @@ public sealed class Supplier
     public DateTime CreatedAtUtc { get; set; }
     public int? CreditDays { get; set; }
     public string? Email { get; set; }
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
     public string Name { get; set; } = string.Empty;
     public string? Notes { get; set; }
     public string? Ntn { get; set; }

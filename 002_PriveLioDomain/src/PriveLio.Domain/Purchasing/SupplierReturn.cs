@@ -25,7 +25,7 @@ public sealed class SupplierReturn
     public string SupplierName { get; set; } = string.Empty;
     public string? VoidReason { get; set; }
     public string? VoidedByName { get; set; }
-    public DocumentStatus Status { get; set; }
+    public DocumentStatus Status { get; set; } = DocumentStatus.Posted;
     public DateTime? VoidedAtUtc { get; set; }
     public Guid? VoidedBy { get; set; }
     public string? WindowOverrideReason { get; set; }

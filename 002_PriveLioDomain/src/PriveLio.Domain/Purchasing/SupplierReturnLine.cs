@@ -11,7 +11,7 @@ public sealed class SupplierReturnLine
     public string Description { get; set; } = string.Empty;
     public decimal Factor { get; set; }
     public Guid? FromReceiptId { get; set; }
-    public string FromReceiptNumber { get; set; } = string.Empty;
+    public string? FromReceiptNumber { get; set; }
     public DateOnly? LastReceivedOn { get; set; }
     public int LineNo { get; set; }
     public Guid ProductId { get; set; }

@@ -15,7 +15,7 @@ public sealed class CustomerOrder
     public bool PricesIncludeTax { get; set; }
     public DateOnly? ReserveUntil { get; set; }
     public Guid StaffId { get; set; }
-    public OrderStatus Status { get; set; }
+    public OrderStatus Status { get; set; } = OrderStatus.Open;
     public int Version { get; set; } = 1;
 
     /// <summary>Whether the order still holds its reserved stock on <paramref name="today"/>.</summary>

@@ -9,7 +9,7 @@ public sealed class HeldBill
     public Guid TenantId { get; set; }
     public Guid BranchId { get; set; }
     public Guid CounterId { get; set; }
-    public string Note { get; set; }
+    public string? Note { get; set; }
     public Guid? CustomerId { get; set; }
     public PriceTier? PriceTier { get; set; }
 
@@ -18,9 +18,9 @@ public sealed class HeldBill
     public string CustomerName { get; set; } = string.Empty;
 
     /// <summary>The buyer, by the name and phone they were held under; <c>null</c> for a walk-in.</summary>
-    public string BuyerName { get; set; }
+    public string? BuyerName { get; set; }
 
-    public string BuyerPhone { get; set; }
+    public string? BuyerPhone { get; set; }
     public string LinesJson { get; set; } = "[]";
     public int LineCount { get; set; }
     public decimal? Value { get; set; }
@@ -40,17 +40,17 @@ public sealed class HeldBill
     public Guid? ClaimStaffId { get; set; }
 
     /// <summary>Who is holding it, by name.</summary>
-    public string ClaimStaffName { get; set; }
+    public string? ClaimStaffName { get; set; }
 
     public DateTime? ClaimedAtUtc { get; set; }
 
     public DateTime? ClaimSeenAtUtc { get; set; }
 
-    public string ApprovedByName { get; set; }
+    public string? ApprovedByName { get; set; }
 
     public Guid? SaleId { get; set; }
 
-    public string SaleNumber { get; set; }
+    public string? SaleNumber { get; set; }
 
     public DateTime? ClosedAtUtc { get; set; }
 
@@ -58,9 +58,9 @@ public sealed class HeldBill
 
     public Guid? DiscardedByStaffId { get; set; }
 
-    public string DiscardedByName { get; set; }
+    public string? DiscardedByName { get; set; }
 
-    public string DiscardReason { get; set; }
+    public string? DiscardReason { get; set; }
 
-    public string DiscardHow { get; set; }
+    public string? DiscardHow { get; set; }
 }

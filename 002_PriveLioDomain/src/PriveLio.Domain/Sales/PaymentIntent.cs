@@ -44,7 +44,7 @@ public sealed class PaymentIntent
     public Guid? SaleId { get; set; }
     public Guid? SalePaymentId { get; set; }
     public Guid? SettlementId { get; set; }
-    public PaymentIntentStatus Status { get; set; }
+    public PaymentIntentStatus Status { get; set; } = PaymentIntentStatus.Pending;
     public Tender Tender { get; set; }
     public DateTime UpdatedAtUtc { get; set; }
     public int Version { get; set; } = 1;

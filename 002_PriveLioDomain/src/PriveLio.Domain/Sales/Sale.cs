@@ -42,7 +42,7 @@ public sealed class Sale
     public Guid? ShiftId { get; set; }
     public Guid StaffId { get; set; }
     public string StaffName { get; set; } = string.Empty;
-    public DocumentStatus Status { get; set; }
+    public DocumentStatus Status { get; set; } = DocumentStatus.Posted;
     public decimal TaxTotal { get; set; }
     public decimal Total { get; set; }
     public string? VoidReason { get; set; }

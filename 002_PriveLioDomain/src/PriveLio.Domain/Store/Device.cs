@@ -17,6 +17,6 @@ public sealed class Device
     public bool PinSignIn { get; set; }
     public DateTime? RevokedAtUtc { get; set; }
     public string SignInRoles { get; set; } = string.Empty;
-    public DeviceStatus Status { get; set; }
+    public DeviceStatus Status { get; set; } = DeviceStatus.Active;
     public string? TokenHash { get; set; }
 }

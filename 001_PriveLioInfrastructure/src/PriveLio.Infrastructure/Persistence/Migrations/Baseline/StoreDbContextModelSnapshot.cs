@@ -5678,7 +5678,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("from_receipt_id");
 
                     b.Property<string>("FromReceiptNumber")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT")
                         .HasColumnName("from_receipt_number");
@@ -6301,7 +6300,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("id");
 
                     b.Property<string>("ApprovedByName")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
                         .HasColumnName("approved_by_name");
@@ -6311,13 +6309,11 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("branch_id");
 
                     b.Property<string>("BuyerName")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT")
                         .HasColumnName("buyer_name");
 
                     b.Property<string>("BuyerPhone")
-                        .IsRequired()
                         .HasMaxLength(20)
                         .HasColumnType("TEXT")
                         .HasColumnName("buyer_phone");
@@ -6335,7 +6331,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("claim_staff_id");
 
                     b.Property<string>("ClaimStaffName")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
                         .HasColumnName("claim_staff_name");
@@ -6363,19 +6358,16 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("customer_name");
 
                     b.Property<string>("DiscardHow")
-                        .IsRequired()
                         .HasMaxLength(20)
                         .HasColumnType("TEXT")
                         .HasColumnName("discard_how");
 
                     b.Property<string>("DiscardReason")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("TEXT")
                         .HasColumnName("discard_reason");
 
                     b.Property<string>("DiscardedByName")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
                         .HasColumnName("discarded_by_name");
@@ -6424,7 +6416,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("lines_json");
 
                     b.Property<string>("Note")
-                        .IsRequired()
                         .HasMaxLength(80)
                         .HasColumnType("TEXT")
                         .HasColumnName("note");
@@ -6438,7 +6429,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("sale_id");
 
                     b.Property<string>("SaleNumber")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT")
                         .HasColumnName("sale_number");
