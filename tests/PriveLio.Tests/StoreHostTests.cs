@@ -192,7 +192,8 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
         Assert.Equal(["Tapal Danedar 95g"], await Find("q=danedar"));
         Assert.Equal(["Tapal Danedar 95g", "Tapal twin"], await Find($"brandId={tapal.BrandId}&category=Tea&kind=goods&status=active"));
         Assert.Equal(["Sugar loose"], await Find("loose=true&stock=low"));
-        Assert.Equal(["Tapal Danedar 95g", "Tapal twin"], await Find("q=tapal&stock=out"));
+        var shop = (await host.GetAsync<ProductFilterChoicesDto>("products/filters")).Places[0].Id;
+        Assert.Equal(["Tapal Danedar 95g", "Tapal twin"], await Find($"q=tapal&stock=out&locationId={shop}"));
         Assert.Equal((422, "validation.failed"), await Refused(host.Api, "GET", "products?kind=bogus"));
         Assert.Contains("Grocery", await host.GetAsync<List<string>>("categories"));
         Assert.Contains(tapal.BrandId, (await host.GetAsync<List<BrandDto>>("brands")).Select(b => (Guid?)b.Id));
@@ -245,6 +246,7 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
         var updated = await host.PutAsync<PriceListDto>($"price-lists/{list.Id}", new SavePriceListRequest("Wholesale A1", today, null, true, "", [new(tea.Id, pc, 118)], [], list.Version));
         Assert.Equal(118m, Assert.Single(updated.Items).Price);
         Assert.Equal("Wholesale A1", (await host.GetAsync<List<PriceListSummaryDto>>("price-lists")).Single(l => l.Id == list.Id).Name);
+        Assert.Equal(list.Id, Assert.Single(await host.GetAsync<List<ProductPriceListDto>>($"products/{tea.Id}/price-lists")).PriceListId);
 
         var breaks = await host.PutAsync<List<QuantityBreakDto>>($"products/{tea.Id}/quantity-breaks", new SaveQuantityBreaksRequest([new(pc, 6, 125), new(pc, 12, 120)]));
         Assert.Equal([6m, 12m], breaks.Select(b => b.MinQty).Order());
