@@ -14,68 +14,68 @@ namespace PriveLio.Desktop.Dev;
 internal static partial class Snapshot
 {
     /// <summary>
-    /// Load one settings tab into <see cref="ShellViewModel.Settings"/>.
+    /// Load one settings tab into the open Settings page.
     /// Returns false when the key is unknown. Each branch fetches its
     /// own section DTO and assigns into the matching observable group
     /// so the modal can render real values, not constructor defaults.
     /// </summary>
     public static async Task<bool> SnapshotTabAsync(StoreApi api, ShellViewModel shell, string key)
     {
-        var settings = shell.Settings;
+        var settings = (SettingsViewModel)shell.Page!;
         switch (key.ToLowerInvariant())
         {
             case "barcode":
                 {
-                    var s = await api.GetBarcodeRulesAsync();
-                    if (s is not null) settings.Barcode.Apply(s);
+                    var s = await api.BarcodeRulesAsync();
+                    if (s is not null) settings.FillBarcodes(s);
                     break;
                 }
             case "items":
                 {
-                    var s = await api.GetItemDefaultsAsync();
-                    if (s is not null) settings.Items.Apply(s);
+                    var s = await api.ItemDefaultsAsync();
+                    if (s is not null) settings.FillItemDefaults(s);
                     break;
                 }
             case "expiry":
                 {
-                    var s = await api.GetExpirySettingsAsync();
-                    if (s is not null) settings.Expiry.Apply(s);
+                    var s = await api.ExpirySettingsAsync();
+                    if (s is not null) settings.FillExpiry(s);
                     break;
                 }
             case "buying":
                 {
-                    var s = await api.GetBuyingSettingsAsync();
-                    if (s is not null) settings.Buying.Apply(s);
+                    var s = await api.BuyingSettingsAsync();
+                    if (s is not null) settings.FillBuying(s);
                     break;
                 }
             case "purchasenumber":
                 {
-                    var s = await api.GetPurchaseNumberSettingsAsync();
-                    if (s is not null) settings.PurchaseNumber.Apply(s);
+                    var s = await api.PurchaseNumberSettingsAsync();
+                    if (s is not null) settings.FillPurchaseNumbers(s);
                     break;
                 }
             case "transfer":
                 {
-                    var s = await api.GetTransferSettingsAsync();
-                    if (s is not null) settings.Transfer.Apply(s);
+                    var s = await api.TransferSettingsAsync();
+                    if (s is not null) settings.FillTransfers(s);
                     break;
                 }
             case "businessday":
                 {
-                    var s = await api.GetBusinessDaySettingsAsync();
-                    if (s is not null) settings.BusinessDay.Apply(s);
+                    var s = await api.BusinessDaySettingsAsync();
+                    if (s is not null) settings.FillBusinessDay(s);
                     break;
                 }
             case "document":
                 {
-                    var s = await api.GetDocumentSettingsAsync();
-                    if (s is not null) settings.Document.Apply(s);
+                    var s = await api.DocumentSettingsAsync();
+                    if (s is not null) settings.FillDocuments(s);
                     break;
                 }
             case "hours":
                 {
-                    var s = await api.GetOpeningHoursAsync();
-                    if (s is not null) settings.OpeningHours.Apply(s);
+                    var s = await api.OpeningHoursAsync();
+                    if (s is not null) settings.FillOpeningHours(s);
                     break;
                 }
             default:

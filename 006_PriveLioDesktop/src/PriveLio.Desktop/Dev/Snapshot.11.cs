@@ -28,7 +28,7 @@ internal static partial class Snapshot
                 await SettleAsync(shell);
                 shell.Dialog = new CheckFirstDialogViewModel(
                     title: "Expired stock: check the pack",
-                    body: "Packed milk 1 litre (demo) has stock past its expiry date: about "
+                    message: "Packed milk 1 litre (demo) has stock past its expiry date: about "
                         + "4 PCS expired on 25-09-2026 (MAIN-P000031). Check the date on the "
                         + "pack. Sell it anyway?",
                     facts: new[]
@@ -37,15 +37,14 @@ internal static partial class Snapshot
                     },
                     footnote: "Selling it anyway is recorded with your name. The amount is the "
                         + "expired stock lots on hand.",
-                    acceptLabel: "Sell it anyway");
+                    confirmText: "Sell it anyway");
                 return true;
             case "open-shift-hours":
                 await shell.NavigateAsync("pos");
                 await SettleAsync(shell);
                 shell.Dialog = new OpenShiftDialogViewModel(
                     api, shell.Session.Counter,
-                    suggested: 5_000m, hours: SampleHours(),
-                    lastShiftStart: new DateTime(2026, 9, 28, 06, 30, 0));
+                    usualFloat: 5_000m, hours: SampleHours());
                 return true;
             case "purchase-charges":
                 await shell.NavigateAsync("purchasing");
@@ -59,14 +58,14 @@ internal static partial class Snapshot
                     new[]
                     {
                         new PurchaseChargeInput(
-                            "freight", 1_500m, Apply: true,
-                            Note: "Truck from Lahore", null, null),
+                            "freight", 1_500m, OnSupplierBill: true,
+                            Description: "Truck from Lahore", null, null),
                         new PurchaseChargeInput(
-                            "loading", 300m, Apply: false,
-                            Note: null, TenderDto.Cash, null),
+                            "loading", 300m, OnSupplierBill: false,
+                            Description: null, TenderDto.Cash, null),
                     },
-                    priceMode: "value",
-                    drafts: drafts);
+                    method: "value",
+                    lines: drafts);
                 return true;
             case "settings-products":
                 if (await SettingsPageAsync(shell, "products") is not { } barcodesPage) return true;
@@ -74,7 +73,7 @@ internal static partial class Snapshot
                 barcodesPage.OwnEan = true;
                 barcodesPage.EanPrefix = "21";
                 barcodesPage.RefuseDuplicates = true;
-                await ScrollToCardAsync("Barcode rules", "Save barcode rules", dirty: false);
+                await ScrollToCardAsync("Barcode rules", "Save barcode rules", end: false);
                 return true;
             case "settings-products-new":
                 if (await SettingsPageAsync(shell, "products") is not { } productsPage) return true;
@@ -82,13 +81,13 @@ internal static partial class Snapshot
                 productsPage.DefaultTaxRate = "18";
                 productsPage.DefaultReorder = "12";
                 productsPage.DefaultReorderLoose = "5";
-                await ScrollToCardAsync("New items", "Save new-item values", dirty: true);
+                await ScrollToCardAsync("New items", "Save new-item values", end: true);
                 return true;
             case "settings-products-expiry":
                 if (await SettingsPageAsync(shell, "products") is not { } expiryPage) return true;
                 expiryPage.FillExpiry(await api.ExpirySettingsAsync());
                 expiryPage.ExpiryWarn = true;
-                await ScrollToCardAsync("Expiry", "Save expiry", dirty: true);
+                await ScrollToCardAsync("Expiry", "Save expiry", end: true);
                 return true;
             case "settings-buying":
                 if (await SettingsPageAsync(shell, "buying") is not { } buyingPage) return true;
@@ -101,7 +100,7 @@ internal static partial class Snapshot
                 buyingPage.ReturnLimitWarn = true;
                 buyingPage.ReturnLimitDays = "60";
                 await ScrollToCardAsync("Suppliers and purchases", "Save suppliers and purchases",
-                    dirty: false);
+                    end: false);
                 return true;
             case "settings-buying-numbers":
                 if (await SettingsPageAsync(shell, "buying") is not { } numbersPage) return true;
@@ -112,14 +111,14 @@ internal static partial class Snapshot
                 numbersPage.PurchaseRestart = numbersPage.RestartChoices
                     .First(r => r.Value == "yearly");
                 await numbersPage.AskStoreServerForPurchasePreviewAsync(default);
-                await ScrollToCardAsync("Purchase numbers", "Save purchase numbers", dirty: true);
+                await ScrollToCardAsync("Purchase numbers", "Save purchase numbers", end: true);
                 return true;
             case "settings-buying-transfers":
                 if (await SettingsPageAsync(shell, "buying") is not { } transfersPage) return true;
                 transfersPage.FillTransfers(await api.TransferSettingsAsync());
                 transfersPage.TransferSendApproval = true;
                 transfersPage.TransferReceiveExact = true;
-                await ScrollToCardAsync("Transfers between branches", "Save transfers", dirty: true);
+                await ScrollToCardAsync("Transfers between branches", "Save transfers", end: true);
                 return true;
             case "settings-documents":
                 if (await SettingsPageAsync(shell, "business") is not { } documentsPage) return true;
@@ -131,7 +130,7 @@ internal static partial class Snapshot
                     .First(c => c.Value == "dd MMM yyyy");
                 documentsPage.DocumentGrouping = documentsPage.DocumentGroupingChoices
                     .First(c => c.Value == "south_asian");
-                await ScrollToCardAsync("Printed documents", "Save printed documents", dirty: true);
+                await ScrollToCardAsync("Printed documents", "Save printed documents", end: true);
                 return true;
             case "settings-opening-hours":
                 if (await SettingsPageAsync(shell, "business") is not { } hoursPage) return true;
@@ -142,14 +141,14 @@ internal static partial class Snapshot
                     Set = true,
                     Days = SampleHours().Days,
                 });
-                await ScrollToCardAsync("Opening hours", "Save opening hours", dirty: true);
+                await ScrollToCardAsync("Opening hours", "Save opening hours", end: true);
                 return true;
             case "settings-business-day":
                 if (await SettingsPageAsync(shell, "business") is not { } dayPage) return true;
                 await Task.Delay(300);
                 dayPage.FillBusinessDay(await api.BusinessDaySettingsAsync());
                 dayPage.Cutoff = dayPage.CutoffChoices.First(c => c.Value == "02:00");
-                await ScrollToCardAsync("Business day", "Save business day", dirty: true);
+                await ScrollToCardAsync("Business day", "Save business day", end: true);
                 return true;
         }
         return false;

@@ -48,7 +48,7 @@ internal static partial class Snapshot
                 await SettleAsync(shell);
                 var count = shell.Session!.Counter.Id;
                 var heldClose = await api.HeldBillsAsync(count);
-                var unsettled = heldClose.Items.Where(h => h.StaleOnOtherDevice).ToList();
+                var unsettled = heldClose.Items.Where(h => h.HeldOffline).ToList();
                 shell.Dialog = new HeldBillsDialogViewModel(shell, api, shell.Session,
                     heldClose with { Items = unsettled }, [], HeldBillsDialogViewModel.Purpose.Settle, count, null);
                 return true;
@@ -231,7 +231,7 @@ internal static partial class Snapshot
             case "inv-wastage":
                 await shell.NavigateAsync("stock-adjustments");
                 await SettleAsync(shell);
-                var wastage = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.Wastage)
+                var wastage = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.Decrease)
                 {
                     Reason = "Gal gaye, phenk diye"
                 };

@@ -102,7 +102,7 @@ internal static partial class Snapshot
                     await smsSettings.CheckSmsBalanceCommand.ExecuteAsync(null);
                     await Task.Delay(300);
                 }
-                await ScrollToCardAsync("SMS reminders", "Save SMS reminders", scrollToFooter: true);
+                await ScrollToCardAsync("SMS reminders", "Save SMS reminders", end: true);
                 // The check's answer is written below its button; scroll it into view as well so the
                 // screenshot shows it.
                 if (shell.Page is SettingsViewModel settings)
@@ -261,8 +261,8 @@ internal static partial class Snapshot
                         : t with { Gateway = null }).ToList(),
                 };
                 var dialog = new PaymentDialogViewModel(
-                    total: 3090m, about: null, tendered,
-                    shell.Store.MoneyAccounts, api, relayWait: null, savedCustomers: null)
+                    total: 3090m, customer: null, tendered,
+                    shell.Store.MoneyAccounts, api, null, null)
                 {
                     CounterId = shell.Session.Counter.Id,
                 };

@@ -270,7 +270,7 @@ internal static partial class Snapshot
                 var payment = new PaymentDialogViewModel(
                     pick.Total, customer, shell.Session.Store.Payments, shell.Session.Store.MoneyAccounts,
                     khata: shell.Session.Store.Khata);
-                var allAdvance = payment.Tenders.FirstOrDefault(t => t.Tender == TenderDto.Adjustment);
+                var allAdvance = payment.Tenders.FirstOrDefault(t => t.Tender == TenderDto.Advance);
                 if (allAdvance is not null && allAdvance.IsEnabled)
                 {
                     // Clear the first tender, take the advance, and put whatever is still owed back on the first tender.
@@ -403,8 +403,8 @@ internal static partial class Snapshot
         // An advance that no longer covers the order is topped up in cash, into the main cash account when there is one.
         if (hostel.Advance < 10000m)
         {
-            var till = shell.Session.Store.MoneyAccounts?.FirstOrDefault(a => a.Kind == MoneyAccountKindDto.Cash && a.IsActive && a.IsMain)
-                       ?? shell.Session.Store.MoneyAccounts?.FirstOrDefault(a => a.Kind == MoneyAccountKindDto.Cash && a.IsActive);
+            var till = shell.Session.Store.MoneyAccounts?.FirstOrDefault(a => a.Tender == TenderDto.Cash && a.IsActive && a.IsMain)
+                       ?? shell.Session.Store.MoneyAccounts?.FirstOrDefault(a => a.Tender == TenderDto.Cash && a.IsActive);
             await api.PostPaymentAsync(new PostPartyPaymentRequest(
                 Guid.NewGuid(), PartyTypeDto.Customer, hostel.Id, 20000m, TenderDto.Cash,
                 "Hostel fund, October (demo)", null, "Advance for October's groceries", PaymentPurposeDto.Settlement, till?.Id));

@@ -70,8 +70,6 @@ internal static partial class Snapshot
             new(PriveLio.Contracts.V1.TenderDto.BankTransfer, true, "Meezan Bank, Demo General Store, PK00MEZN0000000000000000"),
             new(PriveLio.Contracts.V1.TenderDto.EasyPaisa, true, "EasyPaisa 0345-0000000, Demo General Store"),
             new(PriveLio.Contracts.V1.TenderDto.JazzCash, true, "JazzCash 0300-0000000, Demo General Store", true),
-            new(PriveLio.Contracts.V1.TenderDto.MobilePayment, true, null),
-            new(PriveLio.Contracts.V1.TenderDto.Other, false, null),
         ],
         2);
 
@@ -389,7 +387,7 @@ internal static partial class Snapshot
     }
 
     internal static PriveLio.Contracts.V1.UnitInput Sold(decimal price) =>
-        new(null, "EA", "Each", decimal.One, true, true, false, price);
+        new(null, "EA", "Each", decimal.One, true, true, false, price, null, []);
 
     /// <summary>A point within a span shown as an hour-and-minute stamp, on the till's wall clock.</summary>
     private static string Stamp(double part, DateTime started, TimeSpan span)
@@ -400,7 +398,7 @@ internal static partial class Snapshot
     }
 
     private static PostStockAdjustmentRequest Counted(string reason, Guid itemId, Guid unitId) =>
-        new(Guid.NewGuid(), AdjustmentKindDto.Count,
+        new(Guid.NewGuid(), AdjustmentKindDto.Increase,
             [new StockAdjustmentLineInput(itemId, unitId, 12, 520m)], reason);
 
     private static string WithNeutralFolder(string text, string? secondCopyPath) =>

@@ -15,52 +15,52 @@ internal static partial class Snapshot
     {
         public RestoreFinishDto State()
         {
-            var counters = lth.Counters.Select((c, i) => new RestoreCounterDto(c.Id, c.Code, c.Name,
+            var counters = _store.Counters.Select((c, i) => new RestoreCounterDto(c.Id, c.Code, c.Name,
                 // The first counter carries numbers to continue from.
-                i == 0 ? $"{lth.BranchCode}-{c.Code}-S000214" : null,
-                i == 0 ? $"{lth.BranchCode}-{c.Code}-R000006" : null,
-                $"{lth.BranchCode}-{c.Code}-S{(i == 0 ? 232 : 1):D6}",
-                $"{lth.BranchCode}-{c.Code}-R{(i == 0 ? 7 : 1):D6}",
-                $"{lth.BranchCode}-{c.Code}-S1000001",
-                $"{lth.BranchCode}-{c.Code}-R1000001", i == 0)).ToList();
+                i == 0 ? $"{_store.BranchCode}-{c.Code}-S000214" : null,
+                i == 0 ? $"{_store.BranchCode}-{c.Code}-R000006" : null,
+                $"{_store.BranchCode}-{c.Code}-S{(i == 0 ? 232 : 1):D6}",
+                $"{_store.BranchCode}-{c.Code}-R{(i == 0 ? 7 : 1):D6}",
+                $"{_store.BranchCode}-{c.Code}-S1000001",
+                $"{_store.BranchCode}-{c.Code}-R1000001", i == 0)).ToList();
 
             var items = Recovery == "partly"
                 ? new List<RecoveryItemDto>
                 {
-                    new(Guid.NewGuid(), 1412, "gateway_settlement.posted", $"{lth.BranchCode}-GS000004",
+                    new(Guid.NewGuid(), 1412, "gateway_settlement.posted", $"{_store.BranchCode}-GS000004",
                         null, DateTime.UtcNow.AddHours(-3),
-                        $"Gateway settlement {lth.BranchCode}-GS000004, Rs 18,540.00",
+                        $"Gateway settlement {_store.BranchCode}-GS000004, Rs 18,540.00",
                         "Online-payment settlements are not put back by themselves. Record this settlement again under Online payments › Settlements, with the gateway's file.",
                         null, null),
                 }
                 : new List<RecoveryItemDto>();
 
             return new RestoreFinishDto(
-                CloudConnected: true,
-                RecoveredFromCloud: lti,
+                Pending: true,
+                BackupWasPaired: _backupWasPaired,
                 Paired: Paired,
-                CloudBaseUrl: lti ? "https://cloud.example/" : null,
+                CloudUrl: _backupWasPaired ? "https://cloud.example/" : null,
                 Recovery: new RestoreRecoveryDto(
-                    Recovery,
-                    RecoveredAt: Recovery is null ? null : DateTime.UtcNow.AddMinutes(-2),
+                    Recovery!,
+                    StartedAtUtc: Recovery is null ? null : DateTime.UtcNow.AddMinutes(-2),
                     (Recovery is "done" or "partly") ? DateTime.UtcNow.AddMinutes(-1) : null,
-                    CloudCursor: 1394,
-                    FetchedThrough: Recovery is null ? 0 : 1413,
-                    CloudTip: 1413,
-                    RowsTotal: Recovery is null ? 0 : 18,
-                    RowsRemaining: items.Count,
+                    BackupSequence: 1394,
+                    ThroughSequence: Recovery is null ? 0 : 1413,
+                    CloudHighest: 1413,
+                    Applied: Recovery is null ? 0 : 18,
+                    Listed: items.Count,
                     null,
-                    ActorName: "Owner",
+                    By: "Owner",
                     Items: items),
                 Counters: counters,
-                Gap: Paired ? 6 : 0,
-                GapSince: null,
-                StaffRestored: 0,
-                StaffTotal: 1,
-                LastPairAttempt: null,
-                LastPairingError: null,
+                CloudNumbers: Paired ? 6 : 0,
+                CloudNote: null,
+                RestoreMark: 0,
+                NextMark: 0,
+                FinishedAtUtc: null,
+                FinishedBy: null,
                 null,
-                OpenRefusals: Array.Empty<string>());
+                Notes: Array.Empty<string>());
         }
 
         public Task<RestoreFinishDto> RestoreFinishAsync()
@@ -76,6 +76,6 @@ internal static partial class Snapshot
             => Task.FromResult(State());
 
         public Task<CloudStatusDto> PairCloudAsync(PairStoreRequest r)
-            => Task.FromResult(lth.Cloud);
+            => Task.FromResult(_store.Cloud);
     }
 }

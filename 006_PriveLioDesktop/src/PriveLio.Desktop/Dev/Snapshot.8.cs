@@ -126,7 +126,7 @@ internal static partial class Snapshot
                     var override_ = approvalBuyer.CreditLimit ?? 0m;
                     var dialog = new PaymentDialogViewModel(Math.Max(1250m, override_ - approvalBuyer.Balance + 900m), approvalBuyer, shell.Store.Payments, shell.Store.MoneyAccounts, khata: shell.Store.Khata);
                     dialog.Tenders[0].Amount = "250";
-                    dialog.FillCommand.Execute(dialog.Tenders.Single(t => t.Tender == TenderDto.Credit));
+                    dialog.FillCommand.Execute(dialog.Tenders.Single(t => t.Tender == TenderDto.OnAccount));
                     shell.Dialog = dialog;
 
                     await SettleAsync(shell);

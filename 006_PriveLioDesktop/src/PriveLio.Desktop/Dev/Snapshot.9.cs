@@ -36,7 +36,7 @@ internal static partial class Snapshot
                     ? labels.Layouts.First(l => l.Id == LabelLayoutDto.Roll50x30.Id)   // blank → seeded, then the Fields tab
                     : labels.Layouts.Last();                                          // the saved sample layout
                 var dialog = new LabelDesignerViewModel(design, design.Peek(), api, labels.ShopName,
-                    refreshSettings: null, saveEnabled: labels.CanSave);
+                    save: null, canSave: labels.CanSave);
                 ProductSummaryDto? item = null;
                 if (key == "r10a-designer-item")
                     item = (await api.ProductsAsync("Cooking oil", page: 1, pageSize: 1)).Items.FirstOrDefault();

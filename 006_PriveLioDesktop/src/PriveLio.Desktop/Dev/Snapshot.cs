@@ -23,7 +23,7 @@ internal static partial class Snapshot
             {
                 // A customer who would rather use the app they have in their hand.
                 var pay = await GatewayDialogAsync(shell, api, behaviour: "approve", delaySeconds: 60);
-                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.DigitalWallet));
+                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.JazzCash));
                 LeaveGatewayDialog(api, pay);
                 return true;
             }
@@ -31,7 +31,7 @@ internal static partial class Snapshot
             case "pay-gateway-phone":
             {
                 var pay = await GatewayDialogAsync(shell, api, behaviour: "approve", delaySeconds: 60);
-                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.DigitalWallet));
+                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.JazzCash));
                 pay.CustomerPhone = "0300 1234567";
                 await pay.SendToPhoneCommand.ExecuteAsync(null);
                 LeaveGatewayDialog(api, pay);
@@ -42,23 +42,23 @@ internal static partial class Snapshot
             {
                 var pay = await GatewayDialogAsync(shell, api, behaviour: "approve", delaySeconds: 2);
                 pay.Tenders[0].Amount = "1090";
-                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.DigitalWallet));
-                await WaitForAsync(() => pay.Stage is GatewayStage.Paid or GatewayStage.Notice or GatewayStage.Failed, TimeSpan.FromSeconds(20));
+                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.JazzCash));
+                await WaitForAsync(() => pay.Stage is GatewayStage.Paid or GatewayStage.NotConfirmed or GatewayStage.Failed, TimeSpan.FromSeconds(20));
                 return true;
             }
 
             case "pay-gateway-declined":
             {
                 var pay = await GatewayDialogAsync(shell, api, behaviour: "decline", delaySeconds: 2);
-                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.CardTerminal));
-                await WaitForAsync(() => pay.Stage is GatewayStage.Failed or GatewayStage.Notice, TimeSpan.FromSeconds(20));
+                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.Card));
+                await WaitForAsync(() => pay.Stage is GatewayStage.Failed or GatewayStage.NotConfirmed, TimeSpan.FromSeconds(20));
                 return true;
             }
 
             case "pay-gateway-unreachable":
             {
                 var pay = await GatewayDialogAsync(shell, api, behaviour: "unreachable", delaySeconds: 2);
-                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.DigitalWallet));
+                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.JazzCash));
                 return true;
             }
 
@@ -67,7 +67,7 @@ internal static partial class Snapshot
                 // The holder walked away from the phone: still being asked, and the cashier
                 // has chosen when to stop asking.
                 var pay = await GatewayDialogAsync(shell, api, behaviour: "slow_approval", delaySeconds: 2);
-                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.DigitalWallet));
+                await pay.FillCommand.ExecuteAsync(pay.Tenders.Single(t => t.Tender == TenderDto.JazzCash));
                 await pay.CancelOnlineCommand.ExecuteAsync(null);
                 pay.Stop();
                 return true;
@@ -96,7 +96,7 @@ internal static partial class Snapshot
                 await GatewaySetUpAsync(api, behaviour: "approve", delaySeconds: 1);
                 var intent = await api.CreatePaymentIntentAsync(new CreatePaymentIntentRequest(
                     Guid.NewGuid(), Guid.NewGuid(), shell.Session.Counter.Id,
-                    TenderDto.DigitalWallet, 1250m, null, null, null));
+                    TenderDto.JazzCash, 1250m, null, null, null));
 
                 var deadline = DateTime.UtcNow.AddSeconds(90);
                 while (DateTime.UtcNow < deadline &&
@@ -127,7 +127,7 @@ internal static partial class Snapshot
                 await GatewaySetUpAsync(api, behaviour: "approve", delaySeconds: 1);
                 var intent = await api.CreatePaymentIntentAsync(new CreatePaymentIntentRequest(
                     Guid.NewGuid(), Guid.NewGuid(), shell.Session.Counter.Id,
-                    TenderDto.DigitalWallet, 1250m, null, null, null));
+                    TenderDto.JazzCash, 1250m, null, null, null));
 
                 var deadline = DateTime.UtcNow.AddSeconds(30);
                 while (DateTime.UtcNow < deadline && intent.Status != PaymentIntentStatusDto.Paid)
@@ -188,7 +188,7 @@ internal static partial class Snapshot
                     await Task.Delay(600);
                     await till.SubmitQueryCommand.ExecuteAsync(null);
                 }
-                await WaitForAsync(() => till.TotalText is { } t && t.Contains("2"), TimeSpan.FromSeconds(10));
+                await WaitForAsync(() => till.Total.ToString() is { } t && t.Contains("2"), TimeSpan.FromSeconds(10));
                 await Task.Delay(500);
 
                 var counter = shell.Session.Counter.Id;
@@ -196,7 +196,7 @@ internal static partial class Snapshot
                 var kept = carts.LoadCurrent(counter);
                 var billId = Guid.NewGuid();
                 var prepared = await api.CreatePaymentIntentAsync(new CreatePaymentIntentRequest(
-                    Guid.NewGuid(), billId, counter, TenderDto.DigitalWallet, till.Total, null, null, null));
+                    Guid.NewGuid(), billId, counter, TenderDto.JazzCash, till.Total, null, null, null));
                 carts.SaveCurrent(counter, kept with
                 {
                     PaymentIntentId = prepared.Id,
@@ -213,7 +213,7 @@ internal static partial class Snapshot
             }
 
             case "gateway-seed":
-                await GatewaySeedAsync(shell, api);
+                await SeedAsync(api, shell);
                 await shell.NavigateAsync("gateway-settlements");
                 await SettleAsync(shell);
                 return true;
@@ -396,12 +396,12 @@ internal static partial class Snapshot
         bool withCredentials = false)
     {
         var payments = await api.PaymentSettingsAsync();
-        if (payments.For(TenderDto.DigitalWallet).Gateway is null || payments.For(TenderDto.CardTerminal).Gateway is null)
+        if (payments.For(TenderDto.JazzCash).Gateway is null || payments.For(TenderDto.Card).Gateway is null)
         {
             payments = await api.SavePaymentSettingsAsync(new SavePaymentSettingsRequest(
             [
-                new TenderSettingDto(TenderDto.DigitalWallet, true, null, false, null, "simulator"),
-                new TenderSettingDto(TenderDto.CardTerminal, true, null, false, null, "simulator"),
+                new TenderSettingDto(TenderDto.JazzCash, true, null, false, null, "simulator"),
+                new TenderSettingDto(TenderDto.Card, true, null, false, null, "simulator"),
             ], payments.Version));
         }
 

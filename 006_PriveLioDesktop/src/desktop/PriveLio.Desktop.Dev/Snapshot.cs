@@ -178,7 +178,7 @@ internal static partial class Snapshot
                             && args.Contains("--with-contract-price")
                             && ArgAfter(args, "--select") is { } contractCustomer
                             && profiled.Customers.FirstOrDefault(c =>
-                                string.Equals(c.CustomerNo, contractCustomer, StringComparison.OrdinalIgnoreCase)) is { } priced)
+                                string.Equals(c.Code, contractCustomer, StringComparison.OrdinalIgnoreCase)) is { } priced)
                         {
                             profiled.Selected = priced;
                             await Task.Delay(600);
@@ -196,7 +196,7 @@ internal static partial class Snapshot
                         if (shell.Page is CustomersViewModel buyer
                             && ArgAfter(args, "--select") is { } buyerCode
                             && buyer.Customers.FirstOrDefault(c =>
-                                string.Equals(c.CustomerNo, buyerCode, StringComparison.OrdinalIgnoreCase)) is { } picked)
+                                string.Equals(c.Code, buyerCode, StringComparison.OrdinalIgnoreCase)) is { } picked)
                         {
                             buyer.Selected = picked;
                             await Task.Delay(300);
@@ -234,7 +234,7 @@ internal static partial class Snapshot
                                 var dialog = new PaymentDialogViewModel(due, advanceHolder);
                                 dialog.Tenders[0].Amount = string.Empty;
                                 dialog.FillCommand.Execute(dialog.Tenders.Single(t =>
-                                    t.Tender == TenderDto.StoreCredit));
+                                    t.Tender == TenderDto.Advance));
                                 dialog.FillCommand.Execute(dialog.Tenders[0]);
                                 shell.Dialog = dialog;
                                 await ShootAsync(window, sizes, outDir, $"{name}-pay-from-advance");
@@ -590,7 +590,7 @@ internal static partial class Snapshot
 
                 if (shell.Page is StockViewModel stock && stock.Balances.FirstOrDefault() is { } balance)
                 {
-                    var adjust = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.Shortage)
+                    var adjust = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.Decrease)
                     {
                         Reason = "Counted 2 short on the shelf",
                     };

@@ -10,16 +10,16 @@ internal static partial class Snapshot
     {
         // A gateway provider must be enrolled before a PaymentIntent can be created. This is
         // SIMULATOR enrolment for the approve-mode capture below — never a real bank onboarding.
-        await GatewaySetUpAsync(api, "approve", 1, loyalty: false);
+        await GatewaySetUpAsync(api, "approve", 1);
 
         // Non-inventory service line. Reuse it across re-seeds.
-        var existing = (await api.ProductsAsync("Gift wrapping (demo)", Page: 1, PageSize: 5)).Items
+        var existing = (await api.ProductsAsync("Gift wrapping (demo)", page: 1, pageSize: 5)).Items
             .FirstOrDefault(p => p.Title == "Gift wrapping (demo)");
         var service = existing is not null
             ? await api.ProductAsync(existing.Id)
             : await api.CreateProductAsync(new ProductUpsertRequest(
-                Kind: ProductKindDto.NonStock, Title: "Gift wrapping (demo)", Category: "Services",
-                Units: [new UnitInput(null, "PCS", "Piece", 1m, true, true, true, 250m)]));
+                ProductKindDto.NonStock, "Gift wrapping (demo)", null, null, null, null, null, "Services", null, false, null, "active", null,
+                Units: [new UnitInput(null, "PCS", "Piece", 1m, true, true, true, 250m, null, [])]));
 
         // Several sales on the merchant-gateway path. Creating a PaymentIntent returns immediately;
         // the APPROVE-mode simulator then captures it in the background, so we poll until the
@@ -29,7 +29,7 @@ internal static partial class Snapshot
         {
             var sk = Guid.NewGuid();
             var upiIntent = await api.CreatePaymentIntentAsync(new CreatePaymentIntentRequest(
-                Guid.NewGuid(), sk, shell.Session.Counter.Id, TenderDto.Upi, qty * 250m));
+                Guid.NewGuid(), sk, shell.Session.Counter.Id, TenderDto.JazzCash, qty * 250m));
             var upiDeadline = DateTime.UtcNow.AddSeconds(30);
             while (upiIntent.Status != PaymentIntentStatusDto.Paid && DateTime.UtcNow < upiDeadline)
             {
@@ -40,13 +40,13 @@ internal static partial class Snapshot
             last = await api.PostSaleAsync(new PostSaleRequest(
                 sk, shell.Session.Counter.Id, null, null,
                 [new SaleLineInput(service.Id, service.Units[0].Id, qty)],
-                [new PaymentInput(TenderDto.Upi, qty * 250m, PaymentIntentId: upiIntent.Id)]));
+                [new PaymentInput(TenderDto.JazzCash, qty * 250m, null!, PaymentIntentId: upiIntent.Id)], 0m, null));
         }
 
         // Return one unit from the last sale, refunded on the same tender.
         await api.PostReturnAsync(new PostReturnRequest(
             Guid.NewGuid(), last!.Id, shell.Session.Counter.Id,
             [new ReturnLineInput(last.Lines[0].Id, null, 1m, StockStateDto.Sellable)],
-            TenderDto.Upi, "Customer did not want the wrapping", null, null, "SIMRF-0000000001"));
+            TenderDto.JazzCash, "Customer did not want the wrapping", null, null, "SIMRF-0000000001"));
     }
 }

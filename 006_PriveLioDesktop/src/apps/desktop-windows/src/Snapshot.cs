@@ -3,6 +3,7 @@ using PriveLio.Contracts.V1;
 using PriveLio.Desktop.Services;
 using PriveLio.Desktop.ViewModels;
 using PriveLio.Domain;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace PriveLio.Desktop.Dev;
 
@@ -13,7 +14,7 @@ internal static partial class Snapshot
     /// with that caption), then brings the heading onto the sheet, or end-aligns on the
     /// button when <paramref name="end"/> is set.
     /// </summary>
-    private static async Task ScrollToCardAsync(string heading, string? save, bool end)
+    private static async Task ScrollToCardAsync(string heading, string? save = null, bool end = false)
     {
         await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         foreach (var scroller in Descendants<System.Windows.Controls.ScrollViewer>(
@@ -84,7 +85,7 @@ internal static partial class Snapshot
         try
         {
             await api.PostSaleAsync(new PostSaleRequest(Guid.NewGuid(), counter, customer.Id, null, lines,
-                new[] { new PaymentInput(TenderDto.OnAccount, quote.Total) }));
+                new[] { new PaymentInput(TenderDto.OnAccount, quote.Total, null!) }, 0m, null));
             return null;
         }
         catch (ApiException error)
@@ -100,7 +101,7 @@ internal static partial class Snapshot
         if (await api.CurrentShiftAsync(counter) is null)
         {
             // No open shift on this counter yet.
-            await RunOnUiAsync(async () => shell.Page = shell.OpenShift.Copy());
+            await api.OpenShiftAsync(new OpenShiftRequest(counter, (await api.CashSettingsAsync()).OpeningFloatDefault ?? 0m));
         }
 
         // The statement print settings, the policy and the cash table the screens show
@@ -130,9 +131,8 @@ internal static partial class Snapshot
                 // The newer sale's receipt, opened from the sale screen.
                 await RunOnUiAsync(async () =>
                 {
-                    shell.Page = new SaleViewModel(shell);
-                    await SettleAsync(shell);
-                    ((dynamic)shell.Page).Receipt(newer.Id.ToString());
+                    await shell.OpenAsync(new SaleDetailViewModel(shell, api, shell.Session,
+                        shell.Services.GetRequiredService<ReceiptPrinter>(), shell.Services.GetRequiredService<TerminalSettings>(), newer.Id));
                     await SettleAsync(shell);
                 });
             }
@@ -151,37 +151,37 @@ internal static partial class Snapshot
                 var quote = await api.QuoteAsync(new QuoteRequest(customer.Id, null, lines, null, counter));
                 return await api.PostSaleAsync(new PostSaleRequest(
                     Guid.NewGuid(), counter, customer.Id, null, lines,
-                    new[] { new PaymentInput(TenderDto.Cash, quote.Total) }));
+                    new[] { new PaymentInput(TenderDto.Cash, quote.Total, null!) }, quote.Total, null));
             }
         }
 
         // The demo supplier's bills.
         await RunOnUiAsync(async () =>
         {
-            shell.Page = new PurchaseViewModel(shell);
+            await shell.OpenAsync(new PurchaseViewModel(shell, api, shell.Session));
             await SettleAsync(shell);
             var page = (PurchaseViewModel)shell.Page;
-            page.Supplier = DemoSupplier;
-            page.Bill = "GT-2026-0930A";
-            page.SelectedUnit = page.Lines[0].Units[0];
-            page.Lines[0].Quantity = "20";
+            page.Supplier = page.Suppliers.FirstOrDefault(s => s.Name == DemoSupplier);
+            page.InvoiceNo = "GT-2026-0930A";
+            page.Lines[0].Unit = page.Lines[0].Units[0];
+            page.Lines[0].Qty = "20";
             page.Lines[0].UnitCost = "2,400.00";
-            page.Payment!.Amount = "30,000.00";
-            ((dynamic)shell.Page).Post();
+            page.Paid = "30,000.00";
+            await page.PostCommand.ExecuteAsync(null);
             await SettleAsync(shell);
         });
         await RunOnUiAsync(async () =>
         {
-            shell.Page = new PurchaseViewModel(shell);
+            await shell.OpenAsync(new PurchaseViewModel(shell, api, shell.Session));
             await SettleAsync(shell);
             var page = (PurchaseViewModel)shell.Page;
-            page.Supplier = DemoSupplier;
-            page.Bill = "GT-2026-1005A";
-            page.SelectedUnit = page.Lines[0].Units[0];
-            page.Lines[0].Quantity = "10";
+            page.Supplier = page.Suppliers.FirstOrDefault(s => s.Name == DemoSupplier);
+            page.InvoiceNo = "GT-2026-1005A";
+            page.Lines[0].Unit = page.Lines[0].Units[0];
+            page.Lines[0].Qty = "10";
             page.Lines[0].UnitCost = "2,350.00";
-            page.Payment!.Amount = "15,000.00";
-            ((dynamic)shell.Page).Post();
+            page.Paid = "15,000.00";
+            await page.PostCommand.ExecuteAsync(null);
             await SettleAsync(shell);
         });
         await shell.RefreshStatusAsync();
@@ -201,7 +201,7 @@ internal static partial class Snapshot
                 if (shell.Page is PurchaseViewModel draftStockIn
                     && draftStockIn.Drafts.FirstOrDefault() is { } draft)
                 {
-                    await draftStockIn.LoadDraftAsync(draft.Draft.Id);
+                    await draftStockIn.LoadDraftAsync(draft.Id);
                     await SettleAsync(shell);
                 }
 
@@ -299,7 +299,7 @@ internal static partial class Snapshot
                 await shell.NavigateAsync("expenses");
                 await SettleAsync(shell);
                 if (shell.Page is ExpensesViewModel till
-                    && till.Rows.FirstOrDefault(r => r.Expense.Id == counted.PartyId) is { } row)
+                    && till.Rows.FirstOrDefault(r => r.Movement.Id == counted.Id) is { } row)
                 {
                     await VoidDialogsAsync(shell, till.VoidCommand.ExecuteAsync(row), key,
                         "Charged twice by the courier (demo)");
@@ -342,32 +342,14 @@ internal static partial class Snapshot
     /// to settle, then for the void itself.</summary>
     private static async Task VoidDialogsAsync(ShellViewModel shell, Task voiding, string key, string reasonText)
     {
-        var reason = await DialogWindow.WaitAsync(TimeSpan.FromSeconds(15));
-        if (reason is not null)
+        // The reason prompt is the shell's dialog; it is answered in its own field.
+        await WaitForAsync(() => shell.Dialog is ReasonDialogViewModel, TimeSpan.FromSeconds(15));
+        if (shell.Dialog is ReasonDialogViewModel reason)
         {
-            await Application.Current.Dispatcher.InvokeAsync(() =>
-            {
-                System.Windows.Controls.TextBox? box = null;
-                if (reason.FindName("ReasonBox") is System.Windows.Controls.TextBox named)
-                {
-                    box = named;
-                }
-                else
-                {
-                    var (_, fields) = DialogWindow.Describe(reason);
-                    box = fields.OfType<System.Windows.Controls.TextBox>().FirstOrDefault();
-                }
-
-                if (box is not null)
-                {
-                    box.Text = reasonText;
-                }
-            });
+            reason.Reason = reasonText;
         }
 
-        // The poll returns as soon as the print queue is clear.
-        var settled = await SnapshotPrintHost.WaitSettlementAsync(TimeSpan.FromSeconds(240));
-        Console.WriteLine("[snapshot] print-host drain " + key + "=" + (settled ? "ok" : "TIMEOUT"));
+        Console.WriteLine("[snapshot] reason given " + key);
         await voiding;
         await SettleAsync(shell);
         Console.WriteLine("[snapshot] after void " + key + " settle");

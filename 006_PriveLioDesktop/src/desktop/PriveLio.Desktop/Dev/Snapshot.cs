@@ -20,7 +20,7 @@ static partial class Snapshot
                 await SettleAsync(shell);
                 {
                     var dialog = new QuickAddDialogViewModel(api, shell, "8964000009994",
-                        QuickAddOffer.Add, 0m, false, updatePriceAndCost: true);
+                        QuickAddOffer.Add, 0m, false, canPostStock: true);
                     await dialog.LoadAsync();
                     dialog.Name = "Chocolate sandwich biscuits (demo)";
                     dialog.Price = "60";
@@ -45,12 +45,12 @@ static partial class Snapshot
                     false, null, false, "new", null);
                 var r12LineB = new IncomingLineDto(Guid.NewGuid(), Guid.NewGuid(), "IT-MAIN-000019",
                     "Cooking oil 1 L pouch (demo)", null, "PCS", 6, 3000m, null,
-                    false, null, false, "new", null, null, Detail: "Dishwash bar (demo) here carries " +
+                    false, null, false, "new", null, null, MatchNote: "Dishwash bar (demo) here carries " +
                         "the same code 2000000000017, but it is a code each branch numbers on its own, " +
                         "so it is not taken to be the same item. Map it if it is.");
                 var r12LineC = new IncomingLineDto(Guid.NewGuid(), Guid.NewGuid(), "IT-MAIN-000300",
                     "Bath soap 100 g (demo)", null, "PCS", 12, 1140m, null,
-                    false, null, false, "choose", null, null, Detail: "2 items here carry its barcode " +
+                    false, null, false, "choose", null, null, MatchNote: "2 items here carry its barcode " +
                         "8964000000021: map it to one of them, or add it as a new item.");
                 var r12LineD = new IncomingLineDto(Guid.NewGuid(), Guid.NewGuid(), "IT-MAIN-000040",
                     "Black tea 190 g (demo)", null, "PCS", 8, 3040m, null,
@@ -69,7 +69,7 @@ static partial class Snapshot
                 };
                 view.Arriving.Add(r12Transfer);
                 view.Selected = r12Transfer;
-                var r12Match = (await api.ProductsAsync("cream biscuits", 1, page_size: 5)).Items
+                var r12Match = (await api.ProductsAsync("cream biscuits", 1, pageSize: 5)).Items
                     .FirstOrDefault(p => !p.SoldLoose);
                 if (r12Match != null)
                 {
@@ -98,7 +98,7 @@ static partial class Snapshot
             case "r12-count-counted-at":
                 var sheet = (await api.StockCountsAsync()).FirstOrDefault(c =>
                     c.Name == Round12Sheet && c.Status == "counting")
-                    ?? await api.CreateStockCountAsync(new CreateStockCountRequest(Round12Sheet, "dairy"));
+                    ?? await api.CreateStockCountAsync(new CreateStockCountRequest(Round12Sheet, "dairy", []));
                 if (key == "r12-count-post-lots")
                 {
                     sheet = await CountLotsForPictureAsync(api, sheet);
@@ -114,7 +114,7 @@ static partial class Snapshot
                 {
                     var started = sheet.CreatedAtUtc;
                     var span = DateTime.UtcNow - started;
-                    DateTime Counted(double share) => started + span * share;
+                    string Counted(double share) => Stamp(share, started, span);
                     page.CountedAt = Counted(0.4);
                     foreach (var (row, n) in page.Rows.Where(r => !r.Line.Counted.HasValue).Take(3)
                         .Select((r, i) => (r, i)))
@@ -133,7 +133,7 @@ static partial class Snapshot
                 page.PostCommand.ExecuteAsync(null);
                 await Task.Delay(600);
                 var confirm = shell.Dialog as ConfirmDialogViewModel;
-                _afterShot = () => confirm?.Close(false);
+                _afterShot = () => confirm?.Cancel();
                 return true;
 
             case "r12-editor-expiry-off":
@@ -141,7 +141,7 @@ static partial class Snapshot
                 await shell.NavigateAsync("catalog");
                 await SettleAsync(shell);
                 var search = key == "r12-editor-remove-code" ? "biscuit" : "milk";
-                var found = (await api.ProductsAsync(search, 1, page_size: 10)).Items
+                var found = (await api.ProductsAsync(search, 1, pageSize: 10)).Items
                     .FirstOrDefault(p => key == "r12-editor-remove-code"
                         ? p.Units.Any(u => u.Barcodes.Count > 0)
                         : p.TrackExpiry);
@@ -169,19 +169,19 @@ static partial class Snapshot
                 editor.SaveCommand.ExecuteAsync(null);
                 await Task.Delay(800);
                 var shown = shell.Dialog;
-                _afterShot = () => shown?.Close(false);
+                _afterShot = () => shown?.Cancel();
                 return true;
 
             case "r12-adjust-batch":
                 await shell.NavigateAsync("stock-adjustments");
                 await SettleAsync(shell);
-                var adjustment = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.StockCount)
+                var adjustment = new StockAdjustmentDialogViewModel(api, AdjustmentKindDto.Decrease)
                 {
                     Reason = "Crate dropped in the store room (demo)",
                 };
                 foreach (var name in new[] { "milk", "yoghurt" })
                 {
-                    var product = (await api.ProductsAsync(name, 1, page_size: 5)).Items
+                    var product = (await api.ProductsAsync(name, 1, pageSize: 5)).Items
                         .FirstOrDefault(p => p.TrackExpiry);
                     if (product != null)
                     {
@@ -201,13 +201,13 @@ static partial class Snapshot
             case "r12-return-batch":
                 await shell.NavigateAsync("supplier-returns");
                 await SettleAsync(shell);
-                var returns = new SupplierReturnDialogViewModel(api, fromDamaged: true)
+                var returns = new SupplierReturnDialogViewModel(api, true)
                 {
                     Reason = "Wrong batch delivered (demo)",
                     Reference = "Van 14",
                 };
                 await returns.LoadAsync();
-                var returnable = (await api.ProductsAsync("milk", 1, page_size: 5)).Items
+                var returnable = (await api.ProductsAsync("milk", 1, pageSize: 5)).Items
                     .FirstOrDefault(p => p.TrackExpiry);
                 if (returnable != null)
                 {
@@ -248,7 +248,7 @@ static partial class Snapshot
             List<LotKeyInput> identify = i == 0
                 ? line.Lots.Where(l => l.BookNow > 0).Select(l => new LotKeyInput(l.ExpiryDate, l.BatchNo)).ToList()
                 : [new LotKeyInput(first.ExpiryDate, first.BatchNo)];
-            return new StockCountEntry(line.ProductId, first.BookNow, [counted], Lots: identify);
+            return new StockCountEntry(line.ProductId, first.BookNow, [counted], ShownLots: identify);
         }).ToList();
         return await api.RecordStockCountAsync(sheet.Id,
             new RecordStockCountRequest(entries, sheet.Version));
@@ -354,7 +354,7 @@ static partial class Snapshot
             ? new TaskCompletionSource<PcSetupResult>().Task
             : Task.FromResult(answer);
         static Task NoSetupResult() => Task.CompletedTask;
-        var screen = new PcRoleViewModel(fixedAnswer, NoSetupResult, current: key == "pc-role-from-till" ? "till" : "pending", hasBillData: key == "pc-role-till-data");
+        var screen = new PcRoleViewModel(fixedAnswer, NoSetupResult, current: key == "pc-role-from-till" ? "till" : "pending", holdsStoreData: key == "pc-role-till-data");
         switch (key)
         {
             case "pc-role-store":

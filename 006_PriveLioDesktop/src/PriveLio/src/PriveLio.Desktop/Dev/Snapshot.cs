@@ -55,7 +55,7 @@ internal static partial class Snapshot
                     // A store with no owner entries gets two: a drawing from the first till, then
                     // capital into the main bank account with a reference.
                     var bank = store.MoneyAccounts?
-                        .FirstOrDefault(a => a is not null && a.Kind == MoneyAccountKindDto.BankAccount && a.IsMain);
+                        .FirstOrDefault(a => a is not null && a.Kind == MoneyAccountKindDto.Bank && a.IsMain);
 
                     await api.PostOwnerCashAsync(new PostOwnerCashRequest(Guid.NewGuid(), "drawing",
                         2000m, store.Counters[0].Id, null, null, Round13bNote));
@@ -135,14 +135,13 @@ internal static partial class Snapshot
                 if (opening is null)
                 {
                     var first = item.Units.First(u => u.IsBase);
-                    await api.PostAdjustmentAsync(new PostAdjustmentRequest(DateOnly.FromDateTime(DateTime.UtcNow), null,
-                        "Opening stock", "Opening stock of the back shelf (demo)",
-                        new[] { new DocumentLineRequest(item.Id, first.Id, 1) }));
+                    await api.PostAdjustmentAsync(new PostStockAdjustmentRequest(Guid.NewGuid(), AdjustmentKindDto.Opening,
+                        new[] { new StockAdjustmentLineInput(item.Id, first.Id, 1, null) },
+                        "Opening stock of the back shelf (demo)"));
 
-                    opening = await api.PostAdjustmentAsync(new PostAdjustmentRequest(
-                        DateOnly.FromDateTime(DateTime.UtcNow), null,
-                        "Opening stock", "Opening stock, the same shelf again by mistake (demo)",
-                        new[] { new DocumentLineRequest(item.Id, first.Id, 1) }));
+                    opening = await api.PostAdjustmentAsync(new PostStockAdjustmentRequest(Guid.NewGuid(), AdjustmentKindDto.Opening,
+                        new[] { new StockAdjustmentLineInput(item.Id, first.Id, 1, null) },
+                        "Opening stock, the same shelf again by mistake (demo)"));
                 }
 
                 await shell.NavigateAsync("stock-adjustments");
@@ -243,7 +242,7 @@ internal static partial class Snapshot
                 {
                     var detail = await api.PurchaseAsync(summary.Id);
                     if (detail is not null && detail.PurchaseOrderNumber is null
-                        && detail.PaidWith != TenderDto.Hold
+                        && detail.PaidWith != TenderDto.OnAccount
                         && detail.LaterCharges is not { Count: > 0 })
                     {
                         movable = detail;

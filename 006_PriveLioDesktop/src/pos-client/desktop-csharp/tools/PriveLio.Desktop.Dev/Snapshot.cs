@@ -18,7 +18,7 @@ internal static partial class Snapshot
             case "r9b-quick-add-code":
                 await shell.NavigateAsync("pos");
                 await SettleAsync(shell);
-                var dialog = new QuickAddDialogViewModel(api, shell, CartonSampleCode);
+                var dialog = new QuickAddDialogViewModel(api, shell, CartonSampleCode, QuickAddOffer.Add, 0m, false);
                 await dialog.LoadAsync();
                 if (key == "r9b-quick-add-pack")
                 {
@@ -601,7 +601,7 @@ internal static partial class Snapshot
             shell.Store.Payments,
             shell.Store.MoneyAccounts,
             null,
-            new WalkInSettingsDto("Cash customer", "required", ruleAmount, false));
+            new WalkInSettingsDto("Cash customer", "required", ruleAmount, false, 0));
 
         if (key == "pay-buyer")
         {

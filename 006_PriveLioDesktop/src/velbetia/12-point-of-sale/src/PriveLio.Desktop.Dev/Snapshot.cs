@@ -105,7 +105,7 @@ internal static partial class Snapshot
                         var dlg = new PaymentDialogViewModel(
                             till.Total, till.Customer, shell.Store.Payments,
                             shell.Store.MoneyAccounts, null, shell.Store.WalkIn);
-                        var wallet = dlg.Tenders.FirstOrDefault(t => t.Tender == TenderDto.Wallet);
+                        var wallet = dlg.Tenders.FirstOrDefault(t => t.Tender == TenderDto.JazzCash);
                         if (wallet is not null && till.Total > 1000m)
                         {
                             dlg.Tenders[0].Amount = "1000";
