@@ -112,7 +112,7 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
         await Send(managerPin, "PUT", "me/pin", new SetPinRequest(Pw, "4826"));
         var cashier = host.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = host.Api.BaseAddress });
         cashier.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await host.SignInAsync("bilal.cash", Pw)).Token);
-        var approvers = await Send<List<ApproverDto>>(cashier, "GET", "approvals/approvers?action=catalog_quick_add&permission=catalog.quick_add");
+        var approvers = await Send<List<ApproverDto>>(cashier, "GET", "approvals/approvers?action=catalog_quick_add");
         Assert.Contains(approvers, a => a.Id == sara.Id);
         CreateApprovalRequest Ask(string pin) => new("catalog_quick_add", ["catalog.quick_add"], sara.Id, pin,
             QuickAdd: new(Guid.NewGuid(), "8961000000099", "Rooh Afza 800ml", null, 450, "piece", "Beverages"));

@@ -30,7 +30,7 @@ internal static class AccountEndpoints
             await s.SetDeviceAsync(await RequestActor.ActorAsync(ctx), id, r.Enabled, ct);
             return Results.NoContent();
         });
-        api.MapGet("/approvals/approvers", async (HttpContext ctx, ApprovalService s, string action, string permission, decimal? discountPercent, CancellationToken ct) => await s.ApproversAsync(await RequestActor.ActorAsync(ctx), action, permission, ct, discountPercent));
+        api.MapGet("/approvals/approvers", async (HttpContext ctx, ApprovalService s, string action, string? permission, decimal? discountPercent, CancellationToken ct) => await s.ApproversAsync(await RequestActor.ActorAsync(ctx), action, permission, ct, discountPercent));
         api.MapPost("/approvals", async (HttpContext ctx, ApprovalService s, CreateApprovalRequest r, CancellationToken ct) => await s.CreateAsync(await RequestActor.ActorAsync(ctx), r, ct));
 
         api.MapGet("/returns/without-bill/price", async (HttpContext ctx, ReturnWithoutBillService s, Guid productId, Guid unitId, CancellationToken ct) => await s.PriceAsync(await RequestActor.ActorAsync(ctx), productId, unitId, ct));
