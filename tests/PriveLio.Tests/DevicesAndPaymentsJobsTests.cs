@@ -165,4 +165,90 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         // A shift report may be printed again by anyone: the next copy is numbered.
         Assert.Equal(1, (await SendAsync(HttpMethod.Post, "print-jobs", new CreatePrintJobRequest("shift", shop.Shift, PrintFormatDto.Thermal80, "EPSON TM-T20", "PC1"))).GetProperty("copyNumber").GetInt32());
     }
+
+    [Fact]
+    public async Task Billing_scale_on_the_simulator_takes_items_keys_and_clock_and_its_sale_meets_the_licence()
+    {
+        var shop = await ShopAsync();
+        var model = (await SendAsync(HttpMethod.Get, "billing-scales/models"))[0].Deserialize<BillingScaleModelDto>(ApiJson.Options)!;
+        Assert.Equal("name", Assert.Single((await ErrorAsync(HttpMethod.Post, "billing-scales",
+            SaveBillingScaleRequest.FromModel(model, " ", shop.Counter, "simulator"))).GetProperty("details").EnumerateObject()).Name);
+        var added = (await SendAsync(HttpMethod.Post, "billing-scales", SaveBillingScaleRequest.FromModel(model, "Meat scale", shop.Counter, "simulator")))
+            .Deserialize<BillingScaleDto>(ApiJson.Options)!;
+        var id = added.Id;
+        async Task<BillingScaleActionDto> Act(string action) =>
+            (await SendAsync(HttpMethod.Post, $"billing-scales/{id}/{action}", new { })).Deserialize<BillingScaleActionDto>(ApiJson.Options)!;
+        // Added switched off: PriveLio clears nothing on a scale it is not in charge of.
+        Assert.False((await Act("clear-items")).Ok);
+        Assert.True((await SendAsync(HttpMethod.Put, $"billing-scales/{id}", SaveBillingScaleRequest.Of(added) with { Active = true })).GetProperty("active").GetBoolean());
+        Assert.Contains((await SendAsync(HttpMethod.Get, "billing-scales")).EnumerateArray(), s => s.GetProperty("id").GetGuid() == id);
+
+        Assert.True((await Act("test")).Ok);
+        Assert.True((await Act("clear-items")).Ok);
+        Assert.StartsWith("1 item(s) sent", (await Act("send-items")).Message);
+        Assert.Equal("sent", Assert.Single((await SendAsync(HttpMethod.Get, $"billing-scales/{id}/items?q=rice")).EnumerateArray()).GetProperty("status").GetString());
+        var keys = await SendAsync(HttpMethod.Get, $"billing-scales/{id}/keys");
+        keys = await SendAsync(HttpMethod.Post, $"billing-scales/{id}/keys/fill", new FillBillingScaleKeysRequest("order", keys.GetProperty("version").GetInt32()));
+        Assert.Equal(101, keys.GetProperty("keys")[0].GetProperty("plu").GetInt32());
+        Assert.Equal("validation.failed", await RefusedAsync(HttpMethod.Put, $"billing-scales/{id}/keys",
+            new SaveBillingScaleKeysRequest([new BillingScaleKeyInput(2, shop.Soap)], keys.GetProperty("version").GetInt32())));
+        keys = await SendAsync(HttpMethod.Put, $"billing-scales/{id}/keys", new SaveBillingScaleKeysRequest(
+            [new BillingScaleKeyInput(5, shop.Rice)], keys.GetProperty("version").GetInt32()));
+        Assert.Equal(101, keys.GetProperty("keys")[4].GetProperty("plu").GetInt32());
+        Assert.True((await Act("send-keys")).Ok);
+        Assert.True((await Act("set-clock")).Ok);
+
+        Assert.Equal("billing_scale.simulator_plu", await RefusedAsync(HttpMethod.Post, $"billing-scales/{id}/simulator/sale", new SimulatorSaleRequest(999, 1250)));
+        Assert.True((await SendAsync(HttpMethod.Post, $"billing-scales/{id}/simulator/sale", new SimulatorSaleRequest(101, 1250))).GetProperty("ok").GetBoolean());
+        Assert.True((await SendAsync(HttpMethod.Post, $"billing-scales/{id}/read-one", new { })).GetProperty("ok").GetBoolean());
+        Assert.StartsWith("1 record(s) read, 1 new, 0 posted.", (await Act("collect")).Message);
+        var records = await SendAsync(HttpMethod.Get, $"billing-scales/records?scaleId={id}&filter=&page=1&pageSize=50");
+        var record = Assert.Single(records.GetProperty("items").EnumerateArray());
+        Assert.StartsWith("New sales are stopped: Not activated", record.GetProperty("problem").GetString());
+        var rid = record.GetProperty("id").GetGuid();
+        Assert.Equal("pending", (await SendAsync(HttpMethod.Post, $"billing-scales/records/{rid}/retry", new { })).GetProperty("status").GetString());
+        Assert.Equal(shop.Rice, (await SendAsync(HttpMethod.Post, $"billing-scales/records/{rid}/map", new MapBillingScaleRecordRequest(shop.Rice)))[0].GetProperty("productId").GetGuid());
+        Assert.Equal("validation.failed", await RefusedAsync(HttpMethod.Post, $"billing-scales/records/{rid}/dismiss", new DismissBillingScaleRecordRequest(" ")));
+        Assert.Equal("dismissed", (await SendAsync(HttpMethod.Post, $"billing-scales/records/{rid}/dismiss", new DismissBillingScaleRecordRequest("Test sale on the simulator"))).GetProperty("status").GetString());
+        Assert.Equal(0, (await SendAsync(HttpMethod.Post, $"billing-scales/{id}/records/dismiss-all", new DismissBillingScaleRecordRequest("Test sales"))).GetProperty("setAside").GetInt32());
+
+        Assert.NotEmpty((await SendAsync(HttpMethod.Get, "billing-scales/find?host=127.0.0.1")).GetProperty("message").GetString()!);
+        Assert.True((await SendAsync(HttpMethod.Get, "billing-scales/com-ports")).TryGetProperty("ports", out _));
+    }
+
+    async Task<(JsonElement Preview, JsonElement Done)> ImportAsync(ImportKindDto kind, string file, string csv)
+    {
+        var inspected = (await SendAsync(HttpMethod.Post, "imports/inspect", new InspectImportRequest(kind, file, csv))).Deserialize<InspectImportResponse>(ApiJson.Options)!;
+        var options = new ImportOptionsDto(null, true);
+        var preview = await SendAsync(HttpMethod.Post, "imports/preview", new PreviewImportRequest(kind, file, csv, inspected.SuggestedMapping, options));
+        var batch = await SendAsync(HttpMethod.Post, "imports", new StartImportRequest(Guid.NewGuid(), kind, file, csv, inspected.SuggestedMapping, options));
+        var id = batch.GetProperty("id").GetGuid();
+        for (var i = 0; i < 100 && batch.GetProperty("status").GetString() is "queued" or "running"; i++)
+        {
+            await Task.Delay(100);
+            batch = await SendAsync(HttpMethod.Get, $"imports/{id}");
+        }
+        return (preview, batch);
+    }
+
+    [Fact]
+    public async Task Imports_take_a_csv_of_products_and_of_customers_in_the_background()
+    {
+        const string items = "Name,Barcode,Sale price,Unit,Category\nSugar 1kg,8964000000038,150,PC,Grocery\nTea 200g,8964000000045,450,PC,Grocery\n,8964000000052,99,PC,Grocery\n";
+        var inspected = (await SendAsync(HttpMethod.Post, "imports/inspect", new InspectImportRequest(ImportKindDto.Products, "items.csv", items)))
+            .Deserialize<InspectImportResponse>(ApiJson.Options)!;
+        Assert.Equal("import.has_errors", await RefusedAsync(HttpMethod.Post, "imports", new StartImportRequest(Guid.NewGuid(),
+            ImportKindDto.Products, "items.csv", items, inspected.SuggestedMapping, new ImportOptionsDto(null, false))));
+        var (preview, products) = await ImportAsync(ImportKindDto.Products, "items.csv", items);
+        Assert.Equal((3, 2, 1), (preview.GetProperty("rows").GetInt32(), preview.GetProperty("ready").GetInt32(), preview.GetProperty("withErrors").GetInt32()));
+        Assert.Equal(("completed", 2, 1), (products.GetProperty("status").GetString(), products.GetProperty("created").GetInt32(), products.GetProperty("failed").GetInt32()));
+        Assert.Equal("The item name is empty.", Assert.Single(products.GetProperty("issues").EnumerateArray()).GetProperty("message").GetString());
+        Assert.Equal(1, (await SendAsync(HttpMethod.Get, "products?q=Sugar")).GetProperty("total").GetInt32());
+
+        var (_, customers) = await ImportAsync(ImportKindDto.Customers, "khata.csv", "Name,Phone,City\nAslam Butt,03001234567,Lahore\nNazia Bibi,03217654321,Karachi\n");
+        Assert.Equal(("completed", 2), (customers.GetProperty("status").GetString(), customers.GetProperty("created").GetInt32()));
+        var list = (await SendAsync(HttpMethod.Get, "imports?take=30")).EnumerateArray().Select(b => b.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(products.GetProperty("id").GetGuid(), list);
+        Assert.Contains(customers.GetProperty("id").GetGuid(), list);
+    }
 }

@@ -22,5 +22,5 @@ public sealed class ImportBatch
     public int Failed { get; set; }
     public string? Error { get; set; }
     public int Processed { get; set; }
-    public ImportStatus Status { get; set; }
+    public ImportStatus Status { get; set; } = ImportStatus.Queued;
 }

@@ -329,7 +329,7 @@ public sealed class BillingScaleSync(
         StoreSettings settings = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
         List<BillingScaleWant> wants = await BillingScaleCatalog.WantedAsync(
             db, scale, settings, clock.BusinessDate(clock.UtcNow), ct);
-        var rows = await db.BillingScaleItems.AsNoTracking().Where(i => i.ScaleId == scale.Id)
+        var rows = await db.BillingScaleItems.Where(i => i.ScaleId == scale.Id)
             .ToDictionaryAsync(i => i.Plu, ct);
         var changed = new Dictionary<int, BillingScaleItem>();
         BillingScaleItem Row(int plu) => changed.TryGetValue(plu, out BillingScaleItem? r)
