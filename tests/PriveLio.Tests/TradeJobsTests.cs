@@ -169,15 +169,19 @@ public sealed class TradeJobsTests(StoreHostFixture host) : IClassFixture<StoreH
     public async Task Job14_a_supplier_return_takes_stock_out_is_credited_and_only_an_uncredited_one_is_voided()
     {
         var (tea, sugar, _) = await StockedAsync();
-        var supplier = Id(await Post("suppliers", new SupplierUpsertRequest("Tapal Agency", null, null, null)));
+        var supplier = Id(await Post("suppliers", new SupplierUpsertRequest("Tapal Agency", null, null, null, ReturnWindowDays: 30)));
         await Post("opening-balances", new PostOpeningBalanceRequest(Guid.NewGuid(), PartyTypeDto.Supplier, supplier, 20000, null, "old bill"));
         Assert.Equal(40m, D(await Get($"supplier-returns/candidate?supplierId={supplier}&productId={tea.Id}&unitId={tea.Unit}"), "sellable"));
+        SupplierReturnLineInput[] lines = [new(tea.Id, tea.Unit, 2, StockStateDto.Sellable, 200), new(sugar.Id, sugar.Unit, 1, StockStateDto.Sellable, 130)];
         Assert.Equal("validation.failed", await Refused("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier,
             [new(tea.Id, tea.Unit, 0, StockStateDto.Sellable, 200)], "expiring", "RET-0", "")));
+        // never received from them here: the price they credit is asked, and their window cannot be shown to hold
+        Assert.Equal("supplier_return.price_required", await Refused("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier,
+            [new(tea.Id, tea.Unit, 1, StockStateDto.Sellable, null)], "expiring", "RET-0", "")));
+        Assert.Equal("supplier_return.window_passed", await Refused("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier, lines, "expiring", "RET-1", "")));
 
-        var ret = await Post("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier,
-            [new(tea.Id, tea.Unit, 2, StockStateDto.Sellable, 200), new(sugar.Id, sugar.Unit, 1, StockStateDto.Sellable, 130)], "expiring", "RET-1", ""));
-        Assert.Equal((530m, "open"), (D(ret, "claimTotal"), S(ret, "status")));
+        var ret = await Post("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier, lines, "expiring", "RET-1", "agreed by phone"));
+        Assert.Equal((530m, "open", true), (D(ret, "claimTotal"), S(ret, "status"), ret.GetProperty("outsideWindow").GetBoolean()));
         Assert.Equal(38m, D(await Get($"stock/{tea.Id}"), "onHand"));
         Assert.Contains((await Get($"supplier-returns?supplierId={supplier}")).EnumerateArray(), r => Id(r) == Id(ret));
 
@@ -188,7 +192,7 @@ public sealed class TradeJobsTests(StoreHostFixture host) : IClassFixture<StoreH
         Assert.Equal("supplier_return.void_credited", await Refused($"supplier-returns/{Id(ret)}/void", new VoidDocumentRequest(Guid.NewGuid(), "twice")));
 
         var second = await Post("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier,
-            [new(sugar.Id, sugar.Unit, 1, StockStateDto.Sellable, 130)], "leaking", "RET-2", ""));
+            [new(sugar.Id, sugar.Unit, 1, StockStateDto.Sellable, 130)], "leaking", "RET-2", "agreed by phone"));
         Assert.Equal("voided", S(await Post($"supplier-returns/{Id(second)}/void", new VoidDocumentRequest(Guid.NewGuid(), "posted twice")), "status"));
         Assert.Equal(24m, D(await Get($"stock/{sugar.Id}"), "onHand"));
     }
@@ -217,7 +221,8 @@ public sealed class TradeJobsTests(StoreHostFixture host) : IClassFixture<StoreH
         Assert.Contains((await Get("suppliers/accounts")).GetProperty("items").EnumerateArray(), s => Id(s) == sid && D(s, "balance") == 8000m);
         Assert.Equal(1000m, D(await Get($"customers/{cid}/statement"), "closingBalance"));
         Assert.Equal(8000m, D(await Get($"suppliers/{sid}/account-statement"), "payableNow"));
-        var pdf = await host.Api.GetByteArrayAsync($"suppliers/{sid}/account-statement.pdf");
+        Assert.Equal("validation.failed", await Refused($"suppliers/{sid}/account-statement.pdf?detail=true"));
+        var pdf = await host.Api.GetByteArrayAsync($"suppliers/{sid}/account-statement.pdf?detail=bills&items=true");
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
         Assert.Contains("Sugar Mills Ltd", await host.Api.GetStringAsync($"suppliers/{sid}/account-statement.csv"));
     }
