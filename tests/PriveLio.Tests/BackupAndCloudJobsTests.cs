@@ -176,3 +176,84 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
         Assert.Equal(404, (await StoreHostFixture.RefusalAsync(await host.Api.GetAsync($"drafts/{id}"))).Status);
     }
 }
+
+/// <summary>The StoreHost on a database file of the test's choosing, so a staged restore is swapped in at its next start.</summary>
+sealed class StoreAt(string databasePath) : WebApplicationFactory<Program>
+{
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        builder.UseSetting("Store:DatabasePath", databasePath);
+        builder.UseSetting("Logging:LogLevel:Default", "Warning");
+    }
+
+    public async Task<HttpClient> OwnerAsync(bool setUp)
+    {
+        var api = CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("http://127.0.0.1/api/v1/") });
+        if (setUp)
+            (await api.PostAsJsonAsync("setup", new SetupRequest("Chaudhry Traders", "Main", "MAIN", "Saddar, Karachi",
+                "03001234567", "Counter 1", "owner", "Owner", StoreHostFixture.OwnerPassword), ApiJson.Options)).EnsureSuccessStatusCode();
+        var login = await (await api.PostAsJsonAsync("auth/login", new LoginRequest("owner", StoreHostFixture.OwnerPassword, "tests"), ApiJson.Options))
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<LoginResponse>(ApiJson.Options);
+        api.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", login!.Token);
+        return api;
+    }
+}
+
+/// <summary>Job 24's restore and the finish after it, across a restart of the store.</summary>
+public sealed class RestoreJobTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
+{
+    static async Task<T> Read<T>(Task<HttpResponseMessage> call) =>
+        (await (await call).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<T>(ApiJson.Options))!;
+
+    [Fact]
+    public async Task A_restore_is_swapped_in_at_the_next_start_recovered_from_the_cloud_and_finished()
+    {
+        var dir = Directory.CreateTempSubdirectory("privelio-restore-").FullName;
+        var path = Path.Combine(dir, "store.db");
+        await using (var before = new StoreAt(path))
+        {
+            var api = await before.OwnerAsync(setUp: true);
+            await Read<CloudStatusDto>(api.PostAsJsonAsync("cloud/pair", new PairStoreRequest(cloud.Url, "PAIR-1"), ApiJson.Options));
+            await Read<BackupStatusDto>(api.PutAsJsonAsync("backups/password", new SetBackupPasswordRequest("Backup#Pass2026"), ApiJson.Options));
+            var backup = await Read<BackupFileDto>(api.PostAsJsonAsync("backups", new { }, ApiJson.Options));
+            await Read<CustomerDto>(api.PostAsJsonAsync("customers", new CustomerUpsertRequest("Bilal Ahmed", "03211234567", null, "retail", PriceTierDto.Retail, null), ApiJson.Options));
+            await Read<SyncResultDto>(api.PostAsJsonAsync("cloud/sync", new { }, ApiJson.Options));   // the customer is on the cloud only
+
+            var folder = (await Read<BackupStatusDto>(api.GetAsync("backups"))).Folder;
+            var upload = await Read<RestoreUploadDto>(api.PostAsync("backups/restore/upload?name=" + backup.Name,
+                new StreamContent(File.OpenRead(Path.Combine(folder, backup.Name)))));
+            Assert.Equal((422, "restore.wrong_password"), await StoreHostFixture.RefusalAsync(await api.PostAsJsonAsync("backups/restore/preview",
+                new RestorePreviewRequest(null, upload.UploadId, "Wrong#Pass2026"), ApiJson.Options)));
+            var preview = await Read<RestorePreviewDto>(api.PostAsJsonAsync("backups/restore/preview",
+                new RestorePreviewRequest(null, upload.UploadId, "Backup#Pass2026"), ApiJson.Options));
+            Assert.Equal(("Chaudhry Traders", true), (preview.BusinessName, preview.Unlocked));
+            Assert.Equal((422, "validation.failed"), await StoreHostFixture.RefusalAsync(await api.PostAsJsonAsync("backups/restore",
+                new RestoreRequest(Guid.NewGuid(), preview.PreviewId, "not-my-password", null, null), ApiJson.Options)));
+            var staged = await api.PostAsJsonAsync("backups/restore",
+                new RestoreRequest(Guid.NewGuid(), preview.PreviewId, StoreHostFixture.OwnerPassword, null, null), ApiJson.Options);
+            Assert.Equal(HttpStatusCode.Accepted, staged.StatusCode);
+            Assert.Equal("pending", (await Read<RestoreStatusDto>(api.GetAsync("backups/restore"))).State);
+            Assert.Equal(503, (await StoreHostFixture.RefusalAsync(await api.PostAsJsonAsync("cloud/sync", new { }, ApiJson.Options))).Status);
+        }
+
+        await using var after = new StoreAt(path);   // the swap happens as the store starts
+        var owner = await after.OwnerAsync(setUp: false);
+        Assert.DoesNotContain(await Read<List<CustomerDto>>(owner.GetAsync("customers")), c => c.Name == "Bilal Ahmed");
+        var finish = await Read<RestoreFinishDto>(owner.GetAsync("restore/finish"));
+        Assert.True(finish.Pending && finish.BackupWasPaired);
+        Assert.Equal((422, "restore.recover_first"), await StoreHostFixture.RefusalAsync(await owner.PostAsJsonAsync("restore/finish",
+            new FinishRestoreRequest("mark", []), ApiJson.Options)));
+
+        await Read<CloudStatusDto>(owner.PostAsJsonAsync("cloud/pair", new PairStoreRequest(cloud.Url, "PAIR-1"), ApiJson.Options));
+        var recovered = await Read<RestoreFinishDto>(owner.PostAsJsonAsync("restore/recover", new RecoverFromCloudRequest(), ApiJson.Options));
+        Assert.Equal("done", recovered.Recovery.State);
+        // settings are compared by a person, not put back: listed, then marked handled
+        Assert.All(recovered.Recovery.Items, i => Assert.Equal("store.settings_snapshot", i.EventType));
+        foreach (var item in recovered.Recovery.Items)
+            Assert.Contains((await Read<RestoreFinishDto>(owner.PostAsJsonAsync($"restore/recover/items/{item.Id}/handled", new { }, ApiJson.Options))).Recovery.Items,
+                i => i.Id == item.Id && i.HandledAtUtc is not null);
+        Assert.Contains(await Read<List<CustomerDto>>(owner.GetAsync("customers")), c => c.Name == "Bilal Ahmed");
+        Assert.False((await Read<RestoreFinishDto>(owner.PostAsJsonAsync("restore/finish", new FinishRestoreRequest("mark", []), ApiJson.Options))).Pending);
+        Assert.Equal(409, (await StoreHostFixture.RefusalAsync(await owner.PostAsJsonAsync("restore/recover", new RecoverFromCloudRequest(), ApiJson.Options))).Status);
+    }
+}

@@ -8,7 +8,7 @@ public sealed class RecoveryItem
     public string EventType { get; set; } = string.Empty;
     public string? HandledBy { get; set; }
     public DateTime ListedAtUtc { get; set; }
-    public string Number { get; set; } = string.Empty;
+    public string? Number { get; set; }
     public DateTime OccurredAtUtc { get; set; }
     public string Reason { get; set; } = string.Empty;
     public long Sequence { get; set; }

@@ -819,7 +819,7 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     event_type = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                     handled_by = table.Column<string>(type: "TEXT", maxLength: 120, nullable: true),
                     listed_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    number = table.Column<string>(type: "TEXT", maxLength: 60, nullable: false),
+                    number = table.Column<string>(type: "TEXT", maxLength: 60, nullable: true),
                     occurred_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     reason = table.Column<string>(type: "TEXT", maxLength: 600, nullable: false),
                     sequence = table.Column<long>(type: "INTEGER", nullable: false),

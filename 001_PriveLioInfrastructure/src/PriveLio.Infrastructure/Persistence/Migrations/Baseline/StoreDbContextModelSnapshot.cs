@@ -3718,7 +3718,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("listed_at_utc");
 
                     b.Property<string>("Number")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT")
                         .HasColumnName("number");
