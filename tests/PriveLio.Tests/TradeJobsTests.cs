@@ -236,7 +236,9 @@ public sealed class TradeJobsTests(StoreHostFixture host) : IClassFixture<StoreH
         Assert.Equal((40m, 8000m), (D(one, "onHand"), D(one, "value")));
         var moves = (await Get($"stock/{tea.Id}/movements")).EnumerateArray().ToList();
         Assert.Equal("opening_balance", S(Assert.Single(moves), "type"));
-        Assert.Contains((await Get($"stock/movements?productId={tea.Id}")).GetProperty("items").EnumerateArray(), m => S(m, "sourceType") == "stock_adjustment");
+        // the stock book filtered by a type as its rows name it (the desktop's filter sends these)
+        Assert.Contains((await Get($"stock/movements?type=opening_balance&productId={tea.Id}")).GetProperty("items").EnumerateArray(), m => S(m, "sourceType") == "stock_adjustment");
+        Assert.Equal(0, (await Get($"stock/movements?type=purchase_receipt&productId={tea.Id}")).GetProperty("total").GetInt32());
     }
 
     [Fact]

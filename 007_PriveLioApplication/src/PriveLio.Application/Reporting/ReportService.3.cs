@@ -19,7 +19,7 @@ public sealed partial class ReportService
         if (to.HasValue) query = query.Where(m => m.BusinessDate <= to.Value);
         if (!string.IsNullOrWhiteSpace(type))
         {
-            var wanted = Enum.GetValues<MovementType>().Where(v => string.Equals(v.ToString(), type, StringComparison.OrdinalIgnoreCase) || string.Equals(v.ToString().ToLowerInvariant(), type, StringComparison.OrdinalIgnoreCase)).Select(v => (MovementType?)v).FirstOrDefault();
+            var wanted = Enum.GetValues<MovementType>().Where(v => string.Equals(v.ToString(), type, StringComparison.OrdinalIgnoreCase) || string.Equals(JsonNamingPolicy.SnakeCaseLower.ConvertName(v.ToString()), type, StringComparison.OrdinalIgnoreCase)).Select(v => (MovementType?)v).FirstOrDefault();
             if (wanted is null) throw new DomainException("validation.failed", "Please correct the highlighted fields.", new Dictionary<string, object?> { ["type"] = "Choose a movement type such as sale, purchase_receipt or adjustment." });
             query = query.Where(m => m.Type == wanted);
         }
