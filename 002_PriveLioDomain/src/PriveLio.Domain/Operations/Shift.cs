@@ -16,7 +16,7 @@ public sealed class Shift
     public DateTime OpenedAtUtc { get; set; }
     public decimal OpeningFloat { get; set; }
     public Guid StaffId { get; set; }
-    public ShiftStatus Status { get; set; }
+    public ShiftStatus Status { get; set; } = ShiftStatus.Open;
     public string? DenominationsJson { get; set; }
     public decimal? Variance { get; set; }
 }

@@ -8,7 +8,7 @@ public sealed class Counter
     public Guid TenantId { get; set; }
     public Guid BranchId { get; set; }
     public string Code { get; set; } = string.Empty;
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
     public PriceTier StartingTier { get; set; }
     public string Name { get; set; } = string.Empty;
 }

@@ -27,7 +27,7 @@ public sealed class CashMovementService
     public const string OwnerDrawingType = "owner_drawing";
     public const string OwnerCapitalType = "owner_capital";
 
-    private static readonly MoneyAccountKind[] DrawerKinds;
+    private static readonly MoneyAccountKind[] DrawerKinds = [MoneyAccountKind.Bank, MoneyAccountKind.EasyPaisa, MoneyAccountKind.JazzCash];
 
     private readonly IStoreDb _db;
     private readonly UnitOfWork _uow;
