@@ -9,6 +9,6 @@ public sealed class Counter
     public Guid BranchId { get; set; }
     public string Code { get; set; } = string.Empty;
     public bool IsActive { get; set; } = true;
-    public PriceTier StartingTier { get; set; }
+    public PriceTier StartingTier { get; set; } = PriceTier.Retail;
     public string Name { get; set; } = string.Empty;
 }

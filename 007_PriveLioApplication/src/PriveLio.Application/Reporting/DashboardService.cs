@@ -170,7 +170,7 @@ public sealed partial class DashboardService
         var balances = (await ledger.AccountTotalsAsync(actor.TenantId, today, ct))
             .ToDictionary(t => t.Code, t => t.Debit - t.Credit);
         var accounts = (await db.Accounts.AsNoTracking()
-                .Where(a => a.TenantId == actor.TenantId && MoneyAccounts.Contains(a.Code))
+                .Where(a => a.TenantId == actor.TenantId && (MoneyAccounts.Contains(a.Code) || MoneyAccounts.Contains(a.ParentCode!)))
                 .OrderBy(a => a.Code)
                 .ToListAsync(ct))
             .Select(a => new DashboardAccountDto(a.Code, a.Name, balances.GetValueOrDefault(a.Code)))

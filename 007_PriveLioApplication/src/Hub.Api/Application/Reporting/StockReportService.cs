@@ -36,7 +36,7 @@ public sealed partial class StockReportService
             last.GetValueOrDefault(x.p.Id)?.Supplier ?? "", last.GetValueOrDefault(x.p.Id)?.CostPerBase,
             last.GetValueOrDefault(x.p.Id)?.On))
             .OrderBy(r => r.OnHand).ThenBy(r => r.Brand).ThenBy(r => r.Title).ToList();
-        return new LowStockDto(today, items, items.Count(r => r.OnHand < 0),
-            items.Count(r => r.OnHand >= 0 && r.Suggested is > 0), items.Where(r => r.Suggested is > 0).Sum(r => r.Suggested));
+        return new LowStockDto(today, items, items.Count(r => r.OnHand > 0),
+            items.Count(r => r.OnHand <= 0), items.Where(r => r.Suggested is > 0).Sum(r => r.Suggested));
     }
 }

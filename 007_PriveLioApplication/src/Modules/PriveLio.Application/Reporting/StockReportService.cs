@@ -39,7 +39,7 @@ public sealed partial class StockReportService
             .Select(b => new { b.ProductId, b.QtyBase })
             .ToListAsync(ct);
         var latest = balances.GroupBy(b => b.ProductId).ToDictionary(g => g.Key, g => g.Sum(b => b.QtyBase));
-        var inRange = movements.Where(m => m.BusinessDate >= from).ToLookup(m => m.ProductId);
+        var inRange = movements.Where(m => m.BusinessDate <= to).ToLookup(m => m.ProductId);
         var afterRange = movements.Where(m => m.BusinessDate > to).GroupBy(m => m.ProductId)
             .ToDictionary(g => g.Key, g => g.Sum(m => m.QtyBase));
 
