@@ -251,4 +251,56 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         Assert.Contains(products.GetProperty("id").GetGuid(), list);
         Assert.Contains(customers.GetProperty("id").GetGuid(), list);
     }
+
+    [Fact]
+    public async Task Payment_gateways_are_set_and_tested_intents_meet_the_licence_and_settlements_book_what_the_gateway_paid()
+    {
+        var shop = await ShopAsync();
+        const string api = "https://sandbox.jazzcash.com.pk:47603/ApplicationAPI/API/2.0/Purchase/DoMWalletTransaction";
+        var version = (await SendAsync(HttpMethod.Get, "settings/payment-gateways")).GetProperty("version").GetInt32();
+        SavePaymentGatewaySettingsRequest JazzCash(string url) =>
+            new("approve", 2, [new GatewayCredentialsInput("jazzcash_sandbox", "MC1", "SALT", Password: "pw", ApiUrl: url)], version);
+        // The https-only check: a plain http address on this PC is refused.
+        Assert.Equal("credentials.jazzcash_sandbox.apiUrl", Assert.Single((await ErrorAsync(HttpMethod.Put, "settings/payment-gateways",
+            JazzCash("http://127.0.0.1:47603/ApplicationAPI/API/2.0/Purchase/DoMWalletTransaction"))).GetProperty("details").EnumerateObject()).Name);
+        var saved = await SendAsync(HttpMethod.Put, "settings/payment-gateways", JazzCash(api));
+        Assert.Equal("Ready: sandbox, no real money", saved.GetProperty("providers").EnumerateArray()
+            .Single(p => p.GetProperty("code").GetString() == "jazzcash_sandbox").GetProperty("status").GetString());
+        var test = await SendAsync(HttpMethod.Post, "settings/payment-gateways/test", new TestGatewayRequest("jazzcash_sandbox"));
+        Assert.True(test.GetProperty("ok").GetBoolean());
+        Assert.Contains("API address on sandbox.jazzcash.com.pk. The secure hash matches", test.GetProperty("message").GetString());
+        Assert.True((await SendAsync(HttpMethod.Post, "settings/payment-gateways/test", new TestGatewayRequest("simulator"))).GetProperty("ok").GetBoolean());
+        Assert.Equal("gateway.not_connected", await RefusedAsync(HttpMethod.Post, "settings/payment-gateways/test", new TestGatewayRequest("easypaisa")));
+
+        var payments = await SendAsync(HttpMethod.Get, "settings/payments");
+        var tenders = payments.GetProperty("tenders").Deserialize<List<TenderSettingDto>>(ApiJson.Options)!
+            .Select(t => t.Tender == TenderDto.Card ? t with { Gateway = "simulator" } : t.Tender == TenderDto.JazzCash ? t with { Gateway = "jazzcash_sandbox" } : t).ToList();
+        await SendAsync(HttpMethod.Put, "settings/payments", new SavePaymentSettingsRequest(tenders, payments.GetProperty("version").GetInt32()));
+        Assert.Equal("licence.restricted", await RefusedAsync(HttpMethod.Post, "payment-intents",
+            new CreatePaymentIntentRequest(Guid.NewGuid(), Guid.NewGuid(), shop.Counter, TenderDto.Card, 500)));
+        Assert.Equal("licence.restricted", await RefusedAsync(HttpMethod.Post, "payment-intents",
+            new CreatePaymentIntentRequest(Guid.NewGuid(), Guid.NewGuid(), shop.Counter, TenderDto.JazzCash, 500, CustomerPhone: "03001234567", CustomerCnic: "345678")));
+        Assert.Equal(0, (await SendAsync(HttpMethod.Get, "payment-intents")).GetProperty("total").GetInt32());
+        Assert.Equal("validation.failed", await RefusedAsync(HttpMethod.Post, "settings/payment-gateways/notices", new SimulateGatewayNoticeRequest(Guid.NewGuid(), "paid")));
+        Assert.Equal("not_found", await RefusedAsync(HttpMethod.Post, "settings/payment-gateways/notices", new SimulateGatewayNoticeRequest(Guid.NewGuid(), "payment.paid")));
+        Assert.Empty((await SendAsync(HttpMethod.Get, "gateway-notices")).EnumerateArray());
+        Assert.Equal("0", (await SendAsync(HttpMethod.Get, "gateway-reconciliation")).GetProperty("clearingBalance").ToString());
+
+        Assert.Equal("gateway_settlement.csv_invalid", await RefusedAsync(HttpMethod.Post, "gateway-settlements/parse", new ParseGatewaySettlementCsvRequest("settlement_reference")));
+        var parsed = await SendAsync(HttpMethod.Post, "gateway-settlements/parse", new ParseGatewaySettlementCsvRequest(
+            "settlement_reference,settlement_date,provider,kind,transaction_reference,amount,fee\nSET-1,2026-12-10,simulator,payment,TX-1,500,10\nSET-1,2026-12-10,simulator,payment,TX-2,300,6\n", "sim.csv"));
+        Assert.Equal("784", parsed.GetProperty("net").ToString());
+        var request = parsed.GetProperty("settlement").Deserialize<GatewaySettlementRequest>(ApiJson.Options)!;
+        // No payment of the gateway's matches the lines: the difference needs a reason.
+        Assert.True((await SendAsync(HttpMethod.Post, "gateway-settlements/preview", request)).GetProperty("needsReason").GetBoolean());
+        Assert.Equal("gateway_settlement.reason_required", await RefusedAsync(HttpMethod.Post, "gateway-settlements", request));
+        var posted = await SendAsync(HttpMethod.Post, "gateway-settlements", request with { DifferenceReason = "Payments the gateway counted twice" });
+        var id = posted.GetProperty("id").GetGuid();
+        Assert.Equal(2, (await SendAsync(HttpMethod.Get, $"gateway-settlements/{id}")).GetProperty("unmatchedLines").GetInt32());
+        Assert.Contains((await SendAsync(HttpMethod.Get, "gateway-settlements")).GetProperty("items").EnumerateArray(), g => g.GetProperty("id").GetGuid() == id);
+        Assert.Equal("reversed", (await SendAsync(HttpMethod.Post, $"gateway-settlements/{id}/reverse", new ReverseGatewaySettlementRequest(Guid.NewGuid(), "Booked twice"))).GetProperty("status").GetString());
+        Assert.Equal("gateway_settlement.reversed", await RefusedAsync(HttpMethod.Post, $"gateway-settlements/{id}/reverse", new ReverseGatewaySettlementRequest(Guid.NewGuid(), "Again")));
+        var report = await host.Api.GetAsync("gateway-settlements/simulator-report");
+        Assert.Equal((422, "gateway_settlement.nothing_to_settle"), await StoreHostFixture.RefusalAsync(report));
+    }
 }

@@ -22,15 +22,15 @@ public sealed class GatewaySettlement
     public decimal Net { get; set; }
     public decimal Clearing { get; set; }
     public decimal Difference { get; set; }
-    public string DifferenceReason { get; set; }
+    public string? DifferenceReason { get; set; }
     public string Number { get; set; } = string.Empty;
     public string Provider { get; set; } = string.Empty;
     public string Reference { get; set; } = string.Empty;
-    public string FileName { get; set; }
+    public string? FileName { get; set; }
     public string MoneyAccountCode { get; set; } = string.Empty;
     public string FeeCategory { get; set; } = string.Empty;
     public string FeeAccountCode { get; set; } = string.Empty;
-    public string Notes { get; set; }
+    public string? Notes { get; set; }
     public DateOnly BusinessDate { get; set; }
     public DateTime PostedAtUtc { get; set; }
     public Guid CommandId { get; set; }
@@ -39,8 +39,8 @@ public sealed class GatewaySettlement
     public string StaffName { get; set; } = string.Empty;
     public string Status { get; set; } = "posted";
     public DateTime? ReversedAtUtc { get; set; }
-    public string ReversedByName { get; set; }
-    public string ReversalReason { get; set; }
+    public string? ReversedByName { get; set; }
+    public string? ReversalReason { get; set; }
     public List<GatewaySettlementLine> Lines { get; set; } = [];
 }
 
@@ -67,10 +67,10 @@ public sealed class GatewaySettlementLine
     public decimal FeeTax { get; set; }
     public DateOnly? TransactionDate { get; set; }
     public Guid? PaymentIntentId { get; set; }
-    public string SaleNumber { get; set; }
+    public string? SaleNumber { get; set; }
     public decimal Expected { get; set; }
-    public string ClearingAccountCode { get; set; }
+    public string? ClearingAccountCode { get; set; }
     /// <summary>"auto", "manual", or "none".</summary>
     public string Match { get; set; } = "none";
-    public string MatchReason { get; set; }
+    public string? MatchReason { get; set; }
 }

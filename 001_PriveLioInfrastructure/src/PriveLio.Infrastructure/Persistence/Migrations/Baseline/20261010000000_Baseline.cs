@@ -397,15 +397,15 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     net = table.Column<long>(type: "INTEGER", nullable: false),
                     clearing = table.Column<long>(type: "INTEGER", nullable: false),
                     difference = table.Column<long>(type: "INTEGER", nullable: false),
-                    difference_reason = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
+                    difference_reason = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true),
                     number = table.Column<string>(type: "TEXT", maxLength: 60, nullable: false),
                     provider = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
                     reference = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
-                    file_name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    file_name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                     money_account_code = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     fee_category = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
                     fee_account_code = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    notes = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
+                    notes = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true),
                     business_date = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     posted_at_utc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     command_id = table.Column<Guid>(type: "TEXT", nullable: false),
@@ -414,8 +414,8 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     staff_name = table.Column<string>(type: "TEXT", maxLength: 120, nullable: false),
                     status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     reversed_at_utc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    reversed_by_name = table.Column<string>(type: "TEXT", maxLength: 120, nullable: false),
-                    reversal_reason = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false)
+                    reversed_by_name = table.Column<string>(type: "TEXT", maxLength: 120, nullable: true),
+                    reversal_reason = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -3374,11 +3374,11 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                     fee_tax = table.Column<long>(type: "INTEGER", nullable: false),
                     transaction_date = table.Column<DateOnly>(type: "TEXT", nullable: true),
                     payment_intent_id = table.Column<Guid>(type: "TEXT", nullable: true),
-                    sale_number = table.Column<string>(type: "TEXT", maxLength: 60, nullable: false),
+                    sale_number = table.Column<string>(type: "TEXT", maxLength: 60, nullable: true),
                     expected = table.Column<long>(type: "INTEGER", nullable: false),
-                    clearing_account_code = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    clearing_account_code = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
                     match = table.Column<string>(type: "TEXT", maxLength: 10, nullable: false),
-                    match_reason = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false)
+                    match_reason = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true)
                 },
                 constraints: table =>
                 {

@@ -6051,7 +6051,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("difference");
 
                     b.Property<string>("DifferenceReason")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("difference_reason");
@@ -6077,7 +6076,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("fee_tax");
 
                     b.Property<string>("FileName")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("TEXT")
                         .HasColumnName("file_name");
@@ -6107,7 +6105,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("net");
 
                     b.Property<string>("Notes")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("notes");
@@ -6135,7 +6132,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("reference");
 
                     b.Property<string>("ReversalReason")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("reversal_reason");
@@ -6145,7 +6141,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("reversed_at_utc");
 
                     b.Property<string>("ReversedByName")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
                         .HasColumnName("reversed_by_name");
@@ -6211,7 +6206,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("amount");
 
                     b.Property<string>("ClearingAccountCode")
-                        .IsRequired()
                         .HasMaxLength(20)
                         .HasColumnType("TEXT")
                         .HasColumnName("clearing_account_code");
@@ -6245,7 +6239,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("match");
 
                     b.Property<string>("MatchReason")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("match_reason");
@@ -6261,7 +6254,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("reference");
 
                     b.Property<string>("SaleNumber")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT")
                         .HasColumnName("sale_number");
