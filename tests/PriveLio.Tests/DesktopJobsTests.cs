@@ -25,7 +25,7 @@ public sealed class DesktopJobsTests(StoreHostFixture host) : IClassFixture<Stor
     {
         foreach (Match m in Regex.Matches(source, "\\$?\"api/v1/"))
         {
-            var path = new System.Text.StringBuilder();
+            var path = new StringBuilder();
             for (int i = m.Index + m.Length, depth = 0; i < source.Length; i++)
             {
                 var c = source[i];
@@ -53,8 +53,11 @@ public sealed class DesktopJobsTests(StoreHostFixture host) : IClassFixture<Stor
     [Fact]
     public void Every_route_the_desktop_calls_is_mapped_by_the_store_host()
     {
-        var files = Directory.GetFiles(Path.Combine(Repo(), "006_PriveLioDesktop"), "*.cs", SearchOption.AllDirectories)
-            .Where(f => File.ReadAllText(f).Contains("class StoreApi"));
+        var desktop = Path.Combine(Repo(), "006_PriveLioDesktop");
+        var left = Regex.Matches(File.ReadAllText(Path.Combine(desktop, "PriveLio.Desktop.csproj")), "Compile Remove=\"([^\"]+)\"")
+            .Select(m => Path.GetFullPath(Path.Combine(desktop, m.Groups[1].Value))).ToHashSet();
+        var files = Directory.GetFiles(desktop, "*.cs", SearchOption.AllDirectories)
+            .Where(f => !left.Contains(f) && File.ReadAllText(f).Contains("class StoreApi"));
         var calls = files.SelectMany(f => StoreApiRoutes(File.ReadAllText(f))).Distinct().ToList();
         var mapped = host.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
             .SelectMany(e => (e.Metadata.GetMetadata<Microsoft.AspNetCore.Routing.HttpMethodMetadata>()?.HttpMethods ?? ["*"])
