@@ -6050,7 +6050,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("difference");
 
                     b.Property<string>("DifferenceReason")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("difference_reason");
@@ -6076,7 +6075,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("fee_tax");
 
                     b.Property<string>("FileName")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("TEXT")
                         .HasColumnName("file_name");
@@ -6106,7 +6104,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("net");
 
                     b.Property<string>("Notes")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("notes");
@@ -6134,7 +6131,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("reference");
 
                     b.Property<string>("ReversalReason")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("reversal_reason");
@@ -6144,7 +6140,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("reversed_at_utc");
 
                     b.Property<string>("ReversedByName")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("TEXT")
                         .HasColumnName("reversed_by_name");
@@ -6210,7 +6205,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("amount");
 
                     b.Property<string>("ClearingAccountCode")
-                        .IsRequired()
                         .HasMaxLength(20)
                         .HasColumnType("TEXT")
                         .HasColumnName("clearing_account_code");
@@ -6244,7 +6238,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("match");
 
                     b.Property<string>("MatchReason")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT")
                         .HasColumnName("match_reason");
@@ -6260,7 +6253,6 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                         .HasColumnName("reference");
 
                     b.Property<string>("SaleNumber")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("TEXT")
                         .HasColumnName("sale_number");
