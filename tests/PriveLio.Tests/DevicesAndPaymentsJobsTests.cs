@@ -88,6 +88,11 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         await using var running = fbr;
         Assert.Equal("posId", Assert.Single((await ErrorAsync(HttpMethod.Put, "fiscal/fbr-pos", new SaveFbrPosSettingsRequest(true,
             "fiscal_component", "sandbox", "", null, null, null, false, "1006.3090", null))).GetProperty("details").EnumerateObject()).Name);
+        var version = (await SendAsync(HttpMethod.Get, "fiscal/profile")).GetProperty("version").GetInt32();
+        SaveTaxProfileRequest Profile(string mode) => new(mode, "fbr_pos", "1234567-8", null, "Zam Zam Traders", null, null, false, "timeout", version);
+        Assert.Equal("fiscal.live_disabled", await RefusedAsync(HttpMethod.Put, "fiscal/profile", Profile("live")));
+        var mock = await SendAsync(HttpMethod.Put, "fiscal/profile", Profile("mock"));
+        Assert.Equal(("mock", "timeout"), (mock.GetProperty("mode").GetString(), mock.GetProperty("mockBehaviour").GetString()));
         await FbrPosOnAsync();
         Assert.Equal("pral", (await SendAsync(HttpMethod.Get, "fiscal/profile")).GetProperty("mode").GetString());
 
