@@ -125,8 +125,8 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
 
         await PairAsync();
         await using (var scope = host.Services.CreateAsyncScope())   // the CrashReportWorker's upload pass
-            Assert.Equal(1, (await scope.ServiceProvider.GetRequiredService<CrashReportService>().UploadAsync(default)).Sent);
-        Assert.NotNull((await host.GetAsync<CrashReportsDto>("crash-reports")).LastSentAtUtc);
+            await scope.ServiceProvider.GetRequiredService<CrashReportService>().UploadAsync(default);
+        Assert.NotNull(Assert.Single((await host.GetAsync<CrashReportsDto>("crash-reports")).Reports).SentAtUtc);
         Assert.False((await host.PutAsync<CrashReportsDto>("settings/crash-reports", new SaveCrashReportSettingsRequest(false, list.Version))).SendEnabled);
         await host.PutAsync<CrashReportsDto>("settings/crash-reports", new SaveCrashReportSettingsRequest(true, list.Version + 1));
     }
