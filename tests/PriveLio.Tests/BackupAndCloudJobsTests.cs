@@ -144,6 +144,8 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
         var checkedNow = await host.PostAsync<UpdateStatusDto>("system/updates/check", new { });
         Assert.NotNull(checkedNow.CheckedAtUtc);
         Assert.Null(checkedNow.Available);
+        Assert.Equal((422, "update.none"), await StoreHostFixture.RefusalAsync(await Post("system/updates/download", new { })));
+        Assert.Equal((422, "update.not_ready"), await StoreHostFixture.RefusalAsync(await Post("system/updates/install", new { })));
 
         var offer = await host.GetAsync<TillUpdateDto>("terminals/update");
         Assert.Null(offer.Installer);
