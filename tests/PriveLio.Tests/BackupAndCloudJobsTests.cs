@@ -179,28 +179,6 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
     }
 }
 
-/// <summary>The StoreHost on a database file of the test's choosing, so a staged restore is swapped in at its next start.</summary>
-sealed class StoreAt(string databasePath) : WebApplicationFactory<Program>
-{
-    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
-    {
-        builder.UseSetting("Store:DatabasePath", databasePath);
-        builder.UseSetting("Logging:LogLevel:Default", "Warning");
-    }
-
-    public async Task<HttpClient> OwnerAsync(bool setUp)
-    {
-        var api = CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("http://127.0.0.1/api/v1/") });
-        if (setUp)
-            (await api.PostAsJsonAsync("setup", new SetupRequest("Chaudhry Traders", "Main", "MAIN", "Saddar, Karachi",
-                "03001234567", "Counter 1", "owner", "Owner", StoreHostFixture.OwnerPassword), ApiJson.Options)).EnsureSuccessStatusCode();
-        var login = await (await api.PostAsJsonAsync("auth/login", new LoginRequest("owner", StoreHostFixture.OwnerPassword, "tests"), ApiJson.Options))
-            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<LoginResponse>(ApiJson.Options);
-        api.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", login!.Token);
-        return api;
-    }
-}
-
 /// <summary>Job 24's restore and the finish after it, across a restart of the store.</summary>
 public sealed class RestoreJobTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
 {
@@ -212,9 +190,9 @@ public sealed class RestoreJobTests(CloudStandIn cloud) : IClassFixture<CloudSta
     {
         var dir = Directory.CreateTempSubdirectory("privelio-restore-").FullName;
         var path = Path.Combine(dir, "store.db");
-        await using (var before = new StoreAt(path))
+        await using (var before = new FreshStore(databasePath: path))
         {
-            var api = await before.OwnerAsync(setUp: true);
+            var api = await before.SetUpAsync("MAIN");
             await Read<CloudStatusDto>(api.PostAsJsonAsync("cloud/pair", new PairStoreRequest(cloud.Url, "PAIR-1"), ApiJson.Options));
             await Read<BackupStatusDto>(api.PutAsJsonAsync("backups/password", new SetBackupPasswordRequest("Backup#Pass2026"), ApiJson.Options));
             var backup = await Read<BackupFileDto>(api.PostAsJsonAsync("backups", new { }, ApiJson.Options));
@@ -238,8 +216,8 @@ public sealed class RestoreJobTests(CloudStandIn cloud) : IClassFixture<CloudSta
             Assert.Equal(503, (await StoreHostFixture.RefusalAsync(await api.PostAsJsonAsync("cloud/sync", new { }, ApiJson.Options))).Status);
         }
 
-        await using var after = new StoreAt(path);   // the swap happens as the store starts
-        var owner = await after.OwnerAsync(setUp: false);
+        await using var after = new FreshStore(databasePath: path);   // the swap happens as the store starts
+        var owner = await after.SignInAsync();
         Assert.DoesNotContain(await Read<List<CustomerDto>>(owner.GetAsync("customers")), c => c.Name == "Bilal Ahmed");
         var finish = await Read<RestoreFinishDto>(owner.GetAsync("restore/finish"));
         Assert.True(finish.Pending && finish.BackupWasPaired);

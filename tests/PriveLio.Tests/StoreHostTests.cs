@@ -48,7 +48,7 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
         await using var second = new FreshStore();
         var b = second.Client();
         JoinBusinessRequest Join(string cloudUrl, string branch) =>
-            new(cloudUrl, "JOIN-7", "Gulshan", branch, null, null, "Counter 1", "owner", "Owner", Pw);
+            new(cloudUrl, "JOIN-7", "Gulshan", branch, null, null, "Counter 1", "owner", "Owner", StoreHostFixture.OwnerPassword);
 
         Assert.Equal((503, "cloud.unreachable"), await Refused(b, "POST", "setup/join", Join("http://127.0.0.1:9/", "GUL")));
         Assert.Equal((422, "validation.failed"), await Refused(b, "POST", "setup/join", Join(url, "MAIN")));
@@ -131,7 +131,7 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
     {
         await using var store = new FreshStore(lan: true);
         var owner = await store.SetUpAsync("MAIN");
-        await Send(owner, "PUT", "me/pin", new SetPinRequest(Pw, "4826"));
+        await Send(owner, "PUT", "me/pin", new SetPinRequest(StoreHostFixture.OwnerPassword, "4826"));
         var (till, device) = await store.PairTillAsync(owner);
         Assert.Equal("active", Assert.Single((await Send<TerminalsDto>(owner, "GET", "terminals")).Terminals).Status);
 
@@ -288,16 +288,17 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
 }
 
 /// <summary>
-/// A StoreHost on its own new database, not set up yet; with <c>lan</c> its LAN listener is on. A request
-/// with an <c>X-Test-Remote</c> header arrives from that address, as a till on another PC does.
+/// A StoreHost on its own new database (or on <c>databasePath</c>, so a second host starts on the first one's
+/// file), not set up yet; with <c>lan</c> its LAN listener is on. A request with an <c>X-Test-Remote</c> header
+/// arrives from that address, as a till on another PC does.
 /// </summary>
-public sealed class FreshStore(bool lan = false) : WebApplicationFactory<Program>
+public sealed class FreshStore(bool lan = false, string? databasePath = null) : WebApplicationFactory<Program>
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("privelio-fresh-").FullName;
+    readonly string? _dir = databasePath is null ? Directory.CreateTempSubdirectory("privelio-fresh-").FullName : null;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseSetting("Store:DatabasePath", Path.Combine(_dir, "store.db"));
+        builder.UseSetting("Store:DatabasePath", databasePath ?? Path.Combine(_dir!, "store.db"));
         builder.UseSetting("Logging:LogLevel:Default", "Warning");
         builder.UseSetting("Store:Lan:Enabled", lan ? "true" : "false");
         builder.ConfigureServices(s => s.AddSingleton<IStartupFilter>(new FromLan()));
@@ -320,7 +321,7 @@ public sealed class FreshStore(bool lan = false) : WebApplicationFactory<Program
     {
         await base.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        if (_dir is not null) try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
     public HttpClient Client(string scheme = "http") =>
@@ -329,14 +330,14 @@ public sealed class FreshStore(bool lan = false) : WebApplicationFactory<Program
     public async Task<HttpClient> SetUpAsync(string branchCode)
     {
         await StoreHostTests.Send(Client(), "POST", "setup", new SetupRequest("Chaudhry Traders", "Main", branchCode, "Saddar", "0300",
-            "Counter 1", "owner", "Owner", "Cash1234word"));
+            "Counter 1", "owner", "Owner", StoreHostFixture.OwnerPassword));
         return await SignInAsync();
     }
 
     public async Task<HttpClient> SignInAsync()
     {
         var c = Client();
-        var login = await StoreHostTests.Send<LoginResponse>(c, "POST", "auth/login", new LoginRequest("owner", "Cash1234word", "tests"));
+        var login = await StoreHostTests.Send<LoginResponse>(c, "POST", "auth/login", new LoginRequest("owner", StoreHostFixture.OwnerPassword, "tests"));
         c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
         return c;
     }

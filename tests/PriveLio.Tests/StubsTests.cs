@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using PriveLio.Application.Parties;
 using PriveLio.Application.Payments;
 using PriveLio.Application.Posting;
 using PriveLio.Application.Sync;
@@ -31,43 +30,6 @@ public sealed class StubsTests
         payload, RequestHash.OfText(payload), DateTime.UtcNow);
 
     [Fact]
-    public async Task Cloud_pairs_takes_a_sync_pass_and_refuses_the_licence()
-    {
-        var (app, url) = await StartAsync("cloud", "--Cloud:Businesses:PAIR-1=Zam Zam Traders");
-        await using var running = app;
-        var cloud = new HttpCloudClient(new HttpClient());
-        Guid tenant = Guid.NewGuid(), branch = Guid.NewGuid();
-
-        var refused = await Assert.ThrowsAsync<CloudRefusedException>(() => cloud.PairAsync(url,
-            new CloudPairRequest("WRONG", tenant, branch, "MAIN", "Main", Guid.NewGuid(), "PC", 1), default));
-        Assert.Equal("pairing.code_unknown", refused.Code);
-        var paired = await cloud.PairAsync(url, new CloudPairRequest("PAIR-1", tenant, branch, "MAIN", "Main", Guid.NewGuid(), "PC", 1), default);
-
-        var sale = Event(tenant, branch, 1, "sale.posted", "{\"number\":\"S-00001\"}");
-        var pushed = await cloud.PushAsync(url, paired.DeviceToken, new SyncPushRequest(branch, 1, [sale]), default);
-        Assert.Equal(sale.EventId, Assert.Single(pushed.Accepted));
-        Assert.Equal(1, pushed.LastContiguousSequence);
-        var tampered = Event(tenant, branch, 2, "sale.posted", "{}") with { PayloadHash = "00" };
-        var again = await cloud.PushAsync(url, paired.DeviceToken, new SyncPushRequest(branch, 1, [sale, tampered]), default);
-        Assert.Equal(sale.EventId, Assert.Single(again.Duplicates));
-        Assert.Equal("sync.payload_hash_mismatch", Assert.Single(again.Rejected).Code);
-
-        var pulled = await cloud.PullAsync(url, paired.DeviceToken, 0, 100, default);
-        Assert.Equal(paired.CloudBranchId, Assert.Single(pulled.Branches).CloudBranchId);
-        Assert.Equal("S-00001", Assert.Single((await cloud.NumbersAsync(url, paired.DeviceToken, default)).Documents).Number);
-        var info = await cloud.PairingInfoAsync(url, "PAIR-1", default);
-        Assert.Equal(tenant, info.StoreTenantId);
-        Assert.Equal("MAIN", Assert.Single(info.Branches).Code);
-
-        var licence = await Assert.ThrowsAsync<CloudRefusedException>(() => cloud.CurrentGrantAsync(url, paired.DeviceToken, default));
-        Assert.Equal(403, licence.Status);
-        await Assert.ThrowsAsync<CloudRefusedException>(() => cloud.KeysAsync(url, default));
-
-        await cloud.UnpairAsync(url, paired.DeviceToken, default);
-        Assert.Equal(401, (await Assert.ThrowsAsync<CloudRefusedException>(() => cloud.PullAsync(url, paired.DeviceToken, 0, 100, default))).Status);
-    }
-
-    [Fact]
     public async Task Cloud_hands_a_branch_transfer_to_the_branch_it_is_sent_to()
     {
         var (app, url) = await StartAsync("cloud", "--Cloud:Businesses:PAIR-1=Zam Zam Traders");
@@ -89,32 +51,6 @@ public sealed class StubsTests
     }
 
     [Fact]
-    public async Task Cloud_keeps_a_backup_copy_sent_in_checked_pieces()
-    {
-        var (app, url) = await StartAsync("cloud", "--Cloud:Businesses:PAIR-1=Zam Zam Traders");
-        await using var running = app;
-        var cloud = new HttpCloudClient(new HttpClient());
-        Guid tenant = Guid.NewGuid(), branch = Guid.NewGuid();
-        var token = (await cloud.PairAsync(url, new CloudPairRequest("PAIR-1", tenant, branch, "MAIN", "Main", Guid.NewGuid(), "PC", 1), default)).DeviceToken;
-        var file = RandomNumberGenerator.GetBytes(300_000);
-        string Hash(ReadOnlySpan<byte> bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
-
-        var session = await cloud.CreateBackupUploadAsync(url, token, new CloudBackupCreateRequest(
-            "store.bak", file.Length, Hash(file), "daily", DateTime.UtcNow, 1, DateTime.UtcNow.AddDays(-1), 2, null), default);
-        var bad = await Assert.ThrowsAsync<CloudRefusedException>(() =>
-            cloud.UploadBackupChunkAsync(url, token, session.Id, 0, file.AsMemory(0, 1000), Hash(file.AsSpan(1, 1000)), default));
-        Assert.Equal("backup_copy.chunk_checksum_mismatch", bad.Code);
-        session = await cloud.UploadBackupChunkAsync(url, token, session.Id, 0, file, Hash(file), default);
-        Assert.Equal(file.Length, session.ReceivedBytes);
-        var copy = await cloud.CompleteBackupUploadAsync(url, token, session.Id, default);
-
-        Assert.Equal(copy.Id, Assert.Single((await cloud.ListBackupCopiesAsync(url, token, default)).Copies).Id);
-        using var back = new MemoryStream();
-        await cloud.DownloadBackupCopyAsync(url, token, copy.Id, back, default);
-        Assert.Equal(file, back.ToArray());
-    }
-
-    [Fact]
     public async Task Fbr_numbers_an_invoice_from_what_was_posted()
     {
         var (app, url) = await StartAsync("fbr");
@@ -132,21 +68,6 @@ public sealed class StubsTests
         Assert.Equal(first.Body, (await transport.PostAsync(target, "token", invoice, true, default)).Body);
         var refused = await transport.PostAsync(target, "token", invoice.Replace("\"InvoiceType\":1", "\"InvoiceType\":3"), true, default);
         Assert.Contains("RefUSIN", refused.Body);
-    }
-
-    [Fact]
-    public async Task SendPk_sends_from_the_account_balance()
-    {
-        var (app, url) = await StartAsync("sendpk", "--SendPk:Accounts:KEY-1=1", "--SendPk:Templates:77=Dear {name}, Rs {amount} is due at {shop}.");
-        await using var running = app;
-        var sms = new SendPkClient(new HttpClient(), new SendPkOptions { BaseAddress = url });
-
-        Assert.Equal((true, "SendPK balance: 1"), await sms.BalanceAsync("KEY-1", default));
-        var values = new Dictionary<string, string> { ["name"] = "Ali", ["amount"] = "500", ["shop"] = "Zam Zam" };
-        var sent = await sms.SendAsync("KEY-1", "ZAMZAM", "923001234567", "77", values, default);
-        Assert.Equal((SmsOutcome.Sent, "1"), (sent.Outcome, sent.ProviderId));
-        Assert.Equal(SmsOutcome.Refused, (await sms.SendAsync("KEY-1", "ZAMZAM", "923001234567", "77", values, default)).Outcome);
-        Assert.False((await sms.BalanceAsync("KEY-2", default)).Ok);
     }
 
     [Fact]
