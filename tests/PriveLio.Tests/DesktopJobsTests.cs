@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.Routing.Patterns;
 using Microsoft.Extensions.DependencyInjection;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
@@ -20,33 +21,40 @@ public sealed class DesktopJobsTests(StoreHostFixture host) : IClassFixture<Stor
     private static string Repo([System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
 
-    /// <summary>Every (method, path) the desktop's StoreApi sends: interpolation holes become "{}", the query is dropped.</summary>
-    private static IEnumerable<(string Method, string Path)> StoreApiRoutes(string source)
+    /// <summary>Every (method, path) the desktop's StoreApi sends, the query dropped: a hole becomes each literal value it can
+    /// take (its own string literals, or what its callers pass), else "{}".</summary>
+    private static IEnumerable<(string Method, string Path)> StoreApiRoutes(string source, Dictionary<string, string[]> passed)
     {
         foreach (Match m in Regex.Matches(source, "\\$?\"api/v1/"))
         {
-            var path = new StringBuilder();
-            for (int i = m.Index + m.Length, depth = 0; i < source.Length; i++)
+            List<string> paths = [""];
+            void Hole(string expr)
+            {
+                var values = Regex.Matches(expr, "\\$?\"([^\"?]*)[^\"]*\"|string\\.Empty").Select(v => v.Groups[1].Value).Distinct().ToArray();
+                values = values.Length > 0 ? values : passed.GetValueOrDefault(expr.Trim(), ["{}"]);
+                paths = paths.SelectMany(p => values.Select(v => p + v)).ToList();
+            }
+            for (int i = m.Index + m.Length, depth = 0, start = 0; i < source.Length; i++)
             {
                 var c = source[i];
-                if (depth > 0) { depth += c == '{' ? 1 : c == '}' ? -1 : 0; continue; }
-                if (c == '"' && Regex.Match(source[(i + 1)..], @"^\s*\+[^;""]*?(\+\s*\$?""|(?=[,;]))") is { Success: true } more)
+                if (depth > 0) { depth += c == '{' ? 1 : c == '}' ? -1 : 0; if (depth == 0) Hole(source[start..i]); continue; }
+                if (c == '"' && Regex.Match(source[(i + 1)..], @"^\s*\+([^;""]*?)(\+\s*\$?""|(?=[,;]))") is { Success: true } more)
                 {   // "…/" + x + "/…"
-                    path.Append("{}");
-                    if (more.Groups[1].Length == 0) break;
+                    Hole(more.Groups[1].Value);
+                    if (more.Groups[2].Length == 0) break;
                     i += more.Length;
                     continue;
                 }
                 if (c is '"' or '?') break;
-                if (c == '{' && m.Value[0] == '$') { depth = 1; path.Append("{}"); continue; }
-                path.Append(c);
+                if (c == '{' && m.Value[0] == '$') { depth = 1; start = i + 1; continue; }
+                paths = paths.Select(p => p + c).ToList();
             }
             var before = source[..m.Index];
             before = before[Math.Max(before.LastIndexOf(';'), before.LastIndexOf("=>", StringComparison.Ordinal))..];
             var cue = Regex.Matches(before, @"HttpMethod\.(\w+)|\b(GetOptional|GetFromJson|Get|Bytes|PostForBytes|PostAsJson|Post|Delete|PutAsJson)Async\b").Last();
             var method = cue.Groups[1].Success ? cue.Groups[1].Value.ToUpperInvariant()
                 : cue.Groups[2].Value switch { "Delete" => "DELETE", "PutAsJson" => "PUT", var p when p.StartsWith("Post") => "POST", _ => "GET" };
-            yield return (method, path.ToString());
+            foreach (var path in paths) yield return (method, path);
         }
     }
 
@@ -56,23 +64,32 @@ public sealed class DesktopJobsTests(StoreHostFixture host) : IClassFixture<Stor
         var desktop = Path.Combine(Repo(), "006_PriveLioDesktop");
         var left = Regex.Matches(File.ReadAllText(Path.Combine(desktop, "PriveLio.Desktop.csproj")), "Compile Remove=\"([^\"]+)\"")
             .Select(m => Path.GetFullPath(Path.Combine(desktop, m.Groups[1].Value))).ToHashSet();
-        var files = Directory.GetFiles(desktop, "*.cs", SearchOption.AllDirectories)
-            .Where(f => !left.Contains(f) && File.ReadAllText(f).Contains("class StoreApi"));
-        var calls = files.SelectMany(f => StoreApiRoutes(File.ReadAllText(f))).Distinct().ToList();
+        var sources = Directory.GetFiles(desktop, "*.cs", SearchOption.AllDirectories).Where(f => !left.Contains(f)).Select(File.ReadAllText).ToList();
+        // BillingScaleActionAsync's "{action}": what BillingScaleKeysViewModel and BillingScalesViewModel.ActAsync's callers pass
+        var passed = new Dictionary<string, string[]> { ["action"] = sources.SelectMany(s => Regex.Matches(s,
+            @"\b(?:BillingScaleAction|Act)Async\([^,()]+, ""([^""]+)""")).Select(a => a.Groups[1].Value).Distinct().ToArray() };
+        var calls = sources.Where(s => s.Contains("class StoreApi")).SelectMany(s => StoreApiRoutes(s, passed)).Distinct().ToList();
+        var constraints = host.Services.GetRequiredService<IInlineConstraintResolver>();
         var mapped = host.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .SelectMany(e => (e.Metadata.GetMetadata<Microsoft.AspNetCore.Routing.HttpMethodMetadata>()?.HttpMethods ?? ["*"])
-                .Select(verb => (verb, Segments: e.RoutePattern.PathSegments.Select(s => s.IsSimple && s.Parts[0].IsLiteral
-                    ? ((Microsoft.AspNetCore.Routing.Patterns.RoutePatternLiteralPart)s.Parts[0]).Content : null).ToList(),
-                    CatchAll: e.RoutePattern.Parameters.Any(p => p.IsCatchAll))))
+            .SelectMany(e => (e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods ?? ["*"]).Select(verb => (verb, e.RoutePattern)))
             .ToList();
 
+        // A literal matches only itself; a parameter matches a whole hole, or a literal that passes its constraints.
+        bool Fits(RoutePatternPathSegment s, string part)
+        {
+            var ps = s.Parts.OfType<RoutePatternParameterPart>().ToList();
+            var m = Regex.Match(part, "^" + string.Concat(s.Parts.Select(p => p is RoutePatternParameterPart ? "(.+?)"
+                : Regex.Escape(p is RoutePatternLiteralPart l ? l.Content : ((RoutePatternSeparatorPart)p).Content))) + "$", RegexOptions.IgnoreCase);
+            return m.Success && ps.Select((p, k) => (p, v: m.Groups[k + 1].Value)).All(x => x.v == "{}" || !x.v.Contains('{')
+                && x.p.ParameterPolicies.All(c => constraints.ResolveConstraint(c.Content!) is not { } rc
+                    || rc.Match(null, null, x.p.Name, new() { [x.p.Name] = x.v }, RouteDirection.IncomingRequest)));
+        }
         bool Served((string Method, string Path) call)
         {
             var parts = ("api/v1/" + call.Path).Split('/');
-            return mapped.Any(r => (r.verb == call.Method || r.verb == "*")
-                && (r.Segments.Count == parts.Length || r.CatchAll && parts.Length >= r.Segments.Count)
-                && r.Segments.Select((lit, i) => lit is null || i >= parts.Length || parts[i] == "{}"
-                    || Regex.IsMatch(lit, "^" + Regex.Escape(parts[i]).Replace(@"\{}", ".*") + "$", RegexOptions.IgnoreCase)).All(ok => ok));
+            return mapped.Any(r => (r.verb == call.Method || r.verb == "*") && r.RoutePattern.PathSegments is var segs
+                && (segs.Count == parts.Length || r.RoutePattern.Parameters.Any(p => p.IsCatchAll) && parts.Length >= segs.Count)
+                && segs.Select((s, i) => Fits(s, i < segs.Count - 1 ? parts[i] : string.Join('/', parts[i..]))).All(ok => ok));
         }
 
         Assert.True(calls.Count > 350);
