@@ -2,6 +2,7 @@
 // device pairing, sync, crash reports, announcements, updates, gateway events and backup copies, all kept in memory.
 // Licence keys and grants are always refused: no grant is ever issued here, so a store stays not activated.
 // A business and its pairing code come from the settings: Cloud:Businesses:<pairing code>=<business name>.
+// POST /portal/changes hands a branch a change as the cloud's portal would; GET /portal/changes/{id} reads its verdict.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -135,6 +136,30 @@ public static class CloudHost
             foreach (var x in mine) b.ChangeResults[x.ChangeId] = x;
             return Results.Json(new SyncResultsResponse(mine.Count));
         }));
+
+        // A change made in the portal, its payload as the caller wrote it, queued for the branch's /sync/pull.
+        app.MapPost("/portal/changes", (PortalChange r, HttpContext http) =>
+        {
+            lock (gate)
+            {
+                if (string.IsNullOrWhiteSpace(r.Kind) || r.Payload is null || string.IsNullOrWhiteSpace(r.RequestedBy))
+                    return Refuse(http, 400, "portal.change_incomplete", "Say the change's kind, its payload and who asked for it.");
+                return businesses.Values.SelectMany(b => b.Branches).FirstOrDefault(x => string.Equals(x.Code, r.BranchCode?.Trim(), StringComparison.OrdinalIgnoreCase)) is { } branch
+                    ? Results.Json(Queue(branch, r.Kind.Trim(), r.Payload, r.RequestedBy.Trim()))
+                    : Refuse(http, 404, "portal.branch_unknown", $"No paired branch has the code {r.BranchCode}.");
+            }
+        });
+
+        // The change and the verdict the store last reported for it at /sync/pull/results (null until then).
+        app.MapGet("/portal/changes/{id:guid}", (Guid id, HttpContext http) =>
+        {
+            lock (gate)
+            {
+                return businesses.Values.SelectMany(b => b.Branches).FirstOrDefault(x => x.Changes.Any(c => c.ChangeId == id)) is { } branch
+                    ? Results.Json(new { Change = branch.Changes.Single(c => c.ChangeId == id), Result = branch.ChangeResults.GetValueOrDefault(id) })
+                    : Refuse(http, 404, "portal.change_unknown", "PriveLio Cloud holds no such change.");
+            }
+        });
 
         api.MapPost("/sync/resend", (CloudResendRequest r, HttpContext http) => Device(http, b =>
         {
@@ -330,15 +355,19 @@ public static class CloudHost
                 p["fromBranchCode"] ??= from.Code;
                 p["fromBranchName"] ??= from.Name;
                 if (Guid.TryParse((string?)p["id"], out var transfer)) from.Business.TransferSenders[transfer] = from;
-                Queue(target, "branch_transfer.incoming", p, from);
+                Queue(target, "branch_transfer.incoming", p, $"{from.Code} {from.Name}");
             }
             else if (e.EventType == "branch_transfer.received" && Guid.TryParse((string?)p["transferId"], out var transfer)
                      && from.Business.TransferSenders.TryGetValue(transfer, out var sender))
-                Queue(sender, "branch_transfer.receipt", p, from);
+                Queue(sender, "branch_transfer.receipt", p, $"{from.Code} {from.Name}");
         }
 
-        static void Queue(Branch to, string kind, JsonObject payload, Branch from) => to.Changes.Add(new CloudChangeDto(
-            Guid.NewGuid(), to.Changes.Count + 1, kind, payload.ToJsonString(), DateTime.UtcNow, $"{from.Code} {from.Name}"));
+        static CloudChangeDto Queue(Branch to, string kind, JsonObject payload, string requestedBy)
+        {
+            var change = new CloudChangeDto(Guid.NewGuid(), to.Changes.Count + 1, kind, payload.ToJsonString(), DateTime.UtcNow, requestedBy);
+            to.Changes.Add(change);
+            return change;
+        }
 
         static JsonObject? Payload(string json)
         {
@@ -365,6 +394,7 @@ public static class CloudHost
     }
 
     sealed record PairingQuery(string? PairingCode);
+    sealed record PortalChange(string? BranchCode, string? Kind, JsonObject? Payload, string? RequestedBy);
 
     static IResult Refuse(HttpContext http, int status, string code, string message)
         => Results.Json(new ErrorEnvelope(new ApiError(code, message, null, http.TraceIdentifier)), statusCode: status);

@@ -68,7 +68,7 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
         Assert.Equal(pass.Sent, pass.Acknowledged);
         Assert.Empty(await host.GetAsync<List<OutboxEventDto>>("cloud/events?status=pending&take=100"));
         Assert.Contains(await host.GetAsync<List<OutboxEventDto>>("cloud/events?status=acknowledged&take=100"), e => e.EventType == "store.staff_snapshot");
-        Assert.Empty(await host.GetAsync<List<InboundChangeDto>>("cloud/changes?take=12"));
+        Assert.Empty(await host.GetAsync<List<InboundChangeDto>>("cloud/changes?status=conflict&take=12"));
         Assert.Equal(404, (await StoreHostFixture.RefusalAsync(await Post($"cloud/changes/{Guid.NewGuid()}/resolve", new ResolveChangeRequest("cloud")))).Status);
 
         Assert.Equal("running", (await host.PostAsync<CloudStatusDto>("cloud/resend", new { })).Resend!.State);
@@ -108,6 +108,48 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
         Assert.Equal(file.Bytes, back.Bytes);
         Assert.Contains((await host.GetAsync<BackupStatusDto>("backups")).Files, f => f.Name == back.Name);
         Assert.Equal(404, (await StoreHostFixture.RefusalAsync(await Post($"backups/cloud/{Guid.NewGuid()}/download", new { }))).Status);
+    }
+
+    [Fact]
+    public async Task Changes_made_in_the_cloud_are_applied_by_the_stores_sync_or_wait_as_conflicts()
+    {
+        await PairAsync();
+        using var portal = new HttpClient { BaseAddress = new Uri(cloud.Url) };
+        async Task<Guid> HandOver(string kind, object payload) => (await (await portal.PostAsJsonAsync("portal/changes",
+            new { branchCode = "MAIN", kind, payload, requestedBy = "Owner" }, ApiJson.Options)).EnsureSuccessStatusCode()
+            .Content.ReadFromJsonAsync<CloudChangeDto>(ApiJson.Options))!.ChangeId;
+        async Task<string?> Verdict(Guid id) => (await portal.GetFromJsonAsync<System.Text.Json.JsonElement>($"portal/changes/{id}"))
+            .GetProperty("result") is { ValueKind: System.Text.Json.JsonValueKind.Object } r ? r.GetProperty("status").GetString() : null;
+
+        var tea = await host.PostAsync<ProductDetailDto>("products", new ProductUpsertRequest(ProductKindDto.Goods, "Tea 200g",
+            null, null, null, "Tapal", null, "Grocery", null, false, null, "active", null,
+            [new UnitInput(null, "PC", "Piece", 1, true, true, true, 250, 240, [])]));
+        var edit = await HandOver("product.edit", new { productId = tea.Id, baseVersion = tea.Version, subject = "Tea 200g", title = "Tapal Danedar 200g" });
+        Assert.Equal(1, (await host.PostAsync<SyncResultDto>("cloud/sync", new { })).Received);
+        var renamed = await host.GetAsync<ProductDetailDto>($"products/{tea.Id}");
+        Assert.Equal("Tapal Danedar 200g", renamed.Title);
+        Assert.Equal("applied", await Verdict(edit));
+
+        var local = await host.PutAsync<ProductDetailDto>($"products/{tea.Id}", new ProductUpsertRequest(ProductKindDto.Goods,
+            "Danedar 200g", null, null, null, "Tapal", null, "Grocery", null, false, null, "active", renamed.Version,
+            [new UnitInput(renamed.Units[0].Id, "PC", "Piece", 1, true, true, true, 250, 240, [])]));
+        var update = await HandOver("product.update", new { productId = tea.Id, baseVersion = renamed.Version, subject = "Tea 200g",
+            title = "Tapal Danedar Tea 200g", prices = new[] { new { unitId = renamed.Units[0].Id, retail = 270m } } });
+        await host.PostAsync<SyncResultDto>("cloud/sync", new { });
+        var conflict = Assert.Single(await host.GetAsync<List<InboundChangeDto>>("cloud/changes?status=conflict"));
+        Assert.Equal((update, "conflict"), (conflict.Id, await Verdict(update)));
+        Assert.Equal("Danedar 200g", (await host.GetAsync<ProductDetailDto>($"products/{tea.Id}")).Title);
+        Assert.Equal("resolved_cloud", (await host.PostAsync<InboundChangeDto>($"cloud/changes/{update}/resolve", new ResolveChangeRequest("cloud"))).Status);
+        var chosen = await host.GetAsync<ProductDetailDto>($"products/{tea.Id}");
+        Assert.Equal(("Tapal Danedar Tea 200g", 270m, local.Version + 1), (chosen.Title, chosen.Units[0].RetailPrice, chosen.Version));
+        await host.PostAsync<SyncResultDto>("cloud/sync", new { });
+        Assert.Equal("resolved_cloud", await Verdict(update));
+
+        var share = await HandOver("settings.inherit", new { section = "sales", mode = "follow", revision = 1, values = new { maxDiscountPercent = 10m } });
+        await host.PostAsync<SyncResultDto>("cloud/sync", new { });
+        Assert.Equal("applied", await Verdict(share));
+        Assert.Contains((await host.GetAsync<SettingsInheritanceDto>("settings/inheritance")).Sections, x => (x.Key, x.State) == ("sales", "follows"));
+        Assert.Contains((await host.PostAsync<SettingsInheritanceDto>("settings/inheritance/sales/own", new { })).Sections, x => (x.Key, x.State) == ("sales", "own"));
     }
 
     [Fact]
