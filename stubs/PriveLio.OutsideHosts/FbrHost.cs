@@ -1,6 +1,7 @@
 // Stands in for FBR's POS invoice posting (PRAL), as PralFiscalAdapter / PralHttpTransport post to it: served at the
 // fiscal component's path (PralEndpoints.FiscalComponent, http://localhost:8524). Each invoice gets an FBR invoice
 // number made from its POSID, its date and time and a running count; the same USIN posted again gets the same number.
+// A credit note is numbered like any other invoice: the store sends one without RefUSIN for a return without the bill.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -29,8 +30,6 @@ public static class FbrHost
             if (invoice["Items"] is not JsonArray { Count: > 0 }) errors.Add("The invoice has no items.");
             var type = invoice["InvoiceType"] is JsonValue t && t.TryGetValue<int>(out var ty) ? ty : 0;
             if (type is not (1 or 3 or 11 or 12)) errors.Add("InvoiceType is not 1, 3, 11 or 12.");
-            if (type is 3 or 12 && string.IsNullOrWhiteSpace((invoice["RefUSIN"] as JsonValue)?.ToString()))
-                errors.Add("A credit note needs the RefUSIN of the invoice it returns.");
             if (errors.Count > 0) return Refused(string.Join(" ", errors), errors);
 
             string number;

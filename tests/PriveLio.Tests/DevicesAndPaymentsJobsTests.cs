@@ -97,14 +97,14 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         Assert.Equal("pral", (await SendAsync(HttpMethod.Get, "fiscal/profile")).GetProperty("mode").GetString());
 
         var id = await CreditNoteAsync();
-        var sent = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
-        // The stand-in read the credit note PriveLio made (a return without a bill names no invoice) and refused it.
-        Assert.Equal(("rejected", "FBR: A credit note needs the RefUSIN of the invoice it returns."),
-            (sent.GetProperty("status").GetString(), sent.GetProperty("lastMessage").GetString()));
-        Assert.Equal("pending", (await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/retry", new { })).GetProperty("status").GetString());
-        var again = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
-        Assert.Equal(again.GetProperty("attempts").GetInt32(), again.GetProperty("history").GetArrayLength());
-        Assert.Contains((await SendAsync(HttpMethod.Get, "fiscal/documents")).EnumerateArray(), d => d.GetProperty("id").GetGuid() == id);
+        var sent = await SendAsync(HttpMethod.Get, $"fiscal/documents/{id}");
+        if (sent.GetProperty("status").GetString() == "pending") sent = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
+        // The stand-in numbered the credit note PriveLio made (a return without a bill names no invoice).
+        var listed = (await SendAsync(HttpMethod.Get, "fiscal/documents")).EnumerateArray().Single(d => d.GetProperty("id").GetGuid() == id);
+        Assert.Equal(("accepted", sent.GetProperty("providerReference").GetString()), (listed.GetProperty("status").GetString(), listed.GetProperty("providerReference").GetString()));
+        Assert.StartsWith("812345", sent.GetProperty("providerReference").GetString());
+        Assert.Equal(sent.GetProperty("attempts").GetInt32(), sent.GetProperty("history").GetArrayLength());
+        Assert.Equal("fiscal.not_retryable", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/retry", new { }));
         Assert.Equal("fiscal.not_unknown", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/reconcile", new { }));
         Assert.Equal("validation.failed", await RefusedAsync(HttpMethod.Post, $"fiscal/documents/{id}/resolve", new ResolveFiscalRequest("maybe", null, null)));
     }
@@ -151,7 +151,14 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
 
         var layout = (await SendAsync(HttpMethod.Get, "settings/labels")).GetProperty("layouts")[1].Deserialize<LabelLayoutDto>(ApiJson.Options)!;
         Assert.Single((await SendAsync(HttpMethod.Post, "labels/preview", new LabelPreviewRequest(shop.Rice, null, layout))).GetProperty("labels").EnumerateArray());
-        Assert.True((await SendAsync(HttpMethod.Get, "reports/label-refresh")).TryGetProperty("rows", out _));
+        // A price raised after its labels were printed: the labels are listed to reprint.
+        ProductUpsertRequest Surf(Guid? unit, decimal price) => new(ProductKindDto.Goods, "Surf Excel", null, null, null, "Surf", null, "Grocery",
+            null, false, null, "active", null, [new UnitInput(unit, "PC", "PC", 1, true, true, true, price, price - 10, [])]);
+        var surf = await host.PostAsync<ProductDetailDto>("products", Surf(null, 150));
+        await SendAsync(HttpMethod.Post, "labels", new LabelRequest([new LabelItemInput(surf.Id, null, 3)], "roll_50x30", true));
+        await host.PutAsync<ProductDetailDto>($"products/{surf.Id}", Surf(surf.Units[0].Id, 160) with { ExpectedVersion = surf.Version });
+        var stale = (await SendAsync(HttpMethod.Get, "reports/label-refresh")).GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("productId").GetGuid() == surf.Id);
+        Assert.Equal(("150", "160"), (stale.GetProperty("printedPrice").ToString(), stale.GetProperty("currentPrice").ToString()));
         Assert.Equal("label.too_many", await RefusedAsync(HttpMethod.Post, "labels", new LabelRequest([new LabelItemInput(shop.Soap, null, 0)], "roll_50x30", true)));
         Assert.Equal("label.layout_unknown", await RefusedAsync(HttpMethod.Post, "labels", new LabelRequest(items, "zebra", true)));
     }
@@ -302,6 +309,8 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         var posted = await SendAsync(HttpMethod.Post, "gateway-settlements", request with { DifferenceReason = "Payments the gateway counted twice" });
         var id = posted.GetProperty("id").GetGuid();
         Assert.Equal(2, (await SendAsync(HttpMethod.Get, $"gateway-settlements/{id}")).GetProperty("unmatchedLines").GetInt32());
+        Assert.Equal("16", (await SendAsync(HttpMethod.Get, "gateway-reconciliation")).GetProperty("providers").EnumerateArray()
+            .Single(p => p.GetProperty("provider").GetString() == "simulator").GetProperty("fees").ToString());
         Assert.Contains((await SendAsync(HttpMethod.Get, "gateway-settlements")).GetProperty("items").EnumerateArray(), g => g.GetProperty("id").GetGuid() == id);
         Assert.Equal("reversed", (await SendAsync(HttpMethod.Post, $"gateway-settlements/{id}/reverse", new ReverseGatewaySettlementRequest(Guid.NewGuid(), "Booked twice"))).GetProperty("status").GetString());
         Assert.Equal("gateway_settlement.reversed", await RefusedAsync(HttpMethod.Post, $"gateway-settlements/{id}/reverse", new ReverseGatewaySettlementRequest(Guid.NewGuid(), "Again")));

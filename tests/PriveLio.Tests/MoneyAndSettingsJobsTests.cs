@@ -133,8 +133,9 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
         var low = await Ok("GET", "reports/low-stock");
         Assert.Equal((1, Id(sugar)), (low.GetProperty("belowLevel").GetInt32(), low.GetProperty("rows")[0].GetProperty("productId").GetGuid()));
         Assert.Equal(2, (await Ok("GET", "reports/slow-moving")).GetProperty("neverSold").GetInt32());
+        await Ok("POST", "stock/adjustments", new PostStockAdjustmentRequest(Guid.NewGuid(), AdjustmentKindDto.Decrease, [new(Id(sugar), sugarUnit, 5, null)], "damaged"));
         var inOut = (await Ok("GET", $"reports/stock-in-out?{q}")).GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("productId").GetGuid() == Id(sugar));
-        Assert.Equal((0m, 25m, 25m), (Dec(inOut, "opening"), Dec(inOut, "in"), Dec(inOut, "closing")));
+        Assert.Equal((0m, 25m, 5m, 0m, 20m), (Dec(inOut, "opening"), Dec(inOut, "in"), Dec(inOut, "out"), Dec(inOut, "sold"), Dec(inOut, "closing")));
         Assert.Empty((await Ok("GET", $"reports/stock-in-out?from={today.AddDays(-9):yyyy-MM-dd}&to={today.AddDays(-1):yyyy-MM-dd}")).GetProperty("rows").EnumerateArray());
         foreach (var path in new[] { "brands", "sales-by-title", "sales-by-tender", "sales-by-day", "purchases-by-supplier", "missed-sales",
                      "purchases-by-title", "sales-by-cashier", "discounts" })
@@ -143,7 +144,7 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
             await Ok("GET", $"reports/{path}");
         var pdf = await host.Api.GetByteArrayAsync("reports/daily-sales.pdf");
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
-        Assert.Equal(400, (await StoreHostFixture.RefusalAsync(await host.Api.GetAsync("reports/profit-loss"))).Status);
+        Assert.Equal((400, "request.invalid"), await StoreHostFixture.RefusalAsync(await host.Api.GetAsync("reports/profit-loss")));
     }
 
     [Fact]
@@ -183,6 +184,8 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
             read["expectedVersion"] = version;
             Assert.Equal(version + 1, (await Ok("PUT", "settings/" + section, read)).GetProperty("version").GetInt32());
         }
+        Assert.Equal(["settings.quick_add", "settings.tax_prices"], (await Ok("GET", "settings/history?section=products")).GetProperty("items").EnumerateArray()
+            .Select(h => h.GetProperty("action").GetString()).Where(a => a is "settings.quick_add" or "settings.tax_prices").Distinct().Order());
         Assert.Equal(409, (await No("PUT", "settings/sales", new { maxDiscountPercent = 5, expectedVersion = 1 })).Status);
         var sales = (await Ok("GET", "settings/sales")).GetProperty("version").GetInt32();
         Assert.Equal(422, (await No("PUT", "settings/sales", new { maxDiscountPercent = 150, expectedVersion = sales })).Status);

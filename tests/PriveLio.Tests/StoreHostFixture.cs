@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
@@ -20,6 +21,7 @@ public sealed class StoreHostFixture : WebApplicationFactory<Program>, IAsyncLif
 
     protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
     {
+        builder.UseEnvironment("Production");   // as the real start runs it
         builder.UseSetting("Store:DatabasePath", Path.Combine(_dir, "store.db"));
         builder.UseSetting("Logging:LogLevel:Default", "Warning");
     }

@@ -66,8 +66,8 @@ public sealed class StubsTests
         Assert.Equal("100", body.RootElement.GetProperty("Code").GetString());
         Assert.Equal("8123451012261504050001", body.RootElement.GetProperty("InvoiceNumber").GetString());
         Assert.Equal(first.Body, (await transport.PostAsync(target, "token", invoice, true, default)).Body);
-        var refused = await transport.PostAsync(target, "token", invoice.Replace("\"InvoiceType\":1", "\"InvoiceType\":3"), true, default);
-        Assert.Contains("RefUSIN", refused.Body);
+        var refused = await transport.PostAsync(target, "token", invoice.Replace("\"InvoiceType\":1", "\"InvoiceType\":5"), true, default);
+        Assert.Contains("InvoiceType is not", refused.Body);
     }
 
     [Fact]

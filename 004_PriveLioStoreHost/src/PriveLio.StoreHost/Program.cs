@@ -39,6 +39,8 @@ services.AddPriveLioInfrastructure(new StoreDatabaseOptions
 services.AddPriveLioApplication();
 services.AddStoreOpenApi();
 services.ConfigureHttpJsonOptions(o => ApiJson.CopyTo(o.SerializerOptions));
+// A request we cannot read throws, so CorrelationAndErrors answers it with request.invalid.
+services.Configure<Microsoft.AspNetCore.Routing.RouteHandlerOptions>(o => o.ThrowOnBadRequest = true);
 services.AddHostedService<HeldBillWorker>();
 services.AddHostedService<ImportWorker>();
 services.AddHostedService<SyncWorker>();

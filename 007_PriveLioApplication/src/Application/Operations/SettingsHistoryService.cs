@@ -17,7 +17,7 @@ public sealed class SettingsHistoryService
     [
         ("business", "Business",        ["settings.business", "settings.business_day", "settings.documents", "settings.opening_hours"]),
         ("preset",   "Business type",   ["settings.preset"]),
-        ("products", "Products",        ["settings.barcodes", "settings.item_defaults", "settings.expiry"]),
+        ("products", "Products",        ["settings.barcodes", "settings.item_defaults", "settings.expiry", "settings.quick_add", "settings.tax_prices"]),
         ("buying",   "Stock & buying",  ["settings.buying", "settings.purchase_numbers", "settings.transfers"]),
         ("fbr",      "FBR POS",         ["fiscal.fbr_pos", "fiscal.profile"]),
         ("payments", "Payments",        ["settings.payments", "settings.khata", "settings.statements", "settings.payment_gateways",

@@ -82,11 +82,13 @@ public sealed class LabelService
                 .Select(l => new LabelPrint
                 {
                     Id = Guid.NewGuid(),
+                    TenantId = actor.TenantId,
                     ProductId = l.ProductId,
                     ProductUnitId = l.ProductUnitId,
                     Price = l.RetailPrice ?? 0,
                     WholesalePrice = l.WholesalePrice,
                     Copies = l.Copies,
+                    StaffId = actor.StaffId,
                     PrintedAtUtc = now,
                 })
                 .ToList();

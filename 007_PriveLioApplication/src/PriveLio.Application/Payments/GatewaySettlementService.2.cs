@@ -43,7 +43,7 @@ public sealed partial class GatewaySettlementService
             age,
             settlements.Count,
             settlements.Sum(s => s.Net),
-            settlements.Sum(s => s.Difference),
+            settlements.Sum(s => s.Fee + s.FeeTax),
             settlements.Count(s => s.Difference != 0));
     }
 

@@ -54,10 +54,10 @@ public sealed partial class StockReportService
             if (closing == 0 && moves.Count == 0) continue;
             decimal inn = moves.Where(m => m.QtyBase > 0).Sum(m => m.QtyBase);
             decimal outt = -moves.Where(m => m.QtyBase < 0).Sum(m => m.QtyBase);
-            decimal adjNet = -moves.Where(m => m.Type is MovementType.Adjustment or MovementType.CountAdjustment)
+            decimal sold = -moves.Where(m => m.Type is MovementType.Sale or MovementType.SaleVoid)
                 .Sum(m => m.QtyBase);
             var p = names[pid];
-            rows.Add(new StockInOutRowDto(pid, p.Sku, p.Title, p.Edition, p.Base, closing - (inn - outt), inn, outt, adjNet, closing));
+            rows.Add(new StockInOutRowDto(pid, p.Sku, p.Title, p.Edition, p.Base, closing - (inn - outt), inn, outt, sold, closing));
         }
         rows = rows.OrderBy(r => r.Title).ThenBy(r => r.Sku).ToList();
         return new StockInOutDto(from, to, rows,
