@@ -30,7 +30,7 @@ internal static partial class Snapshot
             printers.Detected.Add(p);
         }
 
-        // Receipt printer (Round 12c): no printer is a complete choice, not a gap, so it leads the list.
+        // Receipt printer: no printer is a complete choice, not a gap, so it leads the list.
         var receipt = new List<ChoiceOption> { new(string.Empty, "No printer: show receipts on screen") };
         receipt.AddRange(detected.Select(p => new ChoiceOption(p.Name, p.Describe())));
         receipt.Add(new ChoiceOption("network", "Network printer (IP address)…"));
@@ -61,7 +61,7 @@ internal static partial class Snapshot
 
     private static bool IsRound10cKey(string key) => key.StartsWith("r10c-", StringComparison.Ordinal);
 
-    /// <summary>Screenshots for Round 10c (Khata, reminders and charges, their Settings cards and the profit report).</summary>
+    /// <summary>Screenshots for the r10c- keys (Khata, reminders and charges, their Settings cards and the profit report).</summary>
     private static async Task<bool> Round10cDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         var handled = await Round10cShowAsync(shell, api, key);
@@ -216,7 +216,7 @@ internal static partial class Snapshot
 
     private static bool IsRound11Key(string key) => key.StartsWith("r11-", StringComparison.Ordinal);
 
-    /// <summary>Screenshots for Round 11: the gateway provider pick, its two account cards and the online tender.</summary>
+    /// <summary>Screenshots for the r11- keys: the gateway provider pick, its two account cards and the online tender.</summary>
     private static async Task<bool> Round11DetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
@@ -301,7 +301,7 @@ internal static partial class Snapshot
     private static bool IsRound12Key(string key) => key.StartsWith("r12-", StringComparison.Ordinal);
 
     /// <summary>
-    /// Screenshots for Round 12.
+    /// Screenshots for the r12- keys.
     /// </summary>
     private static async Task<bool> Round12DetailAsync(ShellViewModel shell, StoreApi api, string key)
     {

@@ -395,7 +395,7 @@ internal static partial class Snapshot
         return posted;
     }
 
-    // Round 8b — printed documents, reports, shifts and stock.
+    // r8b- keys — printed documents, reports, shifts and stock.
 
     static bool IsRound8bKey(string key) => key.StartsWith("r8b-", StringComparison.Ordinal);
 
@@ -459,7 +459,7 @@ internal static partial class Snapshot
         return true;
     }
 
-    // Round 8c — expired password.
+    // r8c- keys — expired password.
 
     static bool IsRound8cKey(string key) =>
         key.StartsWith("r8c-", StringComparison.Ordinal) && key != "r8c-sign-in-reset";
@@ -482,7 +482,7 @@ internal static partial class Snapshot
         return true;
     }
 
-    // Round 9b — cloud connection and sync-health surface.
+    // r9b- keys — cloud connection and sync-health surface.
 
     /// <summary>The r9b keys, except the sign-in-first shot.</summary>
     static bool IsRound9bKey(string key) =>

@@ -11,7 +11,7 @@ namespace PriveLio.Desktop.Dev;
 internal static partial class Snapshot
 {
     /// <summary>
-    /// Round 13b keys: owner cash at a till or into the bank, the owner entries on Expenses, the owner
+    /// r13b- keys: owner cash at a till or into the bank, the owner entries on Expenses, the owner
     /// column of a closed shift, the owner-cash permission on a role, a correcting opening, a return
     /// with two receipts to choose between, a return void, and moving a bill to another supplier.
     /// </summary>
@@ -351,7 +351,7 @@ internal static partial class Snapshot
         or "reports-missed-last-month";
 
     /// <summary>
-    /// Round 6's explanation shots: the neutral-address paragraphs, one saved-printer sample per kind,
+    /// The explanation shots: the neutral-address paragraphs, one saved-printer sample per kind,
     /// a delivery's charges as they print, and the secondary period choices on the reports screen. A
     /// report is captured while the screen settles, so each period is chosen, then waited out and
     /// settled before the screen is read.

@@ -8,7 +8,7 @@ namespace PriveLio.Desktop.Dev;
 static partial class Snapshot
 {
     /// <summary>
-    /// Show a Round-12 screen, or report that the key is not one of them.
+    /// Show an r12- screen, or report that the key is not one of them.
     /// </summary>
     static async Task<bool> Round12ShowAsync(ShellViewModel shell, StoreApi api, string key)
     {
@@ -256,7 +256,7 @@ static partial class Snapshot
 
     static bool IsRound12bKey(string key) => key.StartsWith("r12b-", StringComparison.Ordinal);
 
-    /// <summary>Show a Round-12b screen.</summary>
+    /// <summary>Show an r12b- screen.</summary>
     static async Task<bool> Round12bDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         await shell.NavigateAsync("dashboard");

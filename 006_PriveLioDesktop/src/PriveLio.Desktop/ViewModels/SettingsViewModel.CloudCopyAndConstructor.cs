@@ -13,7 +13,7 @@ namespace PriveLio.Desktop.ViewModels;
 /// </summary>
 public sealed partial class SettingsViewModel : PageViewModel
 {
-    // Backups (ST27C): the backup settings as they sit saved now, so the cloud copy
+    // Backups: the backup settings as they sit saved now, so the cloud copy
     // switch can send them back changed without losing what was set before. None until
     // the backup settings are known.
     private SaveBackupSettingsRequest? SavedBackupRequest()
@@ -197,10 +197,10 @@ public sealed partial class SettingsViewModel : PageViewModel
         _terminal = terminal;
         _crashes = crashes;
 
-        // Money accounts (ST28E).
+        // Money accounts.
         MoneyAccountRows = new ObservableCollection<MoneyAccountRow>();
 
-        // Customer groups (ST29E).
+        // Customer groups.
         CustomerGroupRows = new ObservableCollection<CustomerGroupRow>();
 
         // Late charges on customer credit, and the SMS reminders.
@@ -223,11 +223,11 @@ public sealed partial class SettingsViewModel : PageViewModel
         _smsStateText = "Not set up";
         _smsStateTone = "muted";
 
-        // Per till rules (ST20E).
+        // Per till rules.
         PeopleWithPcRules = new ObservableCollection<PersonPcSummaryRow>();
         StaffForPcRules = new ObservableCollection<StaffSummaryDto>();
 
-        // Backups (ST27C): the cloud copy settings, and the copies on the cloud.
+        // Backups: the cloud copy settings, and the copies on the cloud.
         _cloudKeepCount = "7";
         _cloudKeepDays = "30";
         _cloudCopyErrors = ErrorBag.Empty;
@@ -307,7 +307,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         _preview = [];
         _previewCaption = string.Empty;
 
-        // FBR (ST19).
+        // FBR.
         _fbrPosId = string.Empty;
         _fbrToken = string.Empty;
         _fbrTokenHint = "Paste the token FBR gave for this POS";
@@ -439,7 +439,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         _savedBehaviour = "approve";
         _savedDelay = 4;
 
-        // Held bills (ST23C): the shop's rules, until the shop is read.
+        // Held bills: the shop's rules, until the shop is read.
         _heldSeenBy = "this_counter";
         _heldMax = "5";
         _heldNoteRule = "optional";
@@ -534,7 +534,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         _refuseObviousPins = true;
         _signInErrors = ErrorBag.Empty;
 
-        // What the backups screen's warn-after drop-down offers (ST29A), in days.
+        // What the backups screen's warn-after drop-down offers, in days.
         BackupWarnChoices =
         [
             new NumberChoice(1, "1 day"),
@@ -546,7 +546,7 @@ public sealed partial class SettingsViewModel : PageViewModel
             new NumberChoice(30, "30 days"),
         ];
 
-        // The schedule (ST27A). Defaults until the saved settings arrive.
+        // The schedule. Defaults until the saved settings arrive.
         _backupTime = "21:00";
         _backupTime2 = string.Empty;
         _backupTime3 = string.Empty;

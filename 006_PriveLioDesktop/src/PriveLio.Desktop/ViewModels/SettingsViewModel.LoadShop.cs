@@ -8,7 +8,7 @@ using System.Linq;
 namespace PriveLio.Desktop.ViewModels;
 
 /// <summary>
-/// Settings, shop rules only (sheet 07): Money accounts, Sales, Cash, Alerts. People and the
+/// Settings, shop rules only: Money accounts, Sales, Cash, Alerts. People and the
 /// printer are on their own pages.
 /// </summary>
 public sealed partial class SettingsViewModel : PageViewModel

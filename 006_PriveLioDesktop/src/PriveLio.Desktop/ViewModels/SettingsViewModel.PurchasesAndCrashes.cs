@@ -538,7 +538,7 @@ public sealed partial class SettingsViewModel
                 await RunAsync(async () => LastRestore = await _api.RestoreStatusAsync());
             }
         }
-        // The round-4 sections load last.
+        // The remaining sections load last.
         await PrefetchSectionAsync(section);
     }
 }
