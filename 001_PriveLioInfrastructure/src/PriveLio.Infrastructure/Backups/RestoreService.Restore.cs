@@ -60,5 +60,10 @@ public sealed partial class RestoreService
             _maintenance.Leave();
             throw new DomainException(ex is RestoreException re ? re.Code : "restore.failed", "The restore could not be prepared: " + ex.Message, null);
         }
+        catch
+        {
+            _maintenance.Leave();
+            throw;
+        }
     }
 }
