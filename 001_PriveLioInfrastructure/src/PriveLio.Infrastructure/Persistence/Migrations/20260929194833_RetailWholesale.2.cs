@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PriveLio.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(StoreDbContext))]
-    [Migration("20260929194833_RetailWholesale")]
     public partial class RetailWholesale : Migration
     {
     }
