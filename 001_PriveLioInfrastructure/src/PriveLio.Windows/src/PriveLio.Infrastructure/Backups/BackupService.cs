@@ -190,6 +190,7 @@ public sealed partial class BackupService
             errors["warnAfterDays"] = "Warn after 1 to 30 days.";
 
         string copyTo = string.IsNullOrWhiteSpace(r.CopyTo) ? string.Empty : r.CopyTo.Trim().TrimEnd('\\', '/');
+        if (copyTo.Length == 2 && copyTo[1] == ':') copyTo += Path.DirectorySeparatorChar; // a drive's root keeps its separator
         if (copyTo.Length > 0 && CopyToProblem(copyTo, Folder) is { } problem)
             errors["copyTo"] = problem;
 
