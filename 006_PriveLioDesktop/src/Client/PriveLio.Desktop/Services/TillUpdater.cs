@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json;
 using PriveLio.Contracts.Releases;
 using PriveLio.Contracts.V1;
@@ -81,12 +83,15 @@ public static class TillUpdateApplier
             var staged = JsonSerializer.Deserialize<StagedManifest>(await File.ReadAllTextAsync(Path.Combine(verified, TillUpdatePaths.Manifest)), Json)
                 ?? throw new InvalidDataException("The staged manifest is empty.");
             var manifest = UpdateVerifier.Verify(staged.Signed, ReleaseKeys.Load(), ReleaseVersion.Parse(Installation.AppVersion));
+            var secure = CreateAdminOnlyFolder();
+            File.Copy(installer, Path.Combine(secure, TillUpdatePaths.Installer));
+            installer = Path.Combine(secure, TillUpdatePaths.Installer);
             var matches = false;
             foreach (var file in manifest.Files) matches |= await UpdateVerifier.FileMatchesAsync(installer, file, CancellationToken.None);
             if (!matches)
                 throw new GrantRejectedException("update.file_mismatch", "The staged installer does not match the signed release.");
             new TillUpdateStatus("installing", Installation.AppVersion, manifest.Version, null, DateTime.UtcNow).Write(root);
-            var script = Path.Combine(root, "install.ps1");
+            var script = Path.Combine(secure, "install.ps1");
             await File.WriteAllTextAsync(script,
                 $"$p = Start-Process -FilePath '{installer}' -ArgumentList '/quiet' -Wait -PassThru\n" +
                 $"$s = Get-Content -Raw '{TillUpdatePaths.Status(root)}' | ConvertFrom-Json\n" +
@@ -104,6 +109,18 @@ public static class TillUpdateApplier
             new TillUpdateStatus("failed", Installation.AppVersion, null, e.Message, DateTime.UtcNow).Write(root);
             return 1;
         }
+    }
+
+    private static string CreateAdminOnlyFolder()
+    {
+        var security = new DirectorySecurity();
+        security.SetAccessRuleProtection(true, false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriveLio-update-" + Path.GetRandomFileName());
+        security.CreateDirectory(path);
+        return path;
     }
 
     private static async Task<int> SchtasksAsync(params string[] args)
