@@ -94,7 +94,7 @@ public sealed partial class TenderSettingRow : ObservableObject
                     p.Connected))
                 .ToList()
             : new List<GatewayOption>();
-        TakeOnline = SavedGateway is not null;
+        TakeOnline = SavedGateway is not null && SavedGateway != "off";
         GatewayChoice = GatewayOptions.FirstOrDefault(o => o.Code == SavedGateway)
             ?? GatewayOptions.FirstOrDefault(o => o.IsEnabled);
         OnPropertyChanged(nameof(GatewayOptions));
