@@ -817,7 +817,11 @@ public sealed class StoreApi : PriveLio.Desktop.ViewModels.IRestoreApi, ITillGat
         using var content = new StreamContent(file, 64 * 1024);
         content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         using var response = await SendAsync(
-            t => _http.PostAsync("api/v1/backups/restore/upload?name=" + Q(Path.GetFileName(path)), content, t),
+            async t =>
+            {
+                using var linked = CancellationTokenSource.CreateLinkedTokenSource(t, ct);
+                return await _http.PostAsync("api/v1/backups/restore/upload?name=" + Q(Path.GetFileName(path)), content, linked.Token);
+            },
             TimeSpan.FromMinutes(20));
         return (await response.Content.ReadFromJsonAsync<RestoreUploadDto>(ApiJson.Options, ct))!;
     }
