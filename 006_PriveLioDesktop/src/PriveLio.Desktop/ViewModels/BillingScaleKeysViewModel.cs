@@ -204,7 +204,17 @@ public sealed partial class BillingScaleKeysViewModel : DialogViewModel
 
         var name = $"scale-keys-{scale.ScaleNo}-{DateTime.Now:yyyyMMdd}.pdf";
         var save = saveFile ?? SaveWithDialog;
-        if (save(pdf, name))
+        bool saved;
+        try
+        {
+            saved = save(pdf, name);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Error = "The key sheet could not be saved: " + ex.Message;
+            return;
+        }
+        if (saved)
             notify("Key sheet saved as a PDF. Print it, cut along the lines and put it under the scale's key overlay.",
                 ToastKind.Success, null);
     }
