@@ -1010,7 +1010,7 @@ public sealed partial class PosViewModel : PageViewModel
         var request = Pending;
         if (request is null)
         {
-            if (Lines.Count == 0 || (NeedsManager && !await AskManagerAsync()))
+            if (Lines.Count == 0 || !await ReasonForUnweighedAsync() || (NeedsManager && !await AskManagerAsync()))
             {
                 return;
             }
