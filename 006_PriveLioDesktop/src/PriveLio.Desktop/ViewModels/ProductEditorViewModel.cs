@@ -11,7 +11,7 @@ namespace PriveLio.Desktop.ViewModels;
 public sealed partial class ProductEditorViewModel : DialogViewModel
 {
     private readonly StoreApi _api;
-    private readonly ProductDetailDto? _existing;
+    private ProductDetailDto? _existing;
     private readonly ItemDefaultsDto? _defaults;
 
     // Whether _reorderLevel still shows the store's per-kind default. Once the
@@ -424,6 +424,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
                 }))
                 return null;
             version = after!.Version;
+            _existing = after;
         }
         return version;
     }
