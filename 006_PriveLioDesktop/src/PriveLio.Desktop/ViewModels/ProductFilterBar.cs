@@ -141,9 +141,9 @@ public sealed partial class ProductFilterBar : ObservableObject
     public void Apply(NavLink link)
         => Quietly(() =>
         {
-            Selling = SellingOptions.FirstOrDefault(k => k.Value == link.Arg("selling")) ?? Selling;
-            Stock = StockOptions.FirstOrDefault(k => k.Value == link.Arg("stock")) ?? Stock;
-            Status = StatusOptions.FirstOrDefault(k => k.Value == link.Arg("status")) ?? Status;
+            Selling = SellingOptions.FirstOrDefault(k => k.Value is not null && k.Value == link.Arg("selling")) ?? Selling;
+            Stock = StockOptions.FirstOrDefault(k => k.Value is not null && k.Value == link.Arg("stock")) ?? Stock;
+            Status = StatusOptions.FirstOrDefault(k => k.Value is not null && k.Value == link.Arg("status")) ?? Status;
             _pendingCategory = link.Arg("category") ?? _pendingCategory;
             _pendingBrand = Guid.TryParse(link.Arg("brandId"), out var b) ? b : _pendingBrand;
             _pendingPlace = Guid.TryParse(link.Arg("locationId"), out var p) ? p : _pendingPlace;
