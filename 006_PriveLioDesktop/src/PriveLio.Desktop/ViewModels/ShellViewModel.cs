@@ -167,7 +167,7 @@ public sealed partial class ShellViewModel : ObservableObject
         "pral" => Store.Fiscal.Environment == "sandbox"
             ? (Store.Fiscal.Waiting > 0 ? $"FBR sandbox · {Store.Fiscal.Waiting} not with FBR" : "FBR sandbox")
             : (Store.Fiscal.Waiting > 0 ? $"FBR POS · {Store.Fiscal.Waiting} not with FBR" : "FBR POS"),
-        _ => Store.Fiscal.Mode,
+        _ => Store.Fiscal?.Mode ?? string.Empty,
     };
     public bool ShowLicence => Store.Licence is { State: "grace" or "restricted" or "suspended" };
     public string LicenceText => Store.Licence?.State switch
@@ -290,8 +290,13 @@ public sealed partial class ShellViewModel : ObservableObject
     public async Task InitialiseAsync()
     {
         Versions = _main.Versions;
-        await RefreshStatusAsync();
         _statusTimer.Start();
+        await RefreshStatusAsync();
+        // A refresh that leaves the shell stops the timer; nothing more to show then.
+        if (!_statusTimer.IsEnabled)
+        {
+            return;
+        }
         await NavigateAsync(StartKey(Session.Can, NavSections.SelectMany(s => s.Entries).Select(e => e.Item.Key).ToList()));
         if (Session.CounterReplaced)
         {
