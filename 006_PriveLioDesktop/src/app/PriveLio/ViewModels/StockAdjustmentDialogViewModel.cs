@@ -62,10 +62,11 @@ public sealed partial class StockAdjustmentDialogViewModel : DialogViewModel
                 row.ExpiryDate = l.ExpiryDate is { } d ? d.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture) : string.Empty;
                 row.BatchNo = l.BatchNo ?? string.Empty;
                 Lines.Add(row);
+                await LoadLotsAsync(row);
             }
         });
         Draft = draft;
-        foreach (var p in new[] { nameof(IsDraft), nameof(DraftSavedText), nameof(DraftProblems), nameof(HasDraftProblems), nameof(ShowsExpiry) })
+        foreach (var p in new[] { nameof(IsDraft), nameof(DraftSavedText), nameof(DraftProblems), nameof(HasDraftProblems), nameof(ShowsExpiry), nameof(ShowsLot) })
             OnPropertyChanged(p);
     }
 
