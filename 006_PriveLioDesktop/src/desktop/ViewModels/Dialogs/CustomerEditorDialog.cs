@@ -106,6 +106,7 @@ public sealed partial class CustomerEditorDialogViewModel : DialogViewModel
         Cnic = customer?.Cnic ?? "";
         CreditDays = customer?.CreditDays is { } days ? $"{days}" : "";
         Notes = customer?.Notes ?? "";
+        NoSms = customer?.NoSms ?? false;
     }
 
     partial void OnCreditLimitChanged(string value) => OnPropertyChanged(nameof(LimitHint));
