@@ -155,7 +155,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         Shell.Busy("Saving");
         try
         {
-            await api.PutAsync<object?, object>($"/api/v1/setup/settings/sms/{LateFee.Branch}", new { });
+            await api.PutAsync<object?, object>($"/api/v1/setup/settings/sms/{LateFee.Branch}", View!.Draft!.Read<Dictionary<string, object?>>()!);
             Toast.Show("SMS settings saved.");
         }
         catch (ApiException e) { PutErrors(new() { ["SMS"] = e.UserMessage }); }
