@@ -459,11 +459,11 @@ public sealed partial class LabelDesignerViewModel : DialogViewModel
         var cancel = _pending = new CancellationTokenSource();
         var elements = Snapshot();
         var item = PreviewItem;
-        _ = Task.Run(async () =>
+        _ = ((Func<Task>)(async () =>
         {
             try { await Task.Delay(140, cancel.Token); await RenderAsync(elements, item, cancel.Token); }
             catch (OperationCanceledException) { }
-        });
+        }))();
     }
 
     public Task RenderNowAsync(CancellationToken ct = default)
