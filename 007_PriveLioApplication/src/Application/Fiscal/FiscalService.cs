@@ -426,16 +426,28 @@ public sealed partial class FiscalService
                 "The submission was interrupted; its outcome is unknown. Reconcile before sending again.",
                 FiscalStatus.UnknownOutcome, null, ct);
         }
-        var due = await _db.FiscalDocuments.AsNoTracking()
-            .Where(d => d.Status == FiscalStatus.Pending || d.Status == FiscalStatus.Retrying)
-            .OrderBy(d => d.CreatedAtUtc).Take(100).ToListAsync(ct);
-        var batch = due.Where(d => d.NextAttemptAtUtc is null || d.NextAttemptAtUtc <= now).Take(20).ToList();
         var tried = 0;
-        foreach (var doc in batch)
+        // Documents that wait stay queued without being claimed, so the scan pages past them to reach later ones.
+        for (var skip = 0; tried < 20;)
         {
-            // The breaker is re-checked per document, so an outage mid-batch stops the remaining PRAL sends.
-            if (doc.Mode == FiscalMode.Pral && _circuit.IsOpen(_clock.UtcNow)) continue;
-            if (await SendAsync(doc.Id, atCounter: false, force: false, ct) != Sent.NotClaimed) tried++;
+            var due = await _db.FiscalDocuments.AsNoTracking()
+                .Where(d => d.Status == FiscalStatus.Pending || d.Status == FiscalStatus.Retrying)
+                .Where(d => d.NextAttemptAtUtc == null || d.NextAttemptAtUtc <= now)
+                .OrderBy(d => d.CreatedAtUtc).ThenBy(d => d.Id).Skip(skip).Take(100).ToListAsync(ct);
+            var claimed = 0;
+            foreach (var doc in due)
+            {
+                if (tried >= 20) break;
+                // The breaker is re-checked per document, so an outage mid-batch stops the remaining PRAL sends.
+                if (doc.Mode == FiscalMode.Pral && _circuit.IsOpen(_clock.UtcNow)) continue;
+                if (await SendAsync(doc.Id, atCounter: false, force: false, ct) != Sent.NotClaimed)
+                {
+                    tried++;
+                    claimed++;
+                }
+            }
+            if (due.Count < 100) break;
+            skip += due.Count - claimed;
         }
         return tried;
     }
