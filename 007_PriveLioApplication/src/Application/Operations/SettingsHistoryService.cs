@@ -74,7 +74,7 @@ public sealed class SettingsHistoryService
         }).ToList();
 
         // How many changes each section has — for the section list, so it shows where the news is.
-        var perSection = await Q()
+        var perSection = await _db.AuditEntries.Where(a => a.TenantId == actor.TenantId && AllActions.Contains(a.Action))
             .GroupBy(a => a.Action).Select(g => new { g.Key, Count = g.Count() }).ToListAsync(ct);
         var counts = perSection.GroupBy(c => SectionOf[c.Key].Item1)
             .ToDictionary(g => g.Key, g => g.Sum(c => c.Count));
