@@ -20,11 +20,12 @@ public sealed partial class AnalysisService
         var accounts = await db.Accounts.AsNoTracking().Where(a => a.TenantId == actor.TenantId).ToListAsync(ct);
 
         decimal credit(string code) => lines.Where(l => l.AccountCode == code).Sum(l => l.Credit);
+        decimal debit(string code) => lines.Where(l => l.AccountCode == code).Sum(l => l.Debit);
 
-        decimal revenue        = -credit("4000");
-        decimal promoRevenue   =  credit("4100");
+        decimal revenue        =  credit("4000") - debit("4000");
+        decimal promoRevenue   =  debit("4100") - credit("4100");
         decimal gross          = revenue - promoRevenue;
-        decimal directCosts    = credit("5000") + credit("5050");
+        decimal directCosts    = debit("5000") - credit("5000") + debit("5050") - credit("5050");
         decimal grossProfit    = gross - directCosts;
 
         List<AmountLineDto> otherIncome = accounts.Where(a => a.Type == AccountType.Income && a.Code != "4000" && a.Code != "4100")
