@@ -143,7 +143,9 @@ public sealed partial class ReportService
         {
             var pE = products2[g.Key.ProductId];
 
-            var location = g.First().LocationId;
+            var location = g.Select(r => r.LocationId).Distinct().Count() == 1
+                ? g.First().LocationId
+                : Guid.Empty;
 
             decimal qty = g.Sum(r => r.QtyBase), value = g.Sum(r => r.Value);
             return new StockBalanceDto(
