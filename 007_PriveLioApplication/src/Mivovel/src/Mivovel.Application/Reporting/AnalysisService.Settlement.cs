@@ -50,7 +50,7 @@ public sealed partial class AnalysisService
                     paid.Where(p => p.Tender == t).Select(p => p.PaymentId).Distinct().Count(),
                     gross,
                     refund,
-                    gross - refund);
+                    gross + refund);
             })
             .ToList();
     }
