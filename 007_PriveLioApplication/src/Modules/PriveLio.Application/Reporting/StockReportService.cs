@@ -43,7 +43,7 @@ public sealed partial class StockReportService
         var afterRange = movements.Where(m => m.BusinessDate > to).GroupBy(m => m.ProductId)
             .ToDictionary(g => g.Key, g => g.Sum(m => m.QtyBase));
 
-        var productIds = latest.Keys.Concat(inRange.Select(g => g.Key)).Distinct().ToList();
+        var productIds = latest.Keys.Concat(afterRange.Keys).Concat(inRange.Select(g => g.Key)).Distinct().ToList();
         var names = await ProductNamesAsync(actor.TenantId, productIds, ct);
 
         var rows = new List<StockInOutRowDto>();
