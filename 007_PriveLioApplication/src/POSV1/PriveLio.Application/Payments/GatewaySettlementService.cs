@@ -102,7 +102,7 @@ public sealed partial class GatewaySettlementService(
                 // happens at all, so a wallet's default is what the POS recorded.
                 var gross = orders
                     .Where(i => i.SettlementId == null)
-                    .Sum(i => i.Amount + i.RefundedAmount);
+                    .Sum(i => i.Amount);
                 var refunds = orders.Sum(i => i.RefundedAmount - i.SettledRefundAmount);
                 var sales = gross - refunds;
 
