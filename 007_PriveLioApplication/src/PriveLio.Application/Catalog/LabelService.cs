@@ -86,6 +86,7 @@ public sealed class LabelService
                     ProductId = l.ProductId,
                     ProductUnitId = l.ProductUnitId,
                     Price = l.RetailPrice ?? 0,
+                    RetailPrinted = printsRetail,
                     WholesalePrice = l.WholesalePrice,
                     Copies = l.Copies,
                     StaffId = actor.StaffId,
