@@ -53,6 +53,9 @@ public sealed class PralFiscalAdapter : IFiscalAdapter
             PralEndpoints.For(environment), token,
             submission.PayloadJson, submission.AtCounter, ct);
 
+        if (result is null)
+            throw new FiscalUnreachableException("FBR could not be reached and did not take the invoice.");
+
         return Interpret(result);
     }
 
@@ -110,6 +113,10 @@ public sealed class PralFiscalAdapter : IFiscalAdapter
         // Any other server error: the outcome is unknown.
         if (result.StatusCode >= 500)
             throw new FiscalTimeoutException($"FBR answered HTTP {result.StatusCode}; it may or may not have recorded the invoice.");
+
+        // 401/403: the access token was refused, not the invoice; it was not taken.
+        if (result.StatusCode is 401 or 403)
+            throw new FiscalNotSentException($"FBR refused the access token (HTTP {result.StatusCode}) and did not take the invoice. Check the token under Settings → FBR POS.");
 
         var reason = (body is { } rejected ? Message(rejected, result.StatusCode) : null) ?? $"HTTP {result.StatusCode}";
         // An invoice-level refusal. Resending the same payload cannot succeed.
