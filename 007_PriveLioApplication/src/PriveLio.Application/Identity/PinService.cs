@@ -160,7 +160,7 @@ public sealed class PinService
 
             staff.PinLockouts++;
             staff.PinFailedAttempts = 0;
-            TimeSpan lockTime = TimeSpan.FromMinutes(policy.LockoutMinutes);   // as a password lockout
+            TimeSpan lockTime = TimeSpan.FromMinutes(Math.Min(policy.LockoutMinutes * Math.Pow(2, staff.PinLockouts - 1), TimeSpan.FromDays(1).TotalMinutes));   // doubles with each later lockout, up to a day
             staff.PinLockedUntilUtc = now + lockTime;
             _audit.Record(null, staff.TenantId, "staff.pin_locked", "staff", staff.Id, null,
                 new { name = staff.DisplayName, minutes = (int)lockTime.TotalMinutes },
