@@ -169,7 +169,11 @@ public sealed class ImportService(IStoreDb db, UnitOfWork uow, CommandGuard guar
     {
         if (!actor.Permissions.Contains("catalog.edit") && !actor.Permissions.Contains("parties.edit"))
             actor.Require("catalog.edit");
-        var ids = await db.ImportBatches.AsNoTracking().Where(b => b.TenantId == actor.TenantId)
+        var catalog = actor.Permissions.Contains("catalog.edit");
+        var parties = actor.Permissions.Contains("parties.edit");
+        var ids = await db.ImportBatches.AsNoTracking().Where(b => b.TenantId == actor.TenantId
+                && (catalog && (b.Kind == ImportKind.Products || b.Kind == ImportKind.OpeningStock)
+                    || parties && b.Kind != ImportKind.Products && b.Kind != ImportKind.OpeningStock))
             .OrderByDescending(b => b.CreatedAtUtc).Take(Math.Clamp(take, 1, 100)).Select(b => b.Id).ToListAsync(ct);
         var batches = new List<ImportBatchDto>();
         foreach (var id in ids)
