@@ -160,7 +160,7 @@ public sealed class UpdateService(IStoreDb db, UnitOfWork uow, Audit audit, IUpd
                 new TillInstallerDto(offer.Manifest.Version, offer.File.Name, offer.File.Size, offer.File.Sha256, offer.Signed), Json));
             lock (state.Sync) (state.ReadyPath, state.State, state.Message) = (path, "ready", $"PriveLio {offer.Manifest.Version} is ready to install.");
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or CloudRefusedException or CloudUnreachableException or HttpRequestException)
+        catch (Exception e)
         {
             lock (state.Sync) (state.State, state.Message) = ("failed", e.Message);
         }
