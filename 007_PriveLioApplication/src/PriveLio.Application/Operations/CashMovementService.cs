@@ -372,10 +372,10 @@ public sealed class CashMovementService
 
     /// <summary>
     /// The cash figure a void of this movement reports: its amount when it moved cash, negated for
-    /// owner capital; zero for any other tender.
+    /// owner capital and bank withdrawals; zero for any other tender.
     /// </summary>
     public static decimal CashBackOf(CashMovement m) =>
-        m.Tender == Tender.Cash ? (m.Kind == CashMovementKind.OwnerCapital ? -m.Amount : m.Amount) : 0m;
+        m.Tender == Tender.Cash ? (m.Kind is CashMovementKind.OwnerCapital or CashMovementKind.BankWithdrawal ? -m.Amount : m.Amount) : 0m;
 
     /// <summary>The latest business date the books are closed through; null while nothing is closed.</summary>
     public async Task<PeriodLockDto> PeriodLockAsync(CancellationToken ct) =>
