@@ -413,7 +413,7 @@ public sealed class DraftService
         // Outside the user's own drafts, a user who may use the kind at all is told the
         // draft does not exist rather than that it is someone else's, so knowing another
         // cashier's id gets an attacker nothing (mem:security-audit-product.md).
-        if (d.CreatedBy != actor.StaffId && !SeesAll(actor))
+        if (d.BranchId != actor.BranchId || (d.CreatedBy != actor.StaffId && !SeesAll(actor)))
             throw new NotFoundException("Draft", d.Id);
     }
 
