@@ -171,7 +171,8 @@ public sealed class PartyPaymentService(
                 }
 
                 var shift = await db.Shifts.AsNoTracking()
-                    .SingleOrDefaultAsync(s => s.CounterId == counterId && s.Status == ShiftStatus.Open, ct)
+                    .SingleOrDefaultAsync(s => s.CounterId == counterId && s.TenantId == actor.TenantId
+                        && s.BranchId == actor.BranchId && s.Status == ShiftStatus.Open, ct)
                     ?? throw new DomainException("shift.not_open", "Open a shift on that counter first; cash must pass through a counted drawer.");
                 shiftId = shift.Id;
             }
