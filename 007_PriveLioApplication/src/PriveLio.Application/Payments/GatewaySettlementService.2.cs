@@ -14,7 +14,8 @@ public sealed partial class GatewaySettlementService
     {
         var today = _clock.BusinessDate(_clock.UtcNow);
         var intents = (await _db.PaymentIntents.AsNoTracking()
-                .Where(x => x.TenantId == tenantId && x.Status == PaymentIntentStatus.Paid)
+                .Where(x => x.TenantId == tenantId
+                            && (x.Status == PaymentIntentStatus.Paid || x.Status == PaymentIntentStatus.Refunded))
                 .ToListAsync(ct))
             .Where(x => x.Provider == provider)
             .ToList();
