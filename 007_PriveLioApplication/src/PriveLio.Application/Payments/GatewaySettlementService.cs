@@ -150,6 +150,7 @@ public sealed partial class GatewaySettlementService
             .Where(i => i.TenantId == t && i.Provider == r.Provider && (ids.Contains(i.Id) || (i.ProviderReference != null && refs.Contains(i.ProviderReference))))
             .ToDictionaryAsync(i => i.Id, ct);
         var lines = new List<PlannedLine>();
+        var used = new HashSet<(Guid, bool)>();
         foreach (var (input, lineNo) in r.Lines.Select((l, k) => (l, k + 1)))
         {
             var refund = input.Kind == "refund";
@@ -158,7 +159,8 @@ public sealed partial class GatewaySettlementService
             // A charge already claimed by another settlement, or a refund with nothing left to settle, matches nothing.
             string? note = intent is null ? null
                 : !refund && intent.SettlementId is not null ? "Already settled."
-                : refund && intent.RefundedAmount <= intent.SettledRefundAmount ? "No refund of it is waiting to be settled." : null;
+                : refund && intent.RefundedAmount <= intent.SettledRefundAmount ? "No refund of it is waiting to be settled."
+                : !used.Add((intent.Id, refund)) ? "Already matched to another line." : null;
             if (note is not null) intent = null;
             var expected = intent is null ? 0m : refund ? intent.RefundedAmount - intent.SettledRefundAmount : intent.Amount;
             var clearing = intent is null ? null : intent.GrossAccountCode is { Length: > 0 } g ? g : await LegacyAccountAsync(intent, ct);
