@@ -22,7 +22,8 @@ public static class GatewayWebhookSignature
     public static bool Verify(string? secret, string? timestamp, string? signature, string body, DateTime nowUtc)
     {
         if (timestamp is null || signature is null
-            || !long.TryParse(timestamp, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds))
+            || !long.TryParse(timestamp, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds)
+            || seconds > DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             return false;
         var expected = Encoding.ASCII.GetBytes(Sign(secret!, timestamp, body));
         var given = Encoding.ASCII.GetBytes(signature);
