@@ -221,8 +221,9 @@ public sealed partial class PaymentIntentService
             if (intent.Status == PaymentIntentStatus.Pending)
             {
                 await StartLockedAsync(intent, DigitsOf(r.CustomerPhone), cnicLast6, refuseWhenUnreachable: true, retry: repeated, ct);
+                intent = await LoadAsync(intentId, ct);
             }
-            else if (intent is { Status: PaymentIntentStatus.Failed, FailureCode: "gateway_unreachable" })
+            if (intent is { Status: PaymentIntentStatus.Failed, FailureCode: "gateway_unreachable" })
             {
                 // A gateway that was down when this payment was started: the till is refused and asked again
                 // rather than holding a bill on a payment nobody could have paid.
