@@ -47,7 +47,7 @@ public sealed class AccountsService(IStoreDb db, ILedgerQueries ledger, IClock c
             ? new DrawerCashDto(id, counter.Code, counter.Name, c.Balance)
             : new DrawerCashDto(null, "-", "Not through a drawer", c.Balance))
             // Registered drawers first (the unassigned '-' tile sorts last), then by code.
-            .Where(d => d.CounterId.HasValue).OrderBy(d => !d.CounterId.HasValue)
+            .OrderBy(d => !d.CounterId.HasValue)
             .ThenBy(d => d.Code.Length).ThenBy(d => d.Code, StringComparer.Ordinal)
             .ToList();
         return new ChartOfAccountsDto(businessDate, balances, drawers);
