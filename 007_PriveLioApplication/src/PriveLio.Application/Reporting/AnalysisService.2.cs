@@ -45,7 +45,7 @@ public sealed partial class AnalysisService
         // party, so payments and credits can be told apart.
         var settlements = await db.JournalLines.AsNoTracking()
             .Where(l => l.AccountCode == "2000" && l.PartyId != null)
-            .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId),
+            .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId && e.BusinessDate >= from && e.BusinessDate <= to),
                   l => l.EntryId, e => e.Id,
                   (l, e) => new { PartyId = l.PartyId!.Value, l.Debit, l.Credit })
             .ToListAsync(ct);
