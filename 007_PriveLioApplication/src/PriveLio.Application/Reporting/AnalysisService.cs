@@ -25,12 +25,13 @@ public sealed partial class AnalysisService
             .Select(b => new { b.Id, b.Name })
             .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
 
-        var salesRows = await db.SaleLines.AsNoTracking()
+        var salesRows = (await db.SaleLines.AsNoTracking()
             .Join(db.Sales.AsNoTracking().Where(s => s.Status != SaleStatus.VOIDED),
                 l => l.SaleId, s => s.Id, (l, s) => new { l, s })
-            .Where(x => x.s.BusinessDate >= dayRange.From && x.s.BusinessDate < dayRange.To && BrandIntentPolicy.IsSelfServeSale(x.s))
+            .Where(x => x.s.BusinessDate >= dayRange.From && x.s.BusinessDate < dayRange.To)
             .Join(db.Products.AsNoTracking(), x => x.l.ProductId, p => p.Id, (x, p) => new
             {
+                Sale = x.s,
                 x.l.SaleId,
                 BrandId = x.l.BrandId ?? p.BrandId,
                 x.l.Flavor,
@@ -41,7 +42,9 @@ public sealed partial class AnalysisService
                 Qty = x.l.Qty,
                 COGS = x.l.UnitCost * x.l.Qty
             })
-            .ToListAsync(ct);
+            .ToListAsync(ct))
+            .Where(r => BrandIntentPolicy.IsSelfServeSale(r.Sale))
+            .ToList();
 
         var parsedSum = salesRows.Sum(r => BrandResolver.ResolveWithParsedHint(r.BrandId, r.Name, r.Barcode, r.Sku, r.Flavor).ParsedPriceRupees);
         var revenueByBrand = salesRows.GroupBy(r => BrandResolver.Resolve(r.BrandId, r.Name, r.Barcode, r.Sku, r.Flavor))
@@ -53,7 +56,7 @@ public sealed partial class AnalysisService
         var revenueMoveRows = (await db.StockMovements.AsNoTracking()
             .Where(m => m.CreatedAt >= dayRange.UtcFrom && m.CreatedAt < dayRange.UtcTo && m.RefId != null
                 && m.Type != MovementType.ADJUSTMENT && (m.StoreId == actor.StoreId || m.StoreId == default))
-            .Join(db.ProductBarcodes.AsNoTracking(), m => m.RefId, pb => pb.ProductId, (m, pb) => new { m, pb.Barcode })
+            .Select(m => new { m, Barcode = db.ProductBarcodes.AsNoTracking().Where(pb => pb.ProductId == m.RefId).Select(pb => pb.Barcode).FirstOrDefault() })
             .Join(db.Products.AsNoTracking(), x => x.m.RefId, p => p.Id, (x, p) => new
             {
                 x.m.Type,
@@ -135,7 +138,7 @@ public sealed partial class AnalysisService
             var acc = revByBrand.GetValueOrDefault(brandId);
             acc.Revenue += r.Revenue;
             acc.ClientQty += r.ClientQty;
-            acc.COGS += r.COGS;
+            acc.COGS = (acc.COGS ?? 0m) + r.COGS;
             revByBrand[brandId] = acc;
         }
         foreach (var d in directByBrand)
