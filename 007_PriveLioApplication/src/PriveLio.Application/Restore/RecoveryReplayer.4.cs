@@ -104,7 +104,7 @@ public sealed partial class RecoveryReplayer
                         line.BaseQty, line.Value, MovementType.StateChange, source, each, ct,
                         prefer: lots);
 
-                    await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Sellable, line.BaseQty, line.Value,
+                    await _stock.ReceiveAsync(staff, locationId, product.Id, StockState.Damaged, line.BaseQty, line.Value,
                         MovementType.StateChange, source, each, ct,
                         lots.Count > 0 ? LotPlan.Into(lots, LotRest.NoDate) : LotPlan.NoDate);
                     break;
