@@ -228,7 +228,9 @@ public sealed class MoneyAccountService(IStoreDb db, UnitOfWork uow, Audit audit
         var today = clock.BusinessDate(clock.UtcNow);
         var date = asOfDate ?? today;
 
-        var hasPostings = await db.JournalLines.AsNoTracking().AnyAsync(l => l.AccountCode == account.AccountCode, ct);
+        var hasPostings = await db.JournalLines.AsNoTracking().Where(l => l.AccountCode == account.AccountCode)
+            .Join(db.JournalEntries.AsNoTracking().Where(e => e.TenantId == actor.TenantId), l => l.EntryId, e => e.Id, (l, e) => l.AccountCode)
+            .AnyAsync(ct);
         if (hasPostings && !adjustment) throw new DomainException("money_account.has_postings",
             $"{account.Name} already has postings, so its opening balance cannot be entered or replaced. Record a dated adjustment with a reason instead: it is added to the account's book on its date and nothing already posted changes.",
             new Dictionary<string, object?> { ["adjustment"] = "Send this as an adjustment, with a reason." });
