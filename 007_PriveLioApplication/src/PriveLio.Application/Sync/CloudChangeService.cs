@@ -189,7 +189,10 @@ public sealed class CloudChangeService
                 "cloud_change", record.Id, null, new { record.Subject, record.Summary }, null);
             return true;
         }, ct);
-        return (await ListAsync(actor, null, 200, ct)).Single(c => c.Id == id);
+        var c = await _db.InboundChanges.AsNoTracking().SingleAsync(x => x.Id == id, ct);
+        return new InboundChangeDto(c.Id, c.Sequence, c.Kind, c.Subject ?? string.Empty, c.Summary,
+            c.RequestedBy, c.CreatedAtUtc, c.ReceivedAtUtc, Word(c.Status), c.Detail ?? string.Empty,
+            c.LocalSnapshotJson, c.SettledAtUtc, c.ReportedAtUtc.HasValue);
     }
 
     /// <summary>The store's changes and their outcome, for the inbox and the audit trail (spec
