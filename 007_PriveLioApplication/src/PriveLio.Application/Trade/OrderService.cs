@@ -228,7 +228,7 @@ public sealed class OrderService
             {
                 var line = order.Lines.SingleOrDefault(l => l.Id == input.OrderLineId)
                     ?? throw new DomainException("order.unknown_line", "That line is not on this order.");
-                var taken = Qty.Positive(input.Qty, "quantity") * line.Factor;
+                var taken = (Qty.Positive(input.Qty, "quantity") + picked.Where(p => p.Line == line).Sum(p => p.Qty)) * line.Factor;
                 if (taken > line.OpenBaseQty)
                     throw new DomainException("order.exceeds_open",
                         $"Only {Qty.Format(line.OpenBaseQty / line.Factor)} {line.UnitCode} of '{line.Description}' are still to deliver.",
