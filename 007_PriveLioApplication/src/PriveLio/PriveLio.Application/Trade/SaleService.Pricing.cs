@@ -91,7 +91,7 @@ public sealed partial class SaleService
             ResolvedPrice? Resolve(decimal qty)
                 => fixedPrice ?? product.ResolvePrice(billTier, qty, inclusive, unit.Id);
 
-            input = await MeasureAsync(actor, product, unit, input, input.Measure, Resolve, labels, warnings, ct);
+            input = await MeasureAsync(actor, product, unit, input, input.Measure, Resolve, labels, warnings, forPosting, ct);
             var baseQty = unit.ToBase(input.Qty);
 
             // The bill must state its own discount (§6.9), and a real one is checked against the
@@ -155,7 +155,7 @@ public sealed partial class SaleService
     private async Task<SaleLineInput> MeasureAsync(
         Actor actor, Product product, Domain.Catalog.ProductUnit unit, SaleLineInput input,
         LineMeasureInput? measure, Func<decimal, PriveLio.Domain.Pricing.ResolvedPrice?> resolve,
-        HashSet<string> labelsOnBill, List<string> warnings, CancellationToken ct)
+        HashSet<string> labelsOnBill, List<string> warnings, bool forPosting, CancellationToken ct)
     {
         // Not for this item. The bill still needs its label — to explain a refusal if none came from
         // this counter's scale (§12.2.1) — but the weight on it is none of this line's business.
@@ -192,7 +192,6 @@ public sealed partial class SaleService
                         $"The scale printed “{measure.Raw}”, which this shop never printed (§12.6) — " +
                         "reprint it from the scale, or weigh the item on the bill instead.",
                         new Dictionary<string, object?> { ["raw"] = measure.Raw });
-                labelsOnBill.Add(label.Raw);
 
                 if (Math.Abs(await db.Products.Where(x => x.Id == product.Id)
                         .Select(x => x.ScaleRevision).SingleAsync(ct) - label.Revision) > 1e-9m)
@@ -237,13 +236,17 @@ public sealed partial class SaleService
                     // A manager was asked, and watched: they accepted that what is printing is not the
                     // shop's scale, and that the cashier was being asked about the price and not being
                     // paid for it (§7.9.9), so the drawer and the bill agree.
+                    input = input with { Qty = claim };
                     warnings.Add($"{product.DisplayName}: weighed at {input.Qty} {unit.Name}, agreed by a manager — charged at the shop's price for that weight.");
                     break;
                 }
 
-                // No one was asked, so nothing was agreed. The weight still becomes the line: the
-                // charge is the shop's price for it, set here (§7.9.9) — but the durable reference to
+                // No one was asked, so nothing was agreed. The weight does not become the line: the
+                // sale stops here until a manager accepts it (§7.9.9) — and the durable reference to
                 // the person who has to settle it is the sale they are on.
+                if (forPosting)
+                    throw new DomainException("weight.unconfirmed",
+                        $"{product.DisplayName} is off the bill until a manager accepts the weight the box printed at {claim} {unit.Name}.");
                 warnings.Add($"{product.DisplayName} is off the bill until a manager accepts the weight the box printed at {input.Qty} {unit.Name}.");
                 break;
 
