@@ -276,7 +276,9 @@ public sealed class TransferService
             return transfer.Id;
         }, ct);
 
-        return (await ListAsync(actor, ct, onlyId: id)).Single();
+        TransferDto posted = (await ReadAsync(actor, ct, onlyId: id)).Single();
+        return actor.Can("cost.view") ? posted
+            : posted with { ValueTotal = 0, Lines = [.. posted.Lines.Select(l => l with { Value = 0 })] };
     }
 
     public async Task<IReadOnlyList<TransferDto>> ListAsync(
@@ -285,6 +287,12 @@ public sealed class TransferService
         actor.Require("stock.view");
         actor.Require("cost.view");
 
+        return await ReadAsync(actor, ct, onlyId);
+    }
+
+    private async Task<IReadOnlyList<TransferDto>> ReadAsync(
+        Actor actor, CancellationToken ct, Guid? onlyId)
+    {
         var query = db.StockTransfers.AsNoTracking()
             .Include(t => t.Lines)
             .Where(t => t.TenantId == actor.TenantId);
