@@ -39,7 +39,7 @@ public sealed partial class RecoveryReplayer
             .ToDictionary(g => g.Key, g => g.First().Description);
 
         foreach (var move in moves
-                     .Where(m => m.QtyBase < 0)
+                     .Where(m => m.QtyBase > 0)
                      .OrderBy(m => m.OccurredAtUtc).ThenBy(m => m.Id))
             await _stock.IssueValueAsync(actor, move.LocationId, move.ProductId,
                 move.State, names.GetValueOrDefault(move.ProductId, "?"),
