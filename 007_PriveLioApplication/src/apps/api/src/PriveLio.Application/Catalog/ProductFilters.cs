@@ -25,11 +25,11 @@ internal static class ProductFilters
         var f = filter ?? new ProductFilter(null, null, null, null, null, null, null, null);
         List<KeyValuePair<string, object?>> errors = [];
 
-        if (f.Kind is not null && !Kinds.Contains(f.Kind.Trim().ToLowerInvariant()))
+        if (!string.IsNullOrWhiteSpace(f.Kind) && !Kinds.Contains(f.Kind.Trim().ToLowerInvariant()))
             errors.Add(new("kind", "Choose goods or non-stock."));
-        if (f.Status is not null && !Statuses.Contains(f.Status.Trim().ToLowerInvariant()))
+        if (!string.IsNullOrWhiteSpace(f.Status) && !Statuses.Contains(f.Status.Trim().ToLowerInvariant()))
             errors.Add(new("status", "Choose active or discontinued."));
-        if (f.Stock is not null && !StockChoices.Contains(f.Stock.Trim().ToLowerInvariant()))
+        if (!string.IsNullOrWhiteSpace(f.Stock) && !StockChoices.Contains(f.Stock.Trim().ToLowerInvariant()))
             errors.Add(new("stock", "Choose in, out or low."));
 
         if (errors.Count > 0)
