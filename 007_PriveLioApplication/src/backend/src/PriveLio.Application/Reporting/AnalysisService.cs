@@ -136,7 +136,9 @@ public sealed partial class AnalysisService(
 
         var names = received.Select(r => BrandOf(r.ProductId))
             .Concat(sold.Select(s => BrandOf(s.ProductId)))
+            .Concat(returned.Select(r => BrandOf(r.ProductId)))
             .Concat(sentBack.Select(s => BrandOf(s.ProductId)))
+            .Concat(onHand.Select(o => BrandOf(o.ProductId)))
             .Distinct();
 
         return [.. names.Select(name =>
@@ -184,19 +186,20 @@ public sealed partial class AnalysisService(
                 && (l.AccountId == Account.CashInHand || l.AccountId == postOffice))
             .SumAsync(l => l.Debit - l.Credit, ct);
         var rows = new List<CashBookRowDto>();
+        var running = opening;
         await foreach (var day in DayLedger.DaysAsync(
             db.LedgerLines.Where(l => (l.AccountId == Account.CashInHand || l.AccountId == postOffice)
                 && l.Entry.Date >= from && l.Entry.Date <= to)
                 .Select(l => new { l.Entry.Date, l.Debit, l.Credit, Who = l.Entry.Party.Name }),
             Period.Of(from, to), x => x.Date, x => x.Debit - x.Credit).OrderBy(d => d.Day))
         {
-            opening += day.Net;
+            running += day.Net;
             rows.Add(new(
                 day.Day,
                 [.. day.Parties.Select(p => new CashPartyDto(p.Key ?? "Manual journal", p.Net))],
                 Period.Rows(day.Tenders, t => t.Key.ToString(), t => t.Net),
                 day.Net,
-                opening));
+                running));
         }
         // amount is the signed legacy total, never price * quantity; a liability row
         // is a withdrawal against payables (paying a role), shown signed too.
