@@ -103,18 +103,19 @@ public sealed partial class StockReportService
     {
         var thresholds = await db.V1_ReorderLevels.AsNoTracking()
             .Where(b => b.TenantId == tenantId && b.ReorderLevel != null)
-            .Select(b => new { b.ItemId, Level = b.ReorderLevel!.Value })
+            .Select(b => new { b.ItemId, b.BranchId, Level = b.ReorderLevel!.Value })
             .ToListAsync(ct);
         if (thresholds.Count == 0)
         {
             return 0;
         }
 
-        var levels = thresholds.ToDictionary(t => t.ItemId, t => t.Level);
+        var levels = thresholds.ToDictionary(t => (t.ItemId, t.BranchId), t => t.Level);
+        var itemIds = thresholds.Select(t => t.ItemId).Distinct().ToList();
         var available = await db.V1_ItemStock.AsNoTracking()
-            .Where(s => s.TenantId == tenantId && levels.Keys.Contains(s.ReportingItemId))
+            .Where(s => s.TenantId == tenantId && itemIds.Contains(s.ReportingItemId))
             .ToListAsync(ct);
-        return available.Count(s => levels.TryGetValue(s.ReportingItemId, out var reorder) && s.QuantityAvailable <= reorder);
+        return available.Count(s => levels.TryGetValue((s.ReportingItemId, s.BranchId), out var reorder) && s.QuantityAvailable <= reorder);
     }
 
     /// <summary>Items with batches on hand but no sale in the last <paramref name="days"/> days (default 90).</summary>
