@@ -99,7 +99,7 @@ public sealed partial class StockReportService
                 .ToListAsync(ct);
             // Reverse: IN = -qty, OUT = +qty (al pasado)
             var revMap = movements.GroupBy(m => new { m.ProductId, m.WarehouseId })
-                .ToDictionary(g => g.Key, g => g.Sum(m => m.Type == MovementType.IN ? -m.Qty : m.Qty));
+                .ToDictionary(g => g.Key, g => g.Sum(m => m.Type == MovementType.IN || m.Type == MovementType.COUNT_UP ? -m.Qty : m.Qty));
 
             var warehouses = await db.Warehouses
                 .Where(w => warehouseIds == null || warehouseIds.Count == 0 || warehouseIds.Contains(w.Id))
@@ -229,18 +229,18 @@ public sealed partial class StockReportService
 
         // Último OUT por producto
         var outQ = db.StockMovements.AsNoTracking()
-            .Where(m => m.TenantId == actor.TenantId && m.Type == MovementType.OUT)
+            .Where(m => m.TenantId == actor.TenantId && m.Type == MovementType.OUT &&
+                        (warehouseIds == null || warehouseIds.Count == 0 || warehouseIds.Contains(m.WarehouseId)))
             .GroupBy(m => m.ProductId)
             .Select(g => new { ProductId = g.Key, LastOut = g.Max(m => m.BusinessDate) });
 
         // Stock actual por producto
-        var stockMap = onlyWithStock
-            ? await db.StockBalances.AsNoTracking()
-                .Where(b => b.TenantId == actor.TenantId)
+        var stockMap = await db.StockBalances.AsNoTracking()
+                .Where(b => b.TenantId == actor.TenantId &&
+                            (warehouseIds == null || warehouseIds.Count == 0 || warehouseIds.Contains(b.WarehouseId)))
                 .GroupBy(b => b.ProductId)
                 .Select(g => new { ProductId = g.Key, Qty = g.Sum(b => b.QtyOnHand) })
-                .ToDictionaryAsync(x => x.ProductId, x => x.Qty, ct)
-            : new Dictionary<Guid, decimal>();
+                .ToDictionaryAsync(x => x.ProductId, x => x.Qty, ct);
 
         var joined = from p in products
                      join o in outQ on p.Id equals o.ProductId into outs
@@ -250,19 +250,19 @@ public sealed partial class StockReportService
                      {
                          Product = p,
                          LastOut = o == null ? (DateOnly?)null : o.LastOut,
-                         DaysSince = o == null ? int.MaxValue : DateOnly.FromDateTime(DateTime.UtcNow.AddHours(-6)).DayNumber - o.LastOut.DayNumber,
-                         Stock = stockMap.GetValueOrDefault(p.Id)
+                         DaysSince = o == null ? int.MaxValue : DateOnly.FromDateTime(DateTime.UtcNow.AddHours(-6)).DayNumber - o.LastOut.DayNumber
                      };
 
-        var filtered = onlyWithStock ? joined.Where(x => x.Stock > 0) : joined;
+        var stockIds = stockMap.Where(kv => kv.Value > 0).Select(kv => kv.Key).ToList();
+        var filtered = onlyWithStock ? joined.Where(x => stockIds.Contains(x.Product.Id)) : joined;
 
         var rows = (await filtered.OrderByDescending(x => x.DaysSince).Take(500).ToListAsync(ct)).Select(x => new SlowMovingRow(
             ProductId: x.Product.Id,
             ProductCode: x.Product.Code,
             ProductName: x.Product.Name,
             BaseUnitCode: x.Product.BaseUnitCode,
-            StockNow: x.Stock,
-            Value: x.Stock * x.Product.CostPrice,
+            StockNow: stockMap.GetValueOrDefault(x.Product.Id),
+            Value: stockMap.GetValueOrDefault(x.Product.Id) * x.Product.CostPrice,
             LastOut: x.LastOut?.ToString("yyyy-MM-dd"),
             DaysSince: x.DaysSince,
             LotteryId: x.Product.LotteryId
