@@ -39,10 +39,20 @@ public static class Png
             at += 12 + length;
         }
         var channels = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, _ => 4 };
+        if (width < 0 || height < 0 || ((long)width * channels + 1) * height > Array.MaxLength || (long)width * height * 3 > Array.MaxLength)
+            throw new FormatException("The PNG image is too large.");
         var stride = width * channels;
-        var raw = new byte[(stride + 1) * height];
+        var expected = (stride + 1) * height;
+        using var inflated = new MemoryStream();
         data.Position = 0;
-        using (var z = new ZLibStream(data, CompressionMode.Decompress)) z.ReadExactly(raw);
+        using (var z = new ZLibStream(data, CompressionMode.Decompress))
+        {
+            var chunk = new byte[81920];
+            for (int n; inflated.Length < expected && (n = z.Read(chunk, 0, (int)Math.Min(chunk.Length, expected - inflated.Length))) > 0;)
+                inflated.Write(chunk, 0, n);
+        }
+        if (inflated.Length < expected) throw new FormatException("The PNG file is cut short.");
+        var raw = inflated.GetBuffer();
 
         var pixels = new byte[width * height * 3];
         var previous = new byte[stride];
