@@ -17,7 +17,7 @@ public static class ReceiptLogoRules
         {
             image = Png.Decode(png);
         }
-        catch (Exception e) when (e is FormatException or InvalidDataException or ArgumentException)
+        catch (Exception e) when (e is FormatException or InvalidDataException or ArgumentException or EndOfStreamException or IndexOutOfRangeException)
         {
             problem = "The logo could not be read as a PNG image. Choose the image again.";
             return null;
