@@ -274,4 +274,33 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
         Assert.Equal(404, (await No("POST", $"supplier-returns/{Guid.NewGuid()}/void", new VoidDocumentRequest(Guid.NewGuid(), "wrong supplier"))).Status);
         Assert.Equal(404, (await No("POST", $"purchases/{Guid.NewGuid()}/change-supplier", new ChangePurchaseSupplierRequest(Guid.NewGuid(), Guid.NewGuid(), "wrong supplier"))).Status);
     }
+
+    [Fact]
+    public async Task Settings_history_of_one_section_still_lists_the_other_sections_with_changes()
+    {
+        foreach (var section in new[] { "expiry", "alerts" })
+        {
+            var read = JsonNode.Parse(await host.Api.GetStringAsync("settings/" + section))!.AsObject();
+            read["expectedVersion"] = read["version"]!.GetValue<int>();
+            await Ok("PUT", "settings/" + section, read);
+        }
+        var history = await Ok("GET", "settings/history?section=products");
+        Assert.Contains("alerts", history.GetProperty("sections").EnumerateArray().Select(s => s.GetProperty("key").GetString()));
+    }
+
+    [Fact]
+    public async Task A_logo_whose_palette_is_short_is_refused_as_unreadable()
+    {
+        static byte[] Chunk(string kind, byte[] body) =>
+            [.. new byte[] { 0, 0, 0, (byte)body.Length }, .. System.Text.Encoding.ASCII.GetBytes(kind), .. body, 0, 0, 0, 0];
+        using var idat = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(idat, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
+            z.Write([0, 5]);   // one pixel, colour 5 of a palette of one
+        byte[] png = [137, 80, 78, 71, 13, 10, 26, 10, .. Chunk("IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 3, 0, 0, 0]),
+            .. Chunk("PLTE", [200, 0, 0]), .. Chunk("IDAT", idat.ToArray()), .. Chunk("IEND", [])];
+        var receipt = JsonNode.Parse(await host.Api.GetStringAsync("settings/receipt"))!.AsObject();
+        receipt["expectedVersion"] = receipt["version"]!.GetValue<int>();
+        receipt["logoPng"] = Convert.ToBase64String(png);
+        Assert.Equal((422, "validation.failed"), await No("PUT", "settings/receipt", receipt));
+    }
 }
