@@ -317,4 +317,19 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         var report = await host.Api.GetAsync("gateway-settlements/simulator-report");
         Assert.Equal((422, "gateway_settlement.nothing_to_settle"), await StoreHostFixture.RefusalAsync(report));
     }
+
+    [Fact]
+    public async Task An_accountant_lists_the_imports_of_customers_while_there_are_imports_of_products()
+    {
+        var (_, products) = await ImportAsync(ImportKindDto.Products, "more.csv", "Name,Barcode,Sale price,Unit,Category\nRusk 300g,8964000000069,180,PC,Bakery\n");
+        var (_, customers) = await ImportAsync(ImportKindDto.Customers, "more-khata.csv", "Name,Phone,City\nFaisal Rana,03331234567,Multan\n");
+        await SendAsync(HttpMethod.Post, "staff", new CreateStaffRequest("hina.acc", "Hina", "accountant", "Cash1234word", false));
+        var accountant = host.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { BaseAddress = host.Api.BaseAddress });
+        accountant.DefaultRequestHeaders.Authorization = new("Bearer", (await host.SignInAsync("hina.acc", "Cash1234word")).Token);
+        var r = await accountant.GetAsync("imports?take=30");
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {await r.Content.ReadAsStringAsync()}");
+        var ids = (await r.Content.ReadFromJsonAsync<JsonElement>()).EnumerateArray().Select(b => b.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(customers.GetProperty("id").GetGuid(), ids);
+        Assert.DoesNotContain(products.GetProperty("id").GetGuid(), ids);
+    }
 }
