@@ -285,6 +285,49 @@ public sealed class StoreHostTests(StoreHostFixture host) : IClassFixture<StoreH
 
     static async Task<(int Status, string? Code)> Refused(HttpClient c, string method, string path, object? body = null) =>
         await StoreHostFixture.RefusalAsync(await Raw(c, method, path, body));
+
+    [Fact]
+    public async Task Each_later_pin_lockout_lasts_twice_as_long()
+    {
+        var clock = new LaterClock();
+        await using var fresh = new FreshStore();
+        await using var store = fresh.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<PriveLio.Domain.Common.IClock>(clock)));
+        async Task<(HttpClient Client, Guid Id)> SignIn(string user, string password)
+        {
+            var c = store.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("http://127.0.0.1/api/v1/") });
+            var login = await Send<LoginResponse>(c, "POST", "auth/login", new LoginRequest(user, password, "tests"));
+            c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
+            return (c, login.Staff.Id);
+        }
+        await Send(store.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("http://127.0.0.1/api/v1/") }), "POST", "setup",
+            new SetupRequest("Chaudhry Traders", "Main", "MAIN", "Saddar", "0300", "Counter 1", "owner", "Owner", StoreHostFixture.OwnerPassword));
+        var (owner, ownerId) = await SignIn("owner", StoreHostFixture.OwnerPassword);
+        await Send(owner, "PUT", "me/pin", new SetPinRequest(StoreHostFixture.OwnerPassword, "4826"));
+        await Send(owner, "POST", "staff", new CreateStaffRequest("bilal.cash", "Bilal", "cashier", Pw, false));
+        var (cashier, _) = await SignIn("bilal.cash", Pw);
+        async Task<string> LockOut()
+        {
+            HttpResponseMessage r = null!;
+            for (var i = 0; i < SignInPolicyDto.Default.LockoutTries; i++)
+                r = await Raw(cashier, "POST", "approvals", new CreateApprovalRequest("catalog_quick_add", ["catalog.quick_add"], ownerId, "1111",
+                    QuickAdd: new(Guid.NewGuid(), "8961000000099", "Rooh Afza 800ml", null, 450, "piece", "Beverages")));
+            return await r.Content.ReadAsStringAsync();
+        }
+        var minutes = SignInPolicyDto.Default.LockoutMinutes;
+        Assert.Contains($"locked for {minutes} minutes", await LockOut());
+        clock.Ahead = TimeSpan.FromMinutes(minutes + 1);
+        Assert.Contains($"locked for {2 * minutes} minutes", await LockOut());
+        clock.Ahead += TimeSpan.FromMinutes(2 * minutes + 1);
+        Assert.Contains($"locked for {4 * minutes} minutes", await LockOut());   // doubles, as the sign-in settings tell
+    }
+
+    sealed class LaterClock : PriveLio.Domain.Common.IClock
+    {
+        public TimeSpan Ahead;
+        public DateTime UtcNow => DateTime.UtcNow + Ahead;
+        public DateOnly BusinessDate(DateTime utc) => new PriveLio.Domain.Common.SystemClock().BusinessDate(utc);
+        public DateOnly CalendarDate(DateTime utc) => new PriveLio.Domain.Common.SystemClock().CalendarDate(utc);
+    }
 }
 
 /// <summary>
