@@ -162,7 +162,7 @@ public sealed class CashMovementService
                         "Choose the counter whose drawer the cash goes through.");
                 var counter = counterId.Value;
                 var old = await _db.Shifts.AsNoTracking()
-                    .SingleOrDefaultAsync(s => s.CounterId == counter && s.Status == ShiftStatus.Open, ct);
+                    .SingleOrDefaultAsync(s => s.CounterId == counter && s.BranchId == actor.BranchId && s.Status == ShiftStatus.Open, ct);
                 if (old is null)
                     throw new DomainException("shift.not_open",
                         "Open a shift on that counter first; cash must pass through a counted drawer.");

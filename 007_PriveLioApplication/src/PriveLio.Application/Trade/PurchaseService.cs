@@ -229,7 +229,7 @@ public sealed class PurchaseService
                     {
                         var counterId = r.CounterId ?? throw new DomainException("payment.counter_required", "Choose the counter whose drawer paid the cash.");
                         payShift = (await _db.Shifts.AsNoTracking().SingleOrDefaultAsync(
-                                           s => s.CounterId == counterId && s.Status == ShiftStatus.Open, ct)
+                                           s => s.CounterId == counterId && s.BranchId == actor.BranchId && s.Status == ShiftStatus.Open, ct)
                                        ?? throw new DomainException("shift.not_open", "Open a shift on that counter before paying cash from its drawer."))
                                    .Id;
                     }
@@ -320,7 +320,7 @@ public sealed class PurchaseService
                         var counterId = r.CounterId ?? throw new DomainException("payment.counter_required",
                             "Choose the counter whose drawer paid the cash.");
                         shift ??= (await _db.Shifts.AsNoTracking().SingleOrDefaultAsync(
-                                     s => s.CounterId == counterId && s.Status == ShiftStatus.Open, ct)
+                                     s => s.CounterId == counterId && s.BranchId == actor.BranchId && s.Status == ShiftStatus.Open, ct)
                                  ?? throw new DomainException("shift.not_open",
                                      "Open a shift on that counter before paying cash from its drawer.")).Id;
                         charge.ShiftId = shift;
