@@ -332,4 +332,20 @@ public sealed class DevicesAndPaymentsJobsTests(StoreHostFixture host) : IClassF
         Assert.Contains(customers.GetProperty("id").GetGuid(), ids);
         Assert.DoesNotContain(products.GetProperty("id").GetGuid(), ids);
     }
+
+    [Fact]
+    public async Task Fiscal_an_access_token_fbr_refuses_leaves_the_invoice_to_send_again()
+    {
+        // FBR refusing the access token (HTTP 401): the invoice itself was not taken.
+        var builder = WebApplication.CreateBuilder(["--urls", "http://localhost:8524"]);
+        var refusing = builder.Build();
+        refusing.MapPost("/api/IMSFiscal/GetInvoiceNumberByModel", () => Results.StatusCode(401));
+        await refusing.StartAsync();
+        await using var running = refusing;
+        await FbrPosOnAsync();
+        var id = await CreditNoteAsync();
+        var doc = await SendAsync(HttpMethod.Post, $"fiscal/documents/{id}/send", new { });
+        Assert.Equal("pending", doc.GetProperty("status").GetString());
+        Assert.Contains("access token", doc.GetProperty("lastMessage").GetString());
+    }
 }
