@@ -291,4 +291,32 @@ public sealed class TradeJobsTests(StoreHostFixture host) : IClassFixture<StoreH
         Assert.Empty((await Get("branch-transfers/incoming")).EnumerateArray());
         Assert.Equal("not_found", await Refused($"branch-transfers/incoming/{Guid.NewGuid()}/receive", new ReceiveBranchTransferRequest(Guid.NewGuid(), [], null)));
     }
+
+    [Fact]
+    public async Task A_return_without_bill_shows_in_profit_and_loss_as_a_return_that_gives_back_its_cost()
+    {
+        var (tea, _, _) = await StockedAsync();
+        var counter = await CounterAsync();
+        var today = S(await Get("reports/daily-sales"), "date");
+        var before = await Get($"reports/profit-loss?from={today}&to={today}");
+        await Post("returns/without-bill", new PostReturnWithoutBillRequest(Guid.NewGuid(), counter, null,
+            [new(tea.Id, tea.Unit, 1, null, null, StockStateDto.Sellable)], TenderDto.Cash, "customer brought back"));
+        var after = await Get($"reports/profit-loss?from={today}&to={today}");
+        decimal Moved(string p) => D(after, p) - D(before, p);
+        Assert.Equal((250m, -250m, -200m), (Moved("salesReturns"), Moved("netSales"), Moved("costOfSales")));
+    }
+
+    [Fact]
+    public async Task Purchases_by_supplier_leave_out_what_was_owed_before_the_period()
+    {
+        var (tea, _, _) = await StockedAsync();
+        var today = DateOnly.Parse(S(await Get("reports/daily-sales"), "date")!);
+        var supplier = Id(await Post("suppliers", new SupplierUpsertRequest("Lipton Agency", null, null, null, ReturnWindowDays: 30)));
+        await Post("opening-balances", new PostOpeningBalanceRequest(Guid.NewGuid(), PartyTypeDto.Supplier, supplier, 20000, today.AddDays(-40), "old bill"));
+        await Post("supplier-returns", new PostSupplierReturnRequest(Guid.NewGuid(), supplier,
+            [new(tea.Id, tea.Unit, 1, StockStateDto.Sellable, 200)], "expiring", "RET-9", "agreed by phone"));
+        var row = (await Get($"reports/purchases-by-supplier?from={today:yyyy-MM-dd}&to={today:yyyy-MM-dd}")).GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("supplierId").GetGuid() == supplier);
+        Assert.Equal((200m, 0m), (D(row, "returnClaims"), D(row, "owedNow")));
+    }
 }
