@@ -303,4 +303,14 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
         receipt["logoPng"] = Convert.ToBase64String(png);
         Assert.Equal((422, "validation.failed"), await No("PUT", "settings/receipt", receipt));
     }
+
+    [Fact]
+    public async Task Cash_posted_through_no_drawer_keeps_its_tile_on_the_accounts_page()
+    {
+        var counter = Id(await Ok("POST", "counters", new AddCounterRequest("Counter 7")));
+        var shift = await Ok("POST", "shifts", new OpenShiftRequest(counter, 1000));
+        await Ok("POST", $"shifts/{Id(shift)}/close", new CloseShiftRequest(1100, null, "over"));
+        var drawers = (await Ok("GET", "accounting/accounts")).GetProperty("drawers").EnumerateArray().ToList();
+        Assert.Equal("-", drawers[^1].GetProperty("code").GetString());
+    }
 }
