@@ -319,4 +319,16 @@ public sealed class TradeJobsTests(StoreHostFixture host) : IClassFixture<StoreH
             .Single(r => r.GetProperty("supplierId").GetGuid() == supplier);
         Assert.Equal((200m, 0m), (D(row, "returnClaims"), D(row, "owedNow")));
     }
+
+    [Fact]
+    public async Task An_order_line_named_twice_in_one_delivery_cannot_take_more_than_is_open()
+    {
+        var (tea, _, _) = await StockedAsync();
+        var counter = await CounterAsync();
+        var customer = Id(await Post("customers", new CustomerUpsertRequest("Imran Butt", "03001112233", null, "individual", PriceTierDto.Retail, null)));
+        var order = await Post("orders", new CreateOrderRequest(Guid.NewGuid(), customer, [new(tea.Id, tea.Unit, 3)], null, "party"));
+        var line = order.GetProperty("lines").EnumerateArray().Select(Id).Single();
+        Assert.Equal("order.exceeds_open", await Refused($"orders/{Id(order)}/deliveries", new DeliverOrderRequest(Guid.NewGuid(), counter,
+            [new(line, 2), new(line, 2)], [new(TenderDto.Cash, 1000, "")], 1000)));
+    }
 }
