@@ -162,7 +162,7 @@ public sealed class CashMovementService
                         "Choose the counter whose drawer the cash goes through.");
                 var counter = counterId.Value;
                 var old = await _db.Shifts.AsNoTracking()
-                    .SingleOrDefaultAsync(s => s.CounterId == counter && s.Status == ShiftStatus.Open, ct);
+                    .SingleOrDefaultAsync(s => s.CounterId == counter && s.BranchId == actor.BranchId && s.Status == ShiftStatus.Open, ct);
                 if (old is null)
                     throw new DomainException("shift.not_open",
                         "Open a shift on that counter first; cash must pass through a counted drawer.");
@@ -372,10 +372,10 @@ public sealed class CashMovementService
 
     /// <summary>
     /// The cash figure a void of this movement reports: its amount when it moved cash, negated for
-    /// owner capital; zero for any other tender.
+    /// owner capital and bank withdrawals; zero for any other tender.
     /// </summary>
     public static decimal CashBackOf(CashMovement m) =>
-        m.Tender == Tender.Cash ? (m.Kind == CashMovementKind.OwnerCapital ? -m.Amount : m.Amount) : 0m;
+        m.Tender == Tender.Cash ? (m.Kind is CashMovementKind.OwnerCapital or CashMovementKind.BankWithdrawal ? -m.Amount : m.Amount) : 0m;
 
     /// <summary>The latest business date the books are closed through; null while nothing is closed.</summary>
     public async Task<PeriodLockDto> PeriodLockAsync(CancellationToken ct) =>
