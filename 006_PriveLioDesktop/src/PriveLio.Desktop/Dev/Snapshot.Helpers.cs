@@ -44,7 +44,7 @@ internal static partial class Snapshot
         }
     }
 
-    private static readonly string[] Round12cKeys =
+    private static readonly string[] PcRoleKeys =
     [
         // Which computer this is: role, then one card per way of deciding it,
         // then the two ways of going back.
@@ -263,13 +263,13 @@ internal static partial class Snapshot
                 return true;
             case "sign-in-expired":
                 main.ShowLogin("Demo General Store (synthetic data)");
-                return Round4BeforeSignIn(main, key);
+                return ExpiredPasswordBeforeSignIn(main, key);
             case "r8c-sign-in-reset":
                 main.ShowLogin("Demo General Store (synthetic data)");
-                return Round8cBeforeSignIn(main, key);
+                return PasswordResetBeforeSignIn(main, key);
             case "r9b-sign-in-first":
                 main.ShowLogin("Demo General Store (synthetic data)");
-                return Round9bBeforeSignIn(main, key);
+                return FirstSignInBeforeSignIn(main, key);
             case "join-sample":
                 main.ShowJoin();
                 if (main.Screen is JoinStoreViewModel join)

@@ -59,12 +59,12 @@ internal static partial class Snapshot
         printers.SampleLabelPrinters(detected);
     }
 
-    private static bool IsRound10cKey(string key) => key.StartsWith("r10c-", StringComparison.Ordinal);
+    private static bool IsGroupsAndRemindersKey(string key) => key.StartsWith("r10c-", StringComparison.Ordinal);
 
     /// <summary>Screenshots for the r10c- keys (Khata, reminders and charges, their Settings cards and the profit report).</summary>
-    private static async Task<bool> Round10cDetailAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> GroupsAndRemindersDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
-        var handled = await Round10cShowAsync(shell, api, key);
+        var handled = await GroupsAndRemindersShowAsync(shell, api, key);
         if (handled)
         {
             SampleConnected(shell);
@@ -73,7 +73,7 @@ internal static partial class Snapshot
         return handled;
     }
 
-    private static async Task<bool> Round10cShowAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> GroupsAndRemindersShowAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -214,10 +214,10 @@ internal static partial class Snapshot
         }
     }
 
-    private static bool IsRound11Key(string key) => key.StartsWith("r11-", StringComparison.Ordinal);
+    private static bool IsOnlinePaymentKey(string key) => key.StartsWith("r11-", StringComparison.Ordinal);
 
     /// <summary>Screenshots for the r11- keys: the gateway provider pick, its two account cards and the online tender.</summary>
-    private static async Task<bool> Round11DetailAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> OnlinePaymentDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -298,14 +298,14 @@ internal static partial class Snapshot
             settings.Version, null, null));
     }
 
-    private static bool IsRound12Key(string key) => key.StartsWith("r12-", StringComparison.Ordinal);
+    private static bool IsStockLotsKey(string key) => key.StartsWith("r12-", StringComparison.Ordinal);
 
     /// <summary>
     /// Screenshots for the r12- keys.
     /// </summary>
-    private static async Task<bool> Round12DetailAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> StockLotsDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
-        var handled = await Round12ShowAsync(shell, api, key);
+        var handled = await StockLotsShowAsync(shell, api, key);
         if (handled)
         {
             SampleConnected(shell);

@@ -6,7 +6,7 @@ namespace PriveLio.Desktop.Dev;
 
 internal static partial class Snapshot
 {
-    private static async Task<bool> Round8DetailAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> LotsAndQuickAddDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -397,12 +397,12 @@ internal static partial class Snapshot
 
     // r8b- keys — printed documents, reports, shifts and stock.
 
-    static bool IsRound8bKey(string key) => key.StartsWith("r8b-", StringComparison.Ordinal);
+    static bool IsDocumentsAndReportsKey(string key) => key.StartsWith("r8b-", StringComparison.Ordinal);
 
     /// <summary>
     /// Returns false for a key it does not own.
     /// </summary>
-    static async Task<bool> Round8bDetailAsync(ShellViewModel shell, StoreApi api, string key)
+    static async Task<bool> DocumentsAndReportsDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -461,14 +461,14 @@ internal static partial class Snapshot
 
     // r8c- keys — expired password.
 
-    static bool IsRound8cKey(string key) =>
+    static bool IsStaffAndCloudCopyKey(string key) =>
         key.StartsWith("r8c-", StringComparison.Ordinal) && key != "r8c-sign-in-reset";
 
     /// <summary>
     /// The sign-in-reset shot shows signed-out UI, so it sets the login form by hand and the
     /// snapshot can render without a session.
     /// </summary>
-    static bool Round8cBeforeSignIn(MainViewModel main, string key)
+    static bool PasswordResetBeforeSignIn(MainViewModel main, string key)
     {
         if (key != "r8c-sign-in-reset" || main.Screen is not LoginViewModel login)
         {
@@ -485,7 +485,7 @@ internal static partial class Snapshot
     // r9b- keys — cloud connection and sync-health surface.
 
     /// <summary>The r9b keys, except the sign-in-first shot.</summary>
-    static bool IsRound9bKey(string key) =>
+    static bool IsItemsAndSyncKey(string key) =>
         key.StartsWith("r9b-", StringComparison.Ordinal) && key != "r9b-sign-in-first";
 
     /// <summary>
@@ -508,9 +508,9 @@ internal static partial class Snapshot
         _afterShotAsync = shell.RefreshStatusAsync;
     }
 
-    static async Task<bool> Round9bDetailAsync(ShellViewModel shell, StoreApi api, string key)
+    static async Task<bool> ItemsAndSyncDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
-        var handled = await Round9bShowAsync(shell, api, key);
+        var handled = await ItemsAndSyncShowAsync(shell, api, key);
         if (handled && key is not ("r9b-sync-hours" or "r9b-sync-paused-until"))
         {
             SampleConnected(shell);

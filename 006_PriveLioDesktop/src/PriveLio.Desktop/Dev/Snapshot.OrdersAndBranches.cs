@@ -57,14 +57,14 @@ internal static partial class Snapshot
         printers.Hide(_ => false);
     }
 
-    /// <summary>Keys for the screens that <see cref="Round7DetailAsync"/> opens itself, because none of them is a nav button.</summary>
-    private static bool IsRound7Key(string? key) => key is
+    /// <summary>Keys for the screens that <see cref="OrdersAndBranchesDetailAsync"/> opens itself, because none of them is a nav button.</summary>
+    private static bool IsOrdersAndBranchesKey(string? key) => key is
         "staff-add-till-sample" or "staff-till-paired-sample"
         or "settings-backups-neutral" or "branch-send-sample" or "branch-send-post" or "branch-arriving"
         or "branch-receive-post" or "transfer-sent-detail" or "expense-sample"
         or "order-handover" or "order-detail" or "order-pay-from-advance" or "order-seed" or "settings-backups-neutral-schedule";
 
-    private static async Task<bool> Round7DetailAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> OrdersAndBranchesDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -436,5 +436,5 @@ internal static partial class Snapshot
             "Monthly groceries, collected over the week (demo)", null));
     }
 
-    private static bool IsRound8Key(string key) => key.StartsWith("r8-", StringComparison.Ordinal);
+    private static bool IsLotsAndQuickAddKey(string key) => key.StartsWith("r8-", StringComparison.Ordinal);
 }

@@ -15,7 +15,7 @@ internal static partial class Snapshot
     /// column of a closed shift, the owner-cash permission on a role, a correcting opening, a return
     /// with two receipts to choose between, a return void, and moving a bill to another supplier.
     /// </summary>
-    private static async Task<bool> Round13bShowAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> OwnerCashShowAsync(ShellViewModel shell, StoreApi api, string key)
     {
         // The store is read once for every scene: its counters and its money accounts.
         var store = await api.StoreAsync();
@@ -33,7 +33,7 @@ internal static partial class Snapshot
                 if (key == "r13b-owner-cash")
                 {
                     ownerCash.Amount = "2000";              // a drawing from the till
-                    ownerCash.Notes = Round13bNote;
+                    ownerCash.Notes = OwnerCashNote;
                 }
                 else
                 {
@@ -58,7 +58,7 @@ internal static partial class Snapshot
                         .FirstOrDefault(a => a is not null && a.Kind == MoneyAccountKindDto.Bank && a.IsMain);
 
                     await api.PostOwnerCashAsync(new PostOwnerCashRequest(Guid.NewGuid(), "drawing",
-                        2000m, store.Counters[0].Id, null, null, Round13bNote));
+                        2000m, store.Counters[0].Id, null, null, OwnerCashNote));
                     await api.PostOwnerCashAsync(new PostOwnerCashRequest(Guid.NewGuid(), "capital",
                         25000m, null, bank?.Id, "Deposit slip 7 (demo)",
                         "Capital for the Eid stock (demo)"));
@@ -292,7 +292,7 @@ internal static partial class Snapshot
             new CloseShiftRequest(current.OpeningFloat - 1500m + 3000m, null,
                 "Counted at the close (demo)"));
     }
-    private static bool IsRound3Key(string key) => key is
+    private static bool IsBuyingAndBusinessKey(string key) => key is
         "settings-products" or "settings-products-new" or "settings-business-day"
         or "settings-products-expiry" or "settings-buying" or "settings-buying-numbers"
         or "settings-buying-transfers" or "settings-documents" or "pos-expiry-warning"
@@ -309,7 +309,7 @@ internal static partial class Snapshot
         }).ToList();
         return new OpeningHoursDto(true, days, 1);
     }
-    private static bool IsRound4Key(string key) => key is
+    private static bool IsSyncAndSecurityKey(string key) => key is
         "round4-seed" or "sync-paused" or "sync-unpair" or "settings-search"
         or "settings-sign-in" or "settings-backups" or "settings-history"
         or "settings-display" or "settings-pc-access"
@@ -331,7 +331,7 @@ internal static partial class Snapshot
             PausedAtUtc = DateTime.UtcNow.AddMinutes(-40),
             PausedBy = "Owner"
         };
-    private static bool Round4BeforeSignIn(MainViewModel main, string key)
+    private static bool ExpiredPasswordBeforeSignIn(MainViewModel main, string key)
     {
         // The expired sign-in needs a user whose password actually has a date, so the demo's
         // cashier is named instead of sending an empty username on to be refused.
@@ -345,7 +345,7 @@ internal static partial class Snapshot
         }
         return false;
     }
-    private static bool IsRound6Key(string key) => key is
+    private static bool IsExplanationKey(string key) => key is
         "sync-neutral" or "plan-neutral" or "settings-printers-sample" or "purchase-charges-posted"
         or "reports-daily-yesterday" or "reports-profit-last-month" or "reports-titles-last-month"
         or "reports-missed-last-month";
@@ -356,7 +356,7 @@ internal static partial class Snapshot
     /// report is captured while the screen settles, so each period is chosen, then waited out and
     /// settled before the screen is read.
     /// </summary>
-    private static async Task<bool> Round6DetailAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> ExplanationDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {

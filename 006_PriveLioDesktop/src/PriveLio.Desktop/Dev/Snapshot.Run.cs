@@ -71,10 +71,10 @@ internal static partial class Snapshot
             }
 
             var only = ArgAfter(args, "--only");
-            if (IsRound12cKey(only))
+            if (IsPcRoleKey(only))
             {
                 var key = only!;
-                host.Content = await Round12cScreenAsync(services, main, key);
+                host.Content = await PcRoleScreenAsync(services, main, key);
                 await ShootAsync(window, sizes, outDir, ArgAfter(args, "--name") ?? key);
                 return 0;
             }

@@ -10,7 +10,7 @@ namespace PriveLio.Desktop.Dev;
 
 internal static partial class Snapshot
 {
-    private static async Task<bool> Round9bShowAsync(ShellViewModel shell, StoreApi api, string key)
+    private static async Task<bool> ItemsAndSyncShowAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -162,7 +162,7 @@ internal static partial class Snapshot
         }
     }
 
-    private static bool Round9bBeforeSignIn(MainViewModel main, string key)
+    private static bool FirstSignInBeforeSignIn(MainViewModel main, string key)
     {
         if (key != "r9b-sign-in-first" || main.Screen is not LoginViewModel login)
         {
@@ -291,65 +291,65 @@ internal static partial class Snapshot
                 {
                     return PrintingDetailAsync(shell, key);
                 }
-                if (IsRound3Key(key))
+                if (IsBuyingAndBusinessKey(key))
                 {
-                    return Round3DetailAsync(shell, api, key);
+                    return BuyingAndBusinessDetailAsync(shell, api, key);
                 }
-                if (IsRound4Key(key))
+                if (IsSyncAndSecurityKey(key))
                 {
-                    return Round4DetailAsync(shell, api, key);
+                    return SyncAndSecurityDetailAsync(shell, api, key);
                 }
                 if (IsInheritanceKey(key))
                 {
                     return InheritanceDetailAsync(shell, api, key);
                 }
-                if (IsRound6Key(key))
+                if (IsExplanationKey(key))
                 {
-                    return Round6DetailAsync(shell, api, key);
+                    return ExplanationDetailAsync(shell, api, key);
                 }
-                if (IsRound7Key(key))
+                if (IsOrdersAndBranchesKey(key))
                 {
-                    return Round7DetailAsync(shell, api, key);
+                    return OrdersAndBranchesDetailAsync(shell, api, key);
                 }
-                if (IsRound8Key(key))
+                if (IsLotsAndQuickAddKey(key))
                 {
-                    return Round8DetailAsync(shell, api, key);
+                    return LotsAndQuickAddDetailAsync(shell, api, key);
                 }
-                if (IsRound8bKey(key))
+                if (IsDocumentsAndReportsKey(key))
                 {
-                    return Round8bDetailAsync(shell, api, key);
+                    return DocumentsAndReportsDetailAsync(shell, api, key);
                 }
-                if (IsRound8cKey(key))
+                if (IsStaffAndCloudCopyKey(key))
                 {
-                    return Round8cDetailAsync(shell, api, key);
+                    return StaffAndCloudCopyDetailAsync(shell, api, key);
                 }
-                if (IsRound9bKey(key))
+                if (IsItemsAndSyncKey(key))
                 {
-                    return Round9bDetailAsync(shell, api, key);
+                    return ItemsAndSyncDetailAsync(shell, api, key);
                 }
-                if (IsRound10aKey(key))
+                if (IsLabelsKey(key))
                 {
-                    return Round10aDetailAsync(shell, api, key);
+                    return LabelsDetailAsync(shell, api, key);
                 }
-                if (IsRound10cKey(key))
+                if (IsGroupsAndRemindersKey(key))
                 {
-                    return Round10cDetailAsync(shell, api, key);
+                    return GroupsAndRemindersDetailAsync(shell, api, key);
                 }
-                if (IsRound11Key(key))
+                if (IsOnlinePaymentKey(key))
                 {
-                    return Round11DetailAsync(shell, api, key);
+                    return OnlinePaymentDetailAsync(shell, api, key);
                 }
-                if (IsRound12Key(key))
+                if (IsStockLotsKey(key))
                 {
-                    return Round12DetailAsync(shell, api, key);
+                    return StockLotsDetailAsync(shell, api, key);
                 }
-                if (IsRound12bKey(key))
+                if (IsRestoreFinishKey(key))
                 {
-                    return Round12bDetailAsync(shell, api, key);
+                    return RestoreFinishDetailAsync(shell, api, key);
                 }
-                if (IsRound13bKey(key))
+                if (IsOwnerCashKey(key))
                 {
-                    return Round13bDetailAsync(shell, api, key);
+                    return OwnerCashDetailAsync(shell, api, key);
                 }
                 if (IsInventoryGuideKey(key))
                 {

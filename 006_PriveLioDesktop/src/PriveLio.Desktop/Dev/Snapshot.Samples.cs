@@ -25,9 +25,9 @@ internal static partial class Snapshot
     private const string SampleSandboxUrl = "https://sandbox.gateway.example/";
     private const string QuickAddSampleCode = "8964000009987";
     private const string CartonSampleCode = "18964000009984";
-    private const string Round12Sheet = "Dairy shelf count (demo)";
+    private const string DairyCountSheet = "Dairy shelf count (demo)";
     private const string CountByLotSheet = "Count by lot (demo)";
-    private const string Round13bNote = "Owner's cash (demo)";
+    private const string OwnerCashNote = "Owner's cash (demo)";
     private const string NeutralCloud = "https://cloud.privelio.example/";
     private const string NeutralBackupFolder = @"D:\PriveLio\Backups";
     private const string NeutralCopyFolder = @"E:\PriveLio copy";
@@ -53,18 +53,18 @@ internal static partial class Snapshot
         await BackOfficeP3DetailAsync(shell, api, key) || await ShopSettingsDetailAsync(shell, api, key)
         || (shell.Page is SettingsViewModel && await SnapshotTabAsync(api, shell, key));
 
-    private static bool IsRound10aKey(string key) => key.StartsWith("r10a-", StringComparison.Ordinal);
+    private static bool IsLabelsKey(string key) => key.StartsWith("r10a-", StringComparison.Ordinal);
 
-    private static Task<bool> Round10aDetailAsync(ShellViewModel shell, StoreApi api, string key) => RunLabelsAsync(key, shell, api);
+    private static Task<bool> LabelsDetailAsync(ShellViewModel shell, StoreApi api, string key) => RunLabelsAsync(key, shell, api);
 
     private static Task<bool> KhataDetailAsync(ShellViewModel shell, StoreApi api, string key) => ApplyAsync(key, shell, api);
 
-    private static Task<bool> Round3DetailAsync(ShellViewModel shell, StoreApi api, string key) =>
+    private static Task<bool> BuyingAndBusinessDetailAsync(ShellViewModel shell, StoreApi api, string key) =>
         ApplyAsync(Application.Current.Windows.OfType<Window>().Last(), key, api, shell);
 
-    private static Task<bool> Round4DetailAsync(ShellViewModel shell, StoreApi api, string key) => RunAsync(key, shell, api);
+    private static Task<bool> SyncAndSecurityDetailAsync(ShellViewModel shell, StoreApi api, string key) => RunAsync(key, shell, api);
 
-    private static Task<bool> Round8cDetailAsync(ShellViewModel shell, StoreApi api, string key) => TryCaptureAsync(key, shell, api);
+    private static Task<bool> StaffAndCloudCopyDetailAsync(ShellViewModel shell, StoreApi api, string key) => TryCaptureAsync(key, shell, api);
 
     /// <summary>Opens the first row of a list page as a click on it does; false when the page has none.</summary>
     private static async Task<bool> OpenDetailAsync(PageViewModel? page)

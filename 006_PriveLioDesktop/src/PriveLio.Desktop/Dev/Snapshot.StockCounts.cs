@@ -10,7 +10,7 @@ static partial class Snapshot
     /// <summary>
     /// Show an r12- screen, or report that the key is not one of them.
     /// </summary>
-    static async Task<bool> Round12ShowAsync(ShellViewModel shell, StoreApi api, string key)
+    static async Task<bool> StockLotsShowAsync(ShellViewModel shell, StoreApi api, string key)
     {
         switch (key)
         {
@@ -97,8 +97,8 @@ static partial class Snapshot
             case "r12-count-post-lots":
             case "r12-count-counted-at":
                 var sheet = (await api.StockCountsAsync()).FirstOrDefault(c =>
-                    c.Name == Round12Sheet && c.Status == "counting")
-                    ?? await api.CreateStockCountAsync(new CreateStockCountRequest(Round12Sheet, "dairy", []));
+                    c.Name == DairyCountSheet && c.Status == "counting")
+                    ?? await api.CreateStockCountAsync(new CreateStockCountRequest(DairyCountSheet, "dairy", []));
                 if (key == "r12-count-post-lots")
                 {
                     sheet = await CountLotsForPictureAsync(api, sheet);
@@ -254,10 +254,10 @@ static partial class Snapshot
             new RecordStockCountRequest(entries, sheet.Version));
     }
 
-    static bool IsRound12bKey(string key) => key.StartsWith("r12b-", StringComparison.Ordinal);
+    static bool IsRestoreFinishKey(string key) => key.StartsWith("r12b-", StringComparison.Ordinal);
 
     /// <summary>Show an r12b- screen.</summary>
-    static async Task<bool> Round12bDetailAsync(ShellViewModel shell, StoreApi api, string key)
+    static async Task<bool> RestoreFinishDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
         await shell.NavigateAsync("dashboard");
         await SettleAsync(shell);
@@ -318,10 +318,10 @@ static partial class Snapshot
         return true;
     }
 
-    static bool IsRound12cKey(string key) => key is not null
-        && Round12cKeys.Contains(key);
+    static bool IsPcRoleKey(string key) => key is not null
+        && PcRoleKeys.Contains(key);
 
-    static async Task<object?> Round12cScreenAsync(IServiceProvider services, MainViewModel main, string key)
+    static async Task<object?> PcRoleScreenAsync(IServiceProvider services, MainViewModel main, string key)
     {
         if (key.StartsWith("till-connect", StringComparison.Ordinal))
         {
@@ -376,11 +376,11 @@ static partial class Snapshot
         return screen;
     }
 
-    static bool IsRound13bKey(string key) => key.StartsWith("r13b-", StringComparison.Ordinal);
+    static bool IsOwnerCashKey(string key) => key.StartsWith("r13b-", StringComparison.Ordinal);
 
-    static async Task<bool> Round13bDetailAsync(ShellViewModel shell, StoreApi api, string key)
+    static async Task<bool> OwnerCashDetailAsync(ShellViewModel shell, StoreApi api, string key)
     {
-        var ok = await Round13bShowAsync(shell, api, key);
+        var ok = await OwnerCashShowAsync(shell, api, key);
         if (ok)
         {
             SampleConnected(shell);
