@@ -54,7 +54,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     /// Fills the Payments and Alerts sections with what the shell already knows, then reloads them
     /// from the store server where it offers them.
     /// </summary>
-    private async Task LoadRound10cAsync(string section)
+    private async Task LoadLateChargesAndSmsAsync(string section)
     {
         var store = _session.Store;
         if (section == "payments")

@@ -62,7 +62,7 @@ public sealed partial class SettingsViewModel : PageViewModel
                 break;
         }
         // Reference groups, for the per-group opt-in picker (the Rules tab handles its own).
-        await LoadRound10cAsync(section);
+        await LoadLateChargesAndSmsAsync(section);
     }
 
     /// <summary>

@@ -156,7 +156,7 @@ public sealed partial class SettingsViewModel
     // The settings from the store payload are shown at once; where the
     // store server holds these settings, they are then read again from
     // it. A failed refresh keeps what is on screen.
-    private async Task LoadRound3Async(string section)
+    private async Task LoadProductsBuyingAndBusinessAsync(string section)
     {
         var store = _session.Store;
         switch (section)
@@ -516,7 +516,7 @@ public sealed partial class SettingsViewModel
         }
         else if (section is "business" or "products" or "buying" && CanConfigure)
         {
-            await LoadRound3Async(section);
+            await LoadProductsBuyingAndBusinessAsync(section);
         }
         else if (section == "scales" && CanConfigure)
         {

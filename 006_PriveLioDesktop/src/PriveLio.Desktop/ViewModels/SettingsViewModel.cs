@@ -65,7 +65,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
         if (IsBusiness)
         {
-            await LoadRound3Async("business");
+            await LoadProductsBuyingAndBusinessAsync("business");
         }
 
         await LoadInheritanceAsync();
