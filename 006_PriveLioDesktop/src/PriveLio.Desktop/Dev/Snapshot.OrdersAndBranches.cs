@@ -78,7 +78,7 @@ internal static partial class Snapshot
                 }
 
                 // A sample connection address and certificate, and the other answer an add till card can give: a pairing code.
-                var endpoint = new LanStatusDto(true, 47522, new[] { SampleLanAddress }, SampleFingerprint);
+                var endpoint = new LanStatusDto(true, StoreApi.DefaultLanPort, new[] { SampleLanAddress }, SampleFingerprint);
                 staff.Lan = endpoint;
                 staff.Certificates = new LanCertificatesDto(
                     new LanCertificateDto(SampleFingerprint, DateTime.UtcNow.AddDays(-74), DateTime.UtcNow.AddDays(1021)),

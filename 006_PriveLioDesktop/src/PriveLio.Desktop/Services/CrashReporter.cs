@@ -115,7 +115,7 @@ public sealed class CrashReporter
         {
         var pending = Pending();
         var sent = new List<CrashReportInput>();
-        foreach (var batch in pending.Chunk(20))
+        foreach (var batch in pending.Chunk(CrashReportLimits.PerRequest))
         {
             try
             {
