@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF, which is not served here: only the members PriveLio.Printing calls (Pdf.cs and
-// ReportDocument.cs), laid out plainly and drawn with SkiaSharp: PDF through SKDocument, PNG through SKSurface,
+// ReportOutput.cs), laid out plainly and drawn with SkiaSharp: PDF through SKDocument, PNG through SKSurface,
 // text shaped with HarfBuzz. Not QuestPDF's code and not its layout engine.
 using SkiaSharp;
 
