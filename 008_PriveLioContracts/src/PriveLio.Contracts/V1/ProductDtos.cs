@@ -1,34 +1,10 @@
-using System.Text.Json;
-
 namespace PriveLio.Contracts.V1;
 
-/// <summary>A price for one (product, unit) pair, as submitted on save.</summary>
-public sealed record ContractPriceInput(
-    Guid ProductId,
-    Guid UnitId,
-    decimal Price,
-    DateOnly? EffectiveFrom,
-    DateOnly? EffectiveTo);
-
-/// <summary>
-/// Create or replace the set of prices a customer pays.
-/// </summary>
-public sealed record SaveContractPricesRequest(
-    IReadOnlyList<ContractPriceInput> Prices,
-    int ExpectedVersion);
-
-/// <summary>A price row with the product and unit resolved for display.</summary>
-public sealed record ContractPriceDto(
-    Guid Id,
-    Guid ProductId,
-    Guid UnitId,
-    string Sku,
-    string Title,
-    string? Variant,
-    string UnitCode,
-    string UnitName,
-    decimal Price,
-    decimal? StandardPrice,
-    DateOnly EffectiveFrom,
-    DateOnly? EffectiveTo,
-    bool InForce);
+public static class ProductDtos
+{
+    /// <summary>Project a full read model into a compact row for lists/search/scan.</summary>
+    public static ProductSummaryDto ToSummary(this ProductDetailDto p, decimal? retailPrice = null) =>
+        new(p.Id, p.Sku, p.Kind, p.Title, p.Variant, p.UrduName, p.Brand, p.Category,
+            p.Status, p.Units.Single(u => u.IsBase).Code, p.OnHandBase, retailPrice, p.Units,
+            p.ReorderLevel, null, p.AllowFractionalBase, p.TrackExpiry, false, null);
+}
