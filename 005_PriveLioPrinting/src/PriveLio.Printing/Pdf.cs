@@ -77,7 +77,7 @@ public static class Pdf
     private static readonly string[] LatinFonts = ["Inter", "Noto Nastaliq Urdu", "Segoe UI"];
     private static readonly string[] UrduFonts = ["Noto Nastaliq Urdu", "Segoe UI"];
 
-    #region Sale invoice (round 10h)
+    #region Sale invoice
 
     public static byte[] SaleInvoice(SaleDto sale, StoreInfoDto store, int copyNumber, byte[]? logoPng = null) =>
         SaleInvoiceDocument(sale, store, copyNumber, logoPng, PageOffset.None).GeneratePdf();
@@ -487,7 +487,7 @@ public static class Pdf
                                 .Width((float)layout.WidthMm, Unit.Millimetre).Height((float)layout.HeightMm, Unit.Millimetre)
                                 .Element(c =>
                                 {
-                                    // A designed layout (round 10a) places its elements; any other is drawn exactly as before.
+                                    // A designed layout places its elements; any other is drawn exactly as before.
                                     if (layout.IsDesigned) DesignedCell(c, label, layout, job.ShopName, outline);
                                     else LabelCell(c, label, layout, outline);
                                 });
@@ -688,7 +688,7 @@ public static class Pdf
     }
 
     /// <summary>
-    /// On-screen shelf-label preview (round 10a): the SAME layout and the SAME element renderer the
+    /// On-screen shelf-label preview: the SAME layout and the SAME element renderer the
     /// printed sheet uses, on a one-label page. The page carries only the label's own size (no margins
     /// and no filler text), so the preview is the sticker itself.
     /// </summary>
@@ -709,7 +709,7 @@ public static class Pdf
         })), dpi)[0];
     }
 
-    /// <summary>One designed label: every element placed at its own box and drawn by kind (round 10a).</summary>
+    /// <summary>One designed label: every element placed at its own box and drawn by kind.</summary>
     private static void DesignedCell(IContainer container, LabelDto label, LabelLayoutDto layout, string? shopName, bool outline)
     {
         container.Layers(layers =>
@@ -776,7 +776,7 @@ public static class Pdf
         if (rtl) text.DirectionFromRightToLeft();
     }
 
-    /// <summary>The element's box, side-turned, so it <i>reads</i> that way on the finished label (round 10i).</summary>
+    /// <summary>The element's box, side-turned, so it <i>reads</i> that way on the finished label.</summary>
     private static IContainer Turned(IContainer box, int rotation) => rotation switch
     {
         90 => box.RotateLayoutClockwise(),      // along the label's width, reading down
@@ -810,7 +810,7 @@ public static class Pdf
         bool[] modules = Barcodes.Bars(Barcodes.Linear(code.Code, code.Symbology));
         var module = ModuleMm(modules.Length, (double)alongMm, sheet);
         var barsMm = (float)(modules.Length * module);
-        // Round 10b: the human-readable digits sit UNDER the barcode, inside the element's own box
+        // The human-readable digits sit UNDER the barcode, inside the element's own box
         // (the Height), its bars exactly as wide as before.
         var digits = e.HumanReadable ? (float)LabelDesign.LineMm(e.FontPt, false) : 0f;
         var barHeight = Math.Max(1f, (float)acrossMm - digits);
@@ -843,7 +843,7 @@ public static class Pdf
         {
             Aligned(col.Item(), e.Align).Width(side, Unit.Millimetre).Height(side, Unit.Millimetre)
                 .Svg(svg.ToString()).FitArea();
-            // Round 10e: the digits below the code, like a printed product QR.
+            // The digits below the code, like a printed product QR.
             if (e.HumanReadable)
                 Aligned(col.Item(), e.Align).Text(code.Code).FontSize((float)e.FontPt).FontColor("#000000").FontFamily(LatinFonts)
                     .ClampLines(1);
