@@ -735,15 +735,15 @@ internal static partial class Endpoints
         StockPagesEndpoints.MapStockPagesApi(api);
         AccountEndpoints.MapAccountApi(api);
         CrashReportEndpoints.MapCrashReportsApi(api);
-        BackOfficeP3Endpoints.MapBackOfficeP3Api(api);
+        BackOfficeEndpoints.MapBackOfficeApi(api);
         PaymentEndpoints.MapPaymentApi(api);
         GatewaySettlementEndpoints.MapGatewaySettlementApi(api);
         HeldBillEndpoints.MapHeldBillApi(api);
-        Round4Endpoints.MapRound4Api(api);
-        Round8cEndpoints.MapRound8cApi(api);
-        Round10cEndpoints.MapRound10cApi(api);
-        Round12bEndpoints.MapRound12bApi(api);
-        Round13bEndpoints.MapRound13bApi(api);
+        SettingsEndpoints.MapSettingsApi(api);
+        CloudBackupResendEndpoints.MapCloudBackupResendApi(api);
+        KhataEndpoints.MapKhataApi(api);
+        RestoreFinishEndpoints.MapRestoreFinishApi(api);
+        OwnerCashCorrectionEndpoints.MapOwnerCashCorrectionApi(api);
         BillingScaleEndpoints.MapBillingScaleApi(api);
     }
 }

@@ -5,13 +5,13 @@ using PriveLio.Contracts.V1;
 namespace PriveLio.StoreHost;
 
 /// <summary>
-/// Round 13b endpoints — owner cash and corrections: voiding owner cash and
+/// Endpoints for owner cash and corrections: voiding owner cash and
 /// supplier returns, correcting opening stock, and moving a purchase to its
 /// real supplier.
 /// </summary>
-internal static class Round13bEndpoints
+internal static class OwnerCashCorrectionEndpoints
 {
-    public static void MapRound13bApi(this RouteGroupBuilder api)
+    public static void MapOwnerCashCorrectionApi(this RouteGroupBuilder api)
     {
         api.MapPost("/owner-cash",
             async (HttpContext ctx, CashMovementService s, PostOwnerCashRequest r, CancellationToken ct) =>

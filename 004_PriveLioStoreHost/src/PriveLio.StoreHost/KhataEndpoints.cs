@@ -4,13 +4,13 @@ using PriveLio.Contracts.V1;
 namespace PriveLio.StoreHost;
 
 /// <summary>
-/// Round 10c endpoints — customer groups, late-payment charges and SMS
+/// Endpoints for customer groups, late-payment charges and SMS
 /// reminders. Every route needs an authenticated staff session; writes are
 /// permission-gated inside the services.
 /// </summary>
-internal static class Round10cEndpoints
+internal static class KhataEndpoints
 {
-    public static void MapRound10cApi(this RouteGroupBuilder api)
+    public static void MapKhataApi(this RouteGroupBuilder api)
     {
         // --- Customer groups
         api.MapGet("/customer-groups",

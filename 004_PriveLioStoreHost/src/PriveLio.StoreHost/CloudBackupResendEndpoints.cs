@@ -6,16 +6,16 @@ using PriveLio.Infrastructure.Backups;
 namespace PriveLio.StoreHost;
 
 /// <summary>
-/// Round 8c endpoints — cloud backup (query/download/retry), ON_HOLD
+/// Endpoints for cloud backup (query/download/retry), ON_HOLD
 /// resend, and per-person PC rules. STORE_HOST_API.md. Every route
 /// needs an authenticated staff session; writes are manager-gated
 /// inside the services.
 /// </summary>
-internal static class Round8cEndpoints
+internal static class CloudBackupResendEndpoints
 {
-    public static void MapRound8cApi(this RouteGroupBuilder api)
+    public static void MapCloudBackupResendApi(this RouteGroupBuilder api)
     {
-        // --- Per-person PC rules (SCOPE §10.6; round8c PC_ACCESS_REFINEMENT)
+        // --- Per-person PC rules (SCOPE §10.6; PC_ACCESS_REFINEMENT)
         api.MapGet("/staff/{id:guid}/pc-rules",
             async (HttpContext ctx, PcAccessService s, Guid id, CancellationToken ct) =>
                 await s.PersonAsync(await RequestActor.ActorAsync(ctx), id, ct));
@@ -33,7 +33,7 @@ internal static class Round8cEndpoints
             async (HttpContext ctx, CloudSyncService s, CancellationToken ct) =>
                 await s.StopResendAsync(await RequestActor.ActorAsync(ctx), ct));
 
-        // --- Cloud backup (SCOPE §10.6; round8c CLOUD_BACKUP)
+        // --- Cloud backup (SCOPE §10.6; CLOUD_BACKUP)
         api.MapGet("/backups/cloud",
             async (HttpContext ctx, CloudBackupService s, CancellationToken ct) =>
                 await s.ListAsync(await RequestActor.ActorAsync(ctx), ct));

@@ -4,9 +4,9 @@ using Microsoft.AspNetCore.Http.HttpResults;
 
 namespace PriveLio.StoreHost;
 
-internal static class BackOfficeP3Endpoints
+internal static class BackOfficeEndpoints
 {
-    public static void MapBackOfficeP3Api(this RouteGroupBuilder api)
+    public static void MapBackOfficeApi(this RouteGroupBuilder api)
     {
         // Drafts/Work queue.
         api.MapGet("/drafts", async (HttpContext ctx, DraftService s, string? kind, Guid? supplierId, CancellationToken ct) => await s.ListAsync(await RequestActor.ActorAsync(ctx), kind, supplierId, ct));

@@ -8,15 +8,15 @@ using PriveLio.Infrastructure.Backups;
 namespace PriveLio.StoreHost;
 
 /// <summary>
-/// Round 4 endpoints — sign-in policy, PC access, password, backups,
+/// Endpoints for sign-in policy, PC access, password, backups,
 /// cloud sync settings, shop-own display settings, the settings history
 /// and settings inheritance. Every route needs an authenticated staff
 /// session; writes are manager-gated inside the services (SCOPE §§10.6,
 /// 13; STORE_HOST_API.md).
 /// </summary>
-internal static class Round4Endpoints
+internal static class SettingsEndpoints
 {
-    public static void MapRound4Api(this RouteGroupBuilder api)
+    public static void MapSettingsApi(this RouteGroupBuilder api)
     {
         // --- Sign-in policy (SCOPE §10.6; SIGN_IN_SETTINGS.md)
         api.MapGet("/settings/sign-in",

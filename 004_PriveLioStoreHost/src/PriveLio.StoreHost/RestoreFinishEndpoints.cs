@@ -4,12 +4,12 @@ using PriveLio.Contracts.V1;
 namespace PriveLio.StoreHost;
 
 /// <summary>
-/// Round 12b endpoints — finishing a restore: the bill-number decision and
+/// Endpoints for finishing a restore: the bill-number decision and
 /// the recovery of records finished after the restored copy was taken.
 /// </summary>
-internal static class Round12bEndpoints
+internal static class RestoreFinishEndpoints
 {
-    public static void MapRound12bApi(this RouteGroupBuilder api)
+    public static void MapRestoreFinishApi(this RouteGroupBuilder api)
     {
         api.MapGet("/restore/finish",
             async (HttpContext ctx, RestoreFinishService s, CancellationToken ct) =>
