@@ -29,9 +29,9 @@ internal static class BackOfficeEndpoints
         {
             var info = await store.GetAsync(ct);
             var options = Options(info, detail, show, items);
-            var s2 = await s.StatementAsync(await RequestActor.ActorAsync(ctx), id, from, to, ct, options.Items);
-            var report = Printing.SupplierStatementReport.Build(s2, options, Printing.DocumentWords.For(info));
-            return Results.File(Printing.Pdf.Report(report, info), "application/pdf", FileName(s2, "pdf"));
+            var statement = await s.StatementAsync(await RequestActor.ActorAsync(ctx), id, from, to, ct, options.Items);
+            var report = Printing.SupplierStatementReport.Build(statement, options, Printing.DocumentWords.For(info));
+            return Results.File(Printing.Pdf.Report(report, info), "application/pdf", FileName(statement, "pdf"));
         });
         api.MapGet("/suppliers/{id:guid}/account-statement.csv", async (HttpContext ctx, Application.Parties.SupplierStatementService s, Application.Identity.StoreInfoService store, Guid id, DateOnly? from, DateOnly? to, string? detail, string? show, bool? items, string? headings, CancellationToken ct) =>
         {
