@@ -40,23 +40,23 @@ public sealed record QuickAddPackDto(
     ];
 }
 
-/// <summary>T-3: quick-add-barcode equivalent — attach <paramref name="Barcode"/> (read by the caller, e.g. a scanner) to a product's unit. Sprint 29.4: keyed by productId, not name.</summary>
+/// <summary>T-3: quick-add-barcode equivalent — attach <paramref name="Barcode"/> (read by the caller, e.g. a scanner) to a product's unit. Keyed by productId, not name.</summary>
 public sealed record QuickAddBarcodeRequest(
     Guid CommandId,
     string Barcode,
     Guid ProductId,
-    Guid UnitId, // Sprint 29.4: causally required — barcodes live on SALES units only (N16)
+    Guid UnitId, // causally required — barcodes live on SALES units only (N16)
     Guid? ApprovalId = null,
     int? ExpectedVersion = null);
 
-/// <summary>S28.5 P3.1/P3.2: one PO line. <paramref name="UnitCost"/> is PER BASE UNIT (a carton line passes the pack price ÷ pieces — the RPC converts, so the supplier's invoice figure carries no rounding error). <paramref name="ProductId"/> is the catalogue identity; <paramref name="UnitId"/> MUST be that product's orderable unit — the caller passes the SaleUnit (never the base unit) so the pack id is priced/rendered without a second lookup (Sprint 29.4, N17).</summary>
+/// <summary>One PO line. <paramref name="UnitCost"/> is PER BASE UNIT (a carton line passes the pack price ÷ pieces — the RPC converts, so the supplier's invoice figure carries no rounding error). <paramref name="ProductId"/> is the catalogue identity; <paramref name="UnitId"/> MUST be that product's orderable unit — the caller passes the SaleUnit (never the base unit) so the pack id is priced/rendered without a second lookup (N17).</summary>
 public sealed record PurchaseOrderLineInput(
     Guid ProductId,
     Guid UnitId,
     decimal Qty,
     decimal UnitCost);
 
-/// <summary>S28.5 P3.1: <c>purchase_order_create</c> — DRAFT PO header + lines. S28.3 cutoff rule applies (LANDING, not order). A PO is a commitment; it posts NO financial movement (V1). Sprint 29.7: <paramref name="SupplierId"/> gained the missing contract property — the stored proc always required it; this only makes the record carry it.</summary>
+/// <summary><c>purchase_order_create</c> — DRAFT PO header + lines. The cutoff rule applies (LANDING, not order). A PO is a commitment; it posts NO financial movement (V1). <paramref name="SupplierId"/> gained the missing contract property — the stored proc always required it; this only makes the record carry it.</summary>
 public sealed record CreatePurchaseOrderRequest(
     Guid CommandId,
     Guid SupplierId,
@@ -64,6 +64,6 @@ public sealed record CreatePurchaseOrderRequest(
     DateOnly? ExpectedDate,
     string? Notes);
 
-/// <summary>S28.5 P3.2: <c>purchase_order_close</c> — operator ends the PO lifecycle (short-shipped / dropped). Outstanding qty STAYS (the ledger already counted only actual receipts).</summary>
+/// <summary><c>purchase_order_close</c> — operator ends the PO lifecycle (short-shipped / dropped). Outstanding qty STAYS (the ledger already counted only actual receipts).</summary>
 public sealed record ClosePurchaseOrderRequest(
     string? Reason);
