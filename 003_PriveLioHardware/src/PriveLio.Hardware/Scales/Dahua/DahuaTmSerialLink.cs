@@ -17,7 +17,7 @@ public sealed class DahuaTmSerialLink : DahuaTmStreamLink
     /// <c>/dev/ttyUSB0</c>) and its speed in baud (9600 unless the scale's
     /// menu says otherwise).
     /// </summary>
-    public DahuaTmSerialLink(string portName, int baudRate = 9600, DahuaTmLinkOptions? options = null)
+    public DahuaTmSerialLink(string portName, int baudRate = DahuaTm.DefaultBaudRate, DahuaTmLinkOptions? options = null)
         : base(options)
     {
         _portName = portName;
