@@ -53,8 +53,8 @@ public sealed class SettingsSnapshots
     /// <see cref="QueueRefresh"/> old (or was never queued).</summary>
     public async Task<bool> NeedsSnapshotAsync(CancellationToken ct)
     {
-        var s = await _db.StoreSettings.AsNoTracking().SingleAsync(ct);
-        if (!s.IsPaired) return false;
+        var s = await _db.StoreSettings.AsNoTracking().SingleOrDefaultAsync(ct);
+        if (s is not { IsPaired: true }) return false;
         var b = await BuildAsync(ct);
         return s.SettingsSnapshotHash != b.Hash
                || s.SettingsSnapshotQueue != b.Queue
