@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
 
-// Moved out of AnalysisService.3.cs: the same report as SalesByTenderAsync in AnalysisService.4.cs, written
+// Moved out of AnalysisService.SalesByDay.cs: the same report as SalesByTenderAsync in AnalysisService.SalesByTender.cs, written
 // against another schema (Payments/ReturnPayments sets, Sale.Change, TenderTotalDto rows).
 public sealed partial class AnalysisService
 {
