@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
 
-// Moved out of ReportService.2.cs: the same job as MovementsCoreAsync, written against another
+// Moved out of ReportService.Journal.cs: the same job as MovementsCoreAsync, written against another
 // schema (a `Movements` set with QtyDelta, SourceTxId, CountSessionId).
 public sealed partial class ReportService
 {
