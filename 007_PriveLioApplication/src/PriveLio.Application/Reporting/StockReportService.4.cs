@@ -1,5 +1,0 @@
-namespace PriveLio.Application.Reporting;
-
-public sealed partial class StockReportService
-{
-}
