@@ -130,8 +130,8 @@ public sealed partial class LabelSettingsService(IStoreDb db, UnitOfWork uow, Au
         };
     }
 
-    /// Trim one element's free text and its date option; force the colour to black (Phase 4
-    /// prints monochrome). Like the app's `cleanLabelElement` (appLabels.js) it keeps every
+    /// Trim one element's free text and its date option; force the colour to black (labels
+    /// print monochrome). Like the app's `cleanLabelElement` (appLabels.js) it keeps every
     /// element's own key, so an unknown one still reaches the validator and is refused —
     /// never dropped on the way in (which would relocate an error to another field by index).
     /// Per kind, what the element does not draw is dropped (a code has no fixed size; words

@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore;
 namespace PriveLio.Application.Settings;
 
 /// <summary>
-/// The shop's own settings (BRD "to be" backlog #25): how a sale is taken, how
+/// The shop's own settings: how a sale is taken, how
 /// a bill is numbered, how the cash drawer is closed.
 ///
 /// Every screen follows the org/sheets/books pattern: one group of fields, its own
