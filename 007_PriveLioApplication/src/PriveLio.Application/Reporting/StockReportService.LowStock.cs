@@ -1,4 +1,5 @@
 using PriveLio.Contracts.V1;
+using PriveLio.Domain.Catalog;
 using Microsoft.EntityFrameworkCore;
 
 namespace PriveLio.Application.Reporting;
@@ -18,7 +19,7 @@ public sealed partial class StockReportService
         var soldIds = sold.Where(kv => kv.Value > 0).Select(kv => kv.Key).ToList();
 
         var prods = await _db.Products.AsNoTracking()
-            .Where(p => p.TenantId == actor.TenantId && (int)p.Status == 1 && (int)p.Kind != 2
+            .Where(p => p.TenantId == actor.TenantId && (int)p.Status == (int)ProductStatus.Active && (int)p.Kind != (int)ProductKind.NonStock
                      && (p.ReorderLevelQty != null && p.ReorderLevelQty > 0m || soldIds.Contains(p.Id)))
             .Select(p => new { p.Id, p.Sku, p.Title, p.Variant, p.BrandId, p.ReorderLevelQty,
                                p.RestockQty, p.AllowFractionalBase, Base = p.Units.Where(u => u.IsBase).Select(u => u.Code).First() })
