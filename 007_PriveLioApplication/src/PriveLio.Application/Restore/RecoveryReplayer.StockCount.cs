@@ -59,9 +59,9 @@ namespace PriveLio.Application.Restore
 
             foreach (var ln in Payload.Each(p, "counted"))
             {
-                Product productq = await ProductOfAsync(Payload.Get<Guid>(ln, "productId"), "stock count", ct);
+                Product product = await ProductOfAsync(Payload.Get<Guid>(ln, "productId"), "stock count", ct);
 
-                CountLineFor(count, ln, productq);
+                CountLineFor(count, ln, product);
             }
 
             decimal gain = decimal.Zero;

@@ -13,7 +13,7 @@ namespace PriveLio.Application.Trade;
 public sealed partial class SaleService
 {
   public async Task<(Dictionary<Guid, string> paymentAccounts, ApprovalUse? approval)>
-    MarkAsync(PostSaleRequest r, Sale sale, Actor actor, StoreSettings settings, Customer? customer, DateOnly today, CancellationToken ct)
+    TakePaymentsAsync(PostSaleRequest r, Sale sale, Actor actor, StoreSettings settings, Customer? customer, DateOnly today, CancellationToken ct)
   {
     ApprovalUse? approval = null;
 

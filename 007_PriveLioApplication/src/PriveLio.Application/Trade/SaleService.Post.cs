@@ -293,7 +293,7 @@ public sealed partial class SaleService(
             sale.PosFee = totals.PosFee;
             sale.Total = totals.Total;
 
-            var (payIds, creditApproval) = await MarkAsync(r, sale, actor, settings, customer, today, ct);
+            var (payIds, creditApproval) = await TakePaymentsAsync(r, sale, actor, settings, customer, today, ct);
 
             // ---- The journal, in the same transaction -------------------------------------
             var draft = new JournalDraft();
