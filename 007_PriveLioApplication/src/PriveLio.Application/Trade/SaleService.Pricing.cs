@@ -27,7 +27,7 @@ namespace PriveLio.Application.Trade;
 
 // Left out of the build: the pricing and weighing of a sale line as another generation of the code wrote them
 // (product.ResolvePrice, TaxEngine, OrderUsage, ScaleLabel revisions). SaleService builds PriceAsync on
-// PriceResolver and LineCalculator, and weighs a line with MeasuredInputAsync (SaleService.5.cs).
+// PriceResolver and LineCalculator, and weighs a line with MeasuredInputAsync (SaleService.Quote.cs).
 public sealed partial class SaleService
 {
     /// <summary>Priced, tax-split lines, the customer and the tier — what quoting and posting both need — and whether the tier's prices include tax.</summary>
@@ -45,13 +45,13 @@ public sealed partial class SaleService
 
         var settings = await db.StoreSettings.AsNoTracking().SingleAsync(ct);
 
-        // Prices can contain tax or not (Phase 8.1): one setting, both sides of the question —
+        // Prices can contain tax or not: one setting, both sides of the question —
         // a web order is priced by the same rule as the shop's own, so a delivery charge lifts the
         // same taxable base for both — and each line carries its own included/added state.
         var inclusive = settings.PricesIncludeTax;
 
         // An order is filled at the prices it was written at — a tier change after it was taken does
-        // not move it (Phase 8.1). Set up front: the autofill that follows needs it.
+        // not move it. Set up front: the autofill that follows needs it.
         var fixedTier = orderId is not null;
         if (fixedTier) tier = approval?.Evidence?.Tier ?? customer?.PriceTier ?? PriceTier.Retail;
 
