@@ -34,12 +34,12 @@ public sealed class PralFiscalAdapter : IFiscalAdapter
         string? token = null;
         if (environment != "fiscal_component")
         {
-            var sealed_ = submission.Profile.TokenProtected;
-            if (string.IsNullOrEmpty(sealed_))
+            var protectedToken = submission.Profile.TokenProtected;
+            if (string.IsNullOrEmpty(protectedToken))
                 throw new FiscalNotSentException(
                     "No FBR access token is saved. Enter it under Settings → FBR POS.");
 
-            try { token = _secrets.Unprotect(sealed_); }
+            try { token = _secrets.Unprotect(protectedToken); }
             catch (DomainException)
             {
                 // The token cannot be unsealed here. Nothing has been sent, so
@@ -101,8 +101,8 @@ public sealed class PralFiscalAdapter : IFiscalAdapter
                 throw new FiscalTimeoutException("FBR answered code 100 but sent no invoice number; it may have recorded the invoice.");
 
             // Any other code is a refusal.
-            var said2 = Message(ok, result.StatusCode);
-            return new FiscalAnswer("rejected", null, "FBR: " + (said2 ?? $"code {code ?? "none"}"));
+            var refusal = Message(ok, result.StatusCode);
+            return new FiscalAnswer("rejected", null, "FBR: " + (refusal ?? $"code {code ?? "none"}"));
         }
 
         // 429 Too Many Requests / 503 Service Unavailable: FBR explicitly could not

@@ -137,26 +137,26 @@ public static class KhataRules
         }
 
         var reasons = new List<string>();
-        var rules_ = new List<string>();
+        var firedRules = new List<string>();
         string blockedBy = string.Empty;
         if (over is not null)
         {
             reasons.Add(KhataCheck.OverLimit);
-            rules_.Add(rules.OverLimit);
+            firedRules.Add(rules.OverLimit);
             blockedBy = rules.OverLimit == "block" ? KhataCheck.OverLimit : blockedBy;
         }
 
         if (overdueDays is not null)
         {
             reasons.Add(KhataCheck.Overdue);
-            rules_.Add(rules.Overdue);
+            firedRules.Add(rules.Overdue);
             blockedBy = blockedBy.Length == 0 && rules.Overdue == "block" ? KhataCheck.Overdue : blockedBy;
         }
 
         // block > approval > warn > allow, whichever rule fired (KF-022..024).
-        string rule = rules_.Contains("block") ? "block" :
-                           rules_.Contains("approval") ? "approval" :
-                           rules_.Contains("warn") ? "warn" : KhataCheck.Allow;
+        string rule = firedRules.Contains("block") ? "block" :
+                           firedRules.Contains("approval") ? "approval" :
+                           firedRules.Contains("warn") ? "warn" : KhataCheck.Allow;
 
         return new KhataCheck(
             customer.Name,

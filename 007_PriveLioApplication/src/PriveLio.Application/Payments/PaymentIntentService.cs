@@ -484,9 +484,9 @@ public sealed partial class PaymentIntentService
             return new PaymentIntentListDto(await DtosAsync(list.Skip((page - 1) * pageSize).Take(pageSize).ToList(), ct), list.Count, list.Count, page, pageSize);
         }
         var total = await db.PaymentIntents.AsNoTracking().CountAsync(i => i.TenantId == actor.TenantId, ct);
-        var page_ = await db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == actor.TenantId)
+        var pageIntents = await db.PaymentIntents.AsNoTracking().Where(i => i.TenantId == actor.TenantId)
             .OrderByDescending(i => i.CreatedAtUtc).Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(ct);
-        return new PaymentIntentListDto(await DtosAsync(page_, ct), list.Count, total, page, pageSize);
+        return new PaymentIntentListDto(await DtosAsync(pageIntents, ct), list.Count, total, page, pageSize);
     }
 
     /// <summary>How many payments need a manager's eye: for the Online payments badge.</summary>

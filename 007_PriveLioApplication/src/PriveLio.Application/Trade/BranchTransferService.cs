@@ -314,15 +314,15 @@ public sealed class BranchTransferService(
 
             foreach (var line in t.Lines.OrderBy(l => l.LineNo))
             {
-                var now_ = received.TryGetValue(line.Id, out var v) ? v : line.BaseQty;
-                if (now_ < 0 || now_ > line.BaseQty)
+                var receivedQty = received.TryGetValue(line.Id, out var v) ? v : line.BaseQty;
+                if (receivedQty < 0 || receivedQty > line.BaseQty)
                     throw new DomainException("branch_transfer.over_received",
                         $"Count between 0 and {Qty.Format(line.BaseQty)} {line.BaseUnitCode} of '{line.Title}': more than was sent cannot be received.");
-                line.ReceivedBaseQty = now_;
+                line.ReceivedBaseQty = receivedQty;
                 // A line counted in full keeps the value it was sent at; a part of it is rounded
                 // to money.
-                line.ReceivedValue = now_ == line.BaseQty ? line.Value : Money.Round(line.Value * now_ / line.BaseQty);
-                if (now_ <= 0) continue;
+                line.ReceivedValue = receivedQty == line.BaseQty ? line.Value : Money.Round(line.Value * receivedQty / line.BaseQty);
+                if (receivedQty <= 0) continue;
 
                 var (productId, matchedBy) = await this.LocalProductAsync(actor, t, line,
                     chosen.GetValueOrDefault(line.Id), matcher, ct);
@@ -330,15 +330,15 @@ public sealed class BranchTransferService(
                 line.MatchedBy = matchedBy;
 
                 await stock.ReceiveAsync(actor, settings.DefaultLocationId, productId, StockState.Sellable,
-                    now_, line.ReceivedValue!.Value, MovementType.TransferIn,
+                    receivedQty, line.ReceivedValue!.Value, MovementType.TransferIn,
                     new MovementSource("branch_receipt", t.Id, line.Id, businessDate, t.ReceiptNumber),
-                    new UnitSnapshot(line.BaseUnitCode, now_, 1m), ct,
-                    ReceivedLots(line, now_, lots.GetValueOrDefault(line.Id), businessDate));
+                    new UnitSnapshot(line.BaseUnitCode, receivedQty, 1m), ct,
+                    ReceivedLots(line, receivedQty, lots.GetValueOrDefault(line.Id), businessDate));
             }
             t.ReceivedValue = t.Lines.Sum(l => l.ReceivedValue ?? 0m);
             t.ShortValue = t.ValueTotal - t.ReceivedValue;
-            var short_ = t.Lines.Any(l => l.ReceivedBaseQty < l.BaseQty);
-            if (short_ && !settings.TransferReceiveShort)
+            var receivedShort = t.Lines.Any(l => l.ReceivedBaseQty < l.BaseQty);
+            if (receivedShort && !settings.TransferReceiveShort)
                 throw new DomainException("branch_transfer.short_not_allowed",
                     "This shop counts in everything that was sent (Settings › Stock & buying). Count the " +
                     "transfer in full, then record what is missing as a stock adjustment.",
@@ -347,10 +347,10 @@ public sealed class BranchTransferService(
                         ["items"] = t.Lines.Where(l => l.ReceivedBaseQty < l.BaseQty)
                             .Select(l => l.Title).ToList(),
                     });
-            if (short_ && string.IsNullOrWhiteSpace(r.Note))
+            if (receivedShort && string.IsNullOrWhiteSpace(r.Note))
                 throw new DomainException("branch_transfer.note_required",
                     "Some goods are short. Say what happened, e.g. two pieces missing from the carton.");
-            t.Status = short_ ? IncomingTransferStatus.ReceivedShort : IncomingTransferStatus.Received;
+            t.Status = receivedShort ? IncomingTransferStatus.ReceivedShort : IncomingTransferStatus.Received;
             t.Note = string.IsNullOrWhiteSpace(r.Note) ? null : r.Note.Trim();
             t.ReceivedAtUtc = now;
             t.ReceivedBusinessDate = businessDate;
@@ -370,14 +370,14 @@ public sealed class BranchTransferService(
             if (change is not null)
             {
                 change.Status = InboundChangeStatus.Applied;
-                change.Detail = $"Counted in as {t.ReceiptNumber}" + (short_ ? $", short by Rs {t.ShortValue:#,##0.00}." : ".");
+                change.Detail = $"Counted in as {t.ReceiptNumber}" + (receivedShort ? $", short by Rs {t.ShortValue:#,##0.00}." : ".");
                 change.SettledAtUtc = now;
                 change.SettledBy = actor.StaffId;
                 change.ReportedAtUtc = null;
             }
 
             await outbox.AddAsync(actor, "branch_transfer.received", "branch_transfer", t.Id,
-                new TransferReceivedPayload(t.Id, t.ReceiptNumber, t.ReceivedValue.Value, short_, t.Note,
+                new TransferReceivedPayload(t.Id, t.ReceiptNumber, t.ReceivedValue.Value, receivedShort, t.Note,
                     t.Lines.OrderBy(l => l.LineNo).Select(l => new TransferReceivedLinePayload(
                         l.Id, l.ReceivedBaseQty ?? 0m, l.LocalProductId,
                         l.LocalProductId.HasValue ? l.ReceivedValue : null)).ToList(),

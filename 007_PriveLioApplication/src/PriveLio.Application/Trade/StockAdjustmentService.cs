@@ -352,15 +352,15 @@ public sealed class StockAdjustmentService(
                 });
         var chosen = input.CorrectsLineId ?? opening.FirstOrDefault(l => c.Remaining[l.Id] >= baseQty)?.Id
             ?? opening.OrderByDescending(l => c.Remaining[l.Id]).First().Id;
-        var opening1 = opening.SingleOrDefault(l => l.Id == chosen);
-        if (opening1 is null)
+        var openingLine = opening.SingleOrDefault(l => l.Id == chosen);
+        if (openingLine is null)
             throw new DomainException("validation.failed", "Please correct the highlighted fields.",
                 new Dictionary<string, object?> { [field + ".correctsLineId"] = $"That line of {c.Opening.Number} is not '{product.DisplayName}'." });
-        var left = c.Remaining[opening1.Id];
+        var left = c.Remaining[openingLine.Id];
         if (baseQty > left)
             throw new DomainException("adjustment.correction_exceeds",
-                $"{c.Opening.Number} brought in {Qty.Format(opening1.BaseQty)} of '{product.DisplayName}'" +
-                (left < opening1.BaseQty ? $", and corrections took back {Qty.Format(opening1.BaseQty - left)} already" : string.Empty) +
+                $"{c.Opening.Number} brought in {Qty.Format(openingLine.BaseQty)} of '{product.DisplayName}'" +
+                (left < openingLine.BaseQty ? $", and corrections took back {Qty.Format(openingLine.BaseQty - left)} already" : string.Empty) +
                 $": at most {Qty.Format(Math.Max(0m, left))} can be taken back.",
                 new Dictionary<string, object?>
                 {
@@ -380,25 +380,25 @@ public sealed class StockAdjustmentService(
 
         // The value paired with this quantity: the opening value left when
         // the line is taken back whole, otherwise prorated.
-        var openingValue = baseQty == left ? c.OpeningValueLeft[opening1.Id]
-            : Money.Round(opening1.Value * baseQty / opening1.BaseQty);
+        var openingValue = baseQty == left ? c.OpeningValueLeft[openingLine.Id]
+            : Money.Round(openingLine.Value * baseQty / openingLine.BaseQty);
         var value = baseQty == inStock.QtyBase || openingValue > inStock.Value
             ? Valuation.IssueCost(inStock.QtyBase, inStock.Value, baseQty) : openingValue;
         var taken = new List<LotTake>();
         var lots = await StockLots.ChosenAsync(db, stock, adj.LocationId, product.Id, StockState.Sellable,
             product.DisplayName, input.FromLots, baseQty, $"lines[{index}].fromLots", ct)
-            ?? await OpeningLotsAsync(c.Opening.Id, opening1.Id, ct);
+            ?? await OpeningLotsAsync(c.Opening.Id, openingLine.Id, ct);
         await stock.IssueValueAsync(actor, adj.LocationId, product.Id, StockState.Sellable, product.DisplayName,
             baseQty, value, MovementType.OpeningCorrection, source, snapshot, ct, lots, taken);
         lotsTaken[line.Id] = taken;
 
-        c.Remaining[opening1.Id] = left - baseQty;
-        c.OpeningValueLeft[opening1.Id] -= openingValue;
+        c.Remaining[openingLine.Id] = left - baseQty;
+        c.OpeningValueLeft[openingLine.Id] -= openingValue;
         line.State = StockState.Sellable;
-        line.CorrectsLineId = opening1.Id;
+        line.CorrectsLineId = openingLine.Id;
         line.OpeningValue = openingValue;
         line.Value = value;
-        line.UnitCost = Money.Round(opening1.Value / opening1.BaseQty * unit.FactorToBase);
+        line.UnitCost = Money.Round(openingLine.Value / openingLine.BaseQty * unit.FactorToBase);
     }
 
     /// <summary>

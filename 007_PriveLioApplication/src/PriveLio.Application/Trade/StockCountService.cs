@@ -371,8 +371,8 @@ public sealed partial class StockCountService
             .ToListAsync(ct);
         var lots = raw.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.ToList());
         // Which of these items keep batches at all.
-        var raw2 = await _db.Products.AsNoTracking().Where(p => ids.Contains(p.Id) && p.TrackExpiry).Select(p => p.Id).ToListAsync(ct);
-        var tracked = raw2.ToHashSet();
+        var trackedIds = await _db.Products.AsNoTracking().Where(p => ids.Contains(p.Id) && p.TrackExpiry).Select(p => p.Id).ToListAsync(ct);
+        var tracked = trackedIds.ToHashSet();
         return ToDto(count, book, await NamesAsync(actor, new[] { count }, ct), lots, tracked);
     }
 
