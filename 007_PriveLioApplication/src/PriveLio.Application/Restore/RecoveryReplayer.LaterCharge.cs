@@ -78,15 +78,15 @@ public sealed partial class RecoveryReplayer
         var n = 0;
         foreach (var l in Payload.Each(p, "lines"))
         {
-            var id2 = Payload.Get<Guid>(l, "receiptLineId");
-            var got = receipt.Lines.FirstOrDefault(x => x.Id == id2)
+            var receiptLineId = Payload.Get<Guid>(l, "receiptLineId");
+            var got = receipt.Lines.FirstOrDefault(x => x.Id == receiptLineId)
                 ?? throw new NotRecoveredException("A line it was shared over is not on the purchase here.");
             var shared = new PurchaseLaterChargeLine
             {
                 Id = Payload.GuidOrNull(l, "id") ?? Ids.New(),
                 ChargeId = id,
                 LineNo = ++n,
-                ReceiptLineId = id2,
+                ReceiptLineId = receiptLineId,
                 ProductId = got.ProductId,
                 Description = Payload.StrOrNull(l, "description") ?? got.Description,
                 BaseUnitCode = Payload.StrOrNull(l, "baseUnitCode") ?? got.UnitCode,

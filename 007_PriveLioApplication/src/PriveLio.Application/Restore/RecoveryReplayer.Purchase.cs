@@ -153,12 +153,12 @@ public sealed partial class RecoveryReplayer
                     receipt.PaidAmount, shiftId: paidWith == Tender.Cash ? receipt.ShiftId : null, tender: paidWith);
         }
 
-        var n2 = 0;
+        var chargeNo = 0;
         foreach (var c in Payload.Each(p, "charges"))
         {
             var charge = new PurchaseCharge
             {
-                Id = Ids.New(), ReceiptId = receipt.Id, LineNo = ++n2,
+                Id = Ids.New(), ReceiptId = receipt.Id, LineNo = ++chargeNo,
                 Kind = Payload.StrOrNull(c, "kind") ?? "other",
                 Description = Payload.StrOrNull(c, "description"),
                 Amount = Payload.Dec(c, "amount"),

@@ -370,11 +370,11 @@ public sealed partial class RecoveryReplayer
         if (shift.Status == ShiftStatus.Closed) return;
 
         // The staff who closed the shift, not the one who opened it.
-        var owner2 = await ActorAsync(owner, e, p, ct, staffIdField: "closedBy", staffNameField: "closedByName");
+        var closer = await ActorAsync(owner, e, p, ct, staffIdField: "closedBy", staffNameField: "closedByName");
         var when = Payload.Time(p, "closedAtUtc");
         shift.Status = ShiftStatus.Closed;
         shift.ClosedAtUtc = when;
-        shift.ClosedBy = owner2.StaffId == Guid.Empty ? (Guid?)null : owner2.StaffId;
+        shift.ClosedBy = closer.StaffId == Guid.Empty ? (Guid?)null : closer.StaffId;
         shift.CountedCash = Payload.DecOrNull(p, "countedCash");
         shift.ExpectedCash = Payload.DecOrNull(p, "expectedCash");
         shift.Variance = Payload.DecOrNull(p, "variance");
@@ -387,7 +387,7 @@ public sealed partial class RecoveryReplayer
             var entry = variance < 0
                 ? new JournalDraft().Debit("5900", -variance).Credit("1000", -variance)
                 : new JournalDraft().Debit("1000", variance).Credit("5900", variance);
-            await _journal.PostAsync(owner2,
+            await _journal.PostAsync(closer,
                 Payload.DateOrNull(p, "businessDate") ?? _clock.BusinessDate(when),
                 "shift_close", shift.Id, shift.Number,
                 "Cash " + (variance < 0 ? "short" : "over") + " on " + shift.Number,

@@ -543,7 +543,7 @@ public sealed partial class CloudSyncService(
             ProductSettingsService.Expect(s.SyncSettingsVersion, r.ExpectedVersion);
             var now = clock.UtcNow;
             var withHours = r.Schedule is not null || s.SyncScheduleOn;
-            var before0 = SyncSettingsBody();
+            var before = SyncSettingsBody();
             if (s.SyncPaused != r.Paused)
             {
                 s.SyncPaused = r.Paused;
@@ -568,7 +568,7 @@ public sealed partial class CloudSyncService(
             }
             s.SyncSettingsVersion++;
             audit.Record(actor, actor.TenantId, "settings.sync", "store_settings", s.TenantId,
-                before0, SyncSettingsBody());
+                before, SyncSettingsBody());
             // Sync running again: wake the loop once the change is committed.
             if (!SyncPause.PausedNow(s, now)) uow.AfterCommit(signal.NetworkChanged);
             return true;

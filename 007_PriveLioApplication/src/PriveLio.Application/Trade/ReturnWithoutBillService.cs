@@ -174,7 +174,7 @@ public sealed class ReturnWithoutBillService(
 
                 var l = LineCalculator.Calculate(input.Qty, unitPrice, LineDiscount.None, product.TaxRate,
                     settings.PricesIncludeTax);
-                var cost2 = Money.Round(unitCost * baseQty);
+                var lineCost = Money.Round(unitCost * baseQty);
 
                 var line = new SaleReturnLine
                 {
@@ -182,7 +182,7 @@ public sealed class ReturnWithoutBillService(
                     Description = product.DisplayName,
                     UrduName = string.IsNullOrWhiteSpace(product.UrduName) ? null : product.UrduName.Trim(),
                     UnitCode = unit.Code, UnitQty = input.Qty, Factor = unit.FactorToBase, BaseQty = baseQty,
-                    Net = l.Net, Tax = l.Tax, Cost = cost2, RestockState = (StockState)input.RestockState,
+                    Net = l.Net, Tax = l.Tax, Cost = lineCost, RestockState = (StockState)input.RestockState,
                     PriceReason = unitPrice == today ? null : reason
                 };
                 ret.Lines.Add(line);
@@ -190,7 +190,7 @@ public sealed class ReturnWithoutBillService(
                     product.PctCode, product.TaxRate, product.ThirdSchedule, l.Net, l.Tax));
 
                 if (product.Kind == Domain.Catalog.ProductKind.NonStock) continue;
-                await stock.ReceiveAsync(poster, ret.LocationId, product.Id, (StockState)input.RestockState, baseQty, cost2,
+                await stock.ReceiveAsync(poster, ret.LocationId, product.Id, (StockState)input.RestockState, baseQty, lineCost,
                     MovementType.CustomerReturn, new MovementSource("sale_return", ret.Id, line.Id, ret.BusinessDate),
                     new UnitSnapshot(unit.Code, input.Qty, unit.FactorToBase), ct);
             }
