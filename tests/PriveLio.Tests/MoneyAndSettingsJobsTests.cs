@@ -215,7 +215,7 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
     }
 
     [Fact]
-    public async Task Round10c_customer_groups_late_charges_and_sms_reminders_through_SendPK()
+    public async Task Customer_groups_late_charges_and_sms_reminders_through_SendPK()
     {
         var group = await Ok("POST", "settings/customer-groups", new SaveCustomerGroupRequest("Shopkeepers", 50000, 30, true));
         await Ok("POST", "settings/customer-groups", new SaveCustomerGroupRequest("Hotels", 90000, 15, true));
@@ -265,7 +265,7 @@ public sealed class MoneyAndSettingsJobsTests(StoreHostFixture host) : IClassFix
     }
 
     [Fact]
-    public async Task Round13b_opening_stock_is_correctable_and_the_corrections_refuse_what_is_not_there()
+    public async Task Opening_stock_is_correctable_and_the_corrections_refuse_what_is_not_there()
     {
         var (rice, unit) = await ProductAsync("Basmati 5kg", "8961000000037", 1800);
         var opening = await Ok("POST", "stock/adjustments", new PostStockAdjustmentRequest(Guid.NewGuid(), AdjustmentKindDto.Opening, [new(Id(rice), unit, 12, 1500)], "opening stock"));
