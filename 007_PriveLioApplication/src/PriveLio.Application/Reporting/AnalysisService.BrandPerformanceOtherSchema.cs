@@ -18,6 +18,7 @@ public sealed partial class AnalysisService
 {
     public async Task<BrandPerformanceDto> GetBrandPerformanceAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
+        actor.Require("reports.view");
         var dayRange = ToDayRange(from, to);
         await using var db = _dbFactory.CreateDbContext();
         var nameMap = await db.Brands.AsNoTracking()
