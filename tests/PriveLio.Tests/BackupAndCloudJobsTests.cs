@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using PriveLio.Application.Operations;
+using PriveLio.Application.Sync;
 using PriveLio.Contracts;
 using PriveLio.Contracts.V1;
 using PriveLio.OutsideHosts;
@@ -84,6 +85,18 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
         var unpaired = await host.PostAsync<UnpairResultDto>("cloud/unpair", new UnpairCloudRequest("UNPAIR"));
         Assert.True(unpaired.CloudTold);
         Assert.Equal("not_connected", unpaired.Status.State);
+    }
+
+    [Fact]
+    public async Task Alert_snapshot_is_not_sent_again_after_a_restart_when_nothing_changed()
+    {
+        await PairAsync();
+        await using var scope = host.Services.CreateAsyncScope();
+        // as after a restart: the snapshot memory starts cold and reads the last alert snapshot queued
+        Task<bool> PublishCold() => ActivatorUtilities.CreateInstance<AlertSnapshots>(scope.ServiceProvider, new CloudSnapshotMemory())
+            .PublishIfChangedAsync(default);
+        await PublishCold();
+        Assert.False(await PublishCold());
     }
 
     [Fact]

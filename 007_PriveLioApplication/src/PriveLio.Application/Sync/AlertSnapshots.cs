@@ -172,8 +172,8 @@ public sealed class AlertSnapshots(IStoreDb db, Outbox outbox, IClock clock, Uni
             businessDate = today,
             thresholds,
             items,
-            schemaVersion = identity,
-            itemLineSchemaVersion = content,
+            identityHash = identity,
+            contentHash = content,
             lots = "lots",
         };
         return (payload, identity, content);
