@@ -224,19 +224,19 @@ public sealed partial class AnalysisService(
         var lines = await db.LedgerLines.Where(l => l.Entry.Date >= from && l.Entry.Date <= to)
             .Select(l => new
             {
-                l.Entry.Date, l.Entry.Kind, l.Entry.Ref, l.Entry.Party.Name,
+                l.Entry.Id, l.Entry.Date, l.Entry.Kind, l.Entry.Ref, l.Entry.Party.Name,
                 l.Account.Code, l.Debit, l.Credit, l.Entry.CreatedAt,
             })
             .OrderBy(e => e.Date).ThenBy(e => e.CreatedAt)
             .ToListAsync(ct);
         var rows = new List<JournalEntryDto>();
-        foreach (var entry in lines.Chunk(2))
+        foreach (var entry in lines.GroupBy(l => l.Id))
         {
-            var debit = entry.First(l => l.Debit > 0);
             var credit = entry.First(l => l.Credit > 0);
-            rows.Add(new(debit.Date, LedgerMap.Kind(debit.Kind),
-                debit.Name,
-                debit.Code, credit.Code, debit.Debit));
+            foreach (var debit in entry.Where(l => l.Debit > 0))
+                rows.Add(new(debit.Date, LedgerMap.Kind(debit.Kind),
+                    debit.Name,
+                    debit.Code, credit.Code, debit.Debit));
         }
         return rows;
     }
