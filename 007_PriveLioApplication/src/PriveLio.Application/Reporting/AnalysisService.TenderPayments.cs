@@ -9,7 +9,7 @@ namespace PriveLio.Application.Reporting;
 public sealed partial class AnalysisService
 {
     /// <summary>The sales by tender report over the date range. It has one row per tender with any activity.
-    /// A tender's total is its payments on the completed bills, less the bill's change, less the amounts that
+    /// A tender's total is its payments on the completed bills (cash less the bill's change), less the amounts that
     /// the period's returns paid back in that tender. The largest total comes first.</summary>
     public async Task<SalesByTenderDto> SalesByTenderAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct)
     {
@@ -19,7 +19,7 @@ public sealed partial class AnalysisService
             .Join(db.Sales.AsNoTracking()
                     .Where(s => s.Status == SaleStatus.Completed && s.TenantId == actor.TenantId
                                 && s.BusinessDate >= from && s.BusinessDate <= to),
-                p => p.SaleId, s => s.Id, (p, s) => new { p.SaleId, p.Tender, Amount = p.Amount - s.Change })
+                p => p.SaleId, s => s.Id, (p, s) => new { p.SaleId, p.Tender, Amount = p.Tender == Tender.Cash ? p.Amount - s.Change : p.Amount })
             .ToListAsync(ct);
         var returned = await db.ReturnPayments.AsNoTracking()
             .Join(db.SaleReturns.AsNoTracking()
