@@ -29,7 +29,7 @@ public sealed partial class AnalysisService
             .Select(a => new { a.Code, a.Name })
             .ToList();
         var revenueCodes = revenue.Select(a => a.Code).ToHashSet();
-        var rev = (await Net(actor.TenantId, from0, to0, revenueCodes, ct))
+        var rev = (await Net(actor.TenantId, from0, to0, revenueCodes, scope, ct))
             .Select(x => new AmountLineDto(
                 x.Code, revenue.FirstOrDefault(a => a.Code == x.Code)?.Name ?? x.Code, x.Amount))
             .Where(x => x.Amount != 0)
@@ -47,7 +47,7 @@ public sealed partial class AnalysisService
             .Select(a => new { a.Code, a.Name })
             .ToList();
         var expenseCodes = expenses.Select(a => a.Code).ToHashSet();
-        var cogs = (await Net(actor.TenantId, from0, to0, expenseCodes, ct))
+        var cogs = (await Net(actor.TenantId, from0, to0, expenseCodes, scope, ct))
             .Select(x => new AmountLineDto(
                 x.Code, expenses.FirstOrDefault(a => a.Code == x.Code)?.Name ?? x.Code, x.Amount))
             .Where(x => x.Amount != 0)
@@ -94,7 +94,7 @@ public sealed partial class AnalysisService
             : new TitleSalesRowDto(r.ProductId, "", "", null, r.QtySold, r.NetSales)).ToList();
 
         // Gross profit per title: NetSales − the period's cost of sales of that product.
-        var costOf = (await CostOfSalesAsync(actor.TenantId, from, to, ct))
+        var costOf = (await CostOfSalesAsync(actor.TenantId, from, to, scope, ct))
             .Where(x => x.ToCostOfSales != 0)
             .GroupBy(x => x.ProductId)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.ToCostOfSales));
@@ -166,7 +166,7 @@ public sealed partial class AnalysisService
             { BusinessDate = g.Key, Cost = Money.Round(g.Sum(s => (decimal)s.ProfitAmount!)) })
             .ToDictionary(x => x.BusinessDate, x => x.Cost);
         // The day's cost of sales.
-        var costMap = (await CostOfSalesAsync(actor.TenantId, from, to, ct)).GroupBy(x => x.Date)
+        var costMap = (await CostOfSalesAsync(actor.TenantId, from, to, scope, ct)).GroupBy(x => x.Date)
             .Select(g => new { Date = g.Key, Cost = g.Sum(x => x.ToCostOfSales) })
             .Where(x => x.Cost != 0).ToDictionary(x => x.Date, x => x.Cost);
         var days = rows.Select(r => new DaySalesRowDto(r.BusinessDate, r.Bills, r.ReturnBills,
