@@ -22,7 +22,7 @@ public sealed partial class AnalysisService
             join p in db.Payments.AsNoTracking() on l.PaymentId equals p.Id
             where c.TenantId == actor.TenantId
                && l.Date >= @from && l.Date <= to
-               && l.Date == c.Date            // credit-memos never settle customers
+               && l.Amount > 0                // refunds are counted below; credit-memos never settle customers
                && l.PaymentId == (from x in db.PaymentAllocations.AsNoTracking()
                                   where x.ChargeId == l.ChargeId
                                      && x.PartyType == l.PartyType
