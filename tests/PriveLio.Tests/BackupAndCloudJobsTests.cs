@@ -88,15 +88,18 @@ public sealed class BackupAndCloudJobsTests(StoreHostFixture host, CloudStandIn 
     }
 
     [Fact]
-    public async Task Alert_snapshot_is_not_sent_again_after_a_restart_when_nothing_changed()
+    public async Task Alert_and_staff_snapshots_are_not_sent_again_after_a_restart_when_nothing_changed()
     {
         await PairAsync();
         await using var scope = host.Services.CreateAsyncScope();
-        // as after a restart: the snapshot memory starts cold and reads the last alert snapshot queued
-        Task<bool> PublishCold() => ActivatorUtilities.CreateInstance<AlertSnapshots>(scope.ServiceProvider, new CloudSnapshotMemory())
-            .PublishIfChangedAsync(default);
-        await PublishCold();
-        Assert.False(await PublishCold());
+        // as after a restart: the snapshot memory starts cold and reads the last snapshot of its kind queued
+        T Cold<T>() => ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider, new CloudSnapshotMemory());
+        foreach (var publishCold in new Func<Task<bool>>[] { () => Cold<AlertSnapshots>().PublishIfChangedAsync(default),
+            () => Cold<StaffSnapshots>().PublishIfChangedAsync(default) })
+        {
+            await publishCold();
+            Assert.False(await publishCold());
+        }
     }
 
     [Fact]

@@ -66,7 +66,7 @@ public sealed class GatewaySnapshots
         return (new
         {
             branchId = s.BranchId, branchCode = branch.Code, businessDate = today,
-            providers = rows, clearing, withDifferences, attention, identity, content,
+            providers = rows, clearing, withDifferences, attention, identityHash = identity, contentHash = content,
         }, identity, content);
     }
 }

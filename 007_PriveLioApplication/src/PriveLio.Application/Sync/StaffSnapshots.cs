@@ -103,8 +103,8 @@ public sealed class StaffSnapshots
             sourceBranchId = s.BranchId,
             branchCode = branch.Code,
             rows = ordered,
-            identity,
-            contentDigest = content,
+            identityHash = identity,
+            contentHash = content,
         }, identity, content);
     }
 }
