@@ -25,7 +25,7 @@ internal abstract class PassWorker(IServiceScopeFactory scopes, ILogger log, Cra
                 await using var scope = scopes.CreateAsyncScope();
                 await PassAsync(scope.ServiceProvider, stoppingToken);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
                 break;
             }
