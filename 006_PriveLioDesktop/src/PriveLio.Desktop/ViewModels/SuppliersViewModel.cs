@@ -280,7 +280,7 @@ public sealed partial class SuppliersViewModel : ExportPageViewModel
     private async Task AdvanceAsync()
     {
         if (Supplier is not { } s) return;
-        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.AdvanceRefund, s.Advance, Session.Store);
+        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.Advance, s.Advance, Session.Store);
         if (!await Shell.ShowDialogAsync(dialog)) return;
 
         var posted = dialog.Posted!;
@@ -292,7 +292,7 @@ public sealed partial class SuppliersViewModel : ExportPageViewModel
     private async Task RefundAdvanceAsync()
     {
         if (Supplier is not { } s) return;
-        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.Advance, s.Advance, Session.Store);
+        var dialog = new PartyPaymentDialogViewModel(api, PartyTypeDto.Supplier, s.Id, s.Name, s.Balance, Session.Counter.Id, PaymentPurposeDto.AdvanceRefund, s.Advance, Session.Store);
         if (!await Shell.ShowDialogAsync(dialog)) return;
 
         var posted = dialog.Posted!;
