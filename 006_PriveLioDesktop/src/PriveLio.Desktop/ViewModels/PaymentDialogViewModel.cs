@@ -647,6 +647,10 @@ public sealed partial class PaymentDialogViewModel : DialogViewModel
             AskCustomer(row);
             return Task.CompletedTask;
         }
+        if (OpenIntent is null)
+        {
+            Stage = GatewayStage.None;  // declined, expired or cancelled: nothing is still open to be paid
+        }
         return StartOnlineAsync(row, null);
     }
 
