@@ -44,22 +44,25 @@ public static class ReportXlsx
 {
     public static byte[] Write(ReportDocument doc)
     {
-        var lines = new List<List<string>>();
+        var lines = new List<List<object>>();
         foreach (var table in doc.Tables)
         {
             if (lines.Count > 0) lines.Add([]);
             if (doc.Tables.Count > 1 && table.Heading is { } heading) lines.Add([heading]);
-            lines.Add(table.Columns.Select(c => c.Header).ToList());
+            lines.Add(table.Columns.Select(c => (object)c.Header).ToList());
             foreach (var row in table.Rows)
-                lines.Add(table.Columns.Select((c, i) => ReportFormat.Raw(i < row.Count ? row[i] : null, c.Kind)).ToList());
+                lines.Add(table.Columns.Select((c, i) => Cell(ReportFormat.Raw(i < row.Count ? row[i] : null, c.Kind), c.Kind)).ToList());
             if (table.Totals is { } totals)
-                lines.Add(table.Columns.Select((c, i) => ReportFormat.Raw(i < totals.Count ? totals[i] : null, c.Kind)).ToList());
+                lines.Add(table.Columns.Select((c, i) => Cell(ReportFormat.Raw(i < totals.Count ? totals[i] : null, c.Kind), c.Kind)).ToList());
         }
         var width = lines.Max(l => (int?)l.Count) ?? 0;
-        var rows = lines.Select(l => Enumerable.Range(0, width).ToDictionary(i => "C" + i, i => i >= l.Count ? null
-            : decimal.TryParse(l[i], NumberStyles.Number, CultureInfo.InvariantCulture, out var n) ? (object)n : l[i])).ToList();
+        var rows = lines.Select(l => Enumerable.Range(0, width).ToDictionary(i => "C" + i, i => i >= l.Count ? null : l[i])).ToList();
         using var stream = new MemoryStream();
         MiniExcel.SaveAs(stream, rows, printHeader: false);
         return stream.ToArray();
     }
+
+    /// <summary>A cell of a number column as a number; a text column's stays text, leading zeros and all.</summary>
+    private static object Cell(string raw, ColumnKind kind) =>
+        kind != ColumnKind.Text && decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var n) ? (object)n : raw;
 }
