@@ -64,85 +64,69 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                 table: "OrderSettlements",
                 column: "CreatedAt");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_ReservationId",
-                table: "SalesInvoices",
-                newName: "IX_SalesInvoice_ReservationId");
+                table: "SalesInvoices");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_OrderItems_SalesInvoiceId",
-                table: "OrderItems",
-                newName: "IX_OrderItem_Invoice");
+                table: "OrderItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_OrderItems_ItemId",
-                table: "OrderItems",
-                newName: "IX_OrderItem_Item");
+                table: "OrderItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_OrderItems_BundleId",
-                table: "OrderItems",
-                newName: "IX_OrderItem_Bundle");
+                table: "OrderItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_FixedAmountDiscountId",
-                table: "SalesInvoices",
-                newName: "IX_Invoice_FixedAmountDiscountId");
+                table: "SalesInvoices");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_CreditNoteItems_SalesInvoiceItemId",
-                table: "CreditNoteItems",
-                newName: "IX_CreditNoteItem_InvoiceItem");
+                table: "CreditNoteItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_CreditNoteItems_CreditNoteId",
-                table: "CreditNoteItems",
-                newName: "IX_CreditNoteItem_CreditNote");
+                table: "CreditNoteItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_RecipeItems_RecipeId",
-                table: "RecipeItems",
-                newName: "IX_RecipeItem_Recipe");
+                table: "RecipeItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_ReservationId",
-                table: "Orders",
-                newName: "IX_Order_ReservationId");
+                table: "Orders");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_PreparedDishItem_ItemId",
-                table: "PreparedDishItems",
-                newName: "IX_PreparedDishItem_Item");
+                table: "PreparedDishItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_InvoiceStatus",
-                table: "Orders",
-                newName: "IX_Order_Status");
+                table: "Orders");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_InvoiceDate",
-                table: "Orders",
-                newName: "IX_Order_Date");
+                table: "Orders");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_PreparedDishItem_PreparedDishId",
-                table: "PreparedDishItems",
-                newName: "IX_PreparedDishItem_Dish");
+                table: "PreparedDishItems");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_ExchangeRateId",
-                table: "Orders",
-                newName: "IX_Order_ExchangeRate");
+                table: "Orders");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_DueDate",
-                table: "Orders",
-                newName: "IX_Order_DueDate");
+                table: "Orders");
 
-            migrationBuilder.RenameIndex(
+            migrationBuilder.DropIndex(
                 name: "IX_SalesInvoices_AmendedFromInvoiceId",
-                table: "Orders",
-                newName: "IX_Order_AmendedFrom");
+                table: "Orders");
 
             migrationBuilder.CreateIndex(
                 name: "IX_BusinessSettings_DefaultNotifyChannel",
@@ -437,85 +421,85 @@ namespace PriveLio.Infrastructure.Persistence.Migrations
                 name: "OrderEditingAllowedAnytimeDefault",
                 table: "BusinessSettings");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_SalesInvoice_ReservationId",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_ReservationId",
                 table: "SalesInvoices",
-                newName: "IX_SalesInvoices_ReservationId");
+                column: "ReservationId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_OrderItem_Invoice",
+            migrationBuilder.CreateIndex(
+                name: "IX_OrderItems_SalesInvoiceId",
                 table: "OrderItems",
-                newName: "IX_OrderItems_SalesInvoiceId");
+                column: "SalesInvoiceId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_OrderItem_Item",
+            migrationBuilder.CreateIndex(
+                name: "IX_OrderItems_ItemId",
                 table: "OrderItems",
-                newName: "IX_OrderItems_ItemId");
+                column: "ItemId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_OrderItem_Bundle",
+            migrationBuilder.CreateIndex(
+                name: "IX_OrderItems_BundleId",
                 table: "OrderItems",
-                newName: "IX_OrderItems_BundleId");
+                column: "BundleId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Invoice_FixedAmountDiscountId",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_FixedAmountDiscountId",
                 table: "SalesInvoices",
-                newName: "IX_SalesInvoices_FixedAmountDiscountId");
+                column: "FixedAmountDiscountId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_CreditNoteItem_InvoiceItem",
+            migrationBuilder.CreateIndex(
+                name: "IX_CreditNoteItems_SalesInvoiceItemId",
                 table: "CreditNoteItems",
-                newName: "IX_CreditNoteItems_SalesInvoiceItemId");
+                column: "SalesInvoiceItemId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_CreditNoteItem_CreditNote",
+            migrationBuilder.CreateIndex(
+                name: "IX_CreditNoteItems_CreditNoteId",
                 table: "CreditNoteItems",
-                newName: "IX_CreditNoteItems_CreditNoteId");
+                column: "CreditNoteId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_RecipeItem_Recipe",
+            migrationBuilder.CreateIndex(
+                name: "IX_RecipeItems_RecipeId",
                 table: "RecipeItems",
-                newName: "IX_RecipeItems_RecipeId");
+                column: "RecipeId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Order_ReservationId",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_ReservationId",
                 table: "Orders",
-                newName: "IX_SalesInvoices_ReservationId");
+                column: "ReservationId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_PreparedDishItem_Item",
+            migrationBuilder.CreateIndex(
+                name: "IX_PreparedDishItem_ItemId",
                 table: "PreparedDishItems",
-                newName: "IX_PreparedDishItem_ItemId");
+                column: "ItemId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Order_Status",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_InvoiceStatus",
                 table: "Orders",
-                newName: "IX_SalesInvoices_InvoiceStatus");
+                column: "InvoiceStatus");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Order_Date",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_InvoiceDate",
                 table: "Orders",
-                newName: "IX_SalesInvoices_InvoiceDate");
+                column: "InvoiceDate");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_PreparedDishItem_Dish",
+            migrationBuilder.CreateIndex(
+                name: "IX_PreparedDishItem_PreparedDishId",
                 table: "PreparedDishItems",
-                newName: "IX_PreparedDishItem_PreparedDishId");
+                column: "PreparedDishId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Order_ExchangeRate",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_ExchangeRateId",
                 table: "Orders",
-                newName: "IX_SalesInvoices_ExchangeRateId");
+                column: "ExchangeRateId");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Order_DueDate",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_DueDate",
                 table: "Orders",
-                newName: "IX_SalesInvoices_DueDate");
+                column: "DueDate");
 
-            migrationBuilder.RenameIndex(
-                name: "IX_Order_AmendedFrom",
+            migrationBuilder.CreateIndex(
+                name: "IX_SalesInvoices_AmendedFromInvoiceId",
                 table: "Orders",
-                newName: "IX_SalesInvoices_AmendedFromInvoiceId");
+                column: "AmendedFromInvoiceId");
         }
     }
 }
